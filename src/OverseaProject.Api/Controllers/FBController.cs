@@ -1,0 +1,120 @@
+using Newtonsoft.Json;
+using System;
+using System.Net.Http;
+using System.Web.Http;
+using MIROVIA.Services.LY.Library;
+using MIROVIA.Services.LY.Model;
+using MIROVIA.Services.LY.Model.Request;
+using MIROVIA.Services.LY.Model.Response;
+
+namespace MIROVIA.Services.LY.WebApi.Controllers
+{
+    public class FBController : ApiController
+    {
+        private log4net.ILog logger = log4net.LogManager.GetLogger("logger");
+
+        [HttpPost]
+        public IHttpActionResult QueryWayBillInfo(FBModel FBModel)
+        {
+            Model.HttpResponseModel result = new Model.HttpResponseModel
+            {
+                code = Model.HttpResponseCode.Fail
+            };
+            Model.UserSession userSession = new Model.UserSession();
+            try
+            {
+                if (!Library.CommonFunctionHelper.ValidSession(FBModel.Token, out userSession))
+                {
+                    result.msg = ($"身份识别错误，请重新登录！");
+                    return Json(result);
+                }
+
+                int count = 0;
+
+                var dt = DAL.FBDALHelper.QueryWayBillInfo(FBModel, ref count);
+
+                result.code = Model.HttpResponseCode.Success;
+                result.data = dt;
+                result.count = count;
+            }
+            catch (Exception ex)
+            {
+                result.msg = ($"查询运单信息失败：{ex.Message}！");
+
+                CommonController.WriteErroLog(userSession, Model.ErrorLogType.QueryWayBill, "", false, Library.CommonFunctionHelper.GetExceptionMessage(ex));
+            }
+            return Json(result);
+        }
+
+
+        [HttpPost]
+        public IHttpActionResult FBPush(FBModel FBModel)
+        {
+            Model.HttpResponseModel result = new Model.HttpResponseModel
+            {
+                code = Model.HttpResponseCode.Fail
+            };
+            Model.UserSession userSession = new Model.UserSession();
+            try
+            {
+                if (!Library.CommonFunctionHelper.ValidSession(FBModel.Token, out userSession))
+                {
+                    result.msg = ($"身份识别错误，请重新登录！");
+                    return Json(result);
+                }
+
+                bool isSucceed = DAL.FBDALHelper.FBPush(FBModel);
+
+                if (isSucceed)
+                {
+                    result.code = Model.HttpResponseCode.Success;
+                    result.msg = "推送成功";
+                }
+                else
+                {
+                    result.code = Model.HttpResponseCode.Fail;
+                    result.msg = "推送失败";
+                }
+            }
+            catch (Exception ex)
+            {
+                result.msg = ($"推送失败：{ex.Message}！");
+
+                CommonController.WriteErroLog(userSession, Model.ErrorLogType.QueryWayBill, "", false, Library.CommonFunctionHelper.GetExceptionMessage(ex));
+            }
+            return Json(result);
+        }
+
+
+        [HttpPost]
+        public IHttpActionResult FBPrint(FBModel FBModel)
+        {
+            Model.HttpResponseModel result = new Model.HttpResponseModel
+            {
+                code = Model.HttpResponseCode.Fail
+            };
+            Model.UserSession userSession = new Model.UserSession();
+            try
+            {
+                if (!Library.CommonFunctionHelper.ValidSession(FBModel.Token, out userSession))
+                {
+                    result.msg = ($"身份识别错误，请重新登录！");
+                    return Json(result);
+                }
+
+                string printUrl = DAL.FBDALHelper.Print(FBModel);
+
+                result.code = Model.HttpResponseCode.Success;
+                result.data = printUrl;
+            }
+            catch (Exception ex)
+            {
+                result.msg = ($"打单失败：{ex.Message}！");
+
+                CommonController.WriteErroLog(userSession, Model.ErrorLogType.QueryWayBill, "", false, Library.CommonFunctionHelper.GetExceptionMessage(ex));
+            }
+            return Json(result);
+        }
+
+    }
+}
