@@ -12,7 +12,7 @@ using WebActivatorEx;
 using MIROVIA.Services.LY.WebApi.App_Start;
 using System.Web.Routing;
 
-[assembly: PreApplicationStartMethod(typeof(SwaggerNet), "PreStart")]
+[assembly: WebActivatorEx.PreApplicationStartMethod(typeof(SwaggerNet), "PreStart")]
 [assembly: PostApplicationStartMethod(typeof(SwaggerNet), "PostStart")]
 
 namespace MIROVIA.Services.LY.WebApi.App_Start

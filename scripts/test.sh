@@ -1,0 +1,25 @@
+#!/usr/bin/env bash
+# Builds, installs what is missing, starts PostgreSQL and the program on test ports with a new test database,
+# runs the tests, and stops what it started.
+INSTANCE=test
+source "$(dirname "$0")/lib.sh"
+HTTP_PORT=${TEST_HTTP_PORT:-18080}
+FASTCGI_PORT=${TEST_FASTCGI_PORT:-19000}
+TEST_DB=${TEST_DB:-mirovia_ly_test}
+install_missing
+build
+start_postgres
+create_database $TEST_DB fresh
+# The test application root: a copy of the real one, pointed at the test database.
+rm -rf "$RUN/app" && mkdir -p "$RUN/app"
+cp -r "$APP_SOURCE/bin" "$APP_SOURCE/Global.asax" "$RUN/app/"
+sed "s/Database=mirovia_ly;/Database=$TEST_DB;/" "$APP_SOURCE/Web.config" > "$RUN/app/Web.config"
+stop_program
+trap stop_program EXIT
+start_program "$RUN/app" $HTTP_PORT $FASTCGI_PORT
+export LY_TEST_URL="http://127.0.0.1:$HTTP_PORT" LY_TEST_APPROOT="$RUN/app" \
+  LY_TEST_DB="Host=127.0.0.1;Port=5432;Database=$TEST_DB;Username=$DB_USER;Password=$DB_USER"
+set -o pipefail
+dotnet test "$ROOT/tests/MIROVIA.Services.LY.Tests/MIROVIA.Services.LY.Tests.csproj" -nologo -v q "$@" | tee "$RUN/test.log"
+# The closing line in the plain form: "N passed, N failed".
+sed -n 's/.*Failed: *\([0-9]*\), Passed: *\([0-9]*\).*/\2 passed, \1 failed/p' "$RUN/test.log" | tail -n 1

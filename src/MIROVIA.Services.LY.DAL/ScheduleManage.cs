@@ -1,0 +1,96 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using log4net;
+
+namespace MIROVIA.Services.LY.DAL
+{
+    /// <summary>
+    /// 定时任务
+    /// </summary>
+    public static class ScheduleManage
+    {
+        private static readonly ILog logger = LogManager.GetLogger("logger");
+        private static readonly List<Timer> timers = new List<Timer>();
+
+        /// <summary>
+        /// 启动一个周期定时器；work 为空表示该任务的工作尚未接入
+        /// </summary>
+        private static void Start(string name, TimeSpan period, Action work)
+        {
+            if (work == null)
+            {
+                logger.Info(string.Format("定时任务{0}：工作尚未接入", name));
+            }
+            Timer timer = new Timer(state =>
+            {
+                try
+                {
+                    if (work != null)
+                    {
+                        work();
+                    }
+                }
+                catch (Exception ex)
+                {
+                    logger.Error(string.Format("定时任务{0}执行失败", name), ex);
+                }
+            }, null, period, period);
+            lock (timers)
+            {
+                timers.Add(timer);
+            }
+        }
+
+        /// <summary>
+        /// 阿孚物流推送（YC 新接口）
+        /// </summary>
+        public static void AfulogisticsWork_YC_New() { Start("AfulogisticsWork_YC_New", TimeSpan.FromMinutes(10), null); }
+
+        /// <summary>
+        /// 阿孚物流推送
+        /// </summary>
+        public static void AfulogisticsWork() { Start("AfulogisticsWork", TimeSpan.FromMinutes(10), null); }
+
+        public static void Show() { Start("Show", TimeSpan.FromMinutes(10), null); }
+
+        public static void GarteLorWork() { Start("GarteLorWork", TimeSpan.FromMinutes(10), null); }
+
+        public static void YiJingTongWork() { Start("YiJingTongWork", TimeSpan.FromMinutes(10), null); }
+
+        /// <summary>
+        /// 东马客户推送
+        /// </summary>
+        public static void DongMaPush_Customer() { Start("DongMaPush_Customer", TimeSpan.FromMinutes(30), null); }
+
+        /// <summary>
+        /// 东马邮件发送
+        /// </summary>
+        public static void DongMaSendEmail() { Start("DongMaSendEmail", TimeSpan.FromMinutes(30), null); }
+
+        /// <summary>
+        /// 微信推送 RPA 回收
+        /// </summary>
+        public static void WxPushRpaReaper() { Start("WxPushRpaReaper", TimeSpan.FromMinutes(5), null); }
+
+        /// <summary>
+        /// 轨迹拉取
+        /// </summary>
+        public static void TrackPullTask() { Start("TrackPullTask", TimeSpan.FromMinutes(30), null); }
+
+        /// <summary>
+        /// 停止全部定时任务
+        /// </summary>
+        public static void ShutdownAll()
+        {
+            lock (timers)
+            {
+                foreach (Timer timer in timers)
+                {
+                    timer.Dispose();
+                }
+                timers.Clear();
+            }
+        }
+    }
+}

@@ -1,0 +1,104 @@
+namespace MIROVIA.Services.LY.Model
+{
+    /// <summary>
+    /// 错误日志类型
+    /// </summary>
+    public static class ErrorLogType
+    {
+        public const string AddAirPriceList = "AddAirPriceList";
+        public const string AddAirShippingPriceList = "AddAirShippingPriceList";
+        public const string AddBankAccount = "AddBankAccount";
+        public const string AddContainer = "AddContainer";
+        public const string AddCurrency = "AddCurrency";
+        public const string AddCustomer = "AddCustomer";
+        public const string AddCustomerCredit = "AddCustomerCredit";
+        public const string AddExpress = "AddExpress";
+        public const string AddGoodsInfo = "AddGoodsInfo";
+        public const string AddGroup = "AddGroup";
+        public const string AddLiveData = "AddLiveData";
+        public const string AddMarinePriceList = "AddMarinePriceList";
+        public const string AddMarineShippingPriceList = "AddMarineShippingPriceList";
+        public const string AddPeersInfo = "AddPeersInfo";
+        public const string AddRate = "AddRate";
+        public const string AddReceipt = "AddReceipt";
+        public const string AddShippingChannel = "AddShippingChannel";
+        public const string AddShippingMarks = "AddShippingMarks";
+        public const string AddShoppingCart = "AddShoppingCart";
+        public const string AddStaff = "AddStaff";
+        public const string AddStock = "AddStock";
+        public const string AddSupportInfo = "AddSupportInfo";
+        public const string AddSupportInfoType = "AddSupportInfoType";
+        public const string AddWarehouse = "AddWarehouse";
+        public const string AddWayBill = "AddWayBill";
+        public const string AliCreateCrossOrder = "AliCreateCrossOrder";
+        public const string AliGetLogisticsBillNo = "AliGetLogisticsBillNo";
+        public const string AliPayOrder = "AliPayOrder";
+        public const string AliPayScan = "AliPayScan";
+        public const string CancelCustomerCredit = "CancelCustomerCredit";
+        public const string CancelReceipt = "CancelReceipt";
+        public const string CancelReconciliation = "CancelReconciliation";
+        public const string CancelWriteOff = "CancelWriteOff";
+        public const string DelGroup = "DelGroup";
+        public const string DeleteBankAccount = "DeleteBankAccount";
+        public const string DeleteCustomer = "DeleteCustomer";
+        public const string DeletePeersInfo = "DeletePeersInfo";
+        public const string DeleteReceipt = "DeleteReceipt";
+        public const string ExpressForcast = "ExpressForcast";
+        public const string ImportDeliveryNotice = "ImportDeliveryNotice";
+        public const string Login = "Login";
+        public const string ModifyAirPriceList = "ModifyAirPriceList";
+        public const string ModifyAirShippingPriceList = "ModifyAirShippingPriceList";
+        public const string ModifyBankAccount = "ModifyBankAccount";
+        public const string ModifyContainer = "ModifyContainer";
+        public const string ModifyCurrency = "ModifyCurrency";
+        public const string ModifyCustomer = "ModifyCustomer";
+        public const string ModifyCustomerCredit = "ModifyCustomerCredit";
+        public const string ModifyDeliveryNotice = "ModifyDeliveryNotice";
+        public const string ModifyExpress = "ModifyExpress";
+        public const string ModifyLiveData = "ModifyLiveData";
+        public const string ModifyMarinePriceList = "ModifyMarinePriceList";
+        public const string ModifyMarineShippingPriceList = "ModifyMarineShippingPriceList";
+        public const string ModifyPeersInfo = "ModifyPeersInfo";
+        public const string ModifyRate = "ModifyRate";
+        public const string ModifyReceipt = "ModifyReceipt";
+        public const string ModifyReceivable = "ModifyReceivable";
+        public const string ModifyShelf = "ModifyShelf";
+        public const string ModifyShippingChannel = "ModifyShippingChannel";
+        public const string ModifyShippingMarks = "ModifyShippingMarks";
+        public const string ModifyStaff = "ModifyStaff";
+        public const string ModifyStock = "ModifyStock";
+        public const string ModifySupportInfo = "ModifySupportInfo";
+        public const string ModifySupportInfoType = "ModifySupportInfoType";
+        public const string ModifyWarehouse = "ModifyWarehouse";
+        public const string ModifyWayBill = "ModifyWayBill";
+        public const string QueryAirPriceList = "QueryAirPriceList";
+        public const string QueryAirShippingPriceList = "QueryAirShippingPriceList";
+        public const string QueryBankAccount = "QueryBankAccount";
+        public const string QueryContainer = "QueryContainer";
+        public const string QueryCurrency = "QueryCurrency";
+        public const string QueryCustomer = "QueryCustomer";
+        public const string QueryCustomerCredit = "QueryCustomerCredit";
+        public const string QueryDeliveryNotice = "QueryDeliveryNotice";
+        public const string QueryExpress = "QueryExpress";
+        public const string QueryMarinePriceList = "QueryMarinePriceList";
+        public const string QueryMarineShippingPriceList = "QueryMarineShippingPriceList";
+        public const string QueryPeersInfo = "QueryPeersInfo";
+        public const string QueryRate = "QueryRate";
+        public const string QueryReceipt = "QueryReceipt";
+        public const string QueryReceivable = "QueryReceivable";
+        public const string QueryShippingChannel = "QueryShippingChannel";
+        public const string QueryShippingMarks = "QueryShippingMarks";
+        public const string QueryStaff = "QueryStaff";
+        public const string QueryStock = "QueryStock";
+        public const string QuerySupportInfo = "QuerySupportInfo";
+        public const string QuerySupportInfoType = "QuerySupportInfoType";
+        public const string QueryWarehouse = "QueryWarehouse";
+        public const string QueryWayBill = "QueryWayBill";
+        public const string QueryWriteOff = "QueryWriteOff";
+        public const string QueryWriteOffRecords = "QueryWriteOffRecords";
+        public const string RelExpressShippingMarks = "RelExpressShippingMarks";
+        public const string WriteOffByManual = "WriteOffByManual";
+        public const string WxPayAPPLET = "WxPayAPPLET";
+        public const string WxPayAPPLET_WX = "WxPayAPPLET_WX";
+    }
+}

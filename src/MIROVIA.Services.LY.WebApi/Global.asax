@@ -1,0 +1,1 @@
+<%@ Application Inherits="MIROVIA.Services.LY.WebApi.Global" Language="C#" %>
