@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Builds, installs what is missing, starts PostgreSQL and the program on test ports with a new test database,
-# runs the tests, and stops what it started.
+# runs the tests, and stops what it started (KEEP_RUNNING=1 leaves the program running for tries by hand).
 INSTANCE=test
 source "$(dirname "$0")/lib.sh"
 HTTP_PORT=${TEST_HTTP_PORT:-18080}
@@ -15,7 +15,7 @@ rm -rf "$RUN/app" && mkdir -p "$RUN/app"
 cp -r "$APP_SOURCE/bin" "$APP_SOURCE/Global.asax" "$RUN/app/"
 sed "s/Database=mirovia_ly;/Database=$TEST_DB;/" "$APP_SOURCE/Web.config" > "$RUN/app/Web.config"
 stop_program
-trap stop_program EXIT
+[ -n "${KEEP_RUNNING:-}" ] || trap stop_program EXIT
 start_program "$RUN/app" $HTTP_PORT $FASTCGI_PORT
 export LY_TEST_URL="http://127.0.0.1:$HTTP_PORT" LY_TEST_APPROOT="$RUN/app" \
   LY_TEST_DB="Host=127.0.0.1;Port=5432;Database=$TEST_DB;Username=$DB_USER;Password=$DB_USER"
