@@ -77,8 +77,9 @@ http {
   }
 }
 CONF
+  echo "$fcgi" > "$RUN/fastcgi.port"
   (cd "$approot" && setsid nohup fastcgi-mono-server4 /applications=/:"$approot" /socket=tcp:127.0.0.1:$fcgi \
-    > "$RUN/fastcgi.log" 2>&1 & echo $! > "$RUN/fastcgi.pid")
+    > "$RUN/fastcgi.log" 2>&1 &)
   nginx -c "$RUN/nginx.conf"
   for _ in $(seq 1 120); do
     if curl -s -o /dev/null -m 60 -X POST -H 'Content-Type: application/json' -d '{}' "http://127.0.0.1:$http/api/PortInfo/SelectPortInfo"; then
@@ -92,8 +93,8 @@ CONF
 
 stop_program() {
   [ -f "$RUN/nginx.pid" ] && nginx -c "$RUN/nginx.conf" -s quit 2>/dev/null || true
-  if [ -f "$RUN/fastcgi.pid" ]; then
-    kill -- -"$(cat "$RUN/fastcgi.pid")" 2>/dev/null || kill "$(cat "$RUN/fastcgi.pid")" 2>/dev/null || true
-    rm -f "$RUN/fastcgi.pid"
+  if [ -f "$RUN/fastcgi.port" ]; then
+    pkill -f "socket=tcp:127.0.0.1:$(cat "$RUN/fastcgi.port")\$" || true
+    rm -f "$RUN/fastcgi.port"
   fi
 }
