@@ -41,7 +41,7 @@ start_postgres() {
 # create_database NAME [fresh]: creates NAME with the schema when it is new (always when fresh).
 create_database() {
   local name=$1
-  if [ "${2:-}" = fresh ]; then psql_admin -c "\"drop database if exists $name\""; fi
+  if [ "${2:-}" = fresh ]; then psql_admin -c "\"drop database if exists $name with (force)\""; fi
   if ! psql_admin -tAc "\"select 1 from pg_database where datname='$name'\"" | grep -q 1; then
     psql_admin -c "\"create database $name owner $DB_USER encoding 'UTF8' template template0\""
     PGPASSWORD=$DB_USER psql -q -v ON_ERROR_STOP=1 -h 127.0.0.1 -U $DB_USER -d "$name" -f "$SCHEMA" >/dev/null
