@@ -78,6 +78,7 @@ http {
 }
 CONF
   echo "$fcgi" > "$RUN/fastcgi.port"
+  echo "$approot" > "$RUN/approot"
   (cd "$approot" && setsid nohup fastcgi-mono-server4 /applications=/:"$approot" /socket=tcp:127.0.0.1:$fcgi \
     > "$RUN/fastcgi.log" 2>&1 &)
   nginx -c "$RUN/nginx.conf"
@@ -94,6 +95,8 @@ CONF
 stop_program() {
   [ -f "$RUN/nginx.pid" ] && nginx -c "$RUN/nginx.conf" -s quit 2>/dev/null || true
   if [ -f "$RUN/fastcgi.port" ]; then
+    # A changed Web.config unloads the application, which runs Application_End; then the server stops.
+    touch "$(cat "$RUN/approot")/Web.config" && sleep 2
     pkill -f "socket=tcp:127.0.0.1:$(cat "$RUN/fastcgi.port")\$" || true
     rm -f "$RUN/fastcgi.port"
   fi
