@@ -92,7 +92,17 @@ CONF
   return 1
 }
 
+# start_outside_services PORT: the stand-ins for outside services (stubs/OutsideServices).
+start_outside_services() {
+  mkdir -p "$RUN"
+  setsid nohup mono "$ROOT/stubs/OutsideServices/bin/OutsideServices.exe" "$1" > "$RUN/outside.log" 2>&1 & echo $! > "$RUN/outside.pid"
+  for _ in $(seq 1 30); do curl -s -o /dev/null "http://127.0.0.1:$1/" && return 0; sleep 1; done
+  echo "the outside services did not answer on port $1; see $RUN/outside.log" >&2
+  return 1
+}
+
 stop_program() {
+  if [ -f "$RUN/outside.pid" ]; then kill "$(cat "$RUN/outside.pid")" 2>/dev/null || true; rm -f "$RUN/outside.pid"; fi
   [ -f "$RUN/nginx.pid" ] && nginx -c "$RUN/nginx.conf" -s quit 2>/dev/null || true
   if [ -f "$RUN/fastcgi.port" ]; then
     # A changed Web.config unloads the application, which runs Application_End; then the server stops.

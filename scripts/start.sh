@@ -10,5 +10,6 @@ build
 start_postgres
 create_database mirovia_ly
 stop_program
+start_outside_services 8090
 start_program "$APP_SOURCE" "$HTTP_PORT" "$FASTCGI_PORT"
 echo "Back end is running at http://127.0.0.1:$HTTP_PORT/api/{controller}/{action} (logs: $APP_SOURCE/Logs)"

@@ -6,6 +6,7 @@ source "$(dirname "$0")/lib.sh"
 HTTP_PORT=${TEST_HTTP_PORT:-18080}
 FASTCGI_PORT=${TEST_FASTCGI_PORT:-19000}
 TEST_DB=${TEST_DB:-mirovia_ly_test}
+OUTSIDE_PORT=${TEST_OUTSIDE_PORT:-$((FASTCGI_PORT + 1000))}
 install_missing
 build
 start_postgres
@@ -13,9 +14,10 @@ create_database $TEST_DB fresh
 # The test application root: a copy of the real one, pointed at the test database.
 rm -rf "$RUN/app" && mkdir -p "$RUN/app"
 cp -r "$APP_SOURCE/bin" "$APP_SOURCE/Global.asax" "$RUN/app/"
-sed "s/Database=mirovia_ly;/Database=$TEST_DB;/" "$APP_SOURCE/Web.config" > "$RUN/app/Web.config"
+sed "s/Database=mirovia_ly;/Database=$TEST_DB;/; s#127.0.0.1:8090/#127.0.0.1:$OUTSIDE_PORT/#" "$APP_SOURCE/Web.config" > "$RUN/app/Web.config"
 stop_program
 [ -n "${KEEP_RUNNING:-}" ] || trap stop_program EXIT
+start_outside_services $OUTSIDE_PORT
 start_program "$RUN/app" $HTTP_PORT $FASTCGI_PORT
 export LY_TEST_URL="http://127.0.0.1:$HTTP_PORT" LY_TEST_APPROOT="$RUN/app" \
   LY_TEST_DB="Host=127.0.0.1;Port=5432;Database=$TEST_DB;Username=$DB_USER;Password=$DB_USER"

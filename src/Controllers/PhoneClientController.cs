@@ -1,6 +1,6 @@
 using log4net;
 using Newtonsoft.Json;
-using SwaggerConfig;
+using static MIROVIA.Services.LY.WebApi.SwaggerConfig;
 using System;
 using System.IO;
 using System.Net;

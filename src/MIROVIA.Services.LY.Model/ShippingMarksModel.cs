@@ -1,0 +1,16 @@
+namespace MIROVIA.Services.LY.Model
+{
+    /// <summary>
+    /// 唛头
+    /// </summary>
+    public class ShippingMarksModel : BaseModel
+    {
+        public long? Id { get; set; }
+        /// <summary>
+        /// 唛头
+        /// </summary>
+        public string Number { get; set; }
+        public long? CustomerId { get; set; }
+        public string CreateDate { get; set; }
+    }
+}

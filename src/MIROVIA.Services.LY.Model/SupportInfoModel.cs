@@ -1,0 +1,16 @@
+namespace MIROVIA.Services.LY.Model
+{
+    /// <summary>
+    /// 辅助资料
+    /// </summary>
+    public class SupportInfoModel : BaseModel
+    {
+        public long? Id { get; set; }
+        public string Number { get; set; }
+        public string Name { get; set; }
+        /// <summary>
+        /// 辅助资料类型编码
+        /// </summary>
+        public string SupporInfoTypeNumber { get; set; }
+    }
+}

@@ -1,0 +1,33 @@
+namespace MIROVIA.Services.LY.Model
+{
+    /// <summary>
+    /// 运单
+    /// </summary>
+    public class V_WayBillModel : BaseModel
+    {
+        public long? Id { get; set; }
+        /// <summary>
+        /// 运单号
+        /// </summary>
+        public string Number { get; set; }
+        public string CustomerId { get; set; }
+        public string Status { get; set; }
+        public string GoodsName { get; set; }
+        public int? Qty { get; set; }
+        public decimal? Weight { get; set; }
+        public decimal? Volume { get; set; }
+        public string CreateDate { get; set; }
+        /// <summary>
+        /// 应收合计
+        /// </summary>
+        public decimal? TotalAmount { get; set; }
+        /// <summary>
+        /// 成本合计
+        /// </summary>
+        public decimal? CostAmount { get; set; }
+        /// <summary>
+        /// 利润
+        /// </summary>
+        public decimal? Profit { get; set; }
+    }
+}

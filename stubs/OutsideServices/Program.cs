@@ -1,0 +1,78 @@
+// Stand-ins for outside services: one HttpListener on 127.0.0.1:<port>; the first path segment names the service
+// (/facebook/..., /line/..., /tiktok/...), whose handler computes the answer from the request.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using Newtonsoft.Json;
+
+namespace OutsideServices
+{
+    public static class Program
+    {
+        /// <summary>
+        /// A handler gets the request, its path after the service segment and its body; it returns status and JSON body.
+        /// </summary>
+        public delegate Tuple<int, object> Handler(HttpListenerRequest request, string path, string body);
+
+        private static readonly Dictionary<string, Handler> handlers = new Dictionary<string, Handler>(StringComparer.OrdinalIgnoreCase)
+        {
+            { "facebook", FaceBook.Handle },
+            { "line", Line.Handle },
+            { "tiktok", TikTok.Handle },
+        };
+
+        public static void Main(string[] args)
+        {
+            HttpListener listener = new HttpListener();
+            listener.Prefixes.Add(string.Format("http://127.0.0.1:{0}/", args[0]));
+            listener.Start();
+            Console.WriteLine("outside services on port " + args[0]);
+            while (true)
+            {
+                HttpListenerContext context = listener.GetContext();
+                try
+                {
+                    Serve(context);
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine(ex);
+                }
+            }
+        }
+
+        private static void Serve(HttpListenerContext context)
+        {
+            string body;
+            using (StreamReader reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
+            {
+                body = reader.ReadToEnd();
+            }
+            string[] parts = context.Request.Url.AbsolutePath.Trim('/').Split(new[] { '/' }, 2);
+            Handler handler;
+            Tuple<int, object> answer = handlers.TryGetValue(parts[0], out handler)
+                ? handler(context.Request, parts.Length > 1 ? parts[1] : "", body)
+                : Tuple.Create(404, (object)new { error = "no such service" });
+            Console.WriteLine("{0} {1} -> {2}", context.Request.HttpMethod, context.Request.Url.PathAndQuery, answer.Item1);
+            byte[] bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(answer.Item2));
+            context.Response.StatusCode = answer.Item1;
+            context.Response.ContentType = "application/json; charset=utf-8";
+            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            context.Response.Close();
+        }
+
+        /// <summary>
+        /// A stable id made from a token, so that the same token always names the same user.
+        /// </summary>
+        public static string IdOf(string token)
+        {
+            using (MD5 md5 = MD5.Create())
+            {
+                return BitConverter.ToString(md5.ComputeHash(Encoding.UTF8.GetBytes(token))).Replace("-", "").Substring(0, 16).ToLower();
+            }
+        }
+    }
+}
