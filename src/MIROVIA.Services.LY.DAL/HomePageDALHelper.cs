@@ -80,7 +80,7 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         public static DataTable QueryStatisticalReport(UserSession userSession, BaseModel model)
         {
-            string sql = @"select to_char(m,'YYYY-MM') Month,count(w.FID) WayBillCount,coalesce(sum(w.FWEIGHT),0) Weight,coalesce(sum(w.FVOLUME),0) Volume,
+            string sql = @"select to_char(m,'YYYY-MM') as Month,count(w.FID) WayBillCount,coalesce(sum(w.FWEIGHT),0) Weight,coalesce(sum(w.FVOLUME),0) Volume,
                 coalesce(sum((select sum(f.FTOTALAMOUNT) from T_SAL_WAYBILL_FEE f where f.FWAYBILLID=w.FID)),0) Amount
                 from generate_series(date_trunc('month',current_date)-interval '11 month',date_trunc('month',current_date),interval '1 month') m
                 left join T_SAL_WAYBILL w on w.FCREATEDATE>=m and w.FCREATEDATE<m+interval '1 month'
