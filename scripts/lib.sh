@@ -95,7 +95,7 @@ CONF
 # start_outside_services PORT: the stand-ins for outside services (stubs/OutsideServices).
 start_outside_services() {
   mkdir -p "$RUN"
-  setsid nohup mono "$ROOT/stubs/OutsideServices/bin/OutsideServices.exe" "$1" > "$RUN/outside.log" 2>&1 & echo $! > "$RUN/outside.pid"
+  setsid nohup mono "$ROOT/stubs/OutsideServices/bin/OutsideServices.exe" "$1" > "$RUN/outside.log" 2>&1 & echo $! > "$RUN/outside.pid"; disown
   for _ in $(seq 1 30); do curl -s -o /dev/null "http://127.0.0.1:$1/" && return 0; sleep 1; done
   echo "the outside services did not answer on port $1; see $RUN/outside.log" >&2
   return 1
