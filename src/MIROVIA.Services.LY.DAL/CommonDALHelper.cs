@@ -35,7 +35,7 @@ namespace MIROVIA.Services.LY.DAL
         {
             List<SqlParameter> parameters = ColumnValues(model, columns).Where(p => p.Value != DBNull.Value).ToList();
             string sql = string.Format("insert into {0}({1}) values({2}) returning {3}", tableName,
-                string.Join(",", parameters.Select(p => p.ParameterName.Substring(1))), string.Join(",", parameters.Select(p => p.ParameterName)), key);
+                string.Join(",", parameters.Select(p => Column(key, p.ParameterName.Substring(1)))), string.Join(",", parameters.Select(p => p.ParameterName)), key);
             return Convert.ToInt64(SqlHelper.Query(sql, parameters.ToArray()).Tables[0].Rows[0][0]);
         }
 
@@ -45,9 +45,17 @@ namespace MIROVIA.Services.LY.DAL
         internal static bool Update(string tableName, string key, long? id, object model, params string[] columns)
         {
             List<SqlParameter> parameters = ColumnValues(model, columns);
-            string sql = string.Format("update {0} set {1} where {2}=@KeyId", tableName, string.Join(",", columns.Select(c => c + "=@" + c)), key);
+            string sql = string.Format("update {0} set {1} where {2}=@KeyId", tableName, string.Join(",", columns.Select(c => Column(key, c) + "=@" + c)), key);
             parameters.Add(new SqlParameter("@KeyId", id ?? 0));
             return SqlHelper.ExecuteSQL(sql, parameters.ToArray()) > 0;
+        }
+
+        /// <summary>
+        /// 属性对应的列：主键为 FID 的表列名为 F 加大写属性名
+        /// </summary>
+        private static string Column(string key, string property)
+        {
+            return key == "FID" ? "F" + property.ToUpper() : property;
         }
 
         /// <summary>
@@ -105,8 +113,8 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         internal static bool Forbidden(string tableName, string key, UserSession userSession, ForbiddenModel forbiddenModel)
         {
-            string sql = string.Format("update {0} set ForbidStatus=@ForbidStatus,ForbidderId=@UserId,Forbiddate=now() where {1} in ({2})",
-                tableName, key, IdList(new[] { forbiddenModel.Ids }));
+            string sql = string.Format("update {0} set {3}=@ForbidStatus,{4}=@UserId,{5}=now() where {1} in ({2})",
+                tableName, key, IdList(new[] { forbiddenModel.Ids }), Column(key, "ForbidStatus"), Column(key, "ForbidderId"), Column(key, "Forbiddate"));
             return SqlHelper.ExecuteSQL(sql, new SqlParameter("@ForbidStatus", forbiddenModel.ForbidStatus), new SqlParameter("@UserId", userSession.UserId)) > 0;
         }
         #endregion
@@ -117,7 +125,7 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         public static bool AddSupportInfoType(SupportInfoTypeModel model)
         {
-            return Insert("T_BD_SUPPORTINFOTYPE", "Id", model, "Number", "Name", "Remarks", "CreaterId") > 0;
+            return Insert("T_BD_SUPPORTINFOTYPE", "FID", model, "Number", "Name", "Remarks", "CreaterId") > 0;
         }
 
         /// <summary>
@@ -125,7 +133,7 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         public static bool ModifySupportInfoType(SupportInfoTypeModel model)
         {
-            return Update("T_BD_SUPPORTINFOTYPE", "Id", model.Id, model, "Number", "Name", "Remarks", "ModifierId", "ModifyDate");
+            return Update("T_BD_SUPPORTINFOTYPE", "FID", model.Id, model, "Number", "Name", "Remarks", "ModifierId", "ModifyDate");
         }
 
         /// <summary>
@@ -135,11 +143,11 @@ namespace MIROVIA.Services.LY.DAL
         {
             StringBuilder where = new StringBuilder();
             List<SqlParameter> parameters = new List<SqlParameter>();
-            AddFilter(where, parameters, "Id", model.Id);
-            AddFilter(where, parameters, "Number", model.Number);
-            AddFilter(where, parameters, "Name", model.Name, "like");
-            AddFilter(where, parameters, "ForbidStatus", model.ForbidStatus);
-            return QueryList<SupportInfoTypeModel>("select * from T_BD_SUPPORTINFOTYPE where 1=1" + where + " order by Id", parameters);
+            AddFilter(where, parameters, "FID", model.Id);
+            AddFilter(where, parameters, "FNUMBER", model.Number);
+            AddFilter(where, parameters, "FNAME", model.Name, "like");
+            AddFilter(where, parameters, "FFORBIDSTATUS", model.ForbidStatus);
+            return QueryList<SupportInfoTypeModel>("select * from T_BD_SUPPORTINFOTYPE where 1=1" + where + " order by FID", parameters);
         }
 
         /// <summary>
@@ -147,7 +155,7 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         public static bool ForbiddenSupportType(UserSession userSession, ForbiddenModel forbiddenModel)
         {
-            return Forbidden("T_BD_SUPPORTINFOTYPE", "Id", userSession, forbiddenModel);
+            return Forbidden("T_BD_SUPPORTINFOTYPE", "FID", userSession, forbiddenModel);
         }
         #endregion
 
@@ -383,7 +391,7 @@ namespace MIROVIA.Services.LY.DAL
             {
                 where.AppendFormat(" and c.CompanyId in ({0})", IdList(new[] { model.CompanyIds }));
             }
-            return QueryList<V_ShippingChannelModel>("select c.*,s.Name CreaterName from T_BD_SHIPPINGCHANNEL c left join T_BD_STAFF s on s.FID=c.CreaterId where 1=1" + where + " order by c.Id", parameters);
+            return QueryList<V_ShippingChannelModel>("select c.*,s.FNAME CreaterName from T_BD_SHIPPINGCHANNEL c left join T_BD_STAFF s on s.FID=c.CreaterId where 1=1" + where + " order by c.Id", parameters);
         }
 
         /// <summary>
@@ -506,7 +514,7 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         public static List<V_OperationLogModel> QueryOperateLog(V_OperationLogModel model)
         {
-            return QueryOperateLog(model, "l.*,s.Name UserName", "T_BD_OPERATIONLOG l left join T_BD_STAFF s on s.FID=l.UserId");
+            return QueryOperateLog(model, "l.*,s.FNAME UserName", "T_BD_OPERATIONLOG l left join T_BD_STAFF s on s.FID=l.UserId");
         }
 
         /// <summary>
@@ -550,7 +558,7 @@ namespace MIROVIA.Services.LY.DAL
                 new SqlParameter("@UserId", model.UserId ?? 0), new SqlParameter("@CreaterId", model.CreaterId ?? 0)).Tables[0];
             if (dt.Rows.Count == 0)
             {
-                DataTable holder = SqlHelper.Query("select l.UserId,s.Name,l.CreateDate from T_BD_TABLELOCK l left join T_BD_STAFF s on s.FID=l.UserId where l.TableName=@TableName and l.BillId=@BillId",
+                DataTable holder = SqlHelper.Query("select l.UserId,s.FNAME Name,l.CreateDate from T_BD_TABLELOCK l left join T_BD_STAFF s on s.FID=l.UserId where l.TableName=@TableName and l.BillId=@BillId",
                     new SqlParameter("@TableName", model.TableName ?? ""), new SqlParameter("@BillId", model.BillId ?? 0)).Tables[0];
                 DataRow row = holder.Rows[0];
                 throw new Exception(string.Format("该单据已被{0}于{1:yyyy-MM-dd HH:mm:ss}锁定", row["Name"] is DBNull ? "用户" + row["UserId"] : row["Name"], row["CreateDate"]));

@@ -183,7 +183,7 @@ namespace MIROVIA.Services.LY.DAL
             CommonDALHelper.AddFilter(where, parameters, "p.SalerId", model.SalerId);
             CommonDALHelper.AddFilter(where, parameters, "p.GoodsType", model.GoodsType);
             CommonDALHelper.AddFilter(where, parameters, "p.ForbidStatus", model.ForbidStatus);
-            string sql = string.Format(@"select p.*,s.Name SchemeName,c.Name ChannelName,cu.Name CurrencyName from {0} p
+            string sql = string.Format(@"select p.*,s.FNAME SchemeName,c.Name ChannelName,cu.Name CurrencyName from {0} p
                 left join T_BD_SUPPORTINFO s on s.FID=p.SchemeId left join T_BD_SHIPPINGCHANNEL c on c.Id=p.ChannelId
                 left join T_BD_CURRENCY cu on cu.Id=p.CurrencyId where 1=1{1} order by p.Id", tableName, where);
             return CommonDALHelper.QueryList<T>(sql, parameters);
@@ -216,7 +216,7 @@ namespace MIROVIA.Services.LY.DAL
             CommonDALHelper.AddFilter(where, parameters, "p.SchemeId", model.SchemeId);
             CommonDALHelper.AddFilter(where, parameters, "p.ChannelId", model.ChannelId);
             CommonDALHelper.AddFilter(where, parameters, "p.GoodsType", model.GoodsType);
-            string sql = string.Format(@"select p.*,s.Name SchemeName,c.Name ChannelName,cu.Name CurrencyName from (
+            string sql = string.Format(@"select p.*,s.FNAME SchemeName,c.Name ChannelName,cu.Name CurrencyName from (
                     select Id,SchemeId,ChannelId,GoodsType,StartWeight,EndWeight,Price,CurrencyId,BegDate,EndDate,SalerId,Remarks,ForbidStatus,'空运' TransportType from T_BD_AIRPRICELIST
                     union all
                     select Id,SchemeId,ChannelId,GoodsType,null,null,Price,CurrencyId,BegDate,EndDate,SalerId,Remarks,ForbidStatus,'海运' from T_BD_MARINEPRICELIST) p
@@ -258,8 +258,8 @@ namespace MIROVIA.Services.LY.DAL
             }
             string valid = onlyValid ? " and p.ForbidStatus=0 and (p.EndDate is null or p.EndDate>=current_date)" : "";
             string sql = string.Format(@"with s as (
-                    insert into T_BD_SUPPORTINFO(Number,Name,EName,Code,Remarks,Seq,SupportInfoTypeId,CompanyId,IsDefault,CreaterId,CreateDate)
-                    select Number,Name||'(复制)',EName,Code,Remarks,Seq,SupportInfoTypeId,CompanyId,0,@UserId,now() from T_BD_SUPPORTINFO where FID=@Id returning FID),
+                    insert into T_BD_SUPPORTINFO(FNUMBER,FNAME,FENAME,FCODE,FREMARKS,FSEQ,FSUPPORTINFOTYPEID,FCOMPANYID,FISDEFAULT,FCREATERID,FCREATEDATE)
+                    select FNUMBER,FNAME||'(复制)',FENAME,FCODE,FREMARKS,FSEQ,FSUPPORTINFOTYPEID,FCOMPANYID,0,@UserId,now() from T_BD_SUPPORTINFO where FID=@Id returning FID),
                 a as (insert into T_BD_AIRPRICELIST(SchemeId,ChannelId,GoodsType,StartWeight,EndWeight,Price,CurrencyId,BegDate,EndDate,SalerId,Remarks,ForbidStatus,CreaterId,CreateDate)
                     select s.FID,ChannelId,GoodsType,StartWeight,EndWeight,Price,CurrencyId,BegDate,EndDate,SalerId,Remarks,ForbidStatus,@UserId,now() from T_BD_AIRPRICELIST p,s where p.SchemeId=@Id{0} returning 1),
                 m as (insert into T_BD_MARINEPRICELIST(SchemeId,ChannelId,GoodsType,Price,CurrencyId,BegDate,EndDate,SalerId,Remarks,ForbidStatus,CreaterId,CreateDate)

@@ -69,6 +69,10 @@ namespace MIROVIA.Services.LY.Model
         /// 运单
         /// </summary>
         public const string WAYBILL = "T_SAL_WAYBILL";
+        /// <summary>
+        /// 客户
+        /// </summary>
+        public const string Customer = "T_BD_CUSTOMER";
     }
 
     /// <summary>

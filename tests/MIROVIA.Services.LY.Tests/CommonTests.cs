@@ -44,7 +44,7 @@ namespace MIROVIA.Services.LY.Tests
             Ok("ModifySupportInfoType", new { Token = Token(), Id = typeId, Number = no, Name = "改" + no });
             Assert.Equal("改" + no, (string)Data("QuerySupportInfoType", new { Token = Token(), Id = typeId }).Single()["Name"]);
 
-            Sql("insert into T_BD_STAFF(FID,Name) values(910001,'张三') on conflict do nothing");
+            Sql("insert into T_BD_STAFF(FID,FNAME) values(910001,'张三') on conflict do nothing");
             Ok("AddSupportInfo", new { Token = Token(910001), Number = "A" + no, Name = "甲" + no, SupportInfoTypeId = typeId, Seq = 2 });
             Ok("AddSupportInfo", new { Token = Token(), Number = "B" + no, Name = "乙" + no, SupportInfoTypeId = typeId, Seq = 1 });
             JArray infos = Data("QuerySupportInfo", new { Token = Token(), SupportInfoTypeId = typeId });
@@ -70,7 +70,7 @@ namespace MIROVIA.Services.LY.Tests
         public void SalesUsersQuotationSchemesAreTheirOwn()
         {
             string no = U();
-            Sql("insert into T_BD_STAFF(FID,Name,PostName) values(910002,'李四','客服,销售') on conflict do nothing");
+            Sql("insert into T_BD_STAFF(FID,FNAME) values(910002,'李四') on conflict do nothing;insert into T_BD_STAFF_POST(FSTAFFID,FPOSTNAME) values(910002,'客服'),(910002,'销售')");
             Ok("AddSupportInfo", new { Token = Token(910002, "销售"), Number = no, Name = no });
             Ok("AddSupportInfo", new { Token = Token(), Number = no, Name = no });
             Assert.Single(Data("QuerySupportInfo", new { Token = Token(910002, "销售"), Number = no, FormNO = "BJFACX" }));
@@ -115,7 +115,7 @@ namespace MIROVIA.Services.LY.Tests
                 Token = Token(), Number = no, Name = "渠道" + no, TransportType = "海运", CompanyId = 1, Seq = 1,
                 Entry = new[] { new { SupplierId = 11, SupplierName = "甲供应商", IsDefault = 0 }, new { SupplierId = 12, SupplierName = "乙供应商", IsDefault = 1 } }
             });
-            Ok("AddShippingChannel", new { Token = Token(2, "管理员", 2), Number = no, Name = "他司渠道" + no, CompanyId = 2 });
+            Ok("AddShippingChannel", new { Token = Token(910013, "管理员", 2), Number = no, Name = "他司渠道" + no, CompanyId = 2 });
             long id = (long)Data("QueryShippingChannel", new { Token = Token(), Number = no }).Single()["Id"];
 
             JObject detail = (JObject)Post("/api/Common/QueryShippingChannelDetail", new { Token = Token(), Id = id })["data"];
@@ -173,7 +173,7 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Contains("第2行渠道", (string)result["msg"]);
             Assert.Empty(Data("QueryMarinePriceList", new { Token = Token(), SchemeId = scheme }));
 
-            Sql("insert into T_BD_STAFF(FID,Name,PostName) values(910003,'王五','销售') on conflict do nothing");
+            Sql("insert into T_BD_STAFF(FID,FNAME) values(910003,'王五') on conflict do nothing;insert into T_BD_STAFF_POST(FSTAFFID,FPOSTNAME) values(910003,'销售')");
             Post("/api/Common/AddAirPriceList", new { Token = Token(), SchemeId = scheme, SalerId = 910003, Price = 1m });
             Post("/api/Common/AddAirPriceList", new { Token = Token(), SchemeId = scheme, SalerId = 1, Price = 2m });
             Assert.Single(Data("QueryAirPriceList", new { Token = Token(910003, "销售"), SchemeId = scheme }));
@@ -201,7 +201,7 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Equal(18m, (decimal)Post("/api/Common/QueryAirShippingPriceListDetail", new { Token = Token(), Id = air })["data"]["Price"]);
             Ok("ForbiddenAirShippingPriceList", new { Token = Token(), Ids = air.ToString(), ForbidStatus = 1 });
             Assert.Empty(Data("QueryAirShippingPriceList", new { Token = Token(), ChannelId = channel, ForbidStatus = 0 }));
-            Assert.Equal(new[] { 90m }, Data("QueryMarineShippingPriceList", new { Token = Token(2, "管理员", 2), ChannelId = channel }).Select(l => (decimal)l["Price"]));
+            Assert.Equal(new[] { 90m }, Data("QueryMarineShippingPriceList", new { Token = Token(910013, "管理员", 2), ChannelId = channel }).Select(l => (decimal)l["Price"]));
         }
 
         [Fact]
@@ -253,7 +253,7 @@ namespace MIROVIA.Services.LY.Tests
         public void OperationLog()
         {
             long bill = new Random().Next(100000000, int.MaxValue);
-            Sql("insert into T_BD_STAFF(FID,Name) values(910004,'日志员') on conflict do nothing");
+            Sql("insert into T_BD_STAFF(FID,FNAME) values(910004,'日志员') on conflict do nothing");
             Sql("insert into T_BD_OPERATIONLOG(UserId,BillId,TableName,OperateDate,OperateType,Contents,JsonData) values(910004,@p0,'T_SAL_WAYBILL',now()-interval '1 hour','新增','第一','{\"a\":1}'),(910004,@p0,'T_SAL_WAYBILL',now(),'修改','第二','{\"a\":2}')", bill);
             JArray log = Data("QueryOperateLog", new { Token = Token(), BillId = bill, TableName = "T_SAL_WAYBILL", page = 1, limit = 1 });
             Assert.Equal("修改", (string)log.Single()["OperateType"]);
@@ -267,15 +267,15 @@ namespace MIROVIA.Services.LY.Tests
         public void TableLockIsRefusedToASecondUserWhileHeld()
         {
             long bill = new Random().Next(100000000, int.MaxValue);
-            Ok("WriteTableLock", new { Token = Token(1), TableName = "WAYBILL", BillId = bill });
+            Ok("WriteTableLock", new { Token = Token(910011), TableName = "WAYBILL", BillId = bill });
             Assert.Equal("T_SAL_WAYBILL", (string)Sql("select TableName from T_BD_TABLELOCK where BillId=@p0", bill).Rows[0][0]);
-            Ok("WriteTableLock", new { Token = Token(1), TableName = "WAYBILL", BillId = bill });
-            JObject refused = Post("/api/Common/WriteTableLock", new { Token = Token(2), TableName = "WAYBILL", BillId = bill });
+            Ok("WriteTableLock", new { Token = Token(910011), TableName = "WAYBILL", BillId = bill });
+            JObject refused = Post("/api/Common/WriteTableLock", new { Token = Token(910012), TableName = "WAYBILL", BillId = bill });
             Assert.Equal(1, (int)refused["code"]);
-            Assert.StartsWith("锁定失败：该单据已被用户1于", (string)refused["msg"]);
-            Assert.Equal(1, (int)Post("/api/Common/DeleteTableLock", new { Token = Token(2), TableName = "WAYBILL", BillId = bill })["code"]);
-            Ok("DeleteTableLock", new { Token = Token(1), TableName = "WAYBILL", BillId = bill });
-            Ok("WriteTableLock", new { Token = Token(2), TableName = "WAYBILL", BillId = bill });
+            Assert.StartsWith("锁定失败：该单据已被用户910011于", (string)refused["msg"]);
+            Assert.Equal(1, (int)Post("/api/Common/DeleteTableLock", new { Token = Token(910012), TableName = "WAYBILL", BillId = bill })["code"]);
+            Ok("DeleteTableLock", new { Token = Token(910011), TableName = "WAYBILL", BillId = bill });
+            Ok("WriteTableLock", new { Token = Token(910012), TableName = "WAYBILL", BillId = bill });
         }
 
         [Fact]

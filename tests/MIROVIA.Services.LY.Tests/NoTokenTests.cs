@@ -12,8 +12,8 @@ namespace MIROVIA.Services.LY.Tests
         public void GetCountryListsTheCountriesNotForbidden()
         {
             string no = Guid.NewGuid().ToString("N").Substring(0, 12);
-            Sql("insert into T_BD_SUPPORTINFO(Number,Name,SupportInfoTypeId) values(@p0,'马来西亚',3)", "MY" + no);
-            Sql("insert into T_BD_SUPPORTINFO(Number,Name,SupportInfoTypeId,ForbidStatus) values(@p0,'旧国家',3,1)", "OLD" + no);
+            Sql("insert into T_BD_SUPPORTINFO(FNUMBER,FNAME,FSUPPORTINFOTYPEID) values(@p0,'马来西亚',3)", "MY" + no);
+            Sql("insert into T_BD_SUPPORTINFO(FNUMBER,FNAME,FSUPPORTINFOTYPEID,FFORBIDSTATUS) values(@p0,'旧国家',3,1)", "OLD" + no);
             JObject result = Post("/api/NoToken/GetCountry", new { });
             Assert.Equal(0, (int)result["code"]);
             JArray countries = (JArray)result["data"];

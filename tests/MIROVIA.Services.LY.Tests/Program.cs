@@ -26,7 +26,7 @@ namespace MIROVIA.Services.LY.Tests
         /// <summary>
         /// A token made the way StaffLogin makes it, for a session behind the expiry check.
         /// </summary>
-        public static string Token(int userId = 1, string postName = "管理员", long company = 1)
+        public static string Token(int userId = 900000, string postName = "管理员", long company = 1)
         {
             UserSession session = new UserSession
             {

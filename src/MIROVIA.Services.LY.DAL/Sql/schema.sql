@@ -36,67 +36,43 @@ CREATE TABLE T_BD_SEVENTEENTRACK (
 
 -- ==== common data: support info, currencies, channels, price lists, peers, logs, locks ====
 
--- 员工（staff 所有，此处只有公共数据所需的列）
-CREATE TABLE T_BD_STAFF (
-    FID serial PRIMARY KEY,
-    Name varchar(100),
-    PostName varchar(500)
-);
-
--- 公司（base data 所有，此处只有公共数据所需的列）
-CREATE TABLE T_BD_COMPANY (
-    FID serial PRIMARY KEY,
-    Name varchar(200)
-);
-
 -- 辅助资料类型
 CREATE TABLE T_BD_SUPPORTINFOTYPE (
-    Id serial PRIMARY KEY,
-    Number varchar(50),
-    Name varchar(200),
-    Remarks varchar(500),
-    ForbidStatus int NOT NULL DEFAULT 0,
-    ForbidderId bigint,
-    Forbiddate timestamp,
-    CreaterId bigint,
-    CreateDate timestamp DEFAULT now(),
-    ModifierId bigint,
-    ModifyDate timestamp
+    FID serial PRIMARY KEY,
+    FNUMBER varchar(50),
+    FNAME varchar(200),
+    FREMARKS varchar(500),
+    FFORBIDSTATUS int NOT NULL DEFAULT 0,
+    FFORBIDDERID bigint,
+    FFORBIDDATE timestamp,
+    FCREATERID bigint,
+    FCREATEDATE timestamp DEFAULT now(),
+    FMODIFIERID bigint,
+    FMODIFYDATE timestamp
 );
-INSERT INTO T_BD_SUPPORTINFOTYPE(Id, Number, Name) VALUES (3, 'ZCGJ', '国家');
-SELECT setval(pg_get_serial_sequence('t_bd_supportinfotype', 'id'), 100);
+INSERT INTO T_BD_SUPPORTINFOTYPE(FID, FNUMBER, FNAME) VALUES (3, 'ZCGJ', '国家');
+SELECT setval(pg_get_serial_sequence('t_bd_supportinfotype', 'fid'), 100);
 
 -- 辅助资料（国家、报价方案、返利方案…）
 CREATE TABLE T_BD_SUPPORTINFO (
     FID serial PRIMARY KEY,
-    Number varchar(50),
-    Name varchar(200),
-    EName varchar(200),
-    Code varchar(50),
-    Remarks varchar(500),
-    Seq int,
-    SupportInfoTypeId bigint,
-    ForbidStatus int NOT NULL DEFAULT 0,
-    ForbidderId bigint,
-    Forbiddate timestamp,
-    CompanyId bigint,
-    IsDefault int DEFAULT 0,
-    CreaterId bigint,
-    CreateDate timestamp DEFAULT now(),
-    ModifierId bigint,
-    ModifyDate timestamp
+    FNUMBER varchar(50),
+    FNAME varchar(200),
+    FENAME varchar(200),
+    FCODE varchar(50),
+    FREMARKS varchar(500),
+    FSEQ int,
+    FSUPPORTINFOTYPEID bigint,
+    FFORBIDSTATUS int NOT NULL DEFAULT 0,
+    FFORBIDDERID bigint,
+    FFORBIDDATE timestamp,
+    FCOMPANYID bigint,
+    FISDEFAULT int DEFAULT 0,
+    FCREATERID bigint,
+    FCREATEDATE timestamp DEFAULT now(),
+    FMODIFIERID bigint,
+    FMODIFYDATE timestamp
 );
-
-CREATE VIEW V_BD_SupportInfo AS
-SELECT s.FID Id, s.Number, s.Name, s.Remarks, s.Seq, s.SupportInfoTypeId, t.Number SupporInfoTypeNumber, t.Name SupportInfoTypeName,
-       s.ForbidStatus, f.Name ForbidderName, s.EName, s.Forbiddate, m.Name ModiferName, s.ModifyDate, c.Name CreaterName, s.CreateDate,
-       s.CompanyId, co.Name CompanyName, s.IsDefault, s.Code, s.CreaterId, s.ModifierId
-FROM T_BD_SUPPORTINFO s
-LEFT JOIN T_BD_SUPPORTINFOTYPE t ON t.Id = s.SupportInfoTypeId
-LEFT JOIN T_BD_STAFF f ON f.FID = s.ForbidderId
-LEFT JOIN T_BD_STAFF m ON m.FID = s.ModifierId
-LEFT JOIN T_BD_STAFF c ON c.FID = s.CreaterId
-LEFT JOIN T_BD_COMPANY co ON co.FID = s.CompanyId;
 
 -- 币别
 CREATE TABLE T_BD_CURRENCY (
@@ -261,6 +237,167 @@ CREATE TABLE T_BD_PEERSINFO (
     ModifyDate timestamp
 );
 
+-- ==== 员工、客户与登录；运单、快递、唛头的统计 ====
+
+-- 员工
+CREATE TABLE T_BD_STAFF (
+    FID serial PRIMARY KEY,
+    FNAME varchar(100) NOT NULL,
+    FPWD varchar(64),
+    FWEIXINNO varchar(100),
+    FISLOCK varchar(1) NOT NULL DEFAULT '0',
+    FERRORCOUNT int NOT NULL DEFAULT 0,
+    FLASTLOGINDATE timestamp,
+    FLOGINTYPE varchar(50),
+    FCOMPANY bigint,
+    FNCOMPANY varchar(500),
+    FCOUNTRY varchar(500),
+    FFORBIDSTATUS int NOT NULL DEFAULT 0,
+    FCREATERID int,
+    FCREATEDATE timestamp DEFAULT now(),
+    FMODIFIERID int,
+    FMODIFYDATE timestamp
+);
+
+-- 员工岗位
+CREATE TABLE T_BD_STAFF_POST (
+    FID serial PRIMARY KEY,
+    FSTAFFID int NOT NULL,
+    FPOSTNUMBER varchar(50),
+    FPOSTNAME varchar(100)
+);
+
+-- 客户（同行）
+CREATE TABLE T_BD_CUSTOMER (
+    FID serial PRIMARY KEY,
+    FNUMBER varchar(50),
+    FNAME varchar(100),
+    FPWD varchar(64),
+    FTEL varchar(50),
+    FWEIXINNO varchar(100),
+    FOPENID varchar(100),
+    FISLOCK varchar(1) NOT NULL DEFAULT '0',
+    FERRORCOUNT int NOT NULL DEFAULT 0,
+    FLASTLOGINDATE timestamp,
+    FLOGINTYPE varchar(50),
+    FCOMPANY bigint,
+    FCOUNTRY bigint,
+    FSALERID int,
+    FFORBIDSTATUS int NOT NULL DEFAULT 0,
+    FCREATEDATE timestamp DEFAULT now()
+);
+
+-- 租户的付费到期日（UserDALHelper.CheckCompanyPay）；不预置数据
+CREATE TABLE T_BD_COMPANYPAY (
+    Id serial PRIMARY KEY,
+    LoginCompany varchar(100) NOT NULL,
+    PaidUntil date NOT NULL
+);
+
+-- 第三方登录应用
+CREATE TABLE T_BD_THRIDPARTYSSOAPPINFO (
+    Id serial PRIMARY KEY,
+    Platform varchar(50) NOT NULL,
+    Appid varchar(200),
+    RedirectUri varchar(500)
+);
+
+-- 客户的第三方登录绑定
+CREATE TABLE T_BD_CUSTOMERSSO (
+    Id serial PRIMARY KEY,
+    CustomerId int NOT NULL,
+    Platform varchar(50) NOT NULL,
+    OpenId varchar(200) NOT NULL
+);
+
+-- 运单
+CREATE TABLE T_SAL_WAYBILL (
+    FID serial PRIMARY KEY,
+    FNUMBER varchar(100),
+    FCUSTOMERID int,
+    FSALERID int,
+    FCOMPANYID bigint,
+    FSTATUS varchar(50),
+    FGOODSNAME varchar(500),
+    FQTY int,
+    FWEIGHT numeric(18,3),
+    FVOLUME numeric(18,4),
+    FCREATERID int,
+    FCREATEDATE timestamp DEFAULT now(),
+    FDELIVERYDATE timestamp
+);
+
+-- 运单应收
+CREATE TABLE T_SAL_WAYBILL_FEE (
+    FID serial PRIMARY KEY,
+    FWAYBILLID int NOT NULL,
+    FTOTALAMOUNT numeric(18,2),
+    FPAYMENTSTATUS varchar(50)
+);
+
+-- 运单成本
+CREATE TABLE T_SAL_WAYBILL_C (
+    FID serial PRIMARY KEY,
+    FWAYBILLID int NOT NULL,
+    FTOTALAMOUNT numeric(18,2)
+);
+
+-- 到货快递
+CREATE TABLE T_SAL_DELIVERYEXPRESS (
+    FID serial PRIMARY KEY,
+    FEXPRESSNO varchar(100),
+    FCUSTOMERID int,
+    FCOMPANYID bigint,
+    FSTATUS varchar(50),
+    FPCS int,
+    FWEIGHT numeric(18,3),
+    FCREATEDATE timestamp DEFAULT now(),
+    FSTORAGEDATE timestamp
+);
+
+-- 唛头
+CREATE TABLE T_BD_SHIPPINGMARKS (
+    FID serial PRIMARY KEY,
+    FNUMBER varchar(100),
+    FCUSTOMERID int,
+    FFORBIDSTATUS int NOT NULL DEFAULT 0,
+    FCREATEDATE timestamp DEFAULT now()
+);
+
+-- 客户优惠券（FWAYBILLID 为空即未使用）
+CREATE TABLE T_BD_CUSTOMER_COUPON (
+    FID serial PRIMARY KEY,
+    FCUSTOMERID int NOT NULL,
+    FCOUPONID int,
+    FWAYBILLID int
+);
+
+-- 会员卡、客户会员卡
+CREATE TABLE T_BD_MEMBERCARDINFO (
+    FID serial PRIMARY KEY,
+    FNUMBER varchar(50),
+    FNAME varchar(100)
+);
+CREATE TABLE T_BD_CUSTOMER_CARD (
+    FID serial PRIMARY KEY,
+    FCUSTOMERID int NOT NULL,
+    FMEMBERCARDID int,
+    FBEGDATE timestamp,
+    FENDDATE timestamp
+);
+
+-- 拼团、拼团客户
+CREATE TABLE T_SAL_GROUPBUYING (
+    FID serial PRIMARY KEY,
+    FCUTOFFTIME timestamp
+);
+CREATE TABLE T_SAL_GROUPCUSTOMER (
+    FID serial PRIMARY KEY,
+    FGROUPID int NOT NULL,
+    FCUSTOMERID int NOT NULL,
+    FCREATEDATE timestamp DEFAULT now()
+);
+
 -- 操作日志
 CREATE TABLE T_BD_OPERATIONLOG (
     Id serial PRIMARY KEY,
@@ -284,10 +421,32 @@ CREATE TABLE T_BD_TABLELOCK (
     UNIQUE (TableName, BillId)
 );
 
--- 快递（waybill/express 所有，此处只有重复单号统计所需的列）
-CREATE TABLE T_SAL_DELIVERYEXPRESS (
+-- 公司
+CREATE TABLE T_BD_COMPANY (
     FID serial PRIMARY KEY,
-    FEXPRESSNO varchar(100),
-    FCOMPANYID bigint,
-    FCREATEDATE timestamp DEFAULT now()
+    FCOMPANYNAME varchar(200),
+    FSHORTNAME varchar(100),
+    FCOMPANYENNAME varchar(200),
+    FCOMPANYTYPE varchar(50),
+    FFORBIDSTATUS int NOT NULL DEFAULT 0
 );
+
+-- 仓库
+CREATE TABLE T_BD_STOCK (
+    FID serial PRIMARY KEY,
+    FNAME varchar(200)
+);
+
+-- ==== views ====
+
+-- 辅助资料视图
+CREATE VIEW V_BD_SupportInfo AS
+SELECT s.FID Id, s.FNUMBER Number, s.FNAME Name, s.FREMARKS Remarks, s.FSEQ Seq, s.FSUPPORTINFOTYPEID SupportInfoTypeId, t.FNUMBER SupporInfoTypeNumber, t.FNAME SupportInfoTypeName,
+       s.FFORBIDSTATUS ForbidStatus, f.FNAME ForbidderName, s.FENAME EName, s.FFORBIDDATE Forbiddate, m.FNAME ModiferName, s.FMODIFYDATE ModifyDate, c.FNAME CreaterName, s.FCREATEDATE CreateDate,
+       s.FCOMPANYID CompanyId, co.FCOMPANYNAME CompanyName, s.FISDEFAULT IsDefault, s.FCODE Code, s.FCREATERID CreaterId, s.FMODIFIERID ModifierId
+FROM T_BD_SUPPORTINFO s
+LEFT JOIN T_BD_SUPPORTINFOTYPE t ON t.FID = s.FSUPPORTINFOTYPEID
+LEFT JOIN T_BD_STAFF f ON f.FID = s.FFORBIDDERID
+LEFT JOIN T_BD_STAFF m ON m.FID = s.FMODIFIERID
+LEFT JOIN T_BD_STAFF c ON c.FID = s.FCREATERID
+LEFT JOIN T_BD_COMPANY co ON co.FID = s.FCOMPANYID;

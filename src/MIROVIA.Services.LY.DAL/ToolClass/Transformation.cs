@@ -50,7 +50,7 @@ namespace MIROVIA.Services.LY.DAL.ToolClass
         }
 
         /// <summary>
-        /// 表转模型列表：按列名与属性名（不分大小写）对应
+        /// 表转模型列表：列名为属性名或 F 加属性名（不分大小写）
         /// </summary>
         public static List<T> DataTableToList<T>(DataTable dt) where T : new()
         {
@@ -61,12 +61,13 @@ namespace MIROVIA.Services.LY.DAL.ToolClass
                 T model = new T();
                 foreach (PropertyInfo property in properties)
                 {
-                    if (!property.CanWrite || !dt.Columns.Contains(property.Name) || row[property.Name] is DBNull)
+                    string column = dt.Columns.Contains(property.Name) ? property.Name : "F" + property.Name;
+                    if (!property.CanWrite || !dt.Columns.Contains(column) || row[column] is DBNull)
                     {
                         continue;
                     }
                     Type type = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
-                    object value = row[property.Name];
+                    object value = row[column];
                     property.SetValue(model, type == typeof(string) && value is DateTime
                         ? ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss")
                         : Convert.ChangeType(value, type));
