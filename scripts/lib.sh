@@ -97,3 +97,23 @@ stop_program() {
     rm -f "$RUN/fastcgi.pid"
   fi
 }
+
+# start_stubs PORT: starts the stand-ins for outside services (stubs/OutsideServices) on 127.0.0.1:PORT.
+start_stubs() {
+  local port=$1
+  mkdir -p "$RUN"
+  (setsid nohup mono "$ROOT/stubs/OutsideServices/bin/OutsideServices.exe" "$port" > "$RUN/stubs.log" 2>&1 & echo $! > "$RUN/stubs.pid")
+  for _ in $(seq 1 30); do
+    curl -s -o /dev/null "http://127.0.0.1:$port/" && return 0
+    sleep 1
+  done
+  echo "the stand-ins did not answer on port $port; see $RUN/stubs.log" >&2
+  return 1
+}
+
+stop_stubs() {
+  if [ -f "$RUN/stubs.pid" ]; then
+    kill "$(cat "$RUN/stubs.pid")" 2>/dev/null || true
+    rm -f "$RUN/stubs.pid"
+  fi
+}

@@ -3,3 +3,4 @@
 INSTANCE=start
 source "$(dirname "$0")/lib.sh"
 stop_program
+stop_stubs

@@ -17,5 +17,9 @@ namespace MIROVIA.Services.LY.Model
         /// 每页条数
         /// </summary>
         public int limit { get; set; }
+        /// <summary>
+        /// 关键字
+        /// </summary>
+        public string Keywords { get; set; }
     }
 }

@@ -1,0 +1,11 @@
+namespace MIROVIA.Services.LY.DAL.ToolClass
+{
+    /// <summary>
+    /// 通用条件（令牌 + Id）
+    /// </summary>
+    public class Conditions
+    {
+        public string Token { get; set; }
+        public string ids { get; set; }
+    }
+}
