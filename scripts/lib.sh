@@ -77,8 +77,9 @@ http {
   }
 }
 CONF
-  (cd "$approot" && setsid nohup fastcgi-mono-server4 /applications=/:"$approot" /socket=tcp:127.0.0.1:$fcgi \
-    > "$RUN/fastcgi.log" 2>&1 & echo $! > "$RUN/fastcgi.pid")
+  # The server writes its own pid: under job control setsid forks, and $! would name the wrong process.
+  (cd "$approot" && setsid sh -c 'echo $$ > "$0"; exec nohup fastcgi-mono-server4 "$@"' "$RUN/fastcgi.pid" \
+    /applications=/:"$approot" /socket=tcp:127.0.0.1:$fcgi > "$RUN/fastcgi.log" 2>&1 &)
   nginx -c "$RUN/nginx.conf"
   for _ in $(seq 1 120); do
     if curl -s -o /dev/null -m 60 -X POST -H 'Content-Type: application/json' -d '{}' "http://127.0.0.1:$http/api/PortInfo/SelectPortInfo"; then
@@ -102,7 +103,8 @@ stop_program() {
 start_stubs() {
   local port=$1
   mkdir -p "$RUN"
-  (setsid nohup mono "$ROOT/stubs/OutsideServices/bin/OutsideServices.exe" "$port" > "$RUN/stubs.log" 2>&1 & echo $! > "$RUN/stubs.pid")
+  (setsid sh -c 'echo $$ > "$0"; exec nohup mono "$@"' "$RUN/stubs.pid" "$ROOT/stubs/OutsideServices/bin/OutsideServices.exe" "$port" \
+    > "$RUN/stubs.log" 2>&1 &)
   for _ in $(seq 1 30); do
     curl -s -o /dev/null "http://127.0.0.1:$port/" && return 0
     sleep 1
