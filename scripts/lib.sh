@@ -77,10 +77,10 @@ http {
   }
 }
 CONF
-  echo "$fcgi" > "$RUN/fastcgi.port"
   echo "$approot" > "$RUN/approot"
-  (cd "$approot" && setsid nohup fastcgi-mono-server4 /applications=/:"$approot" /socket=tcp:127.0.0.1:$fcgi \
-    > "$RUN/fastcgi.log" 2>&1 &)
+  # The server writes its own pid: under job control setsid forks, and $! would name the wrong process.
+  (cd "$approot" && setsid sh -c 'echo $$ > "$0"; exec nohup fastcgi-mono-server4 "$@"' "$RUN/fastcgi.pid" \
+    /applications=/:"$approot" /socket=tcp:127.0.0.1:$fcgi > "$RUN/fastcgi.log" 2>&1 &)
   nginx -c "$RUN/nginx.conf"
   for _ in $(seq 1 120); do
     if curl -s -o /dev/null -m 60 -X POST -H 'Content-Type: application/json' -d '{}' "http://127.0.0.1:$http/api/PortInfo/SelectPortInfo"; then
@@ -92,22 +92,33 @@ CONF
   return 1
 }
 
-# start_outside_services PORT: the stand-ins for outside services (stubs/OutsideServices).
-start_outside_services() {
+stop_program() {
+  [ -f "$RUN/nginx.pid" ] && nginx -c "$RUN/nginx.conf" -s quit 2>/dev/null || true
+  if [ -f "$RUN/fastcgi.pid" ]; then
+    # A changed Web.config unloads the application, which runs Application_End; then the server stops.
+    touch "$(cat "$RUN/approot")/Web.config" && sleep 2
+    kill "$(cat "$RUN/fastcgi.pid")" 2>/dev/null || true
+    rm -f "$RUN/fastcgi.pid"
+  fi
+}
+
+# start_stubs PORT: starts the stand-ins for outside services (stubs/OutsideServices) on 127.0.0.1:PORT.
+start_stubs() {
+  local port=$1
   mkdir -p "$RUN"
-  setsid nohup mono "$ROOT/stubs/OutsideServices/bin/OutsideServices.exe" "$1" > "$RUN/outside.log" 2>&1 & echo $! > "$RUN/outside.pid"; disown
-  for _ in $(seq 1 30); do curl -s -o /dev/null "http://127.0.0.1:$1/" && return 0; sleep 1; done
-  echo "the outside services did not answer on port $1; see $RUN/outside.log" >&2
+  (setsid sh -c 'echo $$ > "$0"; exec nohup mono "$@"' "$RUN/stubs.pid" "$ROOT/stubs/OutsideServices/bin/OutsideServices.exe" "$port" \
+    > "$RUN/stubs.log" 2>&1 &)
+  for _ in $(seq 1 30); do
+    curl -s -o /dev/null "http://127.0.0.1:$port/" && return 0
+    sleep 1
+  done
+  echo "the stand-ins did not answer on port $port; see $RUN/stubs.log" >&2
   return 1
 }
 
-stop_program() {
-  if [ -f "$RUN/outside.pid" ]; then kill "$(cat "$RUN/outside.pid")" 2>/dev/null || true; rm -f "$RUN/outside.pid"; fi
-  [ -f "$RUN/nginx.pid" ] && nginx -c "$RUN/nginx.conf" -s quit 2>/dev/null || true
-  if [ -f "$RUN/fastcgi.port" ]; then
-    # A changed Web.config unloads the application, which runs Application_End; then the server stops.
-    touch "$(cat "$RUN/approot")/Web.config" && sleep 2
-    pkill -f "socket=tcp:127.0.0.1:$(cat "$RUN/fastcgi.port")\$" || true
-    rm -f "$RUN/fastcgi.port"
+stop_stubs() {
+  if [ -f "$RUN/stubs.pid" ]; then
+    kill "$(cat "$RUN/stubs.pid")" 2>/dev/null || true
+    rm -f "$RUN/stubs.pid"
   fi
 }

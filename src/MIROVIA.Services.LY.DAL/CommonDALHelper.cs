@@ -53,7 +53,7 @@ namespace MIROVIA.Services.LY.DAL
         /// <summary>
         /// 属性对应的列：主键为 FID 的表列名为 F 加大写属性名
         /// </summary>
-        private static string Column(string key, string property)
+        internal static string Column(string key, string property)
         {
             return key == "FID" ? "F" + property.ToUpper() : property;
         }

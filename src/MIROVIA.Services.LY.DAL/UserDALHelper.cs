@@ -20,7 +20,7 @@ namespace MIROVIA.Services.LY.DAL
         private const string StaffFields = @"s.FID Id,s.FNAME Name,s.FWEIXINNO WeiXinNo,s.FISLOCK IsLock,s.FERRORCOUNT ErrorCount,s.FLASTLOGINDATE LastLoginDate,s.FLOGINTYPE LoginType,
             s.FCOMPANY Company,st.FNAME Stock,s.FNCOMPANY NCompany,s.FCOUNTRY Country,
             (select string_agg(p.FPOSTNAME,',' order by p.FID) from T_BD_STAFF_POST p where p.FSTAFFID=s.FID) PostName,
-            (select string_agg(c.FCOMPANYNAME,',' order by c.FID) from T_BD_COMPANY c where c.FID::varchar=any(string_to_array(s.FNCOMPANY,','))) CompanyName";
+            (select string_agg(c.FNAME,',' order by c.FID) from T_BD_COMPANY c where c.FID::varchar=any(string_to_array(s.FNCOMPANY,','))) CompanyName";
 
         /// <summary>
         /// 租户付费检查：返回距到期日的天数；没有到期记录或已过期返回 -1
@@ -266,7 +266,7 @@ namespace MIROVIA.Services.LY.DAL
 
         private static List<StaffCompanyInfoModel> QueryStaffCompany(StaffCompanyInfoModel model, string where)
         {
-            string sql = string.Format(@"select s.FID StaffId,c.FID CompanyId,c.FCOMPANYNAME CompanyName,c.FSHORTNAME ShortName
+            string sql = string.Format(@"select s.FID StaffId,c.FID CompanyId,c.FNAME CompanyName,c.FSHORTNAME ShortName
                 from T_BD_STAFF s join T_BD_COMPANY c on c.FID::varchar=any(string_to_array(s.FNCOMPANY,','))
                 where s.FFORBIDSTATUS=0 and c.FFORBIDSTATUS=0{0} order by s.FID,c.FID", where);
             return Transformation.DataTableToList<StaffCompanyInfoModel>(SqlHelper.Query(sql,

@@ -21,5 +21,9 @@ namespace MIROVIA.Services.LY.Model
         /// 语言编码
         /// </summary>
         public string LanguageNumber { get; set; }
+        /// <summary>
+        /// 关键字
+        /// </summary>
+        public string Keywords { get; set; }
     }
 }

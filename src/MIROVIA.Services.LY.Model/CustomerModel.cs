@@ -11,6 +11,10 @@ namespace MIROVIA.Services.LY.Model
         /// </summary>
         public string CustomerId { get; set; }
         /// <summary>
+        /// 客户编号
+        /// </summary>
+        public string Number { get; set; }
+        /// <summary>
         /// 登录名
         /// </summary>
         public string Name { get; set; }

@@ -88,4 +88,15 @@ namespace MIROVIA.Services.LY.Model
     {
         public List<string> IdCollection { get; set; }
     }
+
+    /// <summary>
+    /// 辅助资料下拉选项
+    /// </summary>
+    public class SupportInfoDropDownModel
+    {
+        public long? Id { get; set; }
+        public string Number { get; set; }
+        public string Name { get; set; }
+        public string EName { get; set; }
+    }
 }

@@ -1,5 +1,5 @@
 // Stand-ins for outside services: one HttpListener on 127.0.0.1:<port>; the first path segment names the service
-// (/facebook/..., /line/..., /tiktok/...), whose handler computes the answer from the request.
+// (/facebook/..., /line/..., /tiktok/..., /sts/..., /tracking/...), whose handler computes the answer from the request.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -22,6 +22,8 @@ namespace OutsideServices
             { "facebook", FaceBook.Handle },
             { "line", Line.Handle },
             { "tiktok", TikTok.Handle },
+            { "sts", AliyunSts.Handle },
+            { "tracking", TrackingService.Handle },
         };
 
         public static void Main(string[] args)

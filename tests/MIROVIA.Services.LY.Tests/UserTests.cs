@@ -21,7 +21,7 @@ namespace MIROVIA.Services.LY.Tests
         {
             Sql("insert into T_BD_COMPANYPAY(LoginCompany,PaidUntil) values('PAIDTENANT',current_date+100)");
             string tag = Guid.NewGuid().ToString("N").Substring(0, 8);
-            int company = (int)Sql("insert into T_BD_COMPANY(FCOMPANYNAME,FSHORTNAME,FCOMPANYENNAME,FCOMPANYTYPE) values(@p0,@p1,@p2,'分公司') returning FID",
+            int company = (int)Sql("insert into T_BD_COMPANY(FNAME,FSHORTNAME,FCOMPANYENNAME,FCOMPANYTYPE) values(@p0,@p1,@p2,'分公司') returning FID",
                 "公司" + tag, "简" + tag, "EN" + tag).Rows[0][0];
             string name = "staff" + tag, pwd = EncryDecryHelper.MD5ToString("pw" + tag);
             int staff = (int)Sql("insert into T_BD_STAFF(FNAME,FPWD,FNCOMPANY,FCOUNTRY) values(@p0,@p1,@p2,'86') returning FID", name, pwd, company.ToString()).Rows[0][0];

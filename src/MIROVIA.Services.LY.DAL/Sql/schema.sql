@@ -424,17 +424,182 @@ CREATE TABLE T_BD_TABLELOCK (
 -- 公司
 CREATE TABLE T_BD_COMPANY (
     FID serial PRIMARY KEY,
-    FCOMPANYNAME varchar(200),
+    FNAME varchar(200),
     FSHORTNAME varchar(100),
     FCOMPANYENNAME varchar(200),
     FCOMPANYTYPE varchar(50),
-    FFORBIDSTATUS int NOT NULL DEFAULT 0
+    FADDRESS varchar(500),
+    FPHONE varchar(50),
+    FFORBIDSTATUS int NOT NULL DEFAULT 0,
+    FCREATERID bigint,
+    FCREATEDATE timestamp DEFAULT now(),
+    FMODIFIERID bigint,
+    FMODIFYDATE timestamp
 );
 
 -- 仓库
 CREATE TABLE T_BD_STOCK (
     FID serial PRIMARY KEY,
-    FNAME varchar(200)
+    FNAME varchar(200),
+    FADDRESS varchar(500),
+    FCONTACT varchar(100),
+    FPHONE varchar(50),
+    FCOMPANYID bigint,
+    FSALEERID varchar(50),
+    FFORBIDSTATUS int NOT NULL DEFAULT 0,
+    FCREATERID bigint,
+    FCREATEDATE timestamp DEFAULT now(),
+    FMODIFIERID bigint,
+    FMODIFYDATE timestamp
+);
+
+-- ==== 基础资料（仓库地址、仓库、渠道、菜单、货架、公司、库区容量、唛头库区、派送支出、用车、公告） ====
+
+INSERT INTO T_BD_SUPPORTINFOTYPE(FNUMBER, FNAME) VALUES ('GW', '岗位');
+
+-- 分区明细（分区为辅助资料）
+CREATE TABLE T_BD_ZONEINFO (
+    FID serial PRIMARY KEY,
+    FZONEID bigint,
+    FPOSTCODE varchar(50)
+);
+
+-- 公司资料
+CREATE TABLE T_BD_COMPANYEXTEND (
+    CompanyId bigint PRIMARY KEY,
+    Logo varchar(500),
+    Introduction text,
+    Website varchar(200),
+    ModifyDate timestamp
+);
+
+-- 仓库
+CREATE TABLE T_BD_WAREHOUSE (
+    FID serial PRIMARY KEY,
+    FNUMBER varchar(50),
+    FNAME varchar(200),
+    FADDRESS varchar(500),
+    FFORBIDSTATUS int NOT NULL DEFAULT 0,
+    FCREATERID bigint,
+    FCREATEDATE timestamp DEFAULT now(),
+    FMODIFIERID bigint,
+    FMODIFYDATE timestamp
+);
+
+-- 成本渠道 / 渠道单号
+CREATE TABLE T_BD_CHANNELSUPPLIER (
+    Id bigserial PRIMARY KEY,
+    Number varchar(50),
+    Name varchar(200),
+    SupplierName varchar(200),
+    TransportType varchar(50),
+    CompanyId bigint,
+    ForbidStatus int NOT NULL DEFAULT 0,
+    CreaterId bigint,
+    CreateDate timestamp DEFAULT now(),
+    ModifierId bigint,
+    ModifyDate timestamp
+);
+CREATE TABLE T_BD_CHANNELNO (
+    Id bigserial PRIMARY KEY,
+    ChannelSupplierId bigint,
+    Number varchar(100) NOT NULL,
+    IsUsed int NOT NULL DEFAULT 0,
+    CreaterId bigint,
+    CreateDate timestamp DEFAULT now()
+);
+
+-- 菜单 / 岗位菜单 / 岗位快捷菜单
+CREATE TABLE T_BD_MENU (
+    Id bigserial PRIMARY KEY,
+    Name varchar(100),
+    Url varchar(300),
+    ParentId bigint DEFAULT 0,
+    Seq int DEFAULT 0,
+    CreaterId bigint,
+    CreateDate timestamp DEFAULT now(),
+    ModifierId bigint,
+    ModifyDate timestamp
+);
+CREATE TABLE T_BD_POSTMENU (
+    PostId bigint,
+    MenuId bigint,
+    CreaterId bigint,
+    CreateDate timestamp
+);
+CREATE TABLE T_BD_SHORTCUTMENU (
+    PostId bigint,
+    MenuId bigint,
+    CreaterId bigint,
+    CreateDate timestamp
+);
+
+-- 货架
+CREATE TABLE T_BD_SHELF (
+    Id bigserial PRIMARY KEY,
+    AreaCode varchar(50),
+    Location varchar(100) UNIQUE,
+    Remarks varchar(500),
+    CreaterId bigint,
+    CreateDate timestamp DEFAULT now(),
+    ModifierId bigint,
+    ModifyDate timestamp
+);
+
+-- 库区容量分配 / 唛头库区关联
+CREATE TABLE T_BD_WAREHOUSECAPACITY (
+    Id bigserial PRIMARY KEY,
+    AreaCode varchar(50),
+    CustomerId varchar(50),
+    Capacity int NOT NULL DEFAULT 0,
+    UsedCapacity int NOT NULL DEFAULT 0,
+    CreaterId bigint,
+    CreateDate timestamp DEFAULT now(),
+    ModifierID bigint,
+    ModifyDate timestamp
+);
+CREATE TABLE T_BD_MARKAREA (
+    Id bigserial PRIMARY KEY,
+    ShippingMark varchar(200),
+    AreaCode varchar(50),
+    CreateDate timestamp DEFAULT now()
+);
+
+-- 派送支出 / 用车记录 / 公告
+CREATE TABLE T_BD_DELIVERYSPENDING (
+    Id bigserial PRIMARY KEY,
+    SpendingDate date,
+    DriverName varchar(100),
+    Amount numeric(18,2),
+    Remarks varchar(500),
+    ForbidStatus int NOT NULL DEFAULT 0,
+    CreaterId bigint,
+    CreateDate timestamp DEFAULT now(),
+    ModifierId bigint,
+    ModifyDate timestamp
+);
+CREATE TABLE T_BD_VEHICLEUSAGE (
+    Id bigserial PRIMARY KEY,
+    VehicleNo varchar(50),
+    DriverName varchar(100),
+    UseDate date,
+    Mileage numeric(18,2),
+    Purpose varchar(500),
+    ForbidStatus int NOT NULL DEFAULT 0,
+    CreaterId bigint,
+    CreateDate timestamp DEFAULT now(),
+    ModifierId bigint,
+    ModifyDate timestamp
+);
+CREATE TABLE T_BD_NOTICE (
+    Id bigserial PRIMARY KEY,
+    Title varchar(200),
+    Contents text,
+    ForbidStatus int NOT NULL DEFAULT 0,
+    CreaterId bigint,
+    CreateDate timestamp DEFAULT now(),
+    ModifierId bigint,
+    ModifyDate timestamp
 );
 
 -- ==== views ====
@@ -443,7 +608,7 @@ CREATE TABLE T_BD_STOCK (
 CREATE VIEW V_BD_SupportInfo AS
 SELECT s.FID Id, s.FNUMBER Number, s.FNAME Name, s.FREMARKS Remarks, s.FSEQ Seq, s.FSUPPORTINFOTYPEID SupportInfoTypeId, t.FNUMBER SupporInfoTypeNumber, t.FNAME SupportInfoTypeName,
        s.FFORBIDSTATUS ForbidStatus, f.FNAME ForbidderName, s.FENAME EName, s.FFORBIDDATE Forbiddate, m.FNAME ModiferName, s.FMODIFYDATE ModifyDate, c.FNAME CreaterName, s.FCREATEDATE CreateDate,
-       s.FCOMPANYID CompanyId, co.FCOMPANYNAME CompanyName, s.FISDEFAULT IsDefault, s.FCODE Code, s.FCREATERID CreaterId, s.FMODIFIERID ModifierId
+       s.FCOMPANYID CompanyId, co.FNAME CompanyName, s.FISDEFAULT IsDefault, s.FCODE Code, s.FCREATERID CreaterId, s.FMODIFIERID ModifierId
 FROM T_BD_SUPPORTINFO s
 LEFT JOIN T_BD_SUPPORTINFOTYPE t ON t.FID = s.FSUPPORTINFOTYPEID
 LEFT JOIN T_BD_STAFF f ON f.FID = s.FFORBIDDERID
