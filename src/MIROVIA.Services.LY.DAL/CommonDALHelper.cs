@@ -240,7 +240,7 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         public static bool AddCurrency(CurrencyModel model)
         {
-            return Insert("T_BD_CURRENCY", "Id", model, "Number", "Name", "Symbol", "Remarks", "CreaterId") > 0;
+            return Insert("T_BD_CURRENCY", "FID", model, "Number", "Name", "Symbol", "Remarks", "CreaterId") > 0;
         }
 
         /// <summary>
@@ -248,7 +248,7 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         public static bool ModifyCurrency(CurrencyModel model)
         {
-            return Update("T_BD_CURRENCY", "Id", model.Id, model, "Number", "Name", "Symbol", "Remarks", "ModifierId", "ModifyDate");
+            return Update("T_BD_CURRENCY", "FID", model.Id, model, "Number", "Name", "Symbol", "Remarks", "ModifierId", "ModifyDate");
         }
 
         /// <summary>
@@ -258,11 +258,11 @@ namespace MIROVIA.Services.LY.DAL
         {
             StringBuilder where = new StringBuilder();
             List<SqlParameter> parameters = new List<SqlParameter>();
-            AddFilter(where, parameters, "Id", model.Id);
-            AddFilter(where, parameters, "Number", model.Number);
-            AddFilter(where, parameters, "Name", model.Name, "like");
-            AddFilter(where, parameters, "ForbidStatus", model.ForbidStatus);
-            return QueryList<CurrencyModel>("select * from T_BD_CURRENCY where 1=1" + where + " order by Id", parameters);
+            AddFilter(where, parameters, "FID", model.Id);
+            AddFilter(where, parameters, "FNUMBER", model.Number);
+            AddFilter(where, parameters, "FNAME", model.Name, "like");
+            AddFilter(where, parameters, "FFORBIDSTATUS", model.ForbidStatus);
+            return QueryList<CurrencyModel>("select * from T_BD_CURRENCY where 1=1" + where + " order by FID", parameters);
         }
 
         /// <summary>
@@ -272,9 +272,9 @@ namespace MIROVIA.Services.LY.DAL
         {
             StringBuilder where = new StringBuilder();
             List<SqlParameter> parameters = new List<SqlParameter>();
-            AddFilter(where, parameters, "c.Id", model.Id);
-            AddFilter(where, parameters, "c.Number", model.Number);
-            AddFilter(where, parameters, "c.Name", model.Name);
+            AddFilter(where, parameters, "c.FID", model.Id);
+            AddFilter(where, parameters, "c.FNUMBER", model.Number);
+            AddFilter(where, parameters, "c.FNAME", model.Name);
             return QueryCurrentRate(where.ToString(), parameters);
         }
 
@@ -288,10 +288,10 @@ namespace MIROVIA.Services.LY.DAL
 
         private static List<CurrencyModel> QueryCurrentRate(string where, List<SqlParameter> parameters)
         {
-            string sql = @"select c.Id,c.Number,c.Name,c.Symbol,c.Remarks,c.ForbidStatus,r.Rate from T_BD_CURRENCY c
-                left join lateral (select Rate from T_BD_RATE where CurrencyId=c.Id and ForbidStatus=0 and (BegDate is null or BegDate<=now())
+            string sql = @"select c.FID,c.FNUMBER,c.FNAME,c.FSYMBOL,c.FREMARKS,c.FFORBIDSTATUS,r.Rate from T_BD_CURRENCY c
+                left join lateral (select Rate from T_BD_RATE where CurrencyId=c.FID and ForbidStatus=0 and (BegDate is null or BegDate<=now())
                     and (EndDate is null or EndDate>=current_date) order by BegDate desc nulls last,Id desc limit 1) r on true
-                where c.ForbidStatus=0" + where + " order by c.Id";
+                where c.FFORBIDSTATUS=0" + where + " order by c.FID";
             return QueryList<CurrencyModel>(sql, parameters);
         }
 
@@ -300,7 +300,7 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         public static bool ForbiddenCurrency(UserSession userSession, ForbiddenModel forbiddenModel)
         {
-            return Forbidden("T_BD_CURRENCY", "Id", userSession, forbiddenModel);
+            return Forbidden("T_BD_CURRENCY", "FID", userSession, forbiddenModel);
         }
 
         /// <summary>
@@ -329,7 +329,7 @@ namespace MIROVIA.Services.LY.DAL
             AddFilter(where, parameters, "r.Id", model.Id);
             AddFilter(where, parameters, "r.CurrencyId", model.CurrencyId);
             AddFilter(where, parameters, "r.ForbidStatus", model.ForbidStatus);
-            return QueryList<RateModel>("select r.*,c.Name CurrencyName from T_BD_RATE r left join T_BD_CURRENCY c on c.Id=r.CurrencyId where 1=1" + where + " order by r.BegDate desc,r.Id desc", parameters);
+            return QueryList<RateModel>("select r.*,c.FNAME CurrencyName from T_BD_RATE r left join T_BD_CURRENCY c on c.FID=r.CurrencyId where 1=1" + where + " order by r.BegDate desc,r.Id desc", parameters);
         }
 
         /// <summary>

@@ -76,18 +76,18 @@ CREATE TABLE T_BD_SUPPORTINFO (
 
 -- 币别
 CREATE TABLE T_BD_CURRENCY (
-    Id serial PRIMARY KEY,
-    Number varchar(50),
-    Name varchar(100),
-    Symbol varchar(10),
-    Remarks varchar(500),
-    ForbidStatus int NOT NULL DEFAULT 0,
-    ForbidderId bigint,
-    Forbiddate timestamp,
-    CreaterId bigint,
-    CreateDate timestamp DEFAULT now(),
-    ModifierId bigint,
-    ModifyDate timestamp
+    FID serial PRIMARY KEY,
+    FNUMBER varchar(50),
+    FNAME varchar(100),
+    FSYMBOL varchar(10),
+    FREMARKS varchar(500),
+    FFORBIDSTATUS int NOT NULL DEFAULT 0,
+    FFORBIDDERID bigint,
+    FFORBIDDATE timestamp,
+    FCREATERID bigint,
+    FCREATEDATE timestamp DEFAULT now(),
+    FMODIFIERID bigint,
+    FMODIFYDATE timestamp
 );
 
 -- 汇率（折本位币，按有效期）
