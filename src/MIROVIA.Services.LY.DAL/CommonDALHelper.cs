@@ -347,7 +347,7 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         public static bool AddShippingChannel(ShippingChannelModel model)
         {
-            model.Id = Insert("T_BD_SHIPPINGCHANNEL", "Id", model, "Number", "Name", "TransportType", "Seq", "CompanyId", "Remarks", "CreaterId");
+            model.Id = Insert("T_BD_SHIPPINGCHANNELENTRY", "FID", model, "Number", "Name", "TransportType", "Seq", "CompanyId", "Remarks", "CreaterId");
             SaveChannelEntry(model);
             return model.Id > 0;
         }
@@ -357,10 +357,10 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         public static bool ModifyShippingChannel(ShippingChannelModel model)
         {
-            bool result = Update("T_BD_SHIPPINGCHANNEL", "Id", model.Id, model, "Number", "Name", "TransportType", "Seq", "CompanyId", "Remarks", "ModifierId", "ModifyDate");
+            bool result = Update("T_BD_SHIPPINGCHANNELENTRY", "FID", model.Id, model, "Number", "Name", "TransportType", "Seq", "CompanyId", "Remarks", "ModifierId", "ModifyDate");
             if (result && model.Entry != null)
             {
-                SqlHelper.ExecuteSQL("delete from T_BD_SHIPPINGCHANNELENTRY where ChannelId=@Id", new SqlParameter("@Id", model.Id));
+                SqlHelper.ExecuteSQL("delete from T_BD_SHIPPINGCHANNELSUPPLIER where ChannelId=@Id", new SqlParameter("@Id", model.Id));
                 SaveChannelEntry(model);
             }
             return result;
@@ -371,7 +371,7 @@ namespace MIROVIA.Services.LY.DAL
             foreach (ShippingChannelEntityModel entry in model.Entry ?? new List<ShippingChannelEntityModel>())
             {
                 entry.ChannelId = model.Id;
-                entry.Id = Insert("T_BD_SHIPPINGCHANNELENTRY", "Id", entry, "ChannelId", "SupplierId", "SupplierName", "IsDefault", "Remarks");
+                entry.Id = Insert("T_BD_SHIPPINGCHANNELSUPPLIER", "Id", entry, "ChannelId", "SupplierId", "SupplierName", "IsDefault", "Remarks");
             }
         }
 
@@ -382,16 +382,16 @@ namespace MIROVIA.Services.LY.DAL
         {
             StringBuilder where = new StringBuilder();
             List<SqlParameter> parameters = new List<SqlParameter>();
-            AddFilter(where, parameters, "c.Id", model.Id);
-            AddFilter(where, parameters, "c.Number", model.Number);
-            AddFilter(where, parameters, "c.Name", model.Name, "like");
-            AddFilter(where, parameters, "c.TransportType", model.TransportType);
-            AddFilter(where, parameters, "c.ForbidStatus", model.ForbidStatus);
+            AddFilter(where, parameters, "c.FID", model.Id);
+            AddFilter(where, parameters, "c.FNUMBER", model.Number);
+            AddFilter(where, parameters, "c.FNAME", model.Name, "like");
+            AddFilter(where, parameters, "c.FTRANSPORTTYPE", model.TransportType);
+            AddFilter(where, parameters, "c.FFORBIDSTATUS", model.ForbidStatus);
             if (!string.IsNullOrWhiteSpace(model.CompanyIds) && model.CompanyIds != "-1")
             {
-                where.AppendFormat(" and c.CompanyId in ({0})", IdList(new[] { model.CompanyIds }));
+                where.AppendFormat(" and c.FCOMPANYID in ({0})", IdList(new[] { model.CompanyIds }));
             }
-            return QueryList<V_ShippingChannelModel>("select c.*,s.FNAME CreaterName from T_BD_SHIPPINGCHANNEL c left join T_BD_STAFF s on s.FID=c.CreaterId where 1=1" + where + " order by c.Id", parameters);
+            return QueryList<V_ShippingChannelModel>("select c.*,s.FNAME CreaterName from T_BD_SHIPPINGCHANNELENTRY c left join T_BD_STAFF s on s.FID=c.FCREATERID where 1=1" + where + " order by c.FID", parameters);
         }
 
         /// <summary>
@@ -414,14 +414,14 @@ namespace MIROVIA.Services.LY.DAL
         {
             StringBuilder where = new StringBuilder(onlyDefault ? " and e.IsDefault=1" : "");
             List<SqlParameter> parameters = new List<SqlParameter>();
-            AddFilter(where, parameters, "c.Id", model.ChannelId);
-            AddFilter(where, parameters, "c.TransportType", model.TransportType);
+            AddFilter(where, parameters, "c.FID", model.ChannelId);
+            AddFilter(where, parameters, "c.FTRANSPORTTYPE", model.TransportType);
             if (!string.IsNullOrWhiteSpace(model.CompanyIds) && model.CompanyIds != "-1")
             {
-                where.AppendFormat(" and c.CompanyId in ({0})", IdList(new[] { model.CompanyIds }));
+                where.AppendFormat(" and c.FCOMPANYID in ({0})", IdList(new[] { model.CompanyIds }));
             }
-            string sql = @"select c.Id ChannelId,c.Number ChannelNumber,c.Name ChannelName,c.TransportType,c.CompanyId,e.SupplierId,e.SupplierName,e.IsDefault
-                from T_BD_SHIPPINGCHANNEL c left join T_BD_SHIPPINGCHANNELENTRY e on e.ChannelId=c.Id where c.ForbidStatus=0" + where + " order by c.Seq,c.Id,e.Id";
+            string sql = @"select c.FID ChannelId,c.FNUMBER ChannelNumber,c.FNAME ChannelName,c.FTRANSPORTTYPE TransportType,c.FCOMPANYID CompanyId,e.SupplierId,e.SupplierName,e.IsDefault
+                from T_BD_SHIPPINGCHANNELENTRY c left join T_BD_SHIPPINGCHANNELSUPPLIER e on e.ChannelId=c.FID where c.FFORBIDSTATUS=0" + where + " order by c.FSEQ,c.FID,e.Id";
             return QueryList<V_AllShippingChannelModel>(sql, parameters);
         }
 
@@ -432,7 +432,7 @@ namespace MIROVIA.Services.LY.DAL
         {
             long channelId;
             long.TryParse(id, out channelId);
-            ShippingChannelModel channel = QueryList<ShippingChannelModel>("select * from T_BD_SHIPPINGCHANNEL where Id=@Id",
+            ShippingChannelModel channel = QueryList<ShippingChannelModel>("select * from T_BD_SHIPPINGCHANNELENTRY where FID=@Id",
                 new List<SqlParameter> { new SqlParameter("@Id", channelId) }).FirstOrDefault();
             if (channel != null)
             {
@@ -446,10 +446,10 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         public static List<ShippingChannelEntityModel> QueryAllShippingChannelDetail(ShippingChannelModel model)
         {
-            StringBuilder where = new StringBuilder(model.Id.HasValue ? "" : " and c.ForbidStatus=0");
+            StringBuilder where = new StringBuilder(model.Id.HasValue ? "" : " and c.FFORBIDSTATUS=0");
             List<SqlParameter> parameters = new List<SqlParameter>();
             AddFilter(where, parameters, "e.ChannelId", model.Id);
-            return QueryList<ShippingChannelEntityModel>("select e.* from T_BD_SHIPPINGCHANNELENTRY e join T_BD_SHIPPINGCHANNEL c on c.Id=e.ChannelId where 1=1" + where + " order by e.ChannelId,e.Id", parameters);
+            return QueryList<ShippingChannelEntityModel>("select e.* from T_BD_SHIPPINGCHANNELSUPPLIER e join T_BD_SHIPPINGCHANNELENTRY c on c.FID=e.ChannelId where 1=1" + where + " order by e.ChannelId,e.Id", parameters);
         }
 
         /// <summary>
@@ -457,7 +457,7 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         public static bool ForbiddenShippingChannel(UserSession userSession, ForbiddenModel forbiddenModel)
         {
-            return Forbidden("T_BD_SHIPPINGCHANNEL", "Id", userSession, forbiddenModel);
+            return Forbidden("T_BD_SHIPPINGCHANNELENTRY", "FID", userSession, forbiddenModel);
         }
         #endregion
 

@@ -156,7 +156,7 @@ namespace MIROVIA.Services.LY.DAL
                 T row = rows[i];
                 if (!row.ChannelId.HasValue)
                 {
-                    DataTable dt = SqlHelper.Query("select Id from T_BD_SHIPPINGCHANNEL where Name=@Name and ForbidStatus=0 order by Id", new SqlParameter("@Name", row.ChannelName ?? "")).Tables[0];
+                    DataTable dt = SqlHelper.Query("select FID from T_BD_SHIPPINGCHANNELENTRY where FNAME=@Name and FFORBIDSTATUS=0 order by FID", new SqlParameter("@Name", row.ChannelName ?? "")).Tables[0];
                     if (dt.Rows.Count == 0)
                     {
                         throw new Exception(string.Format("第{0}行渠道“{1}”不存在", i + 1, row.ChannelName));
@@ -183,8 +183,8 @@ namespace MIROVIA.Services.LY.DAL
             CommonDALHelper.AddFilter(where, parameters, "p.SalerId", model.SalerId);
             CommonDALHelper.AddFilter(where, parameters, "p.GoodsType", model.GoodsType);
             CommonDALHelper.AddFilter(where, parameters, "p.ForbidStatus", model.ForbidStatus);
-            string sql = string.Format(@"select p.*,s.FNAME SchemeName,c.Name ChannelName,cu.FNAME CurrencyName from {0} p
-                left join T_BD_SUPPORTINFO s on s.FID=p.SchemeId left join T_BD_SHIPPINGCHANNEL c on c.Id=p.ChannelId
+            string sql = string.Format(@"select p.*,s.FNAME SchemeName,c.FNAME ChannelName,cu.FNAME CurrencyName from {0} p
+                left join T_BD_SUPPORTINFO s on s.FID=p.SchemeId left join T_BD_SHIPPINGCHANNELENTRY c on c.FID=p.ChannelId
                 left join T_BD_CURRENCY cu on cu.FID=p.CurrencyId where 1=1{1} order by p.Id", tableName, where);
             return CommonDALHelper.QueryList<T>(sql, parameters);
         }
@@ -216,11 +216,11 @@ namespace MIROVIA.Services.LY.DAL
             CommonDALHelper.AddFilter(where, parameters, "p.SchemeId", model.SchemeId);
             CommonDALHelper.AddFilter(where, parameters, "p.ChannelId", model.ChannelId);
             CommonDALHelper.AddFilter(where, parameters, "p.GoodsType", model.GoodsType);
-            string sql = string.Format(@"select p.*,s.FNAME SchemeName,c.Name ChannelName,cu.FNAME CurrencyName from (
+            string sql = string.Format(@"select p.*,s.FNAME SchemeName,c.FNAME ChannelName,cu.FNAME CurrencyName from (
                     select Id,SchemeId,ChannelId,GoodsType,StartWeight,EndWeight,Price,CurrencyId,BegDate,EndDate,SalerId,Remarks,ForbidStatus,'空运' TransportType from T_BD_AIRPRICELIST
                     union all
                     select Id,SchemeId,ChannelId,GoodsType,null,null,Price,CurrencyId,BegDate,EndDate,SalerId,Remarks,ForbidStatus,'海运' from T_BD_MARINEPRICELIST) p
-                left join T_BD_SUPPORTINFO s on s.FID=p.SchemeId left join T_BD_SHIPPINGCHANNEL c on c.Id=p.ChannelId
+                left join T_BD_SUPPORTINFO s on s.FID=p.SchemeId left join T_BD_SHIPPINGCHANNELENTRY c on c.FID=p.ChannelId
                 left join T_BD_CURRENCY cu on cu.FID=p.CurrencyId where p.ForbidStatus=0{0} order by p.TransportType,p.Id", where);
             return CommonDALHelper.QueryList<V_AirPriceListModel>(sql, parameters);
         }
@@ -363,8 +363,8 @@ namespace MIROVIA.Services.LY.DAL
             {
                 where.AppendFormat(" and p.CompanyId in ({0})", CommonDALHelper.IdList(new[] { userSession.AllCompany }));
             }
-            string sql = string.Format(@"select p.*,c.Name ChannelName,cu.FNAME CurrencyName from {0} p
-                left join T_BD_SHIPPINGCHANNEL c on c.Id=p.ChannelId left join T_BD_CURRENCY cu on cu.FID=p.CurrencyId where 1=1{1} order by p.Id", tableName, where);
+            string sql = string.Format(@"select p.*,c.FNAME ChannelName,cu.FNAME CurrencyName from {0} p
+                left join T_BD_SHIPPINGCHANNELENTRY c on c.FID=p.ChannelId left join T_BD_CURRENCY cu on cu.FID=p.CurrencyId where 1=1{1} order by p.Id", tableName, where);
             return CommonDALHelper.QueryList<T>(sql, parameters);
         }
         #endregion

@@ -127,6 +127,7 @@ namespace MIROVIA.Services.LY.Tests
             JArray all = Data("QueryAllShippingChannel", new { Token = Token() });
             Assert.Equal("改" + no, (string)all.Single(c => (long)c["ChannelId"] == id)["ChannelName"]);
             Assert.DoesNotContain(all, c => (string)c["ChannelName"] == "他司渠道" + no);
+            Assert.Equal("改" + no, Sql("select FNAME from T_BD_SHIPPINGCHANNELENTRY where FID=@p0", id).Rows[0][0]);
 
             Ok("ForbiddenShippingChannel", new { Token = Token(), Ids = id.ToString(), ForbidStatus = 1 });
             Assert.DoesNotContain(Data("QueryAllShippingChannel", new { Token = Token() }), c => (long)c["ChannelId"] == id);

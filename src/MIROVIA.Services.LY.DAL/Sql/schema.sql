@@ -107,26 +107,26 @@ CREATE TABLE T_BD_RATE (
     ModifyDate timestamp
 );
 
--- 出货渠道
-CREATE TABLE T_BD_SHIPPINGCHANNEL (
-    Id serial PRIMARY KEY,
-    Number varchar(50),
-    Name varchar(200),
-    TransportType varchar(50),
-    Seq int,
-    CompanyId bigint,
-    Remarks varchar(500),
-    ForbidStatus int NOT NULL DEFAULT 0,
-    ForbidderId bigint,
-    Forbiddate timestamp,
-    CreaterId bigint,
-    CreateDate timestamp DEFAULT now(),
-    ModifierId bigint,
-    ModifyDate timestamp
+-- 出货渠道（运单的 FSHIPPINGCHANNELID 指向 FID）
+CREATE TABLE T_BD_SHIPPINGCHANNELENTRY (
+    FID serial PRIMARY KEY,
+    FNUMBER varchar(50),
+    FNAME varchar(200),
+    FTRANSPORTTYPE varchar(50),
+    FSEQ int,
+    FCOMPANYID bigint,
+    FREMARKS varchar(500),
+    FFORBIDSTATUS int NOT NULL DEFAULT 0,
+    FFORBIDDERID bigint,
+    FFORBIDDATE timestamp,
+    FCREATERID bigint,
+    FCREATEDATE timestamp DEFAULT now(),
+    FMODIFIERID bigint,
+    FMODIFYDATE timestamp
 );
 
--- 出货渠道明细（渠道供应商）
-CREATE TABLE T_BD_SHIPPINGCHANNELENTRY (
+-- 出货渠道的供应商
+CREATE TABLE T_BD_SHIPPINGCHANNELSUPPLIER (
     Id serial PRIMARY KEY,
     ChannelId bigint,
     SupplierId bigint,
