@@ -105,7 +105,7 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         public static List<V_ChannelNo> QueryChannelNo(V_ChannelNo channelNo)
         {
-            StringBuilder sql = new StringBuilder("select n.Id,n.ChannelSupplierId,s.Name ChannelSupplierName,n.Number,n.IsUsed,n.CreateDate from T_BD_CHANNELNO n left join T_BD_CHANNELSUPPLIER s on s.Id=n.ChannelSupplierId where 1=1");
+            StringBuilder sql = new StringBuilder("select n.Id,n.ChannelSupplierId,s.FNAME ChannelSupplierName,n.Number,n.IsUsed,n.CreateDate from T_BD_CHANNELNO n left join T_BD_CHANNEL_SUPPLIER s on s.FID=n.ChannelSupplierId where 1=1");
             if (channelNo.ChannelSupplierId > 0) sql.AppendFormat(" and n.ChannelSupplierId={0}", channelNo.ChannelSupplierId);
             if (channelNo.IsUsed.HasValue) sql.AppendFormat(" and n.IsUsed={0}", channelNo.IsUsed);
             if (!string.IsNullOrWhiteSpace(channelNo.Number)) sql.AppendFormat(" and n.Number like '%{0}%'", channelNo.Number.Replace("'", "''"));
@@ -133,13 +133,13 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         public static List<ChannelSupplier> QueryChannelSupplier(ChannelSupplier channelSupplier, UserSession userSession)
         {
-            StringBuilder sql = new StringBuilder("select Id,Number,Name,SupplierName,TransportType,CompanyId,ForbidStatus,CreaterId,CreateDate,ModifierId,ModifyDate from T_BD_CHANNELSUPPLIER where 1=1");
-            sql.Append(CompanyCondition("CompanyId", userSession));
-            if (channelSupplier.Id > 0) sql.AppendFormat(" and Id={0}", channelSupplier.Id);
-            if (!string.IsNullOrWhiteSpace(channelSupplier.Name)) sql.AppendFormat(" and Name like '%{0}%'", channelSupplier.Name.Replace("'", "''"));
-            if (!string.IsNullOrWhiteSpace(channelSupplier.TransportType)) sql.AppendFormat(" and TransportType='{0}'", channelSupplier.TransportType.Replace("'", "''"));
-            if (channelSupplier.ForbidStatus.HasValue) sql.AppendFormat(" and ForbidStatus={0}", channelSupplier.ForbidStatus);
-            sql.Append(" order by Id");
+            StringBuilder sql = new StringBuilder("select FID,FNUMBER,FNAME,FSUPPLIERNAME,FTRANSPORTTYPE,FCOMPANYID,FFORBIDSTATUS,FCREATERID,FCREATEDATE,FMODIFIERID,FMODIFYDATE from T_BD_CHANNEL_SUPPLIER where 1=1");
+            sql.Append(CompanyCondition("FCOMPANYID", userSession));
+            if (channelSupplier.Id > 0) sql.AppendFormat(" and FID={0}", channelSupplier.Id);
+            if (!string.IsNullOrWhiteSpace(channelSupplier.Name)) sql.AppendFormat(" and FNAME like '%{0}%'", channelSupplier.Name.Replace("'", "''"));
+            if (!string.IsNullOrWhiteSpace(channelSupplier.TransportType)) sql.AppendFormat(" and FTRANSPORTTYPE='{0}'", channelSupplier.TransportType.Replace("'", "''"));
+            if (channelSupplier.ForbidStatus.HasValue) sql.AppendFormat(" and FFORBIDSTATUS={0}", channelSupplier.ForbidStatus);
+            sql.Append(" order by FID");
             return Transformation.DataTableToList<ChannelSupplier>(SqlHelper.Query(sql.ToString()).Tables[0]);
         }
 
@@ -148,10 +148,10 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         public static List<ChannelSupplierDropDown> QueryChannelSupplierNew(ChannelSupplier channelSupplier, UserSession userSession)
         {
-            StringBuilder sql = new StringBuilder("select Id,Number,Name from T_BD_CHANNELSUPPLIER where ForbidStatus=0");
-            sql.Append(CompanyCondition("CompanyId", userSession));
-            if (!string.IsNullOrWhiteSpace(channelSupplier.TransportType)) sql.AppendFormat(" and TransportType='{0}'", channelSupplier.TransportType.Replace("'", "''"));
-            sql.Append(" order by Id");
+            StringBuilder sql = new StringBuilder("select FID,FNUMBER,FNAME from T_BD_CHANNEL_SUPPLIER where FFORBIDSTATUS=0");
+            sql.Append(CompanyCondition("FCOMPANYID", userSession));
+            if (!string.IsNullOrWhiteSpace(channelSupplier.TransportType)) sql.AppendFormat(" and FTRANSPORTTYPE='{0}'", channelSupplier.TransportType.Replace("'", "''"));
+            sql.Append(" order by FID");
             return Transformation.DataTableToList<ChannelSupplierDropDown>(SqlHelper.Query(sql.ToString()).Tables[0]);
         }
 
@@ -160,13 +160,13 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         public static List<ChannelSupplier> QueryChannelSupplier_Condition(ChannelSupplier channelSupplier, UserSession userSession)
         {
-            StringBuilder sql = new StringBuilder("select Id,Number,Name,SupplierName,TransportType,CompanyId,ForbidStatus,CreateDate from T_BD_CHANNELSUPPLIER where ForbidStatus=0");
-            sql.Append(CompanyCondition("CompanyId", userSession));
+            StringBuilder sql = new StringBuilder("select FID,FNUMBER,FNAME,FSUPPLIERNAME,FTRANSPORTTYPE,FCOMPANYID,FFORBIDSTATUS,FCREATEDATE from T_BD_CHANNEL_SUPPLIER where FFORBIDSTATUS=0");
+            sql.Append(CompanyCondition("FCOMPANYID", userSession));
             if (!string.IsNullOrWhiteSpace(channelSupplier.Keywords))
             {
-                sql.AppendFormat(" and (Number like '%{0}%' or Name like '%{0}%' or SupplierName like '%{0}%')", channelSupplier.Keywords.Replace("'", "''"));
+                sql.AppendFormat(" and (FNUMBER like '%{0}%' or FNAME like '%{0}%' or FSUPPLIERNAME like '%{0}%')", channelSupplier.Keywords.Replace("'", "''"));
             }
-            sql.Append(" order by Id");
+            sql.Append(" order by FID");
             return Transformation.DataTableToList<ChannelSupplier>(SqlHelper.Query(sql.ToString()).Tables[0]);
         }
 
@@ -175,7 +175,7 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         public static bool AddChannelSupplier(ChannelSupplier channelSupplier)
         {
-            return SqlHelper.ExecuteSQL("insert into T_BD_CHANNELSUPPLIER(Number,Name,SupplierName,TransportType,CompanyId,CreaterId,CreateDate) values(@Number,@Name,@SupplierName,@TransportType,@CompanyId,@CreaterId,now())",
+            return SqlHelper.ExecuteSQL("insert into T_BD_CHANNEL_SUPPLIER(FNUMBER,FNAME,FSUPPLIERNAME,FTRANSPORTTYPE,FCOMPANYID,FCREATERID,FCREATEDATE) values(@Number,@Name,@SupplierName,@TransportType,@CompanyId,@CreaterId,now())",
                 P("@Number", channelSupplier.Number), P("@Name", channelSupplier.Name), P("@SupplierName", channelSupplier.SupplierName),
                 P("@TransportType", channelSupplier.TransportType), P("@CompanyId", channelSupplier.CompanyId), P("@CreaterId", channelSupplier.CreaterId)) > 0;
         }
@@ -185,7 +185,7 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         public static bool ModifyChannelSupplier(ChannelSupplier channelSupplier)
         {
-            return SqlHelper.ExecuteSQL("update T_BD_CHANNELSUPPLIER set Number=@Number,Name=@Name,SupplierName=@SupplierName,TransportType=@TransportType,CompanyId=@CompanyId,ModifierId=@ModifierId,ModifyDate=now() where Id=@Id",
+            return SqlHelper.ExecuteSQL("update T_BD_CHANNEL_SUPPLIER set FNUMBER=@Number,FNAME=@Name,FSUPPLIERNAME=@SupplierName,FTRANSPORTTYPE=@TransportType,FCOMPANYID=@CompanyId,FMODIFIERID=@ModifierId,FMODIFYDATE=now() where FID=@Id",
                 P("@Number", channelSupplier.Number), P("@Name", channelSupplier.Name), P("@SupplierName", channelSupplier.SupplierName), P("@TransportType", channelSupplier.TransportType),
                 P("@CompanyId", channelSupplier.CompanyId), P("@ModifierId", channelSupplier.ModifierId), P("@Id", channelSupplier.Id ?? 0)) > 0;
         }
@@ -195,7 +195,7 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         public static bool ForbiddenChannelSupplier(UserSession userSession, ForbiddenModel forbiddenModel)
         {
-            return Forbidden("T_BD_CHANNELSUPPLIER", "Id", userSession, forbiddenModel);
+            return Forbidden("T_BD_CHANNEL_SUPPLIER", "FID", userSession, forbiddenModel);
         }
         #endregion
 

@@ -42,6 +42,7 @@ namespace MIROVIA.Services.LY.Tests
             long id = (long)Data(Post("/api/BaseData/QueryChannelSupplier", new { Token = Token(), Name = name })).Single()["Id"];
             Post("/api/BaseData/ModifyChannelSupplier", new { Token = Token(), Id = id, Number = name, Name = name, SupplierName = "UPS" });
             Assert.Equal("UPS", (string)Data(Post("/api/BaseData/QueryChannelSupplier_Condition", new { Token = Token(), Keywords = name })).Single()["SupplierName"]);
+            Assert.Equal("UPS", Sql("select FSUPPLIERNAME from T_BD_CHANNEL_SUPPLIER where FID=@p0", id).Rows[0][0]);
             Assert.Contains(Data(Post("/api/BaseData/QueryChannelSupplierNew", new { Token = Token() })), r => (long)r["Id"] == id);
 
             string no = "NO" + U();

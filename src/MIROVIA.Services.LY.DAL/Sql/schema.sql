@@ -487,18 +487,18 @@ CREATE TABLE T_BD_WAREHOUSE (
 );
 
 -- 成本渠道 / 渠道单号
-CREATE TABLE T_BD_CHANNELSUPPLIER (
-    Id bigserial PRIMARY KEY,
-    Number varchar(50),
-    Name varchar(200),
-    SupplierName varchar(200),
-    TransportType varchar(50),
-    CompanyId bigint,
-    ForbidStatus int NOT NULL DEFAULT 0,
-    CreaterId bigint,
-    CreateDate timestamp DEFAULT now(),
-    ModifierId bigint,
-    ModifyDate timestamp
+CREATE TABLE T_BD_CHANNEL_SUPPLIER (
+    FID bigserial PRIMARY KEY,
+    FNUMBER varchar(50),
+    FNAME varchar(200),
+    FSUPPLIERNAME varchar(200),
+    FTRANSPORTTYPE varchar(50),
+    FCOMPANYID bigint,
+    FFORBIDSTATUS int NOT NULL DEFAULT 0,
+    FCREATERID bigint,
+    FCREATEDATE timestamp DEFAULT now(),
+    FMODIFIERID bigint,
+    FMODIFYDATE timestamp
 );
 CREATE TABLE T_BD_CHANNELNO (
     Id bigserial PRIMARY KEY,
