@@ -23,6 +23,6 @@ start_program "$RUN/app" $HTTP_PORT $FASTCGI_PORT
 export LY_TEST_URL="http://127.0.0.1:$HTTP_PORT" LY_TEST_APPROOT="$RUN/app" \
   LY_TEST_DB="Host=127.0.0.1;Port=5432;Database=$TEST_DB;Username=$DB_USER;Password=$DB_USER"
 set -o pipefail
-dotnet test "$ROOT/tests/MIROVIA.Services.LY.Tests/MIROVIA.Services.LY.Tests.csproj" -nologo -v q "$@" | tee "$RUN/test.log"
+dotnet test "$ROOT/tests/MIROVIA.Services.LY.Tests/MIROVIA.Services.LY.Tests.csproj" -nologo -v q --logger "console;verbosity=normal" "$@" | tee "$RUN/test.log"
 # The closing line in the plain form: "N passed, N failed".
 sed -n 's/.*Failed: *\([0-9]*\), Passed: *\([0-9]*\).*/\2 passed, \1 failed/p' "$RUN/test.log" | tail -n 1
