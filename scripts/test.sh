@@ -25,4 +25,4 @@ export LY_TEST_URL="http://127.0.0.1:$HTTP_PORT" LY_TEST_APPROOT="$RUN/app" \
 set -o pipefail
 dotnet test "$ROOT/tests/MIROVIA.Services.LY.Tests/MIROVIA.Services.LY.Tests.csproj" -nologo -v q --logger "console;verbosity=normal" "$@" | tee "$RUN/test.log"
 # The closing line in the plain form: "N passed, N failed".
-sed -n 's/.*Failed: *\([0-9]*\), Passed: *\([0-9]*\).*/\2 passed, \1 failed/p' "$RUN/test.log" | tail -n 1
+echo "$(sed -n 's/^ *Passed: *\([0-9]*\)$/\1/p' "$RUN/test.log" | tail -n 1 | grep . || echo 0) passed, $(sed -n 's/^ *Failed: *\([0-9]*\)$/\1/p' "$RUN/test.log" | tail -n 1 | grep . || echo 0) failed"
