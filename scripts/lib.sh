@@ -78,12 +78,12 @@ http {
 }
 CONF
   echo "$approot" > "$RUN/approot"
-  # The server writes its own pid: under job control setsid forks, and $! would name the wrong process.
-  (cd "$approot" && setsid sh -c 'echo $$ > "$0"; exec nohup fastcgi-mono-server4 "$@"' "$RUN/fastcgi.pid" \
-    /applications=/:"$approot" /socket=tcp:127.0.0.1:$fcgi > "$RUN/fastcgi.log" 2>&1 &)
-  nginx -c "$RUN/nginx.conf"
+  # The server writes its own pid; setsid -f detaches it, so that nothing waits for it.
+  (cd "$approot" && setsid -f sh -c 'echo $$ > "$0"; exec fastcgi-mono-server4 "$@"' "$RUN/fastcgi.pid" \
+    /applications=/:"$approot" /socket=tcp:127.0.0.1:$fcgi < /dev/null > "$RUN/fastcgi.log" 2>&1)
+  nginx -c "$RUN/nginx.conf" < /dev/null > "$RUN/nginx.out" 2>&1
   for _ in $(seq 1 120); do
-    if curl -s -o /dev/null -m 60 -X POST -H 'Content-Type: application/json' -d '{}' "http://127.0.0.1:$http/api/PortInfo/SelectPortInfo"; then
+    if curl -sf -o /dev/null -m 60 -X POST -H 'Content-Type: application/json' -d '{}' "http://127.0.0.1:$http/api/PortInfo/SelectPortInfo"; then
       return 0
     fi
     sleep 1
@@ -106,8 +106,8 @@ stop_program() {
 start_stubs() {
   local port=$1
   mkdir -p "$RUN"
-  (setsid sh -c 'echo $$ > "$0"; exec nohup mono "$@"' "$RUN/stubs.pid" "$ROOT/stubs/OutsideServices/bin/OutsideServices.exe" "$port" \
-    > "$RUN/stubs.log" 2>&1 &)
+  setsid -f sh -c 'echo $$ > "$0"; exec mono "$@"' "$RUN/stubs.pid" "$ROOT/stubs/OutsideServices/bin/OutsideServices.exe" "$port" \
+    < /dev/null > "$RUN/stubs.log" 2>&1
   for _ in $(seq 1 30); do
     curl -s -o /dev/null "http://127.0.0.1:$port/" && return 0
     sleep 1
