@@ -9,6 +9,10 @@ using MIROVIA.Services.LY.Model;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Npgsql;
+using Xunit;
+
+// One test class at a time: Mono's test host has crashed loading assemblies on several threads at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace MIROVIA.Services.LY.Tests
 {

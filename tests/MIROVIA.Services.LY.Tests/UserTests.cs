@@ -62,7 +62,7 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Equal(s.name, (string)me["Name"]);
             Assert.Equal(100, (int)me["RemainDate"]);
             Assert.Equal("GLY", (string)me["Post"][0]["PostNumber"]);
-            Assert.Equal(1L, Sql("select count(1) from T_BD_OPERATIONLOG where UserId=@p0 and OperateType='用户登录'", (long)s.staff).Rows[0][0]);
+            Assert.Equal(1L, Sql("select count(1) from T_BD_OPERATIONLOG where UserId=@p0 and OperateType='用户登录' and Contents=@p1", (long)s.staff, "用户登录:" + s.name).Rows[0][0]);
             Assert.Equal(-1, (int)Sql("select FERRORCOUNT from T_BD_STAFF where FID=@p0", s.staff).Rows[0][0]);
         }
 
