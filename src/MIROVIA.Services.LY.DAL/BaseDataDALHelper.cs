@@ -256,12 +256,12 @@ namespace MIROVIA.Services.LY.DAL
         }
 
         /// <summary>
-        /// 用户菜单：用户岗位（岗位名称）所分配的菜单
+        /// 用户菜单：用户各岗位（岗位名称以逗号分隔）所分配的菜单，每个菜单一次
         /// </summary>
         public static List<MenuModel> QueryUserMenu(UserSession userSession)
         {
             string sql = "select distinct " + MenuFields + " from T_BD_MENU m join T_BD_POSTMENU pm on pm.MenuId=m.Id join V_BD_SupportInfo p on p.Id=pm.PostId"
-                + " where p.SupporInfoTypeNumber='GW' and p.Name=@PostName order by m.Seq,m.Id";
+                + " where p.SupporInfoTypeNumber='GW' and p.Name=any(string_to_array(@PostName, ',')) order by m.Seq,m.Id";
             return Transformation.DataTableToList<MenuModel>(SqlHelper.Query(sql, P("@PostName", userSession.PostName)).Tables[0]);
         }
 

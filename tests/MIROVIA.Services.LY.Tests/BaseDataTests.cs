@@ -72,7 +72,10 @@ namespace MIROVIA.Services.LY.Tests
 
             Assert.Equal(0, (int)Post("/api/BaseData/SavePostMenu", new { Token = Token(), PostId = postId, MenuIds = a + "," + b })["code"]);
             Assert.Equal(2, Data(Post("/api/BaseData/QueryPostMenu", new { Token = Token(), Id = postId })).Count);
-            JArray mine = Data(Post("/api/BaseData/QueryUserMenu", new { Token = Token(postName: post) }));
+            long post2Id = Convert.ToInt64(Sql("insert into T_BD_SUPPORTINFO(FNAME,FSUPPORTINFOTYPEID) select @p0,FID from T_BD_SUPPORTINFOTYPE where FNUMBER='GW' returning FID", post + "B").Rows[0][0]);
+            Post("/api/BaseData/SavePostMenu", new { Token = Token(), PostId = post2Id, MenuIds = b.ToString() });
+            JArray mine = Data(Post("/api/BaseData/QueryUserMenu", new { Token = Token(postName: post + "B," + post) }));
+            Assert.Equal(2, mine.Count);
             Assert.Equal("/a2", (string)mine.Single(m => (long)m["Id"] == a)["Url"]);
             Post("/api/BaseData/SaveShortcutMenu", new { Token = Token(), PostId = postId, MenuIds = b.ToString() });
             Assert.Equal(b, (long)Data(Post("/api/BaseData/QueryShortcutMenu", new { Token = Token(), Id = postId })).Single()["Id"]);
