@@ -9,8 +9,16 @@ namespace MIROVIA.Services.LY.DAL
     /// <summary>
     /// 运单
     /// </summary>
-    public static class WayBillDALHelper
+    public static partial class WayBillDALHelper
     {
+        /// <summary>
+        /// 新运单的 FID（取运单表的序列）
+        /// </summary>
+        public static long getWaybillId()
+        {
+            return (long)SqlHelper.Query("select nextval(pg_get_serial_sequence('t_sal_waybill','fid'))").Tables[0].Rows[0][0];
+        }
+
         /// <summary>
         /// 查询未禁用的唛头；客户端（customerole）只查该客户的
         /// </summary>

@@ -1,5 +1,5 @@
 // Stand-ins for outside services: one HttpListener on 127.0.0.1:<port>; the first path segment names the service
-// (/facebook/..., /line/..., /tiktok/..., /sts/..., /tracking/...), whose handler computes the answer from the request.
+// (/facebook/..., /line/..., /tiktok/..., /sts/..., /tracking/..., /oss/...), whose handler computes the answer from the request.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -24,6 +24,7 @@ namespace OutsideServices
             { "tiktok", TikTok.Handle },
             { "sts", AliyunSts.Handle },
             { "tracking", TrackingService.Handle },
+            { "oss", Oss.Handle },
         };
 
         public static void Main(string[] args)
@@ -48,23 +49,27 @@ namespace OutsideServices
 
         private static void Serve(HttpListenerContext context)
         {
-            string body;
-            using (StreamReader reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
-            {
-                body = reader.ReadToEnd();
-            }
+            MemoryStream raw = new MemoryStream();
+            context.Request.InputStream.CopyTo(raw);
+            string body = Encoding.UTF8.GetString(raw.ToArray());
+            RawBody = raw.ToArray();
             string[] parts = context.Request.Url.AbsolutePath.Trim('/').Split(new[] { '/' }, 2);
             Handler handler;
             Tuple<int, object> answer = handlers.TryGetValue(parts[0], out handler)
                 ? handler(context.Request, parts.Length > 1 ? parts[1] : "", body)
                 : Tuple.Create(404, (object)new { error = "no such service" });
             Console.WriteLine("{0} {1} -> {2}", context.Request.HttpMethod, context.Request.Url.PathAndQuery, answer.Item1);
-            byte[] bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(answer.Item2));
+            byte[] bytes = answer.Item2 as byte[] ?? Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(answer.Item2));
             context.Response.StatusCode = answer.Item1;
-            context.Response.ContentType = "application/json; charset=utf-8";
+            context.Response.ContentType = answer.Item2 is byte[] ? "application/octet-stream" : "application/json; charset=utf-8";
             context.Response.OutputStream.Write(bytes, 0, bytes.Length);
             context.Response.Close();
         }
+
+        /// <summary>
+        /// The body of the request being served, as sent (files are not text); requests are served one at a time.
+        /// </summary>
+        public static byte[] RawBody;
 
         /// <summary>
         /// A stable id made from a token, so that the same token always names the same user.

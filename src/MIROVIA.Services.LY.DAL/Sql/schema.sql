@@ -2,6 +2,10 @@
 -- Unquoted identifiers: PostgreSQL folds them to lower case; SqlHelper gives result columns back the spelling written here.
 
 -- 1. T-SQL functions the code uses
+CREATE FUNCTION getdate() RETURNS timestamp AS 'select localtimestamp' LANGUAGE sql STABLE;
+CREATE FUNCTION isnull(anycompatible, anycompatible) RETURNS anycompatible AS 'select coalesce($1, $2)' LANGUAGE sql IMMUTABLE;
+-- '+' joins text, as T-SQL's does
+CREATE OPERATOR + (LEFTARG = text, RIGHTARG = text, FUNCTION = textcat);
 
 -- 2. Tables
 
@@ -324,7 +328,89 @@ CREATE TABLE T_SAL_WAYBILL (
     FVOLUME numeric(18,4),
     FCREATERID int,
     FCREATEDATE timestamp DEFAULT now(),
-    FDELIVERYDATE timestamp
+    FDELIVERYDATE timestamp,
+    FSHIPPINGMETHODID bigint,
+    FGOODSNATUREID bigint,
+    FPORTID bigint,
+    FREMARKS varchar(500),
+    FMODIFIERID bigint,
+    FMODIFYDATE timestamp,
+    FSHIPPINGCHANNELID bigint,
+    FISCOMBINE int,
+    FCOMBINENO varchar(500),
+    FWRITEOFFSTATUS int,
+    FWRITEOFFAMOUNT numeric(18,2),
+    FCHANNELSUPPLIERID bigint,
+    FTRACKNO varchar(500),
+    FCUSTOMERVOLUME numeric(18,4),
+    FMARKS varchar(500),
+    FConsignees varchar(500),
+    FTEL varchar(500),
+    FAddress varchar(500),
+    FPostcode varchar(500),
+    FORDERTYPE int,
+    FADDITIONCOEFFICIENT numeric(18,2),
+    FPACKEDDATE timestamp,
+    FPSREMARKS varchar(500),
+    FBILLREMARKS varchar(500),
+    FCUSTNUMER varchar(500),
+    FISEXPORT int,
+    FAUDITSTATUS int,
+    FSTORAGEDATE timestamp,
+    FISUNPACK int,
+    FISSEPARATECUSTOMSCLEARANCE int,
+    FGROUPID bigint,
+    FSHIPMENTID bigint,
+    FDESTINATIONPORTID bigint,
+    FSHIPMENTPORTID bigint,
+    FCLEARANCEWAY varchar(500),
+    FCABINETTYPE varchar(500),
+    FISFUMIGATION int,
+    FISINSURANCE int,
+    FISCOMPLETE int,
+    FCONFIRMVOLUME numeric(18,4),
+    FCONFIRMWEIGHT numeric(18,4),
+    FTOTALDECLAREDVALUE numeric(18,2),
+    FACTUALDECLAREDVALUE numeric(18,2),
+    FPICKERID bigint,
+    FISCOPY int,
+    FISPSEXPORT int,
+    FCHANNELHAWBCODE varchar(200),
+    FORDERID varchar(200),
+    FPRINTCOUNT int,
+    FSIGNREMARKS varchar(500),
+    FPAYMENTMETHOD varchar(500),
+    FVALUEADDEDSERVICES varchar(500),
+    FEXPRESSBAG int,
+    FWOVENBAGS int,
+    FCARTONS int,
+    FSTATE varchar(500),
+    FCITY varchar(500),
+    FCUSTREMARKS varchar(500),
+    FAREA varchar(500),
+    FPICKSTATUS int,
+    FSHELFNO varchar(500),
+    FISPUSH int,
+    FDELIVERYCOMPANYID bigint,
+    FISPAYMENT_D int,
+    FDELIVERYCOMPANYFEE numeric(18,2),
+    FENDDELIVERYID bigint,
+    FTRANSPORTERID bigint,
+    FISREGISTERTRACKS int,
+    FRECEVECOMPANY varchar(500),
+    FDEDUCTIONSTATUS int,
+    FISPUSH_TT int,
+    FTRACEID varchar(200),
+    FSTOCKID bigint,
+    FLASTSTATUS int,
+    FPACKAGENO varchar(500),
+    FPACKAGINGTYPEID bigint,
+    FMATERIALQUALITYID bigint,
+    FDELIVERYEXPRESSNO varchar(500),
+    FDELIVERYEXPRESSCOMPANY varchar(500),
+    FPDF varchar(500),
+    FARRIVALTIME timestamp,
+    FDELIVERYID bigint
 );
 
 -- 运单应收
@@ -332,7 +418,88 @@ CREATE TABLE T_SAL_WAYBILL_FEE (
     FID serial PRIMARY KEY,
     FWAYBILLID int NOT NULL,
     FTOTALAMOUNT numeric(18,2),
-    FPAYMENTSTATUS varchar(50)
+    FPAYMENTSTATUS varchar(50),
+    FCUSTOMERID bigint,
+    FCOMPANYID bigint,
+    FWRITEOFFSTATUS int,
+    FWRITEOFFAMOUNT numeric(18,2),
+    FFREIGHT numeric(18,2),
+    FTAX numeric(18,2),
+    FEXTRASAMOUNT numeric(18,2),
+    FDELIVERYCHARGE numeric(18,2),
+    FPACKINGCHARGE numeric(18,2),
+    FSPECIALOPERATIONFEE numeric(18,2),
+    FPAYCHARGE numeric(18,2),
+    FUNITPRICE numeric(18,2),
+    FCHARGEVOLUME numeric(18,4),
+    FCUSTOMSCLEARANCEFEE numeric(18,2),
+    FFUMIGATIONCOST numeric(18,2),
+    FINSURANCECOST numeric(18,2),
+    FCOSTFREIGHT numeric(18,2),
+    FREMARKS varchar(500),
+    FCREATERID bigint,
+    FCREATEDATE timestamp,
+    FMODIFIERID bigint,
+    FMODIFYDATE timestamp,
+    FCUSTOMERTYPE int,
+    FPAYMENTSERIALNO varchar(500),
+    FOUTTRADENO varchar(500),
+    FPAYMENTDATE timestamp,
+    FWRITEOFFDATE timestamp,
+    FPREFERENTIALAMOUNT numeric(18,2),
+    FACTUALPAYMENT numeric(18,2),
+    FCOUPON numeric(18,2),
+    ISPAY int,
+    FEXTRALONGFEE numeric(18,2),
+    FSURCHARGE numeric(18,2),
+    FPOINTSAMOUNT numeric(18,2)
+);
+
+-- 运单体积（箱）
+CREATE TABLE T_SAL_WAYBILL_V (
+    FID serial PRIMARY KEY,
+    FWAYBILLID bigint,
+    FLENGTH numeric(18,2),
+    FWIDTH numeric(18,2),
+    FHEIGHT numeric(18,2),
+    FVOLUME numeric(18,4),
+    FWEIGHT numeric(18,3),
+    FQTY int,
+    FREMARKS varchar(500),
+    FUNITWEIGHT numeric(18,3),
+    FREFERENCENUMBER varchar(100),
+    FGOODSNAME varchar(500)
+);
+
+-- 运单图片
+CREATE TABLE T_SAL_WAYBILL_I (
+    FID serial PRIMARY KEY,
+    FWAYBILLID bigint,
+    FWAYBILLNUMBER varchar(100),
+    FIMAGEURI varchar(1000)
+);
+
+-- 运单所含快递
+CREATE TABLE T_SAL_WAYBILL_E (
+    FID serial PRIMARY KEY,
+    FWAYBILLID bigint,
+    FEXPRESSID bigint,
+    FXBWAYBILLID bigint
+);
+
+-- 运单轨迹
+CREATE TABLE T_SAL_WAYBILL_T (
+    FID serial PRIMARY KEY,
+    FWAYBILLID bigint,
+    FTRACKID bigint,
+    FCREATERID bigint,
+    FCREATEDATE timestamp DEFAULT now(),
+    FREMARKS varchar(1000),
+    FSTAGE varchar(200),
+    FLOCATION varchar(500),
+    FTRACKNAME varchar(500),
+    FTRACKENNAME varchar(500),
+    FDESCRIPTION varchar(1000)
 );
 
 -- 运单成本
