@@ -782,3 +782,36 @@ LEFT JOIN T_BD_STAFF f ON f.FID = s.FFORBIDDERID
 LEFT JOIN T_BD_STAFF m ON m.FID = s.FMODIFIERID
 LEFT JOIN T_BD_STAFF c ON c.FID = s.FCREATERID
 LEFT JOIN T_BD_COMPANY co ON co.FID = s.FCOMPANYID;
+
+-- ==== waybill: warehouse handling, files, invoices ====
+
+-- 运单验货
+ALTER TABLE T_SAL_WAYBILL ADD COLUMN IF NOT EXISTS FISINSPECTION int;
+ALTER TABLE T_SAL_WAYBILL ADD COLUMN IF NOT EXISTS FINSPECTORID bigint;
+ALTER TABLE T_SAL_WAYBILL ADD COLUMN IF NOT EXISTS FINSPECTIONDATE timestamp;
+
+-- 单据文件（运单：FORTABLE=T_SAL_WAYBILL，TABLEDATAID 为运单Id，TYPE 为 Inspection/Pack/File）
+CREATE TABLE T_BD_FILE (
+    ID serial PRIMARY KEY,
+    TABLEDATAID bigint,
+    FORTABLE varchar(100),
+    TYPE varchar(50),
+    FILENAME varchar(500),
+    FILEURL varchar(1000),
+    CREATERID bigint,
+    CREATEDATE timestamp DEFAULT now()
+);
+
+-- 运单申报（发票）明细
+CREATE TABLE T_SAL_WAYBILLDECLARE (
+    Id serial PRIMARY KEY,
+    WayBillId bigint,
+    GoodsName varchar(500),
+    EName varchar(500),
+    HsCode varchar(100),
+    Qty int,
+    UnitPrice numeric(18,2),
+    Amount numeric(18,2),
+    CreaterId bigint,
+    CreateDate timestamp DEFAULT now()
+);

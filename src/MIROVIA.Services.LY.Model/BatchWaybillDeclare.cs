@@ -1,0 +1,12 @@
+using System.Collections.Generic;
+
+namespace MIROVIA.Services.LY.Model
+{
+    /// <summary>
+    /// 批量运单申报（发票）
+    /// </summary>
+    public class BatchWaybillDeclare : BaseModel
+    {
+        public List<WayBillDeclareModel> DeclareCollection { get; set; }
+    }
+}
