@@ -29,5 +29,13 @@ namespace MIROVIA.Services.LY.Model
         /// 利润
         /// </summary>
         public decimal? Profit { get; set; }
+        /// <summary>
+        /// 开始日期
+        /// </summary>
+        public string StartDate { get; set; }
+        /// <summary>
+        /// 结束日期
+        /// </summary>
+        public string EndDate { get; set; }
     }
 }

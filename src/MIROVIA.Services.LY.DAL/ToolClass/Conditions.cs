@@ -7,5 +7,19 @@ namespace MIROVIA.Services.LY.DAL.ToolClass
     {
         public string Token { get; set; }
         public string ids { get; set; }
+        /// <summary>
+        /// 提交的数组（JSON 数组）
+        /// </summary>
+        public object tjdsz提交的数组 { get; set; }
+        public object tjdsz0提交的数组0 { get; set; }
+        public object tjdsz1提交的数组1 { get; set; }
+        /// <summary>
+        /// 前台提交值（查询条件）
+        /// </summary>
+        public object qttjz前台提交值 { get; set; }
+        /// <summary>
+        /// 操作类型（拆包、分包…）
+        /// </summary>
+        public string type { get; set; }
     }
 }

@@ -70,7 +70,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                             if (string.IsNullOrEmpty(Longurl))
                             { }
                             else
-                                sql = "update T_SAL_WayBill set FPDF += N'?" + sqlAddress + "' where fid=" + expressFid;
+                                sql = "update T_SAL_WayBill set FPDF = FPDF + N'?" + sqlAddress + "' where fid=" + expressFid;
 
                         }
                         SqlHelper.ExecuteSQL(sql);

@@ -1,0 +1,23 @@
+namespace MIROVIA.Services.LY.Model
+{
+    /// <summary>
+    /// 收款水单（T_AR_RECEIPT）
+    /// </summary>
+    public class ReceiptModel : BaseModel
+    {
+        public long? Id { get; set; }
+        public string Number { get; set; }
+        public long? CustomerId { get; set; }
+        public decimal? Amount { get; set; }
+        public string PaidDate { get; set; }
+        /// <summary>
+        /// 审核状态（1 已审核）
+        /// </summary>
+        public string AuditStatus { get; set; }
+        /// <summary>
+        /// 作废状态（1 已作废）
+        /// </summary>
+        public string CancelStatus { get; set; }
+        public string Remarks { get; set; }
+    }
+}
