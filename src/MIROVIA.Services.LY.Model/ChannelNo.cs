@@ -23,6 +23,10 @@ namespace MIROVIA.Services.LY.Model
         /// </summary>
         public string Ids { get; set; }
         public long? CreaterId { get; set; }
+        /// <summary>
+        /// 导入的运费、计划外成本（运单号 Number、运费 Freight、成本 CostFreight）
+        /// </summary>
+        public System.Collections.Generic.List<WayBillModel> Data { get; set; }
     }
 
     /// <summary>

@@ -12,5 +12,10 @@ namespace MIROVIA.Services.LY.Model
         public string Number { get; set; }
         public long? CustomerId { get; set; }
         public string CreateDate { get; set; }
+        public long? CreaterId { get; set; }
+        /// <summary>
+        /// 公司（按请求地址）
+        /// </summary>
+        public string Ticket { get; set; }
     }
 }

@@ -29,5 +29,13 @@ namespace MIROVIA.Services.LY.Model
         /// 利润
         /// </summary>
         public decimal? Profit { get; set; }
+        public string CustomerName { get; set; }
+        public string Consignees { get; set; }
+        public string Tel { get; set; }
+        public string Address { get; set; }
+        /// <summary>
+        /// 实付金额
+        /// </summary>
+        public decimal? ActualPayment { get; set; }
     }
 }

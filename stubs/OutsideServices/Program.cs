@@ -1,5 +1,5 @@
 // Stand-ins for outside services: one HttpListener on 127.0.0.1:<port>; the first path segment names the service
-// (/facebook/..., /line/..., /tiktok/..., /sts/..., /tracking/..., /oss/...), whose handler computes the answer from the request.
+// (/facebook/..., /line/..., /tiktok/..., /sts/..., /tracking/..., /oss/..., /guanyi/...), whose handler computes the answer from the request.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -25,6 +25,7 @@ namespace OutsideServices
             { "sts", AliyunSts.Handle },
             { "tracking", TrackingService.Handle },
             { "oss", Oss.Handle },
+            { "guanyi", GuanYi.Handle },
         };
 
         public static void Main(string[] args)
