@@ -10,8 +10,6 @@ namespace MIROVIA.Services.LY.Model
         /// 运单号
         /// </summary>
         public string Number { get; set; }
-        public long? CustomerId { get; set; }
-        public string Remarks { get; set; }
         public long? CompanyId { get; set; }
         public long? CustomerId { get; set; }
         public long? CreaterId { get; set; }
@@ -82,7 +80,6 @@ namespace MIROVIA.Services.LY.Model
         /// 图片（base64）
         /// </summary>
         public string Img { get; set; }
-        public decimal? Weight { get; set; }
         public decimal? Length { get; set; }
         public decimal? Width { get; set; }
         public decimal? Height { get; set; }

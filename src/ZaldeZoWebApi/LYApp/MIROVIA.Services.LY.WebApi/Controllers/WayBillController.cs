@@ -21,7 +21,6 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
 {
     public partial class WayBillController : ApiController
     {
-        private readonly ILog logger = log4net.LogManager.GetLogger(System.Reflection.MethodInfo.GetCurrentMethod().DeclaringType);
 
         /// <summary>
         /// 员工统计
