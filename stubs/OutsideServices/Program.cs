@@ -25,6 +25,7 @@ namespace OutsideServices
             { "sts", AliyunSts.Handle },
             { "tracking", TrackingService.Handle },
             { "oss", Oss.Handle },
+            { "signforpush", SignForPush.Handle },
         };
 
         public static void Main(string[] args)

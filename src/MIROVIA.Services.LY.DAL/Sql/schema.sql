@@ -782,3 +782,29 @@ LEFT JOIN T_BD_STAFF f ON f.FID = s.FFORBIDDERID
 LEFT JOIN T_BD_STAFF m ON m.FID = s.FMODIFIERID
 LEFT JOIN T_BD_STAFF c ON c.FID = s.FCREATERID
 LEFT JOIN T_BD_COMPANY co ON co.FID = s.FCOMPANYID;
+
+-- ==== waybill: sign-for and recycle bin ====
+
+-- 单据附件（签收图片等）：TABLEDATAID 为单据 FID，FORTABLE 为单据表名，TYPE 为附件类别
+CREATE TABLE IF NOT EXISTS T_BD_FILE (
+    FID serial PRIMARY KEY,
+    TABLEDATAID bigint,
+    FORTABLE varchar(100),
+    TYPE varchar(50),
+    FILENAME varchar(500),
+    FILEURL varchar(1000)
+);
+
+-- 回收站：删除的到货快递、运单整行（Data，删除时的 to_jsonb(行)）移入这里，Id 为原 FID；恢复时移回原表
+CREATE TABLE T_SAL_DELETERECOVERYEXPRESS (
+    Id bigint PRIMARY KEY,
+    DeleterId bigint,
+    DeleteDate timestamp DEFAULT now(),
+    Data jsonb NOT NULL
+);
+CREATE TABLE T_SAL_DELETERECOVERYWAYBILL (
+    Id bigint PRIMARY KEY,
+    DeleterId bigint,
+    DeleteDate timestamp DEFAULT now(),
+    Data jsonb NOT NULL
+);

@@ -64,7 +64,7 @@ namespace MIROVIA.Services.LY.WebApi
                 }
                 string ids = string.Join(",", waybillIds.Select(id => id.Replace("'", "''")));
 
-                string sql = @"BEGIN TRY BEGIN TRANSACTION;";
+                string sql = "";
                 // 删除现有图片
                 sql += $"delete from T_BD_FILE where TABLEDATAID IN ({ids}) and TYPE='SignFor' and FORTABLE='T_SAL_WAYBILL';";
 
@@ -111,7 +111,7 @@ namespace MIROVIA.Services.LY.WebApi
                     foreach (var id in waybillIds)
                     {
                         string safeId = id.Replace("'", "''");
-                        sql += $" INSERT INTO [dbo].[T_BD_FILE]([TABLEDATAID],[FORTABLE],[TYPE],[FILENAME],[FILEURL])" +
+                        sql += $" INSERT INTO T_BD_FILE(TABLEDATAID,FORTABLE,TYPE,FILENAME,FILEURL)" +
                             $"VALUES({safeId},'T_SAL_WAYBILL','SignFor','{safeFileName}','{fileUrl.Replace("'", "''")}');";
                         //运单签收时，插入到轨迹信息里
 
@@ -128,7 +128,6 @@ namespace MIROVIA.Services.LY.WebApi
                 // 清理临时文件
                 CleanTempFiles(tempFiles);
 
-                sql += $"COMMIT TRANSACTION; END TRY BEGIN CATCH ROLLBACK TRANSACTION; END CATCH;";
                 // 执行数据库操作
                 int result = SqlHelper.ExecuteSQL(sql);
 
