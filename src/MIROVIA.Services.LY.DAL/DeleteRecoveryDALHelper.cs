@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
@@ -89,7 +90,7 @@ namespace MIROVIA.Services.LY.DAL
 
         private static List<T> Query<T>(string fields, string table, string where, BaseModel model, out int count) where T : new()
         {
-            string page = model.limit > 0 ? string.Format(" limit {0} offset {1}", model.limit, (System.Math.Max(model.page, 1) - 1) * model.limit) : "";
+            string page = model.limit > 0 ? string.Format(" limit {0} offset {1}", model.limit, (Math.Max(model.page, 1) - 1) * model.limit) : "";
             string sql = string.Format(@"select r.Id,{0},(r.Data->>'fcustomerid')::bigint CustomerId,c.FNAME CustomerName,r.Data->>'fstatus' Status,r.DeleterId,s.FNAME DeleterName,r.DeleteDate
                 from {1} r left join T_BD_CUSTOMER c on c.FID=(r.Data->>'fcustomerid')::bigint left join T_BD_STAFF s on s.FID=r.DeleterId
                 where 1=1{2} order by r.DeleteDate desc,r.Id desc{3};
