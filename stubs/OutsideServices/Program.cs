@@ -26,6 +26,7 @@ namespace OutsideServices
             { "tracking", TrackingService.Handle },
             { "oss", Oss.Handle },
             { "guanyi", GuanYi.Handle },
+            { "signforpush", SignForPush.Handle },
         };
 
         public static void Main(string[] args)

@@ -793,6 +793,11 @@ ALTER TABLE T_SAL_WAYBILL ADD COLUMN IF NOT EXISTS FINSPECTIONDATE timestamp;
 -- 单据文件（运单：FORTABLE=T_SAL_WAYBILL，TABLEDATAID 为运单Id，TYPE 为 Inspection/Pack/File）
 CREATE TABLE T_BD_FILE (
     ID serial PRIMARY KEY,
+-- ==== waybill: sign-for and recycle bin ====
+
+-- 单据附件（签收图片等）：TABLEDATAID 为单据 FID，FORTABLE 为单据表名，TYPE 为附件类别
+CREATE TABLE IF NOT EXISTS T_BD_FILE (
+    FID serial PRIMARY KEY,
     TABLEDATAID bigint,
     FORTABLE varchar(100),
     TYPE varchar(50),
@@ -876,4 +881,19 @@ CREATE TABLE IF NOT EXISTS T_BD_POINTSRECORD (
     FPOINTS numeric(18,2),
     FTYPE varchar(50),
     FCREATEDATE timestamp DEFAULT now()
+    FILEURL varchar(1000)
+);
+
+-- 回收站：删除的到货快递、运单整行（Data，删除时的 to_jsonb(行)）移入这里，Id 为原 FID；恢复时移回原表
+CREATE TABLE T_SAL_DELETERECOVERYEXPRESS (
+    Id bigint PRIMARY KEY,
+    DeleterId bigint,
+    DeleteDate timestamp DEFAULT now(),
+    Data jsonb NOT NULL
+);
+CREATE TABLE T_SAL_DELETERECOVERYWAYBILL (
+    Id bigint PRIMARY KEY,
+    DeleterId bigint,
+    DeleteDate timestamp DEFAULT now(),
+    Data jsonb NOT NULL
 );
