@@ -59,7 +59,7 @@ namespace MIROVIA.Services.LY.DAL
         public static List<WaybillPhotoModel> QueryWaybillPackInfo(WaybillPhotoModel model)
         {
             StringBuilder sql = new StringBuilder(@"select w.FID WayBillId,w.FNUMBER Number,w.FPACKAGINGTYPEID PackagingTypeId,p.FNAME PackagingTypeName,w.FMATERIALQUALITYID MaterialQualityId,m.FNAME MaterialQualityName,
-                w.FPACKAGENO PackageNo,w.FPACKEDDATE PackedDate,(select string_agg(f.FILEURL,',' order by f.ID) from T_BD_FILE f where f.TABLEDATAID=w.FID and f.FORTABLE='T_SAL_WAYBILL' and f.TYPE='Pack') FileUrl
+                w.FPACKAGENO PackageNo,w.FPACKEDDATE PackedDate,(select string_agg(f.FILEURL,',' order by f.FID) from T_BD_FILE f where f.TABLEDATAID=w.FID and f.FORTABLE='T_SAL_WAYBILL' and f.TYPE='Pack') FileUrl
                 from T_SAL_WAYBILL w left join T_BD_SUPPORTINFO p on p.FID=w.FPACKAGINGTYPEID left join T_BD_SUPPORTINFO m on m.FID=w.FMATERIALQUALITYID where 1=1");
             List<SqlParameter> parameters = new List<SqlParameter>();
             CommonDALHelper.AddFilter(sql, parameters, "w.FID", model.WayBillId);
@@ -88,13 +88,13 @@ namespace MIROVIA.Services.LY.DAL
 
         private static List<WaybillPhotoModel> QueryWayBillFiles(WaybillPhotoModel model, string typeWhere)
         {
-            StringBuilder sql = new StringBuilder(@"select f.ID Id,f.TABLEDATAID WayBillId,w.FNUMBER Number,f.TYPE Type,f.FILENAME FileName,f.FILEURL FileUrl,f.CREATEDATE CreateDate
+            StringBuilder sql = new StringBuilder(@"select f.FID Id,f.TABLEDATAID WayBillId,w.FNUMBER Number,f.TYPE Type,f.FILENAME FileName,f.FILEURL FileUrl,f.CREATEDATE CreateDate
                 from T_BD_FILE f join T_SAL_WAYBILL w on w.FID=f.TABLEDATAID where f.FORTABLE='T_SAL_WAYBILL' and " + typeWhere);
             List<SqlParameter> parameters = new List<SqlParameter>();
             CommonDALHelper.AddFilter(sql, parameters, "f.TABLEDATAID", model.WayBillId);
             CommonDALHelper.AddFilter(sql, parameters, "w.FNUMBER", model.Number);
             CommonDALHelper.AddFilter(sql, parameters, "f.TYPE", model.Type);
-            sql.Append(" order by f.ID");
+            sql.Append(" order by f.FID");
             return CommonDALHelper.QueryList<WaybillPhotoModel>(sql.ToString(), parameters);
         }
 
@@ -105,7 +105,7 @@ namespace MIROVIA.Services.LY.DAL
         {
             if (string.Equals(model.FormNO, "删除", StringComparison.OrdinalIgnoreCase))
             {
-                return SqlHelper.ExecuteSQL("delete from T_BD_FILE where ID=@Id and FORTABLE='T_SAL_WAYBILL' and TYPE='File'", new SqlParameter("@Id", model.Id ?? 0)) > 0;
+                return SqlHelper.ExecuteSQL("delete from T_BD_FILE where FID=@Id and FORTABLE='T_SAL_WAYBILL' and TYPE='File'", new SqlParameter("@Id", model.Id ?? 0)) > 0;
             }
             return SqlHelper.ExecuteSQL(AddWayBillFileSql, WayBillFileParameters(model, "File", userSession.UserId).ToArray()) > 0;
         }
@@ -117,7 +117,7 @@ namespace MIROVIA.Services.LY.DAL
         {
             string ids = CommonDALHelper.IdList(new[] { model.Ids, model.WayBillId.ToString() });
             DataTable files = SqlHelper.Query(string.Format(@"select w.FNUMBER,f.FILENAME,regexp_replace(f.FILEURL,'^.*/','') FileKey from T_BD_FILE f join T_SAL_WAYBILL w on w.FID=f.TABLEDATAID
-                where f.FORTABLE='T_SAL_WAYBILL' and f.TYPE='File' and f.TABLEDATAID in ({0}) order by f.ID", ids)).Tables[0];
+                where f.FORTABLE='T_SAL_WAYBILL' and f.TYPE='File' and f.TABLEDATAID in ({0}) order by f.FID", ids)).Tables[0];
             if (files.Rows.Count == 0)
             {
                 throw new Exception("运单没有文件");

@@ -792,11 +792,6 @@ ALTER TABLE T_SAL_WAYBILL ADD COLUMN IF NOT EXISTS FINSPECTIONDATE timestamp;
 
 -- 单据文件（运单：FORTABLE=T_SAL_WAYBILL，TABLEDATAID 为运单Id，TYPE 为 Inspection/Pack/File）
 CREATE TABLE T_BD_FILE (
-    ID serial PRIMARY KEY,
--- ==== waybill: sign-for and recycle bin ====
-
--- 单据附件（签收图片等）：TABLEDATAID 为单据 FID，FORTABLE 为单据表名，TYPE 为附件类别
-CREATE TABLE IF NOT EXISTS T_BD_FILE (
     FID serial PRIMARY KEY,
     TABLEDATAID bigint,
     FORTABLE varchar(100),
@@ -820,6 +815,7 @@ CREATE TABLE T_SAL_WAYBILLDECLARE (
     CreaterId bigint,
     CreateDate timestamp DEFAULT now()
 );
+
 -- ==== waybill: packing ====
 
 -- 运单的 IO、DO 号（WayBill/updateIIODO）
@@ -853,6 +849,7 @@ ALTER TABLE T_SAL_WAYBILL_R ADD COLUMN IF NOT EXISTS FRECEIPTID bigint;
 
 -- 轨迹节点“已入库”（拆包、分包出的子运单的第一条轨迹）
 INSERT INTO T_BD_SUPPORTINFO(FNUMBER, FNAME, FENAME) SELECT 'YDRK', '已入库', 'Received' WHERE NOT EXISTS (SELECT 1 FROM T_BD_SUPPORTINFO WHERE FNUMBER = 'YDRK');
+
 -- ==== waybill: marks, warehousing, split, freight, invoices ====
 -- 唛头的创建人；拆出运单的原运单；到货快递的下单状态
 ALTER TABLE T_BD_SHIPPINGMARKS ADD COLUMN IF NOT EXISTS FCREATERID int;
@@ -881,8 +878,9 @@ CREATE TABLE IF NOT EXISTS T_BD_POINTSRECORD (
     FPOINTS numeric(18,2),
     FTYPE varchar(50),
     FCREATEDATE timestamp DEFAULT now()
-    FILEURL varchar(1000)
 );
+
+-- ==== waybill: sign-for and recycle bin ====
 
 -- 回收站：删除的到货快递、运单整行（Data，删除时的 to_jsonb(行)）移入这里，Id 为原 FID；恢复时移回原表
 CREATE TABLE T_SAL_DELETERECOVERYEXPRESS (
