@@ -10,5 +10,22 @@ namespace MIROVIA.Services.LY.Model
         /// 运单号
         /// </summary>
         public string Number { get; set; }
+        /// <summary>
+        /// 客户
+        /// </summary>
+        public long? CustomerId { get; set; }
+        /// <summary>
+        /// 业务员
+        /// </summary>
+        public long? SalerId { get; set; }
+        /// <summary>
+        /// 品牌供应商（大贸）
+        /// </summary>
+        public long? QualityId { get; set; }
+        public long? ShippingChannelId { get; set; }
+        /// <summary>
+        /// 目的地
+        /// </summary>
+        public long? PortId { get; set; }
     }
 }

@@ -436,6 +436,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers {
             
             // 临时保存文件用于上传
             string serverPath = System.Web.HttpContext.Current.Server.MapPath("~/Image/") + System.IO.Path.GetFileName(file.FileName);
+            System.IO.Directory.CreateDirectory(System.Web.HttpContext.Current.Server.MapPath("~/Image/"));
             if(System.Web.HttpContext.Current.Request.Files.Count > 0) {
                 try {
                     file.SaveAs(serverPath);

@@ -1,0 +1,12 @@
+using System.Collections.Generic;
+
+namespace MIROVIA.Services.LY.Model
+{
+    /// <summary>
+    /// 按运单Id批量操作
+    /// </summary>
+    public class BatchWaybillModel : BaseModel
+    {
+        public List<long> WaybillIds { get; set; }
+    }
+}
