@@ -101,5 +101,13 @@ namespace MIROVIA.Services.LY.Model
         public string ShopCode { get; set; }
         public string BegDate { get; set; }
         public string EndDate { get; set; }
+        /// <summary>
+        /// 业务员
+        /// </summary>
+        public long? SalerId { get; set; }
+        /// <summary>
+        /// 品牌供应商（大贸）
+        /// </summary>
+        public long? QualityId { get; set; }
     }
 }
