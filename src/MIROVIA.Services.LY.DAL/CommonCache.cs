@@ -1,7 +1,9 @@
 using System;
 using System.Configuration;
+using System.Linq;
 using System.Web;
 using MIROVIA.Services.LY.Library;
+using MIROVIA.Services.LY.Model;
 
 namespace MIROVIA.Services.LY.DAL
 {
@@ -32,6 +34,15 @@ namespace MIROVIA.Services.LY.DAL
                 HttpContext.Current.Items[ConfigHelper.DBConnectionItemKey] = conn == null ? null : conn.ConnectionString;
             }
             return company;
+        }
+
+        /// <summary>
+        /// 按编号取辅助资料
+        /// </summary>
+        public static SupportInfoModel GetSupportInfoBySupportInfoNumber(string number)
+        {
+            return ToolClass.Transformation.DataTableToList<SupportInfoModel>(ToolClass.SqlHelper.Query("select FID Id,FNUMBER Number,FNAME Name from T_BD_SUPPORTINFO where FNUMBER=@Number order by FID limit 1",
+                new System.Data.SqlClient.SqlParameter("@Number", number)).Tables[0]).FirstOrDefault();
         }
     }
 }

@@ -1,7 +1,12 @@
+using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Data.SqlClient;
+using System.IO;
 using System.Text;
+using MIROVIA.Services.LY.DAL.JYWMS;
 using MIROVIA.Services.LY.DAL.ToolClass;
+using MIROVIA.Services.LY.Library;
 using MIROVIA.Services.LY.Model;
 
 namespace MIROVIA.Services.LY.DAL
@@ -23,6 +28,34 @@ namespace MIROVIA.Services.LY.DAL
             sql.Append(" order by FID desc");
             return Transformation.DataTableToList<ExpressModel>(SqlHelper.Query(sql.ToString(), new SqlParameter("@CustomerId", (object)(model.CustomerId ?? 0)),
                 new SqlParameter("@ExpressNo", "%" + model.ExpressNo + "%"), new SqlParameter("@Status", model.Status ?? "")).Tables[0]);
+        }
+
+        /// <summary>
+        /// 代购家导入快递预报前的校验：读 Excel（快递单号、客户编号、件数、重量），逐行查快递单号是否已存在、客户编号是否存在
+        /// </summary>
+        public static List<BatchForecastExpressModel> CheckForecastExpressData_DGJ(UserSession session, ImportDataModel importDataModel)
+        {
+            string filepath = string.Format("{0}{1}", ConfigHelper.GetConfigValue(ConfigKey.ImportFilePath), importDataModel.FilePath);
+            if (string.IsNullOrWhiteSpace(importDataModel.FilePath) || !File.Exists(fileoperate.LocalPath(filepath)))
+            {
+                throw new Exception("上传文件没找到!");
+            }
+            DataTable dt = new DataTable();
+            ExcelHeper.ReadExcelFile(filepath, ref dt);
+            List<BatchForecastExpressModel> list = new List<BatchForecastExpressModel>();
+            foreach (DataRow dr in dt.Rows)
+            {
+                BatchForecastExpressModel model = new BatchForecastExpressModel { ExpressNo = dr["快递单号"].ToString(), CustomerNumber = dr["客户编号"].ToString(), Pcs = dr["件数"].ToInt(), Weight = dr["重量"].ToDecimal() };
+                DataRow check = SqlHelper.Query("select (select FID from T_BD_CUSTOMER where FNUMBER=@Number order by FID limit 1) CustomerId,(select count(1) from T_SAL_DELIVERYEXPRESS where FEXPRESSNO=@ExpressNo) ExpressCount",
+                    new SqlParameter("@Number", model.CustomerNumber), new SqlParameter("@ExpressNo", model.ExpressNo)).Tables[0].Rows[0];
+                model.CustomerId = check["CustomerId"] is DBNull ? (long?)null : Convert.ToInt64(check["CustomerId"]);
+                model.Msg = string.IsNullOrWhiteSpace(model.ExpressNo) ? "快递单号不能为空"
+                    : check["ExpressCount"].ToInt() > 0 || list.Exists(x => x.ExpressNo == model.ExpressNo) ? "快递单号已存在"
+                    : model.CustomerId == null ? "客户编号不存在" : "";
+                model.IsPass = model.Msg == "";
+                list.Add(model);
+            }
+            return list;
         }
     }
 }

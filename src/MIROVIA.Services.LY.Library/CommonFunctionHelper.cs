@@ -19,11 +19,14 @@ namespace MIROVIA.Services.LY.Library
         }
 
         /// <summary>
-        /// 验证员工、同行登录令牌（ref 调用形式）
+        /// 验证员工、同行登录令牌（ref 调用形式；验证失败时保留调用方传入的会话）
         /// </summary>
         public static bool ValidSession(string token, ref UserSession userSession, int form = 0)
         {
-            return ValidSession(token, out userSession);
+            UserSession session;
+            bool valid = ValidSession(token, out session);
+            userSession = valid ? session : userSession;
+            return valid;
         }
 
         /// <summary>

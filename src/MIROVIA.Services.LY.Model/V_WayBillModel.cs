@@ -29,5 +29,9 @@ namespace MIROVIA.Services.LY.Model
         /// 利润
         /// </summary>
         public decimal? Profit { get; set; }
+        /// <summary>
+        /// 拆出的箱（T_SAL_WAYBILL_V 的 FID，逗号分隔）
+        /// </summary>
+        public string VolumeIds { get; set; }
     }
 }

@@ -25,6 +25,8 @@ namespace OutsideServices
             { "sts", AliyunSts.Handle },
             { "tracking", TrackingService.Handle },
             { "oss", Oss.Handle },
+            { "dgj", DaiGouJia.Handle },
+            { "platform", PushPlatform.Handle },
         };
 
         public static void Main(string[] args)

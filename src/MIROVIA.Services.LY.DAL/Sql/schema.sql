@@ -782,3 +782,64 @@ LEFT JOIN T_BD_STAFF f ON f.FID = s.FFORBIDDERID
 LEFT JOIN T_BD_STAFF m ON m.FID = s.FMODIFIERID
 LEFT JOIN T_BD_STAFF c ON c.FID = s.FCREATERID
 LEFT JOIN T_BD_COMPANY co ON co.FID = s.FCOMPANYID;
+
+-- ==== waybill: import, refresh, invoices by container, receivables ====
+
+-- 客户的外部接口令牌（ExternalDALHelper.ProvingToken）
+ALTER TABLE T_BD_CUSTOMER ADD COLUMN IF NOT EXISTS FTOKEN varchar(200);
+
+-- 柜子
+CREATE TABLE T_SAL_CONTAINER (
+    FID serial PRIMARY KEY,
+    FINSIDENO varchar(100),
+    FLADINGNO varchar(100),
+    FLOADINGDATE timestamp,
+    FREMARKS varchar(500)
+);
+
+-- 柜内运单
+CREATE TABLE T_SAL_CONTAINER_W (
+    FID serial PRIMARY KEY,
+    FCONTAINERID bigint,
+    FWAYBILLID bigint
+);
+
+-- 运单发票申报
+CREATE TABLE T_SAL_WAYBILL_DECLARE (
+    Id serial PRIMARY KEY,
+    WayBillId bigint NOT NULL,
+    GoodsName varchar(500),
+    Qty int,
+    UnitPrice numeric(18,2),
+    Amount numeric(18,2)
+);
+
+-- 收款单（水单）
+CREATE TABLE T_AR_RECEIPT (
+    FID serial PRIMARY KEY,
+    FNUMBER varchar(100),
+    FAMOUNT numeric(18,2),
+    FAUDITSTATUS int NOT NULL DEFAULT 0
+);
+
+-- 运单的收款单
+CREATE TABLE T_SAL_WAYBILL_R (
+    FID serial PRIMARY KEY,
+    FWAYBILLID bigint,
+    FRECEIPTID bigint,
+    FCANCELSTATUS int NOT NULL DEFAULT 0
+);
+
+-- 对账单
+CREATE TABLE T_AR_STATEMENT (
+    FID serial PRIMARY KEY,
+    FNUMBER varchar(100),
+    FCUSTOMERID bigint,
+    FBANKACCOUNTID bigint,
+    FREMARKS varchar(500),
+    FMODIFIERID bigint,
+    FMODIFYDATE timestamp
+);
+
+-- 补轨迹（WayBill/RefreshTrack）用的轨迹节点
+INSERT INTO T_BD_SUPPORTINFO(FNUMBER, FNAME, FENAME) VALUES ('YFH', '已发货', 'SHIPPED'), ('LKFBZX', '离开分拨中心', 'LEFT SORTING CENTER');

@@ -7,5 +7,9 @@ namespace MIROVIA.Services.LY.DAL.ToolClass
     {
         public string Token { get; set; }
         public string ids { get; set; }
+        /// <summary>
+        /// 提交的数组
+        /// </summary>
+        public object tjdsz0提交的数组0 { get; set; }
     }
 }

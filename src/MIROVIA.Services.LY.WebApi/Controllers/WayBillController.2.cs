@@ -734,7 +734,7 @@ H709074036091901
             bool flag = CommonFunctionHelper.ValidSession(Token, ref userSession);
 
 
-            string Insert = @"insert T_SAL_WAYBILL_T(FWAYBILLID,FTRACKID,FCREATERID,FCREATEDATE) select a.FID,42,isnull(FARRIVALTIME,GETDATE()),isnull(FARRIVALTIME,GETDATE())  from T_SAL_WAYBILL a left join t_sal_waybill_T b on a.FID=b.fwaybillid where b.FID is null and FSTATUS!='未到齐' and  FSTATUS!='已取消'";
+            string Insert = @"insert into T_SAL_WAYBILL_T(FWAYBILLID,FTRACKID,FCREATERID,FCREATEDATE) select a.FID,42,1,isnull(FARRIVALTIME,GETDATE())  from T_SAL_WAYBILL a left join t_sal_waybill_T b on a.FID=b.fwaybillid where b.FID is null and FSTATUS!='未到齐' and  FSTATUS!='已取消';";
             Insert += @"select FWAYBILLID,max(FCREATEDATE) maxDate from T_SAL_WAYBILL_T  group by FWAYBILLID having count(FWAYBILLID)=1";
                 
             DataTable dt =SqlHelper.Query(Insert).Tables[0];
@@ -746,12 +746,12 @@ H709074036091901
                 DataRow dr = dt.Rows[i];
                 Random rd = new Random();
                 long? FSUPPORTINFOID = CommonCache.GetSupportInfoBySupportInfoNumber("YFH").Id;
-                szHtml += @"insert T_SAL_WAYBILL_T(FWAYBILLID,FTRACKID,FCREATERID,FCREATEDATE) values("
+                szHtml += @"insert into T_SAL_WAYBILL_T(FWAYBILLID,FTRACKID,FCREATERID,FCREATEDATE) values("
                     + dr["FWAYBILLID"]?.ToString() + ","
                     + FSUPPORTINFOID + ",1,'" + Transformation.ToDate( dr["maxDate"]).AddHours(2).AddMinutes(rd.Next(1, 59))
                     + "');";
                FSUPPORTINFOID = CommonCache.GetSupportInfoBySupportInfoNumber("LKFBZX").Id;
-                szHtml += @"insert T_SAL_WAYBILL_T(FWAYBILLID,FTRACKID,FCREATERID,FCREATEDATE) values("
+                szHtml += @"insert into T_SAL_WAYBILL_T(FWAYBILLID,FTRACKID,FCREATERID,FCREATEDATE) values("
                     + dr["FWAYBILLID"]?.ToString() + ","
                     + FSUPPORTINFOID + ",1,'" + Transformation.ToDate(Transformation.ToDate(dr["maxDate"])).AddHours(4).AddMinutes(rd.Next(1, 59))
                     + "');";

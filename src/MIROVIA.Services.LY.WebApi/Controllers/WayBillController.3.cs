@@ -199,10 +199,10 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                         break;
                 }
 
-                sql += "INSERT INTO [dbo].[T_SAL_WAYBILL_T]([FWAYBILLID] ,[FCREATEDATE],[FREMARKS] ,[FTRACKNAME] ,[FTRACKENNAME],[FDESCRIPTION] ) select top 1 "
+                sql += "INSERT INTO T_SAL_WAYBILL_T(FWAYBILLID ,FCREATEDATE,FREMARKS ,FTRACKNAME ,FTRACKENNAME,FDESCRIPTION ) select "
                     + ToSqlLiteral(x.origin_no.Replace("DGJ", "")) + "," + ToSqlLiteral(x.status_date + " " + x.status_time) + ",'DGJLX',"
                     + ToSqlLiteral(FTRACKENNAME) + "," + ToSqlLiteral(x.status_desc) + "," + ToSqlLiteral(x.tracking_no)
-                    + "  from T_SAL_WAYBILL_T where (select count(1) from T_SAL_WAYBILL_T where FWAYBILLID=" + ToSqlLiteral(x.origin_no.Replace("DGJ", "")) + " and FTRACKNAME=" + ToSqlLiteral(FTRACKENNAME) + ")=0 ;";
+                    + "  from T_SAL_WAYBILL_T where (select count(1) from T_SAL_WAYBILL_T where FWAYBILLID=" + ToSqlLiteral(x.origin_no.Replace("DGJ", "")) + " and FTRACKNAME=" + ToSqlLiteral(FTRACKENNAME) + ")=0 limit 1;";
             }
             logger.Info("执行雷迅sql：" + sql);
             int rows = SqlHelper.ExecuteSQL(sql);
@@ -367,11 +367,11 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
 
             }
                 sql = $"" +
-     "INSERT INTO [dbo].[T_SAL_WAYBILL_T]([FWAYBILLID] ,[FCREATEDATE],[FREMARKS] ,[FTRACKNAME] ,[FTRACKENNAME],[FDESCRIPTION] ) select top 1 "
+     "INSERT INTO T_SAL_WAYBILL_T(FWAYBILLID ,FCREATEDATE,FREMARKS ,FTRACKNAME ,FTRACKENNAME,FDESCRIPTION ) select "
     + ToSqlLiteral(lx_TrackModel.origin_no.Replace("DGJ", "")) + "," + ToSqlLiteral(lx_TrackModel.status_date + " " + lx_TrackModel.status_time)
     + ",'DGJLX'," + ToSqlLiteral(FTRACKENNAME) + "," + ToSqlLiteral(lx_TrackModel.status_desc)
     + "," + ToSqlLiteral(lx_TrackModel.tracking_no)
-    + "  from T_SAL_WAYBILL_T where (select count(1) from T_SAL_WAYBILL_T where FWAYBILLID=" + ToSqlLiteral(lx_TrackModel.origin_no.Replace("DGJ", "")) + " and FTRACKNAME=" + ToSqlLiteral(FTRACKENNAME) + ")=0 ;";
+    + "  from T_SAL_WAYBILL_T where (select count(1) from T_SAL_WAYBILL_T where FWAYBILLID=" + ToSqlLiteral(lx_TrackModel.origin_no.Replace("DGJ", "")) + " and FTRACKNAME=" + ToSqlLiteral(FTRACKENNAME) + ")=0 limit 1;";
             
             logger.Info("执行雷迅sql：" + sql);
             int rows = SqlHelper.ExecuteSQL(sql);

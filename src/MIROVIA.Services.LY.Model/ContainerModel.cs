@@ -1,0 +1,47 @@
+using System.Collections.Generic;
+
+namespace MIROVIA.Services.LY.Model
+{
+    /// <summary>
+    /// 柜子（T_SAL_CONTAINER）
+    /// </summary>
+    public class ContainerModel : BaseModel
+    {
+        public long? Id { get; set; }
+        /// <summary>
+        /// 柜号
+        /// </summary>
+        public string InsideNO { get; set; }
+        /// <summary>
+        /// 提单号
+        /// </summary>
+        public string LadingNO { get; set; }
+        public string LoadingDate { get; set; }
+        public long? CustomerId { get; set; }
+        /// <summary>
+        /// 导出类型（pdf）
+        /// </summary>
+        public string ExportType { get; set; }
+        /// <summary>
+        /// 柜内运单
+        /// </summary>
+        public List<ContainerWaybillModel> WayBillCollection { get; set; }
+    }
+
+    /// <summary>
+    /// 柜内运单（含发票申报金额）
+    /// </summary>
+    public class ContainerWaybillModel
+    {
+        public long? Id { get; set; }
+        public string Number { get; set; }
+        public string GoodsName { get; set; }
+        public int? Qty { get; set; }
+        public decimal? Weight { get; set; }
+        public decimal? Volume { get; set; }
+        /// <summary>
+        /// 发票申报金额
+        /// </summary>
+        public decimal? DeclaredAmount { get; set; }
+    }
+}
