@@ -45,5 +45,8 @@ namespace MIROVIA.Services.LY.Model
         /// 实付金额
         /// </summary>
         public decimal? ActualPayment { get; set; }
+        /// 拆出的箱（T_SAL_WAYBILL_V 的 FID，逗号分隔）
+        /// </summary>
+        public string VolumeIds { get; set; }
     }
 }

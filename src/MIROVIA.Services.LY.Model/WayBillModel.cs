@@ -109,5 +109,9 @@ namespace MIROVIA.Services.LY.Model
         /// 品牌供应商（大贸）
         /// </summary>
         public long? QualityId { get; set; }
+        public string PaymentMethod { get; set; }
+        public string IsUnpack { get; set; }
+        public string Status { get; set; }
+        public long? STOCKID { get; set; }
     }
 }

@@ -27,6 +27,8 @@ namespace OutsideServices
             { "oss", Oss.Handle },
             { "guanyi", GuanYi.Handle },
             { "signforpush", SignForPush.Handle },
+            { "dgj", DaiGouJia.Handle },
+            { "platform", PushPlatform.Handle },
         };
 
         public static void Main(string[] args)
