@@ -231,8 +231,8 @@ namespace MIROVIA.Services.LY.Tests
         public void IsAddWaterBillTellsWhetherAWaybillsReceiptIsAudited()
         {
             long audited = Waybill(U("W")), pending = Waybill(U("W")), none = Waybill(U("W")), cancelled = Waybill(U("W"));
-            long r1 = Id("insert into T_AR_RECEIPT(FAUDITSTATUS) values(1)"), r0 = Id("insert into T_AR_RECEIPT(FAUDITSTATUS) values(0)");
-            Sql("insert into T_SAL_WAYBILL_R(FWAYBILLID,FRECEIPTID,FCANCELSTATUS) values(@p0,@p1,0),(@p2,@p3,0),(@p4,@p3,1)", audited, r1, pending, r0, cancelled);
+            long r1 = Id("insert into T_AR_RECEIPT(FAUDITSTATUS) values(1)"), r0 = Id("insert into T_AR_RECEIPT(FAUDITSTATUS) values(0)"), rc = Id("insert into T_AR_RECEIPT(FAUDITSTATUS,FCANCELSTATUS) values(0,1)");
+            Sql("insert into T_SAL_WAYBILL_R(FWAYBILLID,FRECEIPTID) values(@p0,@p1),(@p2,@p3),(@p4,@p5)", audited, r1, pending, r0, cancelled, rc);
             Func<long, JObject> ask = id => Post("/api/WayBill/IsAddWaterBill", "{\"Token\":\"" + Token() + "\",\"tjdsz0提交的数组0\":[{\"Id\":" + id + "}]}");
 
             Assert.Equal("该单已审核通过,无需再次付款", (string)ask(audited)["msg"]);

@@ -848,8 +848,7 @@ CREATE TABLE T_AR_RECEIPT (
 CREATE TABLE T_SAL_WAYBILL_R (
     FID serial PRIMARY KEY,
     FWAYBILLID bigint,
-    FRECEIPTID bigint,
-    FCANCELSTATUS int NOT NULL DEFAULT 0
+    FRECEIPTID bigint
 );
 
 -- 轨迹节点“已入库”（拆包、分包出的子运单的第一条轨迹）
