@@ -9,5 +9,13 @@ namespace MIROVIA.Services.LY.Model
         /// 设置费用
         /// </summary>
         public const string SetFee = "SetFee";
+        /// <summary>
+        /// 新增
+        /// </summary>
+        public const string Create = "Create";
+        /// <summary>
+        /// 删除
+        /// </summary>
+        public const string Delete = "Delete";
     }
 }

@@ -48,5 +48,12 @@ namespace MIROVIA.Services.LY.Model
         /// 拆出的箱（T_SAL_WAYBILL_V 的 FID，逗号分隔）
         /// </summary>
         public string VolumeIds { get; set; }
+        /// <summary>
+        /// 业务员、成本渠道、物流单号（批量绑定供应商、物流单挂运单）
+        /// </summary>
+        public long? SalerId { get; set; }
+        public long? ChannelSupplierId { get; set; }
+        public string ChannelSupplierName { get; set; }
+        public string TrackNo { get; set; }
     }
 }

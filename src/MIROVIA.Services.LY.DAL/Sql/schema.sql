@@ -959,3 +959,20 @@ CREATE TABLE T_AR_STATEMENT (
 
 -- 补轨迹（WayBill/RefreshTrack）用的轨迹节点
 INSERT INTO T_BD_SUPPORTINFO(FNUMBER, FNAME, FENAME) VALUES ('YFH', '已发货', 'SHIPPED'), ('LKFBZX', '离开分拨中心', 'LEFT SORTING CENTER');
+
+-- ==== waybill: reports, channel suppliers, intercepted waybills ====
+
+-- 拦截运单（Status：0 拦截中，1 已解除；ImageUrl 逗号分隔）
+CREATE TABLE T_SAL_INTERCEPTWAYBILL (
+    Id serial PRIMARY KEY,
+    WayBillId bigint,
+    WayBillNumber varchar(100),
+    Reason varchar(500),
+    ImageUrl varchar(2000),
+    Remark varchar(1000),
+    Status int NOT NULL DEFAULT 0,
+    CreaterId bigint,
+    CreateDate timestamp DEFAULT now(),
+    ModifierId bigint,
+    ModifyDate timestamp
+);
