@@ -56,7 +56,8 @@ namespace MIROVIA.Services.LY.DAL
             {
                 return false;
             }
-            return SqlHelper.ExecuteSQL(SumDeclaredValueSql, new SqlParameter("@WayBillId", dt.Rows[0][0].ToInt())) >= 0;
+            SqlHelper.ExecuteSQL(SumDeclaredValueSql, new SqlParameter("@WayBillId", dt.Rows[0][0].ToInt()));
+            return true;
         }
 
         /// <summary>
@@ -202,7 +203,7 @@ namespace MIROVIA.Services.LY.DAL
                 BillId = 0,
                 TableName = "T_SAL_WAYBILL",
                 OperateDate = DateTime.Now.ToString(),
-                OperateType = OperationLogType.SetFee,
+                OperateType = OperationLogType.Modify,
                 Contents = "批量修改运单成本渠道",
                 JsonData = list.Select(w => new { w.Id, w.ChannelSupplierId }).ToJson()
             });

@@ -14,6 +14,10 @@ namespace MIROVIA.Services.LY.Model
         /// </summary>
         public const string Create = "Create";
         /// <summary>
+        /// 修改
+        /// </summary>
+        public const string Modify = "Modify";
+        /// <summary>
         /// 删除
         /// </summary>
         public const string Delete = "Delete";
