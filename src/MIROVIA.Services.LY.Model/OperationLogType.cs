@@ -9,5 +9,17 @@ namespace MIROVIA.Services.LY.Model
         /// 设置费用
         /// </summary>
         public const string SetFee = "SetFee";
+        /// <summary>
+        /// 新增
+        /// </summary>
+        public const string Create = "Create";
+        /// <summary>
+        /// 修改
+        /// </summary>
+        public const string Modify = "Modify";
+        /// <summary>
+        /// 删除
+        /// </summary>
+        public const string Delete = "Delete";
     }
 }
