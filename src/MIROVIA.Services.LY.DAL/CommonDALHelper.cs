@@ -575,5 +575,17 @@ namespace MIROVIA.Services.LY.DAL
                 new SqlParameter("@TableName", model.TableName ?? ""), new SqlParameter("@BillId", model.BillId ?? 0), new SqlParameter("@UserId", model.UserId ?? 0)) > 0;
         }
         #endregion
+
+        /// <summary>
+        /// 执行单据的修改语句，改到数据时写入操作日志；没有语句时只写日志
+        /// </summary>
+        public static bool WriteOperateLog(OperationLogModel model, string sql, SqlParameter[] parameters)
+        {
+            if (!string.IsNullOrWhiteSpace(sql) && SqlHelper.ExecuteSQL(sql, parameters ?? new SqlParameter[0]) == 0)
+            {
+                return false;
+            }
+            return WriteOperateLog(model);
+        }
     }
 }

@@ -19,5 +19,13 @@ namespace MIROVIA.Services.LY.Model
         /// 已参团客户数
         /// </summary>
         public int? MemberCount { get; set; }
+        public decimal? ChargeVolume { get; set; }
+        public decimal? UnitPrice { get; set; }
+        public decimal? Freight { get; set; }
+        public decimal? TotalAmount { get; set; }
+        /// <summary>
+        /// 是否线上（小程序）可选渠道：1 是
+        /// </summary>
+        public string IsOnLine { get; set; }
     }
 }

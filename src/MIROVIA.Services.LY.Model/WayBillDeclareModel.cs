@@ -27,5 +27,9 @@ namespace MIROVIA.Services.LY.Model
         /// </summary>
         public decimal? Amount { get; set; }
         public long? CreaterId { get; set; }
+        /// <summary>
+        /// 货架号（上架）
+        /// </summary>
+        public string ShelfNo { get; set; }
     }
 }

@@ -18,5 +18,10 @@ namespace MIROVIA.Services.LY.Model
         /// 计费公式
         /// </summary>
         public string CalculationFormula { get; set; }
+        /// <summary>
+        /// 成本单价、成本计费重量（体积）
+        /// </summary>
+        public decimal? CostUnitPrice { get; set; }
+        public decimal? CostChargeVolume { get; set; }
     }
 }

@@ -8,5 +8,9 @@ namespace MIROVIA.Services.LY.Model
     public class WayBillModels : BaseModel
     {
         public List<WayBillModel> wayBills { get; set; }
+        /// <summary>
+        /// 成本提交方式：0 按成本价目核算，1 无需核算录入
+        /// </summary>
+        public string SubmitStatus { get; set; }
     }
 }

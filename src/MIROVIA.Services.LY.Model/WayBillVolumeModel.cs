@@ -32,5 +32,9 @@ namespace MIROVIA.Services.LY.Model
         public string Remarks { get; set; }
         public string GoodsName { get; set; }
         public long? CreaterId { get; set; }
+        /// <summary>
+        /// 货物图片地址
+        /// </summary>
+        public string ImageUrl { get; set; }
     }
 }

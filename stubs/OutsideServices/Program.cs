@@ -29,6 +29,7 @@ namespace OutsideServices
             { "signforpush", SignForPush.Handle },
             { "dgj", DaiGouJia.Handle },
             { "platform", PushPlatform.Handle },
+            { "tcat", TCat.Handle },
         };
 
         public static void Main(string[] args)

@@ -265,7 +265,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     if (loginCookie == null)
                     {
                         loginCookie = new UserSession();
-                        loginCookie.UserId = (long)Convert.ToInt32(wayBillModel.CustomerId);
+                        loginCookie.UserId = Convert.ToInt32(wayBillModel.CustomerId);
                     }
                 }
 

@@ -13,7 +13,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
     /// <summary>
     /// 运单相关接口
     /// </summary>
-    public class WayBillController : ApiController
+    public partial class WayBillController : ApiController
     {
         /// <summary>
         /// 出库核价
@@ -473,7 +473,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     if (userSession == null)
                     {
                         userSession = new UserSession();
-                        userSession.UserId = (long)Convert.ToInt32(wayBillModel.CustomerId);
+                        userSession.UserId = Convert.ToInt32(wayBillModel.CustomerId);
                     }
                 }
                 bool isok = WayBillDALHelper.CancelOrder(userSession, wayBillModel);
@@ -511,7 +511,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     if (userSession == null)
                     {
                         userSession = new UserSession();
-                        userSession.UserId = (long)Convert.ToInt32(wayBillModel.CustomerId);
+                        userSession.UserId = Convert.ToInt32(wayBillModel.CustomerId);
                     }
                 }
 
@@ -595,7 +595,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     if (userSession == null)
                     {
                         userSession = new UserSession();
-                        userSession.UserId = (long)Convert.ToInt32(wayBillModel.CustomerId);
+                        userSession.UserId = Convert.ToInt32(wayBillModel.CustomerId);
                     }
                 }
                 bool isok = WayBillDALHelper.ChangeTrackNO(userSession, wayBillModel);
