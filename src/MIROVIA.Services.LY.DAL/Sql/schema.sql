@@ -975,4 +975,25 @@ CREATE TABLE T_SAL_INTERCEPTWAYBILL (
     CreateDate timestamp DEFAULT now(),
     ModifierId bigint,
     ModifyDate timestamp
+
+-- ==== waybill: hold, payment, costs, shelves, picking, pushes ====
+
+-- 渠道是否线上（小程序试算）可选：1 是
+ALTER TABLE T_BD_SHIPPINGCHANNELENTRY ADD COLUMN IF NOT EXISTS FISONLINE int NOT NULL DEFAULT 0;
+-- 运单成本的单价、计费重、提交方式（1 无需核算录入）、设置人和时间
+ALTER TABLE T_SAL_WAYBILL_C ADD COLUMN IF NOT EXISTS FUNITPRICE numeric(18,4);
+ALTER TABLE T_SAL_WAYBILL_C ADD COLUMN IF NOT EXISTS FCHARGEVOLUME numeric(18,4);
+ALTER TABLE T_SAL_WAYBILL_C ADD COLUMN IF NOT EXISTS FSUBMITSTATUS varchar(10);
+ALTER TABLE T_SAL_WAYBILL_C ADD COLUMN IF NOT EXISTS FCREATERID bigint;
+ALTER TABLE T_SAL_WAYBILL_C ADD COLUMN IF NOT EXISTS FCREATEDATE timestamp;
+-- 货物（箱）图片
+ALTER TABLE T_SAL_WAYBILL_V ADD COLUMN IF NOT EXISTS FIMAGEURL varchar(1000);
+
+-- 出库单（扫描出库，提拉线）
+CREATE TABLE T_SAL_OUTSTOCK (
+    Id serial PRIMARY KEY,
+    Number varchar(100),
+    WayBillId bigint,
+    CreaterId bigint,
+    CreateDate timestamp DEFAULT now()
 );
