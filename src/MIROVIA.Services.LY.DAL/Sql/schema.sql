@@ -975,6 +975,7 @@ CREATE TABLE T_SAL_INTERCEPTWAYBILL (
     CreateDate timestamp DEFAULT now(),
     ModifierId bigint,
     ModifyDate timestamp
+);
 
 -- ==== waybill: hold, payment, costs, shelves, picking, pushes ====
 
