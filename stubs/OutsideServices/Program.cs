@@ -29,6 +29,9 @@ namespace OutsideServices
             { "signforpush", SignForPush.Handle },
             { "dgj", DaiGouJia.Handle },
             { "platform", PushPlatform.Handle },
+            { "cloudprint", CloudPrint.Handle },
+            { "dhl", Dhl.Handle },
+            { "comone", ComOne.Handle },
         };
 
         public static void Main(string[] args)

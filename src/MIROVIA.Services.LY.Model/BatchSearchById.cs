@@ -1,0 +1,17 @@
+namespace MIROVIA.Services.LY.Model
+{
+    /// <summary>
+    /// 按Id（逗号分隔）批量查询、操作
+    /// </summary>
+    public class BatchSearchById : BaseModel
+    {
+        /// <summary>
+        /// Id，多个以逗号分隔
+        /// </summary>
+        public string Id { get; set; }
+        /// <summary>
+        /// 快递单号
+        /// </summary>
+        public string ExpressNO { get; set; }
+    }
+}
