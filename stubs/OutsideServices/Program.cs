@@ -30,6 +30,9 @@ namespace OutsideServices
             { "dgj", DaiGouJia.Handle },
             { "platform", PushPlatform.Handle },
             { "tcat", TCat.Handle },
+            { "cloudprint", CloudPrint.Handle },
+            { "dhl", Dhl.Handle },
+            { "comone", ComOne.Handle },
         };
 
         public static void Main(string[] args)
