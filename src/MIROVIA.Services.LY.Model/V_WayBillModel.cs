@@ -48,5 +48,9 @@ namespace MIROVIA.Services.LY.Model
         /// 拆出的箱（T_SAL_WAYBILL_V 的 FID，逗号分隔）
         /// </summary>
         public string VolumeIds { get; set; }
+        /// <summary>
+        /// 对账单Id
+        /// </summary>
+        public long StatementId { get; set; }
     }
 }

@@ -113,5 +113,9 @@ namespace MIROVIA.Services.LY.Model
         public string IsUnpack { get; set; }
         public string Status { get; set; }
         public long? STOCKID { get; set; }
+        /// <summary>
+        /// 销售渠道
+        /// </summary>
+        public long? SalesChannelId { get; set; }
     }
 }
