@@ -239,10 +239,18 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         public static WaybillReceivableDetails QueryWayBillStatementById(UserSession userSession, string statementId)
         {
+            return StatementDetails(IdOf(statementId));
+        }
+
+        /// <summary>
+        /// 对账单头及其应收明细（运单号、费用类型、币别、金额）
+        /// </summary>
+        private static WaybillReceivableDetails StatementDetails(long statementId)
+        {
             DataTable dt = SqlHelper.Query(@"select s.FID StatementId,s.FNUMBER StatementNumber,s.FCUSTOMERID CustomerId,c.FNAME CustomerName,s.FSTATUS Status,s.FAMOUNT TotalAmount,s.FREMARKS Remarks,s.FCREATEDATE CreateDate
- from T_AR_STATEMENT s left join T_BD_CUSTOMER c on c.FID=s.FCUSTOMERID where s.FID=@Id", P("@Id", IdOf(statementId))).Tables[0];
+ from T_AR_STATEMENT s left join T_BD_CUSTOMER c on c.FID=s.FCUSTOMERID where s.FID=@Id", P("@Id", statementId)).Tables[0];
             WaybillReceivableDetails details = Transformation.DataTableToList<WaybillReceivableDetails>(dt).FirstOrDefault() ?? new WaybillReceivableDetails();
-            details.ReceivableList = Transformation.DataTableToList<ReceivableInfoModel>(SqlHelper.Query(ReceivableSql + "where sr.FSTATEMENTID=@Id order by w.FNUMBER,r.FID", P("@Id", IdOf(statementId))).Tables[0]);
+            details.ReceivableList = Transformation.DataTableToList<ReceivableInfoModel>(SqlHelper.Query(ReceivableSql + "where sr.FSTATEMENTID=@Id order by w.FNUMBER,r.FID", P("@Id", statementId)).Tables[0]);
             return details;
         }
 
@@ -274,7 +282,7 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         private static WaybillReceivableDetails StatementForExport(UserSession userSession, WaybillReceivableModel model)
         {
-            WaybillReceivableDetails details = QueryWayBillStatementById(userSession, model.StatementId.ToString());
+            WaybillReceivableDetails details = StatementDetails(model.StatementId ?? 0);
             if (details.StatementId == null || details.ReceivableList.Count == 0)
             {
                 throw new Exception("对账单不存在或没有应收");
