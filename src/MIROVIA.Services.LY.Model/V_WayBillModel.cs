@@ -55,5 +55,8 @@ namespace MIROVIA.Services.LY.Model
         public long? ChannelSupplierId { get; set; }
         public string ChannelSupplierName { get; set; }
         public string TrackNo { get; set; }
+        /// 对账单Id
+        /// </summary>
+        public long StatementId { get; set; }
     }
 }

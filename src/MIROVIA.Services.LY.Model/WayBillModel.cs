@@ -117,5 +117,8 @@ namespace MIROVIA.Services.LY.Model
         /// 成本渠道
         /// </summary>
         public long? ChannelSupplierId { get; set; }
+        /// 销售渠道
+        /// </summary>
+        public long? SalesChannelId { get; set; }
     }
 }
