@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace MIROVIA.Services.LY.Model
 {
     /// <summary>
@@ -48,5 +50,46 @@ namespace MIROVIA.Services.LY.Model
         /// 拆出的箱（T_SAL_WAYBILL_V 的 FID，逗号分隔）
         /// </summary>
         public string VolumeIds { get; set; }
+        /// <summary>
+        /// 业务员
+        /// </summary>
+        public long? SalerId { get; set; }
+        /// <summary>
+        /// 客服（客户的客服）
+        /// </summary>
+        public int? CustServiceId { get; set; }
+        /// <summary>
+        /// 商户（租户）名称
+        /// </summary>
+        public string CompanyName { get; set; }
+        public string FormNO { get; set; }
+        /// <summary>
+        /// 跟踪号
+        /// </summary>
+        public string TrackNo { get; set; }
+        public string Marks { get; set; }
+        public string Postcode { get; set; }
+        public string ModifyDate { get; set; }
+        public decimal? ConfirmVolume { get; set; }
+        public decimal? ConfirmWeight { get; set; }
+        public decimal? Freight { get; set; }
+        public decimal? UnitPrice { get; set; }
+        public decimal? ChargeVolume { get; set; }
+        /// <summary>
+        /// 代理费用明细合计
+        /// </summary>
+        public decimal? ExpenseAmount { get; set; }
+        /// <summary>
+        /// 拼团号
+        /// </summary>
+        public string GroupNumber { get; set; }
+        /// <summary>
+        /// 货物（箱）明细
+        /// </summary>
+        public List<WayBillVolumeModel> Volumes { get; set; }
+        /// <summary>
+        /// 申报明细
+        /// </summary>
+        public List<WayBillDeclareModel> Declares { get; set; }
     }
 }

@@ -113,5 +113,14 @@ namespace MIROVIA.Services.LY.Model
         public string IsUnpack { get; set; }
         public string Status { get; set; }
         public long? STOCKID { get; set; }
+        public long? ModifierId { get; set; }
+        /// <summary>
+        /// 修改时间（读出时的值，保存时用来判断他人是否已修改）
+        /// </summary>
+        public string ModifyDate { get; set; }
+        /// <summary>
+        /// 渠道供应商
+        /// </summary>
+        public long? ChannelSupplierId { get; set; }
     }
 }

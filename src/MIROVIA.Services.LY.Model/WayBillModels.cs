@@ -8,5 +8,6 @@ namespace MIROVIA.Services.LY.Model
     public class WayBillModels : BaseModel
     {
         public List<WayBillModel> wayBills { get; set; }
+        public List<V_WayBillModel> v_WayBills { get; set; }
     }
 }

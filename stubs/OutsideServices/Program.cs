@@ -29,6 +29,11 @@ namespace OutsideServices
             { "signforpush", SignForPush.Handle },
             { "dgj", DaiGouJia.Handle },
             { "platform", PushPlatform.Handle },
+            { "lanyi", LanYi.Handle },
+            { "zhitong", ZhiTong.Handle },
+            { "exteam", Exteam.Handle },
+            { "junmin", JunMin.Handle },
+            { "ym", YM.Handle },
         };
 
         public static void Main(string[] args)

@@ -959,3 +959,34 @@ CREATE TABLE T_AR_STATEMENT (
 
 -- 补轨迹（WayBill/RefreshTrack）用的轨迹节点
 INSERT INTO T_BD_SUPPORTINFO(FNUMBER, FNAME, FENAME) VALUES ('YFH', '已发货', 'SHIPPED'), ('LKFBZX', '离开分拨中心', 'LEFT SORTING CENTER');
+
+-- ==== waybill: scan and query ====
+
+-- 客户的客服（扬城、菲立扬的客服只看自己客户的运单）
+ALTER TABLE T_BD_CUSTOMER ADD COLUMN IF NOT EXISTS FCUSTSERVICEID int;
+
+-- 运单确认体积（箱）
+CREATE TABLE T_SAL_WAYBILLCONFIRMVOLUME (
+    Id serial PRIMARY KEY,
+    WayBillId bigint,
+    Length numeric(18,2),
+    Width numeric(18,2),
+    Height numeric(18,2),
+    Volume numeric(18,4),
+    Weight numeric(18,3),
+    QTY int,
+    Remarks varchar(500),
+    GoodsName varchar(500),
+    CreaterId bigint,
+    CreateDate timestamp DEFAULT now()
+);
+
+-- 运单费用明细（代理）
+CREATE TABLE T_SAL_WAYBILLEXPENSEDETAILS (
+    Id serial PRIMARY KEY,
+    WayBillId bigint,
+    ExpenseName varchar(200),
+    Amount numeric(18,2),
+    Remarks varchar(500),
+    CreateDate timestamp DEFAULT now()
+);
