@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace MIROVIA.Services.LY.Model
 {
     /// <summary>
@@ -58,5 +60,38 @@ namespace MIROVIA.Services.LY.Model
         /// 对账单Id
         /// </summary>
         public long StatementId { get; set; }
+        /// <summary>
+        /// 客服（客户的客服）
+        /// </summary>
+        public int? CustServiceId { get; set; }
+        /// <summary>
+        /// 商户（租户）名称
+        /// </summary>
+        public string CompanyName { get; set; }
+        public string FormNO { get; set; }
+        public string Marks { get; set; }
+        public string Postcode { get; set; }
+        public string ModifyDate { get; set; }
+        public decimal? ConfirmVolume { get; set; }
+        public decimal? ConfirmWeight { get; set; }
+        public decimal? Freight { get; set; }
+        public decimal? UnitPrice { get; set; }
+        public decimal? ChargeVolume { get; set; }
+        /// <summary>
+        /// 代理费用明细合计
+        /// </summary>
+        public decimal? ExpenseAmount { get; set; }
+        /// <summary>
+        /// 拼团号
+        /// </summary>
+        public string GroupNumber { get; set; }
+        /// <summary>
+        /// 货物（箱）明细
+        /// </summary>
+        public List<WayBillVolumeModel> Volumes { get; set; }
+        /// <summary>
+        /// 申报明细
+        /// </summary>
+        public List<WayBillDeclareModel> Declares { get; set; }
     }
 }

@@ -120,5 +120,10 @@ namespace MIROVIA.Services.LY.Model
         /// 销售渠道
         /// </summary>
         public long? SalesChannelId { get; set; }
+        public long? ModifierId { get; set; }
+        /// <summary>
+        /// 修改时间（读出时的值，保存时用来判断他人是否已修改）
+        /// </summary>
+        public string ModifyDate { get; set; }
     }
 }

@@ -12,5 +12,6 @@ namespace MIROVIA.Services.LY.Model
         /// 成本提交方式：0 按成本价目核算，1 无需核算录入
         /// </summary>
         public string SubmitStatus { get; set; }
+        public List<V_WayBillModel> v_WayBills { get; set; }
     }
 }

@@ -33,6 +33,11 @@ namespace OutsideServices
             { "cloudprint", CloudPrint.Handle },
             { "dhl", Dhl.Handle },
             { "comone", ComOne.Handle },
+            { "lanyi", LanYi.Handle },
+            { "zhitong", ZhiTong.Handle },
+            { "exteam", Exteam.Handle },
+            { "junmin", JunMin.Handle },
+            { "ym", YM.Handle },
         };
 
         public static void Main(string[] args)

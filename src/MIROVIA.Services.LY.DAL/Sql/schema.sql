@@ -1041,3 +1041,34 @@ ALTER TABLE T_SAL_WAYBILL ADD COLUMN IF NOT EXISTS FSALESCHANNELID bigint;
 
 -- 生成应收时的费用类型“运费”
 INSERT INTO T_BD_SUPPORTINFO(FNUMBER, FNAME, FENAME) SELECT 'YSYF', '运费', 'Freight' WHERE NOT EXISTS (SELECT 1 FROM T_BD_SUPPORTINFO WHERE FNUMBER = 'YSYF');
+
+-- ==== waybill: scan and query ====
+
+-- 客户的客服（扬城、菲立扬的客服只看自己客户的运单）
+ALTER TABLE T_BD_CUSTOMER ADD COLUMN IF NOT EXISTS FCUSTSERVICEID int;
+
+-- 运单确认体积（箱）
+CREATE TABLE T_SAL_WAYBILLCONFIRMVOLUME (
+    Id serial PRIMARY KEY,
+    WayBillId bigint,
+    Length numeric(18,2),
+    Width numeric(18,2),
+    Height numeric(18,2),
+    Volume numeric(18,4),
+    Weight numeric(18,3),
+    QTY int,
+    Remarks varchar(500),
+    GoodsName varchar(500),
+    CreaterId bigint,
+    CreateDate timestamp DEFAULT now()
+);
+
+-- 运单费用明细（代理）
+CREATE TABLE T_SAL_WAYBILLEXPENSEDETAILS (
+    Id serial PRIMARY KEY,
+    WayBillId bigint,
+    ExpenseName varchar(200),
+    Amount numeric(18,2),
+    Remarks varchar(500),
+    CreateDate timestamp DEFAULT now()
+);
