@@ -26,5 +26,15 @@ namespace MIROVIA.Services.LY.DAL
             string sql = string.Format("select {0} from T_BD_CUSTOMER c left join T_BD_STAFF s on c.FSALERID=s.FID where c.FFORBIDSTATUS=0 and c.FID=@Id", CustomerFields);
             return Transformation.DataTableToList<CustomerModel>(SqlHelper.Query(sql, new SqlParameter("@Id", (object)id)).Tables[0]).FirstOrDefault();
         }
+
+        /// <summary>
+        /// 查询未禁用的客户（按编号、Id）
+        /// </summary>
+        public static System.Collections.Generic.List<CustomerModel> QueryCustomer(CustomerModel model)
+        {
+            string sql = string.Format("select {0},c.FNUMBER Number,c.FISDIRECTSHIP IsDirectShip from T_BD_CUSTOMER c left join T_BD_STAFF s on c.FSALERID=s.FID where c.FFORBIDSTATUS=0", CustomerFields)
+                + (string.IsNullOrWhiteSpace(model.Number) ? "" : " and c.FNUMBER=@Number") + (model.Id > 0 ? " and c.FID=@Id" : "") + " order by c.FID";
+            return Transformation.DataTableToList<CustomerModel>(SqlHelper.Query(sql, new SqlParameter("@Number", model.Number ?? ""), new SqlParameter("@Id", model.Id ?? 0)).Tables[0]);
+        }
     }
 }

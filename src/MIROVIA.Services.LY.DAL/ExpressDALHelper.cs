@@ -57,5 +57,38 @@ namespace MIROVIA.Services.LY.DAL
             }
             return list;
         }
+
+        /// <summary>
+        /// 按快递单号（ExpressNO）查询到货快递
+        /// </summary>
+        public static List<ExpressModel> QueryExpress(ExpressModel model)
+        {
+            return QueryExpress(new ExpressModel() { ExpressNo = model.ExpressNO ?? model.ExpressNo, CustomerId = model.CustomerId, Status = model.Status }, null);
+        }
+
+        /// <summary>
+        /// 批量删除到货快递：整行移入回收站
+        /// </summary>
+        public static bool BachDeleteExpress_New(UserSession userSession, Conditions conditions)
+        {
+            return SqlHelper.ExecuteSQL(string.Format(@"insert into T_SAL_DELETERECOVERYEXPRESS(Id,DeleterId,Data) select FID,@UserId,to_jsonb(e) from T_SAL_DELIVERYEXPRESS e where FID in ({0});
+ delete from T_SAL_DELIVERYEXPRESS where FID in ({0});", CommonDALHelper.IdList(new[] { conditions.ids })), new SqlParameter("@UserId", userSession.UserId)) > 0;
+        }
+
+        /// <summary>
+        /// 接口预报到货快递：记在客户编号（CustomerNumber）的客户名下，件数、重量、体积为各箱之和；快递单号已存在时报错，客户不存在时返回 false
+        /// </summary>
+        public static bool AcceptData(ExpressModel model, UserSession userSession)
+        {
+            if (SqlHelper.Query("select 1 from T_SAL_DELIVERYEXPRESS where FEXPRESSNO=@ExpressNo", new SqlParameter("@ExpressNo", model.ExpressNO ?? "")).Tables[0].Rows.Count > 0)
+            {
+                throw new Exception(string.Format("快递单号{0}已存在", model.ExpressNO));
+            }
+            List<ExpressVModel> volumes = model.VolumeCollection ?? new List<ExpressVModel>();
+            return SqlHelper.ExecuteSQL(@"insert into T_SAL_DELIVERYEXPRESS(FEXPRESSNO,FCUSTOMERID,FCOMPANYID,FSTATUS,FPCS,FWEIGHT,FVOLUME)
+ select @ExpressNo,FID,@CompanyId,'待入库',@Pcs,@Weight,@Volume from T_BD_CUSTOMER where FNUMBER=@CustomerNumber and FFORBIDSTATUS=0 order by FID limit 1",
+                new SqlParameter("@ExpressNo", model.ExpressNO ?? ""), new SqlParameter("@CompanyId", (object)userSession.Company ?? DBNull.Value), new SqlParameter("@Pcs", System.Linq.Enumerable.Sum(volumes, v => v.QTY ?? 0)),
+                new SqlParameter("@Weight", System.Linq.Enumerable.Sum(volumes, v => v.Weight ?? 0)), new SqlParameter("@Volume", System.Linq.Enumerable.Sum(volumes, v => v.Volume ?? 0)), new SqlParameter("@CustomerNumber", model.CustomerNumber ?? "")) > 0;
+        }
     }
 }

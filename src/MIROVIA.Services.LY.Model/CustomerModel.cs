@@ -60,5 +60,9 @@ namespace MIROVIA.Services.LY.Model
         /// 第三方登录令牌（FaceBook）
         /// </summary>
         public string AccessToken { get; set; }
+        /// <summary>
+        /// 是否直发（是/否）
+        /// </summary>
+        public string IsDirectShip { get; set; }
     }
 }

@@ -13,5 +13,17 @@ namespace MIROVIA.Services.LY.Model
         public decimal? Weight { get; set; }
         public string StorageDate { get; set; }
         public string CreateDate { get; set; }
+        /// <summary>
+        /// 快递单号（接口传入）
+        /// </summary>
+        public string ExpressNO { get; set; }
+        /// <summary>
+        /// 客户编号
+        /// </summary>
+        public string CustomerNumber { get; set; }
+        /// <summary>
+        /// 快递的箱（体积为立方米）
+        /// </summary>
+        public System.Collections.Generic.List<ExpressVModel> VolumeCollection { get; set; }
     }
 }

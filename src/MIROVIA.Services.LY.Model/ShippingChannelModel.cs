@@ -79,5 +79,13 @@ namespace MIROVIA.Services.LY.Model
         /// 公司Id，逗号分隔
         /// </summary>
         public string CompanyIds { get; set; }
+        /// <summary>
+        /// 目的国家
+        /// </summary>
+        public long? CountryId { get; set; }
+        public long? CustomerId { get; set; }
+        public long? ShippingMethodId { get; set; }
+        public long? GoodsNatureId { get; set; }
+        public long? ShippingChannelId { get; set; }
     }
 }

@@ -113,5 +113,25 @@ namespace MIROVIA.Services.LY.Model
         public string IsUnpack { get; set; }
         public string Status { get; set; }
         public long? STOCKID { get; set; }
+        /// <summary>
+        /// 成本渠道
+        /// </summary>
+        public long? ChannelSupplierId { get; set; }
+        /// <summary>
+        /// 派送方式
+        /// </summary>
+        public long? EndDeliveryId { get; set; }
+        /// <summary>
+        /// 派送快递单号
+        /// </summary>
+        public string DELIVERYEXPRESSNO { get; set; }
+        /// <summary>
+        /// 货物（箱）
+        /// </summary>
+        public System.Collections.Generic.List<WayBillVolumeModel> VolumeCollection { get; set; }
+        /// <summary>
+        /// 打包的快递包裹
+        /// </summary>
+        public System.Collections.Generic.List<ExpressModel> ExpressCollection { get; set; }
     }
 }

@@ -32,5 +32,17 @@ namespace MIROVIA.Services.LY.Model
         public string Remarks { get; set; }
         public string GoodsName { get; set; }
         public long? CreaterId { get; set; }
+        /// <summary>
+        /// 托盘数
+        /// </summary>
+        public int? PCS { get; set; }
+        /// <summary>
+        /// 单件重量
+        /// </summary>
+        public decimal? UnitWeight { get; set; }
+        /// <summary>
+        /// 是否满体积
+        /// </summary>
+        public string IsFullVolume { get; set; }
     }
 }

@@ -50,5 +50,9 @@ namespace MIROVIA.Services.LY.Model
         /// </summary>
         public string FilePath { get; set; }
         public long? CreaterId { get; set; }
+        /// <summary>
+        /// 是否客服导入
+        /// </summary>
+        public bool IsCustServers { get; set; }
     }
 }

@@ -129,5 +129,10 @@ namespace MIROVIA.Services.LY.DAL.ToolClass
         {
             return JsonConvert.DeserializeObject<DataTable>(JsonConvert.SerializeObject(list)) ?? new DataTable();
         }
+
+        public static string ToStr(this object obj)
+        {
+            return obj == null ? "" : obj.ToString();
+        }
     }
 }

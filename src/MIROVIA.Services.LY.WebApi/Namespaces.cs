@@ -1,0 +1,8 @@
+// 运单控制器（WayBillController.6.cs）引用而未用到其中类型的命名空间
+namespace MIROVIA.Services.LY.Model.Collection { }
+namespace MIROVIA.Services.LY.Model.FormModel { }
+namespace MIROVIA.Services.LY.Model.Tranfic.Roycom { }
+namespace MIROVIA.Services.LY.Model.ViewModel { }
+namespace MIROVIA.Services.LY.Model.CCB { }
+namespace MIROVIA.Services.LY.Model.ExpressAgent { }
+namespace MIROVIA.Services.LY.DAL.Fee { }
