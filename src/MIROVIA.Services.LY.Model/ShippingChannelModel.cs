@@ -86,6 +86,9 @@ namespace MIROVIA.Services.LY.Model
         public long? CustomerId { get; set; }
         public long? ShippingMethodId { get; set; }
         public long? GoodsNatureId { get; set; }
-        public long? ShippingChannelId { get; set; }
+        /// <summary>
+        /// 出货渠道（即 ChannelId）
+        /// </summary>
+        public long? ShippingChannelId { get { return ChannelId; } set { ChannelId = value; } }
     }
 }
