@@ -64,5 +64,8 @@ namespace MIROVIA.Services.LY.Model
         /// 业务员Id
         /// </summary>
         public long? SaleerId { get; set; }
+        /// 是否直发（是/否）
+        /// </summary>
+        public string IsDirectShip { get; set; }
     }
 }

@@ -125,5 +125,21 @@ namespace MIROVIA.Services.LY.Model
         /// 修改时间（读出时的值，保存时用来判断他人是否已修改）
         /// </summary>
         public string ModifyDate { get; set; }
+        /// <summary>
+        /// 派送方式
+        /// </summary>
+        public long? EndDeliveryId { get; set; }
+        /// <summary>
+        /// 派送快递单号
+        /// </summary>
+        public string DELIVERYEXPRESSNO { get; set; }
+        /// <summary>
+        /// 货物（箱）
+        /// </summary>
+        public System.Collections.Generic.List<WayBillVolumeModel> VolumeCollection { get; set; }
+        /// <summary>
+        /// 打包的快递包裹
+        /// </summary>
+        public System.Collections.Generic.List<ExpressModel> ExpressCollection { get; set; }
     }
 }

@@ -36,5 +36,16 @@ namespace MIROVIA.Services.LY.Model
         /// 货物图片地址
         /// </summary>
         public string ImageUrl { get; set; }
+        /// 托盘数
+        /// </summary>
+        public int? PCS { get; set; }
+        /// <summary>
+        /// 单件重量
+        /// </summary>
+        public decimal? UnitWeight { get; set; }
+        /// <summary>
+        /// 是否满体积
+        /// </summary>
+        public string IsFullVolume { get; set; }
     }
 }
