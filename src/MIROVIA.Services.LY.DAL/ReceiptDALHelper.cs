@@ -20,5 +20,15 @@ namespace MIROVIA.Services.LY.DAL
             sql.Append(" order by FID desc");
             return Transformation.DataTableToList<ReceiptModel>(SqlHelper.Query(sql.ToString()).Tables[0]);
         }
+
+        /// <summary>
+        /// 查询银行账户（Ids：逗号分隔的Id，为空时查全部未禁用的）
+        /// </summary>
+        public static List<BankAccountModel> QueryBankAccount(BankAccountModel bankAccountModel, UserSession userSession)
+        {
+            string ids = BaseDataDALHelper.IdList(bankAccountModel.Ids);
+            return Transformation.DataTableToList<BankAccountModel>(SqlHelper.Query("select FID,FBANKNAME BankName,FACCOUNTNAME AccountName,FACCOUNT Account from T_BD_BANKACCOUNT where FFORBIDSTATUS=0"
+                + (ids == "" ? "" : " and FID in (" + ids + ")") + " order by FID").Tables[0]);
+        }
     }
 }

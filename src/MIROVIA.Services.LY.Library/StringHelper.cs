@@ -12,5 +12,14 @@ namespace MIROVIA.Services.LY.Library
         {
             return value ?? 0;
         }
+
+        /// <summary>
+        /// 字符串转长整型，不是数字为0
+        /// </summary>
+        public static long ToLong(string value)
+        {
+            long result;
+            return long.TryParse(value, out result) ? result : 0;
+        }
     }
 }

@@ -8,5 +8,9 @@ namespace MIROVIA.Services.LY.Model
     public class BatchWaybillModel : BaseModel
     {
         public List<long> WaybillIds { get; set; }
+        /// <summary>
+        /// 银行账户Id，逗号分隔
+        /// </summary>
+        public string BankAccountIds { get; set; }
     }
 }

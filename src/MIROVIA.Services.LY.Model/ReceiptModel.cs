@@ -19,5 +19,13 @@ namespace MIROVIA.Services.LY.Model
         /// </summary>
         public string CancelStatus { get; set; }
         public string Remarks { get; set; }
+        public long? CompanyId { get; set; }
+        public long? CreaterId { get; set; }
+        public long? ModifierId { get; set; }
+        public string ModifyDate { get; set; }
+        /// <summary>
+        /// 核销的运单（拼团主运单）
+        /// </summary>
+        public long? WayBillId { get; set; }
     }
 }

@@ -48,5 +48,25 @@ namespace MIROVIA.Services.LY.Model
         /// 拆出的箱（T_SAL_WAYBILL_V 的 FID，逗号分隔）
         /// </summary>
         public string VolumeIds { get; set; }
+        public string Marks { get; set; }
+        /// <summary>
+        /// 代收货款
+        /// </summary>
+        public decimal? DeliveryCompanyFee { get; set; }
+        /// <summary>
+        /// 已核销金额
+        /// </summary>
+        public decimal? WriteOffAmount { get; set; }
+        /// <summary>
+        /// 运单Id，逗号分隔
+        /// </summary>
+        public string BillId { get; set; }
+        public string BankAccountIds { get; set; }
+        public long? ContainerId { get; set; }
+        /// <summary>
+        /// 拼团的参团运单、货物（箱）
+        /// </summary>
+        public System.Collections.Generic.List<V_WayBillModel> GroupWayBills { get; set; }
+        public System.Collections.Generic.List<WayBillVolumeModel> Volumes { get; set; }
     }
 }

@@ -1,0 +1,17 @@
+namespace MIROVIA.Services.LY.Model
+{
+    /// <summary>
+    /// 银行账户（T_BD_BANKACCOUNT）
+    /// </summary>
+    public class BankAccountModel : BaseModel
+    {
+        public long? Id { get; set; }
+        /// <summary>
+        /// Id，逗号分隔
+        /// </summary>
+        public string Ids { get; set; }
+        public string BankName { get; set; }
+        public string AccountName { get; set; }
+        public string Account { get; set; }
+    }
+}
