@@ -129,15 +129,6 @@ namespace MIROVIA.Services.LY.DAL
         }
 
         /// <summary>
-        /// 按运单号查询运单；没有该运单返回 null
-        /// </summary>
-        public static V_WayBillModel QueryWayBillDetailByNumber(string number, UserSession userSession)
-        {
-            DataTable dt = SqlHelper.Query("select FID from T_SAL_WAYBILL where FNUMBER=@Number order by FID limit 1", P("@Number", number ?? "")).Tables[0];
-            return dt.Rows.Count == 0 ? null : QueryWayBillDetailById(dt.Rows[0][0].ToString(), userSession);
-        }
-
-        /// <summary>
         /// 运单货物（箱）明细
         /// </summary>
         public static List<WayBillVolumeModel> QueryWayBillVolumeById(string id, UserSession userSession)

@@ -93,5 +93,23 @@ namespace MIROVIA.Services.LY.Model
         /// 申报明细
         /// </summary>
         public List<WayBillDeclareModel> Declares { get; set; }
+        /// <summary>
+        /// 代收货款
+        /// </summary>
+        public decimal? DeliveryCompanyFee { get; set; }
+        /// <summary>
+        /// 已核销金额
+        /// </summary>
+        public decimal? WriteOffAmount { get; set; }
+        /// <summary>
+        /// 运单Id，逗号分隔
+        /// </summary>
+        public string BillId { get; set; }
+        public string BankAccountIds { get; set; }
+        public long? ContainerId { get; set; }
+        /// <summary>
+        /// 拼团的参团运单、货物（箱）
+        /// </summary>
+        public System.Collections.Generic.List<V_WayBillModel> GroupWayBills { get; set; }
     }
 }

@@ -41,20 +41,6 @@ namespace MIROVIA.Services.LY.Model
     }
 
     /// <summary>
-    /// 导出运单（对账单）参数
-    /// </summary>
-    public class ExportWaybill : BaseModel
-    {
-        public long? CustomerId { get; set; }
-        /// <summary>
-        /// 运单Id，逗号分隔
-        /// </summary>
-        public string ids { get; set; }
-        public string StartDate { get; set; }
-        public string EndDate { get; set; }
-    }
-
-    /// <summary>
     /// 运单查询（导出用）参数
     /// </summary>
     public class WayBillExportModel : BaseModel
