@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
+using System.Text;
 using MIROVIA.Services.LY.DAL.ToolClass;
 using MIROVIA.Services.LY.Model;
 
@@ -25,6 +27,19 @@ namespace MIROVIA.Services.LY.DAL
             long.TryParse(model.CustomerId, out id);
             string sql = string.Format("select {0} from T_BD_CUSTOMER c left join T_BD_STAFF s on c.FSALERID=s.FID where c.FFORBIDSTATUS=0 and c.FID=@Id", CustomerFields);
             return Transformation.DataTableToList<CustomerModel>(SqlHelper.Query(sql, new SqlParameter("@Id", (object)id)).Tables[0]).FirstOrDefault();
+        }
+
+        /// <summary>
+        /// 查询客户（可按Id、编码）
+        /// </summary>
+        public static List<V_CustomerModel> QueryCustomer(CustomerModel model, UserSession userSession = null)
+        {
+            StringBuilder sql = new StringBuilder(@"select c.FID Id,c.FNUMBER Number,c.FNAME Name,c.FTEL Tel,c.FADDRESS Address,c.FCONSIGNEES Consignees,c.FSHORTCOMPANYNAME ShortCompanyName,
+                c.FCORPORATENAME CorporateName,s.FNAME SaleerName from T_BD_CUSTOMER c left join T_BD_STAFF s on c.FSALERID=s.FID where 1=1");
+            if (model.Id > 0) sql.Append(" and c.FID=@Id");
+            if (!string.IsNullOrWhiteSpace(model.Number)) sql.Append(" and c.FNUMBER=@Number");
+            sql.Append(" order by c.FID");
+            return Transformation.DataTableToList<V_CustomerModel>(SqlHelper.Query(sql.ToString(), new SqlParameter("@Id", (object)(model.Id ?? 0)), new SqlParameter("@Number", (object)model.Number ?? "")).Tables[0]);
         }
     }
 }

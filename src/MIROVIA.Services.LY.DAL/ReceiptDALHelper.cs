@@ -20,5 +20,17 @@ namespace MIROVIA.Services.LY.DAL
             sql.Append(" order by FID desc");
             return Transformation.DataTableToList<ReceiptModel>(SqlHelper.Query(sql.ToString()).Tables[0]);
         }
+
+        /// <summary>
+        /// 查询收款银行账户（可按逗号分隔的 Ids）
+        /// </summary>
+        public static List<BankAccountModel> QueryBankAccount(BankAccountModel bankAccountModel, UserSession userSession)
+        {
+            StringBuilder sql = new StringBuilder("select Id,AccountName,BankName,AccountNo,SwiftCode,BankAddress,Remarks from T_BD_BANKACCOUNT where 1=1");
+            if (bankAccountModel.Id > 0) sql.AppendFormat(" and Id={0}", bankAccountModel.Id);
+            if (bankAccountModel.Ids != null) sql.AppendFormat(" and Id in ({0})", CommonDALHelper.IdList(new[] { bankAccountModel.Ids }));
+            sql.Append(" order by Id");
+            return Transformation.DataTableToList<BankAccountModel>(SqlHelper.Query(sql.ToString()).Tables[0]);
+        }
     }
 }

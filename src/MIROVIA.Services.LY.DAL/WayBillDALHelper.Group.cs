@@ -229,7 +229,7 @@ namespace MIROVIA.Services.LY.DAL
 
         private static DataTable LabelWayBills(BatchWaybillModel batchWaybillModel, string orderBy)
         {
-            string ids = IdList(string.Join(",", batchWaybillModel.WaybillIds ?? new List<long>()));
+            string ids = IdList(string.Join(",", batchWaybillModel.WaybillIds ?? new List<string>()));
             return SqlHelper.Query(string.Format(@"select w.FNUMBER Number,c.FNUMBER CustomerNumber,c.FNAME CustomerName,w.FSHELFNO ShelfNo,w.FQTY Qty,w.FWEIGHT Weight,w.FMARKS Marks,p.FNAME PortName,
                 (select string_agg(e.FEXPRESSNO,',' order by e.FID) from T_SAL_WAYBILL_E we join T_SAL_DELIVERYEXPRESS e on e.FID=we.FEXPRESSID where we.FWAYBILLID=w.FID) ExpressNos
                 from T_SAL_WAYBILL w left join T_BD_CUSTOMER c on c.FID=w.FCUSTOMERID left join T_BD_SUPPORTINFO p on p.FID=w.FPORTID where w.FID in ({0}) order by {1}", ids == "" ? "null" : ids, orderBy)).Tables[0];

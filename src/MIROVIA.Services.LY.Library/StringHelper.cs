@@ -12,5 +12,22 @@ namespace MIROVIA.Services.LY.Library
         {
             return value ?? 0;
         }
+
+        /// <summary>
+        /// 转长整型，空或不能转换为0
+        /// </summary>
+        public static long ToLong(this object value)
+        {
+            decimal result;
+            return value == null || value is System.DBNull || !decimal.TryParse(value.ToString(), out result) ? 0 : (long)result;
+        }
+
+        /// <summary>
+        /// 转字符串，空为""
+        /// </summary>
+        public static string ToStr(this object value)
+        {
+            return value == null || value is System.DBNull ? "" : value.ToString();
+        }
     }
 }

@@ -7,6 +7,8 @@ namespace MIROVIA.Services.LY.Model
     /// </summary>
     public class BatchWaybillModel : BaseModel
     {
-        public List<long> WaybillIds { get; set; }
+        public List<string> WaybillIds { get; set; }
+        public string FormNO { get; set; }
+        public string BankAccountIds { get; set; }
     }
 }

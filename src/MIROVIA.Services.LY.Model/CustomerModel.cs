@@ -60,5 +60,6 @@ namespace MIROVIA.Services.LY.Model
         /// 第三方登录令牌（FaceBook）
         /// </summary>
         public string AccessToken { get; set; }
+        public decimal? MemberDiscount { get; set; }
     }
 }

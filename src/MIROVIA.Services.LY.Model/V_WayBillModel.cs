@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace MIROVIA.Services.LY.Model
 {
     /// <summary>
@@ -48,5 +50,33 @@ namespace MIROVIA.Services.LY.Model
         /// 拆出的箱（T_SAL_WAYBILL_V 的 FID，逗号分隔）
         /// </summary>
         public string VolumeIds { get; set; }
+        /// <summary>唛头（客户简称）</summary>
+        public string Marks { get; set; }
+        public string WaybillAdress { get; set; }
+        public string ReceveCompany { get; set; }
+        public string PaymentDate { get; set; }
+        public string Remarks { get; set; }
+        public string BillRemarks { get; set; }
+        public string IsSingleCabinet { get; set; }
+        public string EstimatedArrivalDate { get; set; }
+        public string CompanyName { get; set; }
+        public string BankAccountIds { get; set; }
+        public string StorageDate { get; set; }
+        /// <summary>拆分次数</summary>
+        public int SplitTimes { get; set; }
+        public string FormNO { get; set; }
+        public string PortName { get; set; }
+        public string STOCKNAME { get; set; }
+        public string ShippingChannelName { get; set; }
+        public string LoadingDate { get; set; }
+        public long StatementId { get; set; }
+        public string LadingNo { get; set; }
+        public string ShipmentName { get; set; }
+        public string InsideNO { get; set; }
+        public string CMHC { get; set; }
+        public string CabinetTypeName { get; set; }
+        public string ExternalNO { get; set; }
+        public int? QTY { get; set; }
+        public List<ReceivableInfoModel> ReceivableList { get; set; }
     }
 }

@@ -18,5 +18,9 @@ namespace MIROVIA.Services.LY.Model
         /// 计费公式
         /// </summary>
         public string CalculationFormula { get; set; }
+        public decimal? EXTRALONGFEE { get; set; }
+        public decimal? MembershipDiscount { get; set; }
+        public decimal? CostUnitPrice { get; set; }
+        public decimal? CostChargeVolume { get; set; }
     }
 }

@@ -113,5 +113,6 @@ namespace MIROVIA.Services.LY.Model
         public string IsUnpack { get; set; }
         public string Status { get; set; }
         public long? STOCKID { get; set; }
+        public long? ModifierId { get; set; }
     }
 }

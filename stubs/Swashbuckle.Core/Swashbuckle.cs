@@ -122,3 +122,12 @@ namespace Swashbuckle.Swagger
         }
     }
 }
+
+namespace Swashbuckle.Swagger.Annotations
+{
+    /// <summary>Present so that `using Swashbuckle.Swagger.Annotations;` compiles; no file applies it.</summary>
+    [AttributeUsage(AttributeTargets.Method | AttributeTargets.Class, AllowMultiple = true)]
+    public class SwaggerResponseAttribute : Attribute
+    {
+    }
+}

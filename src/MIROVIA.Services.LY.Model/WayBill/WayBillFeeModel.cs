@@ -41,6 +41,8 @@ namespace MIROVIA.Services.LY.Model.WayBill
     public class BatchReceivables : BaseModel
     {
         public List<WayBillFreightModel> Receivables { get; set; }
+        public List<string> WaybillIds { get; set; }
+        public string CalculateValue { get; set; }
     }
 
     /// <summary>

@@ -10,6 +10,7 @@ using MIROVIA.Services.LY.DAL;
 using MIROVIA.Services.LY.DAL.ToolClass;
 using MIROVIA.Services.LY.Library;
 using MIROVIA.Services.LY.Model;
+using MIROVIA.Services.LY.Model.WayBill;
 
 namespace MIROVIA.Services.LY.WebApi.Controllers
 {
@@ -151,7 +152,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                         List<V_WayBillModel> data = new List<V_WayBillModel>();
                         string sql = @"SELECT
                                     receive.fid,
-                                    CONVERT ( VARCHAR ( 100 ), ct.FLOADINGDATE, 23 ) AS LoadingDate,
+                                    to_char(ct.FLOADINGDATE, 'YYYY-MM-DD') AS LoadingDate,
                                     ct.FINSIDENO,
                                     s.FNAME AS ShippingChannelName,
                                     cus.fnumber AS CustomerCode,
@@ -169,11 +170,11 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                                     j.FNAME as PortName,
                                     ct.FDESTINATIONPORT AS DestinationPortName,
                                     n.FNAME AS CabinetTypeName,
-                                    CONVERT ( VARCHAR ( 100 ), ct.FSTARTDATE, 23 ) AS StartDate,
+                                    to_char(ct.FSTARTDATE, 'YYYY-MM-DD') AS StartDate,
                                     ct.FEXTERNALNO AS ExternalNO,
                                     h.FNAME as StockName,
                                     ct.FINSIDENO AS InsideNO,
-                                    CONVERT ( VARCHAR ( 100 ), ct.FESTIMATEDARRIVALDATE, 23 ) AS EstimatedArrivalDate 
+                                    to_char(ct.FESTIMATEDARRIVALDATE, 'YYYY-MM-DD') AS EstimatedArrivalDate 
                                      
                                       
 
@@ -332,7 +333,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                         V_WayBillModel data = new V_WayBillModel();
                         string sql = @"SELECT
                                       receive.fid,
-                                      CONVERT ( VARCHAR ( 100 ), ct.FLOADINGDATE, 23 ) AS LoadingDate,
+                                      to_char(ct.FLOADINGDATE, 'YYYY-MM-DD') AS LoadingDate,
                                       ct.FINSIDENO,
                                       s.FNAME AS ShippingChannelName,
                                       cus.fnumber AS CustomerCode,
@@ -348,9 +349,9 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                                       ct.FCMHC AS CMHC,
                                       ct.FDESTINATIONPORT AS DestinationPortName,
                                       n.FNAME AS CabinetTypeName,
-                                      CONVERT ( VARCHAR ( 100 ), ct.FSTARTDATE, 23 ) AS StartDate,
+                                      to_char(ct.FSTARTDATE, 'YYYY-MM-DD') AS StartDate,
                                       ct.FEXTERNALNO AS ExternalNO,
-                                      CONVERT ( VARCHAR ( 100 ), ct.FESTIMATEDARRIVALDATE, 23 ) AS EstimatedArrivalDate 
+                                      to_char(ct.FESTIMATEDARRIVALDATE, 'YYYY-MM-DD') AS EstimatedArrivalDate 
                                     FROM
                                       T_SAL_CONTAINER ct
                                       INNER JOIN T_AR_RECEIVABLE receive ON receive.FCONTAINERID = ct.FID
@@ -555,7 +556,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
 
 
                     //CMH 取 仓库入库板块的 [进仓日期]
-                    DataTable dtRo = SqlHelper.Query("select  a.FSTORAGEDATE,(select  top 1 de.FSTORAGEDATE from T_SAL_DELIVERYEXPRESS de left join T_SAL_WAYBILL_E we on we.FEXPRESSID=de.FID where we.FWAYBILLID=a.FID order by de.FSTORAGEDATE desc) Ex_STORAGEDATE from T_SAL_WAYBILL  a where FID=" + rowData.Id.ToString()).Tables[0];
+                    DataTable dtRo = SqlHelper.Query("select  a.FSTORAGEDATE,(select  de.FSTORAGEDATE from T_SAL_DELIVERYEXPRESS de left join T_SAL_WAYBILL_E we on we.FEXPRESSID=de.FID where we.FWAYBILLID=a.FID order by de.FSTORAGEDATE desc limit 1) Ex_STORAGEDATE from T_SAL_WAYBILL  a where FID=" + rowData.Id.ToString()).Tables[0];
 
                     if (dtRo.Rows.Count > 0)
                     {
