@@ -114,6 +114,26 @@ namespace MIROVIA.Services.LY.Tests
         }
 
         [Fact]
+        public void SingleCabinetStatementTakesTheExpressStorageDateAndBankAccount()
+        {
+            string number = No();
+            long customer = Customer(No());
+            Sql("update T_BD_CUSTOMER set FCORPORATENAME='甲方贸易' where FID=@p0", customer);
+            long w = WayBill(number, customer, ",FSTORAGEDATE", ",'2026-01-05'");
+            long express = Id("insert into T_SAL_DELIVERYEXPRESS(FEXPRESSNO,FSTORAGEDATE) values(@p0,'2026-02-17') returning FID", number);
+            Sql("insert into T_SAL_WAYBILL_E(FWAYBILLID,FEXPRESSID) values(@p0,@p1)", w, express);
+            long bank = Id("insert into T_BD_BANKACCOUNT(AccountName,BankName,AccountNo) values('志通','中国银行',@p0) returning Id", "62" + number);
+            string file = (string)Post("/api/WayBill/ExportAccountStatementDetails", new { Token = Token(), Id = w, Number = number, Marks = "ZT", CustomerId = customer.ToString(),
+                IsSingleCabinet = "是", BankAccountIds = bank.ToString() }, "gartemex.tenant.test")["msg"];
+            string cells = Cells(file);
+            Assert.Contains("客户公司|甲方贸易", cells);
+            Assert.Contains("收款账户|志通|中国银行|62" + number, cells);
+            string storage = cells.Split('\n').Single(l => l.StartsWith("入库时间|"));
+            Assert.Contains("17", storage);
+            Assert.Contains("2026", storage);
+        }
+
+        [Fact]
         public void ReceivableBillsAreExported()
         {
             string number = No(), insideNo = No();
