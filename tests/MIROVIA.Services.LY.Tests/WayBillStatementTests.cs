@@ -120,8 +120,8 @@ namespace MIROVIA.Services.LY.Tests
             long customer = Customer(No());
             Sql("update T_BD_CUSTOMER set FCORPORATENAME='甲方贸易' where FID=@p0", customer);
             long w = WayBill(number, customer, ",FSTORAGEDATE", ",'2026-01-05'");
-            long express = Id("insert into T_SAL_DELIVERYEXPRESS(FEXPRESSNO,FSTORAGEDATE) values(@p0,'2026-02-17') returning FID", number);
-            Sql("insert into T_SAL_WAYBILL_E(FWAYBILLID,FEXPRESSID) values(@p0,@p1)", w, express);
+            foreach (string date in new[] { "2026-02-17", null })  // an express not yet stored does not hide the stored one
+                Sql("insert into T_SAL_WAYBILL_E(FWAYBILLID,FEXPRESSID) values(@p0,@p1)", w, Id("insert into T_SAL_DELIVERYEXPRESS(FEXPRESSNO,FSTORAGEDATE) values(@p0,@p1::timestamp) returning FID", number, date));
             long bank = Id("insert into T_BD_BANKACCOUNT(AccountName,BankName,AccountNo) values('志通','中国银行',@p0) returning Id", "62" + number);
             string file = (string)Post("/api/WayBill/ExportAccountStatementDetails", new { Token = Token(), Id = w, Number = number, Marks = "ZT", CustomerId = customer.ToString(),
                 IsSingleCabinet = "是", BankAccountIds = bank.ToString() }, "gartemex.tenant.test")["msg"];
@@ -158,6 +158,10 @@ namespace MIROVIA.Services.LY.Tests
             string pdf = export("ExportWaybill_PDF", st);
             Assert.EndsWith(".pdf", pdf);
             Assert.StartsWith("%PDF", File.ReadAllText(Path.Combine(AppRoot, "Files", "Export", pdf)));
+
+            string dongma = (string)Post("/api/WayBill/ExportReceivableBill", new { Token = Token(), CalculateValue = "ExportWaybill_PDF", WaybillIds = new[] { st.ToString() } }, "dongma.tenant.test")["msg"];
+            Assert.EndsWith(".xlsx", dongma);
+            Assert.DoesNotContain("收款账户", Cells(dongma));
 
             cells = Cells(export("ExportBillSG", st));
             Assert.Contains(number + "|海运费|美元|300|散货运费", cells);

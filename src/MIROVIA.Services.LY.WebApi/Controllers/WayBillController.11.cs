@@ -556,7 +556,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
 
 
                     //CMH 取 仓库入库板块的 [进仓日期]
-                    DataTable dtRo = SqlHelper.Query("select  a.FSTORAGEDATE,(select  de.FSTORAGEDATE from T_SAL_DELIVERYEXPRESS de left join T_SAL_WAYBILL_E we on we.FEXPRESSID=de.FID where we.FWAYBILLID=a.FID order by de.FSTORAGEDATE desc limit 1) Ex_STORAGEDATE from T_SAL_WAYBILL  a where FID=" + rowData.Id.ToString()).Tables[0];
+                    DataTable dtRo = SqlHelper.Query("select  a.FSTORAGEDATE,(select  de.FSTORAGEDATE from T_SAL_DELIVERYEXPRESS de left join T_SAL_WAYBILL_E we on we.FEXPRESSID=de.FID where we.FWAYBILLID=a.FID order by de.FSTORAGEDATE desc nulls last limit 1) Ex_STORAGEDATE from T_SAL_WAYBILL  a where FID=" + rowData.Id.ToString()).Tables[0];
 
                     if (dtRo.Rows.Count > 0)
                     {

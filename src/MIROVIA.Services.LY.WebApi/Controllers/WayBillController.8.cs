@@ -167,7 +167,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     bankAccountModel1.Ids = v_WayBillModel.BankAccountIds;
                     List<BankAccountModel> BankAccounttBodyModelList = ReceiptDALHelper.QueryBankAccount(bankAccountModel1, userInfo);
 
-                    var sql = "select  a.FSTORAGEDATE,(select  de.FSTORAGEDATE from T_SAL_DELIVERYEXPRESS de left join T_SAL_WAYBILL_E we on we.FEXPRESSID=de.FID where we.FWAYBILLID=a.FID order by de.FSTORAGEDATE desc limit 1) Ex_STORAGEDATE from T_SAL_WAYBILL  a where FID=@WayBillId";
+                    var sql = "select  a.FSTORAGEDATE,(select  de.FSTORAGEDATE from T_SAL_DELIVERYEXPRESS de left join T_SAL_WAYBILL_E we on we.FEXPRESSID=de.FID where we.FWAYBILLID=a.FID order by de.FSTORAGEDATE desc nulls last limit 1) Ex_STORAGEDATE from T_SAL_WAYBILL  a where FID=@WayBillId";
 
                     var dt = SqlHelper.Query(sql, new SqlParameter("@WayBillId", v_WayBillModel.Id.Value)).Tables[0];
                     if (dt.Rows.Count > 0)
