@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
+using System.Text;
 using MIROVIA.Services.LY.DAL.ToolClass;
 using MIROVIA.Services.LY.Model;
 
@@ -28,13 +30,16 @@ namespace MIROVIA.Services.LY.DAL
         }
 
         /// <summary>
-        /// 查询未禁用的客户（按编号、Id）
+        /// 查询客户（可按Id、编码）
         /// </summary>
-        public static System.Collections.Generic.List<CustomerModel> QueryCustomer(CustomerModel model)
+        public static List<V_CustomerModel> QueryCustomer(CustomerModel model, UserSession userSession = null)
         {
-            string sql = string.Format("select {0},c.FNUMBER Number,c.FISDIRECTSHIP IsDirectShip from T_BD_CUSTOMER c left join T_BD_STAFF s on c.FSALERID=s.FID where c.FFORBIDSTATUS=0", CustomerFields)
-                + (string.IsNullOrWhiteSpace(model.Number) ? "" : " and c.FNUMBER=@Number") + (model.Id > 0 ? " and c.FID=@Id" : "") + " order by c.FID";
-            return Transformation.DataTableToList<CustomerModel>(SqlHelper.Query(sql, new SqlParameter("@Number", model.Number ?? ""), new SqlParameter("@Id", model.Id ?? 0)).Tables[0]);
+            StringBuilder sql = new StringBuilder(@"select c.FID Id,c.FNUMBER Number,c.FNAME Name,c.FTEL Tel,c.FADDRESS Address,c.FCONSIGNEES Consignees,c.FSHORTCOMPANYNAME ShortCompanyName,
+                c.FCORPORATENAME CorporateName,s.FNAME SaleerName,c.FISDIRECTSHIP IsDirectShip from T_BD_CUSTOMER c left join T_BD_STAFF s on c.FSALERID=s.FID where 1=1");
+            if (model.Id > 0) sql.Append(" and c.FID=@Id");
+            if (!string.IsNullOrWhiteSpace(model.Number)) sql.Append(" and c.FNUMBER=@Number");
+            sql.Append(" order by c.FID");
+            return Transformation.DataTableToList<V_CustomerModel>(SqlHelper.Query(sql.ToString(), new SqlParameter("@Id", (object)(model.Id ?? 0)), new SqlParameter("@Number", (object)model.Number ?? "")).Tables[0]);
         }
     }
 }

@@ -22,13 +22,15 @@ namespace MIROVIA.Services.LY.DAL
         }
 
         /// <summary>
-        /// 查询银行账户（Ids：逗号分隔的Id，为空时查全部未禁用的）
+        /// 查询未禁用的收款银行账户（可按 Id 或逗号分隔的 Ids）
         /// </summary>
         public static List<BankAccountModel> QueryBankAccount(BankAccountModel bankAccountModel, UserSession userSession)
         {
-            string ids = BaseDataDALHelper.IdList(bankAccountModel.Ids);
-            return Transformation.DataTableToList<BankAccountModel>(SqlHelper.Query("select FID,FBANKNAME BankName,FACCOUNTNAME AccountName,FACCOUNT Account from T_BD_BANKACCOUNT where FFORBIDSTATUS=0"
-                + (ids == "" ? "" : " and FID in (" + ids + ")") + " order by FID").Tables[0]);
+            StringBuilder sql = new StringBuilder("select FID Id,FBANKNAME BankName,FACCOUNTNAME AccountName,FACCOUNT Account,FSWIFTCODE SwiftCode from T_BD_BANKACCOUNT where FFORBIDSTATUS=0");
+            if (bankAccountModel.Id > 0) sql.AppendFormat(" and FID={0}", bankAccountModel.Id);
+            if (bankAccountModel.Ids != null) sql.AppendFormat(" and FID in ({0})", CommonDALHelper.IdList(new[] { bankAccountModel.Ids }));
+            sql.Append(" order by FID");
+            return Transformation.DataTableToList<BankAccountModel>(SqlHelper.Query(sql.ToString()).Tables[0]);
         }
     }
 }

@@ -57,7 +57,7 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         public static long AddWayBillByOperator_DMApi(UserSession userSession, WayBillModel model, ref string msg)
         {
-            CustomerModel customer = CustomerDALHelper.QueryCustomer(new CustomerModel() { Number = model.Marks }).FirstOrDefault();
+            V_CustomerModel customer = CustomerDALHelper.QueryCustomer(new CustomerModel() { Number = model.Marks }).FirstOrDefault();
             if (customer == null)
             {
                 throw new Exception("唛头Marks不存在");
@@ -156,8 +156,8 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         public static string AddWayBillByOperator_DMApi_Print(UserSession userSession, WayBillModel model)
         {
-            List<long> ids = SqlHelper.Query("select FID from T_SAL_WAYBILL where FNUMBER=@Number", new SqlParameter("@Number", (model.Number ?? "").Trim())).Tables[0]
-                .Rows.Cast<DataRow>().Select(r => Convert.ToInt64(r[0])).ToList();
+            List<string> ids = SqlHelper.Query("select FID from T_SAL_WAYBILL where FNUMBER=@Number", new SqlParameter("@Number", (model.Number ?? "").Trim())).Tables[0]
+                .Rows.Cast<DataRow>().Select(r => r[0].ToString()).ToList();
             return PrintMarksLabel_h5(userSession, new BatchWaybillModel() { WaybillIds = ids });
         }
 

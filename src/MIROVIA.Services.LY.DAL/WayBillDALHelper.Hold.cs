@@ -32,11 +32,6 @@ namespace MIROVIA.Services.LY.DAL
             return list == "" ? "null" : list;
         }
 
-        private static string HoldIds(IEnumerable<long> ids)
-        {
-            return HoldIds(string.Join(",", ids ?? new List<long>()));
-        }
-
         /// <summary>
         /// 运单查询条件：客户、运单号、业务员、状态、创建日期
         /// </summary>
@@ -119,7 +114,7 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         public static bool WayBillPaid(BatchWaybillModel model, UserSession userSession)
         {
-            string ids = HoldIds(model.WaybillIds);
+            string ids = CommonDALHelper.IdList(model.WaybillIds);
             string sql = string.Format(@"update T_SAL_WAYBILL_FEE set FPAYMENTSTATUS='已付款',FPAYMENTDATE=getdate(),FACTUALPAYMENT=isnull(FACTUALPAYMENT,FTOTALAMOUNT),FMODIFIERID=@UserId,FMODIFYDATE=getdate()
                 where FWAYBILLID in ({0}) and isnull(FPAYMENTSTATUS,'')<>'已付款';
                 update T_SAL_WAYBILL set FDEDUCTIONSTATUS=0 where FID in ({0}) and FDEDUCTIONSTATUS=1;", ids);
@@ -131,7 +126,7 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         public static bool ReturnWayBillPaymentStatus(BatchWaybillModel model, UserSession userSession)
         {
-            string ids = HoldIds(model.WaybillIds);
+            string ids = CommonDALHelper.IdList(model.WaybillIds);
             if (SqlHelper.Query(string.Format("select 1 from T_AR_WRITEOFFRECORDS where FSRCID in ({0}) and FDISABLESTATUS=0", ids)).Tables[0].Rows.Count > 0)
             {
                 throw new Exception("运单已核销，不能退回");
@@ -143,28 +138,6 @@ namespace MIROVIA.Services.LY.DAL
         #endregion
 
         #region 成本、利润、试算
-        /// <summary>
-        /// 按成本价目计算运单成本：空运按重量段（计费重为实重与体积重中大者），海运按体积
-        /// </summary>
-        public static WayBillFeeModel CalCostFreight(WayBillModel model, UserSession userSession)
-        {
-            DataTable dt = SqlHelper.Query(@"select w.FWEIGHT,w.FVOLUME,w.FSHIPPINGCHANNELID,c.FTRANSPORTTYPE,g.FNAME GoodsType from T_SAL_WAYBILL w left join T_BD_SHIPPINGCHANNELENTRY c on c.FID=w.FSHIPPINGCHANNELID
-                left join T_BD_SUPPORTINFO g on g.FID=w.FGOODSNATUREID where w.FID=@Id", P("@Id", model.Id ?? 0)).Tables[0];
-            if (dt.Rows.Count == 0)
-            {
-                throw new Exception("运单不存在");
-            }
-            DataRow row = dt.Rows[0];
-            bool marine = row["FTRANSPORTTYPE"].ToString().Contains("海");
-            decimal charge = ChargeOf(marine, row["FWEIGHT"].ToDecimal(), row["FVOLUME"].ToDecimal());
-            decimal? price = PriceOf(marine ? "T_BD_MARINECOSTPRICELIST" : "T_BD_AIRCOSTPRICELIST", marine, row["FSHIPPINGCHANNELID"].ToInt(), row["GoodsType"].ToString(), charge, "p.Id desc");
-            if (price == null)
-            {
-                throw new Exception(string.Format("运单{0}的渠道没有适用的成本价目", model.Id));
-            }
-            return new WayBillFeeModel { WayBillId = model.Id, CostUnitPrice = price, CostChargeVolume = charge, CostFreight = Math.Round(price.Value * charge, 2) };
-        }
-
         private static decimal ChargeOf(bool marine, decimal weight, decimal volume)
         {
             return marine ? volume : Math.Max(weight, Math.Round(volume * 1000000 / 6000, 2));
@@ -179,18 +152,6 @@ namespace MIROVIA.Services.LY.DAL
                 and (isnull(p.GoodsType,'')='' or p.GoodsType=@GoodsType){1} order by {2} limit 1", table, marine ? "" : " and isnull(p.StartWeight,0)<=@Charge and (p.EndWeight is null or p.EndWeight>@Charge)", orderBy);
             DataTable dt = SqlHelper.Query(sql, P("@ChannelId", channelId), P("@GoodsType", goodsType ?? ""), P("@Charge", charge)).Tables[0];
             return dt.Rows.Count == 0 ? (decimal?)null : dt.Rows[0][0].ToDecimal();
-        }
-
-        /// <summary>
-        /// 设置运单成本（T_SAL_WAYBILL_C），有则修改，改后待审核
-        /// </summary>
-        public static bool SetWayBillCost(UserSession userSession, WayBillCostModel model)
-        {
-            string sql = @"update T_SAL_WAYBILL_C set FUNITPRICE=@UnitPrice,FCHARGEVOLUME=@ChargeVolume,FTOTALAMOUNT=@TotalAmount,FSUBMITSTATUS=@SubmitStatus,FAUDITSTATUS=0,FCREATERID=@UserId,FCREATEDATE=getdate() where FWAYBILLID=@WayBillId;
-                insert into T_SAL_WAYBILL_C(FWAYBILLID,FUNITPRICE,FCHARGEVOLUME,FTOTALAMOUNT,FSUBMITSTATUS,FCREATERID,FCREATEDATE) select FID,@UnitPrice,@ChargeVolume,@TotalAmount,@SubmitStatus,@UserId,getdate()
-                from T_SAL_WAYBILL where FID=@WayBillId and not exists(select 1 from T_SAL_WAYBILL_C where FWAYBILLID=@WayBillId);";
-            return SqlHelper.ExecuteSQL(sql, P("@WayBillId", model.WayBillId ?? 0), P("@UnitPrice", model.UnitPrice), P("@ChargeVolume", model.ChargeVolume), P("@TotalAmount", model.TotalAmount),
-                P("@SubmitStatus", model.SubmitStatus ?? "0"), P("@UserId", userSession.UserId)) > 0;
         }
 
         /// <summary>
@@ -213,21 +174,6 @@ namespace MIROVIA.Services.LY.DAL
             w.FCREATEDATE CreateDate,isnull(f.FTOTALAMOUNT,0) TotalAmount,isnull(k.FTOTALAMOUNT,0) CostAmount,isnull(f.FTOTALAMOUNT,0)-isnull(k.FTOTALAMOUNT,0) Profit
             from T_SAL_WAYBILL w left join T_SAL_WAYBILL_FEE f on f.FWAYBILLID=w.FID left join T_SAL_WAYBILL_C k on k.FWAYBILLID=w.FID left join T_BD_CUSTOMER c on c.FID=w.FCUSTOMERID
             where isnull(w.FSTATUS,'')<>'已取消'";
-
-        /// <summary>
-        /// 运单收入成本利润查询（分页在查询里，返回总数）
-        /// </summary>
-        public static List<V_WayBillModel> QueryWayBillProfit(UserSession userSession, V_WayBillModel model, out int totalCount)
-        {
-            List<SqlParameter> parameters = new List<SqlParameter>();
-            string sql = ProfitSelect + HoldWhere(parameters, model.CustomerId, model.Number, model.SalerId, model.Status, model.StartDate, model.EndDate);
-            totalCount = SqlHelper.Query("select count(1) from (" + sql + ") t", parameters.Select(p => P(p.ParameterName, p.Value)).ToArray()).Tables[0].Rows[0][0].ToInt();
-            if (model.page > 0 && model.limit > 0)
-            {
-                sql += string.Format(" order by w.FID limit {0} offset {1}", model.limit, (model.page - 1) * model.limit);
-            }
-            return CommonDALHelper.QueryList<V_WayBillModel>(model.page > 0 && model.limit > 0 ? sql : sql + " order by w.FID", parameters);
-        }
 
         /// <summary>
         /// 运单收入成本利润查询（oblaria，不分页）
@@ -477,7 +423,7 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         public static bool BatchPushWaybill(BatchWaybillDeclare model, UserSession userSession)
         {
-            string ids = HoldIds((model.DeclareCollection ?? new List<WayBillDeclareModel>()).Select(d => d.WayBillId ?? 0));
+            string ids = CommonDALHelper.IdList((model.DeclareCollection ?? new List<WayBillDeclareModel>()).Select(d => (d.WayBillId ?? 0).ToString()));
             DataTable dt = SqlHelper.Query(string.Format(@"select w.FNUMBER Number,w.FConsignees Consignees,w.FTEL Tel,w.FAddress Address,w.FGOODSNAME GoodsName,w.FQTY Qty,w.FWEIGHT Weight,
                 (select string_agg(d.GoodsName||'*'||d.Qty,',' order by d.Id) from T_SAL_WAYBILLDECLARE d where d.WayBillId=w.FID) Declares from T_SAL_WAYBILL w where w.FID in ({0}) order by w.FID", ids)).Tables[0];
             return PushWayBills(dt, "Platform:BaseAddress", "/platform/waybill/push", "FISPUSH=1,FTRACKNO=@T{0}");
@@ -488,7 +434,7 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         public static bool BatchPushWaybill_TT(BatchWaybillDeclare model, UserSession userSession)
         {
-            string ids = HoldIds((model.DeclareCollection ?? new List<WayBillDeclareModel>()).Select(d => d.WayBillId ?? 0));
+            string ids = CommonDALHelper.IdList((model.DeclareCollection ?? new List<WayBillDeclareModel>()).Select(d => (d.WayBillId ?? 0).ToString()));
             DataTable dt = SqlHelper.Query(string.Format(@"select FNUMBER Number,FConsignees Consignees,FTEL Tel,FAddress Address,FPostcode Postcode,FQTY Qty,FWEIGHT Weight from T_SAL_WAYBILL
                 where FID in ({0}) and isnull(FISPUSH_TT,0)=0 order by FID", ids)).Tables[0];
             return PushWayBills(dt, "TCat:BaseAddress", "/tcat/order/create", "FISPUSH_TT=1,FDELIVERYEXPRESSCOMPANY='黑猫',FDELIVERYEXPRESSNO=@T{0}");
@@ -577,7 +523,7 @@ namespace MIROVIA.Services.LY.DAL
         public static string BatchGetGroupPrintDataCOMONE(UserSession userSession, BatchWaybillModel model)
         {
             DataTable dt = SqlHelper.Query(string.Format(@"select g.FGROUPNUMBER,w.FNUMBER,c.FNUMBER CustomerNumber,w.FQTY,w.FWEIGHT,g.FCUTOFFTIME from T_SAL_WAYBILL w
-                join T_SAL_GROUPBUYING g on w.FCOMBINENO=g.FWAYBILLID::varchar left join T_BD_CUSTOMER c on c.FID=w.FCUSTOMERID where w.FID in ({0}) order by g.FID,w.FID", HoldIds(model.WaybillIds))).Tables[0];
+                join T_SAL_GROUPBUYING g on w.FCOMBINENO=g.FWAYBILLID::varchar left join T_BD_CUSTOMER c on c.FID=w.FCUSTOMERID where w.FID in ({0}) order by g.FID,w.FID", CommonDALHelper.IdList(model.WaybillIds))).Tables[0];
             if (dt.Rows.Count == 0)
             {
                 throw new Exception("所选运单没有参加拼团");

@@ -158,7 +158,7 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         public static string PrintWayBillFaceSheet(UserSession userSession, BatchWaybillModel batchWaybillModel)
         {
-            return CloudPrintFaceSheet("FaceSheet", "w.FID in ({0})", (batchWaybillModel.WaybillIds ?? new List<long>()).Select(x => (object)(int)x));
+            return CloudPrintFaceSheet("FaceSheet", "w.FID in ({0})", (batchWaybillModel.WaybillIds ?? new List<string>()).Select(x => (object)x.ToInt()));
         }
 
         /// <summary>

@@ -436,7 +436,7 @@ namespace MIROVIA.Services.LY.DAL
 
         private static string SelectedIds(BatchWaybillModel batchWaybillModel)
         {
-            string ids = IdList(string.Join(",", batchWaybillModel.WaybillIds ?? new List<long>()));
+            string ids = IdList(string.Join(",", batchWaybillModel.WaybillIds ?? new List<string>()));
             return ids == "" ? "null" : ids;
         }
 

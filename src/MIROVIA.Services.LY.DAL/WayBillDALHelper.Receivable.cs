@@ -18,10 +18,10 @@ namespace MIROVIA.Services.LY.DAL
         /// <summary>
         /// 运单应收明细（币别、费用类型、所在对账单）
         /// </summary>
-        private const string ReceivableSql = @"select r.FID Id,r.FWAYBILLID WayBillId,w.FNUMBER Number,r.FCUSTOMERID CustomerId,c.FNAME CustomerName,
- r.FCURRENCYID CurrencyId,cy.FNAME CurrencyName,cy.FNUMBER CurrencyNumber,r.FEXPENSETYPEID ExpenseTypeId,e.FNAME ExpenseTypeName,r.FAMOUNT Amount,r.FWRITEOFFAMOUNT WriteOffAmount,
- r.FREMARKS Remarks,s.FREMARKS BillRemarks,r.FAUDITSTATUS AuditStatus,sr.FSTATEMENTID StatementId,s.FNUMBER StatementNumber
- from T_AR_RECEIVABLE r join T_SAL_WAYBILL w on w.FID=r.FWAYBILLID left join T_BD_CUSTOMER c on c.FID=r.FCUSTOMERID
+        private const string ReceivableSql = @"select r.FID Id,r.FWAYBILLID WayBillId,w.FNUMBER Number,w.FNUMBER WayBillNumber,r.FCONTAINERID ContainerId,ct.FINSIDENO InsideNO,r.FCUSTOMERID CustomerId,c.FNAME CustomerName,
+ r.FCURRENCYID CurrencyId,cy.FNAME CurrencyName,cy.FNUMBER CurrencyNumber,r.FEXPENSETYPEID ExpenseTypeId,e.FNAME ExpenseTypeName,isnull(r.FAMOUNT,0) Amount,isnull(r.FWRITEOFFAMOUNT,0) WriteOffAmount,
+ r.FREMARKS Remarks,s.FREMARKS BillRemarks,r.FAUDITSTATUS AuditStatus,isnull(sr.FSTATEMENTID,0) StatementId,s.FNUMBER StatementNumber
+ from T_AR_RECEIVABLE r left join T_SAL_WAYBILL w on w.FID=r.FWAYBILLID left join T_SAL_CONTAINER ct on ct.FID=r.FCONTAINERID left join T_BD_CUSTOMER c on c.FID=r.FCUSTOMERID
  left join T_BD_CURRENCY cy on cy.FID=r.FCURRENCYID left join T_BD_SUPPORTINFO e on e.FID=r.FEXPENSETYPEID
  left join T_AR_STATEMENTRECEIVABLE sr on sr.FRECEIVABLEID=r.FID left join T_AR_STATEMENT s on s.FID=sr.FSTATEMENTID ";
 
@@ -76,8 +76,8 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         public static bool GenerateReceivableInfo(BatchWaybillModel batchWaybillModel, UserSession userSession)
         {
-            string ids = string.Join(",", batchWaybillModel.WaybillIds ?? new List<long>());
-            if (ids == "")
+            string ids = CommonDALHelper.IdList(batchWaybillModel.WaybillIds);
+            if (ids == "null")
             {
                 throw new Exception("请选择运单");
             }
@@ -98,8 +98,8 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         public static bool BatchAuditReceivable(BatchWaybillModel batchWaybillModel, UserSession userSession)
         {
-            string ids = string.Join(",", batchWaybillModel.WaybillIds ?? new List<long>());
-            return ids != "" && SqlHelper.ExecuteSQL(string.Format("update T_AR_RECEIVABLE set FAUDITSTATUS=1,FAUDITORID=@UserId,FAUDITDATE=now() where FWAYBILLID in ({0}) and FAUDITSTATUS=0", ids),
+            string ids = CommonDALHelper.IdList(batchWaybillModel.WaybillIds);
+            return ids != "null" && SqlHelper.ExecuteSQL(string.Format("update T_AR_RECEIVABLE set FAUDITSTATUS=1,FAUDITORID=@UserId,FAUDITDATE=now() where FWAYBILLID in ({0}) and FAUDITSTATUS=0", ids),
                 P("@UserId", userSession.UserId)) > 0;
         }
 
@@ -235,11 +235,14 @@ namespace MIROVIA.Services.LY.DAL
         }
 
         /// <summary>
-        /// 根据Id查询对账单及其应收明细
+        /// 根据Id查询对账单及其应收明细、收款账户
         /// </summary>
         public static WaybillReceivableDetails QueryWayBillStatementById(UserSession userSession, string statementId)
         {
-            return StatementDetails(IdOf(statementId));
+            WaybillReceivableDetails details = StatementDetails(IdOf(statementId));
+            details.BankAccountList = ReceiptDALHelper.QueryBankAccount(new BankAccountModel { Ids = SqlHelper.Query("select FBANKACCOUNTID from T_AR_STATEMENT where FID=@Id", P("@Id", IdOf(statementId))).Tables[0]
+                .Rows.Cast<DataRow>().Select(r => r[0].ToString()).FirstOrDefault() ?? "0" }, userSession);
+            return details;
         }
 
         /// <summary>

@@ -173,7 +173,7 @@ namespace MIROVIA.Services.LY.DAL
             WayBillModel w = model.WayBills;
             string sql = string.Format(@"update T_SAL_WAYBILL set FConsignees=coalesce(@Consignees,FConsignees),FTEL=coalesce(@Tel,FTEL),FSTATE=coalesce(@State,FSTATE),FCITY=coalesce(@City,FCITY),
  FAREA=coalesce(@Area,FAREA),FAddress=coalesce(@Address,FAddress),FPostcode=coalesce(@Postcode,FPostcode),FRECEVECOMPANY=coalesce(@ReceveCompany,FRECEVECOMPANY),FMODIFIERID=@ModifierId,FMODIFYDATE=@ModifyDate::timestamp
- where FID in ({0})", IdsOf(model.WaybillIds));
+ where FID in ({0})", CommonDALHelper.IdList(model.WaybillIds.Select(x => x.ToString())));
             return SqlHelper.ExecuteSQL(sql, P("@Consignees", w.Consignees), P("@Tel", w.Tel), P("@State", w.State), P("@City", w.City), P("@Area", w.Area), P("@Address", w.Address),
                 P("@Postcode", w.Postcode), P("@ReceveCompany", w.ReceveCompany), P("@ModifierId", w.ModifierId), P("@ModifyDate", Convert.ToDateTime(w.ModifyDate).ToString("yyyy-MM-dd HH:mm:ss"))) > 0;
         }
@@ -193,7 +193,7 @@ namespace MIROVIA.Services.LY.DAL
         public static bool WayBillProcessed(UserSession userSession, BatchWaybillModel model)
         {
             return SqlHelper.ExecuteSQL(string.Format("update T_SAL_WAYBILL set FSTATUS='待发货',FPACKEDDATE=getdate(),FMODIFIERID=@UserId,FMODIFYDATE=getdate() where FID in ({0})",
-                IdsOf(model.WaybillIds)), P("@UserId", userSession.UserId)) > 0;
+                CommonDALHelper.IdList(model.WaybillIds)), P("@UserId", userSession.UserId)) > 0;
         }
 
         /// <summary>
@@ -201,7 +201,7 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         public static bool WayBillConfirmReceipt(BatchWaybillModel model, UserSession userSession)
         {
-            string ids = IdsOf(model.WaybillIds);
+            string ids = CommonDALHelper.IdList(model.WaybillIds);
             return SqlHelper.ExecuteSQL(string.Format(@"insert into T_SAL_WAYBILL_T(FWAYBILLID,FTRACKID,FCREATERID,FCREATEDATE,FTRACKNAME)
  select w.FID,s.FID,@UserId,getdate(),s.FNAME from T_SAL_WAYBILL w left join T_BD_SUPPORTINFO s on s.FNUMBER='YDRK' where w.FID in ({0}) and w.FSTATUS='待入库';
  update T_SAL_WAYBILL set FSTATUS='已入库',FSTORAGEDATE=coalesce(FSTORAGEDATE,getdate()),FMODIFIERID=@UserId,FMODIFYDATE=getdate() where FID in ({0}) and FSTATUS='待入库';", ids), P("@UserId", userSession.UserId)) > 0;
@@ -329,11 +329,6 @@ namespace MIROVIA.Services.LY.DAL
             return result;
         }
 
-        private static string IdsOf(List<long> ids)
-        {
-            return CommonDALHelper.IdList((ids ?? new List<long>()).Select(x => x.ToString()));
-        }
-
         private static long LongOf(string id)
         {
             long value;
@@ -382,7 +377,7 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         public static string ExportGroupPickingLabel(UserSession userSession, BatchWaybillModel batchWaybillModel)
         {
-            string ids = IdsOf(batchWaybillModel.WaybillIds);
+            string ids = CommonDALHelper.IdList(batchWaybillModel.WaybillIds);
             DataTable dt = SqlHelper.Query(string.Format(@"select g.FGROUPNUMBER GroupNumber,w.FNUMBER Number,
  (select string_agg(m.FNUMBER||' '||coalesce(m.FSHELFNO,'')||' x'||coalesce(m.FQTY,0),';' order by m.FSHELFNO,m.FID) from T_SAL_WAYBILL m where m.FCOMBINENO=w.FID::varchar) Members
  from T_SAL_WAYBILL w join T_SAL_GROUPBUYING g on g.FWAYBILLID=w.FID where w.FID in ({0}) order by w.FID", ids)).Tables[0];

@@ -14,12 +14,20 @@ namespace MIROVIA.Services.LY.Library
         }
 
         /// <summary>
-        /// 字符串转长整型，不是数字为0
+        /// 转长整型，空或不能转换为0
         /// </summary>
-        public static long ToLong(string value)
+        public static long ToLong(this object value)
         {
-            long result;
-            return long.TryParse(value, out result) ? result : 0;
+            decimal result;
+            return value == null || value is System.DBNull || !decimal.TryParse(value.ToString(), out result) ? 0 : (long)result;
+        }
+
+        /// <summary>
+        /// 转字符串，空为""
+        /// </summary>
+        public static string ToStr(this object value)
+        {
+            return value == null || value is System.DBNull ? "" : value.ToString();
         }
     }
 }

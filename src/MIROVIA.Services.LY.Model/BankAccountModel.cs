@@ -1,7 +1,7 @@
 namespace MIROVIA.Services.LY.Model
 {
     /// <summary>
-    /// 银行账户（T_BD_BANKACCOUNT）
+    /// 收款银行账户（T_BD_BANKACCOUNT）
     /// </summary>
     public class BankAccountModel : BaseModel
     {
@@ -13,5 +13,6 @@ namespace MIROVIA.Services.LY.Model
         public string BankName { get; set; }
         public string AccountName { get; set; }
         public string Account { get; set; }
+        public string SwiftCode { get; set; }
     }
 }

@@ -7,10 +7,8 @@ namespace MIROVIA.Services.LY.Model
     /// </summary>
     public class BatchWaybillModel : BaseModel
     {
-        public List<long> WaybillIds { get; set; }
-        /// <summary>
-        /// 银行账户Id，逗号分隔
-        /// </summary>
+        public List<string> WaybillIds { get; set; }
+        public string FormNO { get; set; }
         public string BankAccountIds { get; set; }
     }
 }

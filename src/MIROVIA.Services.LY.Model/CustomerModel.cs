@@ -67,5 +67,6 @@ namespace MIROVIA.Services.LY.Model
         /// 是否直发（是/否）
         /// </summary>
         public string IsDirectShip { get; set; }
+        public decimal? MemberDiscount { get; set; }
     }
 }

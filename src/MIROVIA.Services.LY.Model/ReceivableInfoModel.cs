@@ -11,6 +11,7 @@ namespace MIROVIA.Services.LY.Model
         /// 运单号
         /// </summary>
         public string Number { get; set; }
+        public string WayBillNumber { get; set; }
         public long? ContainerId { get; set; }
         /// <summary>
         /// 柜号

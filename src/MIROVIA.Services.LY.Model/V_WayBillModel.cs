@@ -111,5 +111,27 @@ namespace MIROVIA.Services.LY.Model
         /// 拼团的参团运单、货物（箱）
         /// </summary>
         public System.Collections.Generic.List<V_WayBillModel> GroupWayBills { get; set; }
+        public string WaybillAdress { get; set; }
+        public string ReceveCompany { get; set; }
+        public string PaymentDate { get; set; }
+        public string Remarks { get; set; }
+        public string BillRemarks { get; set; }
+        public string IsSingleCabinet { get; set; }
+        public string EstimatedArrivalDate { get; set; }
+        public string StorageDate { get; set; }
+        /// <summary>拆分次数</summary>
+        public int SplitTimes { get; set; }
+        public string PortName { get; set; }
+        public string STOCKNAME { get; set; }
+        public string ShippingChannelName { get; set; }
+        public string LoadingDate { get; set; }
+        public string LadingNo { get; set; }
+        public string ShipmentName { get; set; }
+        public string InsideNO { get; set; }
+        public string CMHC { get; set; }
+        public string CabinetTypeName { get; set; }
+        public string ExternalNO { get; set; }
+        public int? QTY { get; set; }
+        public List<ReceivableInfoModel> ReceivableList { get; set; }
     }
 }

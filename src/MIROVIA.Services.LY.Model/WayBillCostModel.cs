@@ -3,7 +3,7 @@ namespace MIROVIA.Services.LY.Model
     /// <summary>
     /// 运单成本（T_SAL_WAYBILL_C）
     /// </summary>
-    public class WayBillCostModel
+    public class WayBillCostModel : BaseModel
     {
         public long? WayBillId { get; set; }
         public decimal? UnitPrice { get; set; }
@@ -19,5 +19,6 @@ namespace MIROVIA.Services.LY.Model
         /// 提交方式：1 无需核算录入
         /// </summary>
         public string SubmitStatus { get; set; }
+        public string Remarks { get; set; }
     }
 }

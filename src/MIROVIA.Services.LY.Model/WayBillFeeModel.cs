@@ -21,6 +21,8 @@ namespace MIROVIA.Services.LY.Model
         /// <summary>
         /// 成本单价、成本计费重量（体积）
         /// </summary>
+        public decimal? EXTRALONGFEE { get; set; }
+        public decimal? MembershipDiscount { get; set; }
         public decimal? CostUnitPrice { get; set; }
         public decimal? CostChargeVolume { get; set; }
     }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace MIROVIA.Services.LY.Model
 {
     /// <summary>
-    /// 对账单及其应收明细
+    /// 对账单及其应收明细、收款账户
     /// </summary>
     public class WaybillReceivableDetails : BaseModel
     {
@@ -22,5 +22,6 @@ namespace MIROVIA.Services.LY.Model
         /// 应收明细
         /// </summary>
         public List<ReceivableInfoModel> ReceivableList { get; set; }
+        public List<BankAccountModel> BankAccountList { get; set; }
     }
 }

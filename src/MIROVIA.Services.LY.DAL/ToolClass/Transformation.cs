@@ -129,10 +129,5 @@ namespace MIROVIA.Services.LY.DAL.ToolClass
         {
             return JsonConvert.DeserializeObject<DataTable>(JsonConvert.SerializeObject(list)) ?? new DataTable();
         }
-
-        public static string ToStr(this object obj)
-        {
-            return obj == null ? "" : obj.ToString();
-        }
     }
 }
