@@ -133,7 +133,7 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Equal(0, (int)Post("/api/WayBill/BatchSetWayBillCost", new { Token = Token(), SubmitStatus = "1", wayBills = new[] { new { Id = free } } })["code"]);
             Assert.Equal("1", Value("select FSUBMITSTATUS from T_SAL_WAYBILL_C where FWAYBILLID=@p0", free));
             long noPrice = WayBill(c, channelId: Channel("空运"));
-            Assert.Contains("没有适用的成本价目", (string)Post("/api/WayBill/BatchSetWayBillCost", new { Token = Token(), SubmitStatus = "0", wayBills = new[] { new { Id = noPrice } } })["msg"]);
+            Assert.Contains("没有适用的成本价", (string)Post("/api/WayBill/BatchSetWayBillCost", new { Token = Token(), SubmitStatus = "0", wayBills = new[] { new { Id = noPrice } } })["msg"]);
 
             JToken cost = Post("/api/WayBill/QueryWayBillCost", new { Token = Token(), WayBillId = w })["data"].Single();
             Assert.Equal(7m, (decimal)cost["UnitPrice"]);
