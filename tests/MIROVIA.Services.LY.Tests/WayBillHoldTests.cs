@@ -139,9 +139,9 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Equal(7m, (decimal)cost["UnitPrice"]);
             Assert.Equal(30m, (decimal)cost["ChargeVolume"]);
 
-            JObject profit = Post("/api/WayBill/QueryWayBillProfit", new { Token = Token(), CustomerId = c.ToString(), page = 1, limit = 1 });
+            JObject profit = Post("/api/WayBill/QueryWayBillProfit", new { Token = Token(), CustomerId = c.ToString(), page = 1, limit = 3 });
             Assert.Equal(3, (int)profit["count"]);
-            Assert.Equal(290m, (decimal)profit["data"].Single()["Profit"]);
+            Assert.Equal(290m, (decimal)profit["data"].Single(r => (long)r["Id"] == w)["Profit"]);
             JObject mf = Post("/api/WayBill/QueryWayBillProfit", new { Token = Token(), CustomerId = c.ToString(), page = 2, limit = 2 }, "oblaria.tenant.test");
             Assert.Equal(3, (int)mf["count"]);
             Assert.Single(mf["data"]);
