@@ -15,7 +15,7 @@ install_missing() {
   command -v nginx >/dev/null 2>&1 || need+=(nginx-light)
   [ -x /usr/lib/postgresql/15/bin/postgres ] || need+=(postgresql)
   command -v curl >/dev/null 2>&1 || need+=(curl)
-  [ -f /usr/share/fonts/truetype/droid/DroidSansFallbackFull.ttf ] || need+=(fonts-droid-fallback)  # Chinese text in the PDFs drawn from Excel
+  [ -f /usr/share/fonts/truetype/arphic-gbsn00lp/gbsn00lp.ttf ] || need+=(fonts-arphic-gbsn00lp)  # a font with Chinese and Latin glyphs for the PDFs
   if [ ${#need[@]} -gt 0 ]; then
     echo "installing: ${need[*]}"
     apt-get update -q

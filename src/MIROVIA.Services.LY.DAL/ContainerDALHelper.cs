@@ -57,41 +57,8 @@ namespace MIROVIA.Services.LY.DAL
             string fileName = Guid.NewGuid().ToString("N") + "." + (model.ExportType ?? "pdf");
             string path = fileoperate.LocalPath(ConfigHelper.GetConfigValue(ConfigKey.ExportFilePath) + "\\" + fileName);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            WritePdf(path, lines);
+            WayBillDALHelper.WriteTextPdf(path, lines);
             return fileName;
-        }
-
-        /// <summary>
-        /// 写单页 PDF：每行一段文字，以 STSong-Light（UniGB-UCS2-H）显示中文
-        /// </summary>
-        private static void WritePdf(string path, List<string> lines)
-        {
-            StringBuilder content = new StringBuilder("BT /F1 10 Tf 40 800 Td 16 TL\n");
-            foreach (string line in lines)
-            {
-                content.Append("<" + string.Concat(line.Select(ch => ((int)ch).ToString("X4"))) + "> Tj T*\n");
-            }
-            content.Append("ET");
-            string[] objects =
-            {
-                "<< /Type /Catalog /Pages 2 0 R >>",
-                "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
-                "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /Font << /F1 5 0 R >> >> /Contents 4 0 R >>",
-                "<< /Length " + content.Length + " >>\nstream\n" + content + "\nendstream",
-                "<< /Type /Font /Subtype /Type0 /BaseFont /STSong-Light /Encoding /UniGB-UCS2-H /DescendantFonts [<< /Type /Font /Subtype /CIDFontType0 /BaseFont /STSong-Light /CIDSystemInfo << /Registry (Adobe) /Ordering (GB1) /Supplement 2 >> >>] >>"
-            };
-            StringBuilder pdf = new StringBuilder("%PDF-1.4\n");
-            List<int> offsets = new List<int>();
-            for (int i = 0; i < objects.Length; i++)
-            {
-                offsets.Add(pdf.Length);
-                pdf.AppendFormat("{0} 0 obj\n{1}\nendobj\n", i + 1, objects[i]);
-            }
-            int xref = pdf.Length;
-            pdf.AppendFormat("xref\n0 {0}\n0000000000 65535 f \n", objects.Length + 1);
-            offsets.ForEach(o => pdf.AppendFormat("{0:D10} 00000 n \n", o));
-            pdf.AppendFormat("trailer\n<< /Size {0} /Root 1 0 R >>\nstartxref\n{1}\n%%EOF\n", objects.Length + 1, xref);
-            File.WriteAllText(path, pdf.ToString(), Encoding.ASCII);
         }
     }
 }

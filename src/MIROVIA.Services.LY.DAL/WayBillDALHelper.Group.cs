@@ -236,12 +236,38 @@ namespace MIROVIA.Services.LY.DAL
         }
 
         /// <summary>
+        /// PDF 字体（含中文与拉丁字形，scripts 安装 fonts-arphic-gbsn00lp）
+        /// </summary>
+        internal const string PdfFont = "AR PL SungtiL GB";
+
+        /// <summary>
+        /// 单页 A4 PDF：每行一段文字，写到 localPath
+        /// </summary>
+        internal static void WriteTextPdf(string localPath, IEnumerable<string> lines)
+        {
+            using (PdfDocument document = new PdfDocument())
+            {
+                XFont font = new XFont(PdfFont, 10);
+                using (XGraphics graphics = XGraphics.FromPdfPage(document.AddPage()))
+                {
+                    double y = 40;
+                    foreach (string line in lines)
+                    {
+                        graphics.DrawString(line, font, XBrushes.Black, new XPoint(40, y));
+                        y += 18;
+                    }
+                }
+                document.Save(localPath);
+            }
+        }
+
+        /// <summary>
         /// 标签 PDF（100mm×100mm，每项一页）写入导出目录；无内容时返回空
         /// </summary>
         private static string WriteLabelPdf(string prefix, IEnumerable<string[]> labels)
         {
             PdfDocument document = new PdfDocument();
-            XFont font = new XFont("DejaVu Sans", 12);
+            XFont font = new XFont(PdfFont, 12);
             foreach (string[] lines in labels)
             {
                 PdfPage page = document.AddPage();
@@ -251,7 +277,7 @@ namespace MIROVIA.Services.LY.DAL
                 {
                     for (int i = 0; i < lines.Length; i++)
                     {
-                        graphics.DrawString(lines[i], i == 0 ? new XFont("DejaVu Sans", 16, XFontStyle.Bold) : font, XBrushes.Black, new XPoint(12, 30 + i * 24));
+                        graphics.DrawString(lines[i], i == 0 ? new XFont(PdfFont, 16, XFontStyle.Bold) : font, XBrushes.Black, new XPoint(12, 30 + i * 24));
                     }
                 }
             }

@@ -17,8 +17,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
-using PdfSharpCore.Drawing;
-using PdfSharpCore.Pdf;
 
 namespace MIROVIA.Services.LY.DAL
 {
@@ -578,19 +576,7 @@ namespace MIROVIA.Services.LY.DAL
                 WriteSheet(localPath, "收货单", header.Select(h => new object[] { h }).Concat(new[] { titles.Cast<object>().ToArray() }).Concat(rows));
                 return path;
             }
-            using (PdfDocument document = new PdfDocument())
-            {
-                PdfPage page = document.AddPage();
-                XGraphics graphics = XGraphics.FromPdfPage(page);
-                XFont font = new XFont("DejaVu Sans", 10);
-                double y = 40;
-                foreach (string line in header.Concat(new[] { "" }).Concat(new[] { titles }.Concat(rows.Select(r => r.Select(Convert.ToString).ToArray())).Select(r => string.Join("    ", r))))
-                {
-                    graphics.DrawString(line, font, XBrushes.Black, new XPoint(40, y));
-                    y += 18;
-                }
-                document.Save(localPath);
-            }
+            WriteTextPdf(localPath, header.Concat(new[] { "" }).Concat(new[] { titles }.Concat(rows.Select(r => r.Select(Convert.ToString).ToArray())).Select(r => string.Join("    ", r))));
             return path;
         }
         #endregion

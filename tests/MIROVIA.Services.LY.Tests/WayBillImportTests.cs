@@ -86,12 +86,14 @@ namespace MIROVIA.Services.LY.Tests
 
             JObject export = Post("/api/WayBill/ExportSendInvoiceByContainer", new { Token = Token(), CustomerId = customer, InsideNO = declared });
             Assert.Equal(0, (int)export["code"]);
-            string pdf = File.ReadAllText(Path.Combine(AppRoot, "Files", (string)export["msg"]));
-            Func<string, string> hex = s => string.Concat(s.Select(ch => ((int)ch).ToString("X4")));
-            Assert.StartsWith("%PDF", pdf);
-            Assert.Contains(hex(n1), pdf);
-            Assert.Contains(hex(declared), pdf);
-            Assert.Contains(hex("申报金额 200.50"), pdf);
+            string pdf;
+            using (UglyToad.PdfPig.PdfDocument document = UglyToad.PdfPig.PdfDocument.Open(Path.Combine(AppRoot, "Files", (string)export["msg"])))
+            {
+                pdf = document.GetPage(1).Text;
+            }
+            Assert.Contains(n1, pdf);
+            Assert.Contains(declared, pdf);
+            Assert.Contains("申报金额 200.50", pdf);
         }
 
         [Fact]

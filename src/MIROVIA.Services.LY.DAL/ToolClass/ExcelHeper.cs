@@ -270,7 +270,7 @@ namespace MIROVIA.Services.LY.DAL.ToolClass
             ISheet sheet;
             using (FileStream fs = new FileStream(fileoperate.LocalPath(excelPath), FileMode.Open, FileAccess.Read)) sheet = WorkbookFactory.Create(fs).GetSheetAt(0);
             PdfDocument document = new PdfDocument();
-            XFont font = new XFont("Droid Sans Fallback", fitPage ? 8 : 9);
+            XFont font = new XFont(WayBillDALHelper.PdfFont, fitPage ? 8 : 9);
             int columns = Math.Max(1, Enumerable.Range(0, sheet.LastRowNum + 1).Select(i => sheet.GetRow(i)).Where(x => x != null).Select(x => (int)x.LastCellNum).DefaultIfEmpty(1).Max());
             XGraphics graphics = null;
             double y = 0, width = 0, height = 0;
