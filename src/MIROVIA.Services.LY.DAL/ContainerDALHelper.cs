@@ -14,7 +14,7 @@ namespace MIROVIA.Services.LY.DAL
     /// <summary>
     /// 柜子
     /// </summary>
-    public static class ContainerDALHelper
+    public static partial class ContainerDALHelper
     {
         /// <summary>
         /// 查询客户可导出发票的柜子：柜内有该客户的运单，且这些运单都已录入发票申报（T_SAL_WAYBILLDECLARE）

@@ -14,7 +14,7 @@ namespace MIROVIA.Services.LY.DAL
     /// <summary>
     /// 到货快递
     /// </summary>
-    public static class ExpressDALHelper
+    public static partial class ExpressDALHelper
     {
         /// <summary>
         /// 查询客户的到货快递（可按快递单号、状态过滤）

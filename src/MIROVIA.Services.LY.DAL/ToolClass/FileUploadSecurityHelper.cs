@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -24,12 +25,21 @@ namespace MIROVIA.Services.LY.DAL.ToolClass
             public string FileExtension { get; set; }
         }
 
+        private static readonly Dictionary<string, string[]> KindExtensions = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase)
+        {
+            { "Image", ImageExtensions },
+            { "Excel", new[] { ".xls", ".xlsx" } },
+            { "pdf", new[] { ".pdf" } },
+            { "All", ImageExtensions.Concat(new[] { ".xls", ".xlsx", ".pdf", ".doc", ".docx", ".txt", ".zip", ".mp4" }).ToArray() }
+        };
+
         /// <summary>
-        /// 按文件类别检查（Image）
+        /// 按文件类别检查（Image、Excel、pdf、All，可用逗号组合）
         /// </summary>
         public static FileValidationResult ValidateFile(HttpPostedFile file, string fileType)
         {
-            return ValidateFile(file, fileType == "Image" ? ImageExtensions : new string[0]);
+            string[] none;
+            return ValidateFile(file, (fileType ?? "").Split(',').SelectMany(k => KindExtensions.TryGetValue(k.Trim(), out none) ? none : new string[0]).ToArray());
         }
 
         /// <summary>
