@@ -7,6 +7,7 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace OutsideServices
 {
@@ -33,10 +34,10 @@ namespace OutsideServices
             { "cloudprint", CloudPrint.Handle },
             { "dhl", Dhl.Handle },
             { "comone", ComOne.Handle },
-            { "lanyi", LanYi.Handle },
-            { "zhitong", ZhiTong.Handle },
-            { "exteam", Exteam.Handle },
-            { "junmin", JunMin.Handle },
+            { "lanyi", Carriers.Order("LY", j => Carriers.Blank(j["Order"]["Address"]) ? "收件地址不能为空" : null) },
+            { "zhitong", Carriers.Order("ZT", j => Carriers.Blank(j["Order"]["Tel"]) ? "收件人电话不能为空" : null) },
+            { "exteam", Carriers.Order("EC", j => Carriers.Blank(j["Operator"]) || Carriers.Blank(j["Order"]["Address"]) ? "操作人、收件地址不能为空" : null) },
+            { "junmin", Carriers.Order("JM", j => ((JArray)j["Order"]["Boxes"]).Count == 0 ? "没有箱信息" : null) },
             { "ym", YM.Handle },
         };
 
