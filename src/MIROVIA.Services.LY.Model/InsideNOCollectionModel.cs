@@ -1,0 +1,19 @@
+using System.Collections.Generic;
+
+namespace MIROVIA.Services.LY.Model
+{
+    /// <summary>
+    /// 按柜号（多个）操作、打印
+    /// </summary>
+    public class InsideNOCollectionModel : BaseModel
+    {
+        /// <summary>
+        /// 柜号
+        /// </summary>
+        public List<string> InsideNOCollection { get; set; }
+        /// <summary>
+        /// 客户端类型（集运PC客户端 …）
+        /// </summary>
+        public string type { get; set; }
+    }
+}
