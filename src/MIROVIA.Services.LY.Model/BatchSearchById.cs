@@ -13,5 +13,9 @@ namespace MIROVIA.Services.LY.Model
         /// 快递单号
         /// </summary>
         public string ExpressNO { get; set; }
+        /// <summary>
+        /// 运单箱Id，多个以逗号分隔
+        /// </summary>
+        public string VolumeId { get; set; }
     }
 }

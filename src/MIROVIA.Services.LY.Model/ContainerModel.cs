@@ -26,6 +26,25 @@ namespace MIROVIA.Services.LY.Model
         /// 柜内运单
         /// </summary>
         public List<ContainerWaybillModel> WayBillCollection { get; set; }
+        public long? CreaterId { get; set; }
+        public long? ModifierId { get; set; }
+        public string ModifyDate { get; set; }
+        /// <summary>
+        /// 运单Id，逗号分隔
+        /// </summary>
+        public string WayBillIds { get; set; }
+        /// <summary>
+        /// 运单箱Id（T_SAL_WAYBILL_V），逗号分隔
+        /// </summary>
+        public string VolumeIds { get; set; }
+        /// <summary>
+        /// 柜子体积、重量、件数
+        /// </summary>
+        public decimal? Volume { get; set; }
+        public decimal? Weight { get; set; }
+        public int? Qty { get; set; }
+        public string StartDate { get; set; }
+        public string EndDate { get; set; }
     }
 
     /// <summary>

@@ -1149,3 +1149,152 @@ CREATE TABLE T_SAL_CONTAINER_ZG_EXTEND (
     FCONTAINERLOADINGADDRESS varchar(500),
     FCONSIGNEEADDRESS varchar(500)
 );
+
+-- ==== waybill: container records, loading, costs, tracks, bags and shippings ====
+
+-- SELECT SCOPE_IDENTITY()（Container/WriteOffAE）：本连接最近生成的自增值
+CREATE OR REPLACE FUNCTION scope_identity() RETURNS bigint AS 'select lastval()' LANGUAGE sql VOLATILE;
+
+-- 柜子的状态、件数、重量、体积，报关/清关/派送通过，推送合作方
+ALTER TABLE T_SAL_CONTAINER ADD COLUMN IF NOT EXISTS FSTATUS varchar(50);
+ALTER TABLE T_SAL_CONTAINER ADD COLUMN IF NOT EXISTS FQTY int;
+ALTER TABLE T_SAL_CONTAINER ADD COLUMN IF NOT EXISTS FWEIGHT numeric(18,3);
+ALTER TABLE T_SAL_CONTAINER ADD COLUMN IF NOT EXISTS FVOLUME numeric(18,4);
+ALTER TABLE T_SAL_CONTAINER ADD COLUMN IF NOT EXISTS FCOMPANYID bigint;
+ALTER TABLE T_SAL_CONTAINER ADD COLUMN IF NOT EXISTS FCREATERID bigint;
+ALTER TABLE T_SAL_CONTAINER ADD COLUMN IF NOT EXISTS FCREATEDATE timestamp DEFAULT now();
+ALTER TABLE T_SAL_CONTAINER ADD COLUMN IF NOT EXISTS FMODIFIERID bigint;
+ALTER TABLE T_SAL_CONTAINER ADD COLUMN IF NOT EXISTS FMODIFYDATE timestamp;
+ALTER TABLE T_SAL_CONTAINER ADD COLUMN IF NOT EXISTS FISDECLARANT int NOT NULL DEFAULT 0;
+ALTER TABLE T_SAL_CONTAINER ADD COLUMN IF NOT EXISTS FISCLEARANCEPERSON int NOT NULL DEFAULT 0;
+ALTER TABLE T_SAL_CONTAINER ADD COLUMN IF NOT EXISTS FISDELIVER int NOT NULL DEFAULT 0;
+ALTER TABLE T_SAL_CONTAINER ADD COLUMN IF NOT EXISTS FISPUSH_YH int NOT NULL DEFAULT 0;
+
+-- 柜内的箱（按箱预装柜）
+CREATE TABLE T_SAL_CONTAINER_V (
+    FID serial PRIMARY KEY,
+    FCONTAINERID bigint,
+    FWAYBILLID bigint,
+    FVOLUMEID bigint
+);
+
+-- 柜子轨迹
+CREATE TABLE T_SAL_CONTAINER_T (
+    FID serial PRIMARY KEY,
+    FCONTAINERID bigint,
+    FTRACKID bigint,
+    FTRACKNAME varchar(500),
+    FLOCATION varchar(500),
+    FREMARKS varchar(1000),
+    FCREATERID bigint,
+    FCREATEDATE timestamp DEFAULT now()
+);
+
+-- 柜子费用（FMODE：SK 收款，FK 付款；FSUPPLIERID>0 为已付款，FPAYMENTREQUESTID 为请款单）
+CREATE TABLE T_SAL_CONTAINER_FEE (
+    FID serial PRIMARY KEY,
+    FCONTAINERID bigint,
+    FFEETYPEID bigint,
+    FAMOUNT numeric(18,2),
+    FEXCHANGERATE numeric(18,4) DEFAULT 1,
+    FCURRENCYID bigint,
+    FSERVIECEID bigint,
+    FMODE varchar(10),
+    FREMARKS varchar(500),
+    FSUPPLIERID bigint NOT NULL DEFAULT 0,
+    FPAYMENTREQUESTID bigint NOT NULL DEFAULT 0
+);
+
+-- 付款记录（柜子费用的核销）
+CREATE TABLE T_BD_SUPPLIER (
+    FID serial PRIMARY KEY,
+    FACCOUNT varchar(200),
+    FPAYTIME timestamp,
+    FPAYAMOUNT numeric(18,2),
+    FCURRENCYID bigint,
+    FEXCHANGERATE numeric(18,4),
+    FCONVERSIONAMOUNT numeric(18,2),
+    FREMAKE varchar(500),
+    FIMGURL varchar(1000),
+    FFLOWSHEET varchar(200),
+    FMODE varchar(10),
+    FCREATEDATE timestamp DEFAULT now()
+);
+
+-- 请款单
+CREATE TABLE T_BD_PAYMENTREQUEST (
+    FID serial PRIMARY KEY,
+    FNUMBER varchar(100),
+    FPAYTIME timestamp,
+    FPAYAMOUNT numeric(18,2),
+    FSTAFFID bigint,
+    FREMAKE varchar(500),
+    FMODE varchar(10),
+    FCREATEDATE timestamp DEFAULT now()
+);
+
+-- 出货：袋子（Type 为“后台”时不关联运单）、袋内运单、袋子轨迹
+CREATE TABLE T_SAL_BAG (
+    FID serial PRIMARY KEY,
+    FCODE varchar(100),
+    FPORTID bigint,
+    FDATE timestamp,
+    FSTATUS varchar(50),
+    FSTOCKID bigint,
+    FCOMPANYID bigint,
+    FREMAKE varchar(500),
+    Type varchar(50)
+);
+CREATE TABLE T_SAL_BAG_W (
+    FID serial PRIMARY KEY,
+    FBAGID bigint,
+    FWAYBILLID bigint
+);
+CREATE TABLE T_SAL_BAG_T (
+    FID serial PRIMARY KEY,
+    FBAGID bigint,
+    FTRACKID bigint,
+    FREMARKS varchar(500),
+    FCREATEDATE timestamp DEFAULT now()
+);
+
+-- 出货：航空主单（出货单）、其运单、轨迹
+CREATE TABLE T_SAL_SHIPPING (
+    FID serial PRIMARY KEY,
+    FAVIATIONMAINNO varchar(100),
+    FPORTID bigint,
+    FAVIATIONCOMPANY varchar(200),
+    FAVIATIONNO varchar(100),
+    FBEGINAIRPORT varchar(100),
+    FENDAIRPORT varchar(100),
+    FBEGINTIME timestamp,
+    FENDTIME timestamp,
+    FSHIPMENTTIME timestamp,
+    FAGENT varchar(200),
+    FSTATUS varchar(50),
+    FSTOCKID bigint,
+    FCOMPANYID bigint,
+    FREMAKE varchar(500)
+);
+CREATE TABLE T_SAL_SHIPPING_W (
+    FID serial PRIMARY KEY,
+    FSHIPPINGID bigint,
+    FWAYBILLID bigint
+);
+CREATE TABLE T_SAL_SHIPPING_T (
+    FID serial PRIMARY KEY,
+    FSHIPPINGID bigint,
+    FTRACKID bigint,
+    FREMARKS varchar(500),
+    FCREATEDATE timestamp DEFAULT now()
+);
+
+-- 运单统计（航空分运单、快递件数、柜号）
+CREATE TABLE T_SAL_WAYBILL_STATISTICS (
+    FID serial PRIMARY KEY,
+    FWAYBILLID bigint,
+    FSHIPPINGID bigint,
+    FEXPRESSBILL int,
+    FINSIDENO varchar(100),
+    FCONTAINERID_MAX bigint
+);

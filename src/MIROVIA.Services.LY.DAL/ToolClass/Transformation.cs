@@ -80,7 +80,8 @@ namespace MIROVIA.Services.LY.DAL.ToolClass
         public static int ToInt(this object obj)
         {
             int result;
-            return obj != null && int.TryParse(obj.ToString(), out result) ? result : 0;
+            decimal number;
+            return obj == null ? 0 : int.TryParse(obj.ToString(), out result) ? result : decimal.TryParse(obj.ToString(), out number) ? Convert.ToInt32(number) : 0;
         }
 
         public static decimal ToDecimal(this object obj)

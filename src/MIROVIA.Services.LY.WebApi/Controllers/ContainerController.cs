@@ -13,7 +13,7 @@ using MIROVIA.Services.LY.Model;
 
 namespace MIROVIA.Services.LY.WebApi.Controllers
 {
-    public class ContainerController : ApiController
+    public partial class ContainerController : ApiController
     {
         /// <summary>
         /// 柜子合计行查询
@@ -255,7 +255,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     }
                     else
                     {
-                        sql += "INSERT INTO [dbo].[T_SAL_BAG_W]([FBAGID],[FWAYBILLID])VALUES(" + dt.Rows[0]["FID"] + "," + waybillRows[0]["FID"] + ");";
+                        sql += "INSERT INTO T_SAL_BAG_W(FBAGID,FWAYBILLID)VALUES(" + dt.Rows[0]["FID"] + "," + waybillRows[0]["FID"] + ");";
                     }
 
                     if (dt.Columns.Contains("FSTATUS"))
