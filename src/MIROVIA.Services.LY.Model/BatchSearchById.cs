@@ -17,5 +17,8 @@ namespace MIROVIA.Services.LY.Model
         /// 单据来源（写入登录类型）
         /// </summary>
         public string FormNO { get; set; }
+        /// 运单箱Id，多个以逗号分隔
+        /// </summary>
+        public string VolumeId { get; set; }
     }
 }

@@ -14,7 +14,7 @@ namespace MIROVIA.Services.LY.Model
         /// </summary>
         public int IsPassed { get; set; }
         /// <summary>
-        /// 通过类型（T_SAL_CONTAINER 的标志列：FISDECLARANT 报关，FISCLEARANCEPERSON 清关，FISDELIVER 派送）
+        /// 通过的字段（FISDECLARANT、FISCLEARANCEPERSON、FISDELIVER）
         /// </summary>
         public string PassedType { get; set; }
     }

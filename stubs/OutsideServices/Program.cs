@@ -39,6 +39,7 @@ namespace OutsideServices
             { "exteam", Carriers.Order("EC", j => Carriers.Blank(j["Operator"]) || Carriers.Blank(j["Order"]["Address"]) ? "操作人、收件地址不能为空" : null) },
             { "junmin", Carriers.Order("JM", j => ((JArray)j["Order"]["Boxes"]).Count == 0 ? "没有箱信息" : null) },
             { "ym", YM.Handle },
+            { "yh", YH.Handle },
         };
 
         public static void Main(string[] args)
