@@ -26,6 +26,23 @@ namespace MIROVIA.Services.LY.Model
         /// 柜内运单
         /// </summary>
         public List<ContainerWaybillModel> WayBillCollection { get; set; }
+        public long? CreaterId { get; set; }
+        /// <summary>
+        /// 仓库状态查询条件：已入仓 / 已卸载
+        /// </summary>
+        public string ReconciliationStatus { get; set; }
+        public string WarehouseStatus { get; set; }
+        public string StorageDate { get; set; }
+        public int? IsSync { get; set; }
+        /// <summary>
+        /// 派送仓单号
+        /// </summary>
+        public string YHNo { get; set; }
+        public int? WayBillCount { get; set; }
+        public int? UnLoadingCount { get; set; }
+        public int? InStockCount { get; set; }
+        public int? OutStockCount { get; set; }
+        public int? SignForCount { get; set; }
     }
 
     /// <summary>

@@ -13,7 +13,7 @@ using MIROVIA.Services.LY.Model;
 
 namespace MIROVIA.Services.LY.WebApi.Controllers
 {
-    public class ContainerController : ApiController
+    public partial class ContainerController : ApiController
     {
         /// <summary>
         /// 推送柜子信息
