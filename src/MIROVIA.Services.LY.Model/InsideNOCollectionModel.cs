@@ -11,9 +11,7 @@ namespace MIROVIA.Services.LY.Model
         /// 柜号
         /// </summary>
         public List<string> InsideNOCollection { get; set; }
-        /// <summary>
-        /// 客户端类型（集运PC客户端 …）
-        /// </summary>
+        public List<string> IdCollection { get; set; }
         public string type { get; set; }
     }
 }

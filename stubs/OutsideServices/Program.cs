@@ -40,6 +40,7 @@ namespace OutsideServices
             { "junmin", Carriers.Order("JM", j => ((JArray)j["Order"]["Boxes"]).Count == 0 ? "没有箱信息" : null) },
             { "ym", YM.Handle },
             { "yh", YH.Handle },
+            { "deliverywarehouse", DeliveryWarehouse.Handle },
         };
 
         public static void Main(string[] args)
