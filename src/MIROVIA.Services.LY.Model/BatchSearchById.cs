@@ -13,5 +13,9 @@ namespace MIROVIA.Services.LY.Model
         /// 快递单号
         /// </summary>
         public string ExpressNO { get; set; }
+        /// <summary>
+        /// 单据类型
+        /// </summary>
+        public string FormNO { get; set; }
     }
 }

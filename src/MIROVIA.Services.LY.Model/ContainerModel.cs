@@ -26,6 +26,10 @@ namespace MIROVIA.Services.LY.Model
         /// 柜内运单
         /// </summary>
         public List<ContainerWaybillModel> WayBillCollection { get; set; }
+        /// <summary>
+        /// 目的港
+        /// </summary>
+        public string EndPortName { get; set; }
     }
 
     /// <summary>

@@ -12,6 +12,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
 {
     public partial class ContainerController : ApiController
     {
+        private static readonly ILog logger = LogManager.GetLogger("logger");
         /// <summary>
         /// 待出柜
         /// </summary>

@@ -1,0 +1,23 @@
+using System.Collections.Generic;
+
+namespace MIROVIA.Services.LY.Model
+{
+    /// <summary>
+    /// 按柜号（或柜子 Id）批量操作
+    /// </summary>
+    public class InsideNOCollectionModel : BaseModel
+    {
+        /// <summary>
+        /// 柜号
+        /// </summary>
+        public List<string> InsideNOCollection { get; set; } = new List<string>();
+        /// <summary>
+        /// 柜子 Id
+        /// </summary>
+        public List<string> IdCollection { get; set; }
+        /// <summary>
+        /// 调用端类型（如“集运PC客户端”）
+        /// </summary>
+        public string type { get; set; }
+    }
+}
