@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
-using System.IO;
 using System.Linq;
 using MIROVIA.Services.LY.DAL.JYWMS;
 using MIROVIA.Services.LY.DAL.ToolClass;
@@ -68,7 +67,7 @@ namespace MIROVIA.Services.LY.DAL
 
         #region 写文件
         /// <summary>
-        /// 按条件查柜内运单，keys 为分组列（带 Totals 合计）或明细列，写入导出目录（xlsx，pdf 时写 PDF），返回文件地址；没有运单时报错
+        /// 按条件查柜内运单：grouped 时 columns 为分组列（另加 Totals），否则为明细列；写入导出目录，返回文件地址；没有运单时报错
         /// </summary>
         private static string WriteDocument(string prefix, string title, string where, bool grouped, bool pdf, params string[] columns)
         {
@@ -79,20 +78,17 @@ namespace MIROVIA.Services.LY.DAL
             {
                 throw new Exception("没有可导出的运单");
             }
-            string url = ConfigHelper.GetConfigValue(ConfigKey.ExportFilePath) + "/" + prefix + "_" + DateTime.Now.ToString("yyyyMMddHHmmssfff") + "_" + Guid.NewGuid().ToString("N").Substring(0, 6) + (pdf ? ".pdf" : ".xlsx");
-            string path = fileoperate.LocalPath(url);
-            if (pdf)
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(path));
-                List<string> lines = new List<string> { title, string.Join(" | ", dt.Columns.Cast<DataColumn>().Select(col => col.ColumnName)) };
-                lines.AddRange(dt.Rows.Cast<DataRow>().Select(r => string.Join(" | ", r.ItemArray.Select(v => v.ToStr()))));
-                WayBillDALHelper.WriteTextPdf(path, lines);
-            }
-            else
-            {
-                ExcelHeper.ExportAccountStatement(path, title, dt, new List<string>());
-            }
-            return url;
+            return WriteTable(prefix, title, dt, pdf);
+        }
+
+        /// <summary>
+        /// 写 xlsx（标题、表头、明细、合计）到导出目录；pdf 时再转为 PDF，返回文件地址
+        /// </summary>
+        private static string WriteTable(string prefix, string title, DataTable dt, bool pdf)
+        {
+            string url = ConfigHelper.GetConfigValue(ConfigKey.ExportFilePath) + "/" + prefix + "_" + DateTime.Now.ToString("yyyyMMddHHmmssfff") + "_" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".xlsx";
+            ExcelHeper.ExportAccountStatement(fileoperate.LocalPath(url), title, dt, new List<string>());
+            return pdf ? ExcelHeper.TranferExcelToPDFFitPage(url) : url;
         }
 
         private static string SendList(ContainerModel model, string prefix, params string[] keys)
@@ -249,20 +245,14 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         public static string PrintPaymentRequest(UserSession userSession, PrintRequestPayment model)
         {
-            DataTable dt = SqlHelper.Query(@"select p.FNUMBER,s.FNAME,c.FINSIDENO,f.FEXPENSENAME,f.FAMOUNT from T_BD_PAYMENTREQUEST p join T_SAL_CONTAINER_FEE f on f.FPAYMENTREQUESTID=p.FID
-                left join T_BD_SUPPLIER s on s.FID=f.FSUPPLIERID left join T_SAL_CONTAINER c on c.FID=f.FCONTAINERID where p.FID=@Id order by f.FID", new SqlParameter("@Id", StringHelper.ToLong(model.Id))).Tables[0];
+            DataTable dt = SqlHelper.Query(@"select p.FNUMBER 申请单号,s.FNAME 供应商,c.FINSIDENO 柜号,f.FEXPENSENAME 费用,f.FAMOUNT 金额 from T_BD_PAYMENTREQUEST p
+                join T_SAL_CONTAINER_FEE f on f.FPAYMENTREQUESTID=p.FID left join T_BD_SUPPLIER s on s.FID=f.FSUPPLIERID left join T_SAL_CONTAINER c on c.FID=f.FCONTAINERID
+                where p.FID=@Id order by f.FID", new SqlParameter("@Id", StringHelper.ToLong(model.Id))).Tables[0];
             if (dt.Rows.Count == 0)
             {
                 throw new Exception("付款申请没有费用");
             }
-            List<string> lines = new List<string> { "付款申请 " + dt.Rows[0]["FNUMBER"], "日期: " + DateTime.Now.ToString("yyyy-MM-dd"), "", "供应商 | 柜号 | 费用 | 金额" };
-            lines.AddRange(dt.Rows.Cast<DataRow>().Select(r => string.Format("{0} | {1} | {2} | {3:0.00}", r["FNAME"], r["FINSIDENO"], r["FEXPENSENAME"], r["FAMOUNT"])));
-            lines.Add(string.Format("合计: {0:0.00}", dt.Rows.Cast<DataRow>().Sum(r => r["FAMOUNT"] is DBNull ? 0 : Convert.ToDecimal(r["FAMOUNT"]))));
-            string url = ConfigHelper.GetConfigValue(ConfigKey.ExportFilePath) + "/PaymentRequest_" + DateTime.Now.ToString("yyyyMMddHHmmssfff") + "_" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".pdf";
-            string path = fileoperate.LocalPath(url);
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            WayBillDALHelper.WriteTextPdf(path, lines);
-            return url;
+            return WriteTable("PaymentRequest", "付款申请", dt, true);
         }
         #endregion
 

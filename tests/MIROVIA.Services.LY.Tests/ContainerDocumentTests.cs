@@ -50,12 +50,16 @@ namespace MIROVIA.Services.LY.Tests
             }
         }
 
-        private static void Pdf(JObject answer)
+        /// <summary>
+        /// A PDF was written; the rows of the sheet it was drawn from.
+        /// </summary>
+        private static string[] Pdf(JObject answer)
         {
             Assert.Equal(0, (int)answer["code"]);
             string url = (string)answer["msg"];
             Assert.EndsWith(".pdf", url);
             Assert.StartsWith("%PDF", Encoding.ASCII.GetString(File.ReadAllBytes(Path.Combine(AppRoot, url.StartsWith("Files/") ? url : "Files/" + url))));
+            return url.StartsWith("Files/") ? Rows(JObject.FromObject(new { code = 0, msg = url.Replace(".pdf", ".xlsx") })) : null;
         }
 
         [Fact]
@@ -93,7 +97,7 @@ namespace MIROVIA.Services.LY.Tests
             object byNo = new { Token = Token(), InsideNOCollection = new[] { "S" + u } };
             Assert.Equal("S" + u + "|S" + u + "|3|6|15|1.5", Rows(Call("ExportSendListSummary", byNo))[2]);
             Assert.Equal("对不起，您没有导出派送单汇总权限！！", (string)Call("ExportSendListSummary", new { Token = Token(postName: "仓管"), InsideNOCollection = new[] { "S" + u } }, "yh-wl.example")["msg"]);
-            Pdf(Call("ExportBillOfLading", byNo));
+            Assert.StartsWith("S" + u + "|LS" + u + "|S" + u + "a|RcS" + u + "a|", Pdf(Call("ExportBillOfLading", byNo))[2]);
             Pdf(Call("ExportSendInvoice", new { Token = Token(), InsideNO = "S" + u, CustomerId = c, WayBillCollection = new[] { new { Number = "S" + u + "a", Qty = 2, DeclaredAmount = 30 } } }));
             Assert.Equal("没有可导出的运单！", (string)Call("ExportBillOfLading", new { Token = Token(), IdCollection = new[] { "0" } })["msg"]);
         }
@@ -111,12 +115,12 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Equal(new[] { "入柜装箱清单", "柜号|运单号|唛头|品名|件数|重量|体积", "P" + u + "|P" + u + "a|PA" + u + "||2|5|0.5", "P" + u + "|P" + u + "b|PA" + u + "||2|5|0.5", "合计|4|10|1" },
                 Rows(Call("PrintCabinetList", new { Token = Token(), InsideNOCollection = new[] { "P" + u } })));
             Assert.StartsWith("柜号|运单号|唛头|IO号|DO号", Rows(Call("PrintCabinetList", byId, "zhitong.tenant.test"))[1]);
-            Pdf(Call("PrintCabinetList", byId, "dongma.tenant.test"));
+            Assert.Equal("P" + u + "|P" + u + "a|PA" + u + "||2|5|0.5", Pdf(Call("PrintCabinetList", byId, "dongma.tenant.test"))[2]);
 
             Assert.Equal("P" + u + "|P" + u + "|PA" + u + "|2|4|10|1", Rows(Call("PrintStockList", byId))[2]);
             Assert.Equal("柜号|客户|品名|票数|件数|重量|体积", Rows(Call("PrintStockList", byId, "exteam.tenant.test"))[1]);
             Assert.StartsWith("柜号|唛头|收件人|地址", Rows(Call("PrintStockList", byId, "dongma.tenant.test"))[1]);
-            Pdf(Call("PrintCountingList", byId));
+            Assert.Equal(new[] { "P" + u + "|PA" + u + "|2|4|10|1", "合计|2|4|10|1" }, Pdf(Call("PrintCountingList", byId)).Skip(2));
 
             string[] rows = Rows(Call("ExportWayBill", byId));
             Assert.Equal(new[] { "P" + u + "a", "P" + u + "b" }, rows.Skip(2).Take(2).Select(r => r.Split('|')[1]));
@@ -131,7 +135,7 @@ namespace MIROVIA.Services.LY.Tests
             long supplier = Id("insert into T_BD_SUPPLIER(FNAME) values(@p0)", "R" + u);
             long request = Id("insert into T_BD_PAYMENTREQUEST(FNUMBER) values(@p0)", "R" + u);
             Sql("insert into T_SAL_CONTAINER_FEE(FCONTAINERID,FSUPPLIERID,FPAYMENTREQUESTID,FEXPENSENAME,FAMOUNT) values(@p0,@p1,@p2,'拖车费',300),(@p0,@p1,@p2,'报关费',50)", container, supplier, request);
-            Pdf(Call("PrintPaymentRequest", new { Token = Token(), Id = request }));
+            Assert.Equal(new[] { "R" + u + "|R" + u + "|R" + u + "|拖车费|300", "R" + u + "|R" + u + "|R" + u + "|报关费|50", "合计|350" }, Pdf(Call("PrintPaymentRequest", new { Token = Token(), Id = request })).Skip(2));
             Assert.Equal("付款申请没有费用！", (string)Call("PrintPaymentRequest", new { Token = Token(), Id = -1 })["msg"]);
         }
 
