@@ -424,23 +424,5 @@ namespace MIROVIA.Services.LY.DAL
             return sql.Count > 0 && SqlHelper.ExecuteSQL(string.Join("", sql), parameters.ToArray()) > 0;
         }
         #endregion
-
-        #region 提单、柜子清单（嘉迦、德羽）
-        /// <summary>
-        /// 导出提单（嘉迦）：柜号、提单号与柜内运单
-        /// </summary>
-        public static string ExportBillOfLading(UserSession userSession, InsideNOCollectionModel model)
-        {
-            return WriteListExcel(userSession, "BillOfLading", "提单", QueryContainerRows(model.InsideNOCollection, "c.FLADINGNO \"提单号\"," + WaybillColumns));
-        }
-
-        /// <summary>
-        /// 打印柜子清单（德羽）：运单明细与备注
-        /// </summary>
-        public static string PrintCabinetList_DY(UserSession userSession, InsideNOCollectionModel model)
-        {
-            return WriteListExcel(userSession, "CabinetList", "柜子清单", QueryContainerRows(model.InsideNOCollection, WaybillColumns + ",w.FREMARKS \"备注\""));
-        }
-        #endregion
     }
 }

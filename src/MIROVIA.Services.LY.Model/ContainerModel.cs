@@ -61,6 +61,10 @@ namespace MIROVIA.Services.LY.Model
         public int? InStockCount { get; set; }
         public int? OutStockCount { get; set; }
         public int? SignForCount { get; set; }
+        /// <summary>
+        /// 目的港
+        /// </summary>
+        public string EndPortName { get; set; }
     }
 
     /// <summary>

@@ -4,6 +4,7 @@ namespace MIROVIA.Services.LY.Model
 {
     /// <summary>
     /// 按柜号（多个）操作、打印
+    /// 按柜号（或柜子 Id）批量操作
     /// </summary>
     public class InsideNOCollectionModel : BaseModel
     {
@@ -12,6 +13,9 @@ namespace MIROVIA.Services.LY.Model
         /// </summary>
         public List<string> InsideNOCollection { get; set; }
         public List<string> IdCollection { get; set; }
+        /// <summary>
+        /// 调用端类型（如“集运PC客户端”）
+        /// </summary>
         public string type { get; set; }
     }
 }
