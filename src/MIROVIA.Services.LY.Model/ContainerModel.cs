@@ -26,6 +26,26 @@ namespace MIROVIA.Services.LY.Model
         /// 柜内运单
         /// </summary>
         public List<ContainerWaybillModel> WayBillCollection { get; set; }
+        /// <summary>
+        /// 派送商（员工Id）
+        /// </summary>
+        public string Deliver { get; set; }
+        public long? CreaterId { get; set; }
+        /// <summary>
+        /// 柜子Id，逗号分隔
+        /// </summary>
+        public string Ids { get; set; }
+        public string Status { get; set; }
+        public int? ForbidStatus { get; set; }
+        /// <summary>
+        /// 是否已确认：1 已确认
+        /// </summary>
+        public int? IsConfirm { get; set; }
+        public long? CabinetType { get; set; }
+        public int? WayBillCount { get; set; }
+        public string StartDate { get; set; }
+        public string EndDate { get; set; }
+        public string Remarks { get; set; }
     }
 
     /// <summary>

@@ -133,5 +133,10 @@ namespace MIROVIA.Services.LY.Model
         public string ExternalNO { get; set; }
         public int? QTY { get; set; }
         public List<ReceivableInfoModel> ReceivableList { get; set; }
+        public long? CompanyId { get; set; }
+        /// <summary>
+        /// 是否可查看：1 是
+        /// </summary>
+        public string IsShow { get; set; }
     }
 }

@@ -9,6 +9,7 @@ using MIROVIA.Services.LY.Model;
 using System.Web.Http.Results;
 using log4net;
 using MIROVIA.Services.LY.Library;
+using MIROVIA.Services.LY.Model.WayBill;
 
 namespace MIROVIA.Services.LY.WebApi.Controllers
 {
