@@ -65,6 +65,22 @@ namespace MIROVIA.Services.LY.Model
         /// 目的港
         /// </summary>
         public string EndPortName { get; set; }
+        /// <summary>
+        /// 派送商（员工Id）
+        /// </summary>
+        public string Deliver { get; set; }
+        /// <summary>
+        /// 柜子Id，逗号分隔
+        /// </summary>
+        public string Ids { get; set; }
+        public string Status { get; set; }
+        public int? ForbidStatus { get; set; }
+        /// <summary>
+        /// 是否已确认：1 已确认
+        /// </summary>
+        public int? IsConfirm { get; set; }
+        public long? CabinetType { get; set; }
+        public string Remarks { get; set; }
     }
 
     /// <summary>
