@@ -88,7 +88,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
 
         #region 对外接口
         
-        private static string Token_l = "LIVE_DATA_ACCESS_TOKEN_PLACEHOLDER";
+        private static string Token_l = ConfigHelper.GetConfigValue("LiveData:Token");
 
         /// <summary>
         /// 查询看板数据

@@ -587,5 +587,13 @@ namespace MIROVIA.Services.LY.DAL
             }
             return WriteOperateLog(model);
         }
+
+        /// <summary>
+        /// 执行语句（可为空）并写入操作日志
+        /// </summary>
+        public static bool WriteOperateLog(OperationLogModel model, string sql)
+        {
+            return WriteOperateLog(model, sql, null);
+        }
     }
 }

@@ -20,5 +20,13 @@ namespace MIROVIA.Services.LY.Model
         public string CreateDate { get; set; }
         public long? ModifierId { get; set; }
         public string ModifyDate { get; set; }
+        /// <summary>
+        /// 国家
+        /// </summary>
+        public long? CountryId { get; set; }
+        /// <summary>
+        /// 邮编
+        /// </summary>
+        public string PostCode { get; set; }
     }
 }

@@ -38,6 +38,8 @@ namespace OutsideServices
             { "exteam", Exteam.Handle },
             { "junmin", JunMin.Handle },
             { "ym", YM.Handle },
+            { "sf", ShunFeng.Handle },
+            { "yh", YinHe.Handle },
         };
 
         public static void Main(string[] args)

@@ -1149,3 +1149,67 @@ CREATE TABLE T_SAL_CONTAINER_ZG_EXTEND (
     FCONTAINERLOADINGADDRESS varchar(500),
     FCONSIGNEEADDRESS varchar(500)
 );
+
+-- ==== waybill: OCR, live data, external API, third-party interfaces ====
+-- 快递图片（Ocr/UpdateExpress）
+CREATE TABLE IF NOT EXISTS T_SAL_DELIVERYEXPRESS_I (
+    FID serial PRIMARY KEY,
+    FEXPRESSID bigint
+);
+ALTER TABLE T_SAL_DELIVERYEXPRESS_I ADD COLUMN IF NOT EXISTS FEXPRESSNO varchar(100);
+ALTER TABLE T_SAL_DELIVERYEXPRESS_I ADD COLUMN IF NOT EXISTS FIMGTYPE varchar(50);
+ALTER TABLE T_SAL_DELIVERYEXPRESS_I ADD COLUMN IF NOT EXISTS FIMAGEURI varchar(1000);
+
+-- 看板数据：各部门、渠道的船期与仓容
+CREATE TABLE T_BD_LIVEDATA (
+    Id serial PRIMARY KEY,
+    DepartmenName varchar(100),
+    ChannelName varchar(200),
+    SailingDate date,
+    TotalCapacity numeric(18,2),
+    UsedCapacity numeric(18,2),
+    CreaterId bigint,
+    CreateDate timestamp DEFAULT now(),
+    ModifierId bigint,
+    ModifyDate timestamp
+);
+
+-- 对外接口的功能开关
+CREATE TABLE T_BD_OPENSWITCH (
+    Id serial PRIMARY KEY,
+    Number varchar(50),
+    Name varchar(200),
+    IsOpen int NOT NULL DEFAULT 0
+);
+
+-- 地派单及其轨迹
+CREATE TABLE T_SAL_DIPAIORDER (
+    Id serial PRIMARY KEY,
+    Number varchar(100),
+    OrderType varchar(100),
+    Consignees varchar(200),
+    Tel varchar(100),
+    Address varchar(500),
+    Qty int,
+    Weight numeric(18,3),
+    Remarks varchar(500),
+    CustomerId bigint,
+    Status varchar(50),
+    CreaterId bigint,
+    CreateDate timestamp DEFAULT now()
+);
+CREATE TABLE T_SAL_DIPAIORDER_T (
+    Id serial PRIMARY KEY,
+    DiPaiOrderId bigint,
+    TrackName varchar(200),
+    Remarks varchar(500),
+    CreateDate timestamp DEFAULT now()
+);
+
+-- 顺丰下单记录（ThirdPartyInterfaces）
+CREATE TABLE T_SAL_PLACEANORDERFORM (
+    FID serial PRIMARY KEY,
+    FPostJson text,
+    FCreater int,
+    FERRORCODE varchar(50)
+);

@@ -21,5 +21,13 @@ namespace MIROVIA.Services.LY.DAL.ToolClass
         /// 操作类型（拆包、分包…）
         /// </summary>
         public string type { get; set; }
+        /// <summary>
+        /// 页码
+        /// </summary>
+        public int page { get; set; }
+        /// <summary>
+        /// 每页条数
+        /// </summary>
+        public int limit { get; set; }
     }
 }

@@ -43,13 +43,13 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 long fid = Convert.ToInt64(dt.Rows[0]["FID"]);
                 //构建SQL语句
                 sql += $"update T_SAL_DELIVERYEXPRESS set  FSTATUS='已入库' where fid={fid};";
-                sql += $"INSERT INTO [dbo].[T_SAL_DELIVERYEXPRESS_I]" +
-                    $"           ([FEXPRESSID]" +
-                    $"           ,[FEXPRESSNO]" +
-                    $"           ,[FIMAGEURI]" +
+                sql += $"INSERT INTO T_SAL_DELIVERYEXPRESS_I" +
+                    $"           (FEXPRESSID" +
+                    $"           ,FEXPRESSNO" +
+                    $"           ,FIMAGEURI" +
                     $"           ) VALUES " +
                     $"           ({fid}" +
-                    $"           , (select top 1 FEXPRESSNO from T_SAL_DELIVERYEXPRESS where fid={fid})" +
+                    $"           , (select FEXPRESSNO from T_SAL_DELIVERYEXPRESS where fid={fid} limit 1)" +
                     $"           ,'{dt.Rows[0]["ImgUrl"]?.ToString()?.Replace("'", "''")}');";
                 sql = sql ?? "";
                 int count = SqlHelper.ExecuteSQL(sql);

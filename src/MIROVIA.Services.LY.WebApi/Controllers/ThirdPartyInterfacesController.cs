@@ -57,7 +57,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 DataRow dr1 = dt.Rows[1];
                 DataRow dr2 = dt.Rows[2];
                 string InterfaceParams = Newtonsoft.Json.JsonConvert.SerializeObject(dt);
-                string id = SqlHelper.Query(string.Format("INSERT INTO [dbo].[T_SAL_PLACEANORDERFORM]([FPostJson],[FCreater]) VALUES('{0}',{1});SELECT SCOPE_IDENTITY();", InterfaceParams.Replace("'", "''"), session.UserId)).Tables[0].Rows[0][0].ToString();
+                string id = SqlHelper.Query(string.Format("INSERT INTO T_SAL_PLACEANORDERFORM(FPostJson,FCreater) VALUES('{0}',{1}) RETURNING FID;", InterfaceParams.Replace("'", "''"), session.UserId)).Tables[0].Rows[0][0].ToString();
                 PostShunFeng psf = new PostShunFeng();
                 psf.expressTypeId = 2;
                 psf.payMethod = Transformation.ToInt(dr2["payMethod"]);
@@ -95,7 +95,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 contactInfoList.Add(item);
 
                 StockModel stockModel = new StockModel();
-                stockModel.ForbidStatus = "0";
+                stockModel.ForbidStatus = 0;
                 stockModel = BaseDataDALHelper.QueryStock(stockModel, session)[0];
                 //收件人
                 item = new ContactInfoListItem();

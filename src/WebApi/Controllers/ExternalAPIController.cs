@@ -90,7 +90,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 {
                     //定义一个临时的session
                      var userSession = new UserSession();
-                    userSession.UserId = Convert.ToInt64(customerId);
+                    userSession.UserId = Convert.ToInt32(customerId);
                     //获取公司名称
                     userSession.LoginCompany = CommonCache.GetCompanyName(ControllerContext.Request.RequestUri.ToString().ToLower());
                     long waybillId = ExternalDALHelper.AddWayBillByExternal(userSession, v_WayBillModel);
@@ -232,7 +232,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 if (ProvingTokenMsg == "")
                 {
                     var userSession = new UserSession();
-                    userSession.UserId = Convert.ToInt64(customerModel.Id);
+                    userSession.UserId = Convert.ToInt32(customerModel.Id);
                     diPaiOrderModel.OrderType = customerModel.Name;
                     long DipaiId = ExternalDALHelper.ReceiveAddDiPaiOrder(userSession, diPaiOrderModel);
                     if (DipaiId > 0)
@@ -281,7 +281,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 var ProvingTokenMsg = ExternalDALHelper.ProvingToken(baseModel, out customerModel);
                 if (ProvingTokenMsg == "")
                 {
-                    userSession.UserId = Convert.ToInt64(customerModel.Id);
+                    userSession.UserId = Convert.ToInt32(customerModel.Id);
                     if(string . IsNullOrWhiteSpace(_DiPaiOrderTrackModel.TrackKeywords))
                     {
                         responseModel.msg = "未接收运单号！";
