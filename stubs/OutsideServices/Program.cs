@@ -41,6 +41,7 @@ namespace OutsideServices
             { "ym", YM.Handle },
             { "yh", YH.Handle },
             { "deliverywarehouse", DeliveryWarehouse.Handle },
+            { "sf", ShunFeng.Handle },
         };
 
         public static void Main(string[] args)
