@@ -69,14 +69,24 @@ namespace MIROVIA.Services.LY.DAL
         public static void DongMaSendEmail() { Start("DongMaSendEmail", TimeSpan.FromMinutes(30), null); }
 
         /// <summary>
-        /// 微信推送 RPA 回收
+        /// 微信推送 RPA 回收：租约到期或心跳超时的任务退回待领取或记为失败
         /// </summary>
-        public static void WxPushRpaReaper() { Start("WxPushRpaReaper", TimeSpan.FromMinutes(5), null); }
+        public static void WxPushRpaReaper()
+        {
+            Start("WxPushRpaReaper", TimeSpan.FromMinutes(5), () =>
+            {
+                int reaped = WxPushRpaHelper.ReapExpiredTasks();
+                if (reaped > 0)
+                {
+                    logger.Info(string.Format("定时任务WxPushRpaReaper：回收{0}个RPA任务", reaped));
+                }
+            });
+        }
 
         /// <summary>
-        /// 轨迹拉取
+        /// 轨迹拉取：创建当天的 TRACK_PULL 任务（已有则不重复创建）
         /// </summary>
-        public static void TrackPullTask() { Start("TrackPullTask", TimeSpan.FromMinutes(30), null); }
+        public static void TrackPullTask() { Start("TrackPullTask", TimeSpan.FromMinutes(30), () => WxPushRpaHelper.CreateDailyTrackPullTask(DateTime.Today)); }
 
         /// <summary>
         /// 停止全部定时任务

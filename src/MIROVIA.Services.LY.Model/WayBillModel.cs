@@ -141,5 +141,9 @@ namespace MIROVIA.Services.LY.Model
         /// 打包的快递包裹
         /// </summary>
         public System.Collections.Generic.List<ExpressModel> ExpressCollection { get; set; }
+        /// <summary>
+        /// 转单号（承运商运单号）
+        /// </summary>
+        public string TrackNO { get; set; }
     }
 }

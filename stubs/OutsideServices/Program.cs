@@ -38,6 +38,7 @@ namespace OutsideServices
             { "exteam", Exteam.Handle },
             { "junmin", JunMin.Handle },
             { "ym", YM.Handle },
+            { "jt", JT.Handle },
         };
 
         public static void Main(string[] args)

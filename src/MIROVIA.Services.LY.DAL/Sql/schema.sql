@@ -1149,3 +1149,58 @@ CREATE TABLE T_SAL_CONTAINER_ZG_EXTEND (
     FCONTAINERLOADINGADDRESS varchar(500),
     FCONSIGNEEADDRESS varchar(500)
 );
+
+-- ==== waybill: tracks and the track-pull RPA ====
+
+-- 运单外部轨迹的来源与外部事件Id（RPA 回写、Linclear 轨迹去重）
+ALTER TABLE T_SAL_WAYBILL_T ADD COLUMN IF NOT EXISTS FSOURCE varchar(100);
+ALTER TABLE T_SAL_WAYBILL_T ADD COLUMN IF NOT EXISTS FEXTERNALEVENTID varchar(200);
+
+-- 柜子轨迹
+CREATE TABLE T_SAL_CONTAINER_T (
+    FID serial PRIMARY KEY,
+    FCONTAINERID bigint,
+    FTRACKID bigint,
+    FTRACKNAME varchar(500),
+    FTRACKENNAME varchar(500),
+    FSTAGE varchar(200),
+    FLOCATION varchar(500),
+    FREMARKS varchar(1000),
+    FCREATERID bigint,
+    FCREATEDATE timestamp DEFAULT now()
+);
+
+-- 小程序轨迹推送消息（TrackRowId：推送的运单轨迹）
+CREATE TABLE T_BD_APPLETMESSAGE (
+    Id bigserial PRIMARY KEY,
+    OpenId varchar(200),
+    OrderId varchar(100),
+    TrackRowId bigint,
+    Status varchar(500),
+    Marks varchar(500),
+    TemplateId varchar(200),
+    OperationDate timestamp,
+    CompanyName varchar(200),
+    IsSend int NOT NULL DEFAULT 0,
+    CreateDate timestamp DEFAULT now()
+);
+
+-- RPA 任务队列：PENDING 待领取，RUNNING 执行中（WorkerId 持有，LeaseUntil 前有效），SUCCESS，FAILED
+CREATE TABLE T_WX_RPATASK (
+    Id bigserial PRIMARY KEY,
+    TaskType varchar(50) NOT NULL,
+    BizDate date,
+    Payload text,
+    Status varchar(20) NOT NULL DEFAULT 'PENDING',
+    WorkerId varchar(100),
+    LeaseUntil timestamp,
+    HeartbeatDate timestamp,
+    Attempts int NOT NULL DEFAULT 0,
+    MaxAttempts int NOT NULL DEFAULT 3,
+    Result text,
+    Error text,
+    CreateDate timestamp DEFAULT now(),
+    ModifyDate timestamp,
+    FinishDate timestamp,
+    UNIQUE (TaskType, BizDate)
+);
