@@ -1191,6 +1191,8 @@ CREATE TABLE T_SAL_CONTAINER_T (
     FCONTAINERID bigint,
     FTRACKID bigint,
     FTRACKNAME varchar(500),
+    FTRACKENNAME varchar(500),
+    FSTAGE varchar(200),
     FLOCATION varchar(500),
     FREMARKS varchar(1000),
     FCREATERID bigint,
@@ -1434,20 +1436,6 @@ CREATE TABLE T_SAL_PLACEANORDERFORM (
 -- 运单外部轨迹的来源与外部事件Id（RPA 回写、Linclear 轨迹去重）
 ALTER TABLE T_SAL_WAYBILL_T ADD COLUMN IF NOT EXISTS FSOURCE varchar(100);
 ALTER TABLE T_SAL_WAYBILL_T ADD COLUMN IF NOT EXISTS FEXTERNALEVENTID varchar(200);
-
--- 柜子轨迹
-CREATE TABLE T_SAL_CONTAINER_T (
-    FID serial PRIMARY KEY,
-    FCONTAINERID bigint,
-    FTRACKID bigint,
-    FTRACKNAME varchar(500),
-    FTRACKENNAME varchar(500),
-    FSTAGE varchar(200),
-    FLOCATION varchar(500),
-    FREMARKS varchar(1000),
-    FCREATERID bigint,
-    FCREATEDATE timestamp DEFAULT now()
-);
 
 -- 小程序轨迹推送消息（TrackRowId：推送的运单轨迹）
 CREATE TABLE T_BD_APPLETMESSAGE (
