@@ -192,6 +192,7 @@ namespace MIROVIA.Services.LY.DAL
                     parameters.Add(new SqlParameter("@CustomerId", userSession.UserId));
                 }
             }
+            sql.Append(" order by t.FCREATEDATE desc,t.FID desc");
             List<V_SupportTrackModel> list = Transformation.DataTableToList<V_SupportTrackModel>(SqlHelper.Query(sql.ToString(), parameters.ToArray()).Tables[0]);
             if (!string.IsNullOrWhiteSpace(guid))
             {
