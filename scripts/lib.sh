@@ -16,6 +16,7 @@ install_missing() {
   [ -x /usr/lib/postgresql/15/bin/postgres ] || need+=(postgresql)
   command -v curl >/dev/null 2>&1 || need+=(curl)
   [ -f /usr/share/fonts/truetype/arphic-gbsn00lp/gbsn00lp.ttf ] || need+=(fonts-arphic-gbsn00lp)  # a font with Chinese and Latin glyphs for the PDFs
+  command -v tesseract >/dev/null 2>&1 && [ -f /usr/share/tesseract-ocr/5/tessdata/chi_sim.traineddata ] || need+=(tesseract-ocr tesseract-ocr-chi-sim)  # the OCR stand-in reads images with it
   if [ ${#need[@]} -gt 0 ]; then
     echo "installing: ${need[*]}"
     apt-get update -q

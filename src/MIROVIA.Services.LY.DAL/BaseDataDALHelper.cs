@@ -660,5 +660,14 @@ namespace MIROVIA.Services.LY.DAL
             return new SqlParameter(name, value ?? DBNull.Value);
         }
         #endregion
+
+        /// <summary>
+        /// 上架的货架号所在库区（货架号不存在时为空）
+        /// </summary>
+        public static List<string> QueryAreaCodeIBatchExpress(OnShelfModel onShelfModel)
+        {
+            DataTable dt = SqlHelper.Query("select distinct AreaCode from T_BD_SHELF where Location=@Location", new SqlParameter("@Location", onShelfModel.ShelfNO ?? "")).Tables[0];
+            return dt.Rows.Cast<DataRow>().Select(r => r["AreaCode"].ToString()).ToList();
+        }
     }
 }

@@ -44,5 +44,14 @@ namespace MIROVIA.Services.LY.DAL
             return ToolClass.Transformation.DataTableToList<SupportInfoModel>(ToolClass.SqlHelper.Query("select FID Id,FNUMBER Number,FNAME Name from T_BD_SUPPORTINFO where FNUMBER=@Number order by FID limit 1",
                 new System.Data.SqlClient.SqlParameter("@Number", number)).Tables[0]).FirstOrDefault();
         }
+
+        /// <summary>
+        /// 当前请求的租户与域名
+        /// </summary>
+        public static CompanyServerModel GetSessionCompanyServer()
+        {
+            Uri uri = System.Web.HttpContext.Current.Request.Url;
+            return new CompanyServerModel { CompanyName = GetCompanyName(uri.ToString().ToLower()), Domain = uri.Host };
+        }
     }
 }

@@ -41,5 +41,14 @@ namespace MIROVIA.Services.LY.DAL
             sql.Append(" order by c.FID");
             return Transformation.DataTableToList<V_CustomerModel>(SqlHelper.Query(sql.ToString(), new SqlParameter("@Id", (object)(model.Id ?? 0)), new SqlParameter("@Number", (object)model.Number ?? "")).Tables[0]);
         }
+
+        /// <summary>
+        /// 按客户编号查询客户（含校验码）
+        /// </summary>
+        public static List<CustomerModel> QueryCustomerNumber(CustomerModel model, UserSession userSession)
+        {
+            return Transformation.DataTableToList<CustomerModel>(SqlHelper.Query("select FID Id,FNUMBER Number,FNAME Name,FCODE Code from T_BD_CUSTOMER where FNUMBER=@Number and FFORBIDSTATUS=0 order by FID",
+                new SqlParameter("@Number", model.Number ?? "")).Tables[0]);
+        }
     }
 }

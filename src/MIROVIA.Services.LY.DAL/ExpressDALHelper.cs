@@ -21,8 +21,9 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         public static List<ExpressModel> QueryExpress(ExpressModel model, UserSession userSession)
         {
-            StringBuilder sql = new StringBuilder("select FID Id,FEXPRESSNO ExpressNo,FCUSTOMERID CustomerId,FSTATUS Status,FPCS Pcs,FWEIGHT Weight,FSTORAGEDATE StorageDate,FCREATEDATE CreateDate from T_SAL_DELIVERYEXPRESS where 1=1");
+            StringBuilder sql = new StringBuilder("select FID Id,FEXPRESSNO ExpressNo,FCUSTOMERID CustomerId,FSTATUS Status,FPCS Pcs,FWEIGHT Weight,FSTORAGEDATE StorageDate,FCREATEDATE CreateDate,FISFORECAST IsForecast,FSHELFNO ShelfNO from T_SAL_DELIVERYEXPRESS where 1=1");
             if (model.CustomerId > 0) sql.Append(" and FCUSTOMERID=@CustomerId");
+            model.ExpressNo = model.ExpressNo ?? model.ExpressNO;
             if (!string.IsNullOrWhiteSpace(model.ExpressNo)) sql.Append(" and FEXPRESSNO like @ExpressNo");
             if (!string.IsNullOrWhiteSpace(model.Status)) sql.Append(" and FSTATUS=@Status");
             sql.Append(" order by FID desc");

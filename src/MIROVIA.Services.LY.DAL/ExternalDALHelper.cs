@@ -40,5 +40,14 @@ namespace MIROVIA.Services.LY.DAL
             customerModel = Transformation.DataTableToList<CustomerModel>(dt)[0];
             return "";
         }
+
+        /// <summary>
+        /// 验证客户的接口令牌：通过返回空串，否则返回错误信息
+        /// </summary>
+        public static string ProvingToken(BaseModel baseModel)
+        {
+            CustomerModel customerModel;
+            return ProvingToken(baseModel, out customerModel);
+        }
     }
 }

@@ -36,6 +36,15 @@ namespace MIROVIA.Services.LY.DAL
                 return JToken.Parse(body);
             }
         }
+
+        /// <summary>
+        /// 库里没有的快递单号：按单号向追踪接口查询，得出快递单号、快递公司与当前位置
+        /// </summary>
+        public async Task<MIROVIA.Services.LY.Model.ExpressModel> QueryAsync(string billCode, MIROVIA.Services.LY.Model.UserSession userSession)
+        {
+            JToken token = await QueryAsync(billCode, "").ConfigureAwait(false);
+            return new MIROVIA.Services.LY.Model.ExpressModel { ExpressNO = (string)token["billCode"], Remarks = (string)token["expressCompany"], Status = (string)token["currentAddress"] };
+        }
     }
 
     /// <summary>

@@ -68,5 +68,10 @@ namespace MIROVIA.Services.LY.Model
         /// </summary>
         public string IsDirectShip { get; set; }
         public decimal? MemberDiscount { get; set; }
+
+        /// <summary>
+        /// 校验码
+        /// </summary>
+        public string Code { get; set; }
     }
 }

@@ -25,5 +25,28 @@ namespace MIROVIA.Services.LY.Model
         /// 快递的箱（体积为立方米）
         /// </summary>
         public System.Collections.Generic.List<ExpressVModel> VolumeCollection { get; set; }
+        public string ExpressImage { get; set; }
+        public long? StockId { get; set; }
+        public long? SaleerId { get; set; }
+        public string CustomerCode { get; set; }
+        public long? CreaterId { get; set; }
+        public long? CompanyId { get; set; }
+        public string ShelfNO { get; set; }
+        public int? IsForecast { get; set; }
+        public string ImageUri { get; set; }
+        public string GoodsName { get; set; }
+        public int? FIMAGECOUNT { get; set; }
+        public long? Company { get; set; }
+        public string ModifyDate { get; set; }
+        public long? ModifierId { get; set; }
+        public string FormNO { get; set; }
+        public string ExpressType { get; set; }
+        public decimal? Volume { get; set; }
+        public string CustomerName { get; set; }
+        public string ShippingMarks { get; set; }
+        public long? GroupId { get; set; }
+        public long? ParentId { get; set; }
+        public string Remarks { get; set; }
+        public string PDF { get; set; }
     }
 }

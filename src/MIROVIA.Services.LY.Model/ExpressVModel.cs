@@ -15,5 +15,8 @@ namespace MIROVIA.Services.LY.Model
         /// </summary>
         public decimal? Volume { get; set; }
         public string IsFullVolume { get; set; }
+        public string Token { get; set; }
+        public long? Id { get; set; }
+        public long? ExpressId { get; set; }
     }
 }

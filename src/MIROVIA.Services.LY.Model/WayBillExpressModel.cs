@@ -13,5 +13,7 @@ namespace MIROVIA.Services.LY.Model
         public int? Pcs { get; set; }
         public decimal? Weight { get; set; }
         public string StorageDate { get; set; }
+
+        public string ShelfNO { get; set; }
     }
 }

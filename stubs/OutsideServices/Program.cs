@@ -38,6 +38,8 @@ namespace OutsideServices
             { "exteam", Exteam.Handle },
             { "junmin", JunMin.Handle },
             { "ym", YM.Handle },
+            { "kdniao", KdNiao.Handle },
+            { "ocr", Ocr.Handle },
         };
 
         public static void Main(string[] args)

@@ -1149,3 +1149,69 @@ CREATE TABLE T_SAL_CONTAINER_ZG_EXTEND (
     FCONTAINERLOADINGADDRESS varchar(500),
     FCONSIGNEEADDRESS varchar(500)
 );
+
+-- ==== waybill: express parcels (intake, photos, volumes, shelving, office) ====
+ALTER TABLE T_SAL_DELIVERYEXPRESS ADD COLUMN IF NOT EXISTS FIMAGECOUNT int NOT NULL DEFAULT 0;
+ALTER TABLE T_SAL_DELIVERYEXPRESS ADD COLUMN IF NOT EXISTS FQTY int;
+ALTER TABLE T_SAL_DELIVERYEXPRESS ADD COLUMN IF NOT EXISTS FSHELFNO varchar(100);
+ALTER TABLE T_SAL_DELIVERYEXPRESS ADD COLUMN IF NOT EXISTS FISFORECAST int NOT NULL DEFAULT 0;
+ALTER TABLE T_SAL_DELIVERYEXPRESS ADD COLUMN IF NOT EXISTS FGOODSNAME varchar(500);
+ALTER TABLE T_SAL_DELIVERYEXPRESS ADD COLUMN IF NOT EXISTS FEXPRESSTYPE varchar(50);
+ALTER TABLE T_SAL_DELIVERYEXPRESS ADD COLUMN IF NOT EXISTS FGROUPID bigint;
+ALTER TABLE T_SAL_DELIVERYEXPRESS ADD COLUMN IF NOT EXISTS FPARENTID bigint;
+ALTER TABLE T_SAL_DELIVERYEXPRESS ADD COLUMN IF NOT EXISTS FSHIPPINGMARKS varchar(100);
+ALTER TABLE T_SAL_DELIVERYEXPRESS ADD COLUMN IF NOT EXISTS FCREATERID bigint;
+ALTER TABLE T_SAL_DELIVERYEXPRESS ADD COLUMN IF NOT EXISTS FMODIFIERID bigint;
+ALTER TABLE T_SAL_DELIVERYEXPRESS ADD COLUMN IF NOT EXISTS FMODIFYDATE timestamp;
+-- 客户校验码（大管家租户收货时核对）
+ALTER TABLE T_BD_CUSTOMER ADD COLUMN IF NOT EXISTS FCODE varchar(50);
+
+-- 到货快递的图片（一体机、验货、收货拍照）
+CREATE TABLE T_SAL_DELIVERYEXPRESS_I (
+    FID serial PRIMARY KEY,
+    FEXPRESSID bigint,
+    FEXPRESSNO varchar(100),
+    FIMGTYPE varchar(50),
+    FIMAGEURI varchar(500),
+    FCREATEDATE timestamp DEFAULT now()
+);
+
+-- 到货快递的箱（长宽高为厘米，体积为立方米）
+CREATE TABLE T_SAL_DELIVERYEXPRESS_V (
+    Id bigserial PRIMARY KEY,
+    ExpressId bigint NOT NULL,
+    QTY int,
+    Length numeric(18,2),
+    Width numeric(18,2),
+    Height numeric(18,2),
+    Weight numeric(18,3),
+    Volume numeric(18,5),
+    IsFullVolume varchar(10)
+);
+
+-- 包裹体积
+CREATE TABLE T_SAL_EXPRESSPARCEL (
+    Id bigserial PRIMARY KEY,
+    ExpressId bigint,
+    ParcelNO varchar(100) NOT NULL,
+    QTY int,
+    Length numeric(18,2),
+    Width numeric(18,2),
+    Height numeric(18,2),
+    Weight numeric(18,3),
+    Volume numeric(18,5),
+    StaffId bigint,
+    CreateDate timestamp
+);
+
+-- 大件快递
+CREATE TABLE T_SAL_LARGEEXPRESS (
+    Id bigserial PRIMARY KEY,
+    ExpressNO varchar(100),
+    CustomerId bigint,
+    Pcs int,
+    Weight numeric(18,3),
+    Remarks varchar(500),
+    CreaterId bigint,
+    CreateDate timestamp
+);

@@ -21,5 +21,15 @@ namespace MIROVIA.Services.LY.DAL.ToolClass
         /// 操作类型（拆包、分包…）
         /// </summary>
         public string type { get; set; }
+        /// <summary>
+        /// 分页查询：表名、查询字段、条件、排序、页码与每页行数、查询前的语句
+        /// </summary>
+        public string bm表名 { get; set; }
+        public string SelectField { get; set; }
+        public string fhdtj返回的条件 { get; set; }
+        public string sidx { get; set; }
+        public int page { get; set; }
+        public int limit { get; set; }
+        public string withTable { get; set; }
     }
 }

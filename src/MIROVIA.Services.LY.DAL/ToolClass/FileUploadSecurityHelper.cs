@@ -73,5 +73,13 @@ namespace MIROVIA.Services.LY.DAL.ToolClass
             string name = Path.GetFileName((fileName ?? "").Replace('\\', '/'));
             return Regex.Replace(name, @"[^\w.\-\u4e00-\u9fa5]", "").TrimStart('.');
         }
+
+        /// <summary>
+        /// 文件类别
+        /// </summary>
+        public static class FileType
+        {
+            public const string PDF = "pdf";
+        }
     }
 }
