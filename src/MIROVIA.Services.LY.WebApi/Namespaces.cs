@@ -6,3 +6,6 @@ namespace MIROVIA.Services.LY.Model.ViewModel { }
 namespace MIROVIA.Services.LY.Model.CCB { }
 namespace MIROVIA.Services.LY.Model.ExpressAgent { }
 namespace MIROVIA.Services.LY.DAL.Fee { }
+// 到货快递控制器（ExpressController.cs）引用而未用到其中成员的命名空间与类
+namespace MIROVIA.Services.LY.DAL.FBA { }
+namespace MIROVIA.Services.LY.WebApi.Controllers { static class CustomerBillController { } }

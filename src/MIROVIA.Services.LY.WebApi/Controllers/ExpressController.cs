@@ -151,20 +151,20 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             }
 
 
-            查询条件.fhdtj返回的条件 += " and DATEDIFF(DAY, a.FSTORAGEDATE, GETDATE())>=" + drexpress["Timeout0"] + " and  DATEDIFF(DAY, a.FSTORAGEDATE, GETDATE())<=" + drexpress["Timeout1"] + " and a.fstatus!='已出货'";
+            查询条件.fhdtj返回的条件 += " and (GETDATE()::date - a.FSTORAGEDATE::date)>=" + drexpress["Timeout0"] + " and  (GETDATE()::date - a.FSTORAGEDATE::date)<=" + drexpress["Timeout1"] + " and a.fstatus!='已出货'";
 
             查询条件.bm表名 = "T_SAL_DELIVERYEXPRESS  a  left join T_BD_CUSTOMER b on a.FCUSTOMERID=b.FID";
             查询条件.fhdtj返回的条件 = 查询条件.fhdtj返回的条件 + " and FSTORAGEDATE IS NOT NULL";
 
-            查询条件.SelectField = " a.FID, a.FEXPRESSNO,DATEDIFF(DAY, a.FSTORAGEDATE, GETDATE()) AS TimeoutDays ,a.FIMAGECOUNT,a.FSTORAGEDATE,a.FCUSTOMERID,b.FNUMBER CustomerNumber,b.FNAME CustomerName,a.FWEIGHT,a.FVOLUME,a.FQTY,FSHELFNO";
+            查询条件.SelectField = " a.FID, a.FEXPRESSNO,(GETDATE()::date - a.FSTORAGEDATE::date) AS TimeoutDays ,a.FIMAGECOUNT,a.FSTORAGEDATE,a.FCUSTOMERID,b.FNUMBER CustomerNumber,b.FNAME CustomerName,a.FWEIGHT,a.FVOLUME,a.FQTY,FSHELFNO";
 
             String sqltemp;
             sqltemp = 查询条件.withTable;
-            sqltemp = sqltemp + "select top  " + 查询条件.limit + " * from ";
+            sqltemp = sqltemp + "select * from ";
             sqltemp += "(";
             sqltemp += "select " + "row_number() over(order by " + 查询条件.sidx + ") as rownumber," + 查询条件.SelectField + "  from " + 查询条件.bm表名 + " where 1=1" + 查询条件.fhdtj返回的条件;
             sqltemp += ")" + " t ";
-            sqltemp += "where rownumber>" + (查询条件.page - 1) * 查询条件.limit + " ;";
+            sqltemp += "where rownumber>" + (查询条件.page - 1) * 查询条件.limit + " limit " + 查询条件.limit + " ;";
 
 
             sqltemp += "SELECT count(1)" + " FROM " + 查询条件.bm表名 + " where 1=1" + 查询条件.fhdtj返回的条件 + ";"; ;
