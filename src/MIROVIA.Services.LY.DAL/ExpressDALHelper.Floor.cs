@@ -77,6 +77,7 @@ namespace MIROVIA.Services.LY.DAL
             {
                 model.ExpressNO = expressNo;
                 model.Id = Convert.ToInt64(old.Rows[0]["FID"]);
+                SqlHelper.ExecuteSQL("update T_SAL_DELIVERYEXPRESS set FSTATUS='已入库',FSTORAGEDATE=now() where FID=@Id", new SqlParameter("@Id", model.Id));
                 return ModifyExpress(model, userSession);
             }
             if (old.Rows.Count > 0)
@@ -97,7 +98,7 @@ namespace MIROVIA.Services.LY.DAL
         }
 
         /// <summary>
-        /// 修改到货快递（按 Id，或按快递单号）：传入的字段覆盖原值；待入库的快递改为已入库
+        /// 修改到货快递（按 Id，或按快递单号）：传入的字段覆盖原值
         /// </summary>
         public static bool ModifyExpress(ExpressModel model, UserSession userSession)
         {
@@ -109,8 +110,8 @@ namespace MIROVIA.Services.LY.DAL
                 new SqlParameter("@Volume", (object)model.Volume ?? DBNull.Value), new SqlParameter("@ShelfNO", (object)model.ShelfNO ?? DBNull.Value), new SqlParameter("@GoodsName", (object)model.GoodsName ?? DBNull.Value),
                 new SqlParameter("@Remarks", (object)model.Remarks ?? DBNull.Value), new SqlParameter("@UserId", userSession.UserId) };
             string sql = @"update T_SAL_DELIVERYEXPRESS set FCUSTOMERID=coalesce(@CustomerId,FCUSTOMERID),FSTOCKID=coalesce(@StockId,FSTOCKID),FPCS=coalesce(@Pcs,FPCS),FQTY=coalesce(@Pcs,FQTY),FWEIGHT=coalesce(@Weight,FWEIGHT),
- FVOLUME=coalesce(@Volume,FVOLUME),FSHELFNO=coalesce(@ShelfNO,FSHELFNO),FGOODSNAME=coalesce(@GoodsName,FGOODSNAME),FREMARKS=coalesce(@Remarks,FREMARKS),FMODIFIERID=@UserId,FMODIFYDATE=now(),
- FSTATUS=case when FSTATUS='待入库' then '已入库' else FSTATUS end,FSTORAGEDATE=coalesce(FSTORAGEDATE,now()) where FEXPRESSNO=@ExpressNo;" + VolumeSql(model, parameters);
+ FVOLUME=coalesce(@Volume,FVOLUME),FSHELFNO=coalesce(@ShelfNO,FSHELFNO),FGOODSNAME=coalesce(@GoodsName,FGOODSNAME),FREMARKS=coalesce(@Remarks,FREMARKS),FMODIFIERID=@UserId,FMODIFYDATE=now()
+ where FEXPRESSNO=@ExpressNo;" + VolumeSql(model, parameters);
             bool ok = SqlHelper.ExecuteSQL(sql, parameters.ToArray()) > 0;
             if (ok) WriteExpressLog(userSession, model.Id ?? QueryExpressByExpressNO(expressNo).Id, "修改到货快递", model);
             return ok;

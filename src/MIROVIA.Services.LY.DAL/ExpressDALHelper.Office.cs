@@ -57,14 +57,14 @@ namespace MIROVIA.Services.LY.DAL
         }
 
         /// <summary>
-        /// 快递批量入库：预报过的改为已入库，未预报的新增；返回入库后的快递
+        /// 快递批量入库：未入库的（含预报待入库的）入库，已入库的改写客户、货架；返回入库后的快递
         /// </summary>
         public static List<ExpressModel> BatchAddExpress(UserSession userSession, BatchExpressModel model)
         {
             foreach (string no in BatchExpressNOs(model))
             {
                 ExpressModel express = new ExpressModel { ExpressNO = no, CustomerId = model.CustomerId, ShelfNO = model.ShelfNO, Remarks = model.Remarks, CreaterId = userSession.UserId };
-                if (QueryExpressBatch(new BatchExpressModel { ExpressCollection = new List<string> { no } }).Count > 0) ModifyExpress(express, userSession);
+                if (QueryExpressBatch(new BatchExpressModel { ExpressCollection = new List<string> { no } }).Exists(e => e.Status != ExpressStatus.Waitstock)) ModifyExpress(express, userSession);
                 else AddExpress(express, userSession);
             }
             return QueryExpressBatch(new BatchExpressModel { ExpressCollection = BatchExpressNOs(model) });

@@ -43,6 +43,9 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Equal(new object[] { "待入库", 1, (int)customer }, new[] { Row(a)["fstatus"], Row(a)["fisforecast"], Row(a)["fcustomerid"] });
             Assert.Equal(string.Format("快递单号{0}已存在", a), (string)Post("/api/Express/ExpressForcast", new { Token = Token(), CustomerId = customer, ExpressCollection = new[] { a } })["msg"]);
 
+            Assert.Equal(0, (int)Post("/api/Express/ModifyExpress", new { Token = Token(), ExpressNO = b, Remarks = "call first" })["code"]);
+            Assert.Equal(new object[] { "待入库", "call first" }, new[] { Row(b)["fstatus"], Row(b)["fremarks"] });
+
             JToken added = Post("/api/Express/BatchAddExpress", new { Token = Token(), CustomerId = customer, ExpressCollection = new[] { a, c } })["data"];
             Assert.Equal(new[] { "已入库", "已入库" }, added.Select(t => (string)t["Status"]));
             Assert.Equal(new[] { a, c }, Nos(added));
