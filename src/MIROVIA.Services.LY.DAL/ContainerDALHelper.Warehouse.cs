@@ -309,7 +309,7 @@ namespace MIROVIA.Services.LY.DAL
         {
             int count = SqlHelper.ExecuteSQL(@"update T_SAL_WAYBILL w set FSTATUS='已进仓',FSHELFNO=@ShelfNo,FMODIFIERID=@UserId,FMODIFYDATE=now() from T_SAL_CONTAINER_W cw
  where cw.FWAYBILLID=w.FID and cw.FUNLOADINGDATE is not null and w.FSTATUS='已卸柜' and w.FNUMBER=@Number",
-                new SqlParameter("@ShelfNo", model.ShelfNo ?? ""), new SqlParameter("@UserId", userSession.UserId), new SqlParameter("@Number", (model.Number ?? "").Trim()));
+                new SqlParameter("@ShelfNo", model.ShelfNO ?? ""), new SqlParameter("@UserId", userSession.UserId), new SqlParameter("@Number", (model.Number ?? "").Trim()));
             if (count == 0)
             {
                 throw new Exception(string.Format("运单{0}不是已卸柜的柜内运单", model.Number));

@@ -43,6 +43,8 @@ namespace OutsideServices
             { "deliverywarehouse", DeliveryWarehouse.Handle },
             { "sf", ShunFeng.Handle },
             { "jt", JT.Handle },
+            { "kdniao", KdNiao.Handle },
+            { "ocr", Ocr.Handle },
         };
 
         public static void Main(string[] args)

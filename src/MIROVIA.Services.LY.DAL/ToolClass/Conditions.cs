@@ -22,12 +22,14 @@ namespace MIROVIA.Services.LY.DAL.ToolClass
         /// </summary>
         public string type { get; set; }
         /// <summary>
-        /// 页码
+        /// 分页查询：表名、查询字段、条件、排序、页码与每页行数、查询前的语句
         /// </summary>
+        public string bm表名 { get; set; }
+        public string SelectField { get; set; }
+        public string fhdtj返回的条件 { get; set; }
+        public string sidx { get; set; }
         public int page { get; set; }
-        /// <summary>
-        /// 每页条数
-        /// </summary>
         public int limit { get; set; }
+        public string withTable { get; set; }
     }
 }
