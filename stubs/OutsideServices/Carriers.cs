@@ -1,6 +1,11 @@
-// Stands in for the carriers' order APIs that WayBill/BatchCreateOrder_YM pushes a tenant's waybills to:
-// 蓝翼 (/lanyi/, WayBillDALHelper.PushWayBill_LY), 志通 (/zhitong/, _ZT), 易仓 Exteam (/exteam/, _Exteam) and 骏铭 (/junmin/, _JunMin).
+// Stands in for the carriers the program sends waybills to. Order(...) plays the order APIs that WayBill/BatchCreateOrder_YM pushes a
+// tenant's waybills to: 蓝翼 (/lanyi/), 志通 (/zhitong/), 易仓 Exteam (/exteam/) and 骏铭 (/junmin/). Handle plays every other carrier
+// at /carrier/{carrier}/...: it keeps the orders it is sent, answers an order with a tracking number made from it, a label or track
+// request with the label or the events of a number it issued, and refuses what it never received.
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
 using Newtonsoft.Json.Linq;
 
 namespace OutsideServices
@@ -26,6 +31,56 @@ namespace OutsideServices
                     ? Tuple.Create(200, (object)new { code = 1, msg = refusal + "：" + number })
                     : Tuple.Create(200, (object)new { code = 0, data = new { Number = number, TrackNo = trackPrefix + Program.IdOf(number).Substring(0, 10).ToUpper() } });
             };
+        }
+
+        private static readonly Dictionary<string, Tuple<JObject, DateTime>> orders = new Dictionary<string, Tuple<JObject, DateTime>>();
+
+        /// <summary>
+        /// POST /carrier/{carrier}/order with {reference, receiver:{name, phone, address}, ...}: refuses (code 1) an order without a reference
+        /// or a receiver's address, or one whose reference it already has, else keeps it and answers {reference, trackingNumber}.
+        /// POST /carrier/{carrier}/label or /track with {trackingNumber}: the label lines or the events of an order it has (received, then
+        /// in transit a day later once that day has come), code 1 for a number it never issued. POST /carrier/{carrier}/cancel removes it.
+        /// </summary>
+        public static Tuple<int, object> Handle(HttpListenerRequest request, string path, string body)
+        {
+            string[] parts = path.Split('/');
+            string carrier = parts[0], action = parts.Length > 1 ? parts[1] : "";
+            JObject json = string.IsNullOrWhiteSpace(body) ? new JObject() : JObject.Parse(body);
+            if (action == "order")
+            {
+                string reference = (string)json["reference"];
+                if (Blank(reference) || Blank(json.SelectToken("receiver.address")))
+                {
+                    return Tuple.Create(200, (object)new { code = 1, msg = "reference and receiver address are required: " + reference });
+                }
+                string number = carrier.ToUpper().Substring(0, Math.Min(3, carrier.Length)) + Program.IdOf(carrier + reference).Substring(0, 10).ToUpper();
+                if (orders.ContainsKey(number))
+                {
+                    return Tuple.Create(200, (object)new { code = 1, msg = "order already received: " + reference });
+                }
+                orders[number] = Tuple.Create(json, DateTime.Now);
+                return Tuple.Create(200, (object)new { code = 0, data = new { reference, trackingNumber = number } });
+            }
+            string trackingNumber = (string)json["trackingNumber"] ?? "";
+            Tuple<JObject, DateTime> order;
+            if (!orders.TryGetValue(trackingNumber, out order))
+            {
+                return Tuple.Create(200, (object)new { code = 1, msg = "no such tracking number: " + trackingNumber });
+            }
+            switch (action)
+            {
+                case "label":
+                    return Tuple.Create(200, (object)new { code = 0, data = new { trackingNumber, lines = new[] { carrier.ToUpper(), trackingNumber, (string)order.Item1["reference"],
+                        (string)order.Item1.SelectToken("receiver.name"), (string)order.Item1.SelectToken("receiver.phone"), (string)order.Item1.SelectToken("receiver.address") } } });
+                case "track":
+                    var events = new[] { new { time = order.Item2, status = "Order received" }, new { time = order.Item2.AddDays(1), status = "In transit" } };
+                    return Tuple.Create(200, (object)new { code = 0, data = new { trackingNumber, events = events.Where(e => e.time <= DateTime.Now).Select(e => new { time = e.time.ToString("yyyy-MM-dd HH:mm:ss"), e.status }) } });
+                case "cancel":
+                    orders.Remove(trackingNumber);
+                    return Tuple.Create(200, (object)new { code = 0, data = new { trackingNumber } });
+                default:
+                    return Tuple.Create(404, (object)new { code = 1, msg = "no such method" });
+            }
         }
 
         public static bool Blank(JToken value)

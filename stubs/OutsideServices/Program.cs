@@ -34,6 +34,7 @@ namespace OutsideServices
             { "cloudprint", CloudPrint.Handle },
             { "dhl", Dhl.Handle },
             { "comone", ComOne.Handle },
+            { "carrier", Carriers.Handle },
             { "lanyi", Carriers.Order("LY", j => Carriers.Blank(j["Order"]["Address"]) ? "收件地址不能为空" : null) },
             { "zhitong", Carriers.Order("ZT", j => Carriers.Blank(j["Order"]["Tel"]) ? "收件人电话不能为空" : null) },
             { "exteam", Carriers.Order("EC", j => Carriers.Blank(j["Operator"]) || Carriers.Blank(j["Order"]["Address"]) ? "操作人、收件地址不能为空" : null) },
