@@ -8,7 +8,7 @@ namespace MIROVIA.Services.LY.DAL
     /// <summary>
     /// 地派单（T_SAL_DIPAIORDER）及其轨迹（T_SAL_DIPAIORDER_T）
     /// </summary>
-    public static class DiPaiOrderDALHelper
+    public static partial class DiPaiOrderDALHelper
     {
         /// <summary>
         /// 查询地派单轨迹：TrackKeywords 为地派单号，逗号或换行分隔；按单号、时间倒序

@@ -56,7 +56,10 @@ namespace MIROVIA.Services.LY.DAL
 
         public static void GarteLorWork() { Start("GarteLorWork", TimeSpan.FromMinutes(10), null); }
 
-        public static void YiJingTongWork() { Start("YiJingTongWork", TimeSpan.FromMinutes(10), null); }
+        /// <summary>
+        /// 地派轨迹推送易境通
+        /// </summary>
+        public static void YiJingTongWork() { Start("YiJingTongWork", TimeSpan.FromMinutes(10), DiPaiOrderDALHelper.PushDiPaiOrderTrackToYiJingTong); }
 
         /// <summary>
         /// 东马客户推送

@@ -24,6 +24,8 @@ namespace MIROVIA.Services.LY.Model
         public string Status { get; set; }
         public long? CreaterId { get; set; }
         public string CreateDate { get; set; }
+        public string InsideNO { get; set; }
+        public string DeliveryMethod { get; set; }
     }
 
     /// <summary>

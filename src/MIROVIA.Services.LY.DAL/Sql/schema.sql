@@ -1428,3 +1428,68 @@ CREATE TABLE T_SAL_PLACEANORDERFORM (
     FCreater int,
     FERRORCODE varchar(50)
 );
+
+-- ==== waybill: delivery notices, delivery companies, DiPai orders ====
+-- 出货（司机扫描入场、出场、上架；Status 0 待入场，1 已入场，2 已出场）
+CREATE TABLE T_SAL_DELIVERYNOTICE (
+    Id serial PRIMARY KEY,
+    Number varchar(100),
+    Consignee varchar(200),
+    Tel varchar(100),
+    Address varchar(500),
+    Qty int,
+    Weight numeric(18,3),
+    Status int NOT NULL DEFAULT 0,
+    DriverId bigint,
+    DeliveryCompanyId bigint,
+    ShelfNo varchar(100),
+    CheckInDate timestamp,
+    CheckOutDate timestamp,
+    Remarks varchar(500),
+    CreaterId bigint,
+    CreateDate timestamp DEFAULT now(),
+    ModifierId bigint,
+    ModifyDate timestamp
+);
+-- 派送公司收款（核销记录在 T_AR_WRITEOFFRECORDS，FSRCTYPE='派送公司'，FCUSTOMERID 为派送公司）
+CREATE TABLE T_AR_RECEIPTDELIVERY (
+    Id serial PRIMARY KEY,
+    Number varchar(100),
+    DeliveryId bigint,
+    Amount numeric(18,2),
+    PaidDate timestamp,
+    AuditStatus int NOT NULL DEFAULT 0,
+    CancelStatus int NOT NULL DEFAULT 0,
+    Remarks varchar(500),
+    CreaterId bigint,
+    CreateDate timestamp DEFAULT now(),
+    ModifierId bigint,
+    ModifyDate timestamp
+);
+-- 地派单：柜号、派送方式、扣货、体积、签收；轨迹推送易境通标志；材积、签收图片
+ALTER TABLE T_SAL_DIPAIORDER ADD COLUMN IF NOT EXISTS InsideNO varchar(100);
+ALTER TABLE T_SAL_DIPAIORDER ADD COLUMN IF NOT EXISTS DeliveryMethod varchar(100);
+ALTER TABLE T_SAL_DIPAIORDER ADD COLUMN IF NOT EXISTS IsDeduction int NOT NULL DEFAULT 0;
+ALTER TABLE T_SAL_DIPAIORDER ADD COLUMN IF NOT EXISTS Volume numeric(18,4);
+ALTER TABLE T_SAL_DIPAIORDER ADD COLUMN IF NOT EXISTS SignForDate timestamp;
+ALTER TABLE T_SAL_DIPAIORDER ADD COLUMN IF NOT EXISTS ModifierId bigint;
+ALTER TABLE T_SAL_DIPAIORDER ADD COLUMN IF NOT EXISTS ModifyDate timestamp;
+ALTER TABLE T_SAL_DIPAIORDER_T ADD COLUMN IF NOT EXISTS CreaterId bigint;
+ALTER TABLE T_SAL_DIPAIORDER_T ADD COLUMN IF NOT EXISTS IsPush int NOT NULL DEFAULT 0;
+CREATE TABLE T_SAL_DIPAIORDER_V (
+    Id serial PRIMARY KEY,
+    DiPaiOrderId bigint,
+    Length numeric(18,2),
+    Width numeric(18,2),
+    Height numeric(18,2),
+    Qty int,
+    Volume numeric(18,4),
+    CreaterId bigint,
+    CreateDate timestamp DEFAULT now()
+);
+CREATE TABLE T_SAL_DIPAIORDER_I (
+    Id serial PRIMARY KEY,
+    DiPaiOrderId bigint,
+    ImageUrl varchar(1000),
+    CreateDate timestamp DEFAULT now()
+);
