@@ -119,7 +119,7 @@ namespace MIROVIA.Services.LY.DAL
             StringBuilder where = new StringBuilder();
             List<SqlParameter> parameters = new List<SqlParameter>();
             CommonDALHelper.AddFilter(where, parameters, "InsideNO", model.InsideNO);
-            return SqlHelper.Query("select Status,count(1)::int Count from T_SAL_DIPAIORDER where 1=1" + where + " group by Status order by Status", parameters.ToArray()).Tables[0];
+            return SqlHelper.Query("select Status,count(1)::int OrderCount from T_SAL_DIPAIORDER where 1=1" + where + " group by Status order by Status", parameters.ToArray()).Tables[0];
         }
 
         /// <summary>
