@@ -129,10 +129,14 @@ namespace MIROVIA.Services.LY.DAL
         }
 
         /// <summary>
-        /// 添加柜子轨迹
+        /// 添加柜子轨迹：一个柜子（ContainerId）；多个柜子（ContainerIds）时柜子及柜内运单各一条
         /// </summary>
         public static bool AddContainerTrack(SupportTrackModel model, UserSession userSession)
         {
+            if (model.ContainerId == null && !string.IsNullOrWhiteSpace(model.ContainerIds))
+            {
+                return ContainerDALHelper.BacthAddContainerTrack(model, userSession);
+            }
             CheckTrack(model);
             if (SqlHelper.Query("select FID from T_SAL_CONTAINER where FID=@Id", new SqlParameter("@Id", (object)model.ContainerId ?? DBNull.Value)).Tables[0].Rows.Count == 0)
             {

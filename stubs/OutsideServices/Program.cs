@@ -46,6 +46,7 @@ namespace OutsideServices
             { "jt", JT.Handle },
             { "kdniao", KdNiao.Handle },
             { "ocr", Ocr.Handle },
+            { "yijingtong", YiJingTong.Handle },
         };
 
         public static void Main(string[] args)
