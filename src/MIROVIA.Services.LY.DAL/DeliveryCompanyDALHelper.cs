@@ -183,7 +183,7 @@ namespace MIROVIA.Services.LY.DAL
         {
             return SqlHelper.ExecuteSQL(@"update T_SAL_DELIVERYNOTICE set Number=isnull(@Number,Number),Consignee=@Consignee,Tel=@Tel,Address=@Address,Qty=@Qty,Weight=@Weight,
                 ShelfNo=@ShelfNo,Remarks=@Remarks,ModifierId=@ModifierId,ModifyDate=now() where Id=@Id", P("@Number", model.Number), P("@Consignee", model.Consignee), P("@Tel", model.Tel),
-                P("@Address", model.Address), P("@Qty", model.Qty), P("@Weight", model.Weight), P("@ShelfNo", model.ShelfNO), P("@Remarks", model.Remarks), P("@ModifierId", model.ModifierId), P("@Id", model.Id)) > 0;
+                P("@Address", model.Address), P("@Qty", model.Qty), P("@Weight", model.Weight), P("@ShelfNo", model.ShelfNo), P("@Remarks", model.Remarks), P("@ModifierId", model.ModifierId), P("@Id", model.Id)) > 0;
         }
 
         /// <summary>
