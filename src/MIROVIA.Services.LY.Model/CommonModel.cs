@@ -73,6 +73,18 @@ namespace MIROVIA.Services.LY.Model
         /// 客户
         /// </summary>
         public const string Customer = "T_BD_CUSTOMER";
+        /// <summary>
+        /// 派送订单
+        /// </summary>
+        public const string Deliver = "T_SAL_DELIVERYORDER";
+        /// <summary>
+        /// 问题件
+        /// </summary>
+        public const string Problem = "T_SAL_PROBLEMWAYBILL";
+        /// <summary>
+        /// 派送路线
+        /// </summary>
+        public const string Line = "T_SAL_DELIVERYLINE";
     }
 
     /// <summary>

@@ -1428,3 +1428,75 @@ CREATE TABLE T_SAL_PLACEANORDERFORM (
     FCreater int,
     FERRORCODE varchar(50)
 );
+
+-- ==== waybill: delivery orders ====
+-- 派送订单
+CREATE TABLE T_SAL_DELIVERYORDER (
+    Id serial PRIMARY KEY,
+    Number varchar(100),
+    InsideNO varchar(100),
+    WayBillId bigint,
+    CustomerId bigint,
+    SalerId bigint,
+    Consignee varchar(200),
+    Tel varchar(100),
+    Address varchar(500),
+    Marks varchar(200),
+    Qty int,
+    Weight numeric(18,3),
+    Volume numeric(18,3),
+    Remarks varchar(1000),
+    Status varchar(50) DEFAULT '待入仓',
+    UrgentLevel int DEFAULT 0,
+    IsShowAddress int DEFAULT 1,
+    IsSelfPickup int DEFAULT 0,
+    PickUpSite varchar(200),
+    LineId bigint,
+    ScanCount int DEFAULT 0,
+    PickupName varchar(100),
+    PickupDate timestamp,
+    WarehousingDate timestamp,
+    SignForName varchar(100),
+    SignForDate timestamp,
+    CreaterId bigint,
+    CreateDate timestamp DEFAULT now(),
+    ModifierId bigint,
+    ModifyDate timestamp
+);
+-- 派送订单图片（签收、运单）
+CREATE TABLE T_SAL_DELIVERYORDER_P (
+    Id serial PRIMARY KEY,
+    DeliveryOrderId bigint,
+    PhotoType varchar(50),
+    Url varchar(1000),
+    CreateDate timestamp DEFAULT now()
+);
+-- 派送路线
+CREATE TABLE T_SAL_DELIVERYLINE (
+    Id serial PRIMARY KEY,
+    Number varchar(100),
+    Name varchar(200),
+    OrderType varchar(100),
+    DriverId bigint,
+    Status varchar(50) DEFAULT '待安排',
+    Remarks varchar(500),
+    PickUpDate timestamp,
+    CreaterId bigint,
+    CreateDate timestamp DEFAULT now(),
+    ModifierId bigint,
+    ModifyDate timestamp
+);
+-- 问题件
+CREATE TABLE T_SAL_PROBLEMWAYBILL (
+    Id serial PRIMARY KEY,
+    Number varchar(100),
+    DeliveryOrderId bigint,
+    ProblemType varchar(100),
+    Contents varchar(1000),
+    Status varchar(50) DEFAULT '未处理',
+    Result varchar(1000),
+    CreaterId bigint,
+    CreateDate timestamp DEFAULT now(),
+    ModifierId bigint,
+    ModifyDate timestamp
+);
