@@ -260,7 +260,7 @@ namespace MIROVIA.Services.LY.DAL
         {
             model.Status = null;
             List<SqlParameter> parameters = new List<SqlParameter>();
-            return SqlHelper.Query("select d.Status,count(1) Count from T_SAL_DELIVERYORDER d" + OrderWhere(model, parameters) + " group by d.Status order by d.Status", parameters.ToArray()).Tables[0];
+            return SqlHelper.Query("select d.Status,count(1) Num from T_SAL_DELIVERYORDER d" + OrderWhere(model, parameters) + " group by d.Status order by d.Status", parameters.ToArray()).Tables[0];
         }
 
         /// <summary>
