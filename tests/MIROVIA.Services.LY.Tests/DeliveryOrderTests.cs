@@ -247,7 +247,7 @@ namespace MIROVIA.Services.LY.Tests
             long container = Convert.ToInt64(Sql("insert into T_SAL_CONTAINER(FINSIDENO) values(@p0) returning FID", "K" + tag).Rows[0][0]);
             Sql("insert into T_SAL_CONTAINER_W(FCONTAINERID,FWAYBILLID) values(@p0,@p1)", container, w);
             Assert.Equal("柜子添加轨迹成功！", (string)Post("/api/DeliveryOrder/AddContainerTrack", new { Token = Token(), ContainerIds = container.ToString(), TrackId = track })["msg"]);
-            Assert.Equal(1, Sql("select 1 from T_SAL_WAYBILL_T where FWAYBILLID=@p0", w).Rows.Count);
+            Assert.Equal(1, Sql("select 1 from T_SAL_CONTAINER_T where FCONTAINERID=@p0", container).Rows.Count);
         }
 
         [Fact]
