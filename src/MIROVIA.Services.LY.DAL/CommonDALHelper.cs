@@ -595,5 +595,25 @@ namespace MIROVIA.Services.LY.DAL
         {
             return WriteOperateLog(model, sql, null);
         }
+
+        /// <summary>
+        /// 上传文件到指定的对象存储（endpoint 下的 bucket）
+        /// </summary>
+        public static bool PutObject(string key, string localFile, string endpoint, string accessKeyId, string accessKeySecret, string bucketName)
+        {
+            try
+            {
+                using (System.Net.WebClient client = new System.Net.WebClient())
+                {
+                    client.Headers["Authorization"] = "OSS " + accessKeyId + ":" + accessKeySecret;
+                    client.UploadData((endpoint ?? "").TrimEnd('/') + "/" + bucketName + "/" + Uri.EscapeDataString(key), "PUT", System.IO.File.ReadAllBytes(JYWMS.fileoperate.LocalPath(localFile)));
+                }
+                return true;
+            }
+            catch (System.Net.WebException)
+            {
+                return false;
+            }
+        }
     }
 }

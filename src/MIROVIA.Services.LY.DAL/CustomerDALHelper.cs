@@ -41,5 +41,22 @@ namespace MIROVIA.Services.LY.DAL
             sql.Append(" order by c.FID");
             return Transformation.DataTableToList<V_CustomerModel>(SqlHelper.Query(sql.ToString(), new SqlParameter("@Id", (object)(model.Id ?? 0)), new SqlParameter("@Number", (object)model.Number ?? "")).Tables[0]);
         }
+
+        /// <summary>
+        /// 客户余额：已审核未作废水单减有效核销，附有效授信额度
+        /// </summary>
+        public static List<V_CustomerBalanceModel> QueryCustomerBalance(V_CustomerBalanceModel model)
+        {
+            StringBuilder sql = new StringBuilder(@"select t.*,t.ReceiptAmount-t.WriteOffAmount BalanceAmount from (select c.FID::varchar Id,c.FNAME CustomerName,
+                (select isnull(sum(FAMOUNT),0) from T_AR_RECEIPT where FCUSTOMERID=c.FID and FAUDITSTATUS=1 and FCANCELSTATUS=0) ReceiptAmount,
+                (select isnull(sum(FWRITEOFFAMOUNT),0) from T_AR_WRITEOFFRECORDS where FCUSTOMERID=c.FID and FDISABLESTATUS=0) WriteOffAmount,
+                (select isnull(sum(FAMOUNT),0) from T_AR_CUSTOMERCREDIT where FCUSTOMERID=c.FID and FCANCELSTATUS=0) CreditAmount
+                from T_BD_CUSTOMER c) t where (t.ReceiptAmount<>0 or t.WriteOffAmount<>0 or t.CreditAmount<>0 or t.Id=@Id)");
+            List<SqlParameter> parameters = new List<SqlParameter> { new SqlParameter("@Id", model.Id ?? "") };
+            CommonDALHelper.AddFilter(sql, parameters, "t.Id", model.Id);
+            CommonDALHelper.AddFilter(sql, parameters, "t.CustomerName", model.Keywords, "like");
+            sql.Append(" order by t.Id::bigint");
+            return CommonDALHelper.QueryList<V_CustomerBalanceModel>(sql.ToString(), parameters);
+        }
     }
 }

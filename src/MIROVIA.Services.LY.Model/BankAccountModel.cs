@@ -14,5 +14,9 @@ namespace MIROVIA.Services.LY.Model
         public string AccountName { get; set; }
         public string Account { get; set; }
         public string SwiftCode { get; set; }
+        public string CompanyIds { get; set; }
+        public long? CreaterId { get; set; }
+        public long? ModifierId { get; set; }
+        public string ModifyDate { get; set; }
     }
 }

@@ -73,6 +73,14 @@ namespace MIROVIA.Services.LY.Model
         /// 客户
         /// </summary>
         public const string Customer = "T_BD_CUSTOMER";
+        /// <summary>
+        /// 收款水单
+        /// </summary>
+        public const string Receipt = "T_AR_RECEIPT";
+        /// <summary>
+        /// 支出记录
+        /// </summary>
+        public const string Expenditure = "T_AR_EXPENDITURE";
     }
 
     /// <summary>

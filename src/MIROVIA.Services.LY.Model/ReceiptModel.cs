@@ -27,5 +27,31 @@ namespace MIROVIA.Services.LY.Model
         /// 核销的运单（拼团主运单）
         /// </summary>
         public long? WayBillId { get; set; }
+        public long? CurrencyId { get; set; }
+        /// <summary>
+        /// 收款账户
+        /// </summary>
+        public long? AccountId { get; set; }
+        /// <summary>
+        /// 在线支付流水号（微信/支付宝）
+        /// </summary>
+        public string SerialNumber { get; set; }
+        /// <summary>
+        /// 单据类型（收款单 / 代理收款，空为水单）
+        /// </summary>
+        public string FormNO { get; set; }
+        public long? SaleerId { get; set; }
+        public string CustomerName { get; set; }
+        public string CreateDate { get; set; }
+        public string BegDate { get; set; }
+        public string EndDate { get; set; }
+        /// <summary>
+        /// 余额（资金流水为变动后余额）
+        /// </summary>
+        public decimal? Balance { get; set; }
+        /// <summary>
+        /// 水单明细（运单/应收单及金额）
+        /// </summary>
+        public System.Collections.Generic.List<WaterListModel> WaterList { get; set; }
     }
 }
