@@ -85,6 +85,13 @@ namespace MIROVIA.Services.LY.Model
         /// 派送路线
         /// </summary>
         public const string Line = "T_SAL_DELIVERYLINE";
+        /// 收款水单
+        /// </summary>
+        public const string Receipt = "T_AR_RECEIPT";
+        /// <summary>
+        /// 支出记录
+        /// </summary>
+        public const string Expenditure = "T_AR_EXPENDITURE";
     }
 
     /// <summary>
