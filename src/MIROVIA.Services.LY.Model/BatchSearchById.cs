@@ -20,5 +20,9 @@ namespace MIROVIA.Services.LY.Model
         /// 运单箱Id，多个以逗号分隔
         /// </summary>
         public string VolumeId { get; set; }
+        /// <summary>
+        /// 客户Id，多个以逗号分隔
+        /// </summary>
+        public string CustomerIds { get; set; }
     }
 }

@@ -10,5 +10,6 @@ namespace MIROVIA.Services.LY.Model
         public List<string> WaybillIds { get; set; }
         public string FormNO { get; set; }
         public string BankAccountIds { get; set; }
+        public long? CustServiceId { get; set; }
     }
 }

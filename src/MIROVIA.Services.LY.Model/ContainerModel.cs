@@ -81,6 +81,7 @@ namespace MIROVIA.Services.LY.Model
         public int? IsConfirm { get; set; }
         public long? CabinetType { get; set; }
         public string Remarks { get; set; }
+        public long? SalerId { get; set; }
     }
 
     /// <summary>

@@ -71,5 +71,6 @@ namespace MIROVIA.Services.LY.Model
         /// 柜内运单
         /// </summary>
         public System.Collections.Generic.List<V_WayBillModel> WayBillCollection { get; set; }
+        public long? CompanyId { get; set; }
     }
 }

@@ -27,5 +27,6 @@ namespace MIROVIA.Services.LY.Model
         /// 核销的运单（拼团主运单）
         /// </summary>
         public long? WayBillId { get; set; }
+        public string FormNO { get; set; }
     }
 }

@@ -1428,3 +1428,108 @@ CREATE TABLE T_SAL_PLACEANORDERFORM (
     FCreater int,
     FERRORCODE varchar(50)
 );
+
+-- ==== waybill: providers and payables ====
+
+-- 服务商
+CREATE TABLE T_AP_SERVERS (
+    Id serial PRIMARY KEY,
+    Number varchar(100),
+    Name varchar(200),
+    Contact varchar(100),
+    Tel varchar(100),
+    Address varchar(500),
+    Remarks varchar(500),
+    CompanyId bigint,
+    ForbidStatus int NOT NULL DEFAULT 0,
+    CreaterId bigint,
+    CreateDate timestamp DEFAULT now(),
+    ModifierId bigint,
+    ModifyDate timestamp
+);
+
+-- 运单应付明细（AuditStatus=1 已审核；StatementId>0 已生成对账单；SourceId 为分摊来源的柜子费用）
+CREATE TABLE T_AP_PAYMENT (
+    Id serial PRIMARY KEY,
+    WayBillId bigint,
+    ServersId bigint,
+    ExpenseTypeId bigint,
+    CurrencyId bigint,
+    ExchangeRate numeric(18,4) NOT NULL DEFAULT 1,
+    Amount numeric(18,2) NOT NULL DEFAULT 0,
+    ReturnAmount numeric(18,2) NOT NULL DEFAULT 0,
+    UnitPrice numeric(18,4),
+    ChargeVolume numeric(18,4),
+    WriteOffAmount numeric(18,2) NOT NULL DEFAULT 0,
+    AuditStatus int NOT NULL DEFAULT 0,
+    AuditorId bigint,
+    AuditDate timestamp,
+    StatementId bigint NOT NULL DEFAULT 0,
+    SourceId bigint,
+    Remarks varchar(500),
+    CreaterId bigint,
+    CreateDate timestamp DEFAULT now(),
+    ModifierId bigint,
+    ModifyDate timestamp
+);
+
+-- 应付对账单（Status：待确认/已确认）
+CREATE TABLE T_AP_STATEMENT (
+    Id serial PRIMARY KEY,
+    Number varchar(100),
+    ServersId bigint,
+    Amount numeric(18,2),
+    Status varchar(50),
+    BankAccountId bigint,
+    Remarks varchar(500),
+    CreaterId bigint,
+    CreateDate timestamp DEFAULT now(),
+    VerifierId bigint,
+    VerifyDate timestamp
+);
+
+-- 付款记录（FormNO：运单/柜子；AuditStatus=1 已审核；CancelStatus=1 已作废）
+CREATE TABLE T_AP_RECEIPT (
+    Id serial PRIMARY KEY,
+    Number varchar(100),
+    ServersId bigint,
+    CurrencyId bigint,
+    ExchangeRate numeric(18,4) NOT NULL DEFAULT 1,
+    Amount numeric(18,2) NOT NULL DEFAULT 0,
+    WriteOffAmount numeric(18,2) NOT NULL DEFAULT 0,
+    PaidDate timestamp,
+    FormNO varchar(50),
+    AuditStatus int NOT NULL DEFAULT 0,
+    CancelStatus int NOT NULL DEFAULT 0,
+    ImageUrl varchar(1000),
+    Remarks varchar(500),
+    CompanyId bigint,
+    CreaterId bigint,
+    CreateDate timestamp DEFAULT now(),
+    ModifierId bigint,
+    ModifyDate timestamp
+);
+
+-- 付款核销记录（PaymentId 为运单应付 Id，或 FormNO=柜子 时的柜子费用 FID）
+CREATE TABLE T_AP_WRITEOFF (
+    Id serial PRIMARY KEY,
+    ReceiptId bigint,
+    FormNO varchar(50),
+    PaymentId bigint,
+    Amount numeric(18,2),
+    CreaterId bigint,
+    CreateDate timestamp DEFAULT now()
+);
+
+-- 业务员业绩提点（%）
+CREATE TABLE T_AP_SALESMANCOMMISSION (
+    SalerId bigint PRIMARY KEY,
+    CommissionRate numeric(18,4),
+    ModifyDate timestamp DEFAULT now()
+);
+
+-- 柜子付款费用：审核、已返金额、已核销金额；运单归属客服
+ALTER TABLE T_SAL_CONTAINER_FEE ADD COLUMN IF NOT EXISTS FAUDITSTATUS int NOT NULL DEFAULT 0;
+ALTER TABLE T_SAL_CONTAINER_FEE ADD COLUMN IF NOT EXISTS FRETURNAMOUNT numeric(18,2) NOT NULL DEFAULT 0;
+ALTER TABLE T_SAL_CONTAINER_FEE ADD COLUMN IF NOT EXISTS FWRITEOFFAMOUNT numeric(18,2) NOT NULL DEFAULT 0;
+ALTER TABLE T_SAL_WAYBILL ADD COLUMN IF NOT EXISTS FCUSTSERVICEID bigint;

@@ -42,6 +42,11 @@ namespace MIROVIA.Services.LY.Model.Container
         /// 柜内运单票数
         /// </summary>
         public int? WayBillCount { get; set; }
+        /// <summary>
+        /// 费用分摊状态（已分摊/未分摊）、付款费用合计
+        /// </summary>
+        public string ShareStatus { get; set; }
+        public decimal? TotalAmount { get; set; }
     }
 
     /// <summary>

@@ -2336,7 +2336,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
         {
             HttpResponseModel msg = new HttpResponseModel();
             //用系统审计
-            msg.code = 0;
+            msg.code = HttpResponseCode.Fail;
             UserSession us = new UserSession();
 
             try
@@ -2374,7 +2374,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
         {
             HttpResponseModel msg = new HttpResponseModel();
             //用系统审计
-            msg.code = 0;
+            msg.code = HttpResponseCode.Fail;
             UserSession us = new UserSession();
 
             try
