@@ -225,7 +225,7 @@ namespace MIROVIA.Services.LY.DAL
         public static HttpResponseModel BatchModifyContainerPaymentInfo(BatchPayments batchPayments, UserSession userSession)
         {
             return BatchModify(batchPayments, userSession, @"update T_SAL_CONTAINER_FEE set FAMOUNT=isnull(@A{0},FAMOUNT),FRETURNAMOUNT=isnull(@B{0},FRETURNAMOUNT),FREMARKS=isnull(@R{0},FREMARKS)
-                where FID=@I{0} and FAUDITSTATUS=0 and isnull(FMODE,'FK')<>'SK' and @UserId is not null;");
+                where FID=@I{0} and FAUDITSTATUS=0 and isnull(FMODE,'FK')<>'SK';");
         }
 
         private static HttpResponseModel BatchModify(BatchPayments batch, UserSession userSession, string format)
