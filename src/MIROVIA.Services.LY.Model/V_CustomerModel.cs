@@ -27,5 +27,9 @@ namespace MIROVIA.Services.LY.Model
         /// 是否直发（是/否）
         /// </summary>
         public string IsDirectShip { get; set; }
+        /// <summary>
+        /// 邮箱
+        /// </summary>
+        public string Email { get; set; }
     }
 }

@@ -42,6 +42,7 @@ namespace OutsideServices
             { "yh", YH.Handle },
             { "deliverywarehouse", DeliveryWarehouse.Handle },
             { "sf", ShunFeng.Handle },
+            { "message", Message.Handle },
         };
 
         public static void Main(string[] args)

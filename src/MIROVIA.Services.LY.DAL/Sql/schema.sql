@@ -1428,3 +1428,89 @@ CREATE TABLE T_SAL_PLACEANORDERFORM (
     FCreater int,
     FERRORCODE varchar(50)
 );
+
+-- ==== waybill: customers (WeChat, coupons, member cards, activities, messages) ====
+-- 活动、服务链接
+CREATE TABLE T_BD_ACTIVITY (
+    Id serial PRIMARY KEY,
+    Title varchar(200),
+    Content text,
+    ImageUrl varchar(500),
+    LinkUrl varchar(500),
+    ServiceLinkType varchar(100),
+    BeginDate timestamp,
+    EndDate timestamp,
+    LoginCompany varchar(100),
+    CreaterId bigint,
+    CreateDate timestamp DEFAULT now(),
+    ModifierId bigint,
+    ModifyDate timestamp
+);
+-- 小程序离线推送消息
+CREATE TABLE T_BD_OFFLINEPUSHMESSAGE (
+    Id serial PRIMARY KEY,
+    OpenId varchar(200),
+    NickName varchar(200),
+    UserName varchar(200),
+    Scene varchar(100),
+    Content text,
+    CreateDate timestamp DEFAULT now(),
+    PushDate timestamp,
+    ChannelPath varchar(500),
+    LongChannelPath varchar(1000),
+    Status varchar(50) DEFAULT '未处理',
+    Reply text,
+    LoginCompany varchar(100)
+);
+-- WhatsApp 推送队列：Status 待推送/推送中/成功/失败
+CREATE TABLE T_BD_WHATSAPPPUSH (
+    Id serial PRIMARY KEY,
+    PushPhone varchar(100),
+    Message text,
+    Status varchar(50) NOT NULL DEFAULT '待推送',
+    FailReason varchar(1000),
+    CreateDate timestamp DEFAULT now(),
+    PushDate timestamp
+);
+-- 营销推送
+CREATE TABLE T_BD_MERCHANDISECATMSGPUSH (
+    FID serial PRIMARY KEY,
+    FTITLE varchar(200),
+    FCONTENT text,
+    FPUSHTYPE varchar(100),
+    FMASSDISTRIBUTIONOBJECT varchar(2000),
+    FDATEOFAPPLICATION timestamp,
+    FSENDSTATUS varchar(50) DEFAULT '未推送',
+    FRESULT text DEFAULT '',
+    FCREATEDATE timestamp DEFAULT now()
+);
+-- 会员卡
+ALTER TABLE T_BD_MEMBERCARDINFO ADD COLUMN IF NOT EXISTS FDISCOUNT numeric(18,2);
+ALTER TABLE T_BD_MEMBERCARDINFO ADD COLUMN IF NOT EXISTS FVALIDMONTHS int;
+ALTER TABLE T_BD_MEMBERCARDINFO ADD COLUMN IF NOT EXISTS FFORBIDSTATUS int NOT NULL DEFAULT 0;
+ALTER TABLE T_BD_MEMBERCARDINFO ADD COLUMN IF NOT EXISTS FCREATERID bigint;
+ALTER TABLE T_BD_MEMBERCARDINFO ADD COLUMN IF NOT EXISTS FCREATEDATE timestamp DEFAULT now();
+ALTER TABLE T_BD_MEMBERCARDINFO ADD COLUMN IF NOT EXISTS FMODIFIERID bigint;
+ALTER TABLE T_BD_MEMBERCARDINFO ADD COLUMN IF NOT EXISTS FMODIFYDATE timestamp;
+ALTER TABLE T_BD_CUSTOMER_CARD ADD COLUMN IF NOT EXISTS FCREATERID bigint;
+-- 优惠券
+CREATE TABLE T_BD_COUPONINFO (
+    Id serial PRIMARY KEY,
+    Name varchar(200),
+    Amount numeric(18,2) NOT NULL DEFAULT 0,
+    MinAmount numeric(18,2) NOT NULL DEFAULT 0,
+    ClaimantLimit varchar(50),
+    CouponCode varchar(100),
+    ApplyType varchar(50),
+    SpecifyCustomer varchar(2000),
+    Quantity int,
+    BeginDate timestamp,
+    EndDate timestamp,
+    AuditStatus int NOT NULL DEFAULT 0,
+    CreaterId bigint,
+    CreateDate timestamp DEFAULT now(),
+    ModifierId bigint,
+    ModifyDate timestamp
+);
+ALTER TABLE T_BD_CUSTOMER_COUPON ADD COLUMN IF NOT EXISTS FFORBIDSTATUS int NOT NULL DEFAULT 0;
+ALTER TABLE T_BD_CUSTOMER_COUPON ADD COLUMN IF NOT EXISTS FCREATEDATE timestamp DEFAULT now();

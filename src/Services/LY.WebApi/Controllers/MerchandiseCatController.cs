@@ -158,7 +158,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                         }
                     }
 
-                    SqlHelper.ExecuteSQL(string.Format($@"update  T_BD_MERCHANDISECATMSGPUSH set FSENDSTATUS='已推送',FResult+='{{0}}'where fid=" + MerchandiseCatModel.Id.ToString(), ("推送结果: " + isResult + "\r\n").Replace("'", "''")));
+                    SqlHelper.ExecuteSQL(string.Format($@"update  T_BD_MERCHANDISECATMSGPUSH set FSENDSTATUS='已推送',FResult=FResult+'{{0}}'where fid=" + MerchandiseCatModel.Id.ToString(), ("推送结果: " + isResult + "\r\n").Replace("'", "''")));
                 }
                 if (isSuccess)
                 {
