@@ -44,5 +44,15 @@ namespace MIROVIA.Services.LY.DAL
             return ToolClass.Transformation.DataTableToList<SupportInfoModel>(ToolClass.SqlHelper.Query("select FID Id,FNUMBER Number,FNAME Name from T_BD_SUPPORTINFO where FNUMBER=@Number order by FID limit 1",
                 new System.Data.SqlClient.SqlParameter("@Number", number)).Tables[0]).FirstOrDefault();
         }
+
+        /// <summary>
+        /// 按公司Id、简称或名称取公司信息（含公众号配置）；没有时为空的公司信息
+        /// </summary>
+        public static V_CompanyInfoModel GetCompanyInfo(string company)
+        {
+            return ToolClass.Transformation.DataTableToList<V_CompanyInfoModel>(ToolClass.SqlHelper.Query(@"select FID Id,FNAME Name,FSHORTNAME ShortName,FGZHAPPID GzhAppid,FGZHAPPKEY GzhAppKey
+                from T_BD_COMPANY where FID::varchar=@Key or FSHORTNAME=@Key or FNAME=@Key order by FID limit 1", new System.Data.SqlClient.SqlParameter("@Key", (object)company ?? "")).Tables[0]).FirstOrDefault()
+                ?? new V_CompanyInfoModel();
+        }
     }
 }

@@ -595,5 +595,31 @@ namespace MIROVIA.Services.LY.DAL
         {
             return WriteOperateLog(model, sql, null);
         }
+
+        /// <summary>
+        /// 在给定连接上写入操作日志
+        /// </summary>
+        public static bool WriteOperateLog_D(List<OperationLogModel> logs, Npgsql.NpgsqlConnection conn)
+        {
+            if (conn.State != ConnectionState.Open)
+            {
+                conn.Open();
+            }
+            foreach (OperationLogModel log in logs)
+            {
+                using (Npgsql.NpgsqlCommand cmd = new Npgsql.NpgsqlCommand("insert into T_BD_OPERATIONLOG(UserId,BillId,TableName,OperateDate,OperateType,Contents,JsonData) values(@UserId,@BillId,@TableName,@OperateDate,@OperateType,@Contents,@JsonData)", conn))
+                {
+                    cmd.Parameters.AddWithValue("UserId", (object)log.UserId ?? DBNull.Value);
+                    cmd.Parameters.AddWithValue("BillId", (object)log.BillId ?? DBNull.Value);
+                    cmd.Parameters.AddWithValue("TableName", (object)log.TableName ?? DBNull.Value);
+                    cmd.Parameters.AddWithValue("OperateDate", string.IsNullOrWhiteSpace(log.OperateDate) ? DateTime.Now : Convert.ToDateTime(log.OperateDate));
+                    cmd.Parameters.AddWithValue("OperateType", (object)log.OperateType ?? DBNull.Value);
+                    cmd.Parameters.AddWithValue("Contents", (object)log.Contents ?? DBNull.Value);
+                    cmd.Parameters.AddWithValue("JsonData", (object)log.JsonData ?? DBNull.Value);
+                    cmd.ExecuteNonQuery();
+                }
+            }
+            return true;
+        }
     }
 }

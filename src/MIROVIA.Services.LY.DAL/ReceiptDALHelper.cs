@@ -17,6 +17,7 @@ namespace MIROVIA.Services.LY.DAL
         {
             StringBuilder sql = new StringBuilder("select FID,FNUMBER,FCUSTOMERID,FAMOUNT,FPAIDDATE,FAUDITSTATUS,FCANCELSTATUS,FREMARKS from T_AR_RECEIPT where 1=1");
             if (receiptModel.Id > 0) sql.AppendFormat(" and FID={0}", receiptModel.Id);
+            if (!string.IsNullOrWhiteSpace(receiptModel.SerialNumber)) sql.AppendFormat(" and FSERIALNUMBER='{0}'", receiptModel.SerialNumber.Replace("'", "''"));
             sql.Append(" order by FID desc");
             return Transformation.DataTableToList<ReceiptModel>(SqlHelper.Query(sql.ToString()).Tables[0]);
         }
@@ -31,6 +32,19 @@ namespace MIROVIA.Services.LY.DAL
             if (bankAccountModel.Ids != null) sql.AppendFormat(" and FID in ({0})", CommonDALHelper.IdList(new[] { bankAccountModel.Ids }));
             sql.Append(" order by FID");
             return Transformation.DataTableToList<BankAccountModel>(SqlHelper.Query(sql.ToString()).Tables[0]);
+        }
+
+        /// <summary>
+        /// 修改水单：追加备注，记入所付运单
+        /// </summary>
+        public static bool ModifyReceipt(ReceiptModel receiptModel)
+        {
+            StringBuilder sql = new StringBuilder("update T_AR_RECEIPT set FREMARKS=coalesce(@Remarks,'')||coalesce(FREMARKS,''),FMODIFYDATE=now() where FID=@Id;");
+            foreach (WaterListModel water in receiptModel.WaterList ?? new List<WaterListModel>())
+            {
+                sql.AppendFormat("insert into T_SAL_WAYBILL_R(FWAYBILLID,FRECEIPTID) values({0},@Id);", water.WayBillId);
+            }
+            return SqlHelper.ExecuteSQL(sql.ToString(), BaseDataDALHelper.P("@Remarks", receiptModel.Remarks), BaseDataDALHelper.P("@Id", (int)(receiptModel.Id ?? 0))) > 0;
         }
     }
 }

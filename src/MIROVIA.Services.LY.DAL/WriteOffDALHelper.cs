@@ -40,5 +40,15 @@ namespace MIROVIA.Services.LY.DAL
                 new SqlParameter("@Id", wayBillModel.Id ?? 0), new SqlParameter("@CustomerId", dt.Rows[0]["FCUSTOMERID"]), new SqlParameter("@Amount", amount),
                 new SqlParameter("@UserId", userSession.UserId)) > 0;
         }
+
+        /// <summary>
+        /// 审核水单：已审核的水单计入客户余额
+        /// </summary>
+        public static bool AuditReceipt(UserSession userSession, ReceiptModel receiptModel)
+        {
+            return SqlHelper.ExecuteSQL("update T_AR_RECEIPT set FAUDITSTATUS=@AuditStatus,FREMARKS=@Remarks,FMODIFIERID=@UserId,FMODIFYDATE=now() where FID=@Id",
+                new SqlParameter("@AuditStatus", Convert.ToInt32(receiptModel.AuditStatus)), new SqlParameter("@Remarks", (object)receiptModel.Remarks ?? DBNull.Value),
+                new SqlParameter("@UserId", (object)userSession.UserId), new SqlParameter("@Id", (object)(int)(receiptModel.Id ?? 0))) > 0;
+        }
     }
 }

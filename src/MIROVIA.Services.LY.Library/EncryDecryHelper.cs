@@ -76,5 +76,13 @@ namespace MIROVIA.Services.LY.Library
             byte[] keyBytes = Encoding.ASCII.GetBytes(MD5ToString(key).Substring(0, 8).ToUpper());
             return new DESCryptoServiceProvider { Key = keyBytes, IV = keyBytes };
         }
+
+        /// <summary>
+        /// MD5（小写十六进制）
+        /// </summary>
+        public static string GetMd5FromString(string text)
+        {
+            return MD5ToString(text);
+        }
     }
 }

@@ -30,6 +30,10 @@ namespace MIROVIA.Services.LY.Model
         public string OperateType { get; set; }
         public string Contents { get; set; }
         public string JsonData { get; set; }
+        /// <summary>
+        /// 备注
+        /// </summary>
+        public string Remarks { get; set; }
     }
 
     /// <summary>
@@ -73,6 +77,10 @@ namespace MIROVIA.Services.LY.Model
         /// 客户
         /// </summary>
         public const string Customer = "T_BD_CUSTOMER";
+        /// <summary>
+        /// 派送
+        /// </summary>
+        public const string Deliver = "T_SAL_DELIVERY";
     }
 
     /// <summary>

@@ -40,6 +40,11 @@ namespace MIROVIA.Services.LY.Model
         /// </summary>
         public string FormNO { get; set; }
         public string CreateDate { get; set; }
+        /// <summary>
+        /// 公众号 AppId、AppSecret
+        /// </summary>
+        public string GzhAppid { get; set; }
+        public string GzhAppKey { get; set; }
     }
 
     /// <summary>

@@ -68,5 +68,10 @@ namespace MIROVIA.Services.LY.Model
         /// </summary>
         public string IsDirectShip { get; set; }
         public decimal? MemberDiscount { get; set; }
+        /// <summary>
+        /// 微信 openid、unionid
+        /// </summary>
+        public string OpenId { get; set; }
+        public string UnionId { get; set; }
     }
 }

@@ -27,5 +27,15 @@ namespace MIROVIA.Services.LY.Model
         /// 核销的运单（拼团主运单）
         /// </summary>
         public long? WayBillId { get; set; }
+        /// <summary>
+        /// 支付平台流水号
+        /// </summary>
+        public string SerialNumber { get; set; }
+        public long? CurrencyId { get; set; }
+        public string FormNO { get; set; }
+        /// <summary>
+        /// 所付运单
+        /// </summary>
+        public System.Collections.Generic.List<WaterListModel> WaterList { get; set; }
     }
 }

@@ -13,5 +13,9 @@ namespace MIROVIA.Services.LY.Model
         /// 已确认
         /// </summary>
         public const string Verified = "已确认";
+        /// <summary>
+        /// 已核销
+        /// </summary>
+        public const string Complete = "1";
     }
 }

@@ -43,6 +43,9 @@ namespace OutsideServices
             { "deliverywarehouse", DeliveryWarehouse.Handle },
             { "sf", ShunFeng.Handle },
             { "message", Message.Handle },
+            { "wechat", WeChat.Handle },
+            { "wxpay", WxPay.Handle },
+            { "hlb", WxPay.Hlb },
         };
 
         public static void Main(string[] args)

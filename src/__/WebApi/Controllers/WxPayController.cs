@@ -17,6 +17,7 @@ using MIROVIA.Services.LY.Library;
 using MIROVIA.Services.LY.Model;
 using MIROVIA.Services.LY.Model.Result;
 using MIROVIA.Services.LY.Model.WxYsCallback;
+using Npgsql;
 using static MIROVIA.Services.LY.DAL.WxSign_DGJHelper;
 
 namespace MIROVIA.Services.LY.WebApi.Controllers
@@ -701,6 +702,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             var response = new HttpResponseMessage();
             string str = "";
             string requestBody;
+            HttpContext.Current.Request.InputStream.Position = 0;
             using (StreamReader reader = new StreamReader(HttpContext.Current.Request.InputStream))
             {
                 requestBody = reader.ReadToEnd();
@@ -1316,7 +1318,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 JsonData = "123",
                 Remarks = "123"
             });
-            using (SqlConnection conn = new SqlConnection(ConfigHelper.GetDBConnectionValue()))
+            using (NpgsqlConnection conn = new NpgsqlConnection(ConfigHelper.GetDBConnectionValue()))
             {
                 CommonDALHelper.WriteOperateLog_D(operationLogs, conn);
             }
@@ -1368,7 +1370,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             {
                 var result = ex.Message + "\n";
                 result += (ex.InnerException?.Message);
-                using (SqlConnection conn = new SqlConnection(ConfigHelper.GetDBConnectionValue()))
+                using (NpgsqlConnection conn = new NpgsqlConnection(ConfigHelper.GetDBConnectionValue()))
                 {
                     CommonDALHelper.WriteOperateLog_D(new List<OperationLogModel>() {  new OperationLogModel()
                     {
@@ -1397,7 +1399,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             {
                 string result = WxHelper.CreateWxMenu(user);
                 httpResponse.msg = result;
-                using (SqlConnection conn = new SqlConnection(ConfigHelper.GetDBConnectionValue()))
+                using (NpgsqlConnection conn = new NpgsqlConnection(ConfigHelper.GetDBConnectionValue()))
                 {
                     CommonDALHelper.WriteOperateLog_D(new List<OperationLogModel>() {  new OperationLogModel()
                     {
@@ -1415,7 +1417,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             catch (Exception ex)
             {
                 httpResponse.msg = ex.Message;
-                using (SqlConnection conn = new SqlConnection(ConfigHelper.GetDBConnectionValue()))
+                using (NpgsqlConnection conn = new NpgsqlConnection(ConfigHelper.GetDBConnectionValue()))
                 {
                     CommonDALHelper.WriteOperateLog_D(new List<OperationLogModel>() {  new OperationLogModel()
                     {
