@@ -35,11 +35,11 @@ namespace MIROVIA.Services.LY.DAL
         }
 
         /// <summary>
-        /// 修改水单：追加备注，记入所付运单
+        /// 修改水单：备注，记入所付运单
         /// </summary>
         public static bool ModifyReceipt(ReceiptModel receiptModel)
         {
-            StringBuilder sql = new StringBuilder("update T_AR_RECEIPT set FREMARKS=coalesce(@Remarks,'')||coalesce(FREMARKS,''),FMODIFYDATE=now() where FID=@Id;");
+            StringBuilder sql = new StringBuilder("update T_AR_RECEIPT set FREMARKS=coalesce(@Remarks,FREMARKS),FMODIFYDATE=now() where FID=@Id;");
             foreach (WaterListModel water in receiptModel.WaterList ?? new List<WaterListModel>())
             {
                 sql.AppendFormat("insert into T_SAL_WAYBILL_R(FWAYBILLID,FRECEIPTID) values({0},@Id);", water.WayBillId);
