@@ -30,6 +30,10 @@ namespace MIROVIA.Services.LY.Model
         public string OperateType { get; set; }
         public string Contents { get; set; }
         public string JsonData { get; set; }
+        /// <summary>
+        /// 备注
+        /// </summary>
+        public string Remarks { get; set; }
     }
 
     /// <summary>

@@ -73,5 +73,10 @@ namespace MIROVIA.Services.LY.Model
         /// 校验码
         /// </summary>
         public string Code { get; set; }
+        /// <summary>
+        /// 微信 openid、unionid
+        /// </summary>
+        public string OpenId { get; set; }
+        public string UnionId { get; set; }
     }
 }

@@ -50,7 +50,7 @@ namespace MIROVIA.Services.LY.Model
         /// </summary>
         public decimal? Balance { get; set; }
         /// <summary>
-        /// 水单明细（运单/应收单及金额）
+        /// 所付运单
         /// </summary>
         public System.Collections.Generic.List<WaterListModel> WaterList { get; set; }
     }

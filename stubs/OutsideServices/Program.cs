@@ -47,6 +47,10 @@ namespace OutsideServices
             { "kdniao", KdNiao.Handle },
             { "ocr", Ocr.Handle },
             { "yijingtong", YiJingTong.Handle },
+            { "message", Message.Handle },
+            { "wechat", WeChat.Handle },
+            { "wxpay", WxPay.Handle },
+            { "hlb", WxPay.Hlb },
         };
 
         public static void Main(string[] args)
