@@ -17,7 +17,7 @@ namespace MIROVIA.Services.LY.DAL
         }
 
         /// <summary>
-        /// 在线支付结果写入运单应收：付款成功时记付款信息并以付款金额核销（核销记录抵掉回调审核的充值水单），失败时记待付款
+        /// 在线支付结果写入运单应收：付款成功时记付款信息、核销状态与已核销金额（核销记录由回调审核的充值水单写入），失败时记待付款
         /// </summary>
         public static bool ModifyWayBillFee(WayBillFeeDetailsModel model)
         {
@@ -27,10 +27,9 @@ namespace MIROVIA.Services.LY.DAL
             string sql = @"update T_SAL_WAYBILL_FEE set FPAYMENTSTATUS=@PaymentStatus,FREMARKS=@Remarks,FMODIFYDATE=now() where FWAYBILLID=@Id;";
             if (model.PaymentStatus == PaymentStatus.Paid)
             {
-                sql = @"insert into T_AR_WRITEOFFRECORDS(FSRCID,FSRCTYPE,FCUSTOMERID,FWRITEOFFAMOUNT,FWRITEOFFTYPE) select FWAYBILLID,'T_SAL_WAYBILL',FCUSTOMERID,@Amount,'在线支付' from T_SAL_WAYBILL_FEE where FWAYBILLID=@Id;
-                    update T_SAL_WAYBILL_FEE set FPAYMENTSTATUS=@PaymentStatus,FWRITEOFFSTATUS=@WriteOffStatus,FWRITEOFFAMOUNT=isnull(FWRITEOFFAMOUNT,0)+@Amount,FWRITEOFFDATE=now(),
+                sql = @"update T_SAL_WAYBILL_FEE set FPAYMENTSTATUS=@PaymentStatus,FWRITEOFFSTATUS=@WriteOffStatus,FWRITEOFFAMOUNT=@Amount,FWRITEOFFDATE=now(),
                     FPAYMENTSERIALNO=@SerialNO,FOUTTRADENO=@OutTradeNo,FPAYMENTDATE=coalesce(@PaymentDate,now()),FREMARKS=@Remarks,FMODIFYDATE=now() where FWAYBILLID=@Id;
-                    update T_SAL_WAYBILL set FWRITEOFFSTATUS=@WriteOffStatus,FWRITEOFFAMOUNT=isnull(FWRITEOFFAMOUNT,0)+@Amount where FID=@Id;";
+                    update T_SAL_WAYBILL set FWRITEOFFSTATUS=@WriteOffStatus,FWRITEOFFAMOUNT=@Amount where FID=@Id;";
             }
             return SqlHelper.ExecuteSQL(sql, BaseDataDALHelper.P("@PaymentStatus", model.PaymentStatus), BaseDataDALHelper.P("@Remarks", model.Remarks),
                 BaseDataDALHelper.P("@Id", (int)(model.WayBillId ?? 0)), BaseDataDALHelper.P("@Amount", model.WriteOffAmount ?? 0),
