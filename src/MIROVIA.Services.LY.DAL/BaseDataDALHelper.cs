@@ -660,5 +660,23 @@ namespace MIROVIA.Services.LY.DAL
             return new SqlParameter(name, value ?? DBNull.Value);
         }
         #endregion
+
+        /// <summary>
+        /// 邮编所属的州：已有州名时原样返回，否则取邮编落在其邮编段内的州，找不到为空
+        /// </summary>
+        public static string PostCodeArea(string postcode, string state, List<MIROVIA.Services.LY.Model.API.PostcodeStateModel> postcodeStates)
+        {
+            if (!string.IsNullOrWhiteSpace(state))
+            {
+                return state;
+            }
+            long code;
+            if (!long.TryParse((postcode ?? "").Trim(), out code))
+            {
+                return "";
+            }
+            MIROVIA.Services.LY.Model.API.PostcodeStateModel found = postcodeStates.FirstOrDefault(p => code >= p.PostcodeStart.ToLong() && code <= p.PostcodeEnd.ToLong());
+            return found == null ? "" : found.StateName;
+        }
     }
 }

@@ -44,5 +44,29 @@ namespace MIROVIA.Services.LY.DAL
             return ToolClass.Transformation.DataTableToList<SupportInfoModel>(ToolClass.SqlHelper.Query("select FID Id,FNUMBER Number,FNAME Name from T_BD_SUPPORTINFO where FNUMBER=@Number order by FID limit 1",
                 new System.Data.SqlClient.SqlParameter("@Number", number)).Tables[0]).FirstOrDefault();
         }
+
+        /// <summary>
+        /// 按 Id 取辅助资料（编号、名称、代码）
+        /// </summary>
+        public static SupportInfoModel GetSupportInfoById(long id)
+        {
+            return ToolClass.Transformation.DataTableToList<SupportInfoModel>(ToolClass.SqlHelper.Query("select FID Id,FNUMBER Number,FNAME Name,FCODE Code from T_BD_SUPPORTINFO where FID=@Id",
+                new System.Data.SqlClient.SqlParameter("@Id", id)).Tables[0]).FirstOrDefault() ?? new SupportInfoModel();
+        }
+
+        /// <summary>
+        /// 申报公司测试环境的服务器地址（同一公司覆盖），返回已申报的全部
+        /// </summary>
+        public static System.Collections.Generic.List<CompanyServerModel> DeclareTestEnvCompanyServer(CompanyServerModel companyAndUrl)
+        {
+            if (companyAndUrl == null || string.IsNullOrWhiteSpace(companyAndUrl.Company) || string.IsNullOrWhiteSpace(companyAndUrl.ServerUrl))
+            {
+                throw new Exception("公司与服务器地址不能为空");
+            }
+            ToolClass.SqlHelper.ExecuteSQL(@"delete from T_BD_COMPANYSERVER where Company=@Company;
+ insert into T_BD_COMPANYSERVER(Company,ServerUrl,ModifyDate) values(@Company,@ServerUrl,now());",
+                new System.Data.SqlClient.SqlParameter("@Company", companyAndUrl.Company.Trim()), new System.Data.SqlClient.SqlParameter("@ServerUrl", companyAndUrl.ServerUrl.Trim()));
+            return ToolClass.Transformation.DataTableToList<CompanyServerModel>(ToolClass.SqlHelper.Query("select Company,ServerUrl,to_char(ModifyDate,'YYYY-MM-DD HH24:MI:SS') ModifyDate from T_BD_COMPANYSERVER order by Company").Tables[0]);
+        }
     }
 }

@@ -66,7 +66,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     {
                         var zoneid = dtzone.Select(" FNAME='" + EscapeSql(dr["分区名"]) + "'")[0]["FID"];
                         var destinationid = dtdestination.Select(" FNAME='" + EscapeSql(dr["目的地"]) + "'")[0]["FID"];
-                        sqlstr += " INSERT INTO [dbo].[T_BD_ZONEINFO]([FZONEID] ,[FPORTID],[FCITY],[FSTARTPOSTCODE],[FENDPOSTCODE])" +
+                        sqlstr += " INSERT INTO T_BD_ZONEINFO(FZONEID ,FPORTID,FCITY,FSTARTPOSTCODE,FENDPOSTCODE)" +
                             "VALUES (" + zoneid + "," + destinationid + ",'" + EscapeSql(dr["城市"]) + "','" + EscapeSql(dr["开始邮编"]) + "','" + EscapeSql(dr["截至邮编"]) + "');";
                     }
                     SqlHelper.ExecuteSQL(sqlstr);
@@ -156,7 +156,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 SQL = "";
                 for (int i = 0; i < DTfile.Rows.Count; i++)
                 {
-                    SQL += "INSERT INTO [dbo].[T_BD_FILE]([TABLEDATAID],[FORTABLE],[TYPE] ,[FILEURL]) VALUES(" + "'" + id + "','T_BD_Recommendation'" + ",'Recommendation','" + EscapeSql(DTfile.Rows[i]["fileUrl"]) + "')";
+                    SQL += "INSERT INTO T_BD_FILE(TABLEDATAID,FORTABLE,TYPE ,FILEURL) VALUES(" + "'" + id + "','T_BD_Recommendation'" + ",'Recommendation','" + EscapeSql(DTfile.Rows[i]["fileUrl"]) + "');";
                 }
                 int rst = SqlHelper.ExecuteSQL(SQL);
                 httpResponseModel.code = 0;

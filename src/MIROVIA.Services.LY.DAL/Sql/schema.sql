@@ -1428,3 +1428,81 @@ CREATE TABLE T_SAL_PLACEANORDERFORM (
     FCreater int,
     FERRORCODE varchar(50)
 );
+
+-- ==== waybill: customer statements, container fees and route sheets, generic table API, other ====
+
+-- 员工列表的自定义列显示
+CREATE TABLE T_BD_STAFFCOLUMNINDEX (
+    Id serial PRIMARY KEY,
+    StaffId int,
+    TableNumber varchar(100),
+    ColumnIndex text,
+    ModifyDate timestamp DEFAULT now()
+);
+
+-- 公司测试环境的服务器地址
+CREATE TABLE T_BD_COMPANYSERVER (
+    Company varchar(100) PRIMARY KEY,
+    ServerUrl varchar(500),
+    ModifyDate timestamp DEFAULT now()
+);
+
+-- 推荐合作单位（附件在 T_BD_FILE，FORTABLE='T_BD_Recommendation'）
+CREATE TABLE T_BD_Recommendation (
+    FID serial PRIMARY KEY,
+    FCreateID bigint,
+    FCOMPANYNAME varchar(200),
+    FCONTACTS varchar(100),
+    FTEL varchar(100),
+    FCONTENT varchar(2000),
+    FCREATEDATE timestamp DEFAULT now()
+);
+
+-- 分区：分区、目的地、城市与邮编段
+ALTER TABLE T_BD_ZONEINFO ADD COLUMN IF NOT EXISTS FPORTID bigint;
+ALTER TABLE T_BD_ZONEINFO ADD COLUMN IF NOT EXISTS FCITY varchar(200);
+ALTER TABLE T_BD_ZONEINFO ADD COLUMN IF NOT EXISTS FSTARTPOSTCODE varchar(50);
+ALTER TABLE T_BD_ZONEINFO ADD COLUMN IF NOT EXISTS FENDPOSTCODE varchar(50);
+
+-- 邮编段所属州
+CREATE TABLE T_BD_POSTCODE_STATE (
+    FID serial PRIMARY KEY,
+    FPOSTCODESTART varchar(20),
+    FPOSTCODEEND varchar(20),
+    FSTATENAME varchar(100)
+);
+
+-- 柜子费用的分摊比例
+CREATE TABLE T_BD_DISTRIBUTION (
+    FID serial PRIMARY KEY,
+    FCONTAINERFEEID bigint,
+    FWAYBILLID bigint,
+    FPROPORTION numeric(18,6)
+);
+
+-- 派送线路（路单）
+CREATE TABLE T_SAL_CABINETLINE (
+    FID serial PRIMARY KEY,
+    FNUMBER varchar(100),
+    FAREA varchar(200),
+    FLINEID bigint,
+    FDRIVERID bigint,
+    FDELIVERDATE timestamp,
+    FPICKUPDATE timestamp
+);
+
+-- 装箱单（派送单；FDONOTYPE='ENT' 时 FDONO 为运单 FID）
+CREATE TABLE T_SAL_CABINETWAYBILL (
+    FID serial PRIMARY KEY,
+    FDATE timestamp, FCONTAINERNO varchar(100), FMARKNO varchar(200), FJOBNO varchar(100), FDONO varchar(100), FSTATE varchar(100), FCITY varchar(100),
+    FSHELFNO varchar(100), FLICENSEPLATE varchar(100), FADDRESS varchar(1000), FPOSTCODE varchar(50), FCONSIGNEE varchar(200), FPHONE varchar(100),
+    FWEIGHTA numeric(18,3), FCTN int, FCOD numeric(18,2), FGOODSNAME varchar(1000), FUNLOADINGCTN int, FDELIVERYDATE timestamp, FSIGNINDATE timestamp,
+    FSTATUS varchar(50), FCBM numeric(18,4), FREMARKS varchar(1000), FCREATERID bigint, FCREATEDATE timestamp DEFAULT now(), FCHECKINOPERAERID bigint,
+    FCHECKINDATE timestamp, FCHECKOUTOPERAERID bigint, FCHECKOUTDATE timestamp, FMODIFIERID bigint, FMODIFYDATE timestamp, FGUID varchar(50),
+    FCABINETLINEID bigint, FDONOTYPE varchar(20), FOUTCTN int, FCUSTNAME varchar(200), FETADATE timestamp, FEXTERNALNO varchar(100), FPICKUPDATE timestamp,
+    FDELIVERYMETHODID bigint, FSIZE varchar(200)
+);
+
+ALTER TABLE T_SAL_CONTAINER ADD COLUMN IF NOT EXISTS FJOBNO varchar(100);
+-- 路单所含装箱单（ExportPlanningList 保存时随线路写入）
+ALTER TABLE T_SAL_CABINETLINE ADD COLUMN IF NOT EXISTS CABINETWAYBILLFID varchar(2000);

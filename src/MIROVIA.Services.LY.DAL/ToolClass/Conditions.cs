@@ -29,5 +29,37 @@ namespace MIROVIA.Services.LY.DAL.ToolClass
         /// 每页条数
         /// </summary>
         public int limit { get; set; }
+        /// <summary>
+        /// 通用表接口：识别参数、表名、字段、条件、排序、分组、WITH 语句
+        /// </summary>
+        public string sbcs识别参数 { get; set; }
+        public string bm表名 { get; set; }
+        public string SelectField { get; set; }
+        public string ExportSelectField { get; set; }
+        public string GrouByField { get; set; }
+        public string withTable { get; set; }
+        public string sidx { get; set; }
+        public string fhdtj返回的条件 { get; set; }
+        public string IsHaveGuid { get; set; }
+        public string copyField { get; set; }
+        public string setFixedValue { get; set; }
+        public string qtyj其它语句 { get; set; }
+        public string xxzd消息字段 { get; set; }
+        public string ycxbm要查询的表名 { get; set; }
+        public string ycxbl要查询的表列 { get; set; }
+        public int rowIndex { get; set; }
+        public int columIndex { get; set; }
+        public int schs删除行数 { get; set; }
+        public bool IsClient { get; set; }
+        public bool IsServer { get; set; }
+        public MIROVIA.Services.LY.Model.UserSession userSession { get; set; }
+        /// <summary>
+        /// 导入：表头、表列字段、查重字段、重复报错字段（字段&amp;名称）；允许操作的字段
+        /// </summary>
+        public string[] drbt导入表头 { get; set; }
+        public string[] drblzd导入表列字段 { get; set; }
+        public string[] cczd查重字段 { get; set; }
+        public string[] cfbc重复报错字段 { get; set; }
+        public string[] yxczdzd允许操作的字段 { get; set; }
     }
 }

@@ -302,5 +302,54 @@ namespace MIROVIA.Services.LY.DAL.ToolClass
             return pdfPath;
         }
         #endregion
+
+        /// <summary>
+        /// 路单导出（ENT）：线路、司机与各派送单，写入导出目录，返回文件路径
+        /// </summary>
+        public static string ExportRoadMapENT(DataTable dt)
+        {
+            string url = MIROVIA.Services.LY.Library.ConfigHelper.GetConfigValue(ConfigKey.ExportFilePath) + "/" + ExportFilePath.ExportPath + "/RoadMap_" + DateTime.Now.ToString("yyyyMMddHHmmssfff") + ".xlsx";
+            DataTable table = dt.DefaultView.ToTable(false, new[] { "XL", "FAREA", "SJMC", "SJDH", "FDONO", "CTN", "CBM", "WEIGHTA", "ADDRESS", "STATE", "POSTCODE", "PHONE", "FSTATUS" }.Where(dt.Columns.Contains).ToArray());
+            ExportAccountStatement(fileoperate.LocalPath(url), "Road Map", table, new List<string>());
+            return url;
+        }
+
+        /// <summary>
+        /// 按模板（有则用其首个工作表，首行起为模板表头）写出表数据：表头写在第一行，数据自第二行起
+        /// </summary>
+        public static void PrintPC_WD(string templatePath, string filePath, DataTable dt)
+        {
+            templatePath = fileoperate.LocalPath(templatePath);
+            filePath = fileoperate.LocalPath(filePath);
+            IWorkbook workbook;
+            if (File.Exists(templatePath))
+            {
+                using (FileStream fs = File.OpenRead(templatePath)) { workbook = new XSSFWorkbook(fs); }
+            }
+            else
+            {
+                workbook = new XSSFWorkbook();
+                workbook.CreateSheet("Sheet1");
+            }
+            ISheet sheet = workbook.GetSheetAt(0);
+            IRow header = sheet.GetRow(0) ?? sheet.CreateRow(0);
+            for (int c = 0; c < dt.Columns.Count; c++)
+            {
+                header.CreateCell(c).SetCellValue(dt.Columns[c].ColumnName);
+            }
+            for (int r = 0; r < dt.Rows.Count; r++)
+            {
+                IRow row = sheet.GetRow(r + 1) ?? sheet.CreateRow(r + 1);
+                for (int c = 0; c < dt.Columns.Count; c++)
+                {
+                    row.CreateCell(c).SetCellValue(dt.Rows[r][c].ToString());
+                }
+            }
+            Directory.CreateDirectory(Path.GetDirectoryName(filePath));
+            using (FileStream stream = File.Create(filePath))
+            {
+                workbook.Write(stream);
+            }
+        }
     }
 }

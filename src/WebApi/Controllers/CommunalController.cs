@@ -12,6 +12,7 @@ using System.Net.Http.Headers;
 using System.Net.Http;
 using System.IO.Compression;
 using MIROVIA.Services.LY.DAL.ToolClass;
+using MIROVIA.Services.LY.Model.Container;
 
 namespace MIROVIA.Services.LY.WebApi.Controllers
 {
@@ -63,7 +64,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             }
 
 
-            sql = "SELECT RIGHT('0000' + CAST(MAX(CONVERT(INT, SUBSTRING(FNUMBER, 4, LEN(FNUMBER) - 3))) AS VARCHAR), 5) AS SerialNumber from " + dt.TableName;
+            sql = "SELECT RIGHT('0000' + CAST(MAX(CAST(SUBSTRING(FNUMBER, 4, length(FNUMBER) - 3) AS INT)) AS VARCHAR), 5) AS SerialNumber from " + dt.TableName;
             string nums = SqlHelper.Query(sql).Tables[0].Rows[0][0].ToString();
 
             string paraB = "";
@@ -195,17 +196,17 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 }
 
                 sql += @" select a.*,b.FNUMBER XLLS,b.FAREA  ,c.FNUMBER XL,d.FNUMBER SJBM,d.FNAME SJMC,d.FCODE SJDH
-,case when a.FDONOTYPE='ENT' then e.FQTY else a.FCTN end [CTN]
-,case when a.FDONOTYPE='ENT' then e.FVolume else a.FCBM end [CBM]
-,case when a.FDONOTYPE='ENT' then e.FWeight else a.FWEIGHTA end [WEIGHTA]
-,case when a.FDONOTYPE='ENT' then e.FAddress else a.FADDRESS end [ADDRESS]
-,case when a.FDONOTYPE='ENT' then e.FSTATE else a.FSTATE end [STATE]
-,case when a.FDONOTYPE='ENT' then e.FPOSTCODE else a.FPOSTCODE end [POSTCODE]
-  ,case when a.FDONOTYPE='ENT' then e.FTel else a.FPHONE end [PHONE]
+,case when a.FDONOTYPE='ENT' then e.FQTY else a.FCTN end CTN
+,case when a.FDONOTYPE='ENT' then e.FVolume else a.FCBM end CBM
+,case when a.FDONOTYPE='ENT' then e.FWeight else a.FWEIGHTA end WEIGHTA
+,case when a.FDONOTYPE='ENT' then e.FAddress else a.FADDRESS end ADDRESS
+,case when a.FDONOTYPE='ENT' then e.FSTATE else a.FSTATE end STATE
+,case when a.FDONOTYPE='ENT' then e.FPOSTCODE else a.FPOSTCODE end POSTCODE
+  ,case when a.FDONOTYPE='ENT' then e.FTel else a.FPHONE end PHONE
 from T_SAL_CABINETWAYBILL a left join T_SAL_CABINETLINE b on a.FCABINETLINEID=b.fid left join T_BD_SUPPORTINFO c on b.FLINEID=c.FID 
-left join T_BD_SUPPORTINFO d on b.FDRIVERID=d.FID left join T_SAL_WAYBILL e  on a.FDONO=e.FID where   a.FSTATUS in('已进仓','已安排线路','已出仓','已签收') " + sql_where + @" order by a.FSTATUS;";
+left join T_BD_SUPPORTINFO d on b.FDRIVERID=d.FID left join T_SAL_WAYBILL e  on a.FDONO=cast(e.FID as varchar) where   a.FSTATUS in('已进仓','已安排线路','已出仓','已签收') " + sql_where + @" order by a.FSTATUS;";
 
-                sql += " select * from T_SAL_CABINETLINE where FNUMBER='" + FNUMBER.Replace("'", "''") + "' and fid<>'" + FID + "'";
+                sql += " select * from T_SAL_CABINETLINE where FNUMBER='" + FNUMBER.Replace("'", "''") + "' and cast(fid as varchar)<>'" + FID + "'";
 
 
                 DataSet ds = SqlHelper.Query(sql);

@@ -1364,12 +1364,12 @@ group by FCOMBINENO ) t12 on t12.ZYD=t0.FWAYBILLID ";
                     response.msg = "身份识别错误，请重新登录！";
                     return response;
                 }
-                string sql = conditions.withTable + $"select top  {conditions.limit} * from ";
+                string sql = conditions.withTable + $"select * from ";
                 sql +=
                 "(";
                 sql += $@"select row_number() over(order by {conditions.sidx}) as rownumber,{ conditions.SelectField}  from {conditions.bm表名} where 1=1{conditions.fhdtj返回的条件}";
                 sql += ") t ";
-                sql += $"where rownumber>{(conditions.page - 1) * conditions.limit} ;";
+                sql += $"where rownumber>{(conditions.page - 1) * conditions.limit} limit {conditions.limit};";
 
                 sql += conditions.withTable + $"SELECT count(1) FROM {conditions.bm表名} where 1=1{conditions.fhdtj返回的条件};";
                 DataSet dataSet = SqlHelper.Query(sql);
@@ -1658,7 +1658,7 @@ group by FCOMBINENO ) t12 on t12.ZYD=t0.FWAYBILLID ";
             HttpContext context = System.Web.HttpContext.Current;
             context.Response.ContentType = "text/plain";
 
-            string filePath = ConfigHelper.GetConfigValue(ConfigKey.ExportFilePath) + "\\";
+            string filePath = DAL.JYWMS.fileoperate.LocalPath(ConfigHelper.GetConfigValue(ConfigKey.ExportFilePath) + "\\");
             if (context.Request.Files.Count == 0)
             {
                 throw new Exception("没有上传文件");

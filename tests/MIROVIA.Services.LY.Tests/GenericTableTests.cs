@@ -1,0 +1,153 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using NPOI.SS.UserModel;
+using NPOI.XSSF.UserModel;
+using Xunit;
+using static MIROVIA.Services.LY.Tests.Program;
+
+namespace MIROVIA.Services.LY.Tests
+{
+    /// <summary>
+    /// The generic table API (Currency: save, page, list, delete, export, import) and Other (zones, QR codes,
+    /// recommendations, staff column settings, test servers).
+    /// </summary>
+    public class GenericTableTests
+    {
+        private static string U(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 10);
+
+        private static JObject Cur(string action, object body) => Post("/api/Currency/" + action, body);
+
+        private static byte[] Excel(params string[][] rows)
+        {
+            IWorkbook book = new XSSFWorkbook();
+            ISheet sheet = book.CreateSheet("Sheet1");
+            for (int r = 0; r < rows.Length; r++)
+                for (int c = 0; c < rows[r].Length; c++)
+                    (sheet.GetRow(r) ?? sheet.CreateRow(r)).CreateCell(c).SetCellValue(rows[r][c]);
+            using (MemoryStream ms = new MemoryStream()) { book.Write(ms); return ms.ToArray(); }
+        }
+
+        [Fact]
+        public void RowsAreSavedPagedListedUpdatedAndDeletedByTableName()
+        {
+            string route = U("GT");
+            var table = new { Token = Token(), bm表名 = "T_SAL_CABINETLINE" };
+            JObject saved = Cur("MakeData", new { table.Token, table.bm表名, tjdsz提交的数组 = new[] { new { FNUMBER = route, FAREA = "B" }, new { FNUMBER = route, FAREA = "A" } } });
+            Assert.Equal("保存成功|2", saved["msg"] + "|" + saved["count"]);
+            Assert.Equal("该字段不能修改！", (string)Cur("MakeData", new { table.Token, table.bm表名, yxczdzd允许操作的字段 = new[] { "FNUMBER" }, tjdsz提交的数组 = new[] { new { FNUMBER = route, FAREA = "C" } } })["msg"]);
+
+            string where = " and FNUMBER='" + route + "'";
+            JObject page = Cur("GetPageList", new { table.Token, table.bm表名, SelectField = "FID,FAREA", sidx = "FAREA", fhdtj返回的条件 = where, page = 2, limit = 1 });
+            Assert.Equal("2|B", page["count"] + "|" + page["data"][0]["FAREA"]);
+            long b = (long)page["data"][0]["FID"];
+            Cur("MakeData", new { table.Token, table.bm表名, tjdsz提交的数组 = new[] { new { FID = b, FAREA = "Z" } } });
+            JObject list = Cur("GetDataList", new { table.Token, table.bm表名, SelectField = "FID,FAREA", sidx = "FAREA desc", fhdtj返回的条件 = where });
+            Assert.Equal(new[] { "Z", "A" }, list["data"].Select(r => (string)r["FAREA"]));
+
+            Assert.Equal("没有提交ids或ids为0", (string)Cur("Delete", new { table.Token, table.bm表名, ids = "0" })["msg"]);
+            Assert.Equal("删除成功", (string)Cur("Delete", new { table.Token, table.bm表名, ids = string.Join(",", list["data"].Select(r => (string)r["FID"])) })["msg"]);
+            Assert.Equal(0, Sql("select 1 from T_SAL_CABINETLINE where FNUMBER=@p0", route).Rows.Count);
+            Assert.Equal("保存失败", (string)Cur("MakeData", new { bm表名 = "T_SAL_CABINETLINE" })["msg"]);
+        }
+
+        [Fact]
+        public void TheAskedRowsAreExportedToAnExcelFile()
+        {
+            string route = U("EX");
+            Sql("insert into T_SAL_CABINETLINE(FNUMBER,FAREA) values(@p0,'N1'),(@p0,'N2')", route);
+            string name = JsonConvert.DeserializeObject<string>(Send(HttpMethod.Post, "/api/Currency/Export", JsonConvert.SerializeObject(new { Token = Token(), bm表名 = "T_SAL_CABINETLINE", ExportSelectField = "FNUMBER,FAREA", sidx = "FAREA", fhdtj返回的条件 = " and FNUMBER='" + route + "'" })).Content.ReadAsStringAsync().Result);
+            using (FileStream stream = File.OpenRead(Path.Combine(AppRoot, "Files", "Export", name)))
+            {
+                ISheet sheet = new XSSFWorkbook(stream).GetSheetAt(0);
+                Assert.Equal(new[] { "FNUMBER|FAREA", route + "|N1", route + "|N2" }, Enumerable.Range(0, 3).Select(r => sheet.GetRow(r).GetCell(0) + "|" + sheet.GetRow(r).GetCell(1)));
+            }
+        }
+
+        private static JObject Import(object parameter, byte[] file)
+        {
+            using (HttpClient client = new HttpClient())
+            {
+                MultipartFormDataContent form = new MultipartFormDataContent { { new ByteArrayContent(file), "file", "list.xlsx" } };
+                return JObject.Parse(client.PostAsync(BaseUrl + "/api/Currency/Import?parameter=" + Uri.EscapeDataString(JsonConvert.SerializeObject(parameter)), form).Result.Content.ReadAsStringAsync().Result);
+            }
+        }
+
+        [Fact]
+        public void AnIncomingPackingListIsImportedWithStatesFromPostcodesAndRefusedWhenRepeated()
+        {
+            string tag = U("IN"), state = U("ST");
+            Sql("insert into T_BD_POSTCODE_STATE(FPOSTCODESTART,FPOSTCODEEND,FSTATENAME) values('90000','90999',@p0)", state);
+            string[] header = { "Cust", "Container", "ETA", "ORDER", "Reference", "Marking", "Qty", "M3", "KGS", "Address", "State", "PC", "Remark", "Ignored" };
+            string[] one = { "CU", "EXT", "2041-01-01", tag + "1", tag, "MK1", "3", "1.5", "20", "Jalan 1", "", "90100", "r", "x" };
+            string[] two = { "CU", "EXT", "2041-01-02", tag + "2", tag, "MK2", "1", "0.5", "5", "Jalan 2", "Johor", "80000", "", "y" };
+            var parameter = new { Token = Token(), sbcs识别参数 = "导入Incoming装箱单" };
+
+            Assert.Equal("Excel数据重复行数：1，2，", (string)Import(parameter, Excel(header, one, one))["msg"]);
+            JObject imported = Import(parameter, Excel(header, one, two));
+            Assert.Equal("全部导入成功|2", imported["msg"] + "|" + imported["count"]);
+            Assert.Equal(new[] { tag + "1|MK1|3|" + state + "|已预报|2041-01-01", tag + "2|MK2|1|Johor|已预报|2041-01-02" },
+                Sql("select FDONO,FMARKNO,FCTN,FSTATE,FSTATUS,to_char(FETADATE,'YYYY-MM-DD') from T_SAL_CABINETWAYBILL where FCONTAINERNO=@p0 order by FDONO", tag).Rows.Cast<System.Data.DataRow>().Select(r => string.Join("|", r.ItemArray)));
+            Assert.Equal("系统数据已有：内部柜号为" + tag + "唛头为MK1地址为Jalan 1Order为" + tag + "1", (string)Import(parameter, Excel(header, one))["msg"]);
+        }
+
+        private static JObject O(string action, object body) => Post("/api/Other/" + action, body);
+
+        [Fact]
+        public void StaffColumnSettingsAreAddedReplacedAndDeleted()
+        {
+            string table = U("TB");
+            Assert.Equal(0, (int)O("AddStaffColumnIndex", new { Token = Token(), TableNumber = table, ColumnIndex = "a,b" })["code"]);
+            Assert.Equal("a,b", (string)O("QueryStaffColumnIndex", new { Token = Token(), TableNumber = table })["data"]);
+            Assert.Equal("", (string)O("QueryStaffColumnIndex", new { Token = Token(900001), TableNumber = table })["data"]);
+            O("AddStaffColumnIndex", new { Token = Token(), TableNumber = table, ColumnIndex = "c" });
+            Assert.Equal("c", (string)O("QueryStaffColumnIndex", new { Token = Token(), TableNumber = table })["data"]);
+            Assert.True((bool)O("UpdateStaffColumnIndex", new { Token = Token(), TableNumber = table, ColumnIndex = "d" })["data"]);
+            Assert.Equal("d", (string)O("QueryStaffColumnIndex", new { Token = Token(), TableNumber = table })["data"]);
+            Assert.True((bool)O("DeleteStaffColumnIndex", new { Token = Token(), TableNumber = table })["data"]);
+            Assert.Equal(0, Sql("select 1 from T_BD_STAFFCOLUMNINDEX where TableNumber=@p0", table).Rows.Count);
+            Assert.Equal("缺少token", (string)O("AddStaffColumnIndex", new { Token = Token() })["msg"]);
+            Assert.Equal("token验证失败", (string)O("QueryStaffColumnIndex", new { Token = "bad", TableNumber = table })["msg"]);
+        }
+
+        [Fact]
+        public void AQRCodeImageIsDrawnForTheUrlAtTheAskedSize()
+        {
+            Func<int, byte[]> png = size => Convert.FromBase64String((string)O("GenerateQRCode", new { Token = Token(), tjdsz提交的数组 = new[] { new { url = "https://example.com/o/" + size, Size = size } } })["data"]);
+            byte[] small = png(2), large = png(4);
+            Func<byte[], int> width = b => (b[16] << 24) | (b[17] << 16) | (b[18] << 8) | b[19];
+            Assert.Equal("PNG", System.Text.Encoding.ASCII.GetString(small, 1, 3));
+            Assert.Equal(2 * width(small), width(large));
+        }
+
+        [Fact]
+        public void ARecommendationIsStoredWithItsFiles()
+        {
+            string company = U("RC");
+            Assert.Equal(0, (int)O("PostRecommendation", new { Token = Token(), tjdsz提交的数组 = new[] { new { FCOMPANYNAME = company, FCreateID = 900000 } }, tjdsz1提交的数组1 = new[] { new { fileUrl = "u/1.png" }, new { fileUrl = "u/2.png" } } })["code"]);
+            object id = Sql("select FID from T_BD_Recommendation where FCOMPANYNAME=@p0", company).Rows[0][0];
+            Assert.Equal(new[] { "u/1.png", "u/2.png" }, Sql("select FILEURL from T_BD_FILE where TABLEDATAID=@p0 and FORTABLE='T_BD_Recommendation' order by FILEURL", Convert.ToInt64(id)).Rows.Cast<System.Data.DataRow>().Select(r => (string)r[0]));
+        }
+
+        [Fact]
+        public void ZonesAreImportedByNameAndTestServersDeclaredPerCompany()
+        {
+            string zone = U("Z"), port = U("P"), file = U("ZONE") + ".xlsx";
+            Sql("insert into T_BD_SUPPORTINFO(FNAME,FSUPPORTINFOTYPEID) values(@p0,60),(@p1,3)", zone, port);
+            Directory.CreateDirectory(Path.Combine(AppRoot, "Files"));
+            File.WriteAllBytes(Path.Combine(AppRoot, "Files", file), Excel(new[] { "分区名", "目的地", "城市", "开始邮编", "截至邮编" }, new[] { zone, port, "Ipoh", "30000", "30999" }));
+            JObject imported = O("FenQuExport", new { Token = Token(), FilePath = "/" + file });
+            Assert.Equal("导入信息:<br />", (string)imported["msg"]);
+            Assert.Equal("Ipoh|30000|30999", string.Join("|", Sql("select z.FCITY,z.FSTARTPOSTCODE,z.FENDPOSTCODE from T_BD_ZONEINFO z join T_BD_SUPPORTINFO s on s.FID=z.FZONEID join T_BD_SUPPORTINFO p on p.FID=z.FPORTID where s.FNAME=@p0 and p.FNAME=@p1", zone, port).Rows[0].ItemArray));
+            Assert.Equal("导入收入失败:找不到上传文件!", (string)O("FenQuExport", new { Token = Token(), FilePath = "/none.xlsx" })["msg"]);
+
+            string company = U("CO");
+            O("DeclareTestEnvCompanyServer", new { Company = company, ServerUrl = "http://a" });
+            JArray servers = (JArray)O("DeclareTestEnvCompanyServer", new { Company = company, ServerUrl = "http://b" })["data"];
+            Assert.Equal(new[] { "http://b" }, servers.Where(s => (string)s["Company"] == company).Select(s => (string)s["ServerUrl"]));
+        }
+    }
+}
