@@ -67,7 +67,7 @@ left join  T_SAL_WAYBILL_C t4
 	on t4.FWAYBILLID=t0.FID
 left join  T_BD_STAFF	   t5
 	on t0.FSALERID=t5.FID";
-                    conditions.SelectField = @" CONVERT(varchar(100), t0.FCREATEDATE, 23) FCREATEDATE,t0.FMARKS,t0.FVOLUME,t1.FCHARGEVOLUME,t0.FACTUALDECLAREDVALUE,t0.FTOTALDECLAREDVALUE,t3.FDESTINATIONPORT,t3.FINSIDENO,t4.FABROADCOLLECTION,t1.FPAYMENTSTATUS,t4.FUNITPRICE,Round((t4.FUNITPRICE*t4.FCHARGEVOLUME),2) CostFreight,t4.FPAYCHARGE,t4.FTAX  ,t4.FEXTRASAMOUNT ,t4.FDELIVERYCHARGE ,t4.FPACKINGCHARGE ,t4.FTOTALAMOUNT,'' OrderTotal,t4.FTOTALAMOUNT-t4.FABROADCOLLECTION ActualPayment,t1.FACTUALPAYMENT FACTUALPAYMENT_FEE,t1.FACTUALPAYMENT-t4.FTOTALAMOUNT-t4.FABROADCOLLECTION Profit,t4.FREMARKS,t0.FREMARKS WaybillRemarks,t0.FBILLREMARKS";
+                    conditions.SelectField = @" to_char(t0.FCREATEDATE,'YYYY-MM-DD') FCREATEDATE,t0.FMARKS,t0.FVOLUME,t1.FCHARGEVOLUME,t0.FACTUALDECLAREDVALUE,t0.FTOTALDECLAREDVALUE,t3.FDESTINATIONPORT,t3.FINSIDENO,t4.FABROADCOLLECTION,t1.FPAYMENTSTATUS,t4.FUNITPRICE,Round((t4.FUNITPRICE*t4.FCHARGEVOLUME),2) CostFreight,t4.FPAYCHARGE,t4.FTAX  ,t4.FEXTRASAMOUNT ,t4.FDELIVERYCHARGE ,t4.FPACKINGCHARGE ,t4.FTOTALAMOUNT,'' OrderTotal,t4.FTOTALAMOUNT-t4.FABROADCOLLECTION ActualPayment,t1.FACTUALPAYMENT FACTUALPAYMENT_FEE,t1.FACTUALPAYMENT-t4.FTOTALAMOUNT-t4.FABROADCOLLECTION Profit,t4.FREMARKS,t0.FREMARKS WaybillRemarks,t0.FBILLREMARKS";
                     conditions.fhdtj返回的条件 = turnWhere(new string[] {
                       " and t0.FCREATEDATE>='{0}' ",
                       " t0.FCREATEDATE<='{0}' ",
@@ -89,8 +89,8 @@ left join T_BD_CUSTOMER t7 on t7.FID=t0.FCUSTOMERID
 left join T_BD_SUPPORTINFO t8 on t8.FID=t0.FSHIPPINGMETHODID
 left join T_BD_SUPPORTINFO t10 on t10.FID=t0.FSHIPPINGMETHODID
 left join T_BD_SUPPORTINFO t11 on t11.FID=t0.FPORTID
-left join (select t3.BillId, max(ContainerId) as ContainerId, STUFF((select ',' + t2.InsideNO from V_SAL_ContrainerEntry t1
-                                                left join V_SAL_Container t2 on t1.ContainerId = t2.Id where t1.BillId = t3.BillId for xml path('')),1,1,'') as InsideNO
+left join (select t3.BillId, max(ContainerId) as ContainerId, (select string_agg(t2.InsideNO,',') from V_SAL_ContrainerEntry t1
+                                                left join V_SAL_Container t2 on t1.ContainerId = t2.Id where t1.BillId = t3.BillId) as InsideNO
                                                 from V_SAL_ContrainerEntry t3 group by t3.BillId ) t12 on t0.FId = t12.BillId
 ";
                     conditions.SelectField = "t0.FNUMBER,t2.FINSIDENO,t0.FMARKS,FGOODSNAME,t3.FCOMPANYNAME,t11.FNAME PortName,t10.FNAME ShippingmethodName,t4.FCHARGEVOLUME,t4.FUNITPRICE,t4.FFREIGHT,t4.FTAX,t4.FEXTRASAMOUNT,t4.FDELIVERYCHARGE,t4.FPACKINGCHARGE,t4.FSPECIALOPERATIONFEE,t4.FPAYCHARGE,t4.FFUMIGATIONCOST,t4.FINSURANCECOST,t4.FCUSTOMSCLEARANCEFEE,t4.FCOUPON,t4.FACTUALPAYMENT,t4.FREMARKS,t0.FBILLREMARKS,t6.FBANKNAME,t5.FPAIDDATE,t0.FVOLUME,t0.FWEIGHT,t0.FQTY,t12.InsideNO";
@@ -127,34 +127,33 @@ left join (select t3.BillId, max(ContainerId) as ContainerId, STUFF((select ',' 
     LEFT JOIN T_SAL_CONTAINER_W d ON d.FWAYBILLID = a.FID
     LEFT JOIN T_SAL_CONTAINER e ON e.FID = d.FCONTAINERID
     LEFT JOIN T_BD_CUSTOMER f ON f.FID = a.FCUSTOMERID";
-                        conditions.ExportSelectField = @"  a.FMarks AS '唛头',
-    e.FINSIDENO AS '柜号',
-    a.FNUMBER AS '运单号',
-    c.FEXPRESSNO AS '快递单号',
-    '' AS '供应商/快递公司',
-    c.FGOODSNAME AS '品名',
-    '' AS '材质',
-    '' AS '包装',
- a.FWEIGHT AS '重量',
+                        conditions.ExportSelectField = @"  a.FMarks AS ""唛头"",
+    e.FINSIDENO AS ""柜号"",
+    a.FNUMBER AS ""运单号"",
+    c.FEXPRESSNO AS ""快递单号"",
+    '' AS ""供应商/快递公司"",
+    c.FGOODSNAME AS ""品名"",
+    '' AS ""材质"",
+    '' AS ""包装"",
+ a.FWEIGHT AS ""重量"",
 ISNULL(
         (
-            SELECT 
-                CONVERT(VARCHAR(30), FLOOR(v.FQTY)) + '件打包' + 
-                CONVERT(VARCHAR(30), FLOOR(v.FLENGTH)) + '*' + 
-                CONVERT(VARCHAR(30), FLOOR(v.FWIDTH)) + '*' + 
-                CONVERT(VARCHAR(30), FLOOR(v.FHEIGHT)) + CHAR(13) + CHAR(10) -- 添加换行符
+            SELECT string_agg(
+                cast(FLOOR(v.FQTY) as VARCHAR(30)) + '件打包' + 
+                cast(FLOOR(v.FLENGTH) as VARCHAR(30)) + '*' + 
+                cast(FLOOR(v.FWIDTH) as VARCHAR(30)) + '*' + 
+                cast(FLOOR(v.FHEIGHT) as VARCHAR(30)) + chr(13) + chr(10), '') -- 添加换行符
             FROM T_SAL_WAYBILL_V v
             WHERE v.FWAYBILLID = a.FID
-            FOR XML PATH(''), TYPE
-        ).value('.', 'NVARCHAR(MAX)'), 
+        ), 
         ''
-    )AS '长',
-    '' AS '宽',
-    '' AS '高',
-    '' AS '箱数',
-    a.FVOLUME AS '方数',
-    CONVERT(VARCHAR(10), c.FSTORAGEDATE, 120)  AS '快递入库日期',
-     CONVERT(VARCHAR(10),  a.FSTORAGEDATE, 120) AS '运单入库日期'";
+    )AS ""长"",
+    '' AS ""宽"",
+    '' AS ""高"",
+    '' AS ""箱数"",
+    a.FVOLUME AS ""方数"",
+    to_char(c.FSTORAGEDATE,'YYYY-MM-DD')  AS ""快递入库日期"",
+     to_char(a.FSTORAGEDATE,'YYYY-MM-DD') AS ""运单入库日期""";
                         conditions.fhdtj返回的条件 += turnWhere(new string[] {
                                                " and a.FID in('{0}')",
                                                " and a.FCREATEDATE<='{0}'",
@@ -177,16 +176,12 @@ ISNULL(
                         left join T_BD_SHIPPINGCHANNELENTRY e on a.FSHIPPINGCHANNELID=e.FID
                         left join (select FTEL,(COUNT(FTEL)-1) JYCS from T_SAL_WAYBILL where FSTATUS='已出货' group by FTEL ) g on a.FTEL=g.FTEL";
                         conditions.ExportSelectField = @"
-                        isnull( stuff((
-                        select ',' +aa.FINSIDENO  from T_SAL_CONTAINER aa left join T_SAL_CONTAINER_W bb on aa.FID=bb.FCONTAINERID   where bb.FWAYBILLID = a.FID for xml path('')),1,1,''),'') '柜号',
-                        isnull( stuff((
-                        select ',' +t1.FEXPRESSNO  from T_SAL_WAYBILL_E t0 left join T_SAL_DELIVERYEXPRESS t1 on t0.FEXPRESSID=t1.FID   where t0.FWAYBILLID = a.FID for xml path('')),1,1,''),'') '快递单号',
+                        isnull( (select string_agg(aa.FINSIDENO,',') from T_SAL_CONTAINER aa left join T_SAL_CONTAINER_W bb on aa.FID=bb.FCONTAINERID   where bb.FWAYBILLID = a.FID),'') ""柜号"",
+                        isnull( (select string_agg(t1.FEXPRESSNO,',') from T_SAL_WAYBILL_E t0 left join T_SAL_DELIVERYEXPRESS t1 on t0.FEXPRESSID=t1.FID   where t0.FWAYBILLID = a.FID),'') ""快递单号"",
                         a.FNUMBER 订单号,b.FNAME 仓库,a.FCustNumer 电商平台订单号,a.FMARKS 唛头,a.FTRACKNO 国际单号,a.FSTATUS 状态,a.FGOODSNAME 货物品名,ISNULL(c.FExpressBill,0) 快递件数,ISNULL(a.FQTY,0) 件数,
-                        isnull( stuff((
-                        select ',' +t1.FEXPRESSNO  from T_SAL_WAYBILL_E t0 left join T_SAL_DELIVERYEXPRESS t1 on t0.FEXPRESSID=t1.FID   where t0.FWAYBILLID = a.FID for xml path('')),1,1,''),'') '快递信息',
-                        isnull( stuff((
-                        select ',' + (CONCAT(CONVERT(NUMERIC(10, 2),tb0.FLENGTH),'')+'*'+CONCAT(CONVERT(NUMERIC(10, 2),tb0.FWIDTH),'')+'*'+CONCAT(CONVERT(NUMERIC(10, 2),tb0.FHEIGHT),'')) from T_SAL_WAYBILL_V tb0  where tb0.FWAYBILLID = a.FID for xml path('')),1,1,''),'') '计费尺寸(长*宽*高)'
-                        ,isnull( a.FVOLUME, 0 ) '仓库体积',isnull(a.FWEIGHT,0) '实际重量',isnull(d.FCHARGEVOLUME,0) '计费体积/重量',isnull(d.FACTUALPAYMENT,0) 应收费用,d.FTAX 增值税,a.FActualDeclaredValue 货物价值,isnull(d.fInsuranceCost,0) 保险费,e.FNAME 出货渠道, 	 CONVERT(varchar(100), a.FCREATEDATE, 20) 订单日期,a.FREMARKS 备注,a.FConsignees 收货人,a.FAddress 地址,a.FTEL 电话,isnull(JYCS,0) 集运次数";
+                        isnull( (select string_agg(t1.FEXPRESSNO,',') from T_SAL_WAYBILL_E t0 left join T_SAL_DELIVERYEXPRESS t1 on t0.FEXPRESSID=t1.FID   where t0.FWAYBILLID = a.FID),'') ""快递信息"",
+                        isnull( (select string_agg((CONCAT(cast(tb0.FLENGTH as NUMERIC(10, 2)),'')+'*'+CONCAT(cast(tb0.FWIDTH as NUMERIC(10, 2)),'')+'*'+CONCAT(cast(tb0.FHEIGHT as NUMERIC(10, 2)),'')),',') from T_SAL_WAYBILL_V tb0  where tb0.FWAYBILLID = a.FID),'') ""计费尺寸(长*宽*高)""
+                        ,isnull( a.FVOLUME, 0 ) ""仓库体积"",isnull(a.FWEIGHT,0) ""实际重量"",isnull(d.FCHARGEVOLUME,0) ""计费体积/重量"",isnull(d.FACTUALPAYMENT,0) 应收费用,d.FTAX 增值税,a.FActualDeclaredValue 货物价值,isnull(d.fInsuranceCost,0) 保险费,e.FNAME 出货渠道, 	 to_char(a.FCREATEDATE,'YYYY-MM-DD HH24:MI:SS') 订单日期,a.FREMARKS 备注,a.FConsignees 收货人,a.FAddress 地址,a.FTEL 电话,isnull(JYCS,0) 集运次数";
                         conditions.fhdtj返回的条件 += turnWhere(new string[] {
                                                " and a.FID in('{0}')",
                                                " and a.FCREATEDATE<='{0}'",
@@ -210,16 +205,12 @@ left join T_SAL_WAYBILL_FEE  d on a.FID=d.FWAYBILLID
 left join T_BD_SHIPPINGCHANNELENTRY e on a.FSHIPPINGCHANNELID=e.FID
 left join (select FTEL,(COUNT(FTEL)-1) JYCS from T_SAL_WAYBILL where FSTATUS='已出货' group by FTEL ) g on a.FTEL=g.FTEL";
                         conditions.ExportSelectField = @"
-isnull( stuff((
-select ',' +aa.FINSIDENO  from T_SAL_CONTAINER aa left join T_SAL_CONTAINER_W bb on aa.FID=bb.FCONTAINERID   where bb.FWAYBILLID = a.FID for xml path('')),1,1,''),'') '柜号',
-isnull( stuff((
-select ',' +t1.FEXPRESSNO  from T_SAL_WAYBILL_E t0 left join T_SAL_DELIVERYEXPRESS t1 on t0.FEXPRESSID=t1.FID   where t0.FWAYBILLID = a.FID for xml path('')),1,1,''),'') '快递单号',
+isnull( (select string_agg(aa.FINSIDENO,',') from T_SAL_CONTAINER aa left join T_SAL_CONTAINER_W bb on aa.FID=bb.FCONTAINERID   where bb.FWAYBILLID = a.FID),'') ""柜号"",
+isnull( (select string_agg(t1.FEXPRESSNO,',') from T_SAL_WAYBILL_E t0 left join T_SAL_DELIVERYEXPRESS t1 on t0.FEXPRESSID=t1.FID   where t0.FWAYBILLID = a.FID),'') ""快递单号"",
 a.FNUMBER 订单号,b.FNAME 仓库,a.FCustNumer 电商平台订单号,a.FMARKS 唛头,a.FTRACKNO 国际单号,a.FSTATUS 状态,a.FGOODSNAME 货物品名,ISNULL(c.FExpressBill,0) 快递件数,ISNULL(a.FQTY,0) 件数,
-isnull( stuff((
-select ',' +t1.FEXPRESSNO  from T_SAL_WAYBILL_E t0 left join T_SAL_DELIVERYEXPRESS t1 on t0.FEXPRESSID=t1.FID   where t0.FWAYBILLID = a.FID for xml path('')),1,1,''),'') '快递信息',
-isnull( stuff((
-select ',' + (CONCAT(CONVERT(NUMERIC(10, 2),tb0.FLENGTH),'')+'*'+CONCAT(CONVERT(NUMERIC(10, 2),tb0.FWIDTH),'')+'*'+CONCAT(CONVERT(NUMERIC(10, 2),tb0.FHEIGHT),'')) from T_SAL_WAYBILL_V tb0  where tb0.FWAYBILLID = a.FID for xml path('')),1,1,''),'') '计费尺寸(长*宽*高)'
-,isnull(a.FWEIGHT,0) '实际重量',isnull(d.FCHARGEVOLUME,0) '计费体积/重量',isnull(d.FACTUALPAYMENT,0) 应收费用,d.FTAX 增值税,a.FActualDeclaredValue 货物价值,isnull(d.fInsuranceCost,0) 保险费,e.FNAME 出货渠道, 	 CONVERT(varchar(100), a.FCREATEDATE, 20) 订单日期,a.FREMARKS 备注,a.FConsignees 收货人,a.FAddress 地址,a.FTEL 电话,isnull(JYCS,0) 集运次数";
+isnull( (select string_agg(t1.FEXPRESSNO,',') from T_SAL_WAYBILL_E t0 left join T_SAL_DELIVERYEXPRESS t1 on t0.FEXPRESSID=t1.FID   where t0.FWAYBILLID = a.FID),'') ""快递信息"",
+isnull( (select string_agg((CONCAT(cast(tb0.FLENGTH as NUMERIC(10, 2)),'')+'*'+CONCAT(cast(tb0.FWIDTH as NUMERIC(10, 2)),'')+'*'+CONCAT(cast(tb0.FHEIGHT as NUMERIC(10, 2)),'')),',') from T_SAL_WAYBILL_V tb0  where tb0.FWAYBILLID = a.FID),'') ""计费尺寸(长*宽*高)""
+,isnull(a.FWEIGHT,0) ""实际重量"",isnull(d.FCHARGEVOLUME,0) ""计费体积/重量"",isnull(d.FACTUALPAYMENT,0) 应收费用,d.FTAX 增值税,a.FActualDeclaredValue 货物价值,isnull(d.fInsuranceCost,0) 保险费,e.FNAME 出货渠道, 	 to_char(a.FCREATEDATE,'YYYY-MM-DD HH24:MI:SS') 订单日期,a.FREMARKS 备注,a.FConsignees 收货人,a.FAddress 地址,a.FTEL 电话,isnull(JYCS,0) 集运次数";
                         conditions.fhdtj返回的条件 += turnWhere(new string[] {
                                                " and a.FID in('{0}')",
                                                " and a.FCREATEDATE<='{0}'",
@@ -243,13 +234,11 @@ left join T_BD_SHIPPINGCHANNELENTRY e on a.FSHIPPINGCHANNELID=e.FID
 left join (select FTEL,(COUNT(FTEL)-1) JYCS from T_SAL_WAYBILL where FSTATUS='已出货' group by FTEL ) g on a.FTEL=g.FTEL
 left join T_BD_SUPPORTINFO h on h.FID = a.FPORTID";
                     conditions.ExportSelectField = @"a.FNUMBER 订单号,b.FNAME 仓库,a.FCustNumer 电商平台订单号,a.FMARKS 唛头,a.FTRACKNO 国际单号,h.FNAME 目的地,a.FSTATUS 状态,a.FGOODSNAME 货物品名,ISNULL(c.FExpressBill,0) 快递件数,ISNULL(a.FQTY,0) 件数,
-isnull( stuff((
-select ',' + (CONCAT(CONVERT(NUMERIC(10, 2),tb0.FLENGTH),'')+'*'+CONCAT(CONVERT(NUMERIC(10, 2),tb0.FWIDTH),'')+'*'+CONCAT(CONVERT(NUMERIC(10, 2),tb0.FHEIGHT),'')) from T_SAL_WAYBILL_V tb0  where tb0.FWAYBILLID = a.FID for xml path('')),1,1,''),'') '计费尺寸(长*宽*高)',
-isnull( stuff((
-select ',' +t1.FEXPRESSNO  from T_SAL_WAYBILL_E t0 left join T_SAL_DELIVERYEXPRESS t1 on t0.FEXPRESSID=t1.FID   where t0.FWAYBILLID = a.FID for xml path('')),1,1,''),'') '快递信息'
+isnull( (select string_agg((CONCAT(cast(tb0.FLENGTH as NUMERIC(10, 2)),'')+'*'+CONCAT(cast(tb0.FWIDTH as NUMERIC(10, 2)),'')+'*'+CONCAT(cast(tb0.FHEIGHT as NUMERIC(10, 2)),'')),',') from T_SAL_WAYBILL_V tb0  where tb0.FWAYBILLID = a.FID),'') ""计费尺寸(长*宽*高)"",
+isnull( (select string_agg(t1.FEXPRESSNO,',') from T_SAL_WAYBILL_E t0 left join T_SAL_DELIVERYEXPRESS t1 on t0.FEXPRESSID=t1.FID   where t0.FWAYBILLID = a.FID),'') ""快递信息""
 
-,isnull(a.FWEIGHT,0) '实际重量',isnull(d.FCHARGEVOLUME,0) '计费体积/重量',isnull(d.FFREIGHT,0) 运费,isnull(d.FACTUALPAYMENT,0) 应收费用,d.FTAX 增值税,a.FActualDeclaredValue 货物价值,isnull(d.fInsuranceCost,0) 保险费,isnull(d.FPackingCharge ,0) 打包费,isnull(d.FSpecialOperationFee,0)  处理费,isnull(d.FPreferentialAmount,0)  优惠金额
-,isnull(d.FCoupon,0)  优惠券,isnull(d.FExtrasAmount,0)  杂费,isnull(d.FCustomsClearanceFee,0)  清关费,isnull(d.FDeliveryCharge,0)  派送费,e.FNAME 出货渠道, 	 CONVERT(varchar(100), a.FCREATEDATE, 20) 订单日期,a.FREMARKS 备注,a.FConsignees 收货人,a.FAddress 地址,a.FTEL 电话,isnull(JYCS,0) 集运次数";
+,isnull(a.FWEIGHT,0) ""实际重量"",isnull(d.FCHARGEVOLUME,0) ""计费体积/重量"",isnull(d.FFREIGHT,0) 运费,isnull(d.FACTUALPAYMENT,0) 应收费用,d.FTAX 增值税,a.FActualDeclaredValue 货物价值,isnull(d.fInsuranceCost,0) 保险费,isnull(d.FPackingCharge ,0) 打包费,isnull(d.FSpecialOperationFee,0)  处理费,isnull(d.FPreferentialAmount,0)  优惠金额
+,isnull(d.FCoupon,0)  优惠券,isnull(d.FExtrasAmount,0)  杂费,isnull(d.FCustomsClearanceFee,0)  清关费,isnull(d.FDeliveryCharge,0)  派送费,e.FNAME 出货渠道, 	 to_char(a.FCREATEDATE,'YYYY-MM-DD HH24:MI:SS') 订单日期,a.FREMARKS 备注,a.FConsignees 收货人,a.FAddress 地址,a.FTEL 电话,isnull(JYCS,0) 集运次数";
                     conditions.fhdtj返回的条件 += turnWhere(new string[] {
                                                " and a.FID in('{0}')",
                                                " and a.FCREATEDATE<='{0}'",
@@ -283,7 +272,7 @@ left join T_BD_SHIPPINGCHANNELENTRY e on a.FSHIPPINGCHANNELID=e.FID
 left join SUPPORTINFO f on a.FPORTID=f.FID
 ";
                     conditions.SelectField = @"a.FPACKEDDATE,a.FMARKS,a.FID,a.FNUMBER WaybillNumber,a.FTRACKNO,a.FSTATUS WaybillStatus,a.FSTORAGEDATE,a.FCREATEDATE WaybillCreateTime,b.TrackName,b.TrackTime,b.TrackNumber,b.FID TrackID,b.FTRACKID DirFTRACKID ,c.FNUMBER CustomerNumber,c.FNAME CustomerName,d.FINSIDENO,e.FNAME ShippingName,f.FNAME PortName";
-                    conditions.SelectField += @",stuff((select ',' + tb1.FILEURL from T_BD_FILE TB1    WHERE a.FID = TB1.TABLEDATAID and TB1.TYPE='SignFor' and TB1.FORTABLE='T_SAL_WAYBILL' for xml path('')),1,1,'') FILEURL";
+                    conditions.SelectField += @",(select string_agg(tb1.FILEURL,',') from T_BD_FILE TB1    WHERE a.FID = TB1.TABLEDATAID and TB1.TYPE='SignFor' and TB1.FORTABLE='T_SAL_WAYBILL') FILEURL";
                     conditions.fhdtj返回的条件 += turnWhere(new string[] {
                                                " and (a.FNUMBER in('{0}') or (a.FMARKS in('{0}') and a.FMARKS!='') or c.FNUMBER in('{0}') )",
                                                " and a.FSTORAGEDATE<='{0}'",
@@ -340,8 +329,8 @@ left join (select t0.FCUSTOMERID,count(t0.FID) WaybillNum,SUM(t1.FTOTALAMOUNT) T
                                                " and c.FID in({0})",
                                                " and b.FENDDATE>GetDate()",
                                                " and b.FENDDATE<getdate()",
-                                               "and b.FENDDATE>getdate() and  DATEADD(MONTH, -1, b.FENDDATE)<GETDATE() ",
-                                               " and (CONVERT(VARCHAR, a.FID)='{0}' or a.FNAME='{0}' or a.FNUMBER='{0}')",
+                                               "and b.FENDDATE>getdate() and  (b.FENDDATE - interval '1 month')<GETDATE() ",
+                                               " and (cast(a.FID as VARCHAR)='{0}' or a.FNAME='{0}' or a.FNUMBER='{0}')",
                                                " and  a.FCOMPANY in({0})",
                                               }, conditions.qttjz前台提交值);
                     conditions.fhdtj返回的条件 += " and  a.FCOMPANY in(" + userSession.AllCompany + ") and c.FID is not null and c.FNUMBER not in('MBR','JMBR') and d.TotalAmount>0 ";
@@ -374,7 +363,7 @@ left join (select t0.FCUSTOMERID,count(t0.FID) WaybillNum,SUM(t1.FTOTALAMOUNT) T
                     break;
                 case "装袋查询":
                     conditions.bm表名 = $@"     T_SAL_BAG a left join T_SAL_BAG_W w on w.FBAGID=a.fid  left join T_SAL_WAYBILL c on w.FWAYBILLID=c.FID left join T_BD_SUPPORTINFO d on c.FGOODSNATUREID=d.FID left join T_BD_SUPPORTINFO e on c.FPORTID=e.FID left join  T_SAL_WAYBILL_STATISTICS f on f.FWAYBILLID=w.FWAYBILLID";
-                    conditions.SelectField = @" a.FID,a.FPORTID,	a.FCODE,CONVERT(varchar(100), a.FDATE, 23) FDATE	,	a.FSTATUS	,a.FSTOCKID	,a.FCOMPANYID	,a.FREMAKE,c.FID WaybillID,c.FNUMBER,FMARKS ,c.FREMARKS,d.FNAME GoodsNatureName,c.FQTY,c.FVOLUME,c.FWEIGHT,ISNULL(c.FSTORAGEDATE,c.FCREATEDATE) StorageDate,e.FNAME WaybillPortName,w.FID BAG_WID,f.FID STATISTICSFID";
+                    conditions.SelectField = @" a.FID,a.FPORTID,	a.FCODE,to_char(a.FDATE,'YYYY-MM-DD') FDATE	,	a.FSTATUS	,a.FSTOCKID	,a.FCOMPANYID	,a.FREMAKE,c.FID WaybillID,c.FNUMBER,FMARKS ,c.FREMARKS,d.FNAME GoodsNatureName,c.FQTY,c.FVOLUME,c.FWEIGHT,ISNULL(c.FSTORAGEDATE,c.FCREATEDATE) StorageDate,e.FNAME WaybillPortName,w.FID BAG_WID,f.FID STATISTICSFID";
                     conditions.fhdtj返回的条件 += turnWhere(new string[] {
                                                " and a.FID='{0}' "
                     }, conditions.qttjz前台提交值);
@@ -403,7 +392,7 @@ left join (select t0.FCUSTOMERID,count(t0.FID) WaybillNum,SUM(t1.FTOTALAMOUNT) T
                     conditions.bm表名 = $@"     T_SAL_SHIPPING a left join T_SAL_SHIPPING_W w on w.FSHIPPINGID=a.fid left join T_BD_SUPPORTINFO b on a.FPORTID=b.FID left join T_SAL_WAYBILL c on w.FWAYBILLID=c.FID left join T_BD_SUPPORTINFO d on c.FGOODSNATUREID=d.FID left join T_BD_SUPPORTINFO e on c.FPORTID=e.FID left join  T_SAL_WAYBILL_STATISTICS f on f.FWAYBILLID=w.FWAYBILLID";
                     conditions.SelectField = $@" a.FID,
 	a.FAVIATIONMAINNO,
-	a.FPORTID	,a.FAVIATIONCOMPANY	,a.FAVIATIONNO	,a.FBEGINAIRPORT	,a.FENDAIRPORT	,CONVERT(varchar(100), a.FBEGINTIME, 23) FBEGINTIME	,CONVERT(varchar(100), a.FENDTIME, 23)	FENDTIME,CONVERT(varchar(100), a.FSHIPMENTTIME, 23)	FSHIPMENTTIME 	,a.FAGENT	,a.FSTATUS	,a.FSTOCKID	,a.FCOMPANYID	,a.FREMAKE,b.FNAME PORTNAME,c.FID WaybillID,c.FNUMBER,FMARKS ,c.FREMARKS,d.FNAME GoodsNatureName,c.FQTY,c.FVOLUME,c.FWEIGHT,ISNULL(c.FSTORAGEDATE,c.FCREATEDATE) StorageDate,e.FNAME WaybillPortName,w.FID SHIPPING_WID,f.FID STATISTICSFID";
+	a.FPORTID	,a.FAVIATIONCOMPANY	,a.FAVIATIONNO	,a.FBEGINAIRPORT	,a.FENDAIRPORT	,to_char(a.FBEGINTIME,'YYYY-MM-DD') FBEGINTIME	,to_char(a.FENDTIME,'YYYY-MM-DD')	FENDTIME,to_char(a.FSHIPMENTTIME,'YYYY-MM-DD')	FSHIPMENTTIME 	,a.FAGENT	,a.FSTATUS	,a.FSTOCKID	,a.FCOMPANYID	,a.FREMAKE,b.FNAME PORTNAME,c.FID WaybillID,c.FNUMBER,FMARKS ,c.FREMARKS,d.FNAME GoodsNatureName,c.FQTY,c.FVOLUME,c.FWEIGHT,ISNULL(c.FSTORAGEDATE,c.FCREATEDATE) StorageDate,e.FNAME WaybillPortName,w.FID SHIPPING_WID,f.FID STATISTICSFID";
                     conditions.fhdtj返回的条件 += turnWhere(new string[] {
                                                " and a.FID='{0}' "
                     }, conditions.qttjz前台提交值);
@@ -419,7 +408,7 @@ left join (select t0.FCUSTOMERID,count(t0.FID) WaybillNum,SUM(t1.FTOTALAMOUNT) T
                     conditions.bm表名 = "T_SAL_SHIPPING a left join T_BD_SUPPORTINFO b on a.FPORTID=b.FID  ";
                     conditions.SelectField = @" a.FID,
 	a.FAVIATIONMAINNO,
-	a.FPORTID	,a.FAVIATIONCOMPANY	,a.FAVIATIONNO	,a.FBEGINAIRPORT	,a.FENDAIRPORT	,CONVERT(varchar(100), a.FBEGINTIME, 23) FBEGINTIME	,CONVERT(varchar(100), a.FENDTIME, 23)	FENDTIME,CONVERT(varchar(100), a.FSHIPMENTTIME, 23)	FSHIPMENTTIME 	,a.FAGENT	,a.FSTATUS	,a.FSTOCKID	,a.FCOMPANYID	,a.FREMAKE,b.FNAME PORTNAME";
+	a.FPORTID	,a.FAVIATIONCOMPANY	,a.FAVIATIONNO	,a.FBEGINAIRPORT	,a.FENDAIRPORT	,to_char(a.FBEGINTIME,'YYYY-MM-DD') FBEGINTIME	,to_char(a.FENDTIME,'YYYY-MM-DD')	FENDTIME,to_char(a.FSHIPMENTTIME,'YYYY-MM-DD')	FSHIPMENTTIME 	,a.FAGENT	,a.FSTATUS	,a.FSTOCKID	,a.FCOMPANYID	,a.FREMAKE,b.FNAME PORTNAME";
                     conditions.fhdtj返回的条件 += turnWhere(new string[] {
                                                " and a.FCOMPANYID={0} ",
                                                " and a.FSHIPMENTTIME<='{0}'",
@@ -449,9 +438,9 @@ left join T_BD_CUSTOMER t1 on t0.FCUSTOMERID=t1.FId
 -----费用表开始
 left join (
 
-select a.FID FEEID, a.FWAYBILLID,a.FPAYMENTSTATUS,CONVERT(nvarchar,a.FCREATEDATE,20) FEECREATEDATE,a.FTOTALAMOUNT,a.FCHARGEVOLUME,a.FFREIGHT,a.FTAX,a.FEXTRASAMOUNT,a.FDELIVERYCHARGE,a.FPACKINGCHARGE,a.FSPECIALOPERATIONFEE,a.FPAYCHARGE,a.FFUMIGATIONCOST,a.FINSURANCECOST,a.FCUSTOMSCLEARANCEFEE,a.FPREFERENTIALAMOUNT,a.FCOSTFREIGHT,a.FACTUALPAYMENT,FUNITPRICE,a.FCOUPON from T_SAL_WayBill_Fee a
+select a.FID FEEID, a.FWAYBILLID,a.FPAYMENTSTATUS,to_char(a.FCREATEDATE,'YYYY-MM-DD HH24:MI:SS') FEECREATEDATE,a.FTOTALAMOUNT,a.FCHARGEVOLUME,a.FFREIGHT,a.FTAX,a.FEXTRASAMOUNT,a.FDELIVERYCHARGE,a.FPACKINGCHARGE,a.FSPECIALOPERATIONFEE,a.FPAYCHARGE,a.FFUMIGATIONCOST,a.FINSURANCECOST,a.FCUSTOMSCLEARANCEFEE,a.FPREFERENTIALAMOUNT,a.FCOSTFREIGHT,a.FACTUALPAYMENT,FUNITPRICE,a.FCOUPON from T_SAL_WayBill_Fee a
 union all
-select a.FID FEEID,a.FWAYBILLID,a.FPAYMENTSTATUS ,CONVERT(nvarchar,a.FCREATEDATE,20) FEECREATEDATE,a.FTOTALAMOUNT,a.FCHARGEVOLUME,a.FFREIGHT,a.FTAX,a.FEXTRASAMOUNT,a.FDELIVERYCHARGE,a.FPACKINGCHARGE,a.FSPECIALOPERATIONFEE,a.FPAYCHARGE,a.FFUMIGATIONCOST,a.FINSURANCECOST,a.FCUSTOMSCLEARANCEFEE,a.FPREFERENTIALAMOUNT,a.FCOSTFREIGHT,a.FACTUALPAYMENT,a.FUNITPRICE,a.FCOUPON from T_SAL_WayBill_Fee_A a
+select a.FID FEEID,a.FWAYBILLID,a.FPAYMENTSTATUS ,to_char(a.FCREATEDATE,'YYYY-MM-DD HH24:MI:SS') FEECREATEDATE,a.FTOTALAMOUNT,a.FCHARGEVOLUME,a.FFREIGHT,a.FTAX,a.FEXTRASAMOUNT,a.FDELIVERYCHARGE,a.FPACKINGCHARGE,a.FSPECIALOPERATIONFEE,a.FPAYCHARGE,a.FFUMIGATIONCOST,a.FINSURANCECOST,a.FCUSTOMSCLEARANCEFEE,a.FPREFERENTIALAMOUNT,a.FCOSTFREIGHT,a.FACTUALPAYMENT,a.FUNITPRICE,a.FCOUPON from T_SAL_WayBill_Fee_A a
 
 ) t2 on t0.FID=t2.FWAYBILLID
 -----费用表结束
@@ -492,7 +481,7 @@ left join T_BD_SUPPORTINFO t11 on t0.FGOODSNATUREID=t11.FID
 				   ,case when (a.FSTOCKID=8 and a.FShippingMethodId=14) or a.FShippingMethodId=16 then a.FRemarks else   a.FDELIVERYEXPRESSNO end FEXPRESSNO
                     ,f.FNAME as ShippingChannelName,a.FISCOMPLETE IsComplete
 					,g.FPAYMENTSTATUS,g.FCHARGEVOLUME,g.FUNITPRICE,g.FTOTALAMOUNT
-					,ISNULL(h.ImageId,0) ImageId
+					,ISNULL(h.ImageId,'0') ImageId
 from T_SAL_WAYBILL a
 				
 					left join (select min(w.FCONTAINERID) minFcontainerID,FWAYBILLID from T_SAL_CONTAINER_W w group by  FWAYBILLID) c1 on a.FID=c1.FWAYBILLID
@@ -530,7 +519,7 @@ from T_SAL_WAYBILL a
                         " and supplierCode='{0}'"," and (a.Number like '%{0}%' or a.Marks like '%{0}%'  or a.TrackNo like '%{0}%' or a.CustomerName like '%{0}%' or kws='kws') " }, conditions.qttjz前台提交值);
                     break;
                 case "查询好线鹿的投诉建议":
-                    conditions.bm表名 = $@" (select a.*,b.FNAME,stuff((select ',' + tb1.FILEURL from T_BD_FILE TB1    WHERE a.FID = TB1.TABLEDATAID and TB1.FORTABLE='T_BD_Recommendation' for xml path('')),1,1,'') FILEURL  from T_BD_Recommendation a left join T_BD_CUSTOMER b on a.FCreateID=b.FID ) main";
+                    conditions.bm表名 = $@" (select a.*,b.FNAME,(select string_agg(tb1.FILEURL,',') from T_BD_FILE TB1    WHERE a.FID = TB1.TABLEDATAID and TB1.FORTABLE='T_BD_Recommendation') FILEURL  from T_BD_Recommendation a left join T_BD_CUSTOMER b on a.FCreateID=b.FID ) main";
                     conditions.fhdtj返回的条件 += turnWhere(new string[] { " "}, conditions.qttjz前台提交值);
                     break;
                 case "好线鹿客户端的订单查询":
@@ -568,7 +557,7 @@ left join T_BD_SUPPORTINFO g on g.FID=a.FGOODSNATUREID
 left join (select FCABINETLINEID,sum(FWEIGHT) FWEIGHT,sum(FCBM) FCBM,sum(FCTN) FCTN from  
 (select t0.FCABINETLINEID,case when t0.FDONOTYPE='ENT' then t1.FWEIGHT else t0.FWEIGHTA end  FWEIGHT,case when t0.FDONOTYPE='ENT' then t1.FVolume 
 else t0.FCBM end FCBM,case when t0.FDONOTYPE='ENT' then t1.FQTY else t0.FCTN end  FCTN from T_SAL_CABINETWAYBILL t0 left join T_SAL_WAYBILL t1  
-on t0.FDONO=convert(varchar(60),t1.FID) ) chil group by FCABINETLINEID ) c on a.FID=c.FCABINETLINEID
+on t0.FDONO=cast(t1.FID as varchar(60)) ) chil group by FCABINETLINEID ) c on a.FID=c.FCABINETLINEID
 left join (select FCABINETLINEID,count(FSTATUS) UndeliveredCTN  from  T_SAL_CABINETWAYBILL where FSTATUS='已安排线路' group by FCABINETLINEID) d on d.FCABINETLINEID=a.FID";
                     conditions.SelectField = "a.FID,a.FNUMBER,a.FAREA,a.FDELIVERDATE,a.FPICKUPDATE,b.FNAME FDRIVERNAME,c.FCABINETLINEID,c.FCBM,c.FCTN,c.FWEIGHT ,isnull(d.UndeliveredCTN,0) UndeliveredCTN";
                     conditions.sidx = "a.FID desc";
@@ -589,34 +578,34 @@ left join (select FCABINETLINEID,count(FSTATUS) UndeliveredCTN  from  T_SAL_CABI
  ,a.FCBM,a.FREMARKS,a.FCREATERID,a.FCREATEDATE,a.FCHECKINOPERAERID,a.FCHECKINDATE,a.FCHECKOUTOPERAERID,a.FCHECKOUTDATE
  ,a.FMODIFIERID,a.FMODIFYDATE,a.FGUID,a.FCABINETLINEID,a.FDONOTYPE,a.FOUTCTN,a.FCUSTNAME,a.FETADATE,a.FEXTERNALNO,a.FPICKUPDATE,a.FDELIVERYMETHODID
  ,b.FNUMBER XLLS,b.FAREA,b.FDRIVERID SJID,b.FLINEID XLID,c.FNAME XL,d.FNAME SJ,e.TPGS,Keywords,b.FNUMBER XLNO
-                                      ,case when a.FDONOTYPE='ENT' then h.FQTY else a.FCTN end [CTN]
-                                      ,case when a.FDONOTYPE='ENT' then h.FVolume else a.FCBM end [CBM]
-                                      ,case when a.FDONOTYPE='ENT' then h.FWeight else a.FWEIGHTA end [WEIGHTA]
-                                      ,case when a.FDONOTYPE='ENT' then h.FAddress else a.FADDRESS end [ADDRESS]
-                                      ,case when a.FDONOTYPE='ENT' then bps.FSTATENAME else a.FSTATE end [STATE]
-                                      ,case when a.FDONOTYPE='ENT' then h.FPOSTCODE else a.FPOSTCODE end [POSTCODE]
-                                      ,case when a.FDONOTYPE='ENT' then h.FTel else a.FPHONE end [PHONE]
+                                      ,case when a.FDONOTYPE='ENT' then h.FQTY else a.FCTN end CTN
+                                      ,case when a.FDONOTYPE='ENT' then h.FVolume else a.FCBM end CBM
+                                      ,case when a.FDONOTYPE='ENT' then h.FWeight else a.FWEIGHTA end WEIGHTA
+                                      ,case when a.FDONOTYPE='ENT' then h.FAddress else a.FADDRESS end ADDRESS
+                                      ,case when a.FDONOTYPE='ENT' then bps.FSTATENAME else a.FSTATE end STATE
+                                      ,case when a.FDONOTYPE='ENT' then h.FPOSTCODE else a.FPOSTCODE end POSTCODE
+                                      ,case when a.FDONOTYPE='ENT' then h.FTel else a.FPHONE end PHONE
   from T_SAL_CABINETWAYBILL a
  left join T_SAL_CABINETLINE b on a.FCABINETLINEID=b.fid left join T_BD_SUPPORTINFO c on b.FLINEID=c.FID 
                                 left join T_BD_SUPPORTINFO d on b.FDRIVERID=d.FID left join ( select count(1) TPGS,'' Keywords,TABLEDATAID from T_BD_FILE  
                                 where FORTABLE='T_SAL_CABINETWAYBILL' and TYPE='SignFor' group by TABLEDATAID  ) e on a.FID=e.TABLEDATAID left join T_SAL_WAYBILL h  on 
-                                a.FDONO=convert(varchar(60),h.FID)
+                                a.FDONO=cast(h.FID as varchar(60))
                                 left join T_BD_POSTCODE_STATE bps on bps.FPOSTCODEEND =h.FPOSTCODE
 union
 select 0 FID,null FDATE,sc.FINSIDENO FCONTAINERNO,sw.FMARKS FMARKNO,
  sc.FJOBNO FJOBNO,sw.FNUMBER FDONO,sw.FSTATE FSTATE,sw.FCITY FCITY,'' FSHELFNO
-,0 FLICENSEPLATE,sw.FADDRESS FADDRESS,sw.FPOSTCODE FPOSTCODE,sw.FConsignees FCONSIGNEE,sw.FTEL FPHONE,scw.FWEIGHT FWEIGHTA,scw.FQTY FCTN,0 FCOD,sw.FGOODSNAME
+,'0' FLICENSEPLATE,sw.FADDRESS FADDRESS,sw.FPOSTCODE FPOSTCODE,sw.FConsignees FCONSIGNEE,sw.FTEL FPHONE,scw.FWEIGHT FWEIGHTA,scw.FQTY FCTN,0 FCOD,sw.FGOODSNAME
 , 0 FUNLOADINGCTN,null FDELIVERYDATE,null FSIGNINDATE,'已预报' FSTATUS,scw.FVOLUME FCBM,'' FREMARKS
 ,0 FCREATERID,null FCREATEDATE,0 FCHECKINOPERAERID,null FCHECKINDATE,0 FCHECKOUTOPERAERID,null FCHECKOUTDATE
 ,0 FMODIFIERID,null FMODIFYDATE,''FGUID,0  FCABINETLINEID,'ENT' FDONOTYPE,0 FOUTCTN,'' FCUSTNAME
 ,sc.FEstimatedArrivalDate FETADATE,sc.FEXTERNALNO,null FPICKUPDATE,0 FDELIVERYMETHODID
 ,'' XLLS,'' FAREA,0 SJID,0 XLID,'' XL,'' SJ,0 TPGS, '' Keywords,'' XLNO
-,sw.FQTY [CTN],sw.FVolume  [CBM],sw.FWeight  [WEIGHTA] ,sw.FAddress [ADDRESS],bps.FSTATENAME [STATE] ,sw.FPOSTCODE [POSTCODE],sw.FTel [PHONE]
+,sw.FQTY CTN,sw.FVolume  CBM,sw.FWeight  WEIGHTA ,sw.FAddress ADDRESS,bps.FSTATENAME STATE ,sw.FPOSTCODE POSTCODE,sw.FTel PHONE
  from T_SAL_CONTAINER sc left join T_SAL_CONTAINER_W scw on scw.FCONTAINERID=sc.FID
 left join T_SAL_WAYBILL sw on sw.FID=scw.FWAYBILLID 
-left join T_SAL_CABINETWAYBILL scwb on scwb.FCONTAINERNO=sc.FINSIDENO and scwb.FDONO=convert(varchar,sw.FID)
+left join T_SAL_CABINETWAYBILL scwb on scwb.FCONTAINERNO=sc.FINSIDENO and scwb.FDONO=cast(sw.FID as varchar)
 left join T_BD_POSTCODE_STATE bps on bps.FPOSTCODEEND =sw.FPOSTCODE 
-where sc.FSTATUS='已完成' and scwb.FID is null and DateDiff(dd,sc.FCREATEDATE,getdate())<=93 
+where sc.FSTATUS='已完成' and scwb.FID is null and (getdate()::date-sc.FCREATEDATE::date)<=93 
  ) a";
                     conditions.fhdtj返回的条件 = turnWhere(new string[]{
                                     " and a.FMARKNO like '%{0}%'",
@@ -668,7 +657,7 @@ where sc.FSTATUS='已完成' and scwb.FID is null and DateDiff(dd,sc.FCREATEDATE
                         ee = string.Format(@"left join (select h1.FCOMBINENO, h1.FVOLUME ZZTJ,h1.FWEIGHT ZZZL,j.FExpressBill ZKDSL,h1.FCUSTOMERID chilFCUSTOMERID,k.FTOTALAMOUNT ChildTOTALAMOUNT from T_SAL_WAYBILL h1 left join T_SAL_WAYBILL_STATISTICS j on h1.FID=j.FWAYBILLID 
                         left join T_SAL_WAYBILL_FEE k on h1.FID=k.FWAYBILLID
                         where h1.FCUSTOMERID='{0}' ) h      --and  k.FTOTALAMOUNT>0 --计算运费后在显示出来
-                        on a.FWAYBILLID=h.FCOMBINENO 
+                        on cast(a.FWAYBILLID as varchar)=h.FCOMBINENO 
                                     ", userSession.UserId);
                         ce = ",h.ZZTJ,h.ZZZL,h.ZKDSL,h.chilFCUSTOMERID,h.ChildTOTALAMOUNT";
                     }
@@ -699,13 +688,13 @@ left join (select count(1) PTRS,FGROUPID from T_SAL_GROUPCUSTOMER group by FGROU
 left join 
 (select FCOMBINENO ZYD,sum(FTOTALAMOUNT) TOTALAMOUNT,case when count(FCOMBINENO)>1 then '部分付款' when count(FCOMBINENO)=1 and max(FPaymentStatus)='已付款' then '已付款' else '待付款' end FKZT  from (
 select FCOMBINENO,tb2.FPaymentStatus,sum(ISNULL(tb2.FTOTALAMOUNT,0)) FTOTALAMOUNT from T_SAL_WAYBILL tb1 left join T_SAL_WAYBILL_FEE tb2 on tb1.FID=tb2.FWAYBILLID  where tb1.FCOMBINENO is not null and tb1.FCOMBINENO <>''  and tb2.FPaymentStatus in('待付款','已付款','待更新运费')  group by FCOMBINENO,tb2.FPaymentStatus  ) child 
-group by FCOMBINENO ) f on f.ZYD=c.FID --ZYD是子运单的父级ID 
+group by FCOMBINENO ) f on f.ZYD=cast(c.FID as varchar) --ZYD是子运单的父级ID 
 left join (select count(1) SFYCT,FCOMBINENO,FCUSTOMERID from T_SAL_WAYBILL where FCOMBINENO<>'' and FCOMBINENO is not null group by FCOMBINENO,FCUSTOMERID ) g on c.FCOMBINENO=g.FCOMBINENO and a.FCUSTOMERID=g.FCUSTOMERID
 {ee}
 left join (select j2.FCOMBINENO FID,max(j1.FSTATUS) FSTATUS from T_SAL_WAYBILL_E j0 
 left join  T_SAL_DELIVERYEXPRESS  j1 on j0.FEXPRESSID=j1.FID 
 left join T_SAL_WAYBILL j2 on j2.FID=j0.FWAYBILLID 
-where j1.FSTATUS='待入库'   group by j2.FCOMBINENO) j on j.FID=c.FID
+where j1.FSTATUS='待入库'   group by j2.FCOMBINENO) j on j.FID=cast(c.FID as varchar)
 ) main
 
  ";
@@ -714,7 +703,7 @@ where j1.FSTATUS='待入库'   group by j2.FCOMBINENO) j on j.FID=c.FID
                                     " and FID = '{0}'",
                                     " and (ZT in ('{0}') or FKZT in('{0}'))",
                                     " and SFJT = '{0}'",
-                                    " and ( TDDH like '%{0}%' or FGROUPNUMBER like '%{0}%' or  FWAYBILLID in(select c.FCOMBINENO from T_SAL_DELIVERYEXPRESS a left join T_SAL_WAYBILL_E b on a.FID=b.FEXPRESSID left join T_SAL_WAYBILL c on b.FWAYBILLID=c.FID where a.Fexpressno like '%{0}%') )",
+                                    " and ( TDDH like '%{0}%' or FGROUPNUMBER like '%{0}%' or  cast(FWAYBILLID as varchar) in(select c.FCOMBINENO from T_SAL_DELIVERYEXPRESS a left join T_SAL_WAYBILL_E b on a.FID=b.FEXPRESSID left join T_SAL_WAYBILL c on b.FWAYBILLID=c.FID where a.Fexpressno like '%{0}%') )",
                                     " and FOPENINGTIME>'{0}'",
                                     " and FOPENINGTIME<'{0}'",
                                     " and XSYID='{0}'",
@@ -728,7 +717,7 @@ where j1.FSTATUS='待入库'   group by j2.FCOMBINENO) j on j.FID=c.FID
                 case "拼团订单详情":
                     conditions.SelectField = @" 
 t0.FCONTACT,t0.FADDR ,t0.FTEL,t0.FPOSTCODE,t0.FPORTID,t0.FCUSTOMERID,t0.FWAYBILLID FJID,t0.FGROUPNUMBER,t0.FID,
-(select isnull(TRY_CAST(Code as float),0) from V_BD_SupportInfo where id = t0.FPORTID) Tax,
+(select isnull(case when Code ~ '^\s*[-+]?[0-9]*\.?[0-9]+\s*$' then Code::float end,0) from V_BD_SupportInfo where id = t0.FPORTID) Tax,
 t02.FID KHID, t02.FNAME ZYDKHM,t02.FNUMBER ZYDKHDM,
 t1.FNAME TZ,t1.FCURRENCYID,t1.FNUMBER FYDKHDM,
 t2.FNAME BB,
@@ -752,7 +741,7 @@ left join T_BD_SUPPORTINFO t3 on t3.FID=t0.FPORTID
 left join T_BD_SHIPPINGCHANNELENTRY t4 on t4.FID=t0.FSHIPPINGCHANNELID
 left join T_SAL_WAYBILL t5 on t0.FWAYBILLID=t5.FID--父级运单
 left join T_SAL_WAYBILL_STATISTICS t51 on t5.FID=t51.FWAYBILLID
-left join T_SAL_WAYBILL t6 on t0.FWAYBILLID=t6.FCOMBINENO   and t6.FCUSTOMERID=t01.FCUSTOMERID   --子级运单
+left join T_SAL_WAYBILL t6 on cast(t0.FWAYBILLID as varchar)=t6.FCOMBINENO   and t6.FCUSTOMERID=t01.FCUSTOMERID   --子级运单
 left join T_SAL_WAYBILL_STATISTICS t61 on t6.FID=t61.FWAYBILLID
 left join T_SAL_WAYBILL_E t7 on t6.FID=t7.FWAYBILLID 
 left join T_SAL_DELIVERYEXPRESS t8 on t8.FID=t7.FEXPRESSID 
@@ -760,7 +749,7 @@ left join T_SAL_DELIVERYEXPRESS t8 on t8.FID=t7.FEXPRESSID
 left join T_SAL_WAYBILL_FEE t10 on t10.FWAYBILLID=t6.FID  
 left join (select FCOMBINENO ZYD,sum(FTOTALAMOUNT) TOTALAMOUNT,case when count(FCOMBINENO)>1 then '部分付款' when count(FCOMBINENO)=1 and max(FPaymentStatus)='已付款' then '已付款' else '待付款' end FKZT  from (
 select FCOMBINENO,tb2.FPaymentStatus,sum(ISNULL(tb2.FTOTALAMOUNT,0)) FTOTALAMOUNT from T_SAL_WAYBILL tb1 left join T_SAL_WAYBILL_FEE tb2 on tb1.FID=tb2.FWAYBILLID  where tb1.FCOMBINENO is not null and tb1.FCOMBINENO <>''  and tb2.FPaymentStatus in('待付款','已付款','待更新运费')  group by FCOMBINENO,tb2.FPaymentStatus  ) child 
-group by FCOMBINENO ) t12 on t12.ZYD=t0.FWAYBILLID ";
+group by FCOMBINENO ) t12 on t12.ZYD=cast(t0.FWAYBILLID as varchar) ";
                     string zdgj = Transformation.ToJson1(conditions.qttjz前台提交值);
                     conditions.fhdtj返回的条件 = turnWhere(new string[] {
 
@@ -775,7 +764,7 @@ group by FCOMBINENO ) t12 on t12.ZYD=t0.FWAYBILLID ";
                 case "拼团订单详情Speed":
                     conditions.SelectField = @" 
 t0.FCONTACT,t0.FADDR ,t0.FTEL,t0.FPOSTCODE,t0.FPORTID,t0.FCUSTOMERID,t0.FWAYBILLID FJID,t0.FGROUPNUMBER,t0.FID,
-(select isnull(TRY_CAST(Code as float),0) from V_BD_SupportInfo where id = t0.FPORTID) Tax,
+(select isnull(case when Code ~ '^\s*[-+]?[0-9]*\.?[0-9]+\s*$' then Code::float end,0) from V_BD_SupportInfo where id = t0.FPORTID) Tax,
 t02.FID KHID, t02.FNAME ZYDKHM,t02.FNUMBER ZYDKHDM,
 t1.FNAME TZ,t1.FCURRENCYID,t1.FNUMBER FYDKHDM,
 t2.FNAME BB,
@@ -799,7 +788,7 @@ left join T_BD_SUPPORTINFO t3 on t3.FID=t0.FPORTID
 left join T_BD_SHIPPINGCHANNELENTRY t4 on t4.FID=t0.FSHIPPINGCHANNELID
 left join T_SAL_WAYBILL t5 on t0.FWAYBILLID=t5.FID--父级运单
 left join T_SAL_WAYBILL_STATISTICS t51 on t5.FID=t51.FWAYBILLID
-left join T_SAL_WAYBILL t6 on t0.FWAYBILLID=t6.FCOMBINENO   and t6.FCUSTOMERID=t01.FCUSTOMERID   --子级运单
+left join T_SAL_WAYBILL t6 on cast(t0.FWAYBILLID as varchar)=t6.FCOMBINENO   and t6.FCUSTOMERID=t01.FCUSTOMERID   --子级运单
 left join T_SAL_WAYBILL_STATISTICS t61 on t6.FID=t61.FWAYBILLID
 left join T_SAL_WAYBILL_E t7 on t6.FID=t7.FWAYBILLID 
 left join T_SAL_DELIVERYEXPRESS t8 on t8.FID=t7.FEXPRESSID 
@@ -807,7 +796,7 @@ left join T_SAL_DELIVERYEXPRESS t8 on t8.FID=t7.FEXPRESSID
 --left join T_SAL_WAYBILL_FEE t10 on t10.FWAYBILLID=t6.FID  
 left join (select FCOMBINENO ZYD,sum(FTOTALAMOUNT) TOTALAMOUNT,case when count(FCOMBINENO)>1 then '部分付款' when count(FCOMBINENO)=1 and max(FPaymentStatus)='已付款' then '已付款' else '待付款' end FKZT  from (
 select FCOMBINENO,tb2.FPaymentStatus,sum(ISNULL(tb2.FTOTALAMOUNT,0)) FTOTALAMOUNT from T_SAL_WAYBILL tb1 left join T_SAL_WAYBILL_FEE tb2 on tb1.FID=tb2.FWAYBILLID  where tb1.FCOMBINENO is not null and tb1.FCOMBINENO <>''  and tb2.FPaymentStatus in('待付款','已付款','待更新运费')  group by FCOMBINENO,tb2.FPaymentStatus  ) child 
-group by FCOMBINENO ) t12 on t12.ZYD=t0.FWAYBILLID ";
+group by FCOMBINENO ) t12 on t12.ZYD=cast(t0.FWAYBILLID as varchar) ";
                     string wlu = Transformation.ToJson1(conditions.qttjz前台提交值);
                     conditions.fhdtj返回的条件 = turnWhere(new string[] {
 
@@ -830,7 +819,7 @@ group by FCOMBINENO ) t12 on t12.ZYD=t0.FWAYBILLID ";
                                                 " and a.下单时间>'{0}'",
                                                 " and a.下单时间<'{0}'",
                                                 " and a.FGUID in(select 订单表GUID from T_SAL_DELIVERYEXPRESS kdb where FEXPRESSNO like '%{0}%'  )",
-                                                " and (a.FGUID in(select 订单表GUID from T_SAL_DELIVERYEXPRESS kdbNotExists where (FEXPRESSNO is  null and FEXPRESSNO='')) or (select top 1 订单表GUID from T_SAL_DELIVERYEXPRESS kdbNotExists where kdbNotExists.订单表GUID=a.FGUID) is null) ",
+                                                " and (a.FGUID in(select 订单表GUID from T_SAL_DELIVERYEXPRESS kdbNotExists where (FEXPRESSNO is  null and FEXPRESSNO='')) or (select 订单表GUID from T_SAL_DELIVERYEXPRESS kdbNotExists where kdbNotExists.订单表GUID=a.FGUID limit 1) is null) ",
             " and a.FGUID in(select 订单表GUID from T_SAL_DELIVERYEXPRESS kdbExists where (FEXPRESSNO is not null and FEXPRESSNO!='')) "
                     }, conditions.qttjz前台提交值);
                     conditions.SelectField = @" a.*,c.商铺名称,c.商品链接,d.FTRACKNO 国际单号,d.FNUMBER 运单号,e.FNAME 客户名称,c.商品Id, c.商品图片链接,c.商品名称,b.商品快递费,b.数量,case when a.状态='补差价' then a.补差价+a.总费用 else 0 end 补差价后总费用,e.FNUMBER 客户代码,f.FEXPRESSNO";
@@ -945,7 +934,7 @@ group by FCOMBINENO ) t12 on t12.ZYD=t0.FWAYBILLID ";
                     left join T_BD_PAYMENTREQUEST g on b.FPAYMENTREQUESTID=g.FID
                     left join (select FCONTAINERFEEID from T_BD_DISTRIBUTION group by FCONTAINERFEEID  ) h on b.FID=h.FCONTAINERFEEID  ",vv
                     );
-                    conditions.SelectField = @"a.FID,CONVERT(varchar(100), a.FLOADINGDATE, 23) FLOADINGDATE,a.FINSIDENO,a.FEXTERNALNO,a.FCOMPANYID,b.FFEETYPEID
+                    conditions.SelectField = @"a.FID,to_char(a.FLOADINGDATE,'YYYY-MM-DD') FLOADINGDATE,a.FINSIDENO,a.FEXTERNALNO,a.FCOMPANYID,b.FFEETYPEID
                     ,b.FID FEEID,b.FAMOUNT,b.FEXCHANGERATE,b.FCURRENCYID,b.FSERVIECEID,b.FREMARKS,ROUND(b.FAMOUNT*b.FEXCHANGERATE,2) Total, b.FSUPPLIERID
                     ,case when b.FSUPPLIERID>0 then '已付款' when b.FID>0 and b.FSUPPLIERID=0 then '未付款' else '' end  FPAYSTATUS,b.FPAYMENTREQUESTID,b.FMODE
                     ,c.FNAME FEETYPENAME
@@ -955,7 +944,7 @@ group by FCOMBINENO ) t12 on t12.ZYD=t0.FWAYBILLID ";
                     ,g.FNUMBER,g.FMODE as PMODE
                     ,h.FCONTAINERFEEID
 ";
-                    conditions.ExportSelectField = @"CONVERT(varchar(100), a.FLOADINGDATE, 23) 装柜日期,a.FINSIDENO 内部柜号,a.FEXTERNALNO 外部柜号,c.FNAME 收付费用,b.FAMOUNT 金额,d.FNAME 币别,b.FEXCHANGERATE 汇率,ROUND(b.FAMOUNT/b.FEXCHANGERATE,2) 人民币金额,e.FNAME 服务商,case when b.FSUPPLIERID>0 then '已付款' when b.FID>0 and b.FSUPPLIERID=0 then '未付款' else '' end    付款状态 ";
+                    conditions.ExportSelectField = @"to_char(a.FLOADINGDATE,'YYYY-MM-DD') 装柜日期,a.FINSIDENO 内部柜号,a.FEXTERNALNO 外部柜号,c.FNAME 收付费用,b.FAMOUNT 金额,d.FNAME 币别,b.FEXCHANGERATE 汇率,ROUND(b.FAMOUNT/b.FEXCHANGERATE,2) 人民币金额,e.FNAME 服务商,case when b.FSUPPLIERID>0 then '已付款' when b.FID>0 and b.FSUPPLIERID=0 then '未付款' else '' end    付款状态 ";
                     conditions.fhdtj返回的条件 = turnWhere(new string[] {
                                                     " and (a.FINSIDENO like '%{0}%' or a.FEXTERNALNO like '%{0}%' ) ",
                                                     " and a.FLOADINGDATE>='{0}' ",
@@ -995,9 +984,9 @@ group by FCOMBINENO ) t12 on t12.ZYD=t0.FWAYBILLID ";
                     conditions.bm表名 = String.Format(@" T_SAL_CONTAINER a ",pp
                     );
                     conditions.SelectField = @" 
-                    a.FID,CONVERT(varchar(100), a.FLOADINGDATE, 23) FLOADINGDATE,a.FINSIDENO,a.FEXTERNALNO,a.FCOMPANYID
+                    a.FID,to_char(a.FLOADINGDATE,'YYYY-MM-DD') FLOADINGDATE,a.FINSIDENO,a.FEXTERNALNO,a.FCOMPANYID
                     ,(select  sum(ROUND(b.FAMOUNT*b.FEXCHANGERATE,2)) from T_SAL_CONTAINER_FEE b where a.FID=b.FCONTAINERID ) ToTal	";
-                    conditions.ExportSelectField = @"CONVERT(varchar(100), a.FLOADINGDATE, 23) 装柜日期,a.FINSIDENO 内部柜号,a.FEXTERNALNO 外部柜号,c.FNAME 收付费用,b.FAMOUNT 金额,d.FNAME 币别,b.FEXCHANGERATE 汇率,ROUND(b.FAMOUNT/b.FEXCHANGERATE,2) 人民币金额,e.FNAME 服务商,case when b.FSUPPLIERID>0 then '已付款' when b.FID>0 and b.FSUPPLIERID=0 then '未付款' else '' end    付款状态 ";
+                    conditions.ExportSelectField = @"to_char(a.FLOADINGDATE,'YYYY-MM-DD') 装柜日期,a.FINSIDENO 内部柜号,a.FEXTERNALNO 外部柜号,c.FNAME 收付费用,b.FAMOUNT 金额,d.FNAME 币别,b.FEXCHANGERATE 汇率,ROUND(b.FAMOUNT/b.FEXCHANGERATE,2) 人民币金额,e.FNAME 服务商,case when b.FSUPPLIERID>0 then '已付款' when b.FID>0 and b.FSUPPLIERID=0 then '未付款' else '' end    付款状态 ";
                     conditions.fhdtj返回的条件 = turnWhere(new string[] {
                                                     " and (a.FINSIDENO like '%{0}%' or a.FEXTERNALNO like '%{0}%' ) ",
                                                     " and a.FLOADINGDATE>='{0}' ",
@@ -1189,7 +1178,7 @@ group by FCOMBINENO ) t12 on t12.ZYD=t0.FWAYBILLID ";
                     break;
                 case "仓库日记账单表":
                     conditions.bm表名 = "T_BD_WAREHOUSEJOURNAL";
-                    conditions.SelectField = " FID,CONVERT(varchar(100), FDATE, 20) FDATE,FFORTYPE,FLEVEL1,FLEVEL2,FABSTRACT,FINCOME,FEXPENDITURE,FHANDLEDBY,FCURRENCY,FBALANCE,FCREATEDATE,FREMARKS ";
+                    conditions.SelectField = " FID,to_char(FDATE,'YYYY-MM-DD HH24:MI:SS') FDATE,FFORTYPE,FLEVEL1,FLEVEL2,FABSTRACT,FINCOME,FEXPENDITURE,FHANDLEDBY,FCURRENCY,FBALANCE,FCREATEDATE,FREMARKS ";
                     conditions.SelectField += @",(select FNAME from T_BD_SUPPORTINFO a where FID=FFORTYPE) FFORTYPEName";
                     conditions.SelectField += @",(select FNAME from T_BD_SUPPORTINFO a where FID=FLEVEL1) FLEVEL1Name";
                     conditions.SelectField += @",(select FNAME from T_BD_SUPPORTINFO a where FID=FLEVEL2) FLEVEL2Name";
