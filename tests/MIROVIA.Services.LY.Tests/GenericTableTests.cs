@@ -67,6 +67,33 @@ namespace MIROVIA.Services.LY.Tests
             }
         }
 
+        private static string[] Exported(string case_, long customer, string host = null)
+        {
+            string name = JsonConvert.DeserializeObject<string>(Send(HttpMethod.Post, "/api/Currency/Export", JsonConvert.SerializeObject(new { Token = Token(), sbcs识别参数 = case_, qttjz前台提交值 = new { FCUSTOMERID = customer.ToString() } }), host).Content.ReadAsStringAsync().Result);
+            using (FileStream stream = File.OpenRead(Path.Combine(AppRoot, "Files", "Export", name)))
+            {
+                ISheet sheet = new XSSFWorkbook(stream).GetSheetAt(0);
+                return Enumerable.Range(0, 2).Select(r => string.Join("|", sheet.GetRow(r).Cells.Select(c => c.ToString()))).ToArray();
+            }
+        }
+
+        [Fact]
+        public void WaybillExportsJoinBoxSizesAndExpressesPerTenant()
+        {
+            long customer = Convert.ToInt64(Sql("insert into T_BD_CUSTOMER(FNUMBER,FNAME) values(@p0,'EXPORT CUSTOMER') returning FID", U("C")).Rows[0][0]);
+            string number = U("WB");
+            int w = Convert.ToInt32(Sql("insert into T_SAL_WAYBILL(FNUMBER,FCUSTOMERID,FMARKS,FWEIGHT) values(@p0,@p1,'MK',7) returning FID", number, (int)customer).Rows[0][0]);
+            Sql("insert into T_SAL_WAYBILL_V(FWAYBILLID,FQTY,FLENGTH,FWIDTH,FHEIGHT) values(@p0,1,10,20,30),(@p0,2,1.5,2,3)", w);
+            foreach (string e in new[] { "EA", "EB" })
+                Sql("insert into T_SAL_WAYBILL_E(FWAYBILLID,FEXPRESSID) values(@p0,(select max(FID) from T_SAL_DELIVERYEXPRESS where FEXPRESSNO=@p1))", w, Sql("insert into T_SAL_DELIVERYEXPRESS(FEXPRESSNO) values(@p0) returning FEXPRESSNO", number + e).Rows[0][0]);
+            string[] back = Exported("大管家后台运单导出", customer);
+            int size = Array.IndexOf(back[0].Split('|'), "计费尺寸(长*宽*高)");
+            Assert.Equal(new[] { "10.00*20.00*30.00,1.50*2.00*3.00", number + "EA," + number + "EB", "7" }, back[1].Split('|').Skip(size).Take(3));
+            string[] client = Exported("大管家客户端运单导出", customer, "alrania.tenant.test");
+            Assert.Equal("唛头|柜号|运单号|快递单号", string.Join("|", client[0].Split('|').Take(4)));
+            Assert.Equal("1件打包10*20*30\n2件打包1*2*3\n", client[1].Split('|')[9]);
+        }
+
         private static JObject Import(object parameter, byte[] file)
         {
             using (HttpClient client = new HttpClient())
