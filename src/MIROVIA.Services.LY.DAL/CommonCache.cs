@@ -51,7 +51,7 @@ namespace MIROVIA.Services.LY.DAL
         public static CompanyServerModel GetSessionCompanyServer()
         {
             Uri uri = System.Web.HttpContext.Current.Request.Url;
-            return new CompanyServerModel { CompanyName = GetCompanyName(uri.ToString().ToLower()), Domain = uri.Host };
+            return new CompanyServerModel { Company = GetCompanyName(uri.ToString().ToLower()), ServerUrl = uri.Host };
         }
 
         /// <summary>
@@ -62,6 +62,30 @@ namespace MIROVIA.Services.LY.DAL
             return ToolClass.Transformation.DataTableToList<V_CompanyInfoModel>(ToolClass.SqlHelper.Query(@"select FID Id,FNAME Name,FSHORTNAME ShortName,FGZHAPPID GzhAppid,FGZHAPPKEY GzhAppKey
                 from T_BD_COMPANY where FID::varchar=@Key or FSHORTNAME=@Key or FNAME=@Key order by FID limit 1", new System.Data.SqlClient.SqlParameter("@Key", (object)company ?? "")).Tables[0]).FirstOrDefault()
                 ?? new V_CompanyInfoModel();
+        }
+
+        /// <summary>
+        /// 按 Id 取辅助资料（编号、名称、代码）
+        /// </summary>
+        public static SupportInfoModel GetSupportInfoById(long id)
+        {
+            return ToolClass.Transformation.DataTableToList<SupportInfoModel>(ToolClass.SqlHelper.Query("select FID Id,FNUMBER Number,FNAME Name,FCODE Code from T_BD_SUPPORTINFO where FID=@Id",
+                new System.Data.SqlClient.SqlParameter("@Id", id)).Tables[0]).FirstOrDefault() ?? new SupportInfoModel();
+        }
+
+        /// <summary>
+        /// 申报公司测试环境的服务器地址（同一公司覆盖），返回已申报的全部
+        /// </summary>
+        public static System.Collections.Generic.List<CompanyServerModel> DeclareTestEnvCompanyServer(CompanyServerModel companyAndUrl)
+        {
+            if (companyAndUrl == null || string.IsNullOrWhiteSpace(companyAndUrl.Company) || string.IsNullOrWhiteSpace(companyAndUrl.ServerUrl))
+            {
+                throw new Exception("公司与服务器地址不能为空");
+            }
+            ToolClass.SqlHelper.ExecuteSQL(@"delete from T_BD_COMPANYSERVER where Company=@Company;
+ insert into T_BD_COMPANYSERVER(Company,ServerUrl,ModifyDate) values(@Company,@ServerUrl,now());",
+                new System.Data.SqlClient.SqlParameter("@Company", companyAndUrl.Company.Trim()), new System.Data.SqlClient.SqlParameter("@ServerUrl", companyAndUrl.ServerUrl.Trim()));
+            return ToolClass.Transformation.DataTableToList<CompanyServerModel>(ToolClass.SqlHelper.Query("select Company,ServerUrl,to_char(ModifyDate,'YYYY-MM-DD HH24:MI:SS') ModifyDate from T_BD_COMPANYSERVER order by Company").Tables[0]);
         }
     }
 }

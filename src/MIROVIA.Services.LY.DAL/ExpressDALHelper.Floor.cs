@@ -54,11 +54,11 @@ namespace MIROVIA.Services.LY.DAL
         private static string VolumeSql(ExpressModel model, List<SqlParameter> parameters)
         {
             if (model.VolumeCollection == null || model.VolumeCollection.Count == 0) return "";
-            StringBuilder sql = new StringBuilder("delete from T_SAL_DELIVERYEXPRESS_V where ExpressId=(select FID from T_SAL_DELIVERYEXPRESS where FEXPRESSNO=@ExpressNo order by FID desc limit 1);");
+            StringBuilder sql = new StringBuilder("delete from T_SAL_DELIVERYEXPRESS_V where FEXPRESSID=(select FID from T_SAL_DELIVERYEXPRESS where FEXPRESSNO=@ExpressNo order by FID desc limit 1);");
             for (int i = 0; i < model.VolumeCollection.Count; i++)
             {
                 ExpressVModel v = model.VolumeCollection[i];
-                sql.AppendFormat("insert into T_SAL_DELIVERYEXPRESS_V(ExpressId,QTY,Length,Width,Height,Weight,Volume,IsFullVolume) select FID,@Q{0},@L{0},@W{0},@H{0},@G{0},@V{0},@F{0} from T_SAL_DELIVERYEXPRESS where FEXPRESSNO=@ExpressNo order by FID desc limit 1;", i);
+                sql.AppendFormat("insert into T_SAL_DELIVERYEXPRESS_V(FEXPRESSID,FQTY,FLENGTH,FWIDTH,FHEIGHT,FWEIGHT,FVOLUME,FISFULLVOLUME) select FID,@Q{0},@L{0},@W{0},@H{0},@G{0},@V{0},@F{0} from T_SAL_DELIVERYEXPRESS where FEXPRESSNO=@ExpressNo order by FID desc limit 1;", i);
                 parameters.AddRange(new[] { new SqlParameter("@Q" + i, v.QTY ?? 1), new SqlParameter("@L" + i, (object)v.Length ?? DBNull.Value), new SqlParameter("@W" + i, (object)v.Width ?? DBNull.Value),
                     new SqlParameter("@H" + i, (object)v.Height ?? DBNull.Value), new SqlParameter("@G" + i, (object)v.Weight ?? DBNull.Value), new SqlParameter("@V" + i, (object)v.Volume ?? DBNull.Value), new SqlParameter("@F" + i, (object)v.IsFullVolume ?? DBNull.Value) });
             }
@@ -318,7 +318,7 @@ namespace MIROVIA.Services.LY.DAL
         /// <summary>
         /// 按快递的各箱重算件数、重量、体积
         /// </summary>
-        private const string SumVolumeSql = @"update T_SAL_DELIVERYEXPRESS e set FPCS=v.QTY,FQTY=v.QTY,FWEIGHT=v.Weight,FVOLUME=v.Volume from (select sum(QTY) QTY,sum(Weight) Weight,sum(Volume) Volume from T_SAL_DELIVERYEXPRESS_V where ExpressId=@ExpressId) v where e.FID=@ExpressId;";
+        private const string SumVolumeSql = @"update T_SAL_DELIVERYEXPRESS e set FPCS=v.QTY,FQTY=v.QTY,FWEIGHT=v.Weight,FVOLUME=v.Volume from (select sum(FQTY) QTY,sum(FWEIGHT) Weight,sum(FVOLUME) Volume from T_SAL_DELIVERYEXPRESS_V where FEXPRESSID=@ExpressId) v where e.FID=@ExpressId;";
 
         private static SqlParameter[] VolumeParameters(ExpressVModel model)
         {
@@ -334,7 +334,7 @@ namespace MIROVIA.Services.LY.DAL
         public static bool AddExpressVolume(ExpressVModel model, UserSession userSession)
         {
             if (QueryExpressById(model.ExpressId, userSession) == null) throw new Exception("快递不存在");
-            return SqlHelper.ExecuteSQL("insert into T_SAL_DELIVERYEXPRESS_V(ExpressId,QTY,Length,Width,Height,Weight,Volume) values(@ExpressId,@QTY,@Length,@Width,@Height,@Weight,@Volume);" + SumVolumeSql, VolumeParameters(model)) > 0;
+            return SqlHelper.ExecuteSQL("insert into T_SAL_DELIVERYEXPRESS_V(FEXPRESSID,FQTY,FLENGTH,FWIDTH,FHEIGHT,FWEIGHT,FVOLUME) values(@ExpressId,@QTY,@Length,@Width,@Height,@Weight,@Volume);" + SumVolumeSql, VolumeParameters(model)) > 0;
         }
 
         /// <summary>
@@ -343,7 +343,7 @@ namespace MIROVIA.Services.LY.DAL
         public static bool AddModifyExpressVolume(ExpressVModel model, UserSession userSession)
         {
             if (!(model.Id > 0)) return AddExpressVolume(model, userSession);
-            return SqlHelper.ExecuteSQL("update T_SAL_DELIVERYEXPRESS_V set QTY=@QTY,Length=@Length,Width=@Width,Height=@Height,Weight=@Weight,Volume=@Volume where Id=@Id and ExpressId=@ExpressId;" + SumVolumeSql, VolumeParameters(model)) > 0;
+            return SqlHelper.ExecuteSQL("update T_SAL_DELIVERYEXPRESS_V set FQTY=@QTY,FLENGTH=@Length,FWIDTH=@Width,FHEIGHT=@Height,FWEIGHT=@Weight,FVOLUME=@Volume where FID=@Id and FEXPRESSID=@ExpressId;" + SumVolumeSql, VolumeParameters(model)) > 0;
         }
 
         /// <summary>
@@ -351,8 +351,8 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         public static bool DeleteExpressVolume(UserSession userSession, ExpressVModel model)
         {
-            model.ExpressId = model.ExpressId ?? SqlHelper.Query("select ExpressId from T_SAL_DELIVERYEXPRESS_V where Id=@Id", new SqlParameter("@Id", (object)model.Id ?? 0)).Tables[0].Rows.Cast<DataRow>().Select(r => (long?)Convert.ToInt64(r[0])).FirstOrDefault();
-            return SqlHelper.ExecuteSQL("delete from T_SAL_DELIVERYEXPRESS_V where Id=@Id;" + SumVolumeSql, VolumeParameters(model)) > 0;
+            model.ExpressId = model.ExpressId ?? SqlHelper.Query("select FEXPRESSID from T_SAL_DELIVERYEXPRESS_V where FID=@Id", new SqlParameter("@Id", (object)model.Id ?? 0)).Tables[0].Rows.Cast<DataRow>().Select(r => (long?)Convert.ToInt64(r[0])).FirstOrDefault();
+            return SqlHelper.ExecuteSQL("delete from T_SAL_DELIVERYEXPRESS_V where FID=@Id;" + SumVolumeSql, VolumeParameters(model)) > 0;
         }
 
         private static SqlParameter[] ParcelParameters(UserSession userSession, ParcelVModel model)

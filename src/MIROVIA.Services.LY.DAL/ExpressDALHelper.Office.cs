@@ -376,7 +376,7 @@ namespace MIROVIA.Services.LY.DAL
             ExpressModel model = QueryExpressList(" and e.FID=@Id", new List<SqlParameter> { new SqlParameter("@Id", (object)id ?? 0) }).FirstOrDefault();
             if (model != null)
             {
-                model.VolumeCollection = Transformation.DataTableToList<ExpressVModel>(SqlHelper.Query("select Id,ExpressId,QTY,Length,Width,Height,Weight,Volume,IsFullVolume from T_SAL_DELIVERYEXPRESS_V where ExpressId=@Id order by Id", new SqlParameter("@Id", id)).Tables[0]);
+                model.VolumeCollection = Transformation.DataTableToList<ExpressVModel>(SqlHelper.Query("select FID Id,FEXPRESSID ExpressId,FQTY QTY,FLENGTH Length,FWIDTH Width,FHEIGHT Height,FWEIGHT Weight,FVOLUME Volume,FISFULLVOLUME IsFullVolume from T_SAL_DELIVERYEXPRESS_V where FEXPRESSID=@Id order by FID", new SqlParameter("@Id", id)).Tables[0]);
             }
             return model;
         }

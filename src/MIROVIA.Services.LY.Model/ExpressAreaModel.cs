@@ -175,14 +175,6 @@ namespace MIROVIA.Services.LY.Model
         public int? Count { get; set; }
     }
 
-    /// <summary>
-    /// 租户服务器
-    /// </summary>
-    public class CompanyServerModel
-    {
-        public string CompanyName { get; set; }
-        public string Domain { get; set; }
-    }
 
     /// <summary>
     /// 到货快递状态

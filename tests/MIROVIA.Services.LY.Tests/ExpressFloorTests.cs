@@ -58,7 +58,7 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Equal("新增到货快递成功！", (string)added["msg"]);
             DataRow row = Row(no);
             Assert.Equal(new object[] { "已入库", 3, 5.0m, 0.15m }, new[] { row["fstatus"], row["fpcs"], row["fweight"], row["fvolume"] });
-            Assert.Equal(2L, Sql("select count(1) from T_SAL_DELIVERYEXPRESS_V where ExpressId=@p0", row["fid"]).Rows[0][0]);
+            Assert.Equal(2L, Sql("select count(1) from T_SAL_DELIVERYEXPRESS_V where FEXPRESSID=@p0", row["fid"]).Rows[0][0]);
             Assert.Equal("快单单号重复入库！", (string)Post("/api/Express/AddExpress", new { Token = Token(), ExpressNO = no })["msg"]);
 
             string forecast = U("FC");
@@ -173,7 +173,7 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Equal(0, (int)Post("/api/Express/AddModifyExpressVolume", new { Token = Token(), ExpressId = id, QTY = 1, Weight = 4, Volume = 0.05 })["code"]);
             DataRow row = Row(no);
             Assert.Equal(new object[] { 3, 14.0m, 0.25m }, new[] { row["fpcs"], row["fweight"], row["fvolume"] });
-            long first = Id("select min(Id) from T_SAL_DELIVERYEXPRESS_V where ExpressId=@p0", id);
+            long first = Id("select min(FID) from T_SAL_DELIVERYEXPRESS_V where FEXPRESSID=@p0", id);
             Assert.Equal(0, (int)Post("/api/Express/AddModifyExpressVolume", new { Token = Token(), Id = first, ExpressId = id, QTY = 1, Weight = 1, Volume = 0.01 })["code"]);
             Assert.Equal(0, (int)Post("/api/Express/DeleteExpressVolume", new { Token = Token(), Id = first })["code"]);
             row = Row(no);

@@ -126,7 +126,7 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Equal("快递包裹拆分失败：拆分的件数超过快递件数！", (string)Post("/api/Express/ExpressSplitting", new { Token = Token(), Id = ida, VolumeCollection = new[] { new { QTY = 5 } } })["msg"]);
             Assert.Equal(1, (int)Post("/api/Express/QueryExpresssSplitTimes", new { Token = Token(), Id = ida })["data"]);
 
-            Sql("insert into T_SAL_DELIVERYEXPRESS_V(ExpressId,QTY,Weight,Volume) values(@p0,1,1,0.1),(@p0,2,5,0.2)", idb);
+            Sql("insert into T_SAL_DELIVERYEXPRESS_V(FEXPRESSID,FQTY,FWEIGHT,FVOLUME) values(@p0,1,1,0.1),(@p0,2,5,0.2)", idb);
             Assert.Equal(string.Format("订单{0}拆分成功！", b), (string)Post("/api/Express/SplitExpressDetail", new { Token = Token(), Id = idb })["msg"]);
             Assert.Equal(new object[] { 1, 2 }, new[] { Row(b + "-1")["fpcs"], Row(b + "-2")["fpcs"] });
             Assert.Equal(string.Format("订单{0}不足两箱，不能拆分", a), (string)Post("/api/Express/SplitExpressDetail", new { Token = Token(), ExpressNO = a })["msg"]);
@@ -205,9 +205,9 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void DomainNamesTheTenantOfTheRequest()
         {
-            Assert.Equal("MIROVIA", (string)Post("/api/Express/queryDomain", new { })["CompanyName"]);
+            Assert.Equal("MIROVIA", (string)Post("/api/Express/queryDomain", new { })["Company"]);
             JObject dongma = Post("/api/Express/refreshDomain", new { }, "dongma.tenant.test");
-            Assert.Equal(new[] { "东马", "dongma.tenant.test" }, new[] { (string)dongma["CompanyName"], (string)dongma["Domain"] });
+            Assert.Equal(new[] { "东马", "dongma.tenant.test" }, new[] { (string)dongma["Company"], (string)dongma["ServerUrl"] });
         }
     }
 }

@@ -1492,15 +1492,15 @@ ALTER TABLE T_BD_CUSTOMER ADD COLUMN IF NOT EXISTS FCODE varchar(50);
 
 -- 到货快递的箱（长宽高为厘米，体积为立方米）
 CREATE TABLE T_SAL_DELIVERYEXPRESS_V (
-    Id bigserial PRIMARY KEY,
-    ExpressId bigint NOT NULL,
-    QTY int,
-    Length numeric(18,2),
-    Width numeric(18,2),
-    Height numeric(18,2),
-    Weight numeric(18,3),
-    Volume numeric(18,5),
-    IsFullVolume varchar(10)
+    FID serial PRIMARY KEY,
+    FEXPRESSID bigint,
+    FISFULLVOLUME varchar(10),
+    FLENGTH numeric(18,2),
+    FWIDTH numeric(18,2),
+    FHEIGHT numeric(18,2),
+    FQTY int,
+    FVOLUME numeric(18,5),
+    FWEIGHT numeric(18,3)
 );
 
 -- 包裹体积
@@ -1926,3 +1926,215 @@ ALTER TABLE T_BD_CUSTOMER ADD COLUMN IF NOT EXISTS FUNIONID varchar(100);
 ALTER TABLE T_BD_CUSTOMER ADD COLUMN IF NOT EXISTS FAVATARURL varchar(500);
 ALTER TABLE T_BD_COMPANY ADD COLUMN IF NOT EXISTS FGZHAPPID varchar(100);
 ALTER TABLE T_BD_COMPANY ADD COLUMN IF NOT EXISTS FGZHAPPKEY varchar(100);
+
+-- ==== waybill: customer statements, container fees and route sheets, generic table API, other ====
+
+-- 员工列表的自定义列显示
+CREATE TABLE T_BD_STAFFCOLUMNINDEX (
+    Id serial PRIMARY KEY,
+    StaffId int,
+    TableNumber varchar(100),
+    ColumnIndex text,
+    ModifyDate timestamp DEFAULT now()
+);
+
+-- 公司测试环境的服务器地址
+CREATE TABLE T_BD_COMPANYSERVER (
+    Company varchar(100) PRIMARY KEY,
+    ServerUrl varchar(500),
+    ModifyDate timestamp DEFAULT now()
+);
+
+-- 推荐合作单位（附件在 T_BD_FILE，FORTABLE='T_BD_Recommendation'）
+CREATE TABLE T_BD_Recommendation (
+    FID serial PRIMARY KEY,
+    FCreateID bigint,
+    FCOMPANYNAME varchar(200),
+    FCONTACTS varchar(100),
+    FTEL varchar(100),
+    FCONTENT varchar(2000),
+    FCREATEDATE timestamp DEFAULT now()
+);
+
+-- 分区：分区、目的地、城市与邮编段
+ALTER TABLE T_BD_ZONEINFO ADD COLUMN IF NOT EXISTS FPORTID bigint;
+ALTER TABLE T_BD_ZONEINFO ADD COLUMN IF NOT EXISTS FCITY varchar(200);
+ALTER TABLE T_BD_ZONEINFO ADD COLUMN IF NOT EXISTS FSTARTPOSTCODE varchar(50);
+ALTER TABLE T_BD_ZONEINFO ADD COLUMN IF NOT EXISTS FENDPOSTCODE varchar(50);
+
+-- 邮编段所属州
+CREATE TABLE T_BD_POSTCODE_STATE (
+    FID serial PRIMARY KEY,
+    FPOSTCODESTART varchar(20),
+    FPOSTCODEEND varchar(20),
+    FSTATENAME varchar(100)
+);
+
+-- 柜子费用的分摊比例
+CREATE TABLE T_BD_DISTRIBUTION (
+    FID serial PRIMARY KEY,
+    FCONTAINERFEEID bigint,
+    FWAYBILLID bigint,
+    FPROPORTION numeric(18,6)
+);
+
+-- 派送线路（路单）
+CREATE TABLE T_SAL_CABINETLINE (
+    FID serial PRIMARY KEY,
+    FNUMBER varchar(100),
+    FAREA varchar(200),
+    FLINEID bigint,
+    FDRIVERID bigint,
+    FDELIVERDATE timestamp,
+    FPICKUPDATE timestamp
+);
+
+-- 装箱单（派送单；FDONOTYPE='ENT' 时 FDONO 为运单 FID）
+CREATE TABLE T_SAL_CABINETWAYBILL (
+    FID serial PRIMARY KEY,
+    FDATE timestamp, FCONTAINERNO varchar(100), FMARKNO varchar(200), FJOBNO varchar(100), FDONO varchar(100), FSTATE varchar(100), FCITY varchar(100),
+    FSHELFNO varchar(100), FLICENSEPLATE varchar(100), FADDRESS varchar(1000), FPOSTCODE varchar(50), FCONSIGNEE varchar(200), FPHONE varchar(100),
+    FWEIGHTA numeric(18,3), FCTN int, FCOD numeric(18,2), FGOODSNAME varchar(1000), FUNLOADINGCTN int, FDELIVERYDATE timestamp, FSIGNINDATE timestamp,
+    FSTATUS varchar(50), FCBM numeric(18,4), FREMARKS varchar(1000), FCREATERID bigint, FCREATEDATE timestamp DEFAULT now(), FCHECKINOPERAERID bigint,
+    FCHECKINDATE timestamp, FCHECKOUTOPERAERID bigint, FCHECKOUTDATE timestamp, FMODIFIERID bigint, FMODIFYDATE timestamp, FGUID varchar(50),
+    FCABINETLINEID bigint, FDONOTYPE varchar(20), FOUTCTN int, FCUSTNAME varchar(200), FETADATE timestamp, FEXTERNALNO varchar(100), FPICKUPDATE timestamp,
+    FDELIVERYMETHODID bigint, FSIZE varchar(200)
+);
+
+ALTER TABLE T_SAL_CONTAINER ADD COLUMN IF NOT EXISTS FJOBNO varchar(100);
+-- 路单所含装箱单（ExportPlanningList 保存时随线路写入）
+ALTER TABLE T_SAL_CABINETLINE ADD COLUMN IF NOT EXISTS CABINETWAYBILLFID varchar(2000);
+
+-- 通用表接口（Currency）的各查询用到的表、列与视图
+CREATE TABLE T_BD_AREACODE (
+    FID serial PRIMARY KEY,
+    FLEVEL int,
+    FNAME varchar(200),
+    FCODE varchar(50),
+    FPORTID bigint,
+    FPARENTID bigint
+);
+CREATE TABLE T_BD_SELFPICKUPPOINT (
+    FID serial PRIMARY KEY,
+    FSELFPICKUPPOINT varchar(200),
+    FDETAILLADDRESS varchar(500),
+    FFORAREA varchar(200),
+    FSTATUS varchar(50)
+);
+ALTER TABLE T_BD_SHIPPINGMARKS ADD COLUMN IF NOT EXISTS FSELFPICKUPPOINTID bigint;
+ALTER TABLE T_BD_SHIPPINGMARKS ADD COLUMN IF NOT EXISTS FFORBIDSTATUS int DEFAULT 0;
+ALTER TABLE T_BD_CUSTOMER ADD COLUMN IF NOT EXISTS FCURRENCYID bigint;
+ALTER TABLE T_BD_CUSTOMER ADD COLUMN IF NOT EXISTS FCOMPANY bigint;
+ALTER TABLE T_BD_SHIPPINGCHANNELENTRY ADD COLUMN IF NOT EXISTS FTIMELINESS varchar(100);
+ALTER TABLE T_BD_SHIPPINGCHANNELENTRY ADD COLUMN IF NOT EXISTS FMAILLIMIT varchar(200);
+CREATE TABLE T_BD_WAREHOUSEJOURNAL (
+    FID serial PRIMARY KEY,
+    FDATE timestamp,
+    FFORTYPE bigint,
+    FLEVEL1 bigint,
+    FLEVEL2 bigint,
+    FABSTRACT varchar(500),
+    FINCOME numeric(18,2) DEFAULT 0,
+    FEXPENDITURE numeric(18,2) DEFAULT 0,
+    FHANDLEDBY bigint,
+    FCURRENCY bigint,
+    FBALANCE numeric(18,2),
+    FCREATEDATE timestamp DEFAULT now(),
+    FREMARKS varchar(500)
+);
+CREATE TABLE T_BD_MESSAGEINTERCEPTION (
+    FID serial PRIMARY KEY,
+    FCONTENT varchar(1000),
+    FMARKS varchar(200),
+    FSTATUS varchar(50)
+);
+CREATE TABLE T_BD_SURCHARGE (
+    FID serial PRIMARY KEY,
+    FCHANNELID bigint,
+    FNAME varchar(200),
+    FAMOUNT numeric(18,2),
+    FFORBIDSTATUS int DEFAULT 0
+);
+CREATE TABLE T_BD_ALLOCATION (
+    FID serial PRIMARY KEY,
+    FPARAMETERNAME varchar(200),
+    FPARAMETERKEY varchar(200),
+    FPARAMETERVALUE varchar(1000),
+    FISSYSTEM int DEFAULT 0,
+    FREMARKS varchar(500)
+);
+CREATE TABLE T_BD_CUSTIMERSERVICE (
+    FID serial PRIMARY KEY,
+    FNAME varchar(200)
+);
+CREATE TABLE T_SAL_WAYBILL_FEE_A (LIKE T_SAL_WAYBILL_FEE INCLUDING DEFAULTS);
+ALTER TABLE T_SAL_DELIVERYEXPRESS ADD COLUMN IF NOT EXISTS 订单表GUID varchar(50);
+CREATE TABLE 订单表 (
+    FID serial PRIMARY KEY,
+    FGUID varchar(50),
+    运单id bigint,
+    状态 varchar(50),
+    创建人 bigint,
+    订单号 varchar(100),
+    下单时间 timestamp,
+    补差价 numeric(18,2) DEFAULT 0,
+    总费用 numeric(18,2) DEFAULT 0
+);
+CREATE TABLE 购物车信息 (
+    FID serial PRIMARY KEY,
+    订单表外键 varchar(50),
+    商品Id varchar(100),
+    数量 int,
+    客户Id bigint,
+    商品快递费 numeric(18,2),
+    规格图片链接 varchar(1000),
+    商品具体名称 varchar(500),
+    商品单价 numeric(18,2),
+    商品规格 varchar(500),
+    FGUID varchar(50)
+);
+CREATE TABLE 商品信息 (
+    FID serial PRIMARY KEY,
+    商品Id varchar(100),
+    商铺名称 varchar(200),
+    商品链接 varchar(1000),
+    商品图片链接 varchar(1000),
+    商品名称 varchar(500),
+    店铺Id varchar(100)
+);
+CREATE VIEW V_SAL_ContrainerEntry AS SELECT FID Id, FWAYBILLID BillId, FCONTAINERID ContainerId FROM T_SAL_CONTAINER_W;
+CREATE VIEW V_SAL_Container AS SELECT FID Id, FINSIDENO InsideNO FROM T_SAL_CONTAINER;
+ALTER TABLE T_SAL_WAYBILL_C ADD COLUMN IF NOT EXISTS FABROADCOLLECTION numeric(18,2);
+ALTER TABLE T_SAL_WAYBILL_C ADD COLUMN IF NOT EXISTS FPAYCHARGE numeric(18,2);
+ALTER TABLE T_SAL_WAYBILL_C ADD COLUMN IF NOT EXISTS FTAX numeric(18,2);
+ALTER TABLE T_SAL_WAYBILL_C ADD COLUMN IF NOT EXISTS FEXTRASAMOUNT numeric(18,2);
+ALTER TABLE T_SAL_WAYBILL_C ADD COLUMN IF NOT EXISTS FDELIVERYCHARGE numeric(18,2);
+ALTER TABLE T_SAL_WAYBILL_C ADD COLUMN IF NOT EXISTS FPACKINGCHARGE numeric(18,2);
+ALTER TABLE T_SAL_WAYBILL_C ADD COLUMN IF NOT EXISTS FREMARKS varchar(500);
+ALTER TABLE T_SAL_DELIVERYEXPRESS ADD COLUMN IF NOT EXISTS FPaidAmount numeric(18,2);
+ALTER TABLE T_SAL_CONTAINER_W ADD COLUMN IF NOT EXISTS FQTY int;
+ALTER TABLE T_SAL_CONTAINER_W ADD COLUMN IF NOT EXISTS FVOLUME numeric(18,4);
+ALTER TABLE T_SAL_CONTAINER_W ADD COLUMN IF NOT EXISTS FWEIGHT numeric(18,3);
+ALTER TABLE T_BD_COMPANY ADD COLUMN IF NOT EXISTS FCOMPANYNAME varchar(200);
+ALTER TABLE T_BD_COMPANY ADD COLUMN IF NOT EXISTS FDOMAINNAME varchar(200);
+ALTER TABLE T_SAL_DELIVERYEXPRESS ADD COLUMN IF NOT EXISTS FGOODSVALUE numeric(18,2);
+ALTER TABLE T_BD_SHIPPINGCHANNELENTRY ADD COLUMN IF NOT EXISTS FPRINTFORMATID bigint;
+ALTER TABLE T_BD_SHIPPINGCHANNELSUPPLIER ADD COLUMN IF NOT EXISTS SupplierCode varchar(100);
+ALTER TABLE T_BD_SHIPPINGCHANNELSUPPLIER ADD COLUMN IF NOT EXISTS Account varchar(200);
+-- 运单视图（物流对接）：运单、客户、渠道、费用、目的地、业务员
+CREATE VIEW V_SAL_WayBill AS
+SELECT a.FID Id, a.FNUMBER Number, a.FORDERID orderid, a.FCUSTOMERID CustomerId, c.FNUMBER CustomerNumber, c.FNAME CustomerName, a.FQTY QTY, a.FWEIGHT Weight, a.FVOLUME Volume,
+ a.FCOMBINENO CombineNO, a.FISCOMBINE IsCombine, a.FACTUALDECLAREDVALUE ActualDeclaredValue, a.FGOODSNAME GoodsName, a.FSHIPPINGMETHODID ShippingMethodId, sm.FNUMBER ShippingMethodNumber,
+ sm.FNAME ShippingMethodName, a.FGOODSNATUREID GoodsNatureId, gn.FNAME GoodsNatureName, a.FSTATUS Status, a.FREMARKS Remarks, a.FCREATEDATE CreateDate, a.FSHIPPINGCHANNELID ShippingChannelId,
+ ch.FNUMBER ShippingChannelNumber, ch.FNAME ShippingChannelName, ch.FREMARKS ChannelRemark, ch.FPRINTFORMATID PrintFormatId, pf.FNAME PrintFormatName, a.FWRITEOFFSTATUS WriteOffStatus,
+ a.FWRITEOFFAMOUNT WriteOffAmount, f.FFREIGHT Freight, f.FTAX Tax, f.FEXTRASAMOUNT ExtrasAmount, f.FDELIVERYCHARGE DeliveryCharge, f.FPACKINGCHARGE PackingCharge,
+ f.FSPECIALOPERATIONFEE SpecialOperationFee, f.FPAYCHARGE PayCharge, f.FTOTALAMOUNT TotalAmount, a.FCUSTOMERVOLUME CustomerVolume, f.FUNITPRICE UnitPrice,
+ f.FPREFERENTIALAMOUNT PreferentialAmount, f.FCHARGEVOLUME ChargeVolume, a.FTRACKNO TrackNo, f.FCOSTFREIGHT CostFreight, a.FCHANNELSUPPLIERID ChannelSupplierId, a.FPostcode Postcode,
+ a.FAddress Address, a.FTEL Tel, a.FMARKS Marks, a.FConsignees Consignees, a.FPORTID PortId, pt.FNAME PortName, a.FSALERID SalerId, s.FNAME SalerName, a.FORDERTYPE OrderType,
+ a.FPACKEDDATE PackedDate, a.FDELIVERYDATE DeliveryDate, a.FCUSTNUMER CustNumer, isnull(a.FPRINTCOUNT,0) PrintCount
+FROM T_SAL_WAYBILL a LEFT JOIN T_BD_CUSTOMER c ON c.FID=a.FCUSTOMERID LEFT JOIN T_BD_SUPPORTINFO sm ON sm.FID=a.FSHIPPINGMETHODID LEFT JOIN T_BD_SUPPORTINFO gn ON gn.FID=a.FGOODSNATUREID
+ LEFT JOIN T_BD_SHIPPINGCHANNELENTRY ch ON ch.FID=a.FSHIPPINGCHANNELID LEFT JOIN T_BD_SUPPORTINFO pf ON pf.FID=ch.FPRINTFORMATID LEFT JOIN T_SAL_WAYBILL_FEE f ON f.FWAYBILLID=a.FID
+ LEFT JOIN T_BD_SUPPORTINFO pt ON pt.FID=a.FPORTID LEFT JOIN T_BD_STAFF s ON s.FID=a.FSALERID;
+-- 渠道供应商视图：供应商代码、账号、备注
+CREATE VIEW V_BD_Channel_supplier AS SELECT Id, ChannelId, SupplierId, SupplierName, SupplierCode, Account, Remarks ChannelSupplierRemark FROM T_BD_SHIPPINGCHANNELSUPPLIER;
+ALTER TABLE T_BD_POINTSRECORD ADD COLUMN IF NOT EXISTS FINTEGRAL numeric(18,2);
