@@ -144,10 +144,10 @@ namespace MIROVIA.Services.LY.Tests
         public void AQRCodeImageIsDrawnForTheUrlAtTheAskedSize()
         {
             Func<int, byte[]> png = size => Convert.FromBase64String((string)O("GenerateQRCode", new { Token = Token(), tjdsz提交的数组 = new[] { new { url = "https://example.com/o/" + size, Size = size } } })["data"]);
-            byte[] small = png(2), large = png(4);
+            byte[] small = png(100), large = png(200);
             Func<byte[], int> width = b => (b[16] << 24) | (b[17] << 16) | (b[18] << 8) | b[19];
             Assert.Equal("PNG", System.Text.Encoding.ASCII.GetString(small, 1, 3));
-            Assert.Equal(2 * width(small), width(large));
+            Assert.Equal(new[] { 100, 200 }, new[] { width(small), width(large) });
         }
 
         [Fact]
