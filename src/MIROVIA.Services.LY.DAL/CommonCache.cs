@@ -53,5 +53,14 @@ namespace MIROVIA.Services.LY.DAL
             Uri uri = System.Web.HttpContext.Current.Request.Url;
             return new CompanyServerModel { CompanyName = GetCompanyName(uri.ToString().ToLower()), Domain = uri.Host };
         }
+
+        /// <summary>
+        /// 按公司 FID 取公司信息
+        /// </summary>
+        public static V_CompanyInfoModel GetCompanyInfo(string companyId)
+        {
+            return ToolClass.Transformation.DataTableToList<V_CompanyInfoModel>(ToolClass.SqlHelper.Query("select FID Id,FNAME Name,FSHORTNAME ShortName from T_BD_COMPANY where FID=@Id",
+                new System.Data.SqlClient.SqlParameter("@Id", companyId.ToLong())).Tables[0]).FirstOrDefault() ?? new V_CompanyInfoModel();
+        }
     }
 }

@@ -1529,3 +1529,65 @@ CREATE TABLE T_SAL_LARGEEXPRESS (
     CreaterId bigint,
     CreateDate timestamp
 );
+
+-- ==== waybill: DaiGou purchasing and group buying ====
+-- 代购订单（创建人为下单客户 FID）
+CREATE TABLE 订单表 (
+    FID serial PRIMARY KEY,
+    FGUID varchar(50),
+    订单号 varchar(50),
+    状态 varchar(50),
+    创建人 bigint,
+    留言 varchar(500),
+    总费用 numeric(18,2) DEFAULT 0,
+    服务费 numeric(18,2) DEFAULT 0,
+    服务费率 numeric(18,4),
+    商品总价 numeric(18,2) DEFAULT 0,
+    补差价 numeric(18,2) DEFAULT 0,
+    本位币总费用 numeric(18,2),
+    当时汇率 numeric(18,6),
+    跨境订单Id varchar(100),
+    跨境订单信息 text,
+    运费 numeric(18,2),
+    实际总价 numeric(18,2),
+    下单时间 timestamp DEFAULT now()
+);
+-- 代购购物车（订单表外键为所属订单的 FGUID，未下单时为空）
+CREATE TABLE 购物车信息 (
+    FID serial PRIMARY KEY,
+    FGUID varchar(50),
+    商品Id varchar(100),
+    商品规格 varchar(500),
+    商品规格Id varchar(100),
+    客户Id bigint,
+    数量 int DEFAULT 1,
+    订单表外键 varchar(50),
+    创建日期 timestamp DEFAULT now(),
+    修改时间 timestamp,
+    商品单价 numeric(18,2),
+    规格图片链接 varchar(500),
+    商家Id varchar(100)
+);
+-- 代购商品
+CREATE TABLE 商品信息 (
+    FID serial PRIMARY KEY,
+    FGUID varchar(50),
+    商品Id varchar(100),
+    店铺Id bigint DEFAULT 0,
+    商品名称 varchar(500),
+    商品价格 numeric(18,2),
+    商品图片 varchar(500),
+    商品链接 varchar(500),
+    创建人 bigint,
+    创建日期 timestamp DEFAULT now()
+);
+-- 代下单的购物车（PurchaseOnBehalf/PlaceAnOrder）
+CREATE TABLE T_SAL_SHOPPINGCARTINFO (
+    FID serial PRIMARY KEY,
+    订单表外键 varchar(50)
+);
+ALTER TABLE T_SAL_DELIVERYEXPRESS ADD COLUMN IF NOT EXISTS 订单表GUID varchar(50);
+ALTER TABLE T_AR_WRITEOFFRECORDS ADD COLUMN IF NOT EXISTS FREMARKS varchar(500);
+-- 客户的本位币、个推 ClientId
+ALTER TABLE T_BD_CUSTOMER ADD COLUMN IF NOT EXISTS FCURRENCYID bigint;
+ALTER TABLE T_BD_CUSTOMER ADD COLUMN IF NOT EXISTS FCLIENTID varchar(200);

@@ -31,5 +31,9 @@ namespace MIROVIA.Services.LY.DAL.ToolClass
         public int page { get; set; }
         public int limit { get; set; }
         public string withTable { get; set; }
+        /// <summary>
+        /// 单个参数字段
+        /// </summary>
+        public string dgcszd单个参数字段 { get; set; }
     }
 }

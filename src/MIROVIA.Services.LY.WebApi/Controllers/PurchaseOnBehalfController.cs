@@ -40,12 +40,12 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     var guid = Guid.NewGuid().ToString("N");
                     var dingdanno = DateTime.Now.ToString("yyyyMMddHHmmssfff");
                     DataRow dr = Transformation.ToTable(Transformation.ToJson1(conditions.tjdsz提交的数组)).Rows[0];
-                    string sql = "INSERT INTO [dbo].[订单表] ([FGUID] " +
-                        " ,[订单号]" +
-                        " ,[留言] " +
-                        " ,[总费用]" +
-                        " ,[服务费率]" +
-                        " ,[服务费] " +
+                    string sql = "INSERT INTO 订单表 (FGUID " +
+                        " ,订单号" +
+                        " ,留言 " +
+                        " ,总费用" +
+                        " ,服务费率" +
+                        " ,服务费 " +
                         " ) VALUES " +
                         " ('" + guid + "'," +
                         " '" + dingdanno + "'," +

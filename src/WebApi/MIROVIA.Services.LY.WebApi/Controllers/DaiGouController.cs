@@ -298,7 +298,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     //新增快递单
                     string addExpress = $@"INSERT INTO T_SAL_DELIVERYEXPRESS 
 (fExpressNO,FCREATEDATE,FSTORAGEDATE,FSTATUS,FPCS,FCOMPANYID,FCUSTOMERID,订单表GUID) 
-VALUES ('{SqlText(dt.Rows[0]["ExpressNo"])}',getdate(),getdate(),'待入库',1,(select top 1 fCompany from T_BD_CUSTOMER where fid={SqlNumber(dt.Rows[0]["CUSTOMERID"])}),'{SqlText(dt.Rows[0]["CUSTOMERID"])}','{SqlText(dt.Rows[0]["订单表GUID"])}')";
+VALUES ('{SqlText(dt.Rows[0]["ExpressNo"])}',getdate(),getdate(),'待入库',1,(select fCompany from T_BD_CUSTOMER where fid={SqlNumber(dt.Rows[0]["CUSTOMERID"])} limit 1),'{SqlText(dt.Rows[0]["CUSTOMERID"])}','{SqlText(dt.Rows[0]["订单表GUID"])}')";
                    int express = SqlHelper.ExecuteSQL(addExpress,null);
                     if (express > 0)
                     {
@@ -657,7 +657,7 @@ VALUES (getdate(),'{session.UserId}','{convert.Rows[0]["本位币别id"]}','{ses
                 }
 
                 string writeoff2 = @"BEGIN TRANSACTION; ";
-                string writeoff4 = "  COMMIT;";
+                string writeoff4 = "; COMMIT;";
                 int count = 0;
                 //余额支付事务处理
                 count = SqlHelper.ExecuteSQL(writeoff2 + writeoff + sql123 + writeoff4, null);
