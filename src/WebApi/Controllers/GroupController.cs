@@ -73,15 +73,15 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             }
             DataTable dtGroup = ToolClass.Transformation.ToTable(ToolClass.Transformation.ToJson1(sla.tjdsz提交的数组));
             string groupId = dtGroup.Rows[0]["TID"].ToString();
-            string sql = string.Format(@"if not exists(select * from T_SAL_GROUPCUSTOMER where FCUSTOMERID={0} and FGROUPID='{1}') 
-           INSERT INTO [dbo].[T_SAL_GROUPCUSTOMER]
-           ([FCUSTOMERID]
-           ,[FGROUPID]
-           ,[FCREATERID]
-           ,[FCREATEDATE]
-           ,[FGUID])
-     VALUES
-           ({2},'{3}',{4},GETDATE(),NEWID())", GetUserSession.UserId, SqlValue(groupId), GetUserSession.UserId, SqlValue(groupId), GetUserSession.UserId);
+            string sql = string.Format(@"
+           INSERT INTO T_SAL_GROUPCUSTOMER
+           (FCUSTOMERID
+           ,FGROUPID
+           ,FCREATERID
+           ,FCREATEDATE
+           ,FGUID)
+     SELECT
+           {2},'{3}',{4},GETDATE(),NEWID() where not exists(select * from T_SAL_GROUPCUSTOMER where FCUSTOMERID={0} and FGROUPID='{1}')", GetUserSession.UserId, SqlValue(groupId), GetUserSession.UserId, SqlValue(groupId), GetUserSession.UserId);
 
             int count = SqlHelper.ExecuteSQL(sql, null);
             obj.code = HttpResponseCode.Success;
@@ -206,9 +206,9 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                                                     
                                                     from V_SAL_WayBill_FEE a left join V_BD_Channel_supplier b on a.ChannelSupplierId=b.Id
                                                     left join V_BD_SupportInfo c on a.PortId=c.Id 
-                                                     left join (select t3.BillId,max(ContainerId) as ContainerId, STUFF((select ',' + t2.ExternalNO from 
+                                                     left join (select t3.BillId,max(ContainerId) as ContainerId, (select string_agg(t2.ExternalNO, ',') from 
                                                      V_SAL_ContrainerEntry t1 
-                                                    left join V_SAL_Container  t2 on t1.ContainerId=t2.Id where t1.BillId=t3.BillId for xml path('')),1,1,'') as ExternalNO
+                                                    left join V_SAL_Container  t2 on t1.ContainerId=t2.Id where t1.BillId=t3.BillId) as ExternalNO
 	                                                    from  V_SAL_ContrainerEntry t3 group by t3.BillId ) e on a.Id=e.BillId
 	                                                    left join(select Id,LoadingDate,STARTDATE,ESTIMATEDARRIVALDATE from  V_SAL_Container) d on d.Id=e.ContainerId 
                                                     left join T_BD_CUSTOMER f on f.FID=a.CustomerId
@@ -345,7 +345,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             /*只联合包裹子运单*/
             string sql = @"  select t1.*,t2.FID FatherFID,t0.FNUMBER FatherNumber,t0.FID FJID
   from  T_SAL_WAYBILL t0
-  left join T_SAL_WAYBILL t1 on t0.FID=t1.FCOMBINENO 
+  left join T_SAL_WAYBILL t1 on t0.FID::text=t1.FCOMBINENO 
 left join T_SAL_GROUPBUYING t2 on t0.FID=t2.FWAYBILLID
 where t0.FID='" + SqlValue(TH) + @"' ;";
             sql += @"  select a.*,b.FWAYBILLID from T_SAL_DELIVERYEXPRESS a left join T_SAL_WAYBILL_E  b on a.fid=b.FEXPRESSID where a.FID='" + SqlValue(KDID) + @"';";
@@ -375,16 +375,16 @@ where t0.FID='" + SqlValue(TH) + @"' ;";
                 GroupBuyingModel groupBuyingModel = GroupDALHelper.GetChildWayBill(fatherid, newcustomerid, GetUserSession);
                 waybillid = groupBuyingModel.WaybillId.ToString();
 
-                sql += @"if not exists(select * from T_SAL_GROUPCUSTOMER where FCUSTOMERID=" + newcustomerid + " and FGROUPID=" + fatherid + ") " +
-                      "INSERT INTO [dbo].[T_SAL_GROUPCUSTOMER]" +
-                      "([FCUSTOMERID]" +
-                      ",[FGROUPID]" +
-                      ",[FCREATERID]" +
-                      ",[FCREATEDATE]" +
-                      ",[FGUID])VALUES" +
-                      "(" + newcustomerid + @"," + fatherid + "," + newcustomerid + ",GETDATE(),NEWID())";
+                sql += @"" +
+                      "INSERT INTO T_SAL_GROUPCUSTOMER" +
+                      "(FCUSTOMERID" +
+                      ",FGROUPID" +
+                      ",FCREATERID" +
+                      ",FCREATEDATE" +
+                      ",FGUID)SELECT " +
+                      "" + newcustomerid + @"," + fatherid + "," + newcustomerid + ",GETDATE(),NEWID() where not exists(select * from T_SAL_GROUPCUSTOMER where FCUSTOMERID=" + newcustomerid + " and FGROUPID=" + fatherid + ");";
 
-                sql += " update T_SAL_WAYBILL set FCOMBINENO='" + payid + "',FCUSTOMERID='" + newcustomerid + "',FNUMBER='" + fathernumer + "'+'_'+CONVERT(varchar(10),(select count(1) from  T_SAL_WAYBILL b where FCOMBINENO='" + payid + @"')) where FId=" + waybillid + ";";
+                sql += " update T_SAL_WAYBILL set FCOMBINENO='" + payid + "',FCUSTOMERID='" + newcustomerid + "',FNUMBER='" + fathernumer + "'+'_'+cast((select count(1) from  T_SAL_WAYBILL b where FCOMBINENO='" + payid + @"') as varchar(10)) where FId=" + waybillid + ";";
             }
 
 
@@ -542,7 +542,7 @@ where t0.FID='" + SqlValue(TH) + @"' ;";
                 string kdsql = @" select a.FCUSTOMERID TZKHID,f.FCUSTOMERID KDKHID from T_SAL_GROUPBUYING a
   left join T_SAL_GROUPCUSTOMER b on a.FID=b.FGROUPID
   left join T_SAL_WAYBILL c on a.FWAYBILLID=c.FID 
-  left join T_SAL_WAYBILL d on c.FID=d.FCOMBINENO 
+  left join T_SAL_WAYBILL d on c.FID::text=d.FCOMBINENO 
   left join T_SAL_WAYBILL_E e on d.FID=e.FWAYBILLID
   left join T_SAL_DELIVERYEXPRESS f on e.FExpressID=f.FID
   where a.fid='" + SqlValue(sla.ids) + "'";
@@ -610,7 +610,7 @@ where t0.FID='" + SqlValue(TH) + @"' ;";
 
             string sql = "select FISORDER,FID,FCUSTOMERID from T_SAL_DELIVERYEXPRESS where FEXPRESSNO in('" + expressNO + "') and FEXPRESSNO<>'' and FEXPRESSNO is not null ;";
             sql += "select FID,(select count(1) from T_SAL_WAYBILL where FCOMBINENO='" + SqlValue(fatherid) + @"')+1  childCount from T_SAL_WAYBILL where FCOMBINENO='" + SqlValue(fatherid) + "' and fCustomerID='" + SqlValue(customerid) + "';";
-            sql += "select FStatus from T_SAL_WAYBILL where FID=(select top 1 FWAYBILLID from T_SAL_GROUPBUYING where FID='" + SqlValue(fgroupid) + "')";
+            sql += "select FStatus from T_SAL_WAYBILL where FID=(select FWAYBILLID from T_SAL_GROUPBUYING where FID='" + SqlValue(fgroupid) + "' limit 1)";
 
             DataSet ds = SqlHelper.Query(sql);
             DataTable dt = ds.Tables[0];
@@ -638,7 +638,7 @@ where t0.FID='" + SqlValue(TH) + @"' ;";
             if ((string.IsNullOrWhiteSpace(childWaybillFID)) && fidIsEmpty)
             {
                 child = GroupDALHelper.GetChildWayBill(fgroupid, customerid, GetUserSession);
-                sql = string.Format("select top 1 FNUMBER Number from T_SAL_WAYBILL where FCOMBINENO = '{0}' and isnull(FNUMBER,'')<>'' order by fid desc "
+                sql = string.Format("select FNUMBER Number from T_SAL_WAYBILL where FCOMBINENO = '{0}' and isnull(FNUMBER,'')<>'' order by fid desc limit 1"
                    , SqlValue(fatherid));
               
 
@@ -713,11 +713,11 @@ where t0.FID='" + SqlValue(TH) + @"' ;";
                 DataRow dr = dt.Rows[0];
                 if (dt.Columns.Contains("SALERID") && !string.IsNullOrWhiteSpace(dr["SALERID"].ToString()))
                 {
-                    where += " and b.SALERID='" + SqlValue(dr["SALERID"]) + "'";
+                    where += " and b.FSALERID='" + SqlValue(dr["SALERID"]) + "'";
                 }
                 if (dt.Columns.Contains("FCUSTOMERID") && !string.IsNullOrWhiteSpace(dr["FCUSTOMERID"].ToString()))
                 {
-                    where += " and (a.FCUSTOMERID='" + SqlValue(dr["FCUSTOMERID"]) + "' or a.FWAYBILLID in(select FCOMBINENO from T_SAL_WAYBILL t0 where FCOMBINENO<>'' and  t0.FCUSTOMERID='" + SqlValue(dr["FCUSTOMERID"]) + "') )";
+                    where += " and (a.FCUSTOMERID='" + SqlValue(dr["FCUSTOMERID"]) + "' or a.FWAYBILLID::text in(select FCOMBINENO from T_SAL_WAYBILL t0 where FCOMBINENO<>'' and  t0.FCUSTOMERID='" + SqlValue(dr["FCUSTOMERID"]) + "') )";
                 }
             }
             string sql = string.Format(@"
@@ -731,7 +731,7 @@ select (select count(1) from T_SAL_GROUPBUYING a  left join T_SAL_WAYBILL b on a
 (select FCOMBINENO ZYD,sum(FTOTALAMOUNT) TOTALAMOUNT,case when count(FCOMBINENO)>1 then '部分付款' when count(FCOMBINENO)=1 and max(FPaymentStatus)='已付款' then '已付款' else '待付款' end FKZT  from (
 select FCOMBINENO,tb2.FPaymentStatus,sum(ISNULL(tb2.FTOTALAMOUNT,0)) FTOTALAMOUNT from T_SAL_WAYBILL tb1 left join T_SAL_WAYBILL_FEE tb2 on tb1.FID=tb2.FWAYBILLID  where tb1.FCOMBINENO is not null 
 and tb1.FCOMBINENO <>''  and tb2.FPaymentStatus in('待付款','已付款','待更新运费')  group by FCOMBINENO,tb2.FPaymentStatus  ) child 
-group by FCOMBINENO ) f on f.ZYD=b.FID   where (FKZT in('待付款','部分付款') or FKZT is null  or  FSTATUS in('待付款','部分付款'))  and TOTALAMOUNT >0  {0}) DFK", where);
+group by FCOMBINENO ) f on f.ZYD=b.FID::text   where (FKZT in('待付款','部分付款') or FKZT is null  or  b.FSTATUS in('待付款','部分付款'))  and TOTALAMOUNT >0  {0}) DFK", where);
 
             obj.data = SqlHelper.Query(sql).Tables[0];
             obj.code = HttpResponseCode.Success;
