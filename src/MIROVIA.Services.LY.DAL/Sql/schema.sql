@@ -1606,7 +1606,8 @@ SELECT w.FID Id, w.FNUMBER Number, w.FCREATEDATE CreateDate, w.FMARKS Marks, w.F
        w.FCUSTOMERID CustomerId, c.FNUMBER CustomerNumber, c.FNAME CustomerName, w.FCOMBINENO CombineNO, w.FISCOMBINE IsCombine, w.FSTATUS Status, w.FCUSTREMARKS CustRemarks,
        w.FSHIPPINGMETHODID ShippingMethodId, sm.FNUMBER ShippingMethodNumber, sm.FNAME ShippingMethodName, w.FGOODSNATUREID GoodsNatureId, gn.FNAME GoodsNatureName,
        w.FSHIPPINGCHANNELID ShippingChannelId, ch.FNUMBER ShippingChannelNumber, ch.FNAME ShippingChannelName, ch.FREMARKS ChannelRemark,
-       w.FCHANNELSUPPLIERID ChannelSupplierId, cs.FREMARKS ChannelSupplierRemark, w.FORDERTYPE PrintFormatId, pf.FNAME PrintFormatName,
+       w.FCHANNELSUPPLIERID ChannelSupplierId, cs.FREMARKS ChannelSupplierRemark, NULL::bigint PrintFormatId, NULL::varchar PrintFormatName, -- 运单无打印格式列
+      
        f.FWRITEOFFSTATUS WriteOffStatus, isnull(f.FWRITEOFFAMOUNT,0) WriteOffAmount, isnull(f.FUNITPRICE,0) UnitPrice, isnull(f.FFREIGHT,0) Freight, isnull(f.FTAX,0) Tax,
        isnull(f.FPAYCHARGE,0) PayCharge, isnull(f.FSPECIALOPERATIONFEE,0) SpecialOperationFee, isnull(f.FDELIVERYCHARGE,0) DeliveryCharge, isnull(f.FEXTRASAMOUNT,0) ExtrasAmount,
        isnull(f.FPACKINGCHARGE,0) PackingCharge, isnull(f.FINSURANCECOST,0) InsuranceCost, isnull(f.FFUMIGATIONCOST,0) FumigationCost, isnull(f.FCUSTOMSCLEARANCEFEE,0) CustomsClearanceFee,
@@ -1619,7 +1620,6 @@ LEFT JOIN T_SAL_WAYBILL_FEE f ON f.FWAYBILLID = w.FID
 LEFT JOIN T_BD_CUSTOMER c ON c.FID = w.FCUSTOMERID
 LEFT JOIN T_BD_SUPPORTINFO sm ON sm.FID = w.FSHIPPINGMETHODID
 LEFT JOIN T_BD_SUPPORTINFO gn ON gn.FID = w.FGOODSNATUREID
-LEFT JOIN T_BD_SUPPORTINFO pf ON pf.FID = w.FORDERTYPE
 LEFT JOIN T_BD_SHIPPINGCHANNELENTRY ch ON ch.FID = w.FSHIPPINGCHANNELID
 LEFT JOIN T_BD_CHANNEL_SUPPLIER cs ON cs.FID = w.FCHANNELSUPPLIERID
 LEFT JOIN T_BD_STAFF sa ON sa.FID = w.FSALERID
