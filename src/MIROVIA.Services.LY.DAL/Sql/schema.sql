@@ -2069,41 +2069,8 @@ CREATE TABLE T_BD_CUSTIMERSERVICE (
 );
 CREATE TABLE T_SAL_WAYBILL_FEE_A (LIKE T_SAL_WAYBILL_FEE INCLUDING DEFAULTS);
 ALTER TABLE T_SAL_DELIVERYEXPRESS ADD COLUMN IF NOT EXISTS 订单表GUID varchar(50);
-CREATE TABLE 订单表 (
-    FID serial PRIMARY KEY,
-    FGUID varchar(50),
-    运单id bigint,
-    状态 varchar(50),
-    创建人 bigint,
-    订单号 varchar(100),
-    下单时间 timestamp,
-    补差价 numeric(18,2) DEFAULT 0,
-    总费用 numeric(18,2) DEFAULT 0
-);
-CREATE TABLE 购物车信息 (
-    FID serial PRIMARY KEY,
-    订单表外键 varchar(50),
-    商品Id varchar(100),
-    数量 int,
-    客户Id bigint,
-    商品快递费 numeric(18,2),
-    规格图片链接 varchar(1000),
-    商品具体名称 varchar(500),
-    商品单价 numeric(18,2),
-    商品规格 varchar(500),
-    FGUID varchar(50)
-);
-CREATE TABLE 商品信息 (
-    FID serial PRIMARY KEY,
-    商品Id varchar(100),
-    商铺名称 varchar(200),
-    商品链接 varchar(1000),
-    商品图片链接 varchar(1000),
-    商品名称 varchar(500),
-    店铺Id varchar(100)
-);
 CREATE VIEW V_SAL_ContrainerEntry AS SELECT FID Id, FWAYBILLID BillId, FCONTAINERID ContainerId FROM T_SAL_CONTAINER_W;
-CREATE VIEW V_SAL_Container AS SELECT FID Id, FINSIDENO InsideNO FROM T_SAL_CONTAINER;
+CREATE VIEW V_SAL_Container AS SELECT FID Id, FINSIDENO InsideNO, FEXTERNALNO ExternalNO, FLOADINGDATE LoadingDate, FSTARTDATE STARTDATE, FESTIMATEDARRIVALDATE ESTIMATEDARRIVALDATE FROM T_SAL_CONTAINER;
 ALTER TABLE T_SAL_WAYBILL_C ADD COLUMN IF NOT EXISTS FABROADCOLLECTION numeric(18,2);
 ALTER TABLE T_SAL_WAYBILL_C ADD COLUMN IF NOT EXISTS FPAYCHARGE numeric(18,2);
 ALTER TABLE T_SAL_WAYBILL_C ADD COLUMN IF NOT EXISTS FTAX numeric(18,2);
@@ -2136,5 +2103,102 @@ FROM T_SAL_WAYBILL a LEFT JOIN T_BD_CUSTOMER c ON c.FID=a.FCUSTOMERID LEFT JOIN 
  LEFT JOIN T_BD_SHIPPINGCHANNELENTRY ch ON ch.FID=a.FSHIPPINGCHANNELID LEFT JOIN T_BD_SUPPORTINFO pf ON pf.FID=ch.FPRINTFORMATID LEFT JOIN T_SAL_WAYBILL_FEE f ON f.FWAYBILLID=a.FID
  LEFT JOIN T_BD_SUPPORTINFO pt ON pt.FID=a.FPORTID LEFT JOIN T_BD_STAFF s ON s.FID=a.FSALERID;
 -- 渠道供应商视图：供应商代码、账号、备注
-CREATE VIEW V_BD_Channel_supplier AS SELECT Id, ChannelId, SupplierId, SupplierName, SupplierCode, Account, Remarks ChannelSupplierRemark FROM T_BD_SHIPPINGCHANNELSUPPLIER;
+ALTER TABLE T_BD_CHANNEL_SUPPLIER ADD COLUMN IF NOT EXISTS FACCOUNT varchar(200);
+ALTER TABLE T_BD_CHANNEL_SUPPLIER ADD COLUMN IF NOT EXISTS FREMARKS varchar(500);
+CREATE VIEW V_BD_Channel_supplier AS SELECT FID Id, FNUMBER SupplierCode, FSUPPLIERNAME SupplierName, FACCOUNT Account, FREMARKS ChannelSupplierRemark FROM T_BD_CHANNEL_SUPPLIER;
 ALTER TABLE T_BD_POINTSRECORD ADD COLUMN IF NOT EXISTS FINTEGRAL numeric(18,2);
+
+-- ==== waybill: DaiGou purchasing and group buying ====
+-- 代购订单（创建人为下单客户 FID）
+CREATE TABLE 订单表 (
+    FID serial PRIMARY KEY,
+    运单id bigint,
+    FGUID varchar(50),
+    订单号 varchar(50),
+    状态 varchar(50),
+    创建人 bigint,
+    留言 varchar(500),
+    总费用 numeric(18,2) DEFAULT 0,
+    服务费 numeric(18,2) DEFAULT 0,
+    服务费率 numeric(18,4),
+    商品总价 numeric(18,2) DEFAULT 0,
+    补差价 numeric(18,2) DEFAULT 0,
+    本位币总费用 numeric(18,2),
+    当时汇率 numeric(18,6),
+    跨境订单Id varchar(100),
+    跨境订单信息 text,
+    运费 numeric(18,2),
+    实际总价 numeric(18,2),
+    下单时间 timestamp DEFAULT now()
+);
+-- 代购购物车（订单表外键为所属订单的 FGUID，未下单时为空）
+CREATE TABLE 购物车信息 (
+    FID serial PRIMARY KEY,
+    商品快递费 numeric(18,2),
+    商品具体名称 varchar(500),
+    FGUID varchar(50),
+    商品Id varchar(100),
+    商品规格 varchar(500),
+    商品规格Id varchar(100),
+    客户Id bigint,
+    数量 int DEFAULT 1,
+    订单表外键 varchar(50),
+    创建日期 timestamp DEFAULT now(),
+    修改时间 timestamp,
+    商品单价 numeric(18,2),
+    规格图片链接 varchar(500),
+    商家Id varchar(100)
+);
+-- 代购商品
+CREATE TABLE 商品信息 (
+    FID serial PRIMARY KEY,
+    商铺名称 varchar(200),
+    商品图片链接 varchar(1000),
+    FGUID varchar(50),
+    商品Id varchar(100),
+    店铺Id bigint DEFAULT 0,
+    商品名称 varchar(500),
+    商品价格 numeric(18,2),
+    商品图片 varchar(500),
+    商品链接 varchar(500),
+    创建人 bigint,
+    创建日期 timestamp DEFAULT now()
+);
+-- 代下单的购物车（PurchaseOnBehalf/PlaceAnOrder）
+CREATE TABLE T_SAL_SHOPPINGCARTINFO (
+    FID serial PRIMARY KEY,
+    订单表外键 varchar(50)
+);
+ALTER TABLE T_AR_WRITEOFFRECORDS ADD COLUMN IF NOT EXISTS FREMARKS varchar(500);
+-- 客户的本位币、个推 ClientId
+ALTER TABLE T_BD_CUSTOMER ADD COLUMN IF NOT EXISTS FCLIENTID varchar(200);
+-- 拼团（Group）：参团客户的创建人与 GUID；柜内运单的件数、重量、体积
+ALTER TABLE T_SAL_GROUPCUSTOMER ADD COLUMN IF NOT EXISTS FCREATERID bigint;
+ALTER TABLE T_SAL_GROUPCUSTOMER ADD COLUMN IF NOT EXISTS FGUID varchar(50);
+-- T-SQL 的 NEWID()
+CREATE OR REPLACE FUNCTION newid() RETURNS uuid AS 'select gen_random_uuid()' LANGUAGE sql VOLATILE;
+-- 运单（含应收）视图
+CREATE VIEW V_SAL_WayBill_FEE AS
+SELECT w.FID Id, w.FNUMBER Number, w.FCREATEDATE CreateDate, w.FMARKS Marks, w.FQTY QTY, w.FWEIGHT Weight, w.FVOLUME Volume, w.FGOODSNAME GoodsName, w.FREMARKS Remarks,
+       w.FCUSTOMERID CustomerId, c.FNUMBER CustomerNumber, c.FNAME CustomerName, w.FCOMBINENO CombineNO, w.FISCOMBINE IsCombine, w.FSTATUS Status, w.FCUSTREMARKS CustRemarks,
+       w.FSHIPPINGMETHODID ShippingMethodId, sm.FNUMBER ShippingMethodNumber, sm.FNAME ShippingMethodName, w.FGOODSNATUREID GoodsNatureId, gn.FNAME GoodsNatureName,
+       w.FSHIPPINGCHANNELID ShippingChannelId, ch.FNUMBER ShippingChannelNumber, ch.FNAME ShippingChannelName, ch.FREMARKS ChannelRemark,
+       w.FCHANNELSUPPLIERID ChannelSupplierId, cs.FREMARKS ChannelSupplierRemark, NULL::bigint PrintFormatId, NULL::varchar PrintFormatName, -- 运单无打印格式列
+      
+       f.FWRITEOFFSTATUS WriteOffStatus, isnull(f.FWRITEOFFAMOUNT,0) WriteOffAmount, isnull(f.FUNITPRICE,0) UnitPrice, isnull(f.FFREIGHT,0) Freight, isnull(f.FTAX,0) Tax,
+       isnull(f.FPAYCHARGE,0) PayCharge, isnull(f.FSPECIALOPERATIONFEE,0) SpecialOperationFee, isnull(f.FDELIVERYCHARGE,0) DeliveryCharge, isnull(f.FEXTRASAMOUNT,0) ExtrasAmount,
+       isnull(f.FPACKINGCHARGE,0) PackingCharge, isnull(f.FINSURANCECOST,0) InsuranceCost, isnull(f.FFUMIGATIONCOST,0) FumigationCost, isnull(f.FCUSTOMSCLEARANCEFEE,0) CustomsClearanceFee,
+       isnull(f.FPREFERENTIALAMOUNT,0) PreferentialAmount, isnull(f.FTOTALAMOUNT,0) TotalAmount, isnull(f.FACTUALPAYMENT,f.FTOTALAMOUNT) ActualPayment, f.FCHARGEVOLUME ChargeVolume,
+       f.FCOSTFREIGHT CostFreight, f.FPAYMENTSTATUS PaymentStatus, f.FID FeeId, w.FCUSTOMERVOLUME CustomerVolume, w.FTRACKNO TrackNo,
+       w.FPostcode Postcode, w.FAddress Address, w.FTEL Tel, w.FConsignees Consignees, w.FPORTID PortId, w.FSALERID SalerId, sa.FNAME SalerName,
+       w.FDELIVERYDATE DeliveryDate, w.FPACKEDDATE PackedDate, w.FBILLREMARKS BillRemarks, w.FCUSTNUMER CustNumer, co.FNAME CompanyName, w.FSTORAGEDATE StorageDate, w.FPSREMARKS PsRemarks
+FROM T_SAL_WAYBILL w
+LEFT JOIN T_SAL_WAYBILL_FEE f ON f.FWAYBILLID = w.FID
+LEFT JOIN T_BD_CUSTOMER c ON c.FID = w.FCUSTOMERID
+LEFT JOIN T_BD_SUPPORTINFO sm ON sm.FID = w.FSHIPPINGMETHODID
+LEFT JOIN T_BD_SUPPORTINFO gn ON gn.FID = w.FGOODSNATUREID
+LEFT JOIN T_BD_SHIPPINGCHANNELENTRY ch ON ch.FID = w.FSHIPPINGCHANNELID
+LEFT JOIN T_BD_CHANNEL_SUPPLIER cs ON cs.FID = w.FCHANNELSUPPLIERID
+LEFT JOIN T_BD_STAFF sa ON sa.FID = w.FSALERID
+LEFT JOIN T_BD_COMPANY co ON co.FID = w.FCOMPANYID;
+-- 渠道供应商、柜内运单、柜子视图

@@ -58,5 +58,9 @@ namespace MIROVIA.Services.LY.DAL.ToolClass
         public string[] cczd查重字段 { get; set; }
         public string[] cfbc重复报错字段 { get; set; }
         public string[] yxczdzd允许操作的字段 { get; set; }
+        /// <summary>
+        /// 单个参数字段
+        /// </summary>
+        public string dgcszd单个参数字段 { get; set; }
     }
 }
