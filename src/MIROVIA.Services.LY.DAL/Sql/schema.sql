@@ -2086,8 +2086,6 @@ ALTER TABLE T_BD_COMPANY ADD COLUMN IF NOT EXISTS FCOMPANYNAME varchar(200);
 ALTER TABLE T_BD_COMPANY ADD COLUMN IF NOT EXISTS FDOMAINNAME varchar(200);
 ALTER TABLE T_SAL_DELIVERYEXPRESS ADD COLUMN IF NOT EXISTS FGOODSVALUE numeric(18,2);
 ALTER TABLE T_BD_SHIPPINGCHANNELENTRY ADD COLUMN IF NOT EXISTS FPRINTFORMATID bigint;
-ALTER TABLE T_BD_SHIPPINGCHANNELSUPPLIER ADD COLUMN IF NOT EXISTS SupplierCode varchar(100);
-ALTER TABLE T_BD_SHIPPINGCHANNELSUPPLIER ADD COLUMN IF NOT EXISTS Account varchar(200);
 -- 运单视图（物流对接）：运单、客户、渠道、费用、目的地、业务员
 CREATE VIEW V_SAL_WayBill AS
 SELECT a.FID Id, a.FNUMBER Number, a.FORDERID orderid, a.FCUSTOMERID CustomerId, c.FNUMBER CustomerNumber, c.FNAME CustomerName, a.FQTY QTY, a.FWEIGHT Weight, a.FVOLUME Volume,
@@ -2183,7 +2181,7 @@ SELECT w.FID Id, w.FNUMBER Number, w.FCREATEDATE CreateDate, w.FMARKS Marks, w.F
        w.FCUSTOMERID CustomerId, c.FNUMBER CustomerNumber, c.FNAME CustomerName, w.FCOMBINENO CombineNO, w.FISCOMBINE IsCombine, w.FSTATUS Status, w.FCUSTREMARKS CustRemarks,
        w.FSHIPPINGMETHODID ShippingMethodId, sm.FNUMBER ShippingMethodNumber, sm.FNAME ShippingMethodName, w.FGOODSNATUREID GoodsNatureId, gn.FNAME GoodsNatureName,
        w.FSHIPPINGCHANNELID ShippingChannelId, ch.FNUMBER ShippingChannelNumber, ch.FNAME ShippingChannelName, ch.FREMARKS ChannelRemark,
-       w.FCHANNELSUPPLIERID ChannelSupplierId, cs.FREMARKS ChannelSupplierRemark, NULL::bigint PrintFormatId, NULL::varchar PrintFormatName, -- 运单无打印格式列
+       w.FCHANNELSUPPLIERID ChannelSupplierId, NULL::bigint PrintFormatId, NULL::varchar PrintFormatName, -- 运单无打印格式列
       
        f.FWRITEOFFSTATUS WriteOffStatus, isnull(f.FWRITEOFFAMOUNT,0) WriteOffAmount, isnull(f.FUNITPRICE,0) UnitPrice, isnull(f.FFREIGHT,0) Freight, isnull(f.FTAX,0) Tax,
        isnull(f.FPAYCHARGE,0) PayCharge, isnull(f.FSPECIALOPERATIONFEE,0) SpecialOperationFee, isnull(f.FDELIVERYCHARGE,0) DeliveryCharge, isnull(f.FEXTRASAMOUNT,0) ExtrasAmount,
@@ -2198,7 +2196,6 @@ LEFT JOIN T_BD_CUSTOMER c ON c.FID = w.FCUSTOMERID
 LEFT JOIN T_BD_SUPPORTINFO sm ON sm.FID = w.FSHIPPINGMETHODID
 LEFT JOIN T_BD_SUPPORTINFO gn ON gn.FID = w.FGOODSNATUREID
 LEFT JOIN T_BD_SHIPPINGCHANNELENTRY ch ON ch.FID = w.FSHIPPINGCHANNELID
-LEFT JOIN T_BD_CHANNEL_SUPPLIER cs ON cs.FID = w.FCHANNELSUPPLIERID
 LEFT JOIN T_BD_STAFF sa ON sa.FID = w.FSALERID
 LEFT JOIN T_BD_COMPANY co ON co.FID = w.FCOMPANYID;
 -- 渠道供应商、柜内运单、柜子视图
