@@ -13,5 +13,9 @@ namespace MIROVIA.Services.LY.Model
         /// </summary>
         public string SubmitStatus { get; set; }
         public List<V_WayBillModel> v_WayBills { get; set; }
+        /// <summary>
+        /// 骏川运单（对接推送）
+        /// </summary>
+        public List<JunChuanWayBillModel> JunChuanWayBills { get; set; }
     }
 }

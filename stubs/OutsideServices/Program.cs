@@ -45,6 +45,8 @@ namespace OutsideServices
             { "jt", JT.Handle },
             { "kdniao", KdNiao.Handle },
             { "ocr", Ocr.Handle },
+            { "shuncang", ShunCang.Handle },
+            { "newwisdom", NewWisdom.Handle },
         };
 
         public static void Main(string[] args)

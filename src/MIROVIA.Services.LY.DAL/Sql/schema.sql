@@ -1529,3 +1529,79 @@ CREATE TABLE T_SAL_LARGEEXPRESS (
     CreaterId bigint,
     CreateDate timestamp
 );
+
+-- ==== waybill: customers, CRM and docking ====
+
+-- CRM 商机
+CREATE TABLE T_CRM_POTENTIAL (
+    Id bigserial PRIMARY KEY,
+    CustomerName varchar(200),
+    Contacts varchar(100),
+    Tel varchar(100),
+    Level varchar(50),
+    Remarks varchar(1000),
+    Address varchar(500),
+    Stage varchar(100),
+    CustomerId bigint,
+    Status varchar(50),
+    AuditStatus int NOT NULL DEFAULT 0,
+    CallerId bigint,
+    CreaterId bigint,
+    CreateDate timestamp DEFAULT now(),
+    ModifierId bigint,
+    ModifyDate timestamp
+);
+
+-- CRM 客户服务
+CREATE TABLE T_CRM_SERVICE (
+    Id bigserial PRIMARY KEY,
+    CustomerId bigint,
+    Title varchar(200),
+    Contents varchar(2000),
+    Status varchar(50),
+    CallerId bigint,
+    CreaterId bigint,
+    CreateDate timestamp DEFAULT now(),
+    ModifierId bigint,
+    ModifyDate timestamp
+);
+
+-- CRM 跟进状态（SrcType：商机、服务）
+CREATE TABLE T_CRM_DATESTATUS (
+    Id bigserial PRIMARY KEY,
+    SrcType varchar(20),
+    SrcId bigint,
+    FollowDate timestamp,
+    Status varchar(50),
+    Remarks varchar(1000),
+    CreaterId bigint,
+    CreateDate timestamp DEFAULT now()
+);
+
+-- 对接配置：渠道供应商对接的服务商
+CREATE TABLE T_BD_DOCKINGCONFIGURATION (
+    Id bigserial PRIMARY KEY,
+    Service varchar(100),
+    LogisticsProvidersName varchar(200),
+    ChannelSupplierId bigint,
+    AppKey varchar(200),
+    AppSecret varchar(200),
+    CustomerCode varchar(100),
+    Remarks varchar(500),
+    CompanyId bigint,
+    ForbidStatus int NOT NULL DEFAULT 0,
+    CreaterId bigint,
+    CreateDate timestamp DEFAULT now(),
+    ModifierId bigint,
+    ModifyDate timestamp
+);
+
+-- 渠道供应商在新智慧的服务代码
+ALTER TABLE T_BD_CHANNEL_SUPPLIER ADD COLUMN IF NOT EXISTS FACCOUNT varchar(200);
+
+-- 运单视图（NewWisdom/Push）
+CREATE VIEW V_SAL_WayBill AS
+SELECT w.FID Id, w.FNUMBER Number, p.FNUMBER PortNumber, w.FWEIGHT Weight, w.FQTY QTY, w.FGOODSNAME GoodsName, w.FACTUALDECLAREDVALUE ActualDeclaredValue,
+       w.FAddress Address, w.FConsignees Consignees, w.FTEL Tel, w.FPostcode Postcode, w.FCITY City, w.FSTATE State, w.FCHANNELSUPPLIERID ChannelSupplierId, w.FPORTID PortId
+FROM T_SAL_WAYBILL w
+LEFT JOIN T_BD_SUPPORTINFO p ON p.FID = w.FPORTID;

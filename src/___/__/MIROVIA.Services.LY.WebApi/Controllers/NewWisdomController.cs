@@ -50,8 +50,8 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 //查询批量运单数据
                 string sql = " select a.id,a.Number,' 'shipping_method, PortNumber ,WEIGHT ,QTY ";
                       sql+= ",GoodsName,ActualDeclaredValue,'2106909090' hs_code,Address,Consignees,Tel,Postcode,City,State,b.FACCOUNT";
-                      sql += " from V_SAL_WayBill a left join T_BD_CHANNEL_SUPPLIER b on a.CHANNELSUPPLIERID=b.fid  left join V_BD_SupportInfo c  on  c.SupportInfoTypeId=3 and c.id=a.PortId where a.id in(" + ids + ")";
-                      sql+= " select FID, FWAYBILLID,FLENGTH,FWIDTH,FHEIGHT ,FWEIGHT  from T_SAL_WayBill_V where FWAYBILLID in(" + ids + ")";
+                      sql += " from V_SAL_WayBill a left join T_BD_CHANNEL_SUPPLIER b on a.CHANNELSUPPLIERID=b.fid  left join V_BD_SupportInfo c  on  c.SupportInfoTypeId=3 and c.id=a.PortId where a.id in(" + ids + ");";
+                      sql+= " select FID, FWAYBILLID,FLENGTH,FWIDTH,FHEIGHT ,FWEIGHT  from T_SAL_WayBill_V where FWAYBILLID in(" + ids + ");";
                 DataSet ds = SqlHelper.Query(sql);
                 DataTable waybill = ds.Tables[0];
                 DataTable parcels = ds.Tables[1];
@@ -121,10 +121,11 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     redat = CommonFun.HttpPostData(Url + "api/v5/shipment/create", data2, Encoding.UTF8, contentType, headkeys, Dates);
                     turnEntity tt = Newtonsoft.Json.JsonConvert.DeserializeObject<turnEntity>(redat);
                   
-                    sql += "update T_SAL_WAYBILL set fTrackNo = '" + ("" + tt.data.shipment.shipment_id).Replace("'", "''") + "',FISCOMPLETE=1,FMODIFYDATE=GETDATE(),fstatus='已出货',FDELIVERYDATE=GETDATE() where fnumber='" + wb["Id"]?.ToString() + "' ;";
+                    sql += "update T_SAL_WAYBILL set fTrackNo = '" + ("" + tt.data.shipment.shipment_id).Replace("'", "''") + "',FISCOMPLETE=1,FMODIFYDATE=GETDATE(),fstatus='已出货',FDELIVERYDATE=GETDATE() where fid='" + wb["Id"]?.ToString() + "' ;";
                 }
 
                 int sta2 = SqlHelper.ExecuteSQL(sql, null);
+                responseData.code = sta2 > 0 ? HttpResponseCode.Success : HttpResponseCode.Fail;
             }
 
             catch (Exception ex)
