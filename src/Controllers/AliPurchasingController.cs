@@ -41,7 +41,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
         [HttpPost]
         public string GetJson_Menu()
         {
-            string jsonResult = System.IO.File.ReadAllText(Library.ConfigHelper.GetConfigValue(Model.ConfigKey.ExportFilePath) + "\\集豹pc菜单.txt");
+            string jsonResult = System.IO.File.ReadAllText(DAL.JYWMS.fileoperate.LocalPath(Library.ConfigHelper.GetConfigValue(Model.ConfigKey.ExportFilePath) + "\\集豹pc菜单.txt"));
             return jsonResult;
         }
         #region "客户群管理"
@@ -321,7 +321,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                             intDBReturnValue = SqlHelper.ExecuteSQL(string.Format(@"update T_SAL_DELIVERYEXPRESS set 订单表GUID='{0}' where fExpressNO='{1}'", dtOIDInfo.Rows[0]["FGUID"], EscapeSqlValue(str_logisticsBillNo)));
                             if (intDBReturnValue == 0)
                             {
-                                str_SQLString = @"INSERT INTO T_SAL_DELIVERYEXPRESS (fExpressNO,FCREATEDATE,FSTORAGEDATE,FSTATUS,FPCS,FCOMPANYID,FCUSTOMERID,订单表GUID) VALUES ('{0}',getdate(),getdate(),'待入库',1,(select top 1 fCompany from T_BD_CUSTOMER where fid='" + dtOIDInfo.Rows[0]["创建人"] + "'),'" + dtOIDInfo.Rows[0]["创建人"] + @"','{1}')";
+                                str_SQLString = @"INSERT INTO T_SAL_DELIVERYEXPRESS (fExpressNO,FCREATEDATE,FSTORAGEDATE,FSTATUS,FPCS,FCOMPANYID,FCUSTOMERID,订单表GUID) VALUES ('{0}',getdate(),getdate(),'待入库',1,(select fCompany from T_BD_CUSTOMER where fid='" + dtOIDInfo.Rows[0]["创建人"] + "' limit 1),'" + dtOIDInfo.Rows[0]["创建人"] + @"','{1}')";
                                 str_SQLString = string.Format(str_SQLString, EscapeSqlValue(str_logisticsBillNo), dtOIDInfo.Rows[0]["FGUID"]);
                                 intDBReturnValue = SqlHelper.ExecuteSQL(str_SQLString);
                                 if (intDBReturnValue > 0)

@@ -35,7 +35,7 @@ namespace MIROVIA.Services.LY.DAL
         public static List<V_CustomerModel> QueryCustomer(CustomerModel model, UserSession userSession = null)
         {
             StringBuilder sql = new StringBuilder(@"select c.FID Id,c.FNUMBER Number,c.FNAME Name,c.FTEL Tel,c.FADDRESS Address,c.FCONSIGNEES Consignees,c.FSHORTCOMPANYNAME ShortCompanyName,
-                c.FCORPORATENAME CorporateName,s.FNAME SaleerName,c.FISDIRECTSHIP IsDirectShip from T_BD_CUSTOMER c left join T_BD_STAFF s on c.FSALERID=s.FID where 1=1");
+                c.FCORPORATENAME CorporateName,s.FNAME SaleerName,c.FISDIRECTSHIP IsDirectShip,c.FCURRENCYID CurrencyId,c.FCOMPANY Company from T_BD_CUSTOMER c left join T_BD_STAFF s on c.FSALERID=s.FID where 1=1");
             if (model.Id > 0) sql.Append(" and c.FID=@Id");
             if (!string.IsNullOrWhiteSpace(model.Number)) sql.Append(" and c.FNUMBER=@Number");
             sql.Append(" order by c.FID");

@@ -27,5 +27,19 @@ namespace MIROVIA.Services.LY.Model
         /// 核销的运单（拼团主运单）
         /// </summary>
         public long? WayBillId { get; set; }
+        /// <summary>
+        /// 收款账户
+        /// </summary>
+        public long? AccountId { get; set; }
+        public long? CurrencyId { get; set; }
+        /// <summary>
+        /// 收款方式
+        /// </summary>
+        public string PayType { get; set; }
+        /// <summary>
+        /// 流水号
+        /// </summary>
+        public string SerialNumber { get; set; }
+        public decimal? ExchangeRate { get; set; }
     }
 }

@@ -27,5 +27,7 @@ namespace MIROVIA.Services.LY.Model
         /// 是否直发（是/否）
         /// </summary>
         public string IsDirectShip { get; set; }
+        public long? CurrencyId { get; set; }
+        public string Company { get; set; }
     }
 }

@@ -1,5 +1,11 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static MIROVIA.Services.LY.Tests.Program;
@@ -67,6 +73,93 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Equal(1, (int)Post("/api/CRM/AddPotentialDetails", new { Token = Token(), SrcId = -1, Status = "跟进" })["code"]);
             Assert.Equal(System.Net.HttpStatusCode.InternalServerError, Send(System.Net.Http.HttpMethod.Post, "/api/CRM/AddServiceDetails", "{\"Token\":\"" + Token() + "\",\"SrcId\":1}").StatusCode);
             Assert.Equal("身份识别错误，请重新登录！", (string)Post("/api/CRM/QueryServiceInfo", new { Token = "bad" })["msg"]);
+        }
+
+        private static long Customer() => Convert.ToInt64(Sql("insert into T_BD_CUSTOMER(FNUMBER,FNAME,FCOMPANY,FCURRENCYID) values(@p0,'DaiGou',1,2) returning 1*FID", "DG" + Guid.NewGuid().ToString("N").Substring(0, 10)).Rows[0][0]);
+
+        private static long Order(long customer, string status, string guid = null) =>
+            Convert.ToInt64(Sql("insert into 订单表(FGUID,订单号,状态,创建人,本位币总费用,跨境订单Id) values(@p0,@p1,@p2,@p3,88,'1688001') returning FID", guid ?? Guid.NewGuid().ToString(), "DO" + customer, status, customer).Rows[0][0]);
+
+        [Fact]
+        public void DaiGouOrdersCartAndMenuAreReadFromTheDatabase()
+        {
+            long customer = Customer();
+            string guid = Guid.NewGuid().ToString();
+            long order = Order(customer, "待付款", guid);
+            Sql("insert into 购物车信息(商品Id,商品规格Id,客户Id,数量,订单表外键,商品单价) values('OF1','SP1',@p0,2,@p1,9.5),('OF2','SP2',@p0,1,null,3)", customer, guid);
+
+            JToken byModel = Post("/api/AliPurchasing/QueryOrderWithAliWithParma", new { Token = Token(), 客户Id = customer.ToString(), 状态 = "采购中" })["data"].Single();
+            Assert.Equal(new object[] { "OF1", order, "待付款" }, new object[] { (string)byModel["商品Id"], (long)byModel["FID"], (string)byModel["状态"] });
+            Assert.Empty(Post("/api/AliPurchasing/QueryOrderWithAliWithParma", new { Token = Token(), 客户Id = customer.ToString(), 状态 = "采购完成" })["data"]);
+            JToken byColumns = Post("/api/AliPurchasing/QueryOrderWithAli", new { Token = Token(), ycxbl要查询的表列 = JsonConvert.SerializeObject(new { 客户Id = customer.ToString(), FID = order.ToString() }) })["data"].Single();
+            Assert.Equal("SP1", (string)byColumns["商品规格Id"]);
+            Assert.Equal("OF2", (string)Post("/api/AliPurchasing/QueryShoppCartWithAli", new { Token = Token(), 客户Id = customer })["data"].Single()["商品Id"]);
+
+            Directory.CreateDirectory(Path.Combine(AppRoot, "Files"));
+            File.WriteAllText(Path.Combine(AppRoot, "Files", "集豹pc菜单.txt"), "{\"menu\":\"" + guid + "\"}");
+            Assert.Equal(guid, (string)JObject.Parse(JsonConvert.DeserializeObject<string>(Send(HttpMethod.Post, "/api/AliPurchasing/GetJson_Menu", "{}").Content.ReadAsStringAsync().Result))["menu"]);
+        }
+
+        [Fact]
+        public void AnUnauditedOrderIsRefundedToTheBalanceOnceAndOthersGoTo1688()
+        {
+            long customer = Customer(), order = Order(customer, "待审核");
+            Sql("insert into T_AR_WRITEOFFRECORDS(FSRCID,FSRCTYPE,FCUSTOMERID,FWRITEOFFAMOUNT,FWRITEOFFTYPE) values(@p0,'代购',@p1,88,'余额')", order, customer);
+            Assert.Equal(0, (int)Post("/api/AliPurchasing/RefundOrder", new { Token = Token(), FID = order.ToString() })["code"]);
+            Assert.Equal("已取消", (string)Sql("select 状态 from 订单表 where FID=@p0", order).Rows[0][0]);
+            string Receipts() => string.Join(";", Sql("select FAMOUNT,FPAYTYPE,FCURRENCYID,FAUDITSTATUS from T_AR_RECEIPT where FCUSTOMERID=@p0", customer).Rows.Cast<System.Data.DataRow>().Select(r => string.Join("|", r.ItemArray)));
+            Assert.Equal("88.00|电商取消返还余额|2|0", Receipts());
+
+            JObject again = Post("/api/AliPurchasing/RefundOrder", new { Token = Token(), FID = order.ToString() });
+            Assert.StartsWith("退款失败：", (string)again["msg"]);
+            Assert.Equal("88.00|电商取消返还余额|2|0", Receipts());
+            Assert.Equal("退款失败,未查询到订单信息", (string)Post("/api/AliPurchasing/RefundOrder", new { Token = Token(), FID = Order(customer, "待审核").ToString() })["msg"]);
+        }
+
+        [Fact]
+        public void The1688OrderJobsStopAtTheirLocalRulesAndChangeNothingUnanswered()
+        {
+            long customer = Customer(), order = Order(customer, "待审核");
+            Func<HttpResponseMessage> push = () => Send(HttpMethod.Post, "/api/AliPurchasing/CreateCrossOrderAndSetSql", JsonConvert.SerializeObject(new { Token = Token(), tjdsz提交的数组 = new[] { new { FID = order, FGUID = "G", 留言 = "", 创建人 = customer } } }));
+            Sql("delete from T_BD_STOCK where FNUMBER='泰国仓库'");
+            Assert.Contains("未找到仓库编码为[泰国仓库]", push().Content.ReadAsStringAsync().Result);
+            Sql("insert into T_BD_STOCK(FNUMBER,FNAME,FCONTACT,FPHONE,FPOSTCODE,FADDRESS) values('泰国仓库','TH','Lin','12345','510000','广东省广州市白云区石井路1号')");
+            Assert.Contains("【联系电话】不全面", push().Content.ReadAsStringAsync().Result);
+            Sql("update T_BD_STOCK set FPHONE='13800138000' where FNUMBER='泰国仓库'");
+            push();
+            Assert.Equal("没有该订单信息！", (string)Post("/api/AliPurchasing/PayOrder", new { Token = Token(), tjdsz提交的数组 = new[] { new { FID = -1 } } })["msg"]);
+            Send(HttpMethod.Post, "/api/AliPurchasing/PayOrder", JsonConvert.SerializeObject(new { Token = Token(), tjdsz提交的数组 = new[] { new { FID = order } } }));
+            Send(HttpMethod.Post, "/api/AliPurchasing/AliGetLogisticsBillNo", JsonConvert.SerializeObject(new { Token = Token(), tjdsz提交的数组 = new[] { new { FID = order } } }));
+            Assert.Equal("待审核", (string)Sql("select 状态 from 订单表 where FID=@p0", order).Rows[0][0]);
+            Assert.Empty(Sql("select 1 from T_SAL_DELIVERYEXPRESS e join 订单表 o on o.FGUID=e.订单表GUID where o.FID=@p0", order).Rows);
+        }
+
+        [Fact]
+        public void The1688AddressesAreSignedWithTheAppSecret()
+        {
+            Func<string, object, string> url = (action, body) => (string)Post("/api/AliPurchasing/" + action, body)["data"];
+            string[] urls =
+            {
+                url("SelectCrossOrder", new { Token = Token(), webSite = "1688", orderId = 123 }),
+                url("CreateCrossOrder", new { Token = Token(), flow = "general", addressParam = new { fullName = "Lin" }, cargoParamList = new[] { new { offerId = "9", quantity = 2 } } }),
+                url("QueryCategoryInfo", new { Token = Token(), CategoryID = 7 }),
+                url("QueryProductModelInfo", new { Token = Token(), keyword = "tea" }),
+                url("QueryProductModelDetailInfo", new { Token = Token(), offerId = 55 }),
+                url("QueryProductRecommendInfo", new { Token = Token(), offerId = 56, pageSize = 10 })
+            };
+            Assert.Equal(new[] { "alibaba.trade.get.buyerView", "alibaba.trade.createCrossOrder", "alibaba.category.get", "product.search.keywordQuery", "product.search.queryProductDetail", "product.search.offerRecommend" },
+                urls.Select(u => u.Split('?')[0].Split('/')[7]));
+            foreach (string u in urls)
+            {
+                string[] parts = u.Split('?');
+                string[] pairs = parts[1].Split('&').Select(p => p.Substring(0, p.IndexOf('=')) + p.Substring(p.IndexOf('=') + 1)).ToArray();
+                string signature = pairs.Last().Substring("_aop_signature".Length);
+                string toSign = parts[0].Substring("https://gw.open.1688.com/openapi/".Length) + string.Concat(pairs.Take(pairs.Length - 1).OrderBy(p => p, StringComparer.CurrentCulture));
+                using (HMACSHA1 hmac = new HMACSHA1(Encoding.UTF8.GetBytes("mirovia-ali-secret")))
+                    Assert.Equal(BitConverter.ToString(hmac.ComputeHash(Encoding.UTF8.GetBytes(toSign))).Replace("-", ""), signature);
+            }
+            Assert.Contains("\"keywordTranslate\":\"True\"", urls[3]);
+            Assert.Equal("身份识别错误，请重新登录！", (string)Post("/api/AliPurchasing/QueryCategoryInfo", new { Token = "bad", CategoryID = 7 })["msg"]);
         }
     }
 }

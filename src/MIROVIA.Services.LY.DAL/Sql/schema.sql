@@ -1605,3 +1605,48 @@ SELECT w.FID Id, w.FNUMBER Number, p.FNUMBER PortNumber, w.FWEIGHT Weight, w.FQT
        w.FAddress Address, w.FConsignees Consignees, w.FTEL Tel, w.FPostcode Postcode, w.FCITY City, w.FSTATE State, w.FCHANNELSUPPLIERID ChannelSupplierId, w.FPORTID PortId
 FROM T_SAL_WAYBILL w
 LEFT JOIN T_BD_SUPPORTINFO p ON p.FID = w.FPORTID;
+
+-- 代购订单、购物车（AliPurchasing；DaiGou 亦用）
+CREATE TABLE IF NOT EXISTS 订单表 (
+    FID bigserial PRIMARY KEY,
+    FGUID varchar(100),
+    订单号 varchar(100),
+    状态 varchar(50),
+    创建人 bigint,
+    留言 varchar(1000),
+    总费用 numeric(18,2),
+    服务费 numeric(18,2),
+    服务费率 numeric(18,4),
+    商品总价 numeric(18,2),
+    补差价 numeric(18,2),
+    本位币总费用 numeric(18,2),
+    当时汇率 numeric(18,6),
+    跨境订单Id varchar(100),
+    跨境订单信息 text,
+    运费 numeric(18,2),
+    实际总价 numeric(18,2),
+    下单时间 timestamp DEFAULT now()
+);
+CREATE TABLE IF NOT EXISTS 购物车信息 (
+    FID bigserial PRIMARY KEY,
+    商品Id varchar(100),
+    商品规格Id varchar(100),
+    客户Id bigint,
+    数量 int,
+    订单表外键 varchar(100),
+    创建日期 timestamp DEFAULT now(),
+    修改时间 timestamp,
+    商品单价 numeric(18,2),
+    规格图片链接 varchar(1000),
+    商家Id varchar(100)
+);
+-- 1688 快递所属代购订单；收货仓库编码、邮编；客户币别；水单的账户、币别、方式、流水号、汇率
+ALTER TABLE T_SAL_DELIVERYEXPRESS ADD COLUMN IF NOT EXISTS 订单表GUID varchar(100);
+ALTER TABLE T_BD_STOCK ADD COLUMN IF NOT EXISTS FNUMBER varchar(50);
+ALTER TABLE T_BD_STOCK ADD COLUMN IF NOT EXISTS FPOSTCODE varchar(50);
+ALTER TABLE T_BD_CUSTOMER ADD COLUMN IF NOT EXISTS FCURRENCYID bigint;
+ALTER TABLE T_AR_RECEIPT ADD COLUMN IF NOT EXISTS FACCOUNTID bigint;
+ALTER TABLE T_AR_RECEIPT ADD COLUMN IF NOT EXISTS FCURRENCYID bigint;
+ALTER TABLE T_AR_RECEIPT ADD COLUMN IF NOT EXISTS FPAYTYPE varchar(100);
+ALTER TABLE T_AR_RECEIPT ADD COLUMN IF NOT EXISTS FSERIALNUMBER varchar(100);
+ALTER TABLE T_AR_RECEIPT ADD COLUMN IF NOT EXISTS FEXCHANGERATE numeric(18,6);

@@ -31,5 +31,9 @@ namespace MIROVIA.Services.LY.DAL.ToolClass
         public int page { get; set; }
         public int limit { get; set; }
         public string withTable { get; set; }
+        /// <summary>
+        /// 要查询的表列（JSON 对象：列名→值）
+        /// </summary>
+        public string ycxbl要查询的表列 { get; set; }
     }
 }
