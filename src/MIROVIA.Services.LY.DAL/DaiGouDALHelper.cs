@@ -12,7 +12,7 @@ namespace MIROVIA.Services.LY.DAL
     /// <summary>
     /// 代购：购物车与商品信息
     /// </summary>
-    public static class DaiGouDALHelper
+    public static partial class DaiGouDALHelper
     {
         /// <summary>
         /// 删除未下单的购物车商品

@@ -53,5 +53,10 @@ namespace MIROVIA.Services.LY.Model
         /// 所付运单
         /// </summary>
         public System.Collections.Generic.List<WaterListModel> WaterList { get; set; }
+        /// <summary>
+        /// 收款方式
+        /// </summary>
+        public string PayType { get; set; }
+        public decimal? ExchangeRate { get; set; }
     }
 }

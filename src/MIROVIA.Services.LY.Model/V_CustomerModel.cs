@@ -31,5 +31,7 @@ namespace MIROVIA.Services.LY.Model
         /// 邮箱
         /// </summary>
         public string Email { get; set; }
+        public long? CurrencyId { get; set; }
+        public string Company { get; set; }
     }
 }

@@ -51,6 +51,8 @@ namespace OutsideServices
             { "wechat", WeChat.Handle },
             { "wxpay", WxPay.Handle },
             { "hlb", WxPay.Hlb },
+            { "shuncang", ShunCang.Handle },
+            { "newwisdom", NewWisdom.Handle },
         };
 
         public static void Main(string[] args)

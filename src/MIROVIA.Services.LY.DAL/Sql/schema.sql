@@ -2096,7 +2096,8 @@ SELECT a.FID Id, a.FNUMBER Number, a.FORDERID orderid, a.FCUSTOMERID CustomerId,
  f.FSPECIALOPERATIONFEE SpecialOperationFee, f.FPAYCHARGE PayCharge, f.FTOTALAMOUNT TotalAmount, a.FCUSTOMERVOLUME CustomerVolume, f.FUNITPRICE UnitPrice,
  f.FPREFERENTIALAMOUNT PreferentialAmount, f.FCHARGEVOLUME ChargeVolume, a.FTRACKNO TrackNo, f.FCOSTFREIGHT CostFreight, a.FCHANNELSUPPLIERID ChannelSupplierId, a.FPostcode Postcode,
  a.FAddress Address, a.FTEL Tel, a.FMARKS Marks, a.FConsignees Consignees, a.FPORTID PortId, pt.FNAME PortName, a.FSALERID SalerId, s.FNAME SalerName, a.FORDERTYPE OrderType,
- a.FPACKEDDATE PackedDate, a.FDELIVERYDATE DeliveryDate, a.FCUSTNUMER CustNumer, isnull(a.FPRINTCOUNT,0) PrintCount
+ a.FPACKEDDATE PackedDate, a.FDELIVERYDATE DeliveryDate, a.FCUSTNUMER CustNumer, isnull(a.FPRINTCOUNT,0) PrintCount,
+ pt.FNUMBER PortNumber, a.FCITY City, a.FSTATE State
 FROM T_SAL_WAYBILL a LEFT JOIN T_BD_CUSTOMER c ON c.FID=a.FCUSTOMERID LEFT JOIN T_BD_SUPPORTINFO sm ON sm.FID=a.FSHIPPINGMETHODID LEFT JOIN T_BD_SUPPORTINFO gn ON gn.FID=a.FGOODSNATUREID
  LEFT JOIN T_BD_SHIPPINGCHANNELENTRY ch ON ch.FID=a.FSHIPPINGCHANNELID LEFT JOIN T_BD_SUPPORTINFO pf ON pf.FID=ch.FPRINTFORMATID LEFT JOIN T_SAL_WAYBILL_FEE f ON f.FWAYBILLID=a.FID
  LEFT JOIN T_BD_SUPPORTINFO pt ON pt.FID=a.FPORTID LEFT JOIN T_BD_STAFF s ON s.FID=a.FSALERID;
@@ -2199,3 +2200,80 @@ LEFT JOIN T_BD_SHIPPINGCHANNELENTRY ch ON ch.FID = w.FSHIPPINGCHANNELID
 LEFT JOIN T_BD_STAFF sa ON sa.FID = w.FSALERID
 LEFT JOIN T_BD_COMPANY co ON co.FID = w.FCOMPANYID;
 -- 渠道供应商、柜内运单、柜子视图
+
+-- ==== waybill: customers, CRM and docking ====
+
+-- CRM 商机
+CREATE TABLE T_CRM_POTENTIAL (
+    Id bigserial PRIMARY KEY,
+    CustomerName varchar(200),
+    Contacts varchar(100),
+    Tel varchar(100),
+    Level varchar(50),
+    Remarks varchar(1000),
+    Address varchar(500),
+    Stage varchar(100),
+    CustomerId bigint,
+    Status varchar(50),
+    AuditStatus int NOT NULL DEFAULT 0,
+    CallerId bigint,
+    CreaterId bigint,
+    CreateDate timestamp DEFAULT now(),
+    ModifierId bigint,
+    ModifyDate timestamp
+);
+
+-- CRM 客户服务
+CREATE TABLE T_CRM_SERVICE (
+    Id bigserial PRIMARY KEY,
+    CustomerId bigint,
+    Title varchar(200),
+    Contents varchar(2000),
+    Status varchar(50),
+    CallerId bigint,
+    CreaterId bigint,
+    CreateDate timestamp DEFAULT now(),
+    ModifierId bigint,
+    ModifyDate timestamp
+);
+
+-- CRM 跟进状态（SrcType：商机、服务）
+CREATE TABLE T_CRM_DATESTATUS (
+    Id bigserial PRIMARY KEY,
+    SrcType varchar(20),
+    SrcId bigint,
+    FollowDate timestamp,
+    Status varchar(50),
+    Remarks varchar(1000),
+    CreaterId bigint,
+    CreateDate timestamp DEFAULT now()
+);
+
+-- 对接配置：渠道供应商对接的服务商
+CREATE TABLE T_BD_DOCKINGCONFIGURATION (
+    Id bigserial PRIMARY KEY,
+    Service varchar(100),
+    LogisticsProvidersName varchar(200),
+    ChannelSupplierId bigint,
+    AppKey varchar(200),
+    AppSecret varchar(200),
+    CustomerCode varchar(100),
+    Remarks varchar(500),
+    CompanyId bigint,
+    ForbidStatus int NOT NULL DEFAULT 0,
+    CreaterId bigint,
+    CreateDate timestamp DEFAULT now(),
+    ModifierId bigint,
+    ModifyDate timestamp
+);
+
+-- 渠道供应商在新智慧的服务代码
+
+-- 运单视图（NewWisdom/Push）
+
+-- 代购订单、购物车（AliPurchasing；DaiGou 亦用）
+-- 1688 快递所属代购订单；收货仓库编码、邮编；客户币别；水单的账户、币别、方式、流水号、汇率
+ALTER TABLE T_BD_STOCK ADD COLUMN IF NOT EXISTS FNUMBER varchar(50);
+ALTER TABLE T_BD_STOCK ADD COLUMN IF NOT EXISTS FPOSTCODE varchar(50);
+ALTER TABLE T_AR_RECEIPT ADD COLUMN IF NOT EXISTS FPAYTYPE varchar(100);
+ALTER TABLE T_AR_RECEIPT ADD COLUMN IF NOT EXISTS FEXCHANGERATE numeric(18,6);
