@@ -63,7 +63,7 @@ namespace MIROVIA.Services.LY.DAL
                 throw new Exception("收款金额必须大于0");
             }
             newReceiptId = CommonDALHelper.Insert("T_AR_RECEIPT", "FID", receiptModel, "Number", "CustomerId", "Amount", "PaidDate", "Remarks", "CompanyId", "CreaterId",
-                "CurrencyId", "AccountId", "SerialNumber", "FormNO");
+                "CurrencyId", "AccountId", "SerialNumber", "FormNO", "PayType", "ExchangeRate");
             SqlHelper.ExecuteSQL("update T_AR_RECEIPT set FNUMBER='SK'||to_char(now(),'YYYYMMDD')||FID where FID=@Id and isnull(FNUMBER,'')=''", new SqlParameter("@Id", newReceiptId));
             SaveWaterList(newReceiptId, receiptModel.WaterList);
             return newReceiptId > 0;
