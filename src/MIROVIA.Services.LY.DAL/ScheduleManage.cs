@@ -54,7 +54,10 @@ namespace MIROVIA.Services.LY.DAL
 
         public static void Show() { Start("Show", TimeSpan.FromMinutes(10), null); }
 
-        public static void GarteLorWork() { Start("GarteLorWork", TimeSpan.FromMinutes(10), null); }
+        /// <summary>
+        /// GarteLor 推送：发送推送队列中未推送的数据
+        /// </summary>
+        public static void GarteLorWork() { Start("GarteLorWork", TimeSpan.FromMinutes(10), GarteLorDALHelper.GarteLorPush); }
 
         /// <summary>
         /// 地派轨迹推送易境通

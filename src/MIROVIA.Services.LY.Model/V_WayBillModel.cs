@@ -138,5 +138,13 @@ namespace MIROVIA.Services.LY.Model
         /// 是否可查看：1 是
         /// </summary>
         public string IsShow { get; set; }
+        /// <summary>
+        /// 录单人
+        /// </summary>
+        public string CreaterId { get; set; }
+        /// <summary>
+        /// 运单的快递
+        /// </summary>
+        public System.Collections.Generic.List<WayBillExpressModel> ExpressCollection { get; set; }
     }
 }

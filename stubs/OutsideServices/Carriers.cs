@@ -33,6 +33,8 @@ namespace OutsideServices
             };
         }
 
+        private static readonly List<JObject> pushes = new List<JObject>();
+
         private static readonly Dictionary<string, Tuple<JObject, DateTime>> orders = new Dictionary<string, Tuple<JObject, DateTime>>();
 
         /// <summary>
@@ -40,6 +42,8 @@ namespace OutsideServices
         /// or a receiver's address, or one whose reference it already has, else keeps it and answers {reference, trackingNumber}.
         /// POST /carrier/{carrier}/label or /track with {trackingNumber}: the label lines or the events of an order it has (received, then
         /// in transit a day later once that day has come), code 1 for a number it never issued. POST /carrier/{carrier}/cancel removes it.
+        /// POST /carrier/{carrier}/token with {account} answers a token made from it; POST /carrier/{carrier}/push with {type, expressno, data}
+        /// keeps the push and answers how many it has for that express number (refusing one without expressno).
         /// </summary>
         public static Tuple<int, object> Handle(HttpListenerRequest request, string path, string body)
         {
@@ -60,6 +64,20 @@ namespace OutsideServices
                 }
                 orders[number] = Tuple.Create(json, DateTime.Now);
                 return Tuple.Create(200, (object)new { code = 0, data = new { reference, trackingNumber = number } });
+            }
+            if (action == "token")
+            {
+                return Blank(json["account"]) ? Tuple.Create(200, (object)new { code = 1, msg = "account is required" })
+                    : Tuple.Create(200, (object)new { code = 0, data = new { token = Program.IdOf(carrier + (string)json["account"]) } });
+            }
+            if (action == "push")
+            {
+                if (Blank(json["expressno"]))
+                {
+                    return Tuple.Create(200, (object)new { code = 1, msg = "expressno is required" });
+                }
+                pushes.Add(json);
+                return Tuple.Create(200, (object)new { code = 0, data = new { received = pushes.Count(p => (string)p["expressno"] == (string)json["expressno"]) } });
             }
             string trackingNumber = (string)json["trackingNumber"] ?? "";
             Tuple<JObject, DateTime> order;

@@ -1926,3 +1926,18 @@ ALTER TABLE T_BD_CUSTOMER ADD COLUMN IF NOT EXISTS FUNIONID varchar(100);
 ALTER TABLE T_BD_CUSTOMER ADD COLUMN IF NOT EXISTS FAVATARURL varchar(500);
 ALTER TABLE T_BD_COMPANY ADD COLUMN IF NOT EXISTS FGZHAPPID varchar(100);
 ALTER TABLE T_BD_COMPANY ADD COLUMN IF NOT EXISTS FGZHAPPKEY varchar(100);
+
+-- ==== waybill: partners (BelriDex, GarteLor, QiShun, Ninjavan, YiCang, DPE, FB) ====
+-- GarteLor 推送队列：PushDate 为空即未推送，Msg 为上次失败原因
+CREATE TABLE T_BD_GARTELORPUSH (
+    Id serial PRIMARY KEY,
+    Type varchar(50),
+    ExpressNo varchar(100),
+    Data text,
+    Remarks varchar(500),
+    CreateDate timestamp DEFAULT now(),
+    PushDate timestamp,
+    Msg varchar(1000)
+);
+-- 运单付款状态（GarteLor 推送）
+ALTER TABLE T_SAL_WAYBILL ADD COLUMN IF NOT EXISTS FPAYSTATUS varchar(50);
