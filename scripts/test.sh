@@ -15,7 +15,7 @@ create_database $TEST_DB fresh
 rm -rf "$RUN/app" && mkdir -p "$RUN/app"
 cp -r "$APP_SOURCE/bin" "$APP_SOURCE/Global.asax" "$RUN/app/"
 mkdir -p "$RUN/app/Image"  # uploads are saved here before going to object storage
-sed -e "s/Database=mirovia_ly;/Database=$TEST_DB;/" -e "s#127.0.0.1:8090#127.0.0.1:$STUBS_PORT#g" "$APP_SOURCE/Web.config" > "$RUN/app/Web.config"
+sed -e "s/Database=mirovia_ly;/Database=$TEST_DB;/" -e "s#127.0.0.1:8090#127.0.0.1:$STUBS_PORT#g" -e "s#127.0.0.1:8091#127.0.0.1:$((STUBS_PORT + 1))#g" "$APP_SOURCE/Web.config" > "$RUN/app/Web.config"
 stop_program
 stop_stubs
 [ -n "${KEEP_RUNNING:-}" ] || trap 'stop_program; stop_stubs' EXIT

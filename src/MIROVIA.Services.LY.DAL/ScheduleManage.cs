@@ -64,12 +64,12 @@ namespace MIROVIA.Services.LY.DAL
         /// <summary>
         /// 东马客户推送
         /// </summary>
-        public static void DongMaPush_Customer() { Start("DongMaPush_Customer", TimeSpan.FromMinutes(30), null); }
+        public static void DongMaPush_Customer() { Start("DongMaPush_Customer", TimeSpan.FromMinutes(30), () => WstDAL.WstDALHelper.PushCustomerToWst(new Model.Wst.WstCustomerPushModel(), "Asax")); }
 
         /// <summary>
         /// 东马邮件发送
         /// </summary>
-        public static void DongMaSendEmail() { Start("DongMaSendEmail", TimeSpan.FromMinutes(30), null); }
+        public static void DongMaSendEmail() { Start("DongMaSendEmail", TimeSpan.FromMinutes(30), WstDAL.WstDALHelper.PushDongMaEmail); }
 
         /// <summary>
         /// 微信推送 RPA 回收：租约到期或心跳超时的任务退回待领取或记为失败

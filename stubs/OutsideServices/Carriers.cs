@@ -33,6 +33,8 @@ namespace OutsideServices
             };
         }
 
+        private static readonly HashSet<string> customers = new HashSet<string>();
+
         private static readonly Dictionary<string, Tuple<JObject, DateTime>> orders = new Dictionary<string, Tuple<JObject, DateTime>>();
 
         /// <summary>
@@ -40,6 +42,7 @@ namespace OutsideServices
         /// or a receiver's address, or one whose reference it already has, else keeps it and answers {reference, trackingNumber}.
         /// POST /carrier/{carrier}/label or /track with {trackingNumber}: the label lines or the events of an order it has (received, then
         /// in transit a day later once that day has come), code 1 for a number it never issued. POST /carrier/{carrier}/cancel removes it.
+        /// POST /carrier/{carrier}/customer with {code, name, ...} (a partner's customer push): refuses one without code or name, or sent twice.
         /// </summary>
         public static Tuple<int, object> Handle(HttpListenerRequest request, string path, string body)
         {
@@ -60,6 +63,15 @@ namespace OutsideServices
                 }
                 orders[number] = Tuple.Create(json, DateTime.Now);
                 return Tuple.Create(200, (object)new { code = 0, data = new { reference, trackingNumber = number } });
+            }
+            if (action == "customer")
+            {
+                string code = (string)json["code"];
+                if (Blank(code) || Blank(json["name"]) || !customers.Add(carrier + "/" + code))
+                {
+                    return Tuple.Create(200, (object)new { code = 1, msg = "customer code and name are required, once: " + code });
+                }
+                return Tuple.Create(200, (object)new { code = 0, data = new { customerCode = code } });
             }
             string trackingNumber = (string)json["trackingNumber"] ?? "";
             Tuple<JObject, DateTime> order;

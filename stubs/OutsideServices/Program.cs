@@ -35,6 +35,7 @@ namespace OutsideServices
             { "dhl", Dhl.Handle },
             { "comone", ComOne.Handle },
             { "carrier", Carriers.Handle },
+            { "mail", Mail.Handle },
             { "lanyi", Carriers.Order("LY", j => Carriers.Blank(j["Order"]["Address"]) ? "收件地址不能为空" : null) },
             { "zhitong", Carriers.Order("ZT", j => Carriers.Blank(j["Order"]["Tel"]) ? "收件人电话不能为空" : null) },
             { "exteam", Carriers.Order("EC", j => Carriers.Blank(j["Operator"]) || Carriers.Blank(j["Order"]["Address"]) ? "操作人、收件地址不能为空" : null) },
@@ -58,6 +59,7 @@ namespace OutsideServices
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add(string.Format("http://127.0.0.1:{0}/", args[0]));
             listener.Start();
+            Mail.Listen(int.Parse(args[0]) + 1);
             Console.WriteLine("outside services on port " + args[0]);
             while (true)
             {
