@@ -45,14 +45,24 @@ namespace MIROVIA.Services.LY.DAL
         /// <summary>
         /// 阿孚物流推送（YC 新接口）
         /// </summary>
-        public static void AfulogisticsWork_YC_New() { Start("AfulogisticsWork_YC_New", TimeSpan.FromMinutes(10), null); }
+        public static void AfulogisticsWork_YC_New() { Start("AfulogisticsWork_YC_New", TimeSpan.FromMinutes(10), () => AfulogisticsDALHelper.AfulogisticsPush_YC_New()); }
 
         /// <summary>
         /// 阿孚物流推送
         /// </summary>
-        public static void AfulogisticsWork() { Start("AfulogisticsWork", TimeSpan.FromMinutes(10), null); }
+        public static void AfulogisticsWork() { Start("AfulogisticsWork", TimeSpan.FromMinutes(10), () => AfulogisticsDALHelper.AfulogisticsPush()); }
 
-        public static void Show() { Start("Show", TimeSpan.FromMinutes(10), null); }
+        /// <summary>
+        /// 轨迹消息推送：为客户运单的最新轨迹生成待推送消息，并发送小程序订阅消息
+        /// </summary>
+        public static void Show()
+        {
+            Start("Show", TimeSpan.FromMinutes(10), () =>
+            {
+                AppletMessageDALHelper.AddAllPushMessage(new Model.AppletMessageModel { templateId = Library.ConfigHelper.GetConfigValue("WxTrackTemplateId") });
+                AppletMessageDALHelper.PushWeChatSubscriptionMessage(new Model.AppletMessageModel());
+            });
+        }
 
         public static void GarteLorWork() { Start("GarteLorWork", TimeSpan.FromMinutes(10), null); }
 

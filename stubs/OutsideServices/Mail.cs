@@ -47,7 +47,7 @@ namespace OutsideServices
                     StringBuilder data = new StringBuilder();
                     while ((line = reader.ReadLine()) != null && line != ".")
                     {
-                        data.AppendLine(line.StartsWith("..") ? line.Substring(1) : line);
+                        data.Append(line.StartsWith("..") ? line.Substring(1) : line).Append("\r\n");
                     }
                     lock (messages) { messages.Add(Tuple.Create(from, to, Decode(data.ToString()))); }
                     to = new List<string>();
@@ -68,13 +68,16 @@ namespace OutsideServices
         }
 
         /// <summary>
-        /// Headers kept as sent, except =?utf-8?B?..?= words; a base64 body decoded.
+        /// Headers kept as sent, except =?utf-8?B|Q?..?= words; a base64 body decoded.
         /// </summary>
         private static string Decode(string data)
         {
             int split = data.IndexOf("\r\n\r\n");
             string head = split < 0 ? data : data.Substring(0, split), body = split < 0 ? "" : data.Substring(split + 4);
-            head = System.Text.RegularExpressions.Regex.Replace(head, @"=\?utf-8\?B\?([^?]*)\?=", m => Encoding.UTF8.GetString(Convert.FromBase64String(m.Groups[1].Value)), System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            head = System.Text.RegularExpressions.Regex.Replace(head, @"=\?utf-8\?([BQ])\?([^?]*)\?=", m => Encoding.UTF8.GetString(m.Groups[1].Value.ToUpper() == "B"
+                ? Convert.FromBase64String(m.Groups[2].Value)
+                : System.Text.RegularExpressions.Regex.Split(m.Groups[2].Value.Replace('_', ' '), "(=[0-9A-F]{2})").Where(x => x != "")
+                    .SelectMany(x => x.StartsWith("=") ? new[] { Convert.ToByte(x.Substring(1), 16) } : Encoding.ASCII.GetBytes(x)).ToArray()), System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             if (head.IndexOf("Content-Transfer-Encoding: base64", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 body = Encoding.UTF8.GetString(Convert.FromBase64String(body.Replace("\r\n", "").Trim()));

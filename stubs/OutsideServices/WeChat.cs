@@ -1,7 +1,7 @@
 // Stand-in for the WeChat sign-in and messaging API: cgi-bin/token, sns/jscode2session and sns/oauth2/access_token (a code
 // names a user: openid "o"+id, unionid "u"+id; a code beginning with "bad" is refused), wxa/business/getuserphonenumber,
-// cgi-bin/ticket/getticket, wxa/getwxacodeunlimit (a PNG-headed image holding the scene), cgi-bin/qrcode/create and
-// cgi-bin/menu/create. Calls other than token need an access_token it issued.
+// cgi-bin/ticket/getticket, wxa/getwxacodeunlimit (a PNG-headed image holding the scene), cgi-bin/qrcode/create,
+// cgi-bin/menu/create and cgi-bin/message/subscribe/send and /bizsend (refused for a user whose openid it never issued, or no template). Calls other than token need an access_token it issued.
 using System;
 using System.Linq;
 using System.Text;
@@ -46,6 +46,11 @@ namespace OutsideServices
                 case "cgi-bin/qrcode/create":
                     string scene = (string)json.SelectToken("action_info.scene.scene_str") ?? "";
                     return scene == "" ? Error(40053, "invalid scene") : Ok(new { ticket = "QR" + Program.IdOf(scene), expire_seconds = 0, url = "http://weixin.qq.com/q/" + Program.IdOf(scene) });
+                case "cgi-bin/message/subscribe/send":
+                case "cgi-bin/message/subscribe/bizsend":
+                    string touser = (string)json["touser"] ?? "";
+                    return !touser.StartsWith("o") || string.IsNullOrEmpty((string)json["template_id"]) ? Error(43101, "user refuse to accept the msg: " + touser)
+                        : Ok(new { errcode = 0, errmsg = "ok", msgid = Program.IdOf(path + touser + json["data"]) });
                 case "cgi-bin/menu/create":
                     JArray buttons = json["button"] as JArray;
                     return buttons == null || buttons.Count == 0 || buttons.Count > 3 ? Error(40016, "invalid button size") : Ok(new { errcode = 0, errmsg = "ok", buttons = buttons.Count });

@@ -52,5 +52,85 @@ namespace MIROVIA.Services.LY.Tests
             Assert.True(pushed.Any(x => (string)x == b) && !pushed.Any(x => (string)x == a));
             Assert.DoesNotContain(b, Post("/api/Wst/Test", new { Token = Token() })["data"]["SuccessNumber"].Select(x => (string)x));
         }
+
+        private static JArray Mails(string to)
+        {
+            using (HttpClient client = new HttpClient())
+            {
+                return JArray.Parse(client.GetStringAsync(Stubs + "/mail/messages?to=" + Uri.EscapeDataString(to)).Result);
+            }
+        }
+
+        private static long Supplier(string number) => Convert.ToInt64(Sql("select FID from T_BD_CHANNEL_SUPPLIER where FNUMBER=@p0 order by FID limit 1", number).Rows[0][0]);
+
+        [Fact]
+        public void PushedWaybillsAreMailedToDongMaOnce()
+        {
+            string number = U("WS");
+            long id = Id("insert into T_SAL_WAYBILL(FNUMBER,FWSTTRACKNO) values(@p0,'T'||@p0) returning 1*FID", number);
+            // ZalreRo/TestPushEmail runs the DongMaSendEmail timer's work
+            Post("/api/ZalreRo/TestPushEmail", new { });
+            Assert.Contains(number + " T" + number, (string)Mails("dongma@mirovia.local").Last()["text"]);
+            Assert.NotEqual(DBNull.Value, Sql("select FWSTEMAILDATE from T_SAL_WAYBILL where FID=@p0", (int)id).Rows[0][0]);
+            Post("/api/ZalreRo/TestPushEmail", new { });
+            Assert.Single(Mails("dongma@mirovia.local").Where(m => ((string)m["text"]).Contains(number)));
+        }
+
+        [Fact]
+        public void MailIsSentToTheAddressWithItsContent()
+        {
+            string to = U("m").ToLower() + "@example.com";
+            JObject sent = Post("/api/ZalreRo/SendEmailMessage", new { Token = Token(), Number = "WB1", Email = to, Title = "到货通知", Content = "您的包裹已到" });
+            Assert.Equal("邮件发送成功！", (string)sent["msg"]);
+            string text = (string)Mails(to).Single()["text"];
+            Assert.True(text.Contains("到货通知") && text.Contains("您的包裹已到"), text);
+            Assert.Equal("邮件内容不能为空！", (string)Post("/api/ZalreRo/SendEmailMessage", new { Token = Token(), Email = to })["msg"]);
+            Assert.StartsWith("邮件发送失败", (string)Post("/api/ZalreRo/SendEmailMessage", new { Token = Token(), Email = "nobody", Content = "x" })["msg"]);
+            Assert.Equal("身份识别错误，请重新登录！", (string)Post("/api/ZalreRo/SendEmailMessage", new { Token = "bad", Email = to, Content = "x" })["msg"]);
+        }
+
+        [Fact]
+        public void ZalreRoListsItsChannelsWaybillsForTheSalesman()
+        {
+            string a = U("ZR"), b = U("ZR");
+            Sql("insert into T_SAL_WAYBILL(FNUMBER,FCHANNELSUPPLIERID,FSALERID) values(@p0,@p2,900011),(@p1,@p2,900012),(@p0||'X',null,900011)", a, b, Supplier("ZalreRo"));
+            JObject list = Post("/api/ZalreRo/QueryWayBillFromZalreRo", new { Token = Token(postName: "销售", userId: 900011), Number = a, page = 1, limit = 10 });
+            Assert.Equal(a + "|1", list["data"].Single()["Number"] + "|" + list["count"]);
+            Assert.Empty(Post("/api/ZalreRo/QueryWayBillFromZalreRo", new { Token = Token(postName: "销售", userId: 900011), Number = b })["data"]);
+        }
+
+        [Fact]
+        public void TheYcTimerWorkPushesAfulogisticsWaybillsOnce()
+        {
+            string a = U("AF"), b = U("AF");
+            long ok = Id("insert into T_SAL_WAYBILL(FNUMBER,FCHANNELSUPPLIERID,FConsignees,FAddress) values(@p0,@p1,'Ali','Jalan 2') returning 1*FID", a, Supplier("Afulogistics_YC"));
+            long noAddress = Id("insert into T_SAL_WAYBILL(FNUMBER,FCHANNELSUPPLIERID) values(@p0,@p1) returning 1*FID", b, Supplier("Afulogistics_YC"));
+            // ZalreRo/YCPush_Test runs the AfulogisticsWork_YC_New timer's work
+            Post("/api/ZalreRo/YCPush_Test", new { });
+            string track = Sql("select FTRACKNO from T_SAL_WAYBILL where FID=@p0", (int)ok).Rows[0][0].ToString();
+            Assert.StartsWith("AFU", track);
+            Assert.Equal(DBNull.Value, Sql("select FTRACKNO from T_SAL_WAYBILL where FID=@p0", (int)noAddress).Rows[0][0]);
+            Post("/api/ZalreRo/YCPush_Test", new { });
+            Assert.Equal(track, Sql("select FTRACKNO from T_SAL_WAYBILL where FID=@p0", (int)ok).Rows[0][0].ToString());
+        }
+
+        [Fact]
+        public void AmountsAreReadInMalay()
+        {
+            Assert.Equal("ringgit seribu dua ratus tiga puluh empat dan sen lima puluh", (string)Post("/api/ZalreRo/TestTranslate?number=1234.5", new { })["data"]);
+            Assert.Equal("ringgit dua juta sebelas", (string)Post("/api/ZalreRo/TestTranslate?number=2000011", new { })["data"]);
+        }
+
+        [Fact]
+        public void QueuedWeChatMessagesAreSentOnceAndRefusalsReported()
+        {
+            string order = U("WB"), refused = U("WB");
+            Sql("insert into T_BD_APPLETMESSAGE(OpenId,OrderId,Status,TemplateId,OperationDate) values('o123',@p0,'已到港','tpl',now()),('x9',@p1,'已到港','tpl',now())", order, refused);
+            Assert.Equal(1, (int)Post("/api/ZalreRo/TestPush", new { OrderId = order })["data"]);
+            Assert.Equal(0, (int)Post("/api/ZalreRo/TestPush2", new { OrderId = order })["data"]);
+            Assert.Equal(1, Convert.ToInt32(Sql("select IsSend from T_BD_APPLETMESSAGE where OrderId=@p0", order).Rows[0][0]));
+            Assert.Contains("refuse", (string)Post("/api/ZalreRo/TestPush2", new { OrderId = refused })["msg"]);
+            Assert.Equal(0, Convert.ToInt32(Sql("select IsSend from T_BD_APPLETMESSAGE where OrderId=@p0", refused).Rows[0][0]));
+        }
     }
 }
