@@ -1933,3 +1933,12 @@ ALTER TABLE T_SAL_WAYBILL ADD COLUMN IF NOT EXISTS FWSTPUSHDATE timestamp;
 ALTER TABLE T_SAL_WAYBILL ADD COLUMN IF NOT EXISTS FWSTEMAILDATE timestamp;
 ALTER TABLE T_BD_CUSTOMER ADD COLUMN IF NOT EXISTS FWSTPUSHDATE timestamp;
 INSERT INTO T_BD_CHANNEL_SUPPLIER(FNUMBER,FNAME) VALUES('ZalreRo','ZalreRo'),('Afulogistics','阿孚物流'),('Afulogistics_YC','阿孚物流（YC）');
+-- 老师（WelmeVia/QueryTeach）
+CREATE TABLE T_BD_TEACH (
+    Id serial PRIMARY KEY,
+    Name varchar(100),
+    Tel varchar(50),
+    Remarks varchar(500),
+    ForbidStatus int NOT NULL DEFAULT 0,
+    CreateDate timestamp DEFAULT now()
+);
