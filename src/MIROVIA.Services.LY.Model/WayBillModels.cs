@@ -13,5 +13,9 @@ namespace MIROVIA.Services.LY.Model
         /// </summary>
         public string SubmitStatus { get; set; }
         public List<V_WayBillModel> v_WayBills { get; set; }
+        /// <summary>
+        /// 百世快递批量下单的运单
+        /// </summary>
+        public List<BestIncWayBillModel> BestIncWayBills { get; set; }
     }
 }

@@ -145,7 +145,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                             parentname = "无";
                         level =1;
                         }
-                        sql2+= "INSERT INTO [dbo].[T_BD_AREACODE]([FPORTID],[FCODE],[FNAME],[FPARENTNAME] ,[FLEVEL]) VALUES('"+ portid + "','"+ EscapeSql(postcode) + "','"+ EscapeSql(county.Trim()) + "','"+ EscapeSql(parentname.Trim()) + "',"+ level + ")";
+                        sql2+= "INSERT INTO T_BD_AREACODE(FPORTID,FCODE,FNAME,FPARENTNAME ,FLEVEL) VALUES('"+ portid + "','"+ EscapeSql(postcode) + "','"+ EscapeSql(county.Trim()) + "','"+ EscapeSql(parentname.Trim()) + "',"+ level + ");";
                     }
                     if (countn == 0)
                     {
@@ -259,7 +259,7 @@ where a.FLEVEL=4;";
                         }
                         areaName = drsPort[0]["GUOID"]?.ToString() + "," + drsPort[0]["SHENGID"]?.ToString() + "," + drsPort[0]["SHIID"]?.ToString() + "," + drsPort[0]["QUID"]?.ToString() + ",";
                         
-                        sql2 += @"INSERT INTO [dbo].[T_BD_SELFPICKUPPOINT]([FSELFPICKUPPOINT] ,[FDETAILLADDRESS] ,[FFORAREA] ,[FFORAREAID],[FFULLNAME],[FTEL] ,[FPHONE],[FPOSTALCODE],FSHIPPINGIDS,FSHIPPINGNAMES)VALUES('" + EscapeSql(S_name) + "','" + EscapeSql(S_address) + "','" + EscapeSql(area) + "','" + EscapeSql(areaName) + "','" + EscapeSql(U_name) + "','" + EscapeSql(Phone) + "','" + EscapeSql(Telephone) + "','" + EscapeSql(S_postcode) + "','" + EscapeSql(arrFID) + "','" + EscapeSql(arrName) + "')";
+                        sql2 += @"INSERT INTO T_BD_SELFPICKUPPOINT(FSELFPICKUPPOINT ,FDETAILLADDRESS ,FFORAREA ,FFORAREAID,FFULLNAME,FTEL ,FPHONE,FPOSTALCODE,FSHIPPINGIDS,FSHIPPINGNAMES)VALUES('" + EscapeSql(S_name) + "','" + EscapeSql(S_address) + "','" + EscapeSql(area) + "','" + EscapeSql(areaName) + "','" + EscapeSql(U_name) + "','" + EscapeSql(Phone) + "','" + EscapeSql(Telephone) + "','" + EscapeSql(S_postcode) + "','" + EscapeSql(arrFID) + "','" + EscapeSql(arrName) + "');";
                 }
                 if (count == 0)
                 {
