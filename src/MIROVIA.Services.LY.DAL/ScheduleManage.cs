@@ -45,14 +45,24 @@ namespace MIROVIA.Services.LY.DAL
         /// <summary>
         /// 阿孚物流推送（YC 新接口）
         /// </summary>
-        public static void AfulogisticsWork_YC_New() { Start("AfulogisticsWork_YC_New", TimeSpan.FromMinutes(10), null); }
+        public static void AfulogisticsWork_YC_New() { Start("AfulogisticsWork_YC_New", TimeSpan.FromMinutes(10), () => AfulogisticsDALHelper.AfulogisticsPush_YC_New()); }
 
         /// <summary>
         /// 阿孚物流推送
         /// </summary>
-        public static void AfulogisticsWork() { Start("AfulogisticsWork", TimeSpan.FromMinutes(10), null); }
+        public static void AfulogisticsWork() { Start("AfulogisticsWork", TimeSpan.FromMinutes(10), () => AfulogisticsDALHelper.AfulogisticsPush()); }
 
-        public static void Show() { Start("Show", TimeSpan.FromMinutes(10), null); }
+        /// <summary>
+        /// 轨迹消息推送：为客户运单的最新轨迹生成待推送消息，并发送小程序订阅消息
+        /// </summary>
+        public static void Show()
+        {
+            Start("Show", TimeSpan.FromMinutes(10), () =>
+            {
+                AppletMessageDALHelper.AddAllPushMessage(new Model.AppletMessageModel { templateId = Library.ConfigHelper.GetConfigValue("WxTrackTemplateId") });
+                AppletMessageDALHelper.PushWeChatSubscriptionMessage(new Model.AppletMessageModel());
+            });
+        }
 
         /// <summary>
         /// GarteLor 推送：发送推送队列中未推送的数据
@@ -67,12 +77,12 @@ namespace MIROVIA.Services.LY.DAL
         /// <summary>
         /// 东马客户推送
         /// </summary>
-        public static void DongMaPush_Customer() { Start("DongMaPush_Customer", TimeSpan.FromMinutes(30), null); }
+        public static void DongMaPush_Customer() { Start("DongMaPush_Customer", TimeSpan.FromMinutes(30), () => WstDAL.WstDALHelper.PushCustomerToWst(new Model.Wst.WstCustomerPushModel(), "Asax")); }
 
         /// <summary>
         /// 东马邮件发送
         /// </summary>
-        public static void DongMaSendEmail() { Start("DongMaSendEmail", TimeSpan.FromMinutes(30), null); }
+        public static void DongMaSendEmail() { Start("DongMaSendEmail", TimeSpan.FromMinutes(30), WstDAL.WstDALHelper.PushDongMaEmail); }
 
         /// <summary>
         /// 微信推送 RPA 回收：租约到期或心跳超时的任务退回待领取或记为失败

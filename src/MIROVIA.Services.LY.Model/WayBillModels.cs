@@ -17,5 +17,8 @@ namespace MIROVIA.Services.LY.Model
         /// 骏川运单（对接推送）
         /// </summary>
         public List<JunChuanWayBillModel> JunChuanWayBills { get; set; }
+        /// 百世快递批量下单的运单
+        /// </summary>
+        public List<BestIncWayBillModel> BestIncWayBills { get; set; }
     }
 }

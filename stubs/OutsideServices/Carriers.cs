@@ -34,6 +34,7 @@ namespace OutsideServices
         }
 
         private static readonly List<JObject> pushes = new List<JObject>();
+        private static readonly HashSet<string> customers = new HashSet<string>();
 
         private static readonly Dictionary<string, Tuple<JObject, DateTime>> orders = new Dictionary<string, Tuple<JObject, DateTime>>();
 
@@ -44,6 +45,7 @@ namespace OutsideServices
         /// in transit a day later once that day has come), code 1 for a number it never issued. POST /carrier/{carrier}/cancel removes it.
         /// POST /carrier/{carrier}/token with {account} answers a token made from it; POST /carrier/{carrier}/push with {type, expressno, data}
         /// keeps the push and answers how many it has for that express number (refusing one without expressno).
+        /// POST /carrier/{carrier}/customer with {code, name, ...} (a partner's customer push): refuses one without code or name, or sent twice.
         /// </summary>
         public static Tuple<int, object> Handle(HttpListenerRequest request, string path, string body)
         {
@@ -78,6 +80,15 @@ namespace OutsideServices
                 }
                 pushes.Add(json);
                 return Tuple.Create(200, (object)new { code = 0, data = new { received = pushes.Count(p => (string)p["expressno"] == (string)json["expressno"]) } });
+            }
+            if (action == "customer")
+            {
+                string code = (string)json["code"];
+                if (Blank(code) || Blank(json["name"]) || !customers.Add(carrier + "/" + code))
+                {
+                    return Tuple.Create(200, (object)new { code = 1, msg = "customer code and name are required, once: " + code });
+                }
+                return Tuple.Create(200, (object)new { code = 0, data = new { customerCode = code } });
             }
             string trackingNumber = (string)json["trackingNumber"] ?? "";
             Tuple<JObject, DateTime> order;
