@@ -2012,13 +2012,21 @@ CREATE TABLE T_BD_AREACODE (
     FNAME varchar(200),
     FCODE varchar(50),
     FPORTID bigint,
-    FPARENTID bigint
+    FPARENTID bigint,
+    FPARENTNAME varchar(200)
 );
 CREATE TABLE T_BD_SELFPICKUPPOINT (
     FID serial PRIMARY KEY,
     FSELFPICKUPPOINT varchar(200),
     FDETAILLADDRESS varchar(500),
-    FFORAREA varchar(200),
+    FFORAREA varchar(500),
+    FFORAREAID varchar(200),
+    FFULLNAME varchar(200),
+    FTEL varchar(50),
+    FPHONE varchar(50),
+    FPOSTALCODE varchar(50),
+    FSHIPPINGIDS varchar(500),
+    FSHIPPINGNAMES varchar(1000),
     FSTATUS varchar(50)
 );
 ALTER TABLE T_BD_SHIPPINGMARKS ADD COLUMN IF NOT EXISTS FSELFPICKUPPOINTID bigint;
@@ -2309,26 +2317,3 @@ CREATE TABLE T_BD_TEACH (
     CreateDate timestamp DEFAULT now()
 );
 INSERT INTO T_BD_CHANNEL_SUPPLIER(FNUMBER,FNAME) VALUES('BestInc','百世快递');
--- 邮编地区（百世导入）：FLEVEL 1 国家，2 省，3 市，4 区
-CREATE TABLE T_BD_AREACODE (
-    FID serial PRIMARY KEY,
-    FPORTID int,
-    FCODE varchar(50),
-    FNAME varchar(200),
-    FPARENTNAME varchar(200),
-    FLEVEL int
-);
--- 自提点（百世导入）
-CREATE TABLE T_BD_SELFPICKUPPOINT (
-    FID serial PRIMARY KEY,
-    FSELFPICKUPPOINT varchar(200),
-    FDETAILLADDRESS varchar(500),
-    FFORAREA varchar(500),
-    FFORAREAID varchar(200),
-    FFULLNAME varchar(200),
-    FTEL varchar(50),
-    FPHONE varchar(50),
-    FPOSTALCODE varchar(50),
-    FSHIPPINGIDS varchar(500),
-    FSHIPPINGNAMES varchar(1000)
-);
