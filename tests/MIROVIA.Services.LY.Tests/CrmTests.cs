@@ -113,7 +113,9 @@ namespace MIROVIA.Services.LY.Tests
             JObject again = Post("/api/AliPurchasing/RefundOrder", new { Token = Token(), FID = order.ToString() });
             Assert.StartsWith("退款失败：", (string)again["msg"]);
             Assert.Equal("88.00|电商取消返还余额|2|0", Receipts());
-            Assert.Equal("退款失败,未查询到订单信息", (string)Post("/api/AliPurchasing/RefundOrder", new { Token = Token(), FID = Order(customer, "待审核").ToString() })["msg"]);
+            long fresh = Order(customer, "待审核");
+            Sql("delete from T_AR_WRITEOFFRECORDS where FSRCID=@p0", fresh);
+            Assert.Equal("退款失败,未查询到订单信息", (string)Post("/api/AliPurchasing/RefundOrder", new { Token = Token(), FID = fresh.ToString() })["msg"]);
         }
 
         [Fact]

@@ -12,7 +12,7 @@ namespace MIROVIA.Services.LY.Tests
         public void BadgesAreCountedForTheCustomer()
         {
             int customer = (int)Sql("insert into T_BD_CUSTOMER(FNAME) values(@p0) returning FID", "home" + Guid.NewGuid().ToString("N")).Rows[0][0];
-            Sql("insert into T_BD_CUSTOMER_COUPON(FCUSTOMERID,FCOUPONID,FWAYBILLID) values(@p0,1,null),(@p0,2,null),(@p0,3,99)", customer);
+            Sql("insert into T_BD_CUSTOMER_COUPON(FCUSTOMERID,FCOUPONID,FWAYBILLID) values(@p0,-1,null),(@p0,-2,null),(@p0,-3,99)", customer);
             Sql("insert into T_SAL_DELIVERYEXPRESS(FEXPRESSNO,FCUSTOMERID,FSTATUS) values('a',@p0,'待入库'),('b',@p0,'已入库'),('c',@p0,'已入库')", customer);
             int bill = (int)Sql("insert into T_SAL_WAYBILL(FNUMBER,FCUSTOMERID,FSTATUS) values('h1',@p0,'待打包') returning FID", customer).Rows[0][0];
             Sql("insert into T_SAL_WAYBILL_FEE(FWAYBILLID,FTOTALAMOUNT,FPAYMENTSTATUS) values(@p0,10,'未付款')", bill);
