@@ -13,5 +13,9 @@ namespace MIROVIA.Services.LY.Model
         /// </summary>
         public string SubmitStatus { get; set; }
         public List<V_WayBillModel> v_WayBills { get; set; }
+        public List<BsdexpWayBillModel> BsdexpWayBills { get; set; }
+        public List<BadatongWayBillModel> BadatongWayBills { get; set; }
+        public List<ComoneWayBillModel> ComoneWayBills { get; set; }
+        public List<ItdidaWayBillModel> ItdidaWayBills { get; set; }
     }
 }

@@ -1926,3 +1926,13 @@ ALTER TABLE T_BD_CUSTOMER ADD COLUMN IF NOT EXISTS FUNIONID varchar(100);
 ALTER TABLE T_BD_CUSTOMER ADD COLUMN IF NOT EXISTS FAVATARURL varchar(500);
 ALTER TABLE T_BD_COMPANY ADD COLUMN IF NOT EXISTS FGZHAPPID varchar(100);
 ALTER TABLE T_BD_COMPANY ADD COLUMN IF NOT EXISTS FGZHAPPKEY varchar(100);
+
+-- ==== waybill: carriers (1小时达, Flash, Bsdexp, 绑大通, COMONE, 白俄) ====
+CREATE TABLE IF NOT EXISTS T_SAL_WAYBILL_CARRIER (
+    Id serial PRIMARY KEY,
+    WayBillId int,
+    Carrier varchar(50),
+    TrackNo varchar(100),
+    CreaterId int,
+    CreateDate timestamp DEFAULT now()
+);

@@ -43,7 +43,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 HttpResponseMessage response = client.GetAsync(url).Result;
                 if (response.IsSuccessStatusCode)
                 {
-                    using (var fileStream = new FileStream(filePath, FileMode.Create))
+                    using (var fileStream = new FileStream(DAL.JYWMS.fileoperate.LocalPath(filePath), FileMode.Create))
                     {
                         response.Content.CopyToAsync(fileStream).Wait();
                     }

@@ -61,7 +61,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 HttpResponseMessage response = client.GetAsync(apiUrl).Result;
                 if (response.IsSuccessStatusCode)
                 {
-                    using (var fs = new FileStream(localFilePath, FileMode.Create))
+                    using (var fs = new FileStream(DAL.JYWMS.fileoperate.LocalPath(localFilePath), FileMode.Create))
                     {
                         response.Content.CopyToAsync(fs).Wait();
                     }
