@@ -35,7 +35,7 @@ namespace MIROVIA.Services.LY.Tests
 
         private static int Pages(string url) => Pages(Send(HttpMethod.Get, "/" + url, null).Content.ReadAsByteArrayAsync().Result);
 
-        private static JArray List(string path, long id, string token = null)
+        private static JArray List(string path, string token = null)
         {
             return (JArray)Post(path, new { Token = token ?? Token(), page = 1, limit = 50 })["data"];
         }
@@ -46,7 +46,7 @@ namespace MIROVIA.Services.LY.Tests
             long w = WayBill("IOH");
             Assert.Equal(0, (int)Post("/api/InOneHour/InOneHourPush", new { Token = Token(), Id = w })["code"]);
             string trackNo = TrackNo(w, "InOneHour");
-            Assert.Contains(List("/api/InOneHour/QueryWayBillInfo", w), x => (long)x["Id"] == w && (string)x["TrackNO"] == trackNo);
+            Assert.Contains(List("/api/InOneHour/QueryWayBillInfo"), x => (long)x["Id"] == w && (string)x["TrackNO"] == trackNo);
             JObject print = Post("/api/InOneHour/InOneHourPrint", new { Token = Token(), Id = w });
             Assert.Equal(1, Pages((string)print["data"]["Url"]));
 
@@ -64,7 +64,7 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Contains("receiver address are required", (string)batch["msg"]);
             string trackNo = TrackNo(a, "FlashExpress");
             Assert.Empty(Sql("select 1 from T_SAL_WAYBILL_CARRIER where WayBillId=@p0", (int)b).Rows);
-            Assert.Single(List("/api/FlashExpress/QueryWayBillToFlashExpress", a).Where(x => (long)x["Id"] == a));
+            Assert.Single(List("/api/FlashExpress/QueryWayBillToFlashExpress").Where(x => (long)x["Id"] == a));
 
             JObject label = Post("/api/FlashExpress/GetSmallLabelFile", new { Token = Token(), TrackNO = trackNo });
             Assert.Equal(1, Pages((string)label["msg"]));
@@ -87,7 +87,7 @@ namespace MIROVIA.Services.LY.Tests
             Post("/api/" + carrier + "/BatchCreateOrder", body);
             TrackNo(a, carrier);
             TrackNo(b, carrier);
-            Assert.Equal(2, List("/api/" + carrier + "/QueryWayBillFrom" + carrier, a).Count(x => (long)x["Id"] == a || (long)x["Id"] == b));
+            Assert.Equal(2, List("/api/" + carrier + "/QueryWayBillFrom" + carrier).Count(x => (long)x["Id"] == a || (long)x["Id"] == b));
             JObject answer = Post("/api/" + carrier + "/" + print, new { Token = Token(), ids = a + "," + b });
             Assert.Equal(2, Pages((string)answer["data"]));
 
@@ -107,7 +107,7 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Equal(1, (int)batch["code"]);
             Assert.Contains("部分不符合推送条件", (string)batch["msg"]);
             TrackNo(a, carrier);
-            Assert.Single(List("/api/" + carrier + "/QueryWayBillFrom" + carrier, a).Where(x => (long)x["Id"] == a || (long)x["Id"] == b));
+            Assert.Single(List("/api/" + carrier + "/QueryWayBillFrom" + carrier).Where(x => (long)x["Id"] == a || (long)x["Id"] == b));
 
             JObject answer = Post("/api/" + carrier + "/" + print, new { Token = Token(), Id = a });
             Assert.Equal(0, (int)answer["code"]);
@@ -121,7 +121,7 @@ namespace MIROVIA.Services.LY.Tests
             long mine = WayBill("SM", saler: 900123), other = WayBill("SM", saler: 900124);
             JObject body = new JObject { ["Token"] = Token(), ["ComoneWayBills"] = new JArray(new JObject { ["Id"] = mine }, new JObject { ["Id"] = other }) };
             Assert.Equal(0, (int)Post("/api/Comone/BatchCreateOrder", body)["code"]);
-            JArray seen = List("/api/Comone/QueryWayBillFromComone", mine, Token(900123, "销售员"));
+            JArray seen = List("/api/Comone/QueryWayBillFromComone", Token(900123, "销售员"));
             Assert.Contains(seen, x => (long)x["Id"] == mine);
             Assert.DoesNotContain(seen, x => (long)x["Id"] == other);
 
