@@ -20,5 +20,9 @@ namespace MIROVIA.Services.LY.Model
         /// 百世快递批量下单的运单
         /// </summary>
         public List<BestIncWayBillModel> BestIncWayBills { get; set; }
+        public List<BsdexpWayBillModel> BsdexpWayBills { get; set; }
+        public List<BadatongWayBillModel> BadatongWayBills { get; set; }
+        public List<ComoneWayBillModel> ComoneWayBills { get; set; }
+        public List<ItdidaWayBillModel> ItdidaWayBills { get; set; }
     }
 }

@@ -2317,3 +2317,13 @@ CREATE TABLE T_BD_TEACH (
     CreateDate timestamp DEFAULT now()
 );
 INSERT INTO T_BD_CHANNEL_SUPPLIER(FNUMBER,FNAME) VALUES('BestInc','百世快递');
+
+-- ==== waybill: carriers (1小时达, Flash, Bsdexp, 绑大通, COMONE, 白俄) ====
+CREATE TABLE IF NOT EXISTS T_SAL_WAYBILL_CARRIER (
+    Id serial PRIMARY KEY,
+    WayBillId int,
+    Carrier varchar(50),
+    TrackNo varchar(100),
+    CreaterId int,
+    CreateDate timestamp DEFAULT now()
+);
