@@ -26,6 +26,10 @@ namespace MIROVIA.Services.LY.Model
         public string CreateDate { get; set; }
         public string InsideNO { get; set; }
         public string DeliveryMethod { get; set; }
+        /// <summary>
+        /// 递派跟踪号
+        /// </summary>
+        public string TrackNo { get; set; }
     }
 
     /// <summary>

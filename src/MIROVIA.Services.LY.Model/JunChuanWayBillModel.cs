@@ -7,5 +7,20 @@ namespace MIROVIA.Services.LY.Model
     {
         public long? Id { get; set; }
         public string Number { get; set; }
+        /// <summary>
+        /// 打印的运单Id，逗号分隔（为空时取 Id）
+        /// </summary>
+        public string Ids { get; set; }
+        public long? SalerId { get; set; }
+        public string Consignees { get; set; }
+        public string Tel { get; set; }
+        public string Address { get; set; }
+        public int? Qty { get; set; }
+        public decimal? Weight { get; set; }
+        /// <summary>
+        /// 承运商跟踪号
+        /// </summary>
+        public string TrackNo { get; set; }
+        public string CreateDate { get; set; }
     }
 }

@@ -138,5 +138,9 @@ namespace MIROVIA.Services.LY.Model
         /// 是否可查看：1 是
         /// </summary>
         public string IsShow { get; set; }
+        /// <summary>
+        /// 晋丰者世纪打印的运单号，逗号分隔
+        /// </summary>
+        public string CustNumer { get; set; }
     }
 }

@@ -13,5 +13,10 @@ namespace MIROVIA.Services.LY.Model
         /// </summary>
         public string SubmitStatus { get; set; }
         public List<V_WayBillModel> v_WayBills { get; set; }
+        public List<JunChuanWayBillModel> JunChuanWayBills { get; set; }
+        public List<K5WayBillModel> K5WayBills { get; set; }
+        public List<TdbomsModel.TdbomsWayBillModel> tdbomsWayBills { get; set; }
+        public List<YTOExpressWayBillModel> YTOExpressWayBills { get; set; }
+        public List<YellowDuckWayBillModel> yellowDuckWayBills { get; set; }
     }
 }
