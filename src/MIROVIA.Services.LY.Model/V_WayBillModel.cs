@@ -146,5 +146,8 @@ namespace MIROVIA.Services.LY.Model
         /// 运单的快递
         /// </summary>
         public System.Collections.Generic.List<WayBillExpressModel> ExpressCollection { get; set; }
+        /// 晋丰者世纪打印的运单号，逗号分隔
+        /// </summary>
+        public string CustNumer { get; set; }
     }
 }

@@ -24,5 +24,9 @@ namespace MIROVIA.Services.LY.Model
         public List<BadatongWayBillModel> BadatongWayBills { get; set; }
         public List<ComoneWayBillModel> ComoneWayBills { get; set; }
         public List<ItdidaWayBillModel> ItdidaWayBills { get; set; }
+        public List<K5WayBillModel> K5WayBills { get; set; }
+        public List<TdbomsModel.TdbomsWayBillModel> tdbomsWayBills { get; set; }
+        public List<YTOExpressWayBillModel> YTOExpressWayBills { get; set; }
+        public List<YellowDuckWayBillModel> yellowDuckWayBills { get; set; }
     }
 }

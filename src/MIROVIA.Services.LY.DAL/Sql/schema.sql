@@ -2327,3 +2327,7 @@ CREATE TABLE IF NOT EXISTS T_SAL_WAYBILL_CARRIER (
     CreaterId int,
     CreateDate timestamp DEFAULT now()
 );
+
+-- ==== waybill: carriers B (JunChuan, K5, Tdboms, Teexpress, YTOExpress, YellowDuck) ====
+-- 承运商的运单为渠道供应商（T_BD_CHANNEL_SUPPLIER.FNUMBER）为该承运商编码的运单；递派跟踪号写回地派单
+ALTER TABLE T_SAL_DIPAIORDER ADD COLUMN IF NOT EXISTS TrackNo varchar(100);
