@@ -13,5 +13,10 @@ namespace MIROVIA.Services.LY.Model
         /// </summary>
         public string SubmitStatus { get; set; }
         public List<V_WayBillModel> v_WayBills { get; set; }
+        public List<Params.AlfredWayBillModel> AlfredWayBills { get; set; }
+        /// <summary>
+        /// 打单方式：single 每票一个文件
+        /// </summary>
+        public string MethodTypeName { get; set; }
     }
 }

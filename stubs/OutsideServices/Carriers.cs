@@ -40,6 +40,7 @@ namespace OutsideServices
         /// or a receiver's address, or one whose reference it already has, else keeps it and answers {reference, trackingNumber}.
         /// POST /carrier/{carrier}/label or /track with {trackingNumber}: the label lines or the events of an order it has (received, then
         /// in transit a day later once that day has come), code 1 for a number it never issued. POST /carrier/{carrier}/cancel removes it.
+        /// POST /carrier/{carrier}/token answers a token made from the request; /products with {country} answers its products (standard, express).
         /// </summary>
         public static Tuple<int, object> Handle(HttpListenerRequest request, string path, string body)
         {
@@ -60,6 +61,12 @@ namespace OutsideServices
                 }
                 orders[number] = Tuple.Create(json, DateTime.Now);
                 return Tuple.Create(200, (object)new { code = 0, data = new { reference, trackingNumber = number } });
+            }
+            if (action == "token" || action == "products")
+            {
+                string id = Program.IdOf(carrier + body);
+                return Tuple.Create(200, action == "token" ? (object)new { code = 0, data = new { token = id, expiresIn = 3600 } }
+                    : new { code = 0, data = new[] { "STD", "EXP" }.Select(s => new { code = carrier.ToUpper() + "-" + (string)json["country"] + "-" + s, name = (string)json["country"] + " " + s }) });
             }
             string trackingNumber = (string)json["trackingNumber"] ?? "";
             Tuple<JObject, DateTime> order;

@@ -1926,3 +1926,14 @@ ALTER TABLE T_BD_CUSTOMER ADD COLUMN IF NOT EXISTS FUNIONID varchar(100);
 ALTER TABLE T_BD_CUSTOMER ADD COLUMN IF NOT EXISTS FAVATARURL varchar(500);
 ALTER TABLE T_BD_COMPANY ADD COLUMN IF NOT EXISTS FGZHAPPID varchar(100);
 ALTER TABLE T_BD_COMPANY ADD COLUMN IF NOT EXISTS FGZHAPPKEY varchar(100);
+
+-- ==== waybill: carriers (WanLiFu, Kerry, ASIAExpress, Alfred, myGDEX) ====
+-- 推送到承运商的运单：承运商单号与推送时间
+CREATE TABLE IF NOT EXISTS T_SAL_CARRIERORDER (
+    Id serial PRIMARY KEY,
+    WayBillId int,
+    Carrier varchar(50),
+    TrackNo varchar(100),
+    CreaterId int,
+    CreateDate timestamp DEFAULT now()
+);

@@ -186,7 +186,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     #region 保存pdf至本地
                     var sExportPath = ConfigHelper.GetConfigValue(ConfigKey.ExportFilePath);
                     var sExportFileName = $@"{ExportFilePath.ShippingLabelPath}";
-                    var sSaveFilePath = $@"{sExportPath}\{sExportFileName}";
+                    var sSaveFilePath = MIROVIA.Services.LY.DAL.JYWMS.fileoperate.LocalPath($@"{sExportPath}\{sExportFileName}");
                     if (!System.IO.Directory.Exists(sSaveFilePath))
                     {
                         System.IO.Directory.CreateDirectory(sSaveFilePath);
