@@ -28,5 +28,10 @@ namespace MIROVIA.Services.LY.Model
         public List<TdbomsModel.TdbomsWayBillModel> tdbomsWayBills { get; set; }
         public List<YTOExpressWayBillModel> YTOExpressWayBills { get; set; }
         public List<YellowDuckWayBillModel> yellowDuckWayBills { get; set; }
+        public List<Params.AlfredWayBillModel> AlfredWayBills { get; set; }
+        /// <summary>
+        /// 打单方式：single 每票一个文件
+        /// </summary>
+        public string MethodTypeName { get; set; }
     }
 }

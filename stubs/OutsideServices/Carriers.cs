@@ -46,6 +46,7 @@ namespace OutsideServices
         /// POST /carrier/{carrier}/token with {account} answers a token made from it; POST /carrier/{carrier}/push with {type, expressno, data}
         /// keeps the push and answers how many it has for that express number (refusing one without expressno).
         /// POST /carrier/{carrier}/customer with {code, name, ...} (a partner's customer push): refuses one without code or name, or sent twice.
+        /// POST /carrier/{carrier}/products with {country} answers that country's products (standard, express).
         /// </summary>
         public static Tuple<int, object> Handle(HttpListenerRequest request, string path, string body)
         {
@@ -70,7 +71,7 @@ namespace OutsideServices
             if (action == "token")
             {
                 return Blank(json["account"]) ? Tuple.Create(200, (object)new { code = 1, msg = "account is required" })
-                    : Tuple.Create(200, (object)new { code = 0, data = new { token = Program.IdOf(carrier + (string)json["account"]) } });
+                    : Tuple.Create(200, (object)new { code = 0, data = new { token = Program.IdOf(carrier + (string)json["account"]), expiresIn = 3600 } });
             }
             if (action == "push")
             {
@@ -89,6 +90,10 @@ namespace OutsideServices
                     return Tuple.Create(200, (object)new { code = 1, msg = "customer code and name are required, once: " + code });
                 }
                 return Tuple.Create(200, (object)new { code = 0, data = new { customerCode = code } });
+            }
+            if (action == "products")
+            {
+                return Tuple.Create(200, (object)new { code = 0, data = new[] { "STD", "EXP" }.Select(s => new { code = carrier.ToUpper() + "-" + (string)json["country"] + "-" + s, name = (string)json["country"] + " " + s }) });
             }
             string trackingNumber = (string)json["trackingNumber"] ?? "";
             Tuple<JObject, DateTime> order;

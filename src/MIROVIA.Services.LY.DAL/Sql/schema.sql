@@ -2331,3 +2331,14 @@ CREATE TABLE IF NOT EXISTS T_SAL_WAYBILL_CARRIER (
 -- ==== waybill: carriers B (JunChuan, K5, Tdboms, Teexpress, YTOExpress, YellowDuck) ====
 -- 承运商的运单为渠道供应商（T_BD_CHANNEL_SUPPLIER.FNUMBER）为该承运商编码的运单；递派跟踪号写回地派单
 ALTER TABLE T_SAL_DIPAIORDER ADD COLUMN IF NOT EXISTS TrackNo varchar(100);
+
+-- ==== waybill: carriers (WanLiFu, Kerry, ASIAExpress, Alfred, myGDEX) ====
+-- 推送到承运商的运单：承运商单号与推送时间
+CREATE TABLE IF NOT EXISTS T_SAL_CARRIERORDER (
+    Id serial PRIMARY KEY,
+    WayBillId int,
+    Carrier varchar(50),
+    TrackNo varchar(100),
+    CreaterId int,
+    CreateDate timestamp DEFAULT now()
+);
