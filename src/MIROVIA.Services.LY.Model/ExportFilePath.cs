@@ -10,5 +10,6 @@ namespace MIROVIA.Services.LY.Model
         public const string dAccountStatementTemplate_fs = @"Template\dAccountStatementTemplate_fs.xlsx";
         public const string dAccountStatementTemplate_yc = @"Template\dAccountStatementTemplate_yc.xlsx";
         public const string dAccountStatementTemplate_ZTZG = @"Template\dAccountStatementTemplate_ZTZG.xlsx";
+        public const string ShippingLabelPath = "ShippingLabel";
     }
 }

@@ -13,5 +13,7 @@ namespace MIROVIA.Services.LY.Model
         /// </summary>
         public string SubmitStatus { get; set; }
         public List<V_WayBillModel> v_WayBills { get; set; }
+        public List<JunChuanWayBillModel> JunChuanWayBills { get; set; }
+        public List<JygjexpWayBillModel> JygjexpWayBills { get; set; }
     }
 }

@@ -40,12 +40,25 @@ namespace OutsideServices
         /// or a receiver's address, or one whose reference it already has, else keeps it and answers {reference, trackingNumber}.
         /// POST /carrier/{carrier}/label or /track with {trackingNumber}: the label lines or the events of an order it has (received, then
         /// in transit a day later once that day has come), code 1 for a number it never issued. POST /carrier/{carrier}/cancel removes it.
+        /// POST /carrier/xzh/api/v5/shipment/create plays 新智慧 (NewWisdom): {status:1, data:{shipment:{shipment_id}}}, or status 0 with info.
         /// </summary>
         public static Tuple<int, object> Handle(HttpListenerRequest request, string path, string body)
         {
             string[] parts = path.Split('/');
             string carrier = parts[0], action = parts.Length > 1 ? parts[1] : "";
             JObject json = string.IsNullOrWhiteSpace(body) ? new JObject() : JObject.Parse(body);
+            if (action == "api")
+            {
+                // 新智慧 (XZH) api/v5/shipment/create: {shipment:{service, to_address:{name, tel, address_1, ...}, parcels:[...]}} with a Bearer token
+                JToken to = json.SelectToken("shipment.to_address") ?? new JObject();
+                if (!(request.Headers["Authorization"] ?? "").StartsWith("Bearer ") || Blank(to["address_1"]) || !((json.SelectToken("shipment.parcels") as JArray) ?? new JArray()).Any())
+                {
+                    return Tuple.Create(200, (object)new { status = 0, info = "Bearer token, to_address.address_1 and parcels are required" });
+                }
+                string id = carrier.ToUpper() + Program.IdOf(body).Substring(0, 10).ToUpper();
+                orders[id] = Tuple.Create(new JObject { ["reference"] = id, ["receiver"] = new JObject { ["name"] = to["name"], ["phone"] = to["tel"], ["address"] = to["address_1"] } }, DateTime.Now);
+                return Tuple.Create(200, (object)new { status = 1, info = "ok", data = new { shipment = new { shipment_id = id } } });
+            }
             if (action == "order")
             {
                 string reference = (string)json["reference"];

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -50,6 +51,27 @@ namespace MIROVIA.Services.LY.DAL.ToolClass
                     return reader.ReadToEnd();
                 }
             }
+        }
+    
+        /// <summary>
+        /// POST 数据（带请求头、指定应答类型），返回应答正文
+        /// </summary>
+        public static string HttpPostData(string url, string content, Encoding encoding, string contentType, Dictionary<string, string> headers, string accept)
+        {
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+            request.Method = "POST";
+            request.ContentType = contentType;
+            request.Accept = accept;
+            foreach (KeyValuePair<string, string> header in headers ?? new Dictionary<string, string>())
+            {
+                request.Headers[header.Key] = header.Value;
+            }
+            byte[] body = encoding.GetBytes(content ?? "");
+            using (Stream stream = request.GetRequestStream())
+            {
+                stream.Write(body, 0, body.Length);
+            }
+            return Read(request, encoding);
         }
     }
 }

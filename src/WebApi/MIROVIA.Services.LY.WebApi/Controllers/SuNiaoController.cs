@@ -188,7 +188,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 SuniaoOrder suniaoOrder = suniaoOrders[0];
 
                 string strExportFilePath = ConfigHelper.GetConfigValue(ConfigKey.ExportFilePath);//根目录
-                string sExportPath = string.Format("{0}\\{1}", strExportFilePath, ExportFilePath.ShippingLabelPath);
+                string sExportPath = DAL.JYWMS.fileoperate.LocalPath(string.Format("{0}\\{1}", strExportFilePath, ExportFilePath.ShippingLabelPath));
                 logger.Info("速鸟打单地址：" + sExportPath);
                 if (!Directory.Exists(sExportPath))
                 {

@@ -112,8 +112,8 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 string safeIds = SafeIdList(pushRequestBody.ids);
                 string sql = $" select a.id,a.Number,' 'shipping_method, PortNumber ,WEIGHT ,QTY ";
                 sql += ",GoodsName,ActualDeclaredValue,'2106909090' hs_code,Address,Consignees,Tel,Postcode,City,State,b.FACCOUNT";
-                sql += $" from V_SAL_WayBill a left join T_BD_CHANNEL_SUPPLIER b on a.CHANNELSUPPLIERID=b.fid  left join V_BD_SupportInfo c  on  c.SupportInfoTypeId=3 and c.id=a.PortId where a.id in({safeIds})";
-                sql += $" select FID, FWAYBILLID,FLENGTH,FWIDTH,FHEIGHT ,FWEIGHT  from T_SAL_WayBill_V where FWAYBILLID in({safeIds})"; 
+                sql += $" from V_SAL_WayBill a left join T_BD_CHANNEL_SUPPLIER b on a.CHANNELSUPPLIERID=b.fid  left join V_BD_SupportInfo c  on  c.SupportInfoTypeId=3 and c.id=a.PortId where a.id in({safeIds});";
+                sql += $" select FID, FWAYBILLID,FLENGTH,FWIDTH,FHEIGHT ,FWEIGHT  from T_SAL_WayBill_V where FWAYBILLID in({safeIds});"; 
                 var ds = SqlHelper.Query(sql);
                 DataTable dtwayBill = ds.Tables[0];
                 DataTable dtItem = ds.Tables[1]; 
@@ -180,7 +180,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     {
                         turnEntity bdd= JsonConvert.DeserializeObject<turnEntity>(res);
                         string trackNo = (bdd.data.shipment.shipment_id ?? "").Replace("'", "''");
-                        sql += $"update T_SAL_WAYBILL set fTrackNo = '{trackNo}',FISCOMPLETE=1,FMODIFYDATE=GETDATE(),fstatus='已出货',FDELIVERYDATE=GETDATE() where fnumber='{dr["Id"]?.ToString()}' ;";
+                        sql += $"update T_SAL_WAYBILL set fTrackNo = '{trackNo}',FISCOMPLETE=1,FMODIFYDATE=GETDATE(),fstatus='已出货',FDELIVERYDATE=GETDATE() where fid='{dr["Id"]?.ToString()}' ;";
                     }
 
                 }

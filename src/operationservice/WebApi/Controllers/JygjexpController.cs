@@ -50,7 +50,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 if (response.IsSuccessStatusCode)
                 {
                     // Save the downloaded file
-                    using (var fs = new FileStream(savePath, FileMode.Create))
+                    using (var fs = new FileStream(DAL.JYWMS.fileoperate.LocalPath(savePath), FileMode.Create))
                     {
                         response.Content.CopyToAsync(fs).Wait();
                     }
