@@ -13,7 +13,7 @@ namespace MIROVIA.Services.LY.DAL
     /// </summary>
     public static class DockingConfigurationDALHelper
     {
-        private const string Fields = "Id,Service,LogisticsProvidersName,ChannelSupplierId,AppKey,AppSecret,CustomerCode,Remarks,CompanyId,ForbidStatus,CreaterId,CreateDate,ModifierId,ModifyDate";
+        private const string Fields = "Id,Service,LogisticsProvidersName,ChannelSupplierId,AppKey,AppSecret,AppToken,CustomerCode,Remarks,CompanyId,ForbidStatus,CreaterId,CreateDate,ModifierId,ModifyDate";
 
         /// <summary>
         /// 添加对接配置：一个渠道供应商只对接一个服务商

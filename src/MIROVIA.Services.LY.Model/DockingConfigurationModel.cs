@@ -20,6 +20,7 @@ namespace MIROVIA.Services.LY.Model
         public long? ChannelSupplierId { get; set; }
         public string AppKey { get; set; }
         public string AppSecret { get; set; }
+        public string AppToken { get; set; }
         /// <summary>
         /// 客户代码
         /// </summary>

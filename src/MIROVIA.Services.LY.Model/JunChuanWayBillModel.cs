@@ -22,5 +22,13 @@ namespace MIROVIA.Services.LY.Model
         /// </summary>
         public string TrackNo { get; set; }
         public string CreateDate { get; set; }
+        public string Postcode { get; set; }
+        public string City { get; set; }
+        public string State { get; set; }
+        public string GoodsName { get; set; }
+        public int? QTY { get; set; }
+        public decimal? ActualDeclaredValue { get; set; }
+        public string Status { get; set; }
+        public string ChannelSupplierName { get; set; }
     }
 }

@@ -5,6 +5,14 @@ namespace MIROVIA.Services.LY.Model.NewWisdomModel
     /// <summary>
     /// 新智慧下单请求
     /// </summary>
+    /// <summary>
+    /// 新智慧推送请求：ids 运单 Id（逗号分隔）
+    /// </summary>
+    public class pushRequestBody : BaseModel
+    {
+        public string ids { get; set; }
+    }
+
     public class Data
     {
         public Shipment shipment { get; set; }
@@ -58,6 +66,9 @@ namespace MIROVIA.Services.LY.Model.NewWisdomModel
         public string material { get; set; }
         public string usage { get; set; }
         public string hscode { get; set; }
+        public string sale_url { get; set; }
+        public string brand { get; set; }
+        public string model { get; set; }
     }
 
     /// <summary>
@@ -68,5 +79,7 @@ namespace MIROVIA.Services.LY.Model.NewWisdomModel
         public int code { get; set; }
         public string message { get; set; }
         public Data data { get; set; }
+        public int status { get; set; }
+        public string info { get; set; }
     }
 }

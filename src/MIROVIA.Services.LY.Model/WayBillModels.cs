@@ -33,5 +33,6 @@ namespace MIROVIA.Services.LY.Model
         /// 打单方式：single 每票一个文件
         /// </summary>
         public string MethodTypeName { get; set; }
+        public List<JygjexpWayBillModel> JygjexpWayBills { get; set; }
     }
 }

@@ -2265,6 +2265,7 @@ CREATE TABLE T_BD_DOCKINGCONFIGURATION (
     ChannelSupplierId bigint,
     AppKey varchar(200),
     AppSecret varchar(200),
+    AppToken varchar(500),
     CustomerCode varchar(100),
     Remarks varchar(500),
     CompanyId bigint,
@@ -2342,3 +2343,10 @@ CREATE TABLE IF NOT EXISTS T_SAL_CARRIERORDER (
     CreaterId int,
     CreateDate timestamp DEFAULT now()
 );
+
+-- ==== waybill: carriers (SuNiao, RTB, DHL, Jygjexp, SF, XZH) ====
+
+-- 渠道供应商在承运商处的账号（新智慧 service）
+
+-- 对接配置：物流商接口账号
+
