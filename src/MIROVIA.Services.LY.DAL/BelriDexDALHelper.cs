@@ -22,7 +22,7 @@ namespace MIROVIA.Services.LY.DAL
             {
                 return new HttpResponseModel { code = HttpResponseCode.Fail, msg = "暂无 BelriDex 订单" };
             }
-            JObject answer = WayBillDALHelper.PostCarrier("BelriDex", "track", new { trackingNumber = "" + dt.Rows[0]["FTRACKNO"] });
+            JObject answer = WayBillDALHelper.PostCarrier("BelriDex", "track", new { trackingNumber = "" + dt.Rows[0]["FTRACKNO"] }, false);
             return new HttpResponseModel
             {
                 code = (int)answer["code"] == 0 ? HttpResponseCode.Success : HttpResponseCode.Fail, msg = (string)answer["msg"] ?? "" + dt.Rows[0]["FNUMBER"], data = answer["data"]

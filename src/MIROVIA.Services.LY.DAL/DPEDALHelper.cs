@@ -19,7 +19,7 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         public static string GetToken()
         {
-            CarrierResponse answer = WayBillDALHelper.PostCarrier("DPE", "token", new { account = ConfigHelper.GetConfigValue("DPE:Account") }).ToObject<CarrierResponse>();
+            CarrierResponse answer = WayBillDALHelper.PostCarrier("DPE", "token", new { account = ConfigHelper.GetConfigValue("DPE:Account") }, false).ToObject<CarrierResponse>();
             if (answer.code != 0)
             {
                 throw new Exception(answer.msg);

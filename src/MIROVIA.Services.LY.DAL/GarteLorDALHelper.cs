@@ -121,7 +121,7 @@ namespace MIROVIA.Services.LY.DAL
         {
             foreach (DataRow r in SqlHelper.Query("select Id,Type,ExpressNo,Data from T_BD_GARTELORPUSH where PushDate is null order by Id").Tables[0].Rows)
             {
-                JObject answer = WayBillDALHelper.PostCarrier("GarteLor", "push", new { type = "" + r["Type"], expressno = "" + r["ExpressNo"], data = JObject.Parse("" + r["Data"]) });
+                JObject answer = WayBillDALHelper.PostCarrier("GarteLor", "push", new { type = "" + r["Type"], expressno = "" + r["ExpressNo"], data = JObject.Parse("" + r["Data"]) }, false);
                 SqlHelper.ExecuteSQL((int)answer["code"] == 0 ? "update T_BD_GARTELORPUSH set PushDate=now(),Msg=null where Id=@Id" : "update T_BD_GARTELORPUSH set Msg=@Msg where Id=@Id",
                     new SqlParameter("@Id", Convert.ToInt32(r["Id"])), new SqlParameter("@Msg", (string)answer["msg"] ?? ""));
             }

@@ -19,7 +19,7 @@ namespace MIROVIA.Services.LY.DAL
         /// <summary>
         /// 向承运商（appSettings &lt;carrier&gt;:BaseAddress）POST JSON，返回应答；check 时 code 非 0 抛出其 msg
         /// </summary>
-        internal static JObject PostCarrier(string carrier, string action, object body, bool check = true)
+        public static JObject PostCarrier(string carrier, string action, object body, bool check = true)
         {
             string url = (ConfigHelper.GetConfigValue(carrier + ":BaseAddress") ?? "").TrimEnd('/') + "/" + action;
             JObject answer = JObject.Parse(CommonFun.HttpPostData(url, JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json"));

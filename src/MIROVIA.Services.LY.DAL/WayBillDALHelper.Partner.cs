@@ -46,7 +46,7 @@ namespace MIROVIA.Services.LY.DAL
                 {
                     order.Merge(JObject.FromObject(extra));
                 }
-                JObject answer = PostCarrier(carrier, "order", order);
+                JObject answer = PostCarrier(carrier, "order", order, false);
                 if ((int)answer["code"] == 0)
                 {
                     SqlHelper.ExecuteSQL("update T_SAL_WAYBILL set FTRACKNO=@TrackNo,FISPUSH=1,FMODIFYDATE=now() where FID=@Id",
@@ -70,7 +70,7 @@ namespace MIROVIA.Services.LY.DAL
             List<string[]> labels = new List<string[]>();
             foreach (DataRow r in CarrierWayBillRows(ids).Rows)
             {
-                JObject answer = PostCarrier(carrier, "label", new { trackingNumber = "" + r["TrackNo"] });
+                JObject answer = PostCarrier(carrier, "label", new { trackingNumber = "" + r["TrackNo"] }, false);
                 if ((int)answer["code"] != 0)
                 {
                     throw new Exception(r["Number"] + "：" + answer["msg"]);
@@ -90,7 +90,7 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         public static List<V_SupportTrackModel> CarrierTrack(string carrier, string trackNo)
         {
-            JObject answer = PostCarrier(carrier, "track", new { trackingNumber = (trackNo ?? "").Trim() });
+            JObject answer = PostCarrier(carrier, "track", new { trackingNumber = (trackNo ?? "").Trim() }, false);
             if ((int)answer["code"] != 0)
             {
                 throw new Exception((string)answer["msg"]);
@@ -101,15 +101,6 @@ namespace MIROVIA.Services.LY.DAL
                 WayBillId = dt.Rows.Count == 0 ? (long?)null : Convert.ToInt64(dt.Rows[0]["FID"]),
                 Number = dt.Rows.Count == 0 ? trackNo : "" + dt.Rows[0]["FNUMBER"], TrackName = (string)e["status"], CreateDate = (string)e["time"], Code = carrier
             }).ToList();
-        }
-
-        /// <summary>
-        /// 调承运商接口（Web.config 的 {承运商}:BaseAddress）
-        /// </summary>
-        public static JObject PostCarrier(string carrier, string action, object body)
-        {
-            string url = (ConfigHelper.GetConfigValue(carrier + ":BaseAddress") ?? "").TrimEnd('/') + "/" + action;
-            return JObject.Parse(CommonFun.HttpPostData(url, JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json"));
         }
 
         /// <summary>
