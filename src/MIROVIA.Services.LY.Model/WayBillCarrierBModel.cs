@@ -5,60 +5,22 @@ namespace MIROVIA.Services.LY.Model
     /// <summary>
     /// K5 运单
     /// </summary>
-    public class K5WayBillModel : BaseModel
+    public class K5WayBillModel : JunChuanWayBillModel
     {
-        public long? Id { get; set; }
-        public string Number { get; set; }
-        /// <summary>
-        /// 打印的运单Id，逗号分隔（为空时取 Id）
-        /// </summary>
-        public string Ids { get; set; }
-        public long? SalerId { get; set; }
-        public string Consignees { get; set; }
-        public string Tel { get; set; }
-        public string Address { get; set; }
-        public int? Qty { get; set; }
-        public decimal? Weight { get; set; }
-        public string TrackNo { get; set; }
-        public string CreateDate { get; set; }
     }
 
     /// <summary>
     /// 圆通运单
     /// </summary>
-    public class YTOExpressWayBillModel : BaseModel
+    public class YTOExpressWayBillModel : JunChuanWayBillModel
     {
-        public long? Id { get; set; }
-        public string Number { get; set; }
-        /// <summary>
-        /// 打印的运单Id，逗号分隔（为空时取 Id）
-        /// </summary>
-        public string Ids { get; set; }
-        public long? SalerId { get; set; }
-        public string Consignees { get; set; }
-        public string Tel { get; set; }
-        public string Address { get; set; }
-        public int? Qty { get; set; }
-        public decimal? Weight { get; set; }
-        public string TrackNo { get; set; }
-        public string CreateDate { get; set; }
     }
 
     /// <summary>
     /// 小黄鸭（及天汇、泰祺、福咔乐、三色、远峰）运单
     /// </summary>
-    public class YellowDuckWayBillModel : BaseModel
+    public class YellowDuckWayBillModel : JunChuanWayBillModel
     {
-        public long? Id { get; set; }
-        public string Number { get; set; }
-        public long? SalerId { get; set; }
-        public string Consignees { get; set; }
-        public string Tel { get; set; }
-        public string Address { get; set; }
-        public int? Qty { get; set; }
-        public decimal? Weight { get; set; }
-        public string TrackNo { get; set; }
-        public string CreateDate { get; set; }
     }
 
     /// <summary>
