@@ -112,26 +112,9 @@ namespace MIROVIA.Services.LY.Model
     /// <summary>
     /// 顺丰（新加坡）运单；ids：运单 Id（逗号分隔）
     /// </summary>
-    public class SF_Model : BaseModel
+    public class SF_Model : JygjexpWayBillModel
     {
         public string ids { get; set; }
-        public long? Id { get; set; }
-        public string Number { get; set; }
-        public string TrackNo { get; set; }
-        public string Consignees { get; set; }
-        public string Tel { get; set; }
-        public string Address { get; set; }
-        public string Postcode { get; set; }
-        public string City { get; set; }
-        public string State { get; set; }
-        public string GoodsName { get; set; }
-        public int? QTY { get; set; }
-        public decimal? Weight { get; set; }
-        public decimal? ActualDeclaredValue { get; set; }
-        public string Status { get; set; }
-        public long? SalerId { get; set; }
-        public DateTime? CreateDate { get; set; }
-        public string ChannelSupplierName { get; set; }
     }
 
     /// <summary>
