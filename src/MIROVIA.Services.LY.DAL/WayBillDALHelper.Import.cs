@@ -29,21 +29,19 @@ namespace MIROVIA.Services.LY.DAL
         private const string SetReceivableFreightSql = " update T_SAL_WAYBILL_FEE set FTOTALAMOUNT=isnull(FTOTALAMOUNT,0)-isnull(FFREIGHT,0)+{1},FFREIGHT={1},FREMARKS=isnull({2},FREMARKS),FMODIFIERID=@UserId,FMODIFYDATE=getdate() where FWAYBILLID={0};";
 
         /// <summary>
-        /// 新增运单
+        /// 新增运单：如操作员录单写运单及其箱（AddWayBillByOperator），所选快递（ExpressCollection）关联到运单
         /// </summary>
         public static bool AddWayBill(UserSession userSession, WayBillModel model)
         {
-            string sql = @"insert into T_SAL_WAYBILL(FNUMBER,FMARKS,FCUSTOMERID,FConsignees,FTEL,FPORTID,FSTATE,FCITY,FAREA,FPostcode,FAddress,FREMARKS,FSHIPPINGMETHODID,
- FGOODSNATUREID,FSHIPPINGCHANNELID,FGOODSNAME,FPAYMENTMETHOD,FISUNPACK,FSTATUS,FSTOCKID,FCOMPANYID,FCREATERID,FCREATEDATE)
- values(@Number,@Marks,@CustomerId,@Consignees,@Tel,@PortId,@State,@City,@Area,@Postcode,@Address,@Remarks,@ShippingMethodId,
- @GoodsNatureId,@ShippingChannelId,@GoodsName,@PaymentMethod,@IsUnpack,@Status,@StockId,@CompanyId,@CreaterId,getdate())";
-            return SqlHelper.ExecuteSQL(sql, new SqlParameter("@Number", model.Number), new SqlParameter("@Marks", model.Marks), new SqlParameter("@CustomerId", model.CustomerId),
-                new SqlParameter("@Consignees", model.Consignees), new SqlParameter("@Tel", model.Tel), new SqlParameter("@PortId", model.PortId), new SqlParameter("@State", model.State),
-                new SqlParameter("@City", model.City), new SqlParameter("@Area", model.Area), new SqlParameter("@Postcode", model.Postcode), new SqlParameter("@Address", model.Address),
-                new SqlParameter("@Remarks", model.Remarks), new SqlParameter("@ShippingMethodId", model.ShippingMethodId), new SqlParameter("@GoodsNatureId", model.GoodsNatureId),
-                new SqlParameter("@ShippingChannelId", model.ShippingChannelId), new SqlParameter("@GoodsName", model.GoodsName), new SqlParameter("@PaymentMethod", model.PaymentMethod),
-                new SqlParameter("@IsUnpack", model.IsUnpack.ToInt()), new SqlParameter("@Status", model.Status), new SqlParameter("@StockId", model.STOCKID),
-                new SqlParameter("@CompanyId", userSession.Company), new SqlParameter("@CreaterId", userSession.UserId)) > 0;
+            List<ExpressModel> expresses = model.ExpressCollection ?? new List<ExpressModel>();
+            expresses.ForEach(e => CheckExpressFree(e.ExpressNo.Trim()));
+            model.CreaterId = userSession.UserId;
+            long id = AddWayBillByOperator(userSession, model);
+            SqlHelper.ExecuteSQL("update T_SAL_WAYBILL set FSTATE=@State,FCITY=@City,FAREA=@Area,FPAYMENTMETHOD=@PaymentMethod,FISUNPACK=@IsUnpack,FSTOCKID=@StockId where FID=@Id",
+                new SqlParameter("@State", model.State), new SqlParameter("@City", model.City), new SqlParameter("@Area", model.Area), new SqlParameter("@PaymentMethod", model.PaymentMethod),
+                new SqlParameter("@IsUnpack", model.IsUnpack.ToInt()), new SqlParameter("@StockId", model.STOCKID), new SqlParameter("@Id", (int)id));
+            expresses.ForEach(e => AppendExpress(id, e.ExpressNo.Trim(), e.Weight, null));
+            return true;
         }
 
         /// <summary>

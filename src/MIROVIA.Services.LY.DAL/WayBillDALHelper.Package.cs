@@ -396,7 +396,7 @@ namespace MIROVIA.Services.LY.DAL
         }
 
         /// <summary>
-        /// 快递（没有则新建，客户为运单的客户）关联到运单并设状态
+        /// 快递（没有则新建，客户为运单的客户）关联到运单并设状态（status 为空时不改）
         /// </summary>
         private static void AppendExpress(long wayBillId, string expressNo, decimal? weight, string status)
         {
@@ -404,7 +404,7 @@ namespace MIROVIA.Services.LY.DAL
             SqlHelper.ExecuteSQL(@"insert into T_SAL_DELIVERYEXPRESS(FEXPRESSNO,FCUSTOMERID,FCOMPANYID,FSTATUS,FWEIGHT,FCREATEDATE)
                 select @ExpressNo,FCUSTOMERID,FCOMPANYID,@Status,@Weight,getdate() from T_SAL_WAYBILL where FID=@Id
                 and not exists(select 1 from T_SAL_DELIVERYEXPRESS where FEXPRESSNO=@ExpressNo);
-                update T_SAL_DELIVERYEXPRESS set FSTATUS=@Status,FWEIGHT=isnull(@Weight,FWEIGHT) where FEXPRESSNO=@ExpressNo;
+                update T_SAL_DELIVERYEXPRESS set FSTATUS=isnull(@Status,FSTATUS),FWEIGHT=isnull(@Weight,FWEIGHT) where FEXPRESSNO=@ExpressNo;
                 insert into T_SAL_WAYBILL_E(FWAYBILLID,FEXPRESSID) select @Id,FID from T_SAL_DELIVERYEXPRESS where FEXPRESSNO=@ExpressNo;",
                 new SqlParameter("@ExpressNo", expressNo), new SqlParameter("@Status", status), new SqlParameter("@Weight", (object)weight ?? DBNull.Value), new SqlParameter("@Id", (int)wayBillId));
         }

@@ -110,12 +110,24 @@ namespace MIROVIA.Services.LY.Tests
         }
 
         [Fact]
-        public void AddWayBillNeedsParcelsToApplyForPacking()
+        public void AddWayBillKeepsItsBoxesAndTheParcelsAppliedForPacking()
         {
             string no = No();
-            Assert.Equal(0, (int)Call("AddWayBill", new { Token = Token(), Number = no, Consignees = "钱七" })["code"]);
-            Assert.Equal("钱七", WayBill(no)["fconsignees"]);
+            long customer = Customer(no);
+            var boxes = new[] { new { Length = 50, Width = 40, Height = 30, Weight = 4.5, QTY = 2 }, new { Length = 100, Width = 50, Height = 20, Weight = 3.0, QTY = 1 } };
+            Assert.Equal(0, (int)Call("AddWayBill", new { Token = Token(), Number = no, CustomerId = customer, Consignees = "钱七", Address = "Jalan 1", City = "KL", IsUnpack = "1", VolumeCollection = boxes })["code"]);
+            DataRow row = WayBill(no);
+            Assert.Equal(new object[] { "钱七", "KL", 1, 3, 7.5m, 0.22m, "待入库", 2L }, new[] { row["fconsignees"], row["fcity"], row["fisunpack"], row["fqty"], row["fweight"], row["fvolume"], row["fstatus"],
+                Sql("select count(1) from T_SAL_WAYBILL_V where FWAYBILLID=@p0", row["fid"]).Rows[0][0] });
+
             Assert.Equal("至少选择一个快递包裹才可申请打包", (string)Call("AddWayBill", new { Token = Token(), Number = no + "H", FormNO = "H5_SQDB" })["msg"]);
+            Sql("insert into T_SAL_DELIVERYEXPRESS(FEXPRESSNO,FCUSTOMERID,FSTATUS,FWEIGHT) values(@p0||'A',@p1,'已入库',1),(@p0||'B',@p1,'已入库',2)", no, (int)customer);
+            var parcels = new[] { new { ExpressNo = no + "A" }, new { ExpressNo = no + "B" } };
+            Assert.Equal(0, (int)Call("AddWayBill", new { Token = Token(), Number = no + "H", CustomerId = customer, FormNO = "H5_SQDB", ExpressCollection = parcels })["code"]);
+            Assert.Equal(new[] { no + "A|已入库", no + "B|已入库" }, Sql(@"select d.FEXPRESSNO||'|'||d.FSTATUS from T_SAL_WAYBILL_E e join T_SAL_DELIVERYEXPRESS d on d.FID=e.FEXPRESSID
+                where e.FWAYBILLID=@p0 order by d.FEXPRESSNO", WayBill(no + "H")["fid"]).Rows.Cast<DataRow>().Select(r => r[0]));
+            Assert.Contains("已在运单" + no + "H中", (string)Call("AddWayBill", new { Token = Token(), Number = no + "J", CustomerId = customer, FormNO = "H5_SQDB", ExpressCollection = parcels })["msg"]);
+            Assert.Equal(0, Sql("select 1 from T_SAL_WAYBILL where FNUMBER=@p0", no + "J").Rows.Count);
         }
 
         [Fact]
