@@ -343,7 +343,7 @@ namespace MIROVIA.Services.LY.DAL
 
         #region 撤销装柜、通过/反通过
         /// <summary>
-        /// 装柜完成撤销装柜：已完成的柜子改回装柜中，写操作日志
+        /// 装柜完成撤销装柜：完成装柜（待出柜）的柜子改回装柜中，写操作日志
         /// </summary>
         public static bool CancelLoading(UserSession userSession, string ids, string token)
         {
@@ -351,7 +351,7 @@ namespace MIROVIA.Services.LY.DAL
             foreach (string id in CommonDALHelper.IdList(new[] { ids }).Split(',').Where(x => x != "null"))
             {
                 OperationLogModel log = new OperationLogModel { UserId = userSession.UserId, BillId = id.ToLong(), TableName = "T_SAL_CONTAINER", OperateType = OperationLogType.Modify, Contents = "取消完成装柜" + (userSession.LoginType ?? "") };
-                result |= CommonDALHelper.WriteOperateLog(log, "update T_SAL_CONTAINER set FSTATUS='装柜中' where FID=@Id and FSTATUS='已完成'", new[] { new SqlParameter("@Id", id.ToLong()) });
+                result |= CommonDALHelper.WriteOperateLog(log, "update T_SAL_CONTAINER set FSTATUS='装柜中' where FID=@Id and FSTATUS='待出柜'", new[] { new SqlParameter("@Id", id.ToLong()) });
             }
             return result;
         }

@@ -142,20 +142,21 @@ namespace MIROVIA.Services.LY.Tests
         {
             long cid, open;
             string[] n;
-            Container(out cid, out n);
+            Container(out cid, out n, "装柜中");
             Container(out open, out n, "装柜中");
+            Assert.Equal("完成装柜成功！", (string)Post("/api/Container/FinishContainer", new { Token = Token(), Id = cid.ToString() })["msg"]);
             JObject r = Post("/api/Container/CancelLoading", new { Token = Token(), Id = cid.ToString(), FormNO = "网页" });
             Assert.Equal("取消完成装柜成功！", (string)r["msg"]);
             Assert.Equal("装柜中", (string)Sql("select FSTATUS from T_SAL_CONTAINER where FID=@p0", cid).Rows[0][0]);
             Assert.Equal(1, Sql("select 1 from T_BD_OPERATIONLOG where TableName='T_SAL_CONTAINER' and BillId=@p0 and Contents='取消完成装柜网页'", cid).Rows.Count);
             Assert.Equal("取消完成装柜失败！", (string)Post("/api/Container/CancelLoading", new { Token = Token(), Id = open.ToString() })["msg"]);
 
-            Container(out cid, out n);
+            Container(out cid, out n, "待出柜");
             int staff = (int)Sql("insert into T_BD_STAFF(FNAME) values(@p0) returning FID", U("S")).Rows[0][0];
             Sql("insert into T_BD_STAFF_POST(FSTAFFID,FPOSTNUMBER,FPOSTNAME) values(@p0,'XS','销售员')", staff);
             r = Post("/api/Container/CancelLoading", new { Token = Token(staff, "销售员"), Id = cid.ToString() });
             Assert.Equal("取消完成装柜：销售员不可以取消完成装柜！！", (string)r["msg"]);
-            Assert.Equal("已完成", (string)Sql("select FSTATUS from T_SAL_CONTAINER where FID=@p0", cid).Rows[0][0]);
+            Assert.Equal("待出柜", (string)Sql("select FSTATUS from T_SAL_CONTAINER where FID=@p0", cid).Rows[0][0]);
         }
 
         [Fact]
