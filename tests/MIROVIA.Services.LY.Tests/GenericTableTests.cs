@@ -55,6 +55,16 @@ namespace MIROVIA.Services.LY.Tests
         }
 
         [Fact]
+        public void SavedRowsKeepTheirDecimalsWhateverTheFirstRowHolds()
+        {
+            long handler = DateTime.Now.Ticks % 1000000000;
+            var journal = new { Token = Token(), bm表名 = "T_BD_WAREHOUSEJOURNAL" };
+            Cur("MakeData", new { journal.Token, journal.bm表名, tjdsz提交的数组 = new object[] { new { FHANDLEDBY = handler, FINCOME = 100, FEXPENDITURE = 0 }, new { FHANDLEDBY = handler, FINCOME = 0, FEXPENDITURE = 35.5 } } });
+            Assert.Equal(35.5m, (decimal)Sql("select max(FEXPENDITURE) from T_BD_WAREHOUSEJOURNAL where FHANDLEDBY=@p0", handler).Rows[0][0]);
+            Assert.Equal(64.5m, (decimal)Cur("GetDataList", new { journal.Token, sbcs识别参数 = "获取仓库日记账余额", qttjz前台提交值 = new { FHANDLEDBY = handler.ToString() } })["data"][0]["Blance"]);
+        }
+
+        [Fact]
         public void TheAskedRowsAreExportedToAnExcelFile()
         {
             string route = U("EX");

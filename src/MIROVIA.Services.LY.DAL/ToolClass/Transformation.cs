@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using System.Reflection;
 using System.Web;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace MIROVIA.Services.LY.DAL.ToolClass
 {
@@ -37,7 +39,7 @@ namespace MIROVIA.Services.LY.DAL.ToolClass
         }
 
         /// <summary>
-        /// JSON（数组或单个对象）转表
+        /// JSON（数组或单个对象）转表；列的类型取首行的值，首行为整数而别的行有小数的列首行改为小数，小数才不被取整
         /// </summary>
         public static DataTable ToTable(this string json)
         {
@@ -46,7 +48,15 @@ namespace MIROVIA.Services.LY.DAL.ToolClass
                 return new DataTable();
             }
             json = json.Trim();
-            return JsonConvert.DeserializeObject<DataTable>(json.StartsWith("[") ? json : "[" + json + "]");
+            JArray rows = JArray.Parse(json.StartsWith("[") ? json : "[" + json + "]");
+            foreach (JProperty first in rows.Take(1).OfType<JObject>().SelectMany(r => r.Properties()).Where(p => p.Value.Type == JTokenType.Integer).ToList())
+            {
+                if (rows.OfType<JObject>().Any(r => r[first.Name] != null && r[first.Name].Type == JTokenType.Float))
+                {
+                    first.Value = new JValue(first.Value.Value<decimal>());
+                }
+            }
+            return rows.ToObject<DataTable>();
         }
 
         /// <summary>
