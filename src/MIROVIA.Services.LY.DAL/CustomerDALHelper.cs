@@ -30,14 +30,14 @@ namespace MIROVIA.Services.LY.DAL
         }
 
         /// <summary>
-        /// 查询客户（可按Id、编码）
+        /// 查询客户（可按Id、编码；编码可为逗号分隔的多个）
         /// </summary>
         public static List<V_CustomerModel> QueryCustomer(CustomerModel model, UserSession userSession = null)
         {
             StringBuilder sql = new StringBuilder(@"select c.FID Id,c.FNUMBER Number,c.FNAME Name,c.FTEL Tel,c.FADDRESS Address,c.FCONSIGNEES Consignees,c.FSHORTCOMPANYNAME ShortCompanyName,
-                c.FCORPORATENAME CorporateName,s.FNAME SaleerName,c.FISDIRECTSHIP IsDirectShip,c.FCURRENCYID CurrencyId,c.FCOMPANY Company from T_BD_CUSTOMER c left join T_BD_STAFF s on c.FSALERID=s.FID where 1=1");
+                c.FCORPORATENAME CorporateName,s.FNAME SaleerName,c.FISDIRECTSHIP IsDirectShip,c.FCURRENCYID CurrencyId,c.FCOMPANY Company,c.FEMAIL Email from T_BD_CUSTOMER c left join T_BD_STAFF s on c.FSALERID=s.FID where 1=1");
             if (model.Id > 0) sql.Append(" and c.FID=@Id");
-            if (!string.IsNullOrWhiteSpace(model.Number)) sql.Append(" and c.FNUMBER=@Number");
+            if (!string.IsNullOrWhiteSpace(model.Number)) sql.Append(" and c.FNUMBER in (select trim(n) from unnest(string_to_array(@Number,',')) n)");
             sql.Append(" order by c.FID");
             return Transformation.DataTableToList<V_CustomerModel>(SqlHelper.Query(sql.ToString(), new SqlParameter("@Id", (object)(model.Id ?? 0)), new SqlParameter("@Number", (object)model.Number ?? "")).Tables[0]);
         }

@@ -81,24 +81,30 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Equal("失败 not on WhatsApp,成功 ", string.Join(",", Sql("select Status||' '||coalesce(FailReason,'') from T_BD_WHATSAPPPUSH where PushPhone=@p0 order by Id", phone).Rows.Cast<System.Data.DataRow>().Select(r => r[0])));
         }
 
+        private static JArray Sent(string to) => JArray.Parse(new System.Net.Http.HttpClient().GetStringAsync(WstTests.Stubs + "/message/sent?to=" + Uri.EscapeDataString(to)).Result);
+
         [Fact]
         public void MarketingMessagesArePushedToTheChosenCustomers()
         {
-            string tel = "137" + DateTime.Now.Ticks % 100000000;
-            int customer = Customer(tel);
-            string number = (string)Sql("select FNUMBER from T_BD_CUSTOMER where FID=@p0", customer).Rows[0][0];
+            string tel = "137" + DateTime.Now.Ticks % 100000000, tel2 = "138" + DateTime.Now.Ticks % 100000000;
+            int customer = Customer(tel), second = Customer(tel2);
+            Sql("update T_BD_CUSTOMER set FEMAIL=FNUMBER||'@mail.test' where FID in (@p0,@p1)", customer, second);
+            string[] numbers = new[] { customer, second }.Select(c => (string)Sql("select FNUMBER from T_BD_CUSTOMER where FID=@p0", c).Rows[0][0]).ToArray();
             Assert.Equal(customer, (int)((JArray)Post("/api/MerchandiseCat/MerchandiseCatGetCustomerList", new { Token = Token(), Keywords = tel })["data"]).Single()["Id"]);
             string title = "MK" + Guid.NewGuid().ToString("N");
-            Assert.Equal(0, (int)Post("/api/MerchandiseCat/Add", new { Token = Token(), Title = title, Content = "20% off", PushType = "短信", MASSDISTRIBUTIONOBJECT = number + "," })["code"]);
+            Assert.Equal(0, (int)Post("/api/MerchandiseCat/Add", new { Token = Token(), Title = title, Content = "20% off", PushType = "短信,邮件", MASSDISTRIBUTIONOBJECT = string.Join(",", numbers) + "," })["code"]);
             long id = (long)((JArray)Post("/api/MerchandiseCat/QueryList", new { Title = title })["data"]).Single()["Id"];
             Assert.Equal(0, (int)Post("/api/MerchandiseCat/Push_LY", new { Token = Token(), Id = id })["code"]);
+            Assert.Equal(new[] { "sms:20% off", "sms:20% off", "email:20% off", "email:20% off" },
+                new[] { tel, tel2 }.Concat(numbers.Select(n => n + "@mail.test")).SelectMany(to => Sent(to).Select(m => m["kind"] + ":" + m["content"])));
             Assert.Equal(0, (int)Post("/api/MerchandiseCat/Push", new { Token = Token(), Id = id })["code"]);
             Assert.Equal("已推送", (string)((JArray)Post("/api/MerchandiseCat/QueryList", new { Title = title })["data"]).Single()["SendStatus"]);
 
-            Sql("update T_BD_CUSTOMER set FTEL='not-a-phone' where FID=@p0", customer);
+            Sql("update T_BD_CUSTOMER set FTEL='not-a-phone' where FID=@p0; update T_BD_CUSTOMER set FEMAIL=null where FID=@p1", customer, second);
             JObject failed = Post("/api/MerchandiseCat/Push_LY", new { Token = Token(), Id = id });
             Assert.Equal(1, (int)failed["code"]);
-            Assert.Contains(number + " invalid sms request to 'not-a-phone'", (string)failed["msg"]);
+            Assert.Contains(numbers[0] + " invalid sms request to 'not-a-phone'", (string)failed["msg"]);
+            Assert.Contains(numbers[1] + " 邮箱为空", (string)failed["msg"]);
             Assert.Contains("not-a-phone", (string)Sql("select FRESULT from T_BD_MERCHANDISECATMSGPUSH where FID=@p0", id).Rows[0][0]);
             Assert.Equal(0, (int)Post("/api/MerchandiseCat/Delete", new { Token = Token(), Id = id })["code"]);
             Assert.Empty((JArray)Post("/api/MerchandiseCat/QueryList", new { Title = title })["data"]);

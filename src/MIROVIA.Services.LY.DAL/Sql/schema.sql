@@ -278,6 +278,7 @@ CREATE TABLE T_BD_CUSTOMER (
     FNAME varchar(100),
     FPWD varchar(64),
     FTEL varchar(50),
+    FEMAIL varchar(200),
     FWEIXINNO varchar(100),
     FOPENID varchar(100),
     FISLOCK varchar(1) NOT NULL DEFAULT '0',
