@@ -312,7 +312,8 @@ namespace MIROVIA.Services.LY.Tests
 
             ISheet perf = Sheet((string)Call("ExportPerformanceAnalysis", new { SalerId = saler })["data"]);
             Assert.Equal(500d, perf.GetRow(2).GetCell(4).NumericCellValue);
-            Assert.Equal("合计", Sheet((string)Call("ExportWaybillProfitAnalysisReport", new { CustomerId = customer })["data"]).GetRow(4).GetCell(0).StringCellValue);
+            IRow total = Sheet((string)Call("ExportWaybillProfitAnalysisReport", new { CustomerId = customer })["data"]).GetRow(4);
+            Assert.Equal("合计|800|500|", string.Join("|", new[] { 0, 5, 7, 8 }.Select(i => total.GetCell(i)?.ToString())));
             Assert.Equal(800d, Sheet((string)Call("ExportCabinetProfitAnalysis", new { ContainerId = c })["data"]).GetRow(2).GetCell(4).NumericCellValue);
             Sql("insert into T_SAL_CONTAINER_ZG_EXTEND(FCONTAINERID) values(@p0)", c);
             Assert.Equal(500m, (decimal)Call("FCLProfitDetailsReport", new { CustomerId = customer })["data"].Single()["Profit"]);

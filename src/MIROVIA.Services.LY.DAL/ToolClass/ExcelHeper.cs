@@ -26,7 +26,7 @@ namespace MIROVIA.Services.LY.DAL.ToolClass
         }
 
         /// <summary>
-        /// 导出对账单（.xlsx）：首行标题，其次表头、明细，末行数值列合计，其后附加行（如收款账户）
+        /// 导出对账单（.xlsx）：首行标题，其次表头、明细，末行数值列合计（率不相加），其后附加行（如收款账户）
         /// </summary>
         public static void ExportAccountStatement(string filePath, string title, DataTable dt, List<string> footers)
         {
@@ -54,7 +54,7 @@ namespace MIROVIA.Services.LY.DAL.ToolClass
                         row.CreateCell(c).SetCellValue(value is DateTime ? ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss") : value.ToString());
                     }
                 }
-                if (numeric && c > 0)
+                if (numeric && c > 0 && !dt.Columns[c].ColumnName.Contains("率"))
                 {
                     total.CreateCell(c).SetCellValue(Convert.ToDouble(sum));
                 }
