@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Data.SqlClient;
+using System.Net;
 using MIROVIA.Services.LY.DAL.ToolClass;
 using MIROVIA.Services.LY.Library;
 using MIROVIA.Services.LY.Model;
@@ -12,8 +13,10 @@ namespace MIROVIA.Services.LY.DAL
     /// </summary>
     public static partial class AppletMessageDALHelper
     {
+        private static readonly log4net.ILog logger = log4net.LogManager.GetLogger("logger");
+
         /// <summary>
-        /// 小程序订阅消息：发送待推送消息（OrderId 为空时全部），返回发送条数
+        /// 小程序订阅消息：发送待推送消息（OrderId 为空时全部），微信拒收的记为 IsSend=2，返回发送条数
         /// </summary>
         public static int PushWeChatSubscriptionMessage(AppletMessageModel model)
         {
@@ -36,19 +39,28 @@ namespace MIROVIA.Services.LY.DAL
             foreach (DataRow dr in dt.Rows)
             {
                 string templateId = string.IsNullOrWhiteSpace(model.templateId) ? dr["TemplateId"].ToString() : model.templateId;
-                WxCode.Call(path + "?access_token=" + accessToken, new
+                try
                 {
-                    touser = dr["OpenId"].ToString(),
-                    template_id = templateId,
-                    page = "pages/index/index",
-                    data = new
+                    WxCode.Call(path + "?access_token=" + accessToken, new
                     {
-                        character_string1 = new { value = dr["OrderId"].ToString() },
-                        thing2 = new { value = dr["Status"].ToString() },
-                        time3 = new { value = dr["OperationDate"].ToString() },
-                        thing4 = new { value = dr["Marks"].ToString() }
-                    }
-                });
+                        touser = dr["OpenId"].ToString(),
+                        template_id = templateId,
+                        page = "pages/index/index",
+                        data = new
+                        {
+                            character_string1 = new { value = dr["OrderId"].ToString() },
+                            thing2 = new { value = dr["Status"].ToString() },
+                            time3 = new { value = dr["OperationDate"].ToString() },
+                            thing4 = new { value = dr["Marks"].ToString() }
+                        }
+                    });
+                }
+                catch (Exception ex) when (!(ex is WebException))
+                {
+                    logger.Error(string.Format("订阅消息{0}被微信拒收：{1}", dr["Id"], ex.Message));
+                    SqlHelper.ExecuteSQL("update T_BD_APPLETMESSAGE set IsSend=2 where Id=" + dr["Id"].ToLong());
+                    continue;
+                }
                 SqlHelper.ExecuteSQL("update T_BD_APPLETMESSAGE set IsSend=1 where Id=" + dr["Id"].ToLong());
                 count++;
             }

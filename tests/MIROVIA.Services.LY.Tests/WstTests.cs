@@ -122,15 +122,14 @@ namespace MIROVIA.Services.LY.Tests
         }
 
         [Fact]
-        public void QueuedWeChatMessagesAreSentOnceAndRefusalsReported()
+        public void QueuedWeChatMessagesAreSentOnceAndARefusalDoesNotStopTheQueue()
         {
-            string order = U("WB"), refused = U("WB");
-            Sql("insert into T_BD_APPLETMESSAGE(OpenId,OrderId,Status,TemplateId,OperationDate) values('o123',@p0,'已到港','tpl',now()),('x9',@p1,'已到港','tpl',now())", order, refused);
-            Assert.Equal(1, (int)Post("/api/ZalreRo/TestPush", new { OrderId = order })["data"]);
+            string order = U("WB");
+            Sql("insert into T_BD_APPLETMESSAGE(OpenId,OrderId,Status,TemplateId,OperationDate) values('x9',@p0,'已到港','tpl',now()),('o123',@p0,'已到港','tpl',now()),('o124',@p0,'已清关','tpl',now())", order);
+            Assert.Equal(2, (int)Post("/api/ZalreRo/TestPush", new { OrderId = order })["data"]);
             Assert.Equal(0, (int)Post("/api/ZalreRo/TestPush2", new { OrderId = order })["data"]);
-            Assert.Equal(1, Convert.ToInt32(Sql("select IsSend from T_BD_APPLETMESSAGE where OrderId=@p0", order).Rows[0][0]));
-            Assert.Contains("refuse", (string)Post("/api/ZalreRo/TestPush2", new { OrderId = refused })["msg"]);
-            Assert.Equal(0, Convert.ToInt32(Sql("select IsSend from T_BD_APPLETMESSAGE where OrderId=@p0", refused).Rows[0][0]));
+            Assert.Equal("x9:2,o123:1,o124:1", string.Join(",", Sql("select OpenId||':'||IsSend from T_BD_APPLETMESSAGE where OrderId=@p0 order by Id", order).Rows.Cast<System.Data.DataRow>().Select(r => r[0])));
+            Assert.Contains("被微信拒收：微信接口错误：user refuse to accept the msg: x9", Log());
         }
     }
 }
