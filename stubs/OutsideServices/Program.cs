@@ -1,5 +1,6 @@
 // Stand-ins for outside services: one HttpListener on 127.0.0.1:<port>; the first path segment names the service
-// (/facebook/..., /line/..., /tiktok/..., /sts/..., /tracking/..., /oss/..., /guanyi/...), whose handler computes the answer from the request.
+// (/facebook/..., /line/..., /tiktok/..., /sts/..., /tracking/..., /oss/..., /guanyi/...), whose handler computes the answer from the request;
+// a handler that throws answers 500 with the message.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -85,9 +86,17 @@ namespace OutsideServices
             RawBody = raw.ToArray();
             string[] parts = context.Request.Url.AbsolutePath.Trim('/').Split(new[] { '/' }, 2);
             Handler handler;
-            Tuple<int, object> answer = handlers.TryGetValue(parts[0], out handler)
-                ? handler(context.Request, parts.Length > 1 ? parts[1] : "", body)
-                : Tuple.Create(404, (object)new { error = "no such service" });
+            Tuple<int, object> answer;
+            try
+            {
+                answer = handlers.TryGetValue(parts[0], out handler)
+                    ? handler(context.Request, parts.Length > 1 ? parts[1] : "", body)
+                    : Tuple.Create(404, (object)new { error = "no such service" });
+            }
+            catch (Exception ex)
+            {
+                answer = Tuple.Create(500, (object)new { error = ex.Message });
+            }
             Console.WriteLine("{0} {1} -> {2}", context.Request.HttpMethod, context.Request.Url.PathAndQuery, answer.Item1);
             byte[] bytes = answer.Item2 as byte[] ?? Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(answer.Item2));
             context.Response.StatusCode = answer.Item1;

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
 using MIROVIA.Services.LY.Library;
 using MIROVIA.Services.LY.Model;
 using Newtonsoft.Json;
@@ -189,7 +191,16 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Equal("运单【" + number + "】推单给极兔成功！", (string)Post("/api/Track/JTCreateOrder", new { Token = Token(), Number = number })["msg"]);
             string billCode = (string)Sql("select FDELIVERYEXPRESSNO from T_SAL_WAYBILL where FID=@p0 and FDELIVERYEXPRESSCOMPANY='极兔'", waybill).Rows[0][0];
             Assert.Matches("^JT[0-9]{12}$", billCode);
-            Assert.EndsWith("/jt/label/" + billCode + ".pdf", (string)Post("/api/Track/JTGetLabel", new { Token = Token(), TrackNO = billCode })["data"]);
+            string label = (string)Post("/api/Track/JTGetLabel", new { Token = Token(), TrackNO = billCode })["data"];
+            Assert.EndsWith("/jt/label/" + billCode + ".pdf", label);
+            using (HttpClient client = new HttpClient())
+            {
+                string pdf = client.GetStringAsync(label).Result;
+                Assert.StartsWith("%PDF", pdf);
+                Func<string, string> ucs2 = text => string.Concat(text.Select(c => ((int)c).ToString("X4")));
+                Assert.Equal(2, new[] { billCode, "Jalan 1" }.Count(text => pdf.Contains(ucs2(text))));
+                Assert.Equal(HttpStatusCode.NotFound, client.GetAsync(label.Replace(billCode, "JT0")).Result.StatusCode);
+            }
             JArray trace = JArray.Parse((string)Post("/api/Track/JTGetTrackingInfo", new { Token = Token(), TrackNO = billCode })["data"]);
             Assert.Equal("已下单：" + number, (string)trace[0]["details"][0]["desc"]);
             Assert.Equal("派送至 Jalan 1", (string)trace[0]["details"][1]["desc"]);
