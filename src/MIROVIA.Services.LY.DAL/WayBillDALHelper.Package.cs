@@ -112,7 +112,7 @@ namespace MIROVIA.Services.LY.DAL
         }
 
         /// <summary>
-        /// 建待入库运单（AddWayBill），写件数、重量、体积、客户订单号；有快递单号时建已预报的到货快递并关联；返回运单 FID
+        /// 建待入库运单（AddWayBill，写件数、重量、体积），写客户订单号；有快递单号时建已预报的到货快递并关联；返回运单 FID
         /// </summary>
         private static long AddApiWayBill(WayBillModel model, string number, UserSession userSession)
         {
@@ -123,10 +123,9 @@ namespace MIROVIA.Services.LY.DAL
             model.Number = number;
             model.Status = "待入库";
             AddWayBill(userSession, model);
-            long id = Convert.ToInt64(SqlHelper.Query("select max(FID) from T_SAL_WAYBILL where FNUMBER=@Number", new SqlParameter("@Number", number)).Tables[0].Rows[0][0]);
-            SqlHelper.ExecuteSQL("update T_SAL_WAYBILL set FQTY=@Qty,FWEIGHT=@Weight,FVOLUME=@Volume,FCUSTNUMER=@FormNO,FCREATERID=@CustomerId where FID=@Id",
-                new SqlParameter("@Qty", model.QTY), new SqlParameter("@Weight", model.Weight), new SqlParameter("@Volume", model.Volume), new SqlParameter("@FormNO", model.FormNO),
-                new SqlParameter("@CustomerId", (int)(model.CustomerId ?? 0)), new SqlParameter("@Id", (int)id));
+            long id = model.Id.Value;
+            SqlHelper.ExecuteSQL("update T_SAL_WAYBILL set FCUSTNUMER=@FormNO,FCREATERID=@CustomerId where FID=@Id",
+                new SqlParameter("@FormNO", model.FormNO), new SqlParameter("@CustomerId", (int)(model.CustomerId ?? 0)), new SqlParameter("@Id", (int)id));
             if (!string.IsNullOrWhiteSpace(model.ExpressNo))
             {
                 AppendExpress(id, model.ExpressNo.Trim(), model.Weight, "已预报");
