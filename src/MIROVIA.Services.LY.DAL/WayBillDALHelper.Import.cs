@@ -34,13 +34,13 @@ namespace MIROVIA.Services.LY.DAL
         public static bool AddWayBill(UserSession userSession, WayBillModel model)
         {
             List<ExpressModel> expresses = model.ExpressCollection ?? new List<ExpressModel>();
-            expresses.ForEach(e => CheckExpressFree(e.ExpressNo.Trim()));
+            expresses.ForEach(e => CheckExpressFree((e.ExpressNO ?? e.ExpressNo).Trim()));
             model.CreaterId = userSession.UserId;
             long id = AddWayBillByOperator(userSession, model);
             SqlHelper.ExecuteSQL("update T_SAL_WAYBILL set FSTATE=@State,FCITY=@City,FAREA=@Area,FPAYMENTMETHOD=@PaymentMethod,FISUNPACK=@IsUnpack,FSTOCKID=@StockId where FID=@Id",
                 new SqlParameter("@State", model.State), new SqlParameter("@City", model.City), new SqlParameter("@Area", model.Area), new SqlParameter("@PaymentMethod", model.PaymentMethod),
                 new SqlParameter("@IsUnpack", model.IsUnpack.ToInt()), new SqlParameter("@StockId", model.STOCKID), new SqlParameter("@Id", (int)id));
-            expresses.ForEach(e => AppendExpress(id, e.ExpressNo.Trim(), e.Weight, null));
+            expresses.ForEach(e => AppendExpress(id, (e.ExpressNO ?? e.ExpressNo).Trim(), e.Weight, null));
             return true;
         }
 

@@ -122,7 +122,7 @@ namespace MIROVIA.Services.LY.Tests
 
             Assert.Equal("至少选择一个快递包裹才可申请打包", (string)Call("AddWayBill", new { Token = Token(), Number = no + "H", FormNO = "H5_SQDB" })["msg"]);
             Sql("insert into T_SAL_DELIVERYEXPRESS(FEXPRESSNO,FCUSTOMERID,FSTATUS,FWEIGHT) values(@p0||'A',@p1,'已入库',1),(@p0||'B',@p1,'已入库',2)", no, (int)customer);
-            var parcels = new[] { new { ExpressNo = no + "A" }, new { ExpressNo = no + "B" } };
+            var parcels = new[] { new { ExpressNO = no + "A" }, new { ExpressNO = no + "B" } };
             Assert.Equal(0, (int)Call("AddWayBill", new { Token = Token(), Number = no + "H", CustomerId = customer, FormNO = "H5_SQDB", ExpressCollection = parcels })["code"]);
             Assert.Equal(new[] { no + "A|已入库", no + "B|已入库" }, Sql(@"select d.FEXPRESSNO||'|'||d.FSTATUS from T_SAL_WAYBILL_E e join T_SAL_DELIVERYEXPRESS d on d.FID=e.FEXPRESSID
                 where e.FWAYBILLID=@p0 order by d.FEXPRESSNO", WayBill(no + "H")["fid"]).Rows.Cast<DataRow>().Select(r => r[0]));
