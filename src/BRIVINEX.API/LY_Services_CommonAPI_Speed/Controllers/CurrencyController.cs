@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Http;
 using MIROVIA.Services.LY.DAL;
@@ -161,7 +162,7 @@ ISNULL(
                                                " and a.FCUSTOMERID = {0}"
                     }, conditions.qttjz前台提交值);
                         conditions.fhdtj返回的条件 = conditions.fhdtj返回的条件.Replace(",", "','");
-                        if (conditions.qttjz前台提交值.ToString().IndexOf("FCUSTOMERID") == -1)
+                        if (conditions.IsServer || conditions.qttjz前台提交值.ToString().IndexOf("FCUSTOMERID") == -1)
                         {
                             conditions.fhdtj返回的条件 += " and a.FCUSTOMERID=" + userSession.UserId;
                         }
@@ -189,7 +190,7 @@ ISNULL(
                                                " and a.FCUSTOMERID = {0}"
                     }, conditions.qttjz前台提交值);
                         conditions.fhdtj返回的条件 = conditions.fhdtj返回的条件.Replace(",", "','");
-                        if (conditions.qttjz前台提交值.ToString().IndexOf("FCUSTOMERID") == -1)
+                        if (conditions.IsServer || conditions.qttjz前台提交值.ToString().IndexOf("FCUSTOMERID") == -1)
                         {
                             conditions.fhdtj返回的条件 += " and a.FCUSTOMERID=" + userSession.UserId;
                         }
@@ -218,7 +219,7 @@ isnull( (select string_agg((CONCAT(cast(tb0.FLENGTH as NUMERIC(10, 2)),'')+'*'+C
                                                " and a.FCUSTOMERID = {0}"
                     }, conditions.qttjz前台提交值);
                         conditions.fhdtj返回的条件 = conditions.fhdtj返回的条件.Replace(",", "','");
-                        if (conditions.qttjz前台提交值.ToString().IndexOf("FCUSTOMERID") == -1)
+                        if (conditions.IsServer || conditions.qttjz前台提交值.ToString().IndexOf("FCUSTOMERID") == -1)
                         {
                             conditions.fhdtj返回的条件 += " and a.FCUSTOMERID=" + userSession.UserId;
                         }
@@ -304,7 +305,7 @@ left join SUPPORTINFO f on a.FPORTID=f.FID
                     conditions.IsHaveGuid = "N";
                     break;
                 case "自取点单表":
-                    if (!string.IsNullOrWhiteSpace(conditions.ids))
+                    if (!string.IsNullOrWhiteSpace(conditions.ids) && Regex.IsMatch(conditions.ids, @"^\s*\d+(\s*,\s*\d+)*\s*$"))
                     {
                         conditions.withTable = "update T_BD_SHIPPINGMARKS set FFORBIDSTATUS=2 where FSELFPICKUPPOINTID in(" + conditions.ids + ");";
                     }
@@ -515,7 +516,7 @@ from T_SAL_WAYBILL a
                                                 ,SupplierCode ,Account,PrintCount,PortName";
                     conditions.fhdtj返回的条件 += turnWhere(new string[] {
                         " and  a.Id={0} "," and a.CreateDate<='{0}' ",
-                        " and a.CreateDate>='{0}' "," and  PrintCount>0 "," and  PrintCount=0 "," and (a.TrackNo='' or a.TrackNo is null ) "," and (a.TrackNo<>'' or a.TrackNo is not null ) ",
+                        " and a.CreateDate>='{0}' "," and  PrintCount>0 "," and  PrintCount=0 "," and (a.TrackNo='' or a.TrackNo is null ) "," and (a.TrackNo<>'' and a.TrackNo is not null ) ",
                         " and supplierCode='{0}'"," and (a.Number like '%{0}%' or a.Marks like '%{0}%'  or a.TrackNo like '%{0}%' or a.CustomerName like '%{0}%' or kws='kws') " }, conditions.qttjz前台提交值);
                     break;
                 case "查询好线鹿的投诉建议":
@@ -819,7 +820,7 @@ group by FCOMBINENO ) t12 on t12.ZYD=cast(t0.FWAYBILLID as varchar) ";
                                                 " and a.下单时间>'{0}'",
                                                 " and a.下单时间<'{0}'",
                                                 " and a.FGUID in(select 订单表GUID from T_SAL_DELIVERYEXPRESS kdb where FEXPRESSNO like '%{0}%'  )",
-                                                " and (a.FGUID in(select 订单表GUID from T_SAL_DELIVERYEXPRESS kdbNotExists where (FEXPRESSNO is  null and FEXPRESSNO='')) or (select 订单表GUID from T_SAL_DELIVERYEXPRESS kdbNotExists where kdbNotExists.订单表GUID=a.FGUID limit 1) is null) ",
+                                                " and (a.FGUID in(select 订单表GUID from T_SAL_DELIVERYEXPRESS kdbNotExists where (FEXPRESSNO is  null or FEXPRESSNO='')) or (select 订单表GUID from T_SAL_DELIVERYEXPRESS kdbNotExists where kdbNotExists.订单表GUID=a.FGUID limit 1) is null) ",
             " and a.FGUID in(select 订单表GUID from T_SAL_DELIVERYEXPRESS kdbExists where (FEXPRESSNO is not null and FEXPRESSNO!='')) "
                     }, conditions.qttjz前台提交值);
                     conditions.SelectField = @" a.*,c.商铺名称,c.商品链接,d.FTRACKNO 国际单号,d.FNUMBER 运单号,e.FNAME 客户名称,c.商品Id, c.商品图片链接,c.商品名称,b.商品快递费,b.数量,case when a.状态='补差价' then a.补差价+a.总费用 else 0 end 补差价后总费用,e.FNUMBER 客户代码,f.FEXPRESSNO";
