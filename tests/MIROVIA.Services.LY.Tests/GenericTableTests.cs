@@ -177,7 +177,7 @@ namespace MIROVIA.Services.LY.Tests
             Directory.CreateDirectory(Path.Combine(AppRoot, "Files"));
             File.WriteAllBytes(Path.Combine(AppRoot, "Files", file), Excel(new[] { "分区名", "目的地", "城市", "开始邮编", "截至邮编" }, new[] { zone, port, "Ipoh", "30000", "30999" }));
             JObject imported = O("FenQuExport", new { Token = Token(), FilePath = "/" + file });
-            Assert.Equal("导入信息:<br />", (string)imported["msg"]);
+            Assert.Equal("导入成功", (string)imported["msg"]);
             Assert.Equal("Ipoh|30000|30999", string.Join("|", Sql("select z.FCITY,z.FSTARTPOSTCODE,z.FENDPOSTCODE from T_BD_ZONEINFO z join T_BD_SUPPORTINFO s on s.FID=z.FZONEID join T_BD_SUPPORTINFO p on p.FID=z.FPORTID where s.FNAME=@p0 and p.FNAME=@p1", zone, port).Rows[0].ItemArray));
             Assert.Equal("导入收入失败:找不到上传文件!", (string)O("FenQuExport", new { Token = Token(), FilePath = "/none.xlsx" })["msg"]);
 

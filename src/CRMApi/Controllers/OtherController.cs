@@ -49,7 +49,8 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 string remark = "";
                 //需要读取的文件路径
                 string filePath = string.Format("{0}{1}", ConfigHelper.GetConfigValue(ConfigKey.ImportFilePath), importWayBill.FilePath);
-                if (!File.Exists(filePath))
+                string importRoot = Path.GetFullPath(ConfigHelper.GetConfigValue(ConfigKey.ImportFilePath));
+                if (!Path.GetFullPath(filePath).StartsWith(importRoot, StringComparison.OrdinalIgnoreCase) || !File.Exists(filePath))
                 {
                     throw new Exception("找不到上传文件!");
                 }
@@ -70,7 +71,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                             "VALUES (" + zoneid + "," + destinationid + ",'" + EscapeSql(dr["城市"]) + "','" + EscapeSql(dr["开始邮编"]) + "','" + EscapeSql(dr["截至邮编"]) + "');";
                     }
                     SqlHelper.ExecuteSQL(sqlstr);
-                    if (IsError)
+                    if (!IsError)
                     {
                         httpResponseModel.code = HttpResponseCode.Success;
                         httpResponseModel.msg = "导入成功";
