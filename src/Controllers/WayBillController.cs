@@ -300,9 +300,16 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 session.LoginCompany = CommonCache.GetCompanyName(ControllerContext.Request.RequestUri.ToString().ToLower());
                 BatchWaybillDeclare batchWaybillDeclare = null;
                 bool bol = WayBillDALHelper.ImportReceivableInfo(importWayBill, session);
-                response.code = HttpResponseCode.Success;
-                response.msg = "导入成功！";
-                response.data = batchWaybillDeclare;
+                if (bol)
+                {
+                    response.code = HttpResponseCode.Success;
+                    response.msg = "导入成功！";
+                    response.data = batchWaybillDeclare;
+                }
+                else
+                {
+                    response.msg = "导入失败！";
+                }
             }
             catch (Exception ex)
             {
