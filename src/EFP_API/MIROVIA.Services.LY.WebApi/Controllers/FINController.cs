@@ -177,6 +177,10 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     hrm.msg = string.Format("身份识别错误，请重新登录！");
                     return Json(hrm);
                 }
+                if (us.PostName != "管理员" && us.PostName != "财务" && us.PostName != "代理管理员" && us.PostName != "分公司")
+                {
+                    throw new Exception("您没有审核的权限！！！");
+                }
                 us.LoginCompany = CommonCache.GetCompanyName(ControllerContext.Request.RequestUri.ToString().ToLower());
                 foreach (string id in auditReceiptModel.IdCollection)
                 {                
@@ -1166,6 +1170,15 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 {
                     hrm.msg = string.Format("身份识别错误，请重新登录！");
                     return Json(hrm);
+                }
+                UserSession us2 = new UserSession();
+                if (v_WriteOffModel.CustomerId != null && CommonFunctionHelper.ExternalValidSession(v_WriteOffModel.Token, out us2))
+                {
+                    if (StringHelper.ToLong(v_WriteOffModel.CustomerId) != us.UserId)
+                    {
+                        hrm.msg = string.Format("非法请求参数CustomerId！");
+                        return Json(hrm);
+                    }
                 }
                 List<V_WriteOffModel> v_WriteOffModels = WriteOffDALHelper.QueryWriteOffData($"{v_WriteOffModel.CustomerId}", v_WriteOffModel.FormNO, v_WriteOffModel.Keywords);
                 if (v_WriteOffModel.page > 0 && v_WriteOffModel.limit > 0)
@@ -2528,6 +2541,10 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     hrm.msg = string.Format("身份识别错误，请重新登录！");
                     return Json(hrm);
                 }
+                if (us.PostName != "管理员" && us.PostName != "财务" && us.PostName != "代理管理员" && us.PostName != "分公司" && us.PostName != "财务—Lena" && us.PostName != "财务—Owen" && us.PostName != "财务—Rita")
+                {
+                    throw new Exception("您没有反审核的权限！！！");
+                }
                 foreach (string id in auditReceiptModel.IdCollection)
                 {
                     ReceiptModel receiptModel = ReceiptDALHelper.QueryReceipt(us,new ReceiptModel { Id = long.Parse(id), FormNO = auditReceiptModel.FormNO }).FirstOrDefault();
@@ -2596,7 +2613,6 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 {
                     throw new Exception("反审核必须传入客户Id!");
                 }
-                us.LoginCompany = CommonCache.GetCompanyName(ControllerContext.Request.RequestUri.ToString().ToLower());
                 if (CommonFunctionHelper.ValidSession(receiptModel.Token, out us))
                 {
                     bool isChecker = false;
@@ -2611,6 +2627,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 }
                 receiptModel.ModifierId = us.UserId;
                 receiptModel.ModifyDate = DateTime.Now.ToString();
+                us.LoginCompany = CommonCache.GetCompanyName(ControllerContext.Request.RequestUri.ToString().ToLower());
                 bool success = ReceiptDALHelper.DeAuditReceiptReceivable(us, receiptModel);
                 if (success)
                 {
