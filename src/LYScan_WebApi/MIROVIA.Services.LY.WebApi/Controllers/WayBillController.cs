@@ -72,7 +72,8 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     return Json(result);
                 }
                 //所有销售查看
-                if (CommonFunctionHelper.ValidSession(v_WayBillModel.Token, out loginUser))
+                UserSession userSession = new UserSession();
+                if (CommonFunctionHelper.ValidSession(v_WayBillModel.Token, out userSession))
                 {
                     if (loginUser != null && !string.IsNullOrWhiteSpace(loginUser.PostName) && loginUser.PostName.Contains("销售"))
                     {
