@@ -128,6 +128,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     httpResponse.code = HttpResponseCode.Fail;
                     return Json(httpResponse);
                 }
+                httpResponse.code = HttpResponseCode.Success;
             }
             catch (Exception e)
             {
