@@ -69,10 +69,10 @@ namespace MIROVIA.Services.LY.Tests
             string number = U("WS");
             long id = Id("insert into T_SAL_WAYBILL(FNUMBER,FWSTTRACKNO) values(@p0,'T'||@p0) returning 1*FID", number);
             // ZalreRo/TestPushEmail runs the DongMaSendEmail timer's work
-            Post("/api/ZalreRo/TestPushEmail", new { });
+            Post("/api/ZalreRo/TestPushEmail", new { Token = Token() });
             Assert.Contains(number + " T" + number, (string)Mails("dongma@mirovia.local").Last()["text"]);
             Assert.NotEqual(DBNull.Value, Sql("select FWSTEMAILDATE from T_SAL_WAYBILL where FID=@p0", (int)id).Rows[0][0]);
-            Post("/api/ZalreRo/TestPushEmail", new { });
+            Post("/api/ZalreRo/TestPushEmail", new { Token = Token() });
             Assert.Single(Mails("dongma@mirovia.local").Where(m => ((string)m["text"]).Contains(number)));
         }
 

@@ -146,6 +146,11 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             UserSession userSession = new UserSession();
             try
             {
+                if (!CommonFunctionHelper.ValidSession(appletMessageModel.Token, ref userSession))
+                {
+                    httpResponse.msg = string.Format("身份识别错误，请重新登录！");
+                    return Json(httpResponse);
+                }
                 MIROVIA.Services.LY.DAL.WstDAL.WstDALHelper.PushDongMaEmail();
                 return Json(httpResponse);
             }
