@@ -41,7 +41,10 @@ join T_BD_CHANNEL_SUPPLIER s on s.FID=w.FCHANNELSUPPLIERID where s.FNUMBER=@p an
             int count = 0;
             foreach (DataRow dr in dt.Rows)
             {
-                JObject answer = JObject.Parse(CommonFun.HttpPostData(url, JsonConvert.SerializeObject(new
+                JObject answer;
+                try
+                {
+                answer = JObject.Parse(CommonFun.HttpPostData(url, JsonConvert.SerializeObject(new
                 {
                     reference = dr["FNUMBER"].ToString(),
                     receiver = new { name = dr["FConsignees"].ToString(), phone = dr["FTEL"].ToString(), address = dr["FAddress"].ToString(), postcode = dr["FPostcode"].ToString() },
@@ -49,6 +52,12 @@ join T_BD_CHANNEL_SUPPLIER s on s.FID=w.FCHANNELSUPPLIERID where s.FNUMBER=@p an
                     qty = dr["FQTY"].ToInt(),
                     service
                 }), Encoding.UTF8, "application/json"));
+                }
+                catch (System.Exception ex)
+                {
+                    logger.Error(string.Format("阿孚物流推送失败：{0}", dr["FNUMBER"]), ex);
+                    continue;
+                }
                 if (answer.Value<int>("code") != 0)
                 {
                     logger.Info(string.Format("阿孚物流推送失败：{0}，{1}", dr["FNUMBER"], answer.Value<string>("msg")));
