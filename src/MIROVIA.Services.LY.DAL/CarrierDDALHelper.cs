@@ -251,7 +251,7 @@ namespace MIROVIA.Services.LY.DAL
             string trackNo = string.IsNullOrWhiteSpace(model.TrackNo) ? WayBillDALHelper.CarrierTrackNo(model.Id) : model.TrackNo;
             List<SuniaoOrder> events = WayBillDALHelper.PostCarrierData("Jygjexp", "track", new { trackingNumber = trackNo, account.code })["events"]
                 .Select(e => new SuniaoOrder { trackingNumber = trackNo, time = (string)e["time"], status = (string)e["status"] }).ToList();
-            return new JygjexpFindPod { trackingNumber = trackNo, status = events.Last().status, time = events.Last().time, events = events };
+            return new JygjexpFindPod { trackingNumber = trackNo, status = events.LastOrDefault()?.status, time = events.LastOrDefault()?.time, events = events };
         }
     }
 
