@@ -603,10 +603,23 @@ namespace MIROVIA.Services.LY.DAL
         {
             try
             {
-                using (System.Net.WebClient client = new System.Net.WebClient())
+                byte[] data = System.IO.File.ReadAllBytes(JYWMS.fileoperate.LocalPath(localFile));
+                System.Net.HttpWebRequest request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create((endpoint ?? "").TrimEnd('/') + "/" + bucketName + "/" + Uri.EscapeDataString(key));
+                request.Method = "PUT";
+                request.ContentType = "application/octet-stream";
+                request.Date = DateTime.UtcNow;
+                string stringToSign = "PUT\n\n" + request.ContentType + "\n" + request.Headers[System.Net.HttpRequestHeader.Date] + "\n/" + bucketName + "/" + key;
+                using (System.Security.Cryptography.HMACSHA1 hmac = new System.Security.Cryptography.HMACSHA1(Encoding.UTF8.GetBytes(accessKeySecret ?? "")))
                 {
-                    client.Headers["Authorization"] = "OSS " + accessKeyId + ":" + accessKeySecret;
-                    client.UploadData((endpoint ?? "").TrimEnd('/') + "/" + bucketName + "/" + Uri.EscapeDataString(key), "PUT", System.IO.File.ReadAllBytes(JYWMS.fileoperate.LocalPath(localFile)));
+                    request.Headers["Authorization"] = "OSS " + accessKeyId + ":" + Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(stringToSign)));
+                }
+                request.ContentLength = data.Length;
+                using (System.IO.Stream stream = request.GetRequestStream())
+                {
+                    stream.Write(data, 0, data.Length);
+                }
+                using (request.GetResponse())
+                {
                 }
                 return true;
             }
