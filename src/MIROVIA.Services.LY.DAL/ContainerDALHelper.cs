@@ -54,7 +54,7 @@ namespace MIROVIA.Services.LY.DAL
                 lines.Add(string.Format("{0} | {1} | {2} | {3} | {4} | {5:0.00}", w.Number, w.GoodsName, w.Qty, w.Weight, w.Volume, w.DeclaredAmount ?? 0));
             }
             lines.Add(string.Format("合计: {0} 票, {1} 件, 申报金额 {2:0.00}", model.WayBillCollection.Count, model.WayBillCollection.Sum(w => w.Qty ?? 0), model.WayBillCollection.Sum(w => w.DeclaredAmount ?? 0)));
-            string fileName = Guid.NewGuid().ToString("N") + "." + (model.ExportType ?? "pdf");
+            string fileName = Guid.NewGuid().ToString("N") + "." + string.Concat((model.ExportType ?? "pdf").Where(ch => ch != '\\' && Array.IndexOf(Path.GetInvalidFileNameChars(), ch) < 0));
             string path = fileoperate.LocalPath(ConfigHelper.GetConfigValue(ConfigKey.ExportFilePath) + "\\" + fileName);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             WayBillDALHelper.WriteTextPdf(path, lines);
