@@ -40,11 +40,18 @@ namespace CouponApi.Controllers
                 else if (coupon.Rows[0]["ApplyType"].ToString() == "指定客户" && Array.IndexOf(coupon.Rows[0]["SpecifyCustomer"].ToString().Split(','), request.userId.ToString()) < 0) result.msg = "您不在该优惠券的适用客户中";
                 else
                 {
-                    DataTable row = SqlHelper.Query("insert into T_BD_CUSTOMER_COUPON(FCUSTOMERID,FCOUPONID) values(@UserId,@CouponId) returning FID",
-                        BaseDataDALHelper.P("@UserId", request.userId), BaseDataDALHelper.P("@CouponId", request.couponId)).Tables[0];
-                    result.code = HttpResponseCode.Success;
-                    result.msg = "领取成功";
-                    result.data = row.Rows[0][0];
+                    DataTable row = SqlHelper.Query(@"select 1 from T_BD_COUPONINFO where Id=@CouponId for update;
+                    insert into T_BD_CUSTOMER_COUPON(FCUSTOMERID,FCOUPONID) select @UserId,c.Id from T_BD_COUPONINFO c where c.Id=@CouponId
+                    and not exists (select 1 from T_BD_CUSTOMER_COUPON r where r.FCOUPONID=c.Id and r.FCUSTOMERID=@UserId)
+                    and (c.Quantity is null or (select count(1) from T_BD_CUSTOMER_COUPON r where r.FCOUPONID=c.Id) < c.Quantity) returning FID",
+                        BaseDataDALHelper.P("@UserId", request.userId), BaseDataDALHelper.P("@CouponId", request.couponId)).Tables[1];
+                    if (row.Rows.Count == 0) result.msg = "优惠券已领完或您已领取过该优惠券";
+                    else
+                    {
+                        result.code = HttpResponseCode.Success;
+                        result.msg = "领取成功";
+                        result.data = row.Rows[0][0];
+                    }
                 }
                 return Task.FromResult(result);
             }
