@@ -500,11 +500,11 @@ namespace MIROVIA.Services.LY.DAL
         }
 
         /// <summary>
-        /// 删除路线，路线内的订单退回已入仓
+        /// 删除路线，路线内未签收的订单退回已入仓
         /// </summary>
         public static bool DeleteDeliveryLine(DeliveryLineModel model, UserSession userSession)
         {
-            UpdateOrders(userSession, "d.LineId=@LineId", "LineId=null,Status='已入仓'", "删除路线", new SqlParameter("@LineId", model.Id ?? 0));
+            UpdateOrders(userSession, "d.LineId=@LineId", "LineId=null,Status=case when Status in ('已排线','派送中') then '已入仓' else Status end", "删除路线", new SqlParameter("@LineId", model.Id ?? 0));
             DataTable dt = SqlHelper.Query("delete from T_SAL_DELIVERYLINE where Id=@Id returning Number", new SqlParameter("@Id", model.Id ?? 0)).Tables[0];
             if (dt.Rows.Count == 0)
             {
@@ -591,11 +591,11 @@ namespace MIROVIA.Services.LY.DAL
         }
 
         /// <summary>
-        /// 从路线移出订单，退回已入仓
+        /// 从路线移出订单，未签收的退回已入仓
         /// </summary>
         public static bool DeleteDeliveryLineOrder(UserSession userSession, V_DeliveryLineModel model)
         {
-            if (UpdateOrders(userSession, string.Format("d.LineId=@LineId and d.Id in ({0})", Ids(model.DeliveryIds)), "LineId=null,Status='已入仓'", "路线删除运单",
+            if (UpdateOrders(userSession, string.Format("d.LineId=@LineId and d.Id in ({0})", Ids(model.DeliveryIds)), "LineId=null,Status=case when Status in ('已排线','派送中') then '已入仓' else Status end", "路线删除运单",
                 new SqlParameter("@LineId", model.Id ?? 0)).Count == 0)
             {
                 throw new Exception("路线中没有这些订单");
