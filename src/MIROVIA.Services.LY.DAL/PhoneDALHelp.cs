@@ -26,7 +26,7 @@ namespace MIROVIA.Services.LY.DAL
             string pwd = Md5(model.Pwd);
             bool byTel = !string.IsNullOrWhiteSpace(model.Tel);
             CustomerModel customer = QueryCustomer(byTel ? "c.FTEL=@Value" : "c.FNAME=@Value", byTel ? model.Tel : model.Name ?? "", " and c.FISLOCK='0'");
-            if (customer == null || string.Compare(customer.Pwd, pwd, true) != 0)
+            if (customer == null || string.IsNullOrEmpty(customer.Pwd) || string.Compare(customer.Pwd, pwd, true) != 0)
             {
                 return new HttpResponseModel { code = HttpResponseCode.Fail, msg = "账号或密码错误！" };
             }
