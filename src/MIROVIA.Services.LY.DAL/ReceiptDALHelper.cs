@@ -347,7 +347,7 @@ namespace MIROVIA.Services.LY.DAL
         public static bool Customer_DeAuditReceiptReceivable(UserSession userSession, ReceiptModel receiptModel)
         {
             ReceiptModel old = QueryReceipt(userSession, new ReceiptModel { Id = receiptModel.Id }).FirstOrDefault();
-            if (old == null || (receiptModel.CustomerId != null && old.CustomerId != receiptModel.CustomerId))
+            if (old == null || receiptModel.CustomerId == null || old.CustomerId != receiptModel.CustomerId)
             {
                 throw new Exception("收款单不属于该客户");
             }
@@ -381,7 +381,7 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         public static bool BalanceWriteOffWithClient(ReceiptModel receiptModel, UserSession userSession)
         {
-            receiptModel.CustomerId = receiptModel.CustomerId ?? userSession.UserId;
+            receiptModel.CustomerId = userSession.UserId;
             return BalanceWriteOff(receiptModel, userSession);
         }
     }
