@@ -163,14 +163,14 @@ namespace MIROVIA.Services.LY.DAL
                     continue;
                 }
                 used += amount;
-                sql.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, container ? "update T_SAL_CONTAINER_FEE set FWRITEOFFAMOUNT=FWRITEOFFAMOUNT+{1} where FID={0};" : "update T_AP_PAYMENT set WriteOffAmount=WriteOffAmount+{1} where Id={0};", row["Id"], amount);
+                sql.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, container ? "update T_SAL_CONTAINER_FEE set FWRITEOFFAMOUNT=FWRITEOFFAMOUNT+{1}/(case when round(FAMOUNT*isnull(FEXCHANGERATE,1),2)-FWRITEOFFAMOUNT>={1} then 1 else 0 end) where FID={0};" : "update T_AP_PAYMENT set WriteOffAmount=WriteOffAmount+{1}/(case when round(Amount*ExchangeRate,2)-WriteOffAmount>={1} then 1 else 0 end) where Id={0};", row["Id"], amount);
                 sql.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, "insert into T_AP_WRITEOFF(ReceiptId,FormNO,PaymentId,Amount,CreaterId) values(@Id,@FormNO,{0},{1},@UserId);", row["Id"], amount);
             }
             if (used == 0)
             {
                 throw new Exception("没有可核销的已审核应付");
             }
-            sql.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, "update T_AP_RECEIPT set WriteOffAmount=WriteOffAmount+{0} where Id=@Id;", used);
+            sql.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, "update T_AP_RECEIPT set WriteOffAmount=WriteOffAmount+{0}/(case when Amount-WriteOffAmount>={0} then 1 else 0 end) where Id=@Id;", used);
             return SqlHelper.ExecuteSQL(sql.ToString(), P("@Id", m.Id), P("@FormNO", container ? "柜子" : "运单"), P("@UserId", userSession.UserId)) > 0;
         }
         #endregion
