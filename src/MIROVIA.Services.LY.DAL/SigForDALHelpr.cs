@@ -161,6 +161,11 @@ namespace MIROVIA.Services.LY.DAL
                 logger.Error(string.Format("签收推送失败 {0}: {1}", model.Number, ex.Message));
                 return "，推送失败：" + ex.Message;
             }
+            catch (JsonReaderException ex)
+            {
+                logger.Error(string.Format("签收推送失败 {0}: {1}", model.Number, ex.Message));
+                return "，推送失败：" + ex.Message;
+            }
         }
     }
 }
