@@ -301,7 +301,7 @@ namespace MIROVIA.Services.LY.DAL
                 string trackNo = row["FDELIVERYEXPRESSNO"].ToString();
                 StringBuilder sql = new StringBuilder();
                 List<SqlParameter> parameters = new List<SqlParameter> { new SqlParameter("@W", row["FID"].ToLong()), new SqlParameter("@U", userSession.UserId) };
-                foreach (JToken trace in QueryTrackingService(trackNo, "LINCLEAR")["traces"])
+                foreach (JToken trace in QueryTrackingService(trackNo, "LINCLEAR")["traces"] ?? new JArray())
                 {
                     string i = parameters.Count.ToString();
                     sql.AppendFormat(@"insert into T_SAL_WAYBILL_T(FWAYBILLID,FTRACKNAME,FLOCATION,FSOURCE,FEXTERNALEVENTID,FCREATERID,FCREATEDATE) select @W,@N{0},@L{0},'LINCLEAR',@X{0},@U,getdate()
