@@ -56,7 +56,8 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         public static CustomerModel WxLogin(WeiXinAccessTokenModel model)
         {
-            JObject auth = OAuth(model.Code, ConfigHelper.GetConfigValue("WxAppID"), ConfigHelper.GetConfigValue("WxSecret"));
+            Tuple<string, string> app = WxHelper.GetWxAppIdByCompany(model.Company);
+            JObject auth = OAuth(model.Code, app.Item1, app.Item2);
             CustomerModel customer = Find("c.FOPENID=@Value", (string)auth["openid"]);
             return customer == null ? new CustomerModel { OpenId = (string)auth["openid"], UnionId = (string)auth["unionid"] } : Login(customer, "公众号");
         }
