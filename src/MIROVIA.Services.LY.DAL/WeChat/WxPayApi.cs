@@ -112,7 +112,7 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         public static WxPayData OrderQuery(WxPayData data, int timeOut)
         {
-            data.SetValue("appid", WxPayConfig.GetConfig().GetAppID());
+            data.SetValue("appid", WxPayConfig.GetConfig().GetAppID_X());
             return Request("pay/orderquery", data);
         }
 
