@@ -166,9 +166,19 @@ namespace MIROVIA.Services.LY.DAL
             {
                 return false;
             }
-            foreach (WaterListModel water in waterList)
+            try
             {
-                WriteOff(water.WayBillId != null ? "T_SAL_WAYBILL" : "T_AR_RECEIVABLE", water.WayBillId ?? water.ReceivableId ?? 0, customerId.Value, water.Amount.Value, receipt.Id, "水单核销", userId);
+                foreach (WaterListModel water in waterList)
+                {
+                    WriteOff(water.WayBillId != null ? "T_SAL_WAYBILL" : "T_AR_RECEIVABLE", water.WayBillId ?? water.ReceivableId ?? 0, customerId.Value, water.Amount.Value, receipt.Id, "水单核销", userId);
+                }
+            }
+            catch
+            {
+                CancelRecords("FRECEIPTID=" + receipt.Id);
+                SqlHelper.ExecuteSQL("update T_AR_RECEIPT set FAUDITSTATUS=0,FAUDITORID=null,FAUDITDATE=null,FCUSTOMERID=@CustomerId,FREMARKS=@Remarks where FID=@Id",
+                    new SqlParameter("@CustomerId", (object)receipt.CustomerId ?? DBNull.Value), new SqlParameter("@Remarks", (object)receipt.Remarks ?? DBNull.Value), new SqlParameter("@Id", receipt.Id));
+                throw;
             }
             return true;
         }
@@ -214,7 +224,7 @@ namespace MIROVIA.Services.LY.DAL
         /// </summary>
         public static bool CancelCustomerCredit(UserSession userSession, ForbiddenModel forbiddenModel)
         {
-            return SqlHelper.ExecuteSQL(string.Format("update T_AR_CUSTOMERCREDIT set FCANCELSTATUS=@Status,FMODIFIERID=@UserId,FMODIFYDATE=now() where FID in ({0})", CommonDALHelper.IdList(new[] { forbiddenModel.Ids })),
+            return SqlHelper.ExecuteSQL(string.Format("update T_AR_CUSTOMERCREDIT set FCANCELSTATUS=@Status,FMODIFIERID=@UserId,FMODIFYDATE=now() where FID in ({0}) and not exists(select 1 from T_AR_CUSTOMERCREDIT x where x.FCUSTOMERID=T_AR_CUSTOMERCREDIT.FCUSTOMERID and x.FID<>T_AR_CUSTOMERCREDIT.FID and x.FCANCELSTATUS=0 and x.FCANCELSTATUS=@Status)", CommonDALHelper.IdList(new[] { forbiddenModel.Ids })),
                 new SqlParameter("@Status", forbiddenModel.ForbidStatus), new SqlParameter("@UserId", userSession.UserId)) > 0;
         }
 
