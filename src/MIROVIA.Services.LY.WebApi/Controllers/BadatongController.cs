@@ -157,7 +157,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     return Json(res);
                 }
 
-
+                res.code = HttpResponseCode.Success;
             }
             catch (Exception ex)
             {
