@@ -159,7 +159,7 @@ namespace MIROVIA.Services.LY.Tests
         {
             long id = Convert.ToInt64(Sql("insert into T_BD_SUPPORTINFO(FNAME) values('P') returning FID").Rows[0][0]);
             Sql("insert into T_BD_ZONEINFO(FZONEID,FPOSTCODE) values(@p0,'10000')", id);
-            Send(HttpMethod.Post, "/api/BaseData/DeletePartition", "{\"Token\":\"x\",\"ids\":\"" + id + "\"}");
+            Send(HttpMethod.Post, "/api/BaseData/DeletePartition", "{\"Token\":\"" + Token() + "\",\"ids\":\"" + id + "\"}");
             Assert.Equal(0L, Sql("select count(*) from T_BD_ZONEINFO where FZONEID=@p0", id).Rows[0][0]);
             Assert.Equal(0L, Sql("select count(*) from T_BD_SUPPORTINFO where FID=@p0", id).Rows[0][0]);
             Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Get, "/api/BaseData/Test", null).StatusCode);

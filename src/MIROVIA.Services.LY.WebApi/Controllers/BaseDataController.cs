@@ -31,6 +31,10 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
 
             Conditions condition = Transformation.ToObject<Conditions>(readStr);
             condition.Token = condition.Token.Replace("+", "%2B").Replace(" ", "%2B");
+            if (!CommonFunctionHelper.ValidSession(condition.Token, ref userSession))
+            {
+                return;
+            }
             long id;
             if (!long.TryParse(Convert.ToString(condition.ids), out id))
             {
