@@ -221,7 +221,7 @@ where a.FLEVEL=4;";
                 for (int i = 0; i < dataTable.Rows.Count; i++)
                 {
                     string value = dataTable.Rows[i]["销售渠道"].ToString().Replace("，", ",").Replace(",", "','");
-                    int valueCount = dataTable.Rows[i]["销售渠道"].ToString().Split(',').Count();
+                    int valueCount = dataTable.Rows[i]["销售渠道"].ToString().Replace("，", ",").Split(',').Count();
                     string inList = EscapeFilterValue(dataTable.Rows[i]["销售渠道"].ToString()).Replace("，", ",").Replace(",", "','");
                     DataRow[] drSC = dt2.Select(" FNAME in ('"+ inList + "')");
                     if (drSC.Count() < valueCount)
