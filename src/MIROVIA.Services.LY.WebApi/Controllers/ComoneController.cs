@@ -37,10 +37,10 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 string webPath = ConfigHelper.GetConfigValue(ConfigKey.ExportFilePath);
                 string phyPath = string.Format("{0}\\{1}", webPath, ExportFilePath.ExportPath);
                 //2.2、文件名
-                fileName = string.Format("{0}.pdf", DateTime.Now.ToString("yyyyMMddHHmmss"));
+                fileName = string.Format("{0}_{1}.pdf", DateTime.Now.ToString("yyyyMMddHHmmss"), Guid.NewGuid().ToString("N"));
                 string url = resp;
                 string filePath = string.Format("{0}\\{1}", phyPath, fileName);
-                HttpResponseMessage response = client.GetAsync(url).Result;
+                using (HttpResponseMessage response = client.GetAsync(url).Result)
                 if (response.IsSuccessStatusCode)
                 {
                     using (var fileStream = new FileStream(DAL.JYWMS.fileoperate.LocalPath(filePath), FileMode.Create))
@@ -61,6 +61,10 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             {
                 resModel.msg = string.Format("查询运单信息失败：{0}！", ex.Message);
                 CommonController.WriteErroLog(userSession, ErrorLogType.QueryWayBill, "", false, CommonFunctionHelper.GetExceptionMessage(ex));
+            }
+            finally
+            {
+                client.Dispose();
             }
             return Json(resModel);
         }
