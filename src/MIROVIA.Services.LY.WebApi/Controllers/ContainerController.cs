@@ -39,8 +39,8 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
 
                 int Count = 0;
                 List<ContainerGrossModel> data = ContainerDALHelper.QueryContainerGross(v_WayBillModel, out Count);
-                data = data.Skip(v_WayBillModel.limit * (v_WayBillModel.page - 1)).Take(v_WayBillModel.limit).ToList();
                 var groupedResults = data.GroupBy(s => s.INSIDENO).ToDictionary(g => g.Key, g => new { First = g.FirstOrDefault(), Total = g.Sum(s => double.Parse(s.AMOUNT)) });
+                data = data.Skip(v_WayBillModel.limit * (v_WayBillModel.page - 1)).Take(v_WayBillModel.limit).ToList();
                 data.ForEach(item =>
                 {
                     var result = new { First = item, Total = 0.0 };
@@ -255,10 +255,10 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     }
                     else
                     {
-                        sql += "INSERT INTO T_SAL_BAG_W(FBAGID,FWAYBILLID)VALUES(" + dt.Rows[0]["FID"] + "," + waybillRows[0]["FID"] + ");";
+                        sql += "INSERT INTO T_SAL_BAG_W(FBAGID,FWAYBILLID) SELECT FID," + waybillRows[0]["FID"] + " FROM T_SAL_BAG WHERE FCODE='" + bagRow["FCODE"].ToString().Replace("'", "''") + "' ORDER BY FID DESC LIMIT 1;";
                     }
 
-                    if (dt.Columns.Contains("FSTATUS"))
+                    if (dt.Columns.Contains("FSTATUS") && dt.Rows.Count > 0)
                     {
                         if (dt.Rows[0]["FSTATUS"].ToString() == status)
                         {
