@@ -747,6 +747,12 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             UserSession userSession = new UserSession();
             try
             {
+                if (!CommonFunctionHelper.ValidSession(deliveryNoticeModel.Token, out userSession))
+                {
+                    result.msg = string.Format("Identification error, please login again!");
+                    return Json(result);
+                }
+
                 result.data = HostingEnvironment.MapPath("~/");
             }
             catch (Exception ex)
