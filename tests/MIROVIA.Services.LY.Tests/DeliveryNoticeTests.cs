@@ -111,11 +111,11 @@ namespace MIROVIA.Services.LY.Tests
         }
 
         [Fact]
-        public void ExportDriverDataAnswersTheApplicationRootWithoutAToken()
+        public void ExportDriverDataAnswersTheApplicationRootToStaff()
         {
-            string root = (string)Post("/api/DeliveryNotice/ExportDriverData", new { })["data"];
+            string root = (string)Post("/api/DeliveryNotice/ExportDriverData", new { Token = Token() })["data"];
             Assert.True(File.Exists(Path.Combine(root, "Web.config")));
-            Assert.Equal(root, (string)Post("/api/DeliveryCompany/ExportDriverData", new { })["data"]);
+            Assert.Equal(root, (string)Post("/api/DeliveryCompany/ExportDriverData", new { Token = Token() })["data"]);
             Assert.Equal(200, (int)Send(HttpMethod.Get, "/api/DeliveryNotice/Test", null).StatusCode);
         }
 

@@ -206,6 +206,11 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             UserSession userSession = new UserSession();
             try
             {
+                if (CommonFunctionHelper.ValidSession(deliveryNoticeModel.Token, ref userSession) == false)
+                {
+                    result.msg = string.Format("Identification error, please login again!");
+                    return Json(result);
+                }
                 result.data = System.Web.Hosting.HostingEnvironment.MapPath("~/");
             }
             catch (Exception e)
