@@ -114,7 +114,7 @@ namespace MIROVIA.Services.LY.Tests
             long id = Order(U("DT"));
             Batch("DiPaiOrderWarehouse", new { Token = Token(), IdCollection = new[] { id.ToString() }, OperationType = "入库" });
             long bad = Id("insert into T_SAL_DIPAIORDER_T(DiPaiOrderId,TrackName) values(@p0,null) returning Id", id);
-            Assert.True(Send(HttpMethod.Get, "/api/DiPaiOrder/TEST", null).IsSuccessStatusCode);
+            Assert.True(Send(HttpMethod.Get, "/api/DiPaiOrder/TEST?Token=" + Uri.EscapeDataString(Token()), null).IsSuccessStatusCode);
             Assert.Equal("1|0", string.Join("|", Sql("select IsPush from T_SAL_DIPAIORDER_T where DiPaiOrderId=@p0 order by Id", id).Rows.Cast<System.Data.DataRow>().Select(r => r[0])));
             Assert.Equal(0, Convert.ToInt32(Sql("select IsPush from T_SAL_DIPAIORDER_T where Id=@p0", (int)bad).Rows[0][0]));
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Http;
 using System.Web.Http;
 using log4net;
 using MIROVIA.Services.LY.DAL;
@@ -16,6 +17,15 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
         [HttpGet]
         public void TEST()
         {
+            UserSession session = new UserSession();
+            string token = ControllerContext.Request.GetQueryNameValuePairs()
+                .Where(p => string.Equals(p.Key, "Token", StringComparison.OrdinalIgnoreCase))
+                .Select(p => p.Value)
+                .FirstOrDefault();
+            if (!CommonFunctionHelper.ValidSession(token, ref session))
+            {
+                return;
+            }
             DiPaiOrderDALHelper.PushDiPaiOrderTrackToYiJingTong();
         }
 
