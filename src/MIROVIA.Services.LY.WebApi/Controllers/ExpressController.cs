@@ -144,14 +144,20 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             DataTable jsonTable = MIROVIA.Services.LY.DAL.ToolClass.Transformation.ToTable(MIROVIA.Services.LY.DAL.ToolClass.Transformation.ToJson1(查询条件.qttjz前台提交值));
             string sql = "";
             DataRow drexpress = jsonTable.Rows[0];
+            查询条件.fhdtj返回的条件 = "";
+            查询条件.withTable = "";
+            if (string.IsNullOrWhiteSpace(查询条件.sidx) || !Regex.IsMatch(查询条件.sidx, @"^\s*[A-Za-z_][A-Za-z0-9_.]*(\s+(asc|desc))?\s*$", RegexOptions.IgnoreCase))
+            {
+                查询条件.sidx = "a.FID";
+            }
 
             if (jsonTable.Columns.Contains("CustomerId") && !string.IsNullOrWhiteSpace(drexpress["CustomerId"].ToString()))
             {
-                查询条件.fhdtj返回的条件 += " and a.FCUSTOMERID=" + drexpress["CustomerId"].ToString();
+                查询条件.fhdtj返回的条件 += " and a.FCUSTOMERID=" + long.Parse(drexpress["CustomerId"].ToString().Trim());
             }
 
 
-            查询条件.fhdtj返回的条件 += " and (GETDATE()::date - a.FSTORAGEDATE::date)>=" + drexpress["Timeout0"] + " and  (GETDATE()::date - a.FSTORAGEDATE::date)<=" + drexpress["Timeout1"] + " and a.fstatus!='已出货'";
+            查询条件.fhdtj返回的条件 += " and (GETDATE()::date - a.FSTORAGEDATE::date)>=" + Transformation.ToInt(drexpress["Timeout0"]) + " and  (GETDATE()::date - a.FSTORAGEDATE::date)<=" + Transformation.ToInt(drexpress["Timeout1"]) + " and a.fstatus!='已出货'";
 
             查询条件.bm表名 = "T_SAL_DELIVERYEXPRESS  a  left join T_BD_CUSTOMER b on a.FCUSTOMERID=b.FID";
             查询条件.fhdtj返回的条件 = 查询条件.fhdtj返回的条件 + " and FSTORAGEDATE IS NOT NULL";
@@ -1323,7 +1329,8 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     result.msg = string.Format("身份识别错误，请重新登录！");
                     return Json(result);
                 }
-                if (CommonFunctionHelper.ValidSession(expressModel.Token, out User))
+                UserSession staffUser = new UserSession();
+                if (CommonFunctionHelper.ValidSession(expressModel.Token, out staffUser))
                 {
                     StaffModel staffModel = new StaffModel();
                     staffModel.Id = User.UserId;
@@ -2076,9 +2083,15 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     return Json(result);
                 }
 
+                if (!expressModel.ImageUri.StartsWith(MIROVIA.Services.LY.Library.ConfigHelper.GetConfigValue(MIROVIA.Services.LY.Model.ConfigKey.OSSSrvFileVisitUrl)) && !IsPublicHttpUri(expressModel.ImageUri))
+                {
+                    result.msg = "图片地址不合法！";
+                    return Json(result);
+                }
+
                 // 拉取图片并转Base64
                 byte[] imageBytes;
-                using (var dl = new System.Net.Http.HttpClient())
+                using (var dl = new System.Net.Http.HttpClient(new System.Net.Http.HttpClientHandler { AllowAutoRedirect = false }))
                 {
                     dl.Timeout = TimeSpan.FromSeconds(30);
                     imageBytes = dl.GetByteArrayAsync(expressModel.ImageUri).Result;
@@ -3360,6 +3373,27 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             JObject json = JObject.FromObject(model);
             json.Remove("Token");
             return json.ToString(Newtonsoft.Json.Formatting.None);
+        }
+
+        private static bool IsPublicHttpUri(string uriText)
+        {
+            Uri uri;
+            if (!Uri.TryCreate(uriText, UriKind.Absolute, out uri) || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps)) return false;
+            System.Net.IPAddress[] addresses;
+            try { addresses = System.Net.Dns.GetHostAddresses(uri.DnsSafeHost); } catch { return false; }
+            if (addresses == null || addresses.Length == 0) return false;
+            foreach (var ip in addresses)
+            {
+                var addr = ip.IsIPv4MappedToIPv6 ? ip.MapToIPv4() : ip;
+                if (System.Net.IPAddress.IsLoopback(addr) || addr.IsIPv6LinkLocal || addr.IsIPv6SiteLocal || addr.Equals(System.Net.IPAddress.Any) || addr.Equals(System.Net.IPAddress.IPv6Any)) return false;
+                byte[] b = addr.GetAddressBytes();
+                if (addr.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
+                {
+                    if (b[0] == 10 || b[0] == 127 || b[0] == 0 || (b[0] == 169 && b[1] == 254) || (b[0] == 172 && b[1] >= 16 && b[1] <= 31) || (b[0] == 192 && b[1] == 168) || (b[0] == 100 && b[1] >= 64 && b[1] <= 127)) return false;
+                }
+                else if ((b[0] & 0xFE) == 0xFC) return false;
+            }
+            return true;
         }
 
         private class OcrServiceResponse
