@@ -306,6 +306,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
         }
 
         [HttpPost]
+        [Authorize]
         public IHttpActionResult testPush()
         {
             HttpResponseModel httpResponseModel = new HttpResponseModel() { code = HttpResponseCode.Fail };
