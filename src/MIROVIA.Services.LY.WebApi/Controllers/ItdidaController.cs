@@ -54,7 +54,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 #endregion
 
                 #region 文件下载
-                filename = string.Format("{0}.pdf", DateTime.Now.ToString("yyyyMMddHHmmss"));
+                filename = string.Format("{0}_{1}.pdf", DateTime.Now.ToString("yyyyMMddHHmmss"), Guid.NewGuid().ToString("N"));
                 string apiUrl = httpresult;
                 string localFilePath = $"{DownloadLinkUrl}\\{filename}";
 
