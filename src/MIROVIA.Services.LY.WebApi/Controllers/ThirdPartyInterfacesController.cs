@@ -194,7 +194,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 DataTable odt = Transformation.ToTable(json);
                 DataRow dr0=odt.Rows[0];
                 int count = 0;
-                var dt =CurrencyDALHelper.GetPageList("*", "T_SAL_PLACEANORDERFORM", " 1=1 and FERRORCODE='S0000'", ref count, condition.page,condition.limit, " FID desc");
+                var dt = SqlHelper.Query("select * from T_SAL_PLACEANORDERFORM where 1=1 and FERRORCODE='S0000' order by FID desc").Tables[0];
                 var  wsql = "select a.FID,c.FEXPRESSNO,c.FSTATUS from T_SAL_WAYBILL a left join T_SAL_WAYBILL_E b on a.FID=b.FWAYBILLID left join T_SAL_DELIVERYEXPRESS c on b.FEXPRESSID=c.FID";
                 DataTable wdt= SqlHelper.Query(wsql).Tables[0];
                 List<PostShunFeng> items = new List<PostShunFeng>();
@@ -237,6 +237,11 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                
                
                 #endregion
+                count = list.Count();
+                if (condition.page > 0 && condition.limit > 0)
+                {
+                    list = list.Skip((condition.page - 1) * condition.limit).Take(condition.limit);
+                }
                 int rownumber = 0;
                 
                 foreach (PostShunFeng item in list)
