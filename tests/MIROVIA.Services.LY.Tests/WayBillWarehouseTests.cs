@@ -22,6 +22,7 @@ namespace MIROVIA.Services.LY.Tests
         {
             MultipartFormDataContent form = new MultipartFormDataContent();
             form.Add(new ByteArrayContent(content), "file", fileName);
+            form.Add(new StringContent(Token()), "Token");
             if (formFileName != null)
             {
                 form.Add(new StringContent(formFileName), "FileName");

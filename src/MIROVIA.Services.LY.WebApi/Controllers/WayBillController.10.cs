@@ -126,6 +126,13 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
         [HttpPost]
         public IHttpActionResult UpLoadWayBillFile()
         {
+            UserSession userSession = new UserSession();
+            string token = HttpContext.Current.Request.Form.Get("Token");
+            //验证Token
+            if (!CommonFunctionHelper.ValidSession(token, ref userSession) && !CommonFunctionHelper.ExternalValidSession(token, ref userSession))
+            {
+                return Json(new { code = 1, msg = "身份识别错误，请重新登录！" });
+            }
             if (HttpContext.Current.Request.Files.Count > 0)
             {
                 string savePath = null;
