@@ -58,7 +58,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
 
                 #region 绑定的体积
                 sqlall += "delete from T_SAL_WAYBILL_V where FWAYBILLID=" + fid + ";";
-                sqlall += "delete from T_SAL_WAYBILL_I where FWAYBILLNUMBER like '" + fid + "%';";
+                sqlall += "delete from T_SAL_WAYBILL_I where FWAYBILLNUMBER = '" + fid + "' or FWAYBILLNUMBER like '" + fid + "-%';";
 
                 #region 获取修改的单号的信息
                 DataTable tjdsz1 = (DataTable)JsonConvert.DeserializeObject(ToolClass.Transformation.ToJson1(usersModel.tjdsz提交的数组), (typeof(DataTable)));
@@ -76,9 +76,10 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 #endregion
 
                 //处理已经失效的数据 邮政明细表
-                sqlall += "delete from T_SAL_WAYBILL_E  where FWAYBILLID in(select FID from T_SAL_WAYBILL  where FNUMBER like '" + fid + "-%' );";
-                sqlall += "delete from T_SAL_WAYBILL_E  where fid in(" + SqlIdList(usersModel.ids) + ");";
-                sqlall += "delete from T_SAL_WAYBILL where FNUMBER like '" + fid + "-%' ;"; //   删除拆分出的子运单号
+                sqlall += "delete from T_SAL_WAYBILL_E  where FWAYBILLID in(select FID from T_SAL_WAYBILL  where FNUMBER like (select FNUMBER from T_SAL_WAYBILL where FID=" + fid + ") + '-%' );";
+                if (!string.IsNullOrEmpty(SqlIdList(usersModel.ids)))
+                    sqlall += "delete from T_SAL_WAYBILL_E  where fid in(" + SqlIdList(usersModel.ids) + ");";
+                sqlall += "delete from T_SAL_WAYBILL where FNUMBER like (select FNUMBER from T_SAL_WAYBILL where FID=" + fid + ") + '-%' ;"; //   删除拆分出的子运单号
                 sqlall += "delete from T_SAL_WAYBILL_V where FREFERENCENUMBER like '" + fid + "-%' ;"; //   删除拆分出的子运单号的体积
 
                 DataTable tiji0 = tjdsz.Copy();
@@ -180,7 +181,7 @@ FDELIVERYEXPRESSCOMPANY) ";
                 {
                     if (dr1["type"].ToString() == "添加或编辑")
                     {
-                        dr1["type"] = null;
+                        dr1["type"] = DBNull.Value;
                         sqlall += ToolClass.SqlHelper.TurnBatchInserOrUpdateSql(dt, ref checkSession, "N", 0);
                     }
                     else if (dr1["type"].ToString() == "删除")
@@ -188,10 +189,11 @@ FDELIVERYEXPRESSCOMPANY) ";
                         sqlall += "delete from T_SAL_WAYBILL_V where fid= " + SqlNumber(dr1["FID"]) + " ;";
                     }
                 }
+                int num1 = 0;
                 if (sqlall != "")
                 {
 
-                    int num1 = ToolClass.SqlHelper.ExecuteSQL(sqlall);
+                    num1 = ToolClass.SqlHelper.ExecuteSQL(sqlall);
                     sqlall = "";
                 }
                 if (usersModel.type == "分包")
@@ -249,7 +251,7 @@ FDELIVERYEXPRESSCOMPANY) ";
                     }
                 }
 
-                int num = 0;
+                int num = num1;
                 if (!string.IsNullOrWhiteSpace(sqlall))
                     num = ToolClass.SqlHelper.ExecuteSQL(sqlall);
 
