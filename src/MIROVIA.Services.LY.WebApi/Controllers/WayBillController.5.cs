@@ -352,6 +352,12 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 #endregion
 
                 System.Data.DataTable dt =  WayBillDALHelper.QueryGroupWayBillDetailForWriteOffById(v_WayBillModel.Id.ToString());
+                UserSession ts = new UserSession();
+                if (CommonFunctionHelper.ExternalValidSession(v_WayBillModel.Token, ref ts) && !dt.Rows.Cast<System.Data.DataRow>().Any(r => StringHelper.ToLong(r["CustomerId"]) == loginUser.UserId))
+                {
+                    result.msg = string.Format("非法请求参数CustomerId！");
+                    return Json(result);
+                }
 
                 result.code = HttpResponseCode.Success;
                 result.data = dt;
@@ -392,6 +398,10 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 loginUser.LoginCompany = CommonCache.GetCompanyName(url);
                 #endregion
 
+                if ((loginUser.PostName != "管理员" && loginUser.PostName != "财务" && loginUser.PostName != "代理管理员" && loginUser.PostName != "分公司"))
+                {
+                    throw new Exception("您没有审核的权限！！！");
+                }
                 WayBillDALHelper.UpdateWayBillFeeGroupInfo(item);
 
                 result.code = HttpResponseCode.Success;
@@ -492,6 +502,12 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
 
 
                 V_WayBillModel model = WayBillDALHelper.QueryGroupWayBillDetailById_dy(v_WayBillModel.Id.ToString());
+                UserSession ts = new UserSession();
+                if (model != null && CommonFunctionHelper.ExternalValidSession(v_WayBillModel.Token, ref ts) && StringHelper.ToLong(model.CustomerId) != loginUser.UserId && !model.GroupWayBills.Any(w => StringHelper.ToLong(w.CustomerId) == loginUser.UserId))
+                {
+                    result.msg = string.Format("非法请求参数CustomerId！");
+                    return Json(result);
+                }
 
                 result.code = HttpResponseCode.Success;
                 result.data = model;
@@ -596,7 +612,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                         return Json(result);
                     }
                 }
-                logger.Info("token:" + StringUtils.JsonToString(loginUser));
+                logger.Info("user:" + loginUser.UserId);
                 if (v_WayBillModel.page < 1)
                 {
                     v_WayBillModel.page = 1;
@@ -606,7 +622,10 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     v_WayBillModel.limit = 99999;
                 }
                 log4net.ILog log = log4net.LogManager.GetLogger("QueryLogger");
-                log.Info("QueryWayBillbyH5: " + Newtonsoft.Json.JsonConvert.SerializeObject(new { cur_login = loginUser, para = v_WayBillModel }));
+                string token = v_WayBillModel.Token;
+                v_WayBillModel.Token = null;
+                log.Info("QueryWayBillbyH5: " + Newtonsoft.Json.JsonConvert.SerializeObject(new { cur_login = loginUser.UserId, para = v_WayBillModel }));
+                v_WayBillModel.Token = token;
                 int totalCount = 0;
                 List<V_WayBillModel> list = WayBillDALHelper.QueryWayBillbyH5NewOptimize(v_WayBillModel,ref totalCount, loginUser);
 
@@ -651,6 +670,15 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 }
                 log4net.ILog log = log4net.LogManager.GetLogger("QueryLogger");
                 log.Info("QueryGroupWayBillbyH5: " + Newtonsoft.Json.JsonConvert.SerializeObject(new { cur_login = loginUser, para = v_WayBillModel }));
+                UserSession ts = new UserSession();
+                if (CommonFunctionHelper.ExternalValidSession(v_WayBillModel.Token, ref ts))
+                {
+                    if ((v_WayBillModel.CustomerId == null) || (StringHelper.ToLong(v_WayBillModel.CustomerId) != loginUser.UserId))
+                    {
+                        result.msg = string.Format("非法请求参数CustomerId！");
+                        return Json(result);
+                    }
+                }
                 List<V_WayBillModel> list = WayBillDALHelper.QueryGroupWayBillbyH5(v_WayBillModel);
 
                 if (v_WayBillModel.page > 0 && v_WayBillModel.limit > 0)
