@@ -502,7 +502,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 {
                     wayBillFeeMode = WayBillDALHelper.CalCostFreight(wayBillModel, userInfo);
                 }
-                catch { }
+                catch { throw; }
 
                 if (wayBillFeeMode != null)
                 {
