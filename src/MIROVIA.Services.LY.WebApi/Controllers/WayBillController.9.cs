@@ -435,7 +435,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers {
             string guidName = Guid.NewGuid().ToString() + ext;
             
             // 临时保存文件用于上传
-            string serverPath = System.Web.HttpContext.Current.Server.MapPath("~/Image/") + System.IO.Path.GetFileName(file.FileName);
+            string serverPath = System.Web.HttpContext.Current.Server.MapPath("~/Image/") + guidName;
             if(System.Web.HttpContext.Current.Request.Files.Count > 0) {
                 try {
                     file.SaveAs(serverPath);
