@@ -26,7 +26,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 {
                     var file = HttpContext.Current.Request.Files[0];
                     string fileName = "";//两类图片的命名方式需要单独处理
-                    string rawName = file.FileName.Replace(" ", "");
+                    string rawName = System.IO.Path.GetFileName(file.FileName).Replace(" ", "");
                     string fullName = HttpContext.Current.Server.MapPath("~/Image/") + rawName;
                     //本地文件访问路径
                     string visitUrl = ConfigHelper.GetConfigValue(ConfigKey.OSSSrvFileVisitUrl);
