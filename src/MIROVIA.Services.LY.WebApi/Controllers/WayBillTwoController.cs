@@ -185,7 +185,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 else
                 {
                     httpResponse.msg = "失败";
-                    httpResponse.code = 0;
+                    httpResponse.code = HttpResponseCode.Fail;
                 }
             }
             catch (Exception ex)
@@ -224,7 +224,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 else
                 {
                     httpResponse.msg = "失败";
-                    httpResponse.code = 0;
+                    httpResponse.code = HttpResponseCode.Fail;
                 }
             }
             catch (Exception ex)
