@@ -502,8 +502,15 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 us.LoginCompany = CommonCache.GetCompanyName(base.ControllerContext.Request.RequestUri.ToString().ToLower());
                 BatchWaybillDeclare batchResult = null;
                 bool isImport = ServersPaymentDALHelper.ImportPaymentInfo(importWayBill, us);
-                msg.code = HttpResponseCode.Success;
-                msg.msg = "导入成功！";
+                if (isImport)
+                {
+                    msg.code = HttpResponseCode.Success;
+                    msg.msg = "导入成功！";
+                }
+                else
+                {
+                    msg.msg = "导入失败！";
+                }
                 msg.data = batchResult;
             }
             catch (Exception ex)
