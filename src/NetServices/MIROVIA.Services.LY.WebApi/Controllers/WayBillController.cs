@@ -107,6 +107,11 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             {
                 if (!CommonFunctionHelper.ValidSession(shippingMarksModel.Token, out user))
                 {
+                    if (!CommonFunctionHelper.ExternalValidSession(shippingMarksModel.Token, out user))
+                    {
+                        rep.msg = string.Format("身份识别错误，请重新登录！");
+                        return Json(rep);
+                    }
                     shippingMarksModel.CreaterId = 1;
                 }
                 else
