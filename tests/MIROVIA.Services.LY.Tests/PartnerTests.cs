@@ -161,7 +161,7 @@ namespace MIROVIA.Services.LY.Tests
                 Assert.Equal(new[] { c.Item3 + tag + " Order received" }, track["data"].Select(t => t["Number"] + " " + t["TrackName"]));
                 Assert.Equal(1, (int)Post("/api/" + c.Item1 + "/" + c.Item1 + "Track", new { Token = token, FTRACKNO = "NONE" + tag })["code"]);
             }
-            Assert.Matches("^\"[0-9a-f]{16,}\"$", Send(HttpMethod.Post, "/api/DPE/test", "{}").Content.ReadAsStringAsync().Result);
+            Assert.Equal(404, (int)Send(HttpMethod.Post, "/api/DPE/test", "{}").StatusCode);
 
             string nvNo = (string)Sql("select FTRACKNO from T_SAL_WAYBILL where FID=@p0", nv).Rows[0][0];
             Assert.Equal(0, (int)Post("/api/Ninjavan/NinjavanTrack_Receive", new { tracking_id = nvNo, status = "Delivered", timestamp = "2026-02-01 10:00:00", comments = "门口" })["code"]);

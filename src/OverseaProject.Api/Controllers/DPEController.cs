@@ -14,7 +14,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
     {
         private log4net.ILog logger = log4net.LogManager.GetLogger("logger");
 
-        [HttpPost]  
+        [NonAction]
         public string test()
         {
             return DAL.DPEDALHelper.GetToken();
