@@ -24,7 +24,7 @@ namespace MIROVIA.Services.LY.Tests
             long g1 = Id("insert into T_SAL_GROUPBUYING(FGROUPNUMBER,FCUTOFFTIME) values(@p0,now()+interval '1 day') returning 1*FID", open);
             long g2 = Id("insert into T_SAL_GROUPBUYING(FGROUPNUMBER,FSTATUS) values(@p0,1) returning 1*FID", closed);
             Sql("insert into T_SAL_GROUPCUSTOMER(FGROUPID,FCUSTOMERID) values(@p0,@p2),(@p0,@p2+100000),(@p1,@p2)", (int)g1, (int)g2, (int)customer);
-            JArray rows = (JArray)Post("/api/WelmeVia/PingTu", new { })["data"];
+            JArray rows = (JArray)Post("/api/WelmeVia/PingTu", new { Token = Token() })["data"];
             Assert.Equal("Wei|2", string.Join(",", rows.Where(r => (string)r["GroupNumber"] == open && (long)r["CustomerId"] == customer).Select(r => r["CustomerName"] + "|" + r["MemberCount"])));
             Assert.DoesNotContain(rows, r => (string)r["GroupNumber"] == closed);
         }

@@ -26,6 +26,13 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
 
             try
             {
+                if (!CommonFunctionHelper.ValidSession(model.Token, out userSession) && !CommonFunctionHelper.ExternalValidSession(model.Token, out userSession))
+                {
+                    result.msg = ($"身份识别错误，请重新登录！");
+
+                    return Json(result);
+                }
+
                 var data = WelmeViaDALHelper.PingTu(userSession.LoginCompany);
 
                 result.code = HttpResponseCode.Success;
