@@ -45,7 +45,7 @@ namespace MIROVIA.Services.LY.Tests
             JObject again = Post("/api/Kerry/KerryBatchCreateOrder", new { Token = Token(), wayBills = new[] { new { Id = mine } } });
             Assert.Equal(1, (int)again["code"]);
             Assert.Contains("order already received", (string)again["msg"]);
-            Assert.NotEmpty((string)JObject.Parse(Send(System.Net.Http.HttpMethod.Get, "/api/Kerry/Test", null).Content.ReadAsStringAsync().Result)["data"]["token"]);
+            Assert.NotEmpty((string)JObject.Parse(Send(System.Net.Http.HttpMethod.Get, "/api/Kerry/Test?Token=" + Uri.EscapeDataString(Token()), null).Content.ReadAsStringAsync().Result)["data"]["token"]);
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Http;
 using System.Web.Http;
 using MIROVIA.Services.LY.DAL;
 using MIROVIA.Services.LY.Library;
@@ -17,6 +18,14 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
         public IHttpActionResult Test()
         {
             HttpResponseModel Model = new HttpResponseModel();
+            UserSession sessionUser = new UserSession();
+            string token = Request.GetQueryNameValuePairs().Where(p => p.Key == "Token").Select(p => p.Value).FirstOrDefault() ?? "";
+            if (!CommonFunctionHelper.ValidSession(token, out sessionUser))
+            {
+                Model.code = HttpResponseCode.Fail;
+                Model.msg = string.Format("身份识别错误，请重新登录！");
+                return Json(Model);
+            }
             var mode = new KerryWayBillModel();
             mode.Id = 11080;
             Model.data = KerryDALHelper.GetKerryToken();
