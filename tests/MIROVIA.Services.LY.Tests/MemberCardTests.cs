@@ -93,12 +93,12 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Equal(customer, (int)((JArray)Post("/api/MerchandiseCat/MerchandiseCatGetCustomerList", new { Token = Token(), Keywords = tel })["data"]).Single()["Id"]);
             string title = "MK" + Guid.NewGuid().ToString("N");
             Assert.Equal(0, (int)Post("/api/MerchandiseCat/Add", new { Token = Token(), Title = title, Content = "20% off", PushType = "短信,邮件", MASSDISTRIBUTIONOBJECT = string.Join(",", numbers) + "," })["code"]);
-            long id = (long)((JArray)Post("/api/MerchandiseCat/QueryList", new { Title = title })["data"]).Single()["Id"];
+            long id = (long)((JArray)Post("/api/MerchandiseCat/QueryList", new { Token = Token(), Title = title })["data"]).Single()["Id"];
             Assert.Equal(0, (int)Post("/api/MerchandiseCat/Push_LY", new { Token = Token(), Id = id })["code"]);
             Assert.Equal(new[] { "sms:20% off", "sms:20% off", "email:20% off", "email:20% off" },
                 new[] { tel, tel2 }.Concat(numbers.Select(n => n + "@mail.test")).SelectMany(to => Sent(to).Select(m => m["kind"] + ":" + m["content"])));
             Assert.Equal(0, (int)Post("/api/MerchandiseCat/Push", new { Token = Token(), Id = id })["code"]);
-            Assert.Equal("已推送", (string)((JArray)Post("/api/MerchandiseCat/QueryList", new { Title = title })["data"]).Single()["SendStatus"]);
+            Assert.Equal("已推送", (string)((JArray)Post("/api/MerchandiseCat/QueryList", new { Token = Token(), Title = title })["data"]).Single()["SendStatus"]);
 
             Sql("update T_BD_CUSTOMER set FTEL='not-a-phone' where FID=@p0; update T_BD_CUSTOMER set FEMAIL=null where FID=@p1", customer, second);
             JObject failed = Post("/api/MerchandiseCat/Push_LY", new { Token = Token(), Id = id });
@@ -107,7 +107,7 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Contains(numbers[1] + " 邮箱为空", (string)failed["msg"]);
             Assert.Contains("not-a-phone", (string)Sql("select FRESULT from T_BD_MERCHANDISECATMSGPUSH where FID=@p0", id).Rows[0][0]);
             Assert.Equal(0, (int)Post("/api/MerchandiseCat/Delete", new { Token = Token(), Id = id })["code"]);
-            Assert.Empty((JArray)Post("/api/MerchandiseCat/QueryList", new { Title = title })["data"]);
+            Assert.Empty((JArray)Post("/api/MerchandiseCat/QueryList", new { Token = Token(), Title = title })["data"]);
         }
     }
 }

@@ -21,7 +21,11 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             UserSession sessionUser = new UserSession();
             try
             {
-
+                if (!CommonFunctionHelper.ValidSession(MerchandiseCatModel.Token, out sessionUser))
+                {
+                    Model.msg = string.Format("身份识别错误，请重新登录！");
+                    return Json(Model);
+                }
 
                 var dataList = MerchandiseCatDALHelper.QueryList(MerchandiseCatModel);
                 if (MerchandiseCatModel.page > 0 && MerchandiseCatModel.limit > 0)
