@@ -87,6 +87,8 @@ namespace MIROVIA.Services.LY.WebApi
                 {
                     if (CommonFunctionHelper.ExternalValidSession(_Notice.Token, out _userSession) == false)
                     {
+                        response.msg = string.Format("身份识别错误，请重新登录！");
+                        return Json(response);
                     }
                 }
 
