@@ -211,7 +211,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             catch (Exception ex)
             {
                 response.msg = string.Format("新增柜子信息失败：{0}！", ex.Message);
-                CommonController.WriteErroLog(session, ErrorLogType.AddContainer, containerModel.InsideNO.ToString(), false,
+                CommonController.WriteErroLog(session, ErrorLogType.AddContainer, containerModel.InsideNO ?? "", false,
                     Library.CommonFunctionHelper.GetExceptionMessage(ex));
             }
             return Json(response);
