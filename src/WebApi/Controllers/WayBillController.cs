@@ -267,6 +267,11 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                         loginCookie = new UserSession();
                         loginCookie.UserId = Convert.ToInt32(wayBillModel.CustomerId);
                     }
+                    if (!CommonFunctionHelper.ExternalValidSession(wayBillModel.Token, out loginCookie))
+                    {
+                        hrm.msg = string.Format("身份识别错误，请重新登录！");
+                        return Json(hrm);
+                    }
                 }
 
                 bool success = WayBillDALHelper.ChangeSubOrderTrackNO(loginCookie, wayBillModel);
