@@ -103,7 +103,7 @@ namespace MIROVIA.Services.LY.Tests
             string number = (string)Value("select FNUMBER from T_SAL_WAYBILL where FID=@p0", w);
             Assert.Equal("扣货成功！", (string)Post("/api/WayBill/WayBillWithholding", new { Token = Token(), Id = w })["msg"]);
             Assert.Equal("运单已扣货，不能出库！", (string)Post("/api/WayBill/ScanningPicking", new { Token = Token(), Number = number })["msg"]);
-            Assert.Equal("放货成功！", (string)Post("/api/WayBill/WayBillRelease", new { Id = w })["msg"]);
+            Assert.Equal("放货成功！", (string)Post("/api/WayBill/WayBillRelease", new { Token = Token(), Id = w })["msg"]);
 
             JObject scan = Post("/api/WayBill/ScanningPicking", new { Token = Token(), Number = number });
             Assert.Equal(number, (string)scan["data"]);
@@ -191,7 +191,9 @@ namespace MIROVIA.Services.LY.Tests
             long c = Customer(), paid = WayBill(c, "待入库"), open = WayBill(c, "待入库");
             Fee(paid, 10, "已付款");
             Assert.Contains("已付款或已出库，不能取消", (string)Post("/api/WayBill/CancelOrder", new { Token = Token(), ids = paid + "," + open })["msg"]);
-            Assert.Equal("取消成功！", (string)Post("/api/WayBill/CancelOrder", new { Token = "bad", CustomerId = c, Id = open })["msg"]);
+            Assert.Equal("身份识别错误，请重新登录！", (string)Post("/api/WayBill/CancelOrder", new { Token = "bad", CustomerId = c, Id = open })["msg"]);
+            string customerToken = EncryDecryHelper.DESEncrypt(JsonConvert.SerializeObject(new UserSession { UserId = (int)c }), LoginContextEncryKey.ExternalKey);
+            Assert.Equal("取消成功！", (string)Post("/api/WayBill/CancelOrder", new { Token = customerToken, Id = open })["msg"]);
             Assert.Equal("已取消", Value("select FSTATUS from T_SAL_WAYBILL where FID=@p0", open));
             Assert.Equal(c, Convert.ToInt64(Value("select FMODIFIERID from T_SAL_WAYBILL where FID=@p0", open)));
 

@@ -403,6 +403,11 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             UserSession userSession = new UserSession();
             try
             {
+                if (!CommonFunctionHelper.ValidSession(wayBillModel.Token, out userSession))
+                {
+                    httpResponse.msg = string.Format("身份识别错误，请重新登录！");
+                    return Json(httpResponse);
+                }
                 bool isok = WayBillDALHelper.WayBillRelease(wayBillModel);
                 if (isok)
                 {
@@ -475,6 +480,11 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                         userSession = new UserSession();
                         userSession.UserId = Convert.ToInt32(wayBillModel.CustomerId);
                     }
+                    if (!CommonFunctionHelper.ExternalValidSession(wayBillModel.Token, out userSession))
+                    {
+                        httpResponse.msg = string.Format("身份识别错误，请重新登录！");
+                        return Json(httpResponse);
+                    }
                 }
                 bool isok = WayBillDALHelper.CancelOrder(userSession, wayBillModel);
                 if (isok)
@@ -512,6 +522,11 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     {
                         userSession = new UserSession();
                         userSession.UserId = Convert.ToInt32(wayBillModel.CustomerId);
+                    }
+                    if (!CommonFunctionHelper.ExternalValidSession(wayBillModel.Token, out userSession))
+                    {
+                        httpResponse.msg = string.Format("身份识别错误，请重新登录！");
+                        return Json(httpResponse);
                     }
                 }
 
@@ -596,6 +611,11 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     {
                         userSession = new UserSession();
                         userSession.UserId = Convert.ToInt32(wayBillModel.CustomerId);
+                    }
+                    if (!CommonFunctionHelper.ExternalValidSession(wayBillModel.Token, out userSession))
+                    {
+                        httpResponse.msg = string.Format("身份识别错误，请重新登录！");
+                        return Json(httpResponse);
                     }
                 }
                 bool isok = WayBillDALHelper.ChangeTrackNO(userSession, wayBillModel);
