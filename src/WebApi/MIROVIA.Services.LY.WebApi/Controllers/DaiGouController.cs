@@ -228,7 +228,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     return this.Json(responseModel);
                 }
                 DataTable dt = Transformation.ToJson1(cons.tjdsz0提交的数组0).ToTable();
-                DataRow order = SqlHelper.SimpleSearch("订单表", $@" and fid={SqlNumber(dt.Rows[0]["订单id"])}", "*", " FID desc", "", "").Rows[0];
+                DataRow order = SqlHelper.SimpleSearch("订单表", $@" and fid={SqlNumber(dt.Rows[0]["订单id"])} and 创建人='{SqlText(session.UserId)}'", "*", " FID desc", "", "").Rows[0];
                 //判断余额是否充足
                 DataTable convert = ToolDALHelper.AmountAfterConversion(session.UserId.ToString(), order["补差价"].ToDecimal());
                 if (Transformation.ToDecimal(Transformation.ToDecimal(convert.Rows[0]["人民币转其它后总金额"]).ToString("f2")) > Transformation.ToDecimal(Transformation.ToDecimal(convert.Rows[0]["本位币余额"]).ToString("f2")))
@@ -412,13 +412,13 @@ VALUES ('{SqlText(dt.Rows[0]["ExpressNo"])}',getdate(),getdate(),'待入库',1,(
                 logger.Info($@"{System.DateTime.Now.ToString()}新增购物车信息:{ plcsz批量参数值.JsonToString()}");
                  DataRow Row0 =  plcsz批量参数值.Rows.Count > 0 ?  plcsz批量参数值.Rows[0] : null;
                 //判断购物车相同规格商品是否存在
-                DataTable tabel = SqlHelper.SimpleSearch("购物车信息", $"AND 商品Id='{SqlText(Row0["商品Id"].ToString())}' AND 商品规格Id='{SqlText(Row0["商品规格Id"].ToString())}' ", "*", " FID desc", "", "");
+                DataTable tabel = SqlHelper.SimpleSearch("购物车信息", $"AND 商品Id='{SqlText(Row0["商品Id"].ToString())}' AND 商品规格Id='{SqlText(Row0["商品规格Id"].ToString())}' AND 客户Id='{SqlText(session.UserId)}' AND 订单表外键 is null ", "*", " FID desc", "", "");
                 plcsz批量参数值.TableName = "购物车信息";
                 tabel.TableName = "购物车信息";
                 if (tabel.Rows.Count > 0)
                 {
                     //刷新数量
-                    batchSql = string.Format("update 购物车信息 set 数量=数量+{1},修改时间=getdate() where fid='{0}'", tabel.Rows[0]["FID"], tabel.Rows[0]["数量"]);
+                    batchSql = string.Format("update 购物车信息 set 数量=数量+{1},修改时间=getdate() where fid='{0}'", tabel.Rows[0]["FID"], SqlNumber(Row0["数量"]));
                 }
                 else
                 {
@@ -633,7 +633,7 @@ VALUES (getdate(),'{session.UserId}','{convert.Rows[0]["本位币别id"]}','{ses
                 DataTable dt1 = Transformation.ToJson1(cons.tjdsz0提交的数组0).ToTable();
                 string id = SqlText(dt1.Rows[0]["FID"].ToString());
                 string sql123 = "";
-                DataTable ret = SqlHelper.SimpleSearch("订单表", $" and FID='{id}'", "*", " FID desc", "", "");
+                DataTable ret = SqlHelper.SimpleSearch("订单表", $" and FID='{id}' and 创建人='{SqlText(session.UserId)}'", "*", " FID desc", "", "");
                 DataRow dr = ret.Rows[0];
 
                 //余额支付判断余额是否充足
