@@ -49,7 +49,7 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Equal("Order received", (string)Post("/api/SuNiao/QueryOrderTracking", new { Token = Token(), TrackNO = track })["data"][0]["status"]);
             Assert.Contains("no such tracking number", (string)Post("/api/SuNiao/QueryOrderTracking", new { Token = Token(), TrackNO = "X" + track })["msg"]);
 
-            JObject label = Post("/api/SuNiao/PackingPrint", new { Id = w.Item1, TrackNO = track });
+            JObject label = Post("/api/SuNiao/PackingPrint", new { Token = Token(), Id = w.Item1, TrackNO = track });
             Assert.Equal(track + ".pdf", (string)label["data"]["data"]);
             AssertPdf("Files/ShippingLabel/" + track + ".pdf");
         }

@@ -184,6 +184,12 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
 
             try
             {
+                if (!CommonFunctionHelper.ValidSession(wayBillModel.Token, out session))
+                {
+                    result.msg = string.Format("身份识别错误，请重新登录！");
+                    return Json(result);
+                }
+
                 List<SuniaoOrder> suniaoOrders = SuNiaoDALHelper.PackingPrint(wayBillModel);
                 SuniaoOrder suniaoOrder = suniaoOrders[0];
 
@@ -213,7 +219,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 if (!StringUtils.HasText(sSaveFileName))
                 {
                     logger.Error("sSaveFileName is empty, please check return data ! Use default fileName [ " + wayBillModel.TrackNO + "], return JSON:" + StringUtils.JsonToString(suniaoOrder));
-                    sSaveFileName = wayBillModel.TrackNO;
+                    sSaveFileName = Path.GetFileName(wayBillModel.TrackNO);
                 }
 
 
@@ -221,7 +227,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 {
                     sExportPath = sExportPath.Substring(0, sExportPath.Length - 1);
                 }
-                sSaveFilePath = sExportPath + "/" + sSaveFileName + ".pdf";
+                sSaveFilePath = sExportPath + "/" + sSaveFileName + (sSaveFileName != null && sSaveFileName.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) ? "" : ".pdf");
 
                 //1-返回pdf文件地址,2-返回pdf文件流，需要自己base64解码
                 if (suniaoOrder != null && suniaoOrder.type != null && suniaoOrder.type == "1")
