@@ -168,6 +168,8 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                         { "Authorization" ,"Bearer "+Token_YY}
                     };
                     string resContentType = "application/json";
+                    try
+                    {
                      res = CommonFun.HttpPostData(Url_YY + "api/v5/shipment/create", con, Encoding.UTF8, reqContentType, headerDic, resContentType);
                     JObject jobj = JObject.Parse(res);
                     int statusa =(int) jobj["status"];
@@ -182,9 +184,20 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                         string trackNo = (bdd.data.shipment.shipment_id ?? "").Replace("'", "''");
                         sql += $"update T_SAL_WAYBILL set fTrackNo = '{trackNo}',FISCOMPLETE=1,FMODIFYDATE=GETDATE(),fstatus='已出货',FDELIVERYDATE=GETDATE() where fid='{dr["Id"]?.ToString()}' ;";
                     }
+                    }
+                    catch (Exception exItem)
+                    {
+                        str += $"【{dr["Number"].ToString()}推送失败：{exItem.Message}】、";
+                        bs++;
+                        CommonController.WriteErroLog(userSession, ErrorLogType.QueryWayBill, "", false, CommonFunctionHelper.GetExceptionMessage(exItem));
+                    }
 
                 }
                 int count = SqlHelper.ExecuteSQL(sql, null);  
+                if (bs == 0)
+                {
+                    response.code = HttpResponseCode.Success;
+                }
                    
             }
             catch (Exception ex)
@@ -196,7 +209,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             {
                 response.msg = string.Format("推送失败{0}条，{1}！", bs, str);
             }
-            else if (bs == 0)
+            else if (bs == 0 && response.code == HttpResponseCode.Success)
             {
                 response.msg = string.Format("推送成功！" );
             }
