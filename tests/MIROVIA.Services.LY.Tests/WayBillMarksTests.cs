@@ -45,12 +45,12 @@ namespace MIROVIA.Services.LY.Tests
             string no = No();
             long customer = Id("insert into T_BD_CUSTOMER(FNUMBER,FNAME) values(@p0,'唛头客户')", no);
             Assert.Equal(0, Code("AddMarks", new { Token = Token(), Number = no, CustomerId = customer }));
-            Assert.Equal(0, Code("AddShippingMarks", new { Token = "bad", Number = no + "B", CustomerId = customer }));
+            Assert.Equal(1, Code("AddShippingMarks", new { Token = "bad", Number = no + "B", CustomerId = customer }));
             Assert.Contains("已存在", (string)Call("AddMarks", new { Token = Token(), Number = no, CustomerId = customer })["msg"]);
 
             JObject mark = (JObject)Call("QueryMarks", new { Token = Token(), Number = no })["data"];
             Assert.Equal("唛头客户", (string)mark["CustomerName"]);
-            Assert.Equal(new[] { 900000, 1 }, Sql("select FCREATERID from T_BD_SHIPPINGMARKS where FCUSTOMERID=@p0 order by FID", customer).Rows.Cast<System.Data.DataRow>().Select(r => (int)r[0]));
+            Assert.Equal(new[] { 900000 }, Sql("select FCREATERID from T_BD_SHIPPINGMARKS where FCUSTOMERID=@p0 order by FID", customer).Rows.Cast<System.Data.DataRow>().Select(r => (int)r[0]));
 
             Assert.Equal(0, Code("DeleteShippingMarks", new { Token = Token(), Id = (long)mark["Id"] }));
             Assert.Equal(JTokenType.Null, Call("QueryMarks", new { Token = Token(), Number = no })["data"].Type);

@@ -259,6 +259,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             //判断是否是子账户
             if (!CommonFunctionHelper.ValidSession(wayBillModel.Token, ref us) && !CommonFunctionHelper.ExternalValidSession(wayBillModel.Token, ref us))
             {
+                return;
             }
             string sqlaa = "delete from T_BD_POINTSRECORD where FWAYBILLID="+ wayBillModel.Id + " and FCUSTOMERID="+ us.UserId + " and FTYPE='冻结';";
 
@@ -484,6 +485,11 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 //判断是否是子账户
                 if (!CommonFunctionHelper.ValidSession(shippingMarksModel.Token, ref us))
                 {
+                    if (!CommonFunctionHelper.ExternalValidSession(shippingMarksModel.Token, ref us))
+                    {
+                        hrm.msg = string.Format("身份识别错误，请重新登录！");
+                        return Json(hrm);
+                    }
                     shippingMarksModel.CreaterId = 1;
                 }
                 else
@@ -586,6 +592,11 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 //判断是否是子账户
                 if (!CommonFunctionHelper.ValidSession(shippingMarksModel.Token, ref us))
                 {
+                    if (!CommonFunctionHelper.ExternalValidSession(shippingMarksModel.Token, ref us))
+                    {
+                        hrm.msg = string.Format("身份识别错误，请重新登录！");
+                        return Json(hrm);
+                    }
                     shippingMarksModel.CreaterId = 1;
                 }
                 else
