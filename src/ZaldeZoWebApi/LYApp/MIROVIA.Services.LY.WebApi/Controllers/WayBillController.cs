@@ -153,7 +153,7 @@ left join (select t.FDELIVERYID,count(1) DeliveryNum from T_SAL_WAYBILL t where 
                 string pdf = dt2.Rows[0]["FPDF"].ToString();
                 string FILE = pdf.Split('/')[pdf.Split('/').Length - 1].ToString();
 
-                string filename = DateTime.Now.ToString("yyyyMMddHHmmss") + ".pdf";
+                string filename = DateTime.Now.ToString("yyyyMMddHHmmss") + "_" + Guid.NewGuid().ToString("N") + ".pdf";
 
                 string downloadPath = $"{ConfigHelper.GetConfigValue(ConfigKey.ExportFilePath)}\\Export\\{filename}";
 
@@ -206,7 +206,7 @@ left join (select t.FDELIVERYID,count(1) DeliveryNum from T_SAL_WAYBILL t where 
 
                 sql = sql + ToolClass.SqlHelper.TurnBatchInserOrUpdateSql(dt1, ref objid);
                 sql = sql + $"delete from T_SAL_WAYBILL_V where FWAYBILLID={id};";
-                sql = sql + $"delete from T_SAL_WAYBILL_I where FWAYBILLNUMBER like 'BWQ{id}%';";
+                sql = sql + $"delete from T_SAL_WAYBILL_I where FWAYBILLNUMBER='BWQ{id}' or FWAYBILLNUMBER like 'BWQ{id}-%';";
 
                 DataTable dt2 = JsonConvert.DeserializeObject<DataTable>(ToolClass.Transformation.ToJson1(conditions.tjdsz提交的数组));
                 dt2.TableName = "T_SAL_WAYBILL_V";
@@ -217,7 +217,10 @@ left join (select t.FDELIVERYID,count(1) DeliveryNum from T_SAL_WAYBILL t where 
                 /*清空运单表快递表中的订单数据*/
                 sql = sql + $"delete from T_SAL_WAYBILL_E  where FWAYBILLID in(select FID from T_SAL_WAYBILL  where FNUMBER like 'BWQ{id}-%' );";
                 string ids = string.Join(",", (conditions.ids ?? "").Split(',').Select(x => x.Trim()).Where(x => x.Length > 0 && x.All(char.IsDigit)));
-                sql = sql + $"delete from T_SAL_WAYBILL_E  where fid in({ids});";
+                if (ids.Length > 0)
+                {
+                    sql = sql + $"delete from T_SAL_WAYBILL_E  where fid in({ids});";
+                }
                 sql = sql + $"delete from T_SAL_WAYBILL where FNUMBER like 'BWQ{id}-%' ;";
                 sql = sql + $"delete from T_SAL_WAYBILL_V where FREFERENCENUMBER like 'BWQ{id}-%' ;";
                 DataTable T_SAL_WAYBILL_V = dt2.Clone();
