@@ -179,16 +179,16 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void TheOfficialAccountEchoesRepliesAndBuildsItsMenu()
         {
-            Assert.StartsWith("echo123", Send(HttpMethod.Get, "/api/WxPay/WxAction?signature=s&timestamp=1&nonce=2&echostr=echo123", null).Content.ReadAsStringAsync().Result);
+            Assert.StartsWith("echo123", Send(HttpMethod.Get, "/api/WxPay/WxAction?signature=2471246d6e24be4ef5ff710913113002ddd11cac&timestamp=1&nonce=2&echostr=echo123", null).Content.ReadAsStringAsync().Result);
             Assert.Equal(1, Sql("select 1 from T_BD_OPERATIONLOG where OperateType='echostr' and Contents='========echo123'").Rows.Count);
             int customer = Convert.ToInt32(Sql("insert into T_BD_CUSTOMER(FNUMBER,FNAME) values(@p0,'Fan') returning FID", Unique("FA")).Rows[0][0]);
             string openId = Unique("ofan");
             string subscribe = "<xml><ToUserName>gh_1</ToUserName><FromUserName>" + openId + "</FromUserName><MsgType>event</MsgType><Event>subscribe</Event><EventKey>qrscene_1_" + customer + "</EventKey></xml>";
-            Assert.Contains("已绑定您的账户", Send(HttpMethod.Post, "/api/WxPay/WxAction", subscribe).Content.ReadAsStringAsync().Result);
+            Assert.Contains("已绑定您的账户", Send(HttpMethod.Post, "/api/WxPay/WxAction?signature=2471246d6e24be4ef5ff710913113002ddd11cac&timestamp=1&nonce=2", subscribe).Content.ReadAsStringAsync().Result);
             Assert.Equal(openId, Sql("select FOPENID from T_BD_CUSTOMER where FID=@p0", customer).Rows[0][0]);
             string number = Unique("WB");
             Sql("insert into T_SAL_WAYBILL(FNUMBER,FSTATUS) values(@p0,'已签收')", number);
-            Assert.Contains("运单" + number + "：已签收", Send(HttpMethod.Post, "/api/WxPay/WxAction", "<xml><ToUserName>gh_1</ToUserName><FromUserName>" + openId + "</FromUserName><MsgType>text</MsgType><Content>" + number + "</Content></xml>").Content.ReadAsStringAsync().Result);
+            Assert.Contains("运单" + number + "：已签收", Send(HttpMethod.Post, "/api/WxPay/WxAction?signature=2471246d6e24be4ef5ff710913113002ddd11cac&timestamp=1&nonce=2", "<xml><ToUserName>gh_1</ToUserName><FromUserName>" + openId + "</FromUserName><MsgType>text</MsgType><Content>" + number + "</Content></xml>").Content.ReadAsStringAsync().Result);
 
             Sql("delete from T_BD_ACTIVITY where ServiceLinkType='公众号菜单'");
             Assert.Equal("没有公众号菜单链接", (string)Post("/api/WxPay/CreateWxMenu", new { })["msg"]);

@@ -53,6 +53,21 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             return json.ToString(Newtonsoft.Json.Formatting.None);
         }
 
+        /// <summary>
+        /// 校验微信服务器签名
+        /// </summary>
+        private static bool CheckWxSignature(HttpRequest request)
+        {
+            var parts = new[] { Token, request["timestamp"] ?? "", request["nonce"] ?? "" };
+            Array.Sort(parts, StringComparer.Ordinal);
+            using (var sha1 = SHA1.Create())
+            {
+                var hash = sha1.ComputeHash(Encoding.UTF8.GetBytes(string.Concat(parts)));
+                var sign = BitConverter.ToString(hash).Replace("-", "");
+                return string.Equals(sign, request["signature"], StringComparison.OrdinalIgnoreCase);
+            }
+        }
+
         [HttpPost]
         public IHttpActionResult GetCode(WeiXinAccessTokenModel wxAccessTokenModel) {
           phoneEntity wxAccessTokenModel1=  WxCode.XiaoChengXvGetPhone(wxAccessTokenModel.Code);
@@ -957,6 +972,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             {
                 httpResponse.code = HttpResponseCode.Fail;
                 httpResponse.msg = "请传入登录的公司！";
+                return Json(httpResponse);
             }
 
             try
@@ -999,7 +1015,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
         [HttpPost]
         public IHttpActionResult BindWxGzhLogin(WeiXinAccessTokenModel weiXinAccessTokenModel)
         {
-            CustomerModel customer = new CustomerModel();
+            CustomerModel customer = null;
             HttpResponseModel httpResponse = new HttpResponseModel();
             httpResponse.code = HttpResponseCode.Fail;
 
@@ -1337,7 +1353,10 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             }
 
             string str = Request["echostr"];
-            Response.Write(str);
+            if (CheckWxSignature(Request))
+            {
+                Response.Write(str);
+            }
             Response.End();
         }
 
@@ -1355,6 +1374,10 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             {
                 HttpRequest Request = System.Web.HttpContext.Current.Request;
                 HttpResponse Response = HttpContext.Current.Response;
+                if (!CheckWxSignature(Request))
+                {
+                    return;
+                }
                 Stream stream = HttpContext.Current.Request.InputStream;
                 byte[] bytes = new byte[stream.Length];
                 stream.Read(bytes, 0, (int)stream.Length);
