@@ -62,7 +62,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
 
                     //请求头
                     shipping.service = wb["FACCOUNT"].ToString();
-                    shipping.parcel_count = waybill.Rows.Count;
+                    shipping.parcel_count = parcels.Select(" FWAYBILLID='" + wb["Id"].ToString() + "' ").Length;
 
                      //包裹
                     List<ParcelsItem> PaList = new List<ParcelsItem>();
@@ -120,6 +120,11 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     string Dates = "application/json";
                     redat = CommonFun.HttpPostData(Url + "api/v5/shipment/create", data2, Encoding.UTF8, contentType, headkeys, Dates);
                     turnEntity tt = Newtonsoft.Json.JsonConvert.DeserializeObject<turnEntity>(redat);
+                    if (tt == null || tt.data == null || tt.data.shipment == null)
+                    {
+                        responseData.msg = string.Format("推送失败：{0}！", redat);
+                        continue;
+                    }
                   
                     sql += "update T_SAL_WAYBILL set fTrackNo = '" + ("" + tt.data.shipment.shipment_id).Replace("'", "''") + "',FISCOMPLETE=1,FMODIFYDATE=GETDATE(),fstatus='已出货',FDELIVERYDATE=GETDATE() where fid='" + wb["Id"]?.ToString() + "' ;";
                 }
