@@ -239,7 +239,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 {
                     response.msg = string.Format("该用户名不存在或已被锁住，请联系管理员！");
                 }
-                else if (string.Compare(ent.Pwd, staffModel.Pwd, true) == 0 || !string.IsNullOrWhiteSpace(staffModel.WeiXinNo))
+                else if (string.Compare(ent.Pwd, staffModel.Pwd, true) == 0)
                 {
                     string post = "";
                     if (!string.IsNullOrWhiteSpace(ent.PostName))
@@ -375,7 +375,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 {
                     response.msg = string.Format("该用户名不存在或已被锁住，请联系管理员！");
                 }
-                else if (string.Compare(ent.Pwd, staffModel.Pwd, true) == 0 || !string.IsNullOrWhiteSpace(staffModel.WeiXinNo))
+                else if (string.Compare(ent.Pwd, staffModel.Pwd, true) == 0)
                 {
                     string post = "";
                     if (!string.IsNullOrWhiteSpace(ent.PostName))
@@ -524,6 +524,11 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 if (staffModel.FormNO != null && staffModel.FormNO.ToUpper() == "SELF")
                 {
                     staffModel.Id = session.UserId;
+                }
+                if ((string.IsNullOrWhiteSpace(session.PostName) || !session.PostName.Contains("管理员")) && session.UserId != staffModel.Id)
+                {
+                    response.msg = "无权修改该用户信息";
+                    return Json(response);
                 }
                 staffModel.ModifierId = session.UserId;
                 staffModel.ModifyDate = System.DateTime.Now.ToString();
