@@ -60,9 +60,9 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Equal(image, http.GetByteArrayAsync((string)uploaded["url"]).Result);
 
             // The first commit answers code 1 for a deletion that worked and 0 for one that didn't.
-            Assert.Equal("删除成功", (string)Post("/api/SignFor/DeleteSignForImage", new { fileName = (string)uploaded["filename"] })["msg"]);
+            Assert.Equal("删除成功", (string)Post("/api/SignFor/DeleteSignForImage", new { Token = Token(), fileName = (string)uploaded["filename"] })["msg"]);
             Assert.Equal(HttpStatusCode.NotFound, http.GetAsync((string)uploaded["url"]).Result.StatusCode);
-            Assert.Equal("删除失败", (string)Post("/api/SignFor/DeleteSignForImage", new { fileName = (string)uploaded["filename"] })["msg"]);
+            Assert.Equal("删除失败", (string)Post("/api/SignFor/DeleteSignForImage", new { Token = Token(), fileName = (string)uploaded["filename"] })["msg"]);
         }
 
         [Fact]

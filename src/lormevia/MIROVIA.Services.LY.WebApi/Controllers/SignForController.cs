@@ -269,6 +269,9 @@ namespace MIROVIA.Services.LY.WebApi
         [HttpPost]
         public IHttpActionResult DeleteSignForImage(V_WayBillModel_SignFor _WayBillModel_SignFor)
         {
+            UserSession us = new UserSession();
+            bool isOk = CommonFunctionHelper.ValidSession(_WayBillModel_SignFor.Token, out us);
+            if (!isOk) { return Json(new { code = 0, msg = "登录信息错误" }); }
             bool Result = OSSHelper.DeleteObject(_WayBillModel_SignFor.fileName);
             if (Result)
             {
