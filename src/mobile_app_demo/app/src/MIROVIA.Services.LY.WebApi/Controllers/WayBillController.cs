@@ -191,7 +191,8 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     return Json(httpResponseModel);
                 }
 
-                if (CommonFunctionHelper.ValidSession(v_WayBillModel.Token, out userSession))
+                UserSession internalSession;
+                if (CommonFunctionHelper.ValidSession(v_WayBillModel.Token, out internalSession))
                 {
                     if (!(userSession == null || string.IsNullOrWhiteSpace(userSession.PostName) || !userSession.PostName.Contains("销售")))
                         v_WayBillModel.SalerId = userSession.UserId;//销售只能看自己的单份
@@ -243,8 +244,11 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 int totalCount = 0;
                 var data = WayBillDALHelper.QueryWayBillExpense(v_WayBillModel, out totalCount);
                 //分页
-                httpResponseModel.count = data.Count;
-                data = data.Skip((v_WayBillModel.page - 1) * v_WayBillModel.limit).Take(v_WayBillModel.limit).ToList();
+                if (v_WayBillModel.page > 0 && v_WayBillModel.limit > 0)
+                {
+                    httpResponseModel.count = data.Count;
+                    data = data.Skip((v_WayBillModel.page - 1) * v_WayBillModel.limit).Take(v_WayBillModel.limit).ToList();
+                }
 
                 httpResponseModel.code = HttpResponseCode.Success;
                 httpResponseModel.data = data;
