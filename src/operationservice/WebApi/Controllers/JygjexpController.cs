@@ -40,7 +40,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
 
                 string exportFilePath = ConfigHelper.GetConfigValue(ConfigKey.ExportFilePath);
                 string path = string.Format("{0}\\{1}", exportFilePath, ExportFilePath.ExportPath);
-                string filename = string.Format("{0}.pdf", DateTime.Now.ToString("yyyyMMddHHmmss"));
+                string filename = string.Format("{0}_{1}.pdf", DateTime.Now.ToString("yyyyMMddHHmmss"), Guid.NewGuid().ToString("N"));
                 string downloadUrl = filePath;
                 string savePath = $"{path}\\{filename}"; // Path to save the file
 
