@@ -235,6 +235,11 @@ namespace MIROVIA.Services.LY.DAL
         private static List<ImportDeliveryNoticeModel> Import(UserSession userSession, ImportDataModel importDataModel, string[] columns)
         {
             string filePath = ConfigHelper.GetConfigValue(ConfigKey.ImportFilePath) + importDataModel.FilePath;
+            string importRoot = System.IO.Path.GetFullPath(JYWMS.fileoperate.LocalPath(ConfigHelper.GetConfigValue(ConfigKey.ImportFilePath))).TrimEnd('\\', '/') + System.IO.Path.DirectorySeparatorChar;
+            if (!System.IO.Path.GetFullPath(JYWMS.fileoperate.LocalPath(filePath)).StartsWith(importRoot, StringComparison.OrdinalIgnoreCase))
+            {
+                throw new Exception("上传文件没找到");
+            }
             DataTable dt = ExcelHelper.ReadExcelFileAll(filePath, 0);
             foreach (string column in columns)
             {

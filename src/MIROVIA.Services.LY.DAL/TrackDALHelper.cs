@@ -363,7 +363,8 @@ namespace MIROVIA.Services.LY.DAL
         public static bool BatchAddTrack(UserSession userSession, ImportWayBillModel model)
         {
             string filePath = fileoperate.LocalPath(string.Format("{0}{1}", ConfigHelper.GetConfigValue(ConfigKey.ImportFilePath), model.FilePath));
-            if (string.IsNullOrWhiteSpace(model.FilePath) || !File.Exists(filePath))
+            string importRoot = Path.GetFullPath(fileoperate.LocalPath(ConfigHelper.GetConfigValue(ConfigKey.ImportFilePath))).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
+            if (string.IsNullOrWhiteSpace(model.FilePath) || !Path.GetFullPath(filePath).StartsWith(importRoot, StringComparison.OrdinalIgnoreCase) || !File.Exists(filePath))
             {
                 throw new Exception("上传文件没找到");
             }

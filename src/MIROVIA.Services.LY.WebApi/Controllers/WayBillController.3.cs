@@ -43,7 +43,8 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     throw new Exception("文件目录未找到!");
                 }
                 string filepath = string.Format("{0}{1}", ConfigHelper.GetConfigValue(ConfigKey.ImportFilePath), importDataModel.FilePath);
-                if (!File.Exists(filepath))
+                string importRoot = Path.GetFullPath(ConfigHelper.GetConfigValue(ConfigKey.ImportFilePath)).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
+                if (!Path.GetFullPath(filepath).StartsWith(importRoot, StringComparison.OrdinalIgnoreCase) || !File.Exists(filepath))
                 {
                     throw new Exception("上传文件没找到!");
                 }
