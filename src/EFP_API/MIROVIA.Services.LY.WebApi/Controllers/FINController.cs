@@ -353,7 +353,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     }
                 }
 
-                if (CommonFunctionHelper.ValidSession(receiptModel.Token, out us))
+                if (CommonFunctionHelper.ValidSession(receiptModel.Token, out _))
                 {
                     var staff = new StaffModel();
                     staff.Id = us.UserId;
@@ -423,7 +423,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     }
                 }
 
-                if (CommonFunctionHelper.ValidSession(receiptModel.Token, out us))
+                if (CommonFunctionHelper.ValidSession(receiptModel.Token, out _))
                 {
                     var staff = new StaffModel();
                     staff.Id = us.UserId;
@@ -484,7 +484,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     hrm.msg = string.Format("身份识别错误，请重新登录！");
                     return Json(hrm);
                 }
-                if (CommonFunctionHelper.ValidSession(receiptModel.Token, out us))
+                if (CommonFunctionHelper.ValidSession(receiptModel.Token, out _))
                 {
                     var staff = new StaffModel();
                     staff.Id = us.UserId;
@@ -540,7 +540,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     hrm.msg = string.Format("身份识别错误，请重新登录！");
                     return Json(hrm);
                 }
-                if (CommonFunctionHelper.ValidSession(receiptModel.Token, out us))
+                if (CommonFunctionHelper.ValidSession(receiptModel.Token, out _))
                 {
                     var staff = new StaffModel();
                     staff.Id = us.UserId;
@@ -2496,7 +2496,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     return Json(hrm);
                 }
 
-                if (CommonFunctionHelper.ValidSession(receiptModel.Token, out us))
+                if (CommonFunctionHelper.ValidSession(receiptModel.Token, out _))
                 {
                     if (us.PostName == "销售员")
                     {

@@ -1052,7 +1052,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 }
 
                 //如果当前是销售员则只查当前销售员客户下面的应收
-                if (CommonFunctionHelper.ValidSession(receiptModel.Token, out us))
+                if (CommonFunctionHelper.ValidSession(receiptModel.Token, out _))
                 {
                     StaffModel sfm = new StaffModel();
                     sfm.Id = us.UserId;
@@ -1338,7 +1338,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
 
 
                 //如果当前是销售员则只查当前销售员客户下面的应收
-                if (CommonFunctionHelper.ValidSession(receiptModel.Token, out us))
+                if (CommonFunctionHelper.ValidSession(receiptModel.Token, out _))
                 {
                     if (us.PostName == "销售员")
                     {
@@ -1599,7 +1599,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 }
 
                 //如果当前是销售员则只查当前销售员客户下面的应收
-                if (CommonFunctionHelper.ValidSession(receiptModel.Token, out us))
+                if (CommonFunctionHelper.ValidSession(receiptModel.Token, out _))
                 {
                     StaffModel sfm = new StaffModel();
                     sfm.Id = us.UserId;
@@ -1658,7 +1658,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 }
 
                 //如果当前是销售员则只查当前销售员客户下面的应收
-                if (CommonFunctionHelper.ValidSession(receiptModel.Token, out us))
+                if (CommonFunctionHelper.ValidSession(receiptModel.Token, out _))
                 {
                     StaffModel sfm = new StaffModel();
                     sfm.Id = us.UserId;
@@ -1747,7 +1747,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 }
 
                 //如果当前是销售员则只查当前销售员客户下面的应收
-                if (CommonFunctionHelper.ValidSession(receiptModel.Token, out us))
+                if (CommonFunctionHelper.ValidSession(receiptModel.Token, out _))
                 {
                     StaffModel sfm = new StaffModel();
                     sfm.Id = us.UserId;
@@ -2526,7 +2526,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 }
 
                 //如果当前是销售员则只查当前销售员客户下面的应收
-                if (CommonFunctionHelper.ValidSession(receiptModel.Token, out us))
+                if (CommonFunctionHelper.ValidSession(receiptModel.Token, out _))
                 {
                     StaffModel sfm = new StaffModel();
                     sfm.Id = us.UserId;
@@ -2586,7 +2586,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 }
 
                 //如果当前是销售员则只查当前销售员客户下面的应收
-                if (CommonFunctionHelper.ValidSession(receiptModel.Token, out us))
+                if (CommonFunctionHelper.ValidSession(receiptModel.Token, out _))
                 {
                     StaffModel sfm = new StaffModel();
                     sfm.Id = us.UserId;
@@ -2646,7 +2646,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 }
 
                 //如果当前是销售员则只查当前销售员客户下面的应收
-                if (CommonFunctionHelper.ValidSession(receiptModel.Token, out us))
+                if (CommonFunctionHelper.ValidSession(receiptModel.Token, out _))
                 {
                     StaffModel sfm = new StaffModel();
                     sfm.Id = us.UserId;

@@ -235,7 +235,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     return Json(httpResponseModel);
                 }
 
-                if (CommonFunctionHelper.ValidSession(v_WayBillModel.Token, out userSession))
+                if (CommonFunctionHelper.ValidSession(v_WayBillModel.Token, out _))
                 {
                     if (!(userSession == null || string.IsNullOrWhiteSpace(userSession.PostName) || !userSession.PostName.Contains("销售")))
                         v_WayBillModel.SalerId = userSession.UserId;//销售只能看自己的单份
@@ -282,7 +282,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     return Json(httpResponseModel);
                 }
 
-                if (CommonFunctionHelper.ValidSession(v_WayBillModel.Token, out userSession))
+                if (CommonFunctionHelper.ValidSession(v_WayBillModel.Token, out _))
                 {
                     if (!(userSession == null || string.IsNullOrWhiteSpace(userSession.PostName) || !userSession.PostName.Contains("销售")))
                         v_WayBillModel.SalerId = userSession.UserId;//销售只能看自己的单份
@@ -325,7 +325,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     return Json(httpResponseModel);
                 }
 
-                if (CommonFunctionHelper.ValidSession(v_WayBillModel.Token, out userSession))
+                if (CommonFunctionHelper.ValidSession(v_WayBillModel.Token, out _))
                 {
                     if (!(userSession == null || string.IsNullOrWhiteSpace(userSession.PostName) || !userSession.PostName.Contains("销售")))
                         v_WayBillModel.SalerId = userSession.UserId;//销售只能看自己的单份
