@@ -40,7 +40,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 {
                     responseModel.msg = string.Format("该用户名不存在或已被锁住，请联系管理员！");
                 }
-                else if (string.Compare(result.Pwd, customerModel.Pwd, true) == 0)
+                else if (!string.IsNullOrEmpty(result.Pwd) && string.Compare(result.Pwd, customerModel.Pwd, true) == 0)
                 {
                     string NewCompany = result.NCompany;
                     long Company = 0;

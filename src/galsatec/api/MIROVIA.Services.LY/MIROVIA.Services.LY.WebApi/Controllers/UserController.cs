@@ -239,7 +239,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 {
                     response.msg = string.Format("该用户名不存在或已被锁住，请联系管理员！");
                 }
-                else if (string.Compare(ent.Pwd, staffModel.Pwd, true) == 0)
+                else if (!string.IsNullOrEmpty(ent.Pwd) && string.Compare(ent.Pwd, staffModel.Pwd, true) == 0)
                 {
                     string post = "";
                     if (!string.IsNullOrWhiteSpace(ent.PostName))
@@ -375,7 +375,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 {
                     response.msg = string.Format("该用户名不存在或已被锁住，请联系管理员！");
                 }
-                else if (string.Compare(ent.Pwd, staffModel.Pwd, true) == 0)
+                else if (!string.IsNullOrEmpty(ent.Pwd) && string.Compare(ent.Pwd, staffModel.Pwd, true) == 0)
                 {
                     string post = "";
                     if (!string.IsNullOrWhiteSpace(ent.PostName))
