@@ -60,6 +60,10 @@ namespace MIROVIA.Services.LY.DAL
             {
                 result.msg = ex.Response == null ? ex.Message : new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
             }
+            catch (JsonReaderException ex)
+            {
+                result.msg = ex.Message;
+            }
             return result;
         }
     }
