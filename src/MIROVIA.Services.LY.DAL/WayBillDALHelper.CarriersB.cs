@@ -89,7 +89,7 @@ namespace MIROVIA.Services.LY.DAL
  where s.FNUMBER=@Carrier and w.FISPUSH=1 and isnull(w.FTRACKNO,'')<>''", new SqlParameter("@Carrier", carrier)).Tables[0];
             foreach (DataRow r in dt.Rows)
             {
-                foreach (JToken e in PostCarrier(carrier, "track", new { trackingNumber = r["FTRACKNO"] })["data"]["events"])
+                foreach (JToken e in PostCarrier(carrier, "track", new { trackingNumber = r["FTRACKNO"] })["data"]["events"] ?? new JArray())
                 {
                     count += SqlHelper.ExecuteSQL(@"insert into T_SAL_WAYBILL_T(FWAYBILLID,FCREATEDATE,FTRACKNAME,FREMARKS)
  select @Id,@Time::timestamp,@Name,@Carrier where not exists(select 1 from T_SAL_WAYBILL_T where FWAYBILLID=@Id and FTRACKNAME=@Name)",
