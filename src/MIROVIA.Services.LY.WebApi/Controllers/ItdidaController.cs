@@ -58,7 +58,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 string apiUrl = httpresult;
                 string localFilePath = $"{DownloadLinkUrl}\\{filename}";
 
-                HttpResponseMessage response = client.GetAsync(apiUrl).Result;
+                using (HttpResponseMessage response = client.GetAsync(apiUrl).Result)
                 if (response.IsSuccessStatusCode)
                 {
                     using (var fs = new FileStream(DAL.JYWMS.fileoperate.LocalPath(localFilePath), FileMode.Create))
@@ -81,6 +81,10 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             {
                 res.msg = string.Format("查询运单信息失败：{0}！", ex.Message);
                 CommonController.WriteErroLog(session, ErrorLogType.QueryWayBill, "", false, CommonFunctionHelper.GetExceptionMessage(ex));
+            }
+            finally
+            {
+                client.Dispose();
             }
 
             return Json(res);
