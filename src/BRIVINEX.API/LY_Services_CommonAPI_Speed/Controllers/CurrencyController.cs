@@ -1433,7 +1433,7 @@ group by FCOMBINENO ) t12 on t12.ZYD=cast(t0.FWAYBILLID as varchar) ";
                 /// 开始修改
                 string where = conditions.fhdtj返回的条件;
                 DataTable dt = SqlHelper.SimpleSearch(conditions.bm表名, where, conditions.ExportSelectField, conditions.sidx, conditions.GrouByField);
-                string path = DateTime.Now.ToString("yyyyMMddHHmmss");
+                string path = string.Format("{0}_{1}", DateTime.Now.ToString("yyyyMMddHHmmss"), Guid.NewGuid().ToString("N"));
                 logger.Info("日志1:");
                 string Upath = ConfigHelper.GetConfigValue(ConfigKey.ExportFilePath);
                 logger.Info("日志2地址:" + Upath);
@@ -1449,12 +1449,12 @@ group by FCOMBINENO ) t12 on t12.ZYD=cast(t0.FWAYBILLID as varchar) ";
                     Upath = ConfigHelper.GetConfigValue(ConfigKey.ExportFilePath);
                     string IExportPath = string.Format(@"{0}\{1}", Upath, ExportFilePath.ExportPath);
                     string Templatepath = string.Format(@"{0}\{1}", Upath, @"Template\wd_pc.xlsx");
-                    string filename = string.Format(@"{0}.xlsx", DateTime.Now.ToString("yyyyMMddHHmmss"));
+                    string filename = string.Format(@"{0}.xlsx", path);
                     ExcelHeper.PrintPC_WD(Templatepath, $@"{IExportPath}\{filename}", dt);
                 }
                 else
                 {
-                    ExcelHelper.Export(dt, "", FilePath, path);
+                    ExcelHelper.Export(dt, "", FilePath, path.Substring(0, 14));
                 }
                 return path + ".xlsx";
             }
