@@ -192,6 +192,7 @@ namespace MIROVIA.Services.LY.Tests
             using (MultipartFormDataContent content = new MultipartFormDataContent())
             {
                 content.Add(new ByteArrayContent(data), "file", fileName);
+                content.Add(new StringContent(Token()), "Token");
                 return JObject.Parse(client.PostAsync(BaseUrl + "/api/WayBill/" + action, content).Result.Content.ReadAsStringAsync().Result);
             }
         }

@@ -138,6 +138,7 @@ namespace MIROVIA.Services.LY.Tests
             {
                 MultipartFormDataContent form = new MultipartFormDataContent();
                 form.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(text)), "file", "label 1.pdf");
+                form.Add(new StringContent(Token()), "Token");
                 return JObject.Parse(http.PostAsync(BaseUrl + "/api/WayBill/SaveWayBillPDF?ExpressId=" + expressId, form).Result.Content.ReadAsStringAsync().Result);
             };
             string first = (string)upload(id.ToString(), "PDF-1")["networkPath"], second = (string)upload(id.ToString(), "PDF-2")["networkPath"];

@@ -419,6 +419,10 @@ namespace MIROVIA.Services.LY.WebApi.Controllers {
         /// <returns></returns>
         [HttpPost]
         public IHttpActionResult uploadfile() {
+            UserSession userSession = new UserSession();
+            string token = System.Web.HttpContext.Current.Request.Form.Get("Token");
+            //验证Token
+            if(!CommonFunctionHelper.ValidSession(token,ref userSession) && !CommonFunctionHelper.ExternalValidSession(token,ref userSession)) return Json(new { code = 1,msg = "身份识别错误，请重新登录！" });
             if(System.Web.HttpContext.Current.Request.Files.Count == 0) return Json(new { code = 1,msg = "未选择文件" });
 
             var file = System.Web.HttpContext.Current.Request.Files[0];
@@ -465,6 +469,10 @@ namespace MIROVIA.Services.LY.WebApi.Controllers {
         /// <returns></returns>
         [HttpPost]
         public IHttpActionResult uploadVideofile() {
+            UserSession userSession = new UserSession();
+            string token = System.Web.HttpContext.Current.Request.Form.Get("Token");
+            //验证Token
+            if(!CommonFunctionHelper.ValidSession(token,ref userSession) && !CommonFunctionHelper.ExternalValidSession(token,ref userSession)) return Json(new { code = 1,msg = "身份识别错误，请重新登录！" });
             if(System.Web.HttpContext.Current.Request.Files.Count == 0) return Json(new { code = 1,msg = "未选择视频文件" });
 
             var file = System.Web.HttpContext.Current.Request.Files[0];

@@ -20,6 +20,13 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
         [HttpPost]
         public IHttpActionResult SaveWayBillPDF(string ExpressId)
         {
+            UserSession userSession = new UserSession();
+            string token = HttpContext.Current.Request.Form.Get("Token");
+            //验证Token
+            if (!CommonFunctionHelper.ValidSession(token, ref userSession) && !CommonFunctionHelper.ExternalValidSession(token, ref userSession))
+            {
+                return Json(new { code = 1, msg = "身份识别错误，请重新登录！" });
+            }
             if (HttpContext.Current.Request.Files.Count > 0)
             {
                 try
@@ -27,7 +34,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     var file = HttpContext.Current.Request.Files[0];
                     string fileName = "";//两类图片的命名方式需要单独处理
                     string rawName = System.IO.Path.GetFileName(file.FileName).Replace(" ", "");
-                    string fullName = HttpContext.Current.Server.MapPath("~/Image/") + rawName;
+                    string fullName = HttpContext.Current.Server.MapPath("~/Image/") + Guid.NewGuid().ToString() + System.IO.Path.GetExtension(rawName);
                     //本地文件访问路径
                     string visitUrl = ConfigHelper.GetConfigValue(ConfigKey.OSSSrvFileVisitUrl);
                     if (string.IsNullOrWhiteSpace(visitUrl))
