@@ -208,7 +208,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     if (!StringUtils.HasText(sSaveFileName))
                     {
                         logger.Error($"sSaveFileName is empty, please check return data ! Use default fileName [ {wayBillModel.TrackNO}], return JSON:{StringUtils.JsonToString(Printing)}");
-                        sSaveFileName = wayBillModel.TrackNO;
+                        sSaveFileName = System.IO.Path.GetFileName(wayBillModel.TrackNO);
                     }
 
                     Printing.localPdfFileName = sSaveFileName;
