@@ -370,7 +370,7 @@ left join T_BD_SUPPORTINFO d on b.FDRIVERID=d.FID left join T_SAL_WAYBILL e  on 
             catch (Exception ex)
             {
                 result.msg = string.Format("新增柜子信息失败：{0}！", ex.Message);
-                CommonController.WriteErroLog(userSession, ErrorLogType.AddContainer, containerModel.InsideNO.ToString(), false, CommonFunctionHelper.GetExceptionMessage(ex));
+                CommonController.WriteErroLog(userSession, ErrorLogType.AddContainer, containerModel.InsideNO ?? "", false, CommonFunctionHelper.GetExceptionMessage(ex));
             }
 
             return Json(result);

@@ -448,7 +448,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             catch (Exception ex)
             {
                 httpResponse.msg = string.Format("推送新增柜子信息失败：{0}！", ex.Message);
-                CommonController.WriteErroLog(session, ErrorLogType.AddContainer, containerModels.Container.InsideNO.ToString(), false, CommonFunctionHelper.GetExceptionMessage(ex));
+                CommonController.WriteErroLog(session, ErrorLogType.AddContainer, containerModels.Container.InsideNO ?? "", false, CommonFunctionHelper.GetExceptionMessage(ex));
             }
             return Json(httpResponse);
         }
