@@ -461,6 +461,11 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     }
                 }
                 V_WayBillModel model = WayBillDALHelper.QueryGroupWayBillDetailById(v_WayBillModel.Id.ToString());
+                if (model != null && CommonFunctionHelper.ExternalValidSession(v_WayBillModel.Token, ref ts) && StringHelper.ToLong(model.CustomerId) != loginUser.UserId && !model.GroupWayBills.Any(w => StringHelper.ToLong(w.CustomerId) == loginUser.UserId))
+                {
+                    result.msg = string.Format("非法请求参数CustomerId！");
+                    return Json(result);
+                }
 
                 result.code = HttpResponseCode.Success;
                 result.data = model;
@@ -640,6 +645,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             catch (Exception ex)
             {
                 result.msg = string.Format("查询运单信息失败：{0}！", ex.Message);
+                if (v_WayBillModel != null) v_WayBillModel.Token = null;
                 logger.Info("token:" + StringUtils.JsonToString(v_WayBillModel));
                 CommonController.WriteErroLog(loginUser, ErrorLogType.QueryWayBill, "", false, CommonFunctionHelper.GetExceptionMessage(ex));
             }
@@ -669,7 +675,10 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     return Json(result);
                 }
                 log4net.ILog log = log4net.LogManager.GetLogger("QueryLogger");
-                log.Info("QueryGroupWayBillbyH5: " + Newtonsoft.Json.JsonConvert.SerializeObject(new { cur_login = loginUser, para = v_WayBillModel }));
+                string token = v_WayBillModel.Token;
+                v_WayBillModel.Token = null;
+                log.Info("QueryGroupWayBillbyH5: " + Newtonsoft.Json.JsonConvert.SerializeObject(new { cur_login = loginUser.UserId, para = v_WayBillModel }));
+                v_WayBillModel.Token = token;
                 UserSession ts = new UserSession();
                 if (CommonFunctionHelper.ExternalValidSession(v_WayBillModel.Token, ref ts))
                 {
