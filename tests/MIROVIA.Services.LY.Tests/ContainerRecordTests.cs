@@ -118,6 +118,8 @@ namespace MIROVIA.Services.LY.Tests
             JArray gross = (JArray)C("QueryContainerGross", new { Token = Token(), INSIDENO = tag, page = 1, limit = 10 })["data"];
             Assert.Equal(new[] { "50.00" }, gross.Where(g => (long)g["ContainerId"] == b).Select(g => (string)g["AMOUNT"]));
             Assert.Equal(new[] { "300.00|650", "50.00|650" }, gross.Where(g => (long)g["ContainerId"] == a).Select(g => g["AMOUNT"] + "|" + g["Gross"]));
+            JToken paged = C("QueryContainerGross", new { Token = Token(), INSIDENO = tag, page = 2, limit = 1 })["data"][0];
+            Assert.Equal("300.00|650", paged["AMOUNT"] + "|" + paged["Gross"]);
 
             Assert.Equal("删除柜子费用成功！", (string)C("DeleteContainerExpense", new { Token = Token(), Id = Id("select FID from T_SAL_CONTAINER_FEE where FCONTAINERID=@p0", b) })["msg"]);
             Assert.Equal(0L, Id("select count(1) from T_SAL_CONTAINER_FEE where FCONTAINERID=@p0", b));

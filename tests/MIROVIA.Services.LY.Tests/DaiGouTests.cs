@@ -80,6 +80,12 @@ namespace MIROVIA.Services.LY.Tests
             File.WriteAllText(page, "<a href=\"https://item.taobao.com/item.htm?id=6" + "42&spm=1\">");
             Assert.Equal("642", (string)Post("/api/DaiGou/GetTaoBaoUrl", new { Token = Token((int)c), dgcszd单个参数字段 = BaseUrl + "/Files/tb" + u + ".txt" })["data"]);
             Assert.Equal("身份识别错误，请重新登录！", (string)Post("/api/DaiGou/QueryShoppingCart", new { Token = "x" })["msg"]);
+
+            long other = Id("insert into 购物车信息(商品Id,商品规格Id,客户Id,数量) values(@p0,'S2',@p1,5)", "A" + u, c + 1);
+            object ali = new { Token = Token((int)c), tjdsz提交的数组 = new[] { new { 商品Id = "A" + u, 商品规格Id = "S2", 客户Id = c, 数量 = 2, 创建日期 = "" } } };
+            for (int i = 0; i < 3; i++) Assert.Equal(0, (int)Post("/api/DaiGou/AddALiShoppingCart", ali)["code"]);
+            Assert.Equal(5, Convert.ToInt32(Value("select 数量 from 购物车信息 where FID=@p0", other)));
+            Assert.Equal(6, Convert.ToInt32(Value("select 数量 from 购物车信息 where 商品Id=@p0 and 商品规格Id='S2' and 客户Id=@p1", "A" + u, c)));
         }
 
         [Fact]

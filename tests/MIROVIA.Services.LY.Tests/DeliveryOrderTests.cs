@@ -181,9 +181,13 @@ namespace MIROVIA.Services.LY.Tests
 
             JObject detail = (JObject)Post("/api/DeliveryOrder/QueryDeliveryLineDetailById", new { Token = Token(), Id = line })["data"];
             Assert.Equal(new[] { "司机" + tag, "2" }, new[] { (string)detail["DriverName"], (string)detail["OrderCount"] });
+            long s = Order("LS" + tag, "已入仓");
+            Post("/api/DeliveryOrder/DeliverySupplementLine", new { Token = Token(), Id = line, DeliveryIds = s.ToString() });
+            Assert.Equal("签收成功", (string)Post("/api/DeliveryOrder/DeliveryOrderSignFor", new { Token = Token(), Number = "LS" + tag, SignForName = "本人" })["msg"]);
             Assert.Equal(0, (int)Post("/api/DeliveryOrder/DeleteDeliveryLineOrder", new { Token = Token(), Id = line, DeliveryIds = b.ToString() })["code"]);
             Assert.Equal(0, (int)Post("/api/DeliveryOrder/DeleteDeliveryLine", new { Token = Token(), Id = line })["code"]);
             Assert.Equal(new[] { "已入仓", "已入仓" }, new[] { Status(a), Status(b) });
+            Assert.Equal("已签收", Status(s));
             Assert.Equal(2, ((JArray)Post("/api/DeliveryOrder/QueryDeliveryOperateLog", new { Token = Token(), BillId = line, TableName = "Line" })["data"]).Count(l => (string)l["OperateType"] == "路线安排司机"));
         }
 

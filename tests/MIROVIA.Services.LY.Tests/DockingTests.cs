@@ -105,6 +105,10 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Equal(1, (int)refused["code"]);
             Assert.Contains("收件人、地址、国家或包裹不能为空", (string)refused["msg"]);
             Assert.Equal(DBNull.Value, Sql("select FTRACKNO from T_SAL_WAYBILL where FID=@p0", bad).Rows[0][0]);
+            long good2 = Waybill(supplier, "Ann", "3 Main St", "US");
+            Sql("insert into T_SAL_WAYBILL_V(FWAYBILLID,FLENGTH,FWIDTH,FHEIGHT,FWEIGHT) values(@p0,1,1,1,1)", good2);
+            Post("/api/NewWisdom/Push", JsonConvert.SerializeObject(new { Token = Token(), ids = good2 + "," + bad }));
+            Assert.Equal("已出货", Sql("select FSTATUS from T_SAL_WAYBILL where FID=@p0", good2).Rows[0][0]);
         }
     }
 }

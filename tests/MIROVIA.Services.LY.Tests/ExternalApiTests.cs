@@ -171,6 +171,8 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Equal(expressNo, (string)list["data"].Single()["ExpressNo"]);
             Assert.Equal("已预报", (string)list["data"].Single()["Status"]);
             Assert.Equal("书" + tag, (string)list["data"].Single()["GoodsName"]);
+            Assert.Equal("下单成功！", (string)ShunFeng(tag + "b", "示例路1号")["msg"]);
+            Assert.Equal(expressNo, (string)Post("/api/ThirdPartyInterfaces/GetShunFengPageList", new { Token = Token(), page = 1, limit = 1, qttjz前台提交值 = new { kddh = expressNo } })["data"].Single()["ExpressNo"]);
 
             Assert.Equal("寄件人或收件人的地址、电话不能为空", (string)ShunFeng(tag, "")["msg"]);
             Assert.Equal("8016", Sql("select FERRORCODE from T_SAL_PLACEANORDERFORM order by FID desc limit 1").Rows[0][0]);

@@ -95,6 +95,11 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Equal(0, Sql("select 1 from T_AR_RECEIPT where FID=@p0", r2).Rows.Count);
             Assert.EndsWith("审核成功！", (string)Post("/api/FIN/BatchAuditReceipt", new { Token = Token(), IdCollection = new[] { r3.ToString() }, AuditStatus = 1 })["msg"]);
             Assert.Equal(30m, Balance(c));
+
+            long w4 = WayBill(c, 50m), r4 = Receipt(c, 100m, false, new[] { new { WayBillId = w4, Amount = 40 }, new { WayBillId = w4, Amount = 40 } });
+            Assert.Contains("大于未核销金额", (string)Post("/api/FIN/AuditReceipt", new { Token = Token(), Id = r4, CustomerId = c })["msg"]);
+            Assert.Equal(0m, Fee(w4));
+            Assert.Equal(0, Convert.ToInt32(Sql("select FAUDITSTATUS from T_AR_RECEIPT where FID=@p0", r4).Rows[0][0]));
         }
 
         [Fact]
@@ -116,6 +121,7 @@ namespace MIROVIA.Services.LY.Tests
         {
             long c = Customer(), w1 = WayBill(c, 50m), w2 = WayBill(c, 70m), r = Receipt(c, 100m, true);
             Assert.Equal(new[] { 50m, 70m }, Post("/api/FIN/QueryWriteOffData", new { Token = Token(), CustomerId = c })["data"].Select(d => (decimal)d["UnWriteOffAmount"]));
+            Assert.Equal("非法请求参数CustomerId！", (string)Post("/api/FIN/QueryWriteOffData", new { Token = ClientToken(c + 1), CustomerId = c })["msg"]);
             Assert.Equal(100m, (decimal)Post("/api/FIN/QueryWaterListData", new { Token = Token(), CustomerId = c })["data"][0]["Balance"]);
             Assert.Contains("余额100.00不足以核销120.00", (string)Post("/api/FIN/WriteOffByManual", new { Token = Token(), CustomerId = c, ReceiptId = r, WayBillIds = new[] { w1.ToString(), w2.ToString() } })["msg"]);
             Assert.Equal("操作成功！", (string)Post("/api/FIN/WriteOffByManual", new { Token = Token(), CustomerId = c, ReceiptId = r, WayBillIds = new[] { w1.ToString() } })["msg"]);
@@ -187,6 +193,7 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Equal(0m, done(ra));
             Post("/api/FIN/AuditReceiptReceivable", new { Token = Token(), Id = r });
             Assert.Contains("不属于该客户", (string)Post("/api/FIN/Customer_DeAuditReceiptReceivable", new { Token = Token(), Id = r, CustomerId = c + 1 })["msg"]);
+            Assert.Contains("不属于该客户", (string)Post("/api/FIN/Customer_DeAuditReceiptReceivable", new { Token = Token(), Id = r })["msg"]);
             Assert.Equal("反审核收款记录成功！", (string)Post("/api/FIN/Customer_DeAuditReceiptReceivable", new { Token = Token(), Id = r, CustomerId = c })["msg"]);
 
             object lines = new[] { new { ReceivableId = rb, Amount = 40 } };

@@ -77,9 +77,9 @@ namespace MIROVIA.Services.LY.Tests
             }
         }
 
-        private static string[] Exported(string case_, long customer, string host = null)
+        private static string[] Exported(string case_, long customer, string host = null, string token = null)
         {
-            string name = JsonConvert.DeserializeObject<string>(Send(HttpMethod.Post, "/api/Currency/Export", JsonConvert.SerializeObject(new { Token = Token(), sbcs识别参数 = case_, qttjz前台提交值 = new { FCUSTOMERID = customer.ToString() } }), host).Content.ReadAsStringAsync().Result);
+            string name = JsonConvert.DeserializeObject<string>(Send(HttpMethod.Post, "/api/Currency/Export", JsonConvert.SerializeObject(new { Token = token ?? Token(), sbcs识别参数 = case_, qttjz前台提交值 = new { FCUSTOMERID = customer.ToString() } }), host).Content.ReadAsStringAsync().Result);
             using (FileStream stream = File.OpenRead(Path.Combine(AppRoot, "Files", "Export", name)))
             {
                 ISheet sheet = new XSSFWorkbook(stream).GetSheetAt(0);
@@ -102,6 +102,8 @@ namespace MIROVIA.Services.LY.Tests
             string[] client = Exported("大管家客户端运单导出", customer, "alrania.tenant.test");
             Assert.Equal("唛头|柜号|运单号|快递单号", string.Join("|", client[0].Split('|').Take(4)));
             Assert.Equal("1件打包10*20*30\n2件打包1*2*3\n", client[1].Split('|')[9]);
+            string other = MIROVIA.Services.LY.Library.EncryDecryHelper.DESEncrypt(JsonConvert.SerializeObject(new MIROVIA.Services.LY.Model.UserSession { UserId = (int)customer + 1 }), MIROVIA.Services.LY.Library.LoginContextEncryKey.ExternalKey);
+            Assert.DoesNotContain(number, Exported("大管家客户端运单导出", customer, "alrania.tenant.test", other)[1]);
         }
 
         private static JObject Import(object parameter, byte[] file)

@@ -155,6 +155,9 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Equal(1, (int)Call("GetChargeVolume", new { Id = -1 })["code"]);
             Ok("BatchUpdateCustServiceId", new { WaybillIds = new[] { w.ToString() }, CustServiceId = 77 });
             Assert.Equal(77m, Num("select FCUSTSERVICEID from T_SAL_WAYBILL where FID=@p0", w));
+            sheet.RemoveRow(sheet.GetRow(1));
+            using (FileStream stream = File.Create(Path.Combine(AppRoot, "Files", file))) book.Write(stream);
+            Assert.Equal("导入失败！", (string)Call("ImportPaymentInfo", new { FilePath = "/" + file })["msg"]);
         }
 
         [Fact]

@@ -98,7 +98,9 @@ namespace MIROVIA.Services.LY.Tests
             });
             Assert.Equal(0, (int)pack(new[] { Box(id, 1, "a"), Box(id, 2, "b"), Box(id, 3, "c") })["code"]);
             Assert.Equal(2L, Id("select count(1) from T_SAL_WAYBILL where FNUMBER like @p0", number + "-%"));
+            Sql("insert into T_SAL_WAYBILL_I(FWAYBILLNUMBER,FIMAGEURI) values(@p0,'http://img/other.jpg')", number + "0");
             Assert.Equal(0, (int)pack(new[] { Box(id, 1, "a"), Box(id, 5, "e") })["code"]);
+            Assert.Equal(1L, Id("select count(1) from T_SAL_WAYBILL_I where FWAYBILLNUMBER=@p0", number + "0"));
             var children = Sql("select FNUMBER,w.FWEIGHT,v.FUNITWEIGHT from T_SAL_WAYBILL w join T_SAL_WAYBILL_V v on v.FWAYBILLID=w.FID where FNUMBER like @p0", number + "-%");
             Assert.Equal(number + "-1", children.Rows.Cast<System.Data.DataRow>().Single()["FNUMBER"]);
             Assert.Equal(5m, children.Rows[0]["FWEIGHT"]);

@@ -74,6 +74,8 @@ namespace MIROVIA.Services.LY.Tests
             JObject sales = Post("/api/WayBill/QueryWayBillReportForm", new { Token = Token(910001, "销售"), CustomerId = customer, page = 1, limit = 10 });
             Assert.Equal(ids[0], (long)sales["data"].Single()["Id"]);
             Assert.Equal(0, (int)Post("/api/WayBill/QueryWayBillReportForm", new { Token = Token(1, "管理员", 99), CustomerId = customer, page = 1, limit = 10 })["count"]);
+            string customerToken = MIROVIA.Services.LY.Library.EncryDecryHelper.DESEncrypt(Newtonsoft.Json.JsonConvert.SerializeObject(new MIROVIA.Services.LY.Model.UserSession { UserId = (int)customer, AllCompany = "99" }), MIROVIA.Services.LY.Library.LoginContextEncryKey.ExternalKey);
+            Assert.Equal(0, (int)Post("/api/WayBill/QueryWayBillReportForm", new { Token = customerToken, CustomerId = customer, page = 1, limit = 10 })["count"]);
         }
 
         [Fact]

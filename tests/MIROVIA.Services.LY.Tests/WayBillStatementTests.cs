@@ -51,6 +51,7 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Equal(120m, (decimal)fee["CostFreight"]);
             JToken cost = Call("CalCost", new { Token = Token(), Id = w })["data"];
             Assert.Equal(new[] { 12m, 10m, 120m }, new[] { (decimal)cost["CostUnitPrice"], (decimal)cost["CostChargeVolume"], (decimal)cost["CostFreight"] });
+            Assert.Equal(1, (int)Call("CalCost", new { Token = Token(), Id = WayBill(No(), Customer(No())) })["code"]);
 
             Assert.Equal(0, (int)Call("SetWayBillCost", new { Token = Token(), WayBillId = w, UnitPrice = 13, ChargeVolume = 10, TotalAmount = 130 })["code"]);
             Assert.Equal(130m, (decimal)One("select FTOTALAMOUNT from T_SAL_WAYBILL_C where FWAYBILLID=@p0", w));
