@@ -1,4 +1,4 @@
-// 运单控制器（WayBillController.6.cs）引用而未用到其中类型的命名空间
+// 运单控制器（WayBillController.Operator.cs）引用而未用到其中类型的命名空间
 namespace MIROVIA.Services.LY.Model.Collection { }
 namespace MIROVIA.Services.LY.Model.FormModel { }
 namespace MIROVIA.Services.LY.Model.Tranfic.Roycom { }
