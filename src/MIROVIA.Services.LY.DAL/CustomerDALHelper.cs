@@ -26,7 +26,7 @@ namespace MIROVIA.Services.LY.DAL
             long id;
             long.TryParse(model.CustomerId, out id);
             string sql = string.Format("select {0} from T_BD_CUSTOMER c left join T_BD_STAFF s on c.FSALERID=s.FID where c.FFORBIDSTATUS=0 and c.FID=@Id", CustomerFields);
-            return Transformation.DataTableToList<CustomerModel>(SqlHelper.Query(sql, new SqlParameter("@Id", (object)id)).Tables[0]).FirstOrDefault();
+            return Transformation.DataTableToList<CustomerModel>(SqlHelper.Query(sql, new SqlParameter("@Id", id)).Tables[0]).FirstOrDefault();
         }
 
         /// <summary>
@@ -39,7 +39,7 @@ namespace MIROVIA.Services.LY.DAL
             if (model.Id > 0) sql.Append(" and c.FID=@Id");
             if (!string.IsNullOrWhiteSpace(model.Number)) sql.Append(" and c.FNUMBER in (select trim(n) from unnest(string_to_array(@Number,',')) n)");
             sql.Append(" order by c.FID");
-            return Transformation.DataTableToList<V_CustomerModel>(SqlHelper.Query(sql.ToString(), new SqlParameter("@Id", (object)(model.Id ?? 0)), new SqlParameter("@Number", (object)model.Number ?? "")).Tables[0]);
+            return Transformation.DataTableToList<V_CustomerModel>(SqlHelper.Query(sql.ToString(), new SqlParameter("@Id", model.Id ?? 0), new SqlParameter("@Number", (object)model.Number ?? "")).Tables[0]);
         }
 
         /// <summary>

@@ -27,7 +27,7 @@ namespace MIROVIA.Services.LY.DAL
             if (!string.IsNullOrWhiteSpace(model.ExpressNo)) sql.Append(" and FEXPRESSNO like @ExpressNo");
             if (!string.IsNullOrWhiteSpace(model.Status)) sql.Append(" and FSTATUS=@Status");
             sql.Append(" order by FID desc");
-            return Transformation.DataTableToList<ExpressModel>(SqlHelper.Query(sql.ToString(), new SqlParameter("@CustomerId", (object)(model.CustomerId ?? 0)),
+            return Transformation.DataTableToList<ExpressModel>(SqlHelper.Query(sql.ToString(), new SqlParameter("@CustomerId", model.CustomerId ?? 0),
                 new SqlParameter("@ExpressNo", "%" + model.ExpressNo + "%"), new SqlParameter("@Status", model.Status ?? "")).Tables[0]);
         }
 

@@ -87,21 +87,21 @@ namespace MIROVIA.Services.LY.DAL
             StringBuilder sql = new StringBuilder(@"insert into T_SAL_WAYBILL(FID,FNUMBER,FCUSTOMERID,FCOMPANYID,FSTATUS,FConsignees,FTEL,FAddress,FPostcode,FRECEVECOMPANY,FGOODSNAME,FMARKS,FREMARKS,FQTY,FWEIGHT,FVOLUME,FCREATERID,FCREATEDATE)
  select @Id,@Number,FID,FCOMPANY,'待入库',@Consignees,@Tel,@Address,@Postcode,@ReceveCompany,@GoodsName,@Marks,@Remarks,@Qty,@Weight,@Volume,FID,getdate() from T_BD_CUSTOMER where FID=@CustomerId;");
             List<SqlParameter> parameters = new List<SqlParameter> { new SqlParameter("@Id", id), new SqlParameter("@Number", model.Number.Trim()), new SqlParameter("@CustomerId", userSession.UserId),
-                new SqlParameter("@Consignees", (object)model.Consignees), new SqlParameter("@Tel", (object)model.Tel), new SqlParameter("@Address", (object)model.Address),
-                new SqlParameter("@Postcode", (object)model.Postcode), new SqlParameter("@ReceveCompany", (object)model.ReceveCompany), new SqlParameter("@GoodsName", (object)model.GoodsName),
-                new SqlParameter("@Marks", (object)model.Marks), new SqlParameter("@Remarks", (object)model.Remarks),
+                new SqlParameter("@Consignees", model.Consignees), new SqlParameter("@Tel", model.Tel), new SqlParameter("@Address", model.Address),
+                new SqlParameter("@Postcode", model.Postcode), new SqlParameter("@ReceveCompany", model.ReceveCompany), new SqlParameter("@GoodsName", model.GoodsName),
+                new SqlParameter("@Marks", model.Marks), new SqlParameter("@Remarks", model.Remarks),
                 new SqlParameter("@Qty", volumes.Count > 0 ? volumes.Sum(v => v.QTY ?? 0) : (object)model.Qty),
                 new SqlParameter("@Weight", volumes.Count > 0 ? volumes.Sum(v => v.Weight ?? 0) : (object)model.Weight),
                 new SqlParameter("@Volume", volumes.Count > 0 ? volumes.Sum(v => v.Volume ?? 0) : (object)model.Volume) };
             for (int i = 0; i < volumes.Count; i++)
             {
                 sql.AppendFormat(" insert into T_SAL_WAYBILL_V(FWAYBILLID,FLENGTH,FWIDTH,FHEIGHT,FVOLUME,FWEIGHT,FQTY) values(@Id,@L{0},@W{0},@H{0},@V{0},@G{0},@Q{0});", i);
-                parameters.Add(new SqlParameter("@L" + i, (object)volumes[i].Length));
-                parameters.Add(new SqlParameter("@W" + i, (object)volumes[i].Width));
-                parameters.Add(new SqlParameter("@H" + i, (object)volumes[i].Height));
-                parameters.Add(new SqlParameter("@V" + i, (object)volumes[i].Volume));
-                parameters.Add(new SqlParameter("@G" + i, (object)volumes[i].Weight));
-                parameters.Add(new SqlParameter("@Q" + i, (object)volumes[i].QTY));
+                parameters.Add(new SqlParameter("@L" + i, volumes[i].Length));
+                parameters.Add(new SqlParameter("@W" + i, volumes[i].Width));
+                parameters.Add(new SqlParameter("@H" + i, volumes[i].Height));
+                parameters.Add(new SqlParameter("@V" + i, volumes[i].Volume));
+                parameters.Add(new SqlParameter("@G" + i, volumes[i].Weight));
+                parameters.Add(new SqlParameter("@Q" + i, volumes[i].QTY));
             }
             return SqlHelper.ExecuteSQL(sql.ToString(), parameters.ToArray()) > 0 ? id : 0;
         }

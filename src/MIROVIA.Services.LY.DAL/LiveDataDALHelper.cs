@@ -17,8 +17,8 @@ namespace MIROVIA.Services.LY.DAL
         public static bool AddLiveData(LiveDataModel model)
         {
             return SqlHelper.ExecuteSQL(@"insert into T_BD_LIVEDATA(DepartmenName,ChannelName,SailingDate,TotalCapacity,UsedCapacity,CreaterId) values(@DepartmenName,@ChannelName,cast(@SailingDate as date),@TotalCapacity,@UsedCapacity,@CreaterId)",
-                new SqlParameter("@DepartmenName", (object)model.DepartmenName), new SqlParameter("@ChannelName", (object)model.ChannelName), new SqlParameter("@SailingDate", (object)model.SailingDate),
-                new SqlParameter("@TotalCapacity", (object)model.TotalCapacity), new SqlParameter("@UsedCapacity", (object)model.UsedCapacity), new SqlParameter("@CreaterId", (object)model.CreaterId)) > 0;
+                new SqlParameter("@DepartmenName", model.DepartmenName), new SqlParameter("@ChannelName", model.ChannelName), new SqlParameter("@SailingDate", model.SailingDate),
+                new SqlParameter("@TotalCapacity", model.TotalCapacity), new SqlParameter("@UsedCapacity", model.UsedCapacity), new SqlParameter("@CreaterId", model.CreaterId)) > 0;
         }
 
         /// <summary>
@@ -28,9 +28,9 @@ namespace MIROVIA.Services.LY.DAL
         {
             return SqlHelper.ExecuteSQL(@"update T_BD_LIVEDATA set DepartmenName=isnull(@DepartmenName,DepartmenName),ChannelName=isnull(@ChannelName,ChannelName),SailingDate=isnull(cast(@SailingDate as date),SailingDate),
  TotalCapacity=isnull(@TotalCapacity,TotalCapacity),UsedCapacity=isnull(@UsedCapacity,UsedCapacity),ModifierId=@ModifierId,ModifyDate=getdate() where Id=@Id",
-                new SqlParameter("@DepartmenName", (object)model.DepartmenName), new SqlParameter("@ChannelName", (object)model.ChannelName), new SqlParameter("@SailingDate", (object)model.SailingDate),
-                new SqlParameter("@TotalCapacity", (object)model.TotalCapacity), new SqlParameter("@UsedCapacity", (object)model.UsedCapacity),
-                new SqlParameter("@ModifierId", (object)model.ModifierId), new SqlParameter("@Id", model.Id ?? 0)) > 0;
+                new SqlParameter("@DepartmenName", model.DepartmenName), new SqlParameter("@ChannelName", model.ChannelName), new SqlParameter("@SailingDate", model.SailingDate),
+                new SqlParameter("@TotalCapacity", model.TotalCapacity), new SqlParameter("@UsedCapacity", model.UsedCapacity),
+                new SqlParameter("@ModifierId", model.ModifierId), new SqlParameter("@Id", model.Id ?? 0)) > 0;
         }
 
         /// <summary>

@@ -36,11 +36,11 @@ namespace MIROVIA.Services.LY.DAL
             if (model.LoginType != null) sql.Append(",FLOGINTYPE=@LoginType");
             sql.Append(" where FID=@Id");
             return SqlHelper.ExecuteSQL(sql.ToString(),
-                new SqlParameter("@ErrorCount", (object)(model.ErrorCount ?? 0)),
+                new SqlParameter("@ErrorCount", model.ErrorCount ?? 0),
                 new SqlParameter("@IsLock", model.IsLock ?? ""),
                 new SqlParameter("@LastLoginDate", string.IsNullOrWhiteSpace(model.LastLoginDate) ? DateTime.Now : Convert.ToDateTime(model.LastLoginDate)),
                 new SqlParameter("@LoginType", model.LoginType ?? ""),
-                new SqlParameter("@Id", (object)(model.Id ?? 0))) > 0;
+                new SqlParameter("@Id", model.Id ?? 0)) > 0;
         }
 
         /// <summary>

@@ -94,7 +94,7 @@ namespace MIROVIA.Services.LY.DAL
         {
             int m = SqlHelper.ExecuteSQL("update T_BD_CUSTOMER set FNAME=coalesce(@Name,FNAME),FTEL=coalesce(@Tel,FTEL),FWEIXINNO=coalesce(@WeiXinNo,FWEIXINNO) where FID=@Id",
                 new SqlParameter("@Name", (object)model.Name ?? DBNull.Value) { DbType = DbType.String }, new SqlParameter("@Tel", (object)model.Tel ?? DBNull.Value) { DbType = DbType.String },
-                new SqlParameter("@WeiXinNo", (object)model.WeiXinNo ?? DBNull.Value) { DbType = DbType.String }, new SqlParameter("@Id", (object)(model.Id ?? 0)));
+                new SqlParameter("@WeiXinNo", (object)model.WeiXinNo ?? DBNull.Value) { DbType = DbType.String }, new SqlParameter("@Id", model.Id ?? 0));
             return m > 0 ? new HttpResponseModel { code = HttpResponseCode.Success, msg = "修改成功！" }
                 : new HttpResponseModel { code = HttpResponseCode.Fail, msg = "客户不存在！" };
         }
@@ -180,7 +180,7 @@ namespace MIROVIA.Services.LY.DAL
             {
                 id = InsertCustomer(user[1] ?? user[0], null, null, loginType ?? platform);
                 SqlHelper.ExecuteSQL("insert into T_BD_CUSTOMERSSO(CustomerId,Platform,OpenId) values(@CustomerId,@Platform,@OpenId)",
-                    new SqlParameter("@CustomerId", (object)id), new SqlParameter("@Platform", platform), new SqlParameter("@OpenId", user[0]));
+                    new SqlParameter("@CustomerId", id), new SqlParameter("@Platform", platform), new SqlParameter("@OpenId", user[0]));
             }
             CustomerModel customer = QueryCustomer("c.FID=@Value", id, " and c.FISLOCK='0'");
             return customer == null ? new HttpResponseModel { code = HttpResponseCode.Fail, msg = "客户不存在或已被锁住！" } : LoginResult(customer, loginType ?? platform);
@@ -248,7 +248,7 @@ namespace MIROVIA.Services.LY.DAL
         private static HttpResponseModel LoginResult(CustomerModel customer, string loginType)
         {
             SqlHelper.ExecuteSQL("update T_BD_CUSTOMER set FLASTLOGINDATE=now(),FERRORCOUNT=0,FLOGINTYPE=coalesce(@LoginType,FLOGINTYPE) where FID=@Id",
-                new SqlParameter("@LoginType", (object)loginType ?? DBNull.Value) { DbType = DbType.String }, new SqlParameter("@Id", (object)customer.Id));
+                new SqlParameter("@LoginType", (object)loginType ?? DBNull.Value) { DbType = DbType.String }, new SqlParameter("@Id", customer.Id));
             long company = string.IsNullOrWhiteSpace(customer.Company) ? 0 : Convert.ToInt64(customer.Company);
             UserSession session = new UserSession
             {

@@ -61,11 +61,11 @@ namespace MIROVIA.Services.LY.DAL
             if (model.LoginType != null) sql.Append(",FLOGINTYPE=@LoginType");
             sql.Append(" where FID=@Id");
             return SqlHelper.ExecuteSQL(sql.ToString(),
-                new SqlParameter("@ErrorCount", (object)(model.ErrorCount ?? 0)),
+                new SqlParameter("@ErrorCount", model.ErrorCount ?? 0),
                 new SqlParameter("@IsLock", model.IsLock ?? ""),
                 new SqlParameter("@LastLoginDate", string.IsNullOrWhiteSpace(model.LastLoginDate) ? DateTime.Now : Convert.ToDateTime(model.LastLoginDate)),
                 new SqlParameter("@LoginType", model.LoginType ?? ""),
-                new SqlParameter("@Id", (object)(model.Id ?? 0))) > 0;
+                new SqlParameter("@Id", model.Id ?? 0)) > 0;
         }
 
         /// <summary>
@@ -145,7 +145,7 @@ namespace MIROVIA.Services.LY.DAL
             }
             sql.Append(" order by s.FID");
             return Transformation.DataTableToList<StaffModel>(SqlHelper.Query(sql.ToString(),
-                new SqlParameter("@Id", (object)(model.Id ?? 0)), new SqlParameter("@Name", "%" + model.Name + "%"),
+                new SqlParameter("@Id", model.Id ?? 0), new SqlParameter("@Name", "%" + model.Name + "%"),
                 new SqlParameter("@AllCompany", userSession == null ? "" : userSession.AllCompany ?? "")).Tables[0]);
         }
 
@@ -192,8 +192,8 @@ namespace MIROVIA.Services.LY.DAL
             sql.Append(" where FID=@Id");
             int m = SqlHelper.ExecuteSQL(sql.ToString(), new SqlParameter("@ModifierId", (object)(int?)model.ModifierId ?? DBNull.Value),
                 new SqlParameter("@Name", model.Name ?? ""), new SqlParameter("@Pwd", model.Pwd ?? ""), new SqlParameter("@WeiXinNo", model.WeiXinNo ?? ""),
-                new SqlParameter("@Company", (object)(model.Company ?? 0)), new SqlParameter("@NCompany", model.NCompany ?? ""),
-                new SqlParameter("@Country", model.Country ?? ""), new SqlParameter("@Id", (object)(model.Id ?? 0)));
+                new SqlParameter("@Company", model.Company ?? 0), new SqlParameter("@NCompany", model.NCompany ?? ""),
+                new SqlParameter("@Country", model.Country ?? ""), new SqlParameter("@Id", model.Id ?? 0));
             if (m > 0 && model.Post != null)
             {
                 SavePost(model.Id.Value, model.Post);
@@ -219,7 +219,7 @@ namespace MIROVIA.Services.LY.DAL
         {
             return SqlHelper.ExecuteSQL("update T_BD_STAFF set FPWD=@Pwd,FMODIFIERID=@ModifierId,FMODIFYDATE=now() where FID=@Id",
                 new SqlParameter("@Pwd", model.Pwd), new SqlParameter("@ModifierId", (object)(int?)model.ModifierId ?? DBNull.Value),
-                new SqlParameter("@Id", (object)(model.Id ?? 0))) > 0;
+                new SqlParameter("@Id", model.Id ?? 0)) > 0;
         }
 
         /// <summary>
@@ -234,7 +234,7 @@ namespace MIROVIA.Services.LY.DAL
                 return false;
             }
             string sql = string.Format("update T_BD_STAFF set FFORBIDSTATUS=@ForbidStatus,FMODIFIERID=@ModifierId,FMODIFYDATE=now() where FID in ({0})", string.Join(",", ids));
-            return SqlHelper.ExecuteSQL(sql, new SqlParameter("@ForbidStatus", (object)model.ForbidStatus), new SqlParameter("@ModifierId", (object)userSession.UserId)) > 0;
+            return SqlHelper.ExecuteSQL(sql, new SqlParameter("@ForbidStatus", model.ForbidStatus), new SqlParameter("@ModifierId", userSession.UserId)) > 0;
         }
 
         /// <summary>
@@ -245,7 +245,7 @@ namespace MIROVIA.Services.LY.DAL
             string sql = @"select c.FID Id,c.FID::varchar CustomerId,c.FNAME Name,c.FTEL Tel,m.FNAME MemberCardName,cc.FENDDATE MemberEndDate
                 from T_BD_CUSTOMER c left join T_BD_CUSTOMER_CARD cc on cc.FCUSTOMERID=c.FID and cc.FBEGDATE<=now() and cc.FENDDATE>=now()
                 left join T_BD_MEMBERCARDINFO m on cc.FMEMBERCARDID=m.FID where c.FID=@Id order by cc.FENDDATE desc limit 1";
-            return Transformation.DataTableToList<CustomerModel>(SqlHelper.Query(sql, new SqlParameter("@Id", (object)customerId)).Tables[0]).FirstOrDefault() ?? new CustomerModel();
+            return Transformation.DataTableToList<CustomerModel>(SqlHelper.Query(sql, new SqlParameter("@Id", customerId)).Tables[0]).FirstOrDefault() ?? new CustomerModel();
         }
 
         /// <summary>
@@ -270,7 +270,7 @@ namespace MIROVIA.Services.LY.DAL
                 from T_BD_STAFF s join T_BD_COMPANY c on c.FID::varchar=any(string_to_array(s.FNCOMPANY,','))
                 where s.FFORBIDSTATUS=0 and c.FFORBIDSTATUS=0{0} order by s.FID,c.FID", where);
             return Transformation.DataTableToList<StaffCompanyInfoModel>(SqlHelper.Query(sql,
-                new SqlParameter("@StaffId", (object)(model.StaffId ?? 0)), new SqlParameter("@CompanyId", (object)(model.CompanyId ?? 0))).Tables[0]);
+                new SqlParameter("@StaffId", model.StaffId ?? 0), new SqlParameter("@CompanyId", model.CompanyId ?? 0)).Tables[0]);
         }
 
         /// <summary>

@@ -29,7 +29,7 @@ namespace MIROVIA.Services.LY.DAL
             if (!string.IsNullOrWhiteSpace(model.Number)) sql.Append(" and FNUMBER like @Number");
             sql.Append(" order by FID desc");
             return Transformation.DataTableToList<ShippingMarksModel>(SqlHelper.Query(sql.ToString(),
-                new SqlParameter("@CustomerId", (object)(model.CustomerId ?? 0)), new SqlParameter("@Number", "%" + model.Number + "%")).Tables[0]);
+                new SqlParameter("@CustomerId", model.CustomerId ?? 0), new SqlParameter("@Number", "%" + model.Number + "%")).Tables[0]);
         }
     }
 }

@@ -279,7 +279,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 {
                     receiptModel.CompanyId = loginUser.Company;
                 }
-                receiptModel.CreaterId = (long?)loginUser.UserId;
+                receiptModel.CreaterId = loginUser.UserId;
                 receiptModel.ModifierId = loginUser.UserId;
                 receiptModel.ModifyDate = DateTime.Now.ToString();
                 #endregion

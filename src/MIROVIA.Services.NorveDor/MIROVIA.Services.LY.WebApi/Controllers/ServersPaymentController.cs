@@ -212,7 +212,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
 
                 if (us.PostName == "销售员")
                 {
-                    waybillPayment.SalerId = (long?)us.UserId;
+                    waybillPayment.SalerId = us.UserId;
                 }
 
                 us.LoginCompany = CommonCache.GetCompanyName(base.ControllerContext.Request.RequestUri.ToString().ToLower());
@@ -258,7 +258,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
 
                 if (us.PostName == "销售员")
                 {
-                    waybillPayment.SalerId = (long?)us.UserId;
+                    waybillPayment.SalerId = us.UserId;
                 }
 
                 us.LoginCompany = CommonCache.GetCompanyName(base.ControllerContext.Request.RequestUri.ToString().ToLower());
@@ -302,12 +302,12 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
 
                 if (us.PostName == "销售员")
                 {
-                    waybillPayment.SalerId = (long?)us.UserId;
+                    waybillPayment.SalerId = us.UserId;
                 }
 
                 if (us.PostName == "销售顾问")
                 {
-                    waybillPayment.CustServiceId = (int)us.UserId;
+                    waybillPayment.CustServiceId = us.UserId;
                 }
 
                 us.LoginCompany = CommonCache.GetCompanyName(base.ControllerContext.Request.RequestUri.ToString().ToLower());
@@ -1509,7 +1509,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 //如果当前是销售员则只查当前销售员客户下面的应收
                 if (us.PostName == "销售员")
                 {
-                    waybillPayment.SalerId = (long?)us.UserId;
+                    waybillPayment.SalerId = us.UserId;
                 }
                 List<WaybillPaymentModel> rult = ServersPaymentDALHelper.QueryUnverifiedWayBillPayment(us, waybillPayment);
 
@@ -1875,7 +1875,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
 
                 if (us.PostName == "销售员")
                 {
-                    waybillReceivable.SalerId = (long?)us.UserId;
+                    waybillReceivable.SalerId = us.UserId;
                 }
 
                 us.LoginCompany = CommonCache.GetCompanyName(base.ControllerContext.Request.RequestUri.ToString().ToLower());
@@ -1920,7 +1920,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
 
                 if (us.PostName == "销售员")
                 {
-                    waybillReceivable.SalerId = (long?)us.UserId;
+                    waybillReceivable.SalerId = us.UserId;
                 }
 
                 us.LoginCompany = CommonCache.GetCompanyName(base.ControllerContext.Request.RequestUri.ToString().ToLower());
@@ -2706,7 +2706,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
 
                 if (us.PostName == "销售员")
                 {
-                    waybillReceivable.SalerId = (long?)us.UserId;
+                    waybillReceivable.SalerId = us.UserId;
                 }
 
                 us.LoginCompany = CommonCache.GetCompanyName(base.ControllerContext.Request.RequestUri.ToString().ToLower());
@@ -2749,7 +2749,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
 
                 if (us.PostName == "销售员")
                 {
-                    model.SalerId = (long?)us.UserId;
+                    model.SalerId = us.UserId;
                 }
 
                 us.LoginCompany = CommonCache.GetCompanyName(base.ControllerContext.Request.RequestUri.ToString().ToLower());
@@ -2793,7 +2793,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
 
                 if (us.PostName == "销售员")
                 {
-                    model.SalerId = (long?)us.UserId;
+                    model.SalerId = us.UserId;
                 }
 
                 us.LoginCompany = CommonCache.GetCompanyName(base.ControllerContext.Request.RequestUri.ToString().ToLower());
@@ -2934,7 +2934,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
 
                 if (us.PostName == "销售员")
                 {
-                    model.SalerId = (long?)us.UserId;
+                    model.SalerId = us.UserId;
                 }
 
                 us.LoginCompany = CommonCache.GetCompanyName(base.ControllerContext.Request.RequestUri.ToString().ToLower());
@@ -3016,7 +3016,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
 
                 if (us.PostName == "销售员")
                 {
-                    waybillReceivable.SalerId = (long?)us.UserId;
+                    waybillReceivable.SalerId = us.UserId;
                 }
 
                 us.LoginCompany = CommonCache.GetCompanyName(base.ControllerContext.Request.RequestUri.ToString().ToLower());
@@ -3059,7 +3059,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
 
                 if (us.PostName == "销售员")
                 {
-                    waybillReceivable.SalerId = (long?)us.UserId;
+                    waybillReceivable.SalerId = us.UserId;
                 }
 
                 us.LoginCompany = CommonCache.GetCompanyName(base.ControllerContext.Request.RequestUri.ToString().ToLower());
