@@ -80,7 +80,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                             wayBillModel.FormNO = "FLASH";
                         }
                         httpResponseModel = FlashExpressDALHelper.CreateOrder(wayBillModel);
-                        if (httpResponseModel.code == 0)
+                        if (httpResponseModel.code == HttpResponseCode.Success)
                         {
                             success++;
                             msg += string.Format("；{0}成功", wayBillModel.Id);

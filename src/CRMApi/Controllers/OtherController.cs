@@ -160,7 +160,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     SQL += "INSERT INTO T_BD_FILE(TABLEDATAID,FORTABLE,TYPE ,FILEURL) VALUES(" + "'" + id + "','T_BD_Recommendation'" + ",'Recommendation','" + EscapeSql(DTfile.Rows[i]["fileUrl"]) + "');";
                 }
                 int rst = SqlHelper.ExecuteSQL(SQL);
-                httpResponseModel.code = 0;
+                httpResponseModel.code = HttpResponseCode.Success;
                 return Json(httpResponseModel);
             }
         }
@@ -173,7 +173,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
         public IHttpActionResult AddStaffColumnIndex(StaffColumnIndex StaffColumnIndexModel)
         {
             HttpResponseModel httpResponseModel = new HttpResponseModel();
-            httpResponseModel.code = 1;
+            httpResponseModel.code = HttpResponseCode.Fail;
             if (StaffColumnIndexModel.Token == null || string.IsNullOrEmpty(StaffColumnIndexModel.TableNumber))
             {
                 httpResponseModel.msg = "缺少token";
@@ -199,7 +199,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                         OtherHelp.UpdateStaffColumnIndex(StaffColumnIndexModel);
 
                     }
-                    httpResponseModel.code = 0;
+                    httpResponseModel.code = HttpResponseCode.Success;
                 }
                 catch (Exception e)
                 {
@@ -222,7 +222,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
         public IHttpActionResult DeleteStaffColumnIndex(StaffColumnIndex StaffColumnIndexModel)
         {
             HttpResponseModel httpResponseModel = new HttpResponseModel();
-            httpResponseModel.code = 1;
+            httpResponseModel.code = HttpResponseCode.Fail;
             UserSession us = new UserSession();
             if (!CommonFunctionHelper.ValidSession(StaffColumnIndexModel.Token, ref us))
             {
@@ -233,7 +233,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 try
                 {
                     httpResponseModel.data = OtherHelp.DeleteStaffColumnIndex(StaffColumnIndexModel);
-                    httpResponseModel.code = 0;
+                    httpResponseModel.code = HttpResponseCode.Success;
                 }
                 catch (Exception e)
                 {
@@ -255,7 +255,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
         public IHttpActionResult UpdateStaffColumnIndex(StaffColumnIndex StaffColumnIndexModel)
         {
             HttpResponseModel httpResponseModel = new HttpResponseModel();
-            httpResponseModel.code = 1;
+            httpResponseModel.code = HttpResponseCode.Fail;
             UserSession us = new UserSession();
             if (!CommonFunctionHelper.ValidSession(StaffColumnIndexModel.Token, ref us))
             {
@@ -266,7 +266,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 try
                 {
                     httpResponseModel.data = OtherHelp.UpdateStaffColumnIndex(StaffColumnIndexModel);
-                    httpResponseModel.code = 0;
+                    httpResponseModel.code = HttpResponseCode.Success;
 
                 }
                 catch (Exception e)
@@ -288,7 +288,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
         public IHttpActionResult QueryStaffColumnIndex(StaffColumnIndex StaffColumnIndexModel)
         {
             HttpResponseModel httpResponseModel = new HttpResponseModel();
-            httpResponseModel.code = 1;
+            httpResponseModel.code = HttpResponseCode.Fail;
             UserSession us = new UserSession();
             if (!CommonFunctionHelper.ValidSession(StaffColumnIndexModel.Token, ref us))
             {
@@ -299,7 +299,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 try
                 {
                     httpResponseModel.data = OtherHelp.QueryStaffColumnIndex(StaffColumnIndexModel);
-                    httpResponseModel.code = 0;
+                    httpResponseModel.code = HttpResponseCode.Success;
 
                 }
                 catch (Exception e)
@@ -320,11 +320,11 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
         public IHttpActionResult DeclareTestEnvCompanyServer(CompanyServerModel companyAndUrl)
         {
             HttpResponseModel httpResponseModel = new HttpResponseModel();
-            httpResponseModel.code = 1;
+            httpResponseModel.code = HttpResponseCode.Fail;
             try
             {
                 httpResponseModel.data = CommonCache.DeclareTestEnvCompanyServer(companyAndUrl);
-                httpResponseModel.code = 0;
+                httpResponseModel.code = HttpResponseCode.Success;
 
             }
             catch (Exception e)

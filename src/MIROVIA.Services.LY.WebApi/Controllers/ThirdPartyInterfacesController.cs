@@ -249,7 +249,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     rownumber++;
                     item.rownumber = rownumber;
                 }
-                hm.code = 0;
+                hm.code = HttpResponseCode.Success;
                 hm.msg = "";
                 hm.data =list;
             }

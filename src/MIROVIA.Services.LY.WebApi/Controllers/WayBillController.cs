@@ -360,7 +360,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             wayBillModel.Img = wayBillModel.Img.Replace("data:image/png;base64,", "").Replace("data:image/jgp;base64,", "")
                 .Replace("data:image/jpg;base64,", "").Replace("data:image/jpeg;base64,", "");
             HttpResponseModel httpResponseModel = new HttpResponseModel();
-            httpResponseModel.code = 1;
+            httpResponseModel.code = HttpResponseCode.Fail;
             InterfaceUserSession userSession = new InterfaceUserSession();
 
             try
@@ -385,7 +385,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             {
                 httpResponseModel.msg = "发生错误"+ex.Message;
             }
-            if (httpResponseModel.code == 1)
+            if (httpResponseModel.code == HttpResponseCode.Fail)
             {
                 UserSession user = new UserSession();
                 user.UserId = 0;

@@ -42,13 +42,13 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 var dALReturn = WayBillTwoDALHelper.InsertInterceptWaybill(session, interceptWaybillModel);
                 if (!dALReturn.result)
                 {
-                    httpResponse.code = 1;
+                    httpResponse.code = HttpResponseCode.Fail;
                     httpResponse.msg = string.Format("{0}条失败，详情：{1}", dALReturn.failCount, dALReturn.failMsg);
                 }
                 else
                 {
                     httpResponse.data = "成功";
-                    httpResponse.code = 0;
+                    httpResponse.code = HttpResponseCode.Success;
                 }
             }
             catch (Exception ex)
@@ -83,7 +83,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     list = list.Skip((interceptWaybillModel.page - 1) * interceptWaybillModel.limit).Take(interceptWaybillModel.limit).ToList();
                 }
                 httpResponse.data = list;
-                httpResponse.code = 0;
+                httpResponse.code = HttpResponseCode.Success;
             }
             catch (Exception ex)
             {
@@ -107,7 +107,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             {
                 var model= WayBillTwoDALHelper.SeeImage(session, seeImageModel);
                 httpResponse.data = model;
-                httpResponse.code = 0;
+                httpResponse.code = HttpResponseCode.Success;
             }
             catch (Exception ex)
             {
@@ -140,12 +140,12 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 if (dalReturn.result)
                 {
                     httpResponse.msg = "成功";
-                    httpResponse.code = 0;
+                    httpResponse.code = HttpResponseCode.Success;
                 }
                 else
                 {
                     httpResponse.msg = "失败";
-                    httpResponse.code = 0;
+                    httpResponse.code = HttpResponseCode.Success;
                 }
             }
             catch (Exception ex)
@@ -180,7 +180,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 if (dalReturn.result)
                 {
                     httpResponse.msg = "成功";
-                    httpResponse.code = 0;
+                    httpResponse.code = HttpResponseCode.Success;
                 }
                 else
                 {
@@ -219,7 +219,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 if (dalReturn.result)
                 {
                     httpResponse.msg = "成功";
-                    httpResponse.code = 0;
+                    httpResponse.code = HttpResponseCode.Success;
                 }
                 else
                 {

@@ -1417,7 +1417,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             UserSession user = new UserSession();
             user.LoginCompany = CommonCache.GetCompanyName(ControllerContext.Request.RequestUri.ToString().ToLower());
             HttpResponseModel httpResponse = new HttpResponseModel();
-            httpResponse.code = 0;
+            httpResponse.code = HttpResponseCode.Success;
             try
             {
                 string result = WxHelper.CreateWxMenu(user);

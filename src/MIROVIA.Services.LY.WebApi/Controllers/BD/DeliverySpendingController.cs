@@ -94,7 +94,7 @@ namespace MIROVIA.Services.LY.WebApi
 
                 DeliverySpendingModel model = DeliverySpendingDALHelper.QueryDeliverySpendingById(_userSession, _DeliverySpending.Id.ToString());
                 response.data = model;
-                response.code = 0;
+                response.code = HttpResponseCode.Success;
             }
             catch (Exception ex)
             {
@@ -131,7 +131,7 @@ namespace MIROVIA.Services.LY.WebApi
                         .ToList();
                 }
                 response.data = list;
-                response.code = 0;
+                response.code = HttpResponseCode.Success;
             }
             catch (Exception ex)
             {

@@ -171,7 +171,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 CommonCache.initCurrentLoginCompany(ControllerContext.Request.RequestUri);
                 session.LoginCompany = CommonCache.GetCompanyName(ControllerContext.Request.RequestUri.ToString().ToLower());
                 model.data = DeliveryOrderDALHelper.GetENTTotalNumber();
-                model.code = 0;
+                model.code = HttpResponseCode.Success;
                 model.msg = "获取成功";
             }
             catch (Exception ex)
@@ -1448,7 +1448,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     ResultData = ResultData.Skip((problemWaybillModel.page - 1) * problemWaybillModel.limit).Take(problemWaybillModel.limit).ToList();
                 }
                 model.data = ResultData;
-                model.code = 0;
+                model.code = HttpResponseCode.Success;
             }
             catch (Exception ex)
             {
@@ -1473,7 +1473,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 }
                 ProblemWaybillModel ResultData = DeliveryOrderDALHelper.QueryProblemWaybillById(session, problemWaybillModel.Id.ToString());
                 model.data = ResultData;
-                model.code = 0;
+                model.code = HttpResponseCode.Success;
             }
             catch (Exception ex)
             {

@@ -493,7 +493,7 @@ namespace MIROVIA.Services.LY.WebApi
                     // 调用优惠券接口，进行领取
                     var response2 = await service.AcquireCouponAsync(req);
                     //检查接口调用是否成功
-                    if (response2.code == 0)
+                    if (response2.code == HttpResponseCode.Success)
                     {
                         return Ok(response2);
                     }

@@ -288,7 +288,7 @@ namespace MIROVIA.Services.LY.WebApi
         public IHttpActionResult SelectSignForMsg(V_WayBillModel_SignFor _WayBillModel)
         {
             var responseModel = new HttpResponseModel();
-            responseModel.code = 1;
+            responseModel.code = HttpResponseCode.Fail;
             UserSession us = new UserSession();
             bool isOk = CommonFunctionHelper.ValidSession(_WayBillModel.Token, out us);
             if (!isOk) { responseModel.msg = "登录信息错误"; return Json(responseModel); }
@@ -303,7 +303,7 @@ namespace MIROVIA.Services.LY.WebApi
         public IHttpActionResult InsertSignForMsg(V_WayBillModel_SignFor _WayBillModel)
         {
             var responseModel = new HttpResponseModel();
-            responseModel.code = 1;
+            responseModel.code = HttpResponseCode.Fail;
             UserSession us = new UserSession();
             bool isOk = CommonFunctionHelper.ValidSession(_WayBillModel.Token, out us);
             if (!isOk) { responseModel.msg = "登录信息错误"; return Json(responseModel); }
@@ -326,7 +326,7 @@ namespace MIROVIA.Services.LY.WebApi
         public IHttpActionResult QuerySignForMsg(V_WayBillModel_SignFor _WayBillModel)
         {
             var responseModel = new HttpResponseModel();
-            responseModel.code = 1;
+            responseModel.code = HttpResponseCode.Fail;
             UserSession us = new UserSession();
             bool isOk = CommonFunctionHelper.ValidSession(_WayBillModel.Token, out us);
             if (!isOk) { responseModel.msg = "登录信息错误"; return Json(responseModel); }
@@ -343,7 +343,7 @@ namespace MIROVIA.Services.LY.WebApi
         public IHttpActionResult InsertWaybillSignForMsg(V_WayBillModel_SignFor _WayBillModel)
         {
             var responseModel = new HttpResponseModel();
-            responseModel.code = 1;
+            responseModel.code = HttpResponseCode.Fail;
             UserSession us = new UserSession();
             bool isOk = CommonFunctionHelper.ValidSession(_WayBillModel.Token, out us);
             if (!isOk) { responseModel.msg = "登录信息错误"; return Json(responseModel); }
@@ -378,7 +378,7 @@ namespace MIROVIA.Services.LY.WebApi
         public IHttpActionResult BatchInsertWaybillSignForMsg(BatchWaybillSignForRequest model)
         {
             var responseModel = new HttpResponseModel();
-            responseModel.code = 1;
+            responseModel.code = HttpResponseCode.Fail;
             if (model == null) { responseModel.msg = "请求参数不能为空"; return Json(responseModel); }
 
             UserSession us = new UserSession();
@@ -416,7 +416,7 @@ namespace MIROVIA.Services.LY.WebApi
                 // 使用现有的SigForDALHelpr方法
                 var singleResult = SigForDALHelpr.InsertWaybillSignForMsg(singleModel, us);
 
-                bool singleSuccess = singleResult != null && singleResult.code == 0;
+                bool singleSuccess = singleResult != null && singleResult.code == HttpResponseCode.Success;
                 if (singleSuccess)
                 {
                     okCount++;
@@ -444,12 +444,12 @@ namespace MIROVIA.Services.LY.WebApi
 
             if (okCount == all.Count)
             {
-                responseModel.code = 0;
+                responseModel.code = HttpResponseCode.Success;
                 responseModel.msg = "批量签收成功";
             }
             else
             {
-                responseModel.code = 1;
+                responseModel.code = HttpResponseCode.Fail;
                 responseModel.msg = "部分或全部运单签收失败：" + string.Join("；", msgList);
             }
 
@@ -487,7 +487,7 @@ namespace MIROVIA.Services.LY.WebApi
         public IHttpActionResult DeliveryScan(V_WayBillModel_SignFor _WayBillModel)
         {
             var responseModel = new HttpResponseModel();
-            responseModel.code = 1;
+            responseModel.code = HttpResponseCode.Fail;
             UserSession us = new UserSession();
             bool isOk = CommonFunctionHelper.ValidSession(_WayBillModel.Token, out us);
             if (!isOk) { responseModel.msg = "登录信息错误"; return Json(responseModel); }

@@ -101,7 +101,7 @@ namespace MIROVIA.Services.LY.WebApi
                 }
                 var Model = DAL.VehicleUsageDALHelper.QueryVehicleUsageById(userSession,_VehicleUsage.Id.ToString());
                 hrModel.data = Model;
-                hrModel.code = 0;
+                hrModel.code = HttpResponseCode.Success;
             }
             catch (Exception ex)
             {
@@ -137,7 +137,7 @@ namespace MIROVIA.Services.LY.WebApi
                 }
 
                 hrModel.data = resultList;
-                hrModel.code = 0;
+                hrModel.code = HttpResponseCode.Success;
             }
             catch (Exception ex)
             {

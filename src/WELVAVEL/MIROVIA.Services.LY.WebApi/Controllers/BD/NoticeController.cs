@@ -94,7 +94,7 @@ namespace MIROVIA.Services.LY.WebApi
 
                 Notice model = NoticeDALHelper.QueryNotice(_userSession);
                 response.data = model;
-                response.code = 0;
+                response.code = HttpResponseCode.Success;
             }
             catch (Exception ex)
             {
@@ -123,7 +123,7 @@ namespace MIROVIA.Services.LY.WebApi
 
                 List<Notice> list = NoticeDALHelper.QueryAllNotice(_userSession, _Notice);
                 response.data = list;
-                response.code = 0;
+                response.code = HttpResponseCode.Success;
             }
             catch (Exception ex)
             {
