@@ -175,11 +175,11 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
 
             sqltemp += "SELECT count(1)" + " FROM " + 查询条件.bm表名 + " where 1=1" + 查询条件.fhdtj返回的条件 + ";"; ;
 
-            DataSet mrds = SqlHelper.Query(sqltemp);
+            DataSet ds = SqlHelper.Query(sqltemp);
 
-            Int32 count = Transformation.ToInt(mrds.Tables[1].Rows[0][0]);
+            Int32 count = Transformation.ToInt(ds.Tables[1].Rows[0][0]);
 
-            result.data = mrds.Tables[0];
+            result.data = ds.Tables[0];
             result.count = count;
             result.code = HttpResponseCode.Success;
 
@@ -2198,7 +2198,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             int tq = 100;
             logger.Info("控制器日志" + ToLogJson(expressModel));
             HttpResponseModel result = new HttpResponseModel();
-            result.code = 1;
+            result.code = HttpResponseCode.Fail;
             InterfaceUserSession User = new InterfaceUserSession();
             try
             {
@@ -2239,7 +2239,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                                 if (ExpressDALHelper.AcceptData(expressModel, newUser))
                                 {
                                     result.msg = "录入成功";
-                                    result.code = 0;
+                                    result.code = HttpResponseCode.Success;
                                 }
                             }else {
                                 if (!(expressModel.VolumeCollection.Count > 0))
@@ -2293,13 +2293,13 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                                         if (ExpressDALHelper.ModifyExpress(expressModel, newUser))
                                         {
                                             result.msg = "录入成功";
-                                            result.code = 0;
+                                            result.code = HttpResponseCode.Success;
                                         }
                                     }
                                     else if (ExpressDALHelper.AcceptData(expressModel, newUser))
                                     {
                                         result.msg = "录入成功";
-                                        result.code = 0;
+                                        result.code = HttpResponseCode.Success;
                                         //大厂版，录入接口判断客户埋单、非代收，直接出库
                                         if (this.ControllerContext.Request.RequestUri.ToString().ToLower().Contains("yh-wl"))
                                         {
@@ -2325,7 +2325,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             {
                 result.msg = ex.Message;
             }
-            if (result.code == 1)
+            if (result.code == HttpResponseCode.Fail)
             {
                 UserSession userSession = new UserSession();
                 userSession.UserId = 0;
@@ -2358,7 +2358,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             int tm = 1;
             int tq = 100;
             HttpResponseModel result = new HttpResponseModel();
-            result.code = 1;
+            result.code = HttpResponseCode.Fail;
             UserSession User = new UserSession();
             try
             {
@@ -2448,7 +2448,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                                 if (ExpressDALHelper.ModifyExpress(expressModel, User))
                                 {
                                     result.msg = "录入成功";
-                                    result.code = 0;
+                                    result.code = HttpResponseCode.Success;
                                 }
                             }
                             else if (User.LoginCompany == "603")
@@ -2458,7 +2458,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                             else if (ExpressDALHelper.AcceptData(expressModel, User))
                             {
                                 result.msg = "录入成功";
-                                result.code = 0;
+                                result.code = HttpResponseCode.Success;
                                 //大厂版，录入接口判断客户埋单、非代收，直接出库
                                 if (this.ControllerContext.Request.RequestUri.ToString().ToLower().Contains("yh-wl"))
                                 {
@@ -2477,7 +2477,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             {
                 result.msg = ex.Message;
             }
-            if (result.code == 1)
+            if (result.code == HttpResponseCode.Fail)
             {
                 UserSession userSession = new UserSession();
                 userSession.UserId = 0;
@@ -2495,7 +2495,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
         public IHttpActionResult SDExpressPdfPrint(ExpressModel expressModel)
         {
             HttpResponseModel result = new HttpResponseModel();
-            result.code = 1;
+            result.code = HttpResponseCode.Fail;
             UserSession User = new UserSession();
             try
             {
@@ -2515,7 +2515,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                         {
                             PdfAddress = pdfaddress
                         };
-                        result.code = 0;
+                        result.code = HttpResponseCode.Success;
                         result.msg = "PDF 生成成功";
                     }
                 }
@@ -2530,7 +2530,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             {
                 result.msg = ex.Message;
             }
-            if (result.code == 1)
+            if (result.code == HttpResponseCode.Fail)
             {
                 UserSession userSession = new UserSession();
                 userSession.UserId = 0;
@@ -2572,7 +2572,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             logger.Info("进入接口便开始记录,每次会打一次记录：快递单号"+_expressModel.ExpressNO);
             _expressModel.ExpressImage = _expressModel.ExpressImage.Replace("data:image/png;base64,", "").Replace("data:image/jgp;base64,", "").Replace("data:image/jpg;base64,", "").Replace("data:image/jpeg;base64,", "");
             HttpResponseModel result = new HttpResponseModel();
-            result.code = 1;
+            result.code = HttpResponseCode.Fail;
             InterfaceUserSession User = new InterfaceUserSession();
 
             try
@@ -2603,7 +2603,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 result.msg = "发生错误" + ex.Message;
             }
 
-            if (result.code == 1)
+            if (result.code == HttpResponseCode.Fail)
             {
                 UserSession userSession = new UserSession();
                 userSession.UserId = 0;
@@ -2622,7 +2622,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             logger.Info("进入接口便开始记录,每次会打一次记录：快递单号" + _expressModel.ExpressNO);
             _expressModel.ExpressImage = _expressModel.ExpressImage.Replace("data:image/png;base64,", "").Replace("data:image/jgp;base64,", "").Replace("data:image/jpg;base64,", "").Replace("data:image/jpeg;base64,", "");
             HttpResponseModel result = new HttpResponseModel();
-            result.code = 1;
+            result.code = HttpResponseCode.Fail;
             InterfaceUserSession User = new InterfaceUserSession();
 
             try
@@ -2650,7 +2650,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 result.msg = "发生错误" + ex.Message;
             }
 
-            if (result.code == 1)
+            if (result.code == HttpResponseCode.Fail)
             {
                 UserSession userSession = new UserSession();
                 userSession.UserId = 0;
@@ -2664,7 +2664,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             logger.Info("进入接口便开始记录,每次会打一次记录：快递单号" + _expressModel.ExpressNO);
             _expressModel.ExpressImage = _expressModel.ExpressImage.Replace("data:image/png;base64,", "").Replace("data:image/jgp;base64,", "").Replace("data:image/jpg;base64,", "").Replace("data:image/jpeg;base64,", "");
             HttpResponseModel result = new HttpResponseModel();
-            result.code = 1;
+            result.code = HttpResponseCode.Fail;
             UserSession User = new UserSession();
 
             try
@@ -2698,7 +2698,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 result.msg = "发生错误" + ex.Message;
             }
 
-            if (result.code == 1)
+            if (result.code == HttpResponseCode.Fail)
             {
                 UserSession userSession = new UserSession();
                 userSession.UserId = 0;
@@ -3175,7 +3175,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             User.APIName = "AcceptData";
             User.UserId = 13;
             result.msg = EncryDecryHelper.DESEncrypt("<TOKEN_SECRET>", LoginContextEncryKey.Key);
-            result.code = 0;
+            result.code = HttpResponseCode.Success;
             return Json(result);
         }
         /// <summary>

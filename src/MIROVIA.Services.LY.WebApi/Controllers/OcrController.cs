@@ -25,8 +25,8 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             UserSession tokenModel = new UserSession();
             try
             {
-                string input111 = HttpContext.Current.Server.UrlDecode(Request.Content.ReadAsStringAsync().Result);
-                ToolClass.Conditions conditions = Transformation.ToObject<ToolClass.Conditions>(input111);
+                string input = HttpContext.Current.Server.UrlDecode(Request.Content.ReadAsStringAsync().Result);
+                ToolClass.Conditions conditions = Transformation.ToObject<ToolClass.Conditions>(input);
 
                 conditions.Token = conditions.Token.Replace("+", "%2B").Replace(" ", "%2B");
 

@@ -26,8 +26,8 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 try
                 {
                     UserSession session = new UserSession();
-                    string input111 = HttpContext.Current.Server.UrlDecode(Request.Content.ReadAsStringAsync().Result);
-                    ToolClass.Conditions conditions = Transformation.ToObject<ToolClass.Conditions>(input111);
+                    string input = HttpContext.Current.Server.UrlDecode(Request.Content.ReadAsStringAsync().Result);
+                    ToolClass.Conditions conditions = Transformation.ToObject<ToolClass.Conditions>(input);
 
                     conditions.Token = conditions.Token.Replace("+", "%2B").Replace(" ", "%2B");
 
@@ -79,8 +79,8 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 try
                 {
                     UserSession session = new UserSession();
-                    string input111 = HttpContext.Current.Server.UrlDecode(Request.Content.ReadAsStringAsync().Result);
-                    ToolClass.Conditions conditions = Transformation.ToObject<ToolClass.Conditions>(input111);
+                    string input = HttpContext.Current.Server.UrlDecode(Request.Content.ReadAsStringAsync().Result);
+                    ToolClass.Conditions conditions = Transformation.ToObject<ToolClass.Conditions>(input);
 
                     conditions.Token = conditions.Token.Replace("+", "%2B").Replace(" ", "%2B");
                     if ((!CommonFunctionHelper.ValidSession(conditions.Token, ref session)) && (!CommonFunctionHelper.ExternalValidSession(conditions.Token, ref session)))

@@ -418,9 +418,9 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             }
             #endregion
             dt = condition.tjdsz0提交的数组0.ToJson1().ToTable();//提交的数组
-            var xxxId = dt.Rows[0]["Id"];
+            var wayBillId = dt.Rows[0]["Id"];
 
-            string sql = @"select  b.FAUDITSTATUS  from T_SAL_WAYBILL_R a left join T_AR_RECEIPT b  on a.FRECEIPTID =b.FID where a.FWAYBILLID=" + ToSqlLiteral(xxxId.ToString()) + " and FCANCELSTATUS=0";
+            string sql = @"select  b.FAUDITSTATUS  from T_SAL_WAYBILL_R a left join T_AR_RECEIPT b  on a.FRECEIPTID =b.FID where a.FWAYBILLID=" + ToSqlLiteral(wayBillId.ToString()) + " and FCANCELSTATUS=0";
             DataTable dataT = SqlHelper.Query(sql).Tables[0];
 
             if (dataT.Rows.Count > 0)

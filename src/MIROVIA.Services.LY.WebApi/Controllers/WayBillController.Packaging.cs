@@ -52,8 +52,8 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     return Json(response);
                 }
                 dt.TableName = "T_SAL_WAYBILL";
-                string checkSession = null;
-                sqlall += ToolClass.SqlHelper.TurnBatchInserOrUpdateSql(dt, ref checkSession, "N", 0);
+                string savedIds = null;
+                sqlall += ToolClass.SqlHelper.TurnBatchInserOrUpdateSql(dt, ref savedIds, "N", 0);
                 #endregion
 
                 #region 绑定的体积
@@ -65,14 +65,14 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
 
                 tjdsz1.TableName = "T_SAL_WAYBILL_V";
 
-                sqlall += ToolClass.SqlHelper.TurnBatchInserOrUpdateSql(tjdsz1, ref checkSession, "N", 0);
+                sqlall += ToolClass.SqlHelper.TurnBatchInserOrUpdateSql(tjdsz1, ref savedIds, "N", 0);
                 #endregion
 
                 DataTable tjdsz = (DataTable)JsonConvert.DeserializeObject(ToolClass.Transformation.ToJson1(usersModel.tjdsz0提交的数组0), (typeof(DataTable)));
 
                 tjdsz.TableName = "T_SAL_WAYBILL_I";
 
-                sqlall += ToolClass.SqlHelper.TurnBatchInserOrUpdateSql(tjdsz, ref checkSession, "N", 0);
+                sqlall += ToolClass.SqlHelper.TurnBatchInserOrUpdateSql(tjdsz, ref savedIds, "N", 0);
                 #endregion
 
                 //处理已经失效的数据 邮政明细表
@@ -175,14 +175,14 @@ FDELIVERYEXPRESSCOMPANY) ";
                 logger.Info(StringUtils.JsonToString(dt));
                 dt.TableName = "T_SAL_WAYBILL_V";
                 string ids = "";
-                string checkSession = null;
+                string savedIds = null;
                 DataRow dr1 = dt.Rows[0];
                 if (dt.Columns.Contains("type"))
                 {
                     if (dr1["type"].ToString() == "添加或编辑")
                     {
                         dr1["type"] = DBNull.Value;
-                        sqlall += ToolClass.SqlHelper.TurnBatchInserOrUpdateSql(dt, ref checkSession, "N", 0);
+                        sqlall += ToolClass.SqlHelper.TurnBatchInserOrUpdateSql(dt, ref savedIds, "N", 0);
                     }
                     else if (dr1["type"].ToString() == "删除")
                     {

@@ -798,7 +798,7 @@ left join T_SAL_DELIVERYEXPRESS t8 on t8.FID=t7.FEXPRESSID
 left join (select FCOMBINENO ZYD,sum(FTOTALAMOUNT) TOTALAMOUNT,case when count(FCOMBINENO)>1 then '部分付款' when count(FCOMBINENO)=1 and max(FPaymentStatus)='已付款' then '已付款' else '待付款' end FKZT  from (
 select FCOMBINENO,tb2.FPaymentStatus,sum(ISNULL(tb2.FTOTALAMOUNT,0)) FTOTALAMOUNT from T_SAL_WAYBILL tb1 left join T_SAL_WAYBILL_FEE tb2 on tb1.FID=tb2.FWAYBILLID  where tb1.FCOMBINENO is not null and tb1.FCOMBINENO <>''  and tb2.FPaymentStatus in('待付款','已付款','待更新运费')  group by FCOMBINENO,tb2.FPaymentStatus  ) child 
 group by FCOMBINENO ) t12 on t12.ZYD=cast(t0.FWAYBILLID as varchar) ";
-                    string wlu = Transformation.ToJson1(conditions.qttjz前台提交值);
+                    string postedJson = Transformation.ToJson1(conditions.qttjz前台提交值);
                     conditions.fhdtj返回的条件 = turnWhere(new string[] {
 
                                     " and t0.FID= '{0}'",
@@ -806,7 +806,7 @@ group by FCOMBINENO ) t12 on t12.ZYD=cast(t0.FWAYBILLID as varchar) ";
                                     " and t5.FSTATUS in('{0}')",
                                     " and (t0.FGROUPNUMBER like '%{0}%' or t5.FNUMBER like '%{0}%')",
                                     " and t0.FID in(select FGROUPID from T_SAL_GROUPCUSTOMER gr where gr.FCUSTOMERID='{0}') "
-                                },wlu);
+                                },postedJson);
 
                     break;
                 case "SHOPPING":
@@ -1490,7 +1490,7 @@ group by FCOMBINENO ) t12 on t12.ZYD=cast(t0.FWAYBILLID as varchar) ";
                 }
 
                 string where = " 1=1 ";  //关键字段的 条件
-                string Zfuhces = "";
+                string savedIds = "";
                 string yxzd有效字段 = " and ( fid=0";
                 string ycxbl要查询的表列 = "";
                 int yxzdtshshu = 0;
@@ -1521,14 +1521,14 @@ group by FCOMBINENO ) t12 on t12.ZYD=cast(t0.FWAYBILLID as varchar) ";
                     //重复检查最好可以优化，能不循环的尽量不要循环
                     for (int i = 0; i < dataTable.Rows.Count; i++)
                     {
-                        string reppp = "( 1=1 ";
+                        string duplicateFilter = "( 1=1 ";
                         for (int j = 0; j < conditions.cczd查重字段.Length; j++)
                         {
-                            reppp += $" and {conditions.cczd查重字段[j]} = '{dataTable.Rows[i][conditions.cczd查重字段[j]]?.ToString().Replace("'", "''")}'";
+                            duplicateFilter += $" and {conditions.cczd查重字段[j]} = '{dataTable.Rows[i][conditions.cczd查重字段[j]]?.ToString().Replace("'", "''")}'";
                         }
-                        reppp += ")";
-                        int pqlsp = dataTable.Select(reppp).Count();
-                        if (pqlsp > 1)
+                        duplicateFilter += ")";
+                        int duplicateCount = dataTable.Select(duplicateFilter).Count();
+                        if (duplicateCount > 1)
                         {
                             conditions.xxzd消息字段 += (i + 1) + "，";
                         }
@@ -1577,8 +1577,8 @@ group by FCOMBINENO ) t12 on t12.ZYD=cast(t0.FWAYBILLID as varchar) ";
                             }
                         }
                         yxzd有效字段 += " )";
-                        DataTable yycpqpl = SqlHelper.SimpleSearch(conditions.ycxbm要查询的表名, yxzd有效字段, "FID", " FID desc");
-                        if (yycpqpl.Rows.Count < yxzdtshshu)
+                        DataTable existingRows = SqlHelper.SimpleSearch(conditions.ycxbm要查询的表名, yxzd有效字段, "FID", " FID desc");
+                        if (existingRows.Rows.Count < yxzdtshshu)
                         {
                             r.code = 1;
                             r.msg = $"部分{conditions.xxzd消息字段}不存在";
@@ -1623,15 +1623,15 @@ group by FCOMBINENO ) t12 on t12.ZYD=cast(t0.FWAYBILLID as varchar) ";
                         }
                     }
 
-                    var sql = SqlHelper.TurnBatchInserOrUpdateSql(dataTable, ref Zfuhces, "Y");
+                    var sql = SqlHelper.TurnBatchInserOrUpdateSql(dataTable, ref savedIds, "Y");
                     int count = SqlHelper.ExecuteSQL(sql);
                     if (count > 0)
                     {
-                        r = r.ReturnMsg("全部导入成功", Zfuhces, count);
+                        r = r.ReturnMsg("全部导入成功", savedIds, count);
                     }
                     else
                     {
-                        r = r.ReturnMsg("导入失败", Zfuhces, count);
+                        r = r.ReturnMsg("导入失败", savedIds, count);
                     }
                 }
                 //删除文件
@@ -1687,12 +1687,12 @@ group by FCOMBINENO ) t12 on t12.ZYD=cast(t0.FWAYBILLID as varchar) ";
             {
                 return where;
             }
-            string spd = Transformation.ToJson1(webPostValue);
+            string postedJson = Transformation.ToJson1(webPostValue);
             if (webPostValue.GetType().Name == "String")
             {
-                spd = webPostValue.ToString();
+                postedJson = webPostValue.ToString();
             }
-            DataTable dt = Transformation.ToTable(spd);
+            DataTable dt = Transformation.ToTable(postedJson);
             DataRow dr = dt.Rows[0];
             foreach (DataColumn dc in dt.Columns)
             {
@@ -1740,8 +1740,8 @@ group by FCOMBINENO ) t12 on t12.ZYD=cast(t0.FWAYBILLID as varchar) ";
 
         public DataTable Recombination(DataTable dataTable, Conditions c)
         {
-            var saaf = new List<PostcodeStateModel>();
-            saaf = WayBillDALHelper.QueryPostcodeState(new PostcodeStateModel());
+            var postcodeStates = new List<PostcodeStateModel>();
+            postcodeStates = WayBillDALHelper.QueryPostcodeState(new PostcodeStateModel());
             switch (c.sbcs识别参数)
             {
                 case "导入GT装箱单":
@@ -1756,7 +1756,7 @@ group by FCOMBINENO ) t12 on t12.ZYD=cast(t0.FWAYBILLID as varchar) ";
                         dataTable.Rows[pop]["FSTATUS"] = "已预报";
                         string pocode = dataTable.Rows[pop]["邮编"].ToString();
                         string nj = "";
-                        dataTable.Rows[pop]["FSTATE"] = BaseDataDALHelper.PostCodeArea(pocode, nj, saaf);
+                        dataTable.Rows[pop]["FSTATE"] = BaseDataDALHelper.PostCodeArea(pocode, nj, postcodeStates);
                         string pname = dataTable.Rows[pop]["品名"].ToString();
                         if (!string.IsNullOrWhiteSpace(pname))
                         {
@@ -1788,7 +1788,7 @@ group by FCOMBINENO ) t12 on t12.ZYD=cast(t0.FWAYBILLID as varchar) ";
                         }
                         string pocode = dataTable.Rows[bv]["PostCode"].ToString();
                         string nj = "";
-                        dataTable.Rows[bv]["FSTATE"] = BaseDataDALHelper.PostCodeArea(pocode, nj, saaf);
+                        dataTable.Rows[bv]["FSTATE"] = BaseDataDALHelper.PostCodeArea(pocode, nj, postcodeStates);
                         bv++;
                     }
                     break;
@@ -1803,7 +1803,7 @@ group by FCOMBINENO ) t12 on t12.ZYD=cast(t0.FWAYBILLID as varchar) ";
                         string state = dataTable.Rows[nj2]["State"].ToString();
 
                         if (string.IsNullOrWhiteSpace(state))
-                            dataTable.Rows[nj2]["State"] = BaseDataDALHelper.PostCodeArea(pocode, state, saaf);
+                            dataTable.Rows[nj2]["State"] = BaseDataDALHelper.PostCodeArea(pocode, state, postcodeStates);
                         nj2++;
                     }
                     break;

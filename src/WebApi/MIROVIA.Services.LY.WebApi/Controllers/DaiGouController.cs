@@ -466,14 +466,14 @@ VALUES ('{SqlText(dt.Rows[0]["ExpressNo"])}',getdate(),getdate(),'待入库',1,(
                     return this.Json(responseModel);
                 }
 
-                string sql123 = "";
+                string quantitySql = "";
                 DataTable dt = Transformation.ToJson1(cons.tjdsz1提交的数组1).ToTable();
                 //更新需要下单商品的数量
                 foreach (DataRow dr in dt.Rows)
                 {
                     if (Transformation.ToInt(dr["数量"]) > 1)
                     {
-                        sql123 += " update 购物车信息 set 数量='" + SqlText(dr["数量"]) + "' where fid=" + SqlNumber(dr["FID"]) + ";";
+                        quantitySql += " update 购物车信息 set 数量='" + SqlText(dr["数量"]) + "' where fid=" + SqlNumber(dr["FID"]) + ";";
                     }
                 }
 
@@ -503,7 +503,7 @@ VALUES ('{SqlText(dt.Rows[0]["ExpressNo"])}',getdate(),getdate(),'待入库',1,(
                 string updatecar = sqlsrt1 + "update 购物车信息 set 订单表外键='" + batchInserOrUpdateSql1 + "' where fid in('" + cons.ids.Replace("'", "''").Replace(",", "','") + "');";
 
                 //修改购物车数量
-                int count = SqlHelper.ExecuteSQL(updatecar + sql123, null);
+                int count = SqlHelper.ExecuteSQL(updatecar + quantitySql, null);
                 //获取订单id
                 DataTable order = SqlHelper.SimpleSearch("订单表", $" and FGUID='{batchInserOrUpdateSql1}'",
                     "*", " FID desc", "", "");
@@ -548,14 +548,14 @@ VALUES (getdate(),'{session.UserId}','{convert.Rows[0]["本位币别id"]}','{ses
                     return this.Json(responseModel);
                 }
 
-                string sql123 = "";
+                string quantitySql = "";
                 DataTable dt = Transformation.ToJson1(cons.tjdsz1提交的数组1).ToTable();
                 //更新需要下单商品的数量
                 foreach (DataRow dr in dt.Rows)
                 {
                     if (Transformation.ToInt(dr["数量"]) > 1)
                     {
-                        sql123 += " update 购物车信息 set 数量='" + SqlText(dr["数量"]) + "' where fid=" + SqlNumber(dr["FID"]) + ";";
+                        quantitySql += " update 购物车信息 set 数量='" + SqlText(dr["数量"]) + "' where fid=" + SqlNumber(dr["FID"]) + ";";
                     }
                 }
 
@@ -585,7 +585,7 @@ VALUES (getdate(),'{session.UserId}','{convert.Rows[0]["本位币别id"]}','{ses
                 string updatecar = sqlsrt1 + "update 购物车信息 set 订单表外键='" + batchInserOrUpdateSql1 + "' where fid in('" + cons.ids.Replace("'", "''").Replace(",", "','") + "');";
 
                 //修改购物车数量
-                int count = SqlHelper.ExecuteSQL(updatecar + sql123, null);
+                int count = SqlHelper.ExecuteSQL(updatecar + quantitySql, null);
                 //获取订单id
                 DataTable order = SqlHelper.SimpleSearch("订单表", $" and FGUID='{batchInserOrUpdateSql1}'",
                     "*", " FID desc", "", "");
@@ -632,7 +632,7 @@ VALUES (getdate(),'{session.UserId}','{convert.Rows[0]["本位币别id"]}','{ses
                 }
                 DataTable dt1 = Transformation.ToJson1(cons.tjdsz0提交的数组0).ToTable();
                 string id = SqlText(dt1.Rows[0]["FID"].ToString());
-                string sql123 = "";
+                string statusSql = "";
                 DataTable ret = SqlHelper.SimpleSearch("订单表", $" and FID='{id}' and 创建人='{SqlText(session.UserId)}'", "*", " FID desc", "", "");
                 DataRow dr = ret.Rows[0];
 
@@ -650,17 +650,17 @@ VALUES (getdate(),'{session.UserId}','{convert.Rows[0]["本位币别id"]}','{ses
                     "(FCREATEDATE,FCREATERID,FCURRENCYID,FCUSTOMERID,FSRCID,FSRCTYPE,FWRITEOFFAMOUNT,FWRITEOFFTYPE,FREMARKS) VALUES" +
                     $@" (getdate(),'{session.UserId}','{convert.Rows[0]["本位币别id"]}','{session.UserId}','{id}','代购订单','{convert.Rows[0]["人民币转其它后总金额"]}','余额','补差价');";
                 //余额支付修改订单状态，代购订单状态为待审核，跨境订单状态为待付款
-                sql123 = "UPdate  订单表  set 状态='待审核' where FID='" + id + "'";
+                statusSql = "UPdate  订单表  set 状态='待审核' where FID='" + id + "'";
                 if (!string.IsNullOrEmpty(ret.Rows[0]["跨境订单Id"].ToString()))
                 {
-                    sql123 = "UPdate  订单表  set 状态='待付款' where FID='" + id + "'";
+                    statusSql = "UPdate  订单表  set 状态='待付款' where FID='" + id + "'";
                 }
 
                 string writeoff2 = @"BEGIN TRANSACTION; ";
                 string writeoff4 = "; COMMIT;";
                 int count = 0;
                 //余额支付事务处理
-                count = SqlHelper.ExecuteSQL(writeoff2 + writeoff + sql123 + writeoff4, null);
+                count = SqlHelper.ExecuteSQL(writeoff2 + writeoff + statusSql + writeoff4, null);
                 if (count > 0)
                 {
                     responseModel.code = HttpResponseCode.Success;
@@ -700,14 +700,14 @@ VALUES (getdate(),'{session.UserId}','{convert.Rows[0]["本位币别id"]}','{ses
                     return this.Json(responseModel);
                 }
 
-                string sql123 = "";
+                string quantitySql = "";
                 DataTable dt = Transformation.ToJson1(cons.tjdsz1提交的数组1).ToTable();
                 //更新需要下单商品的数量
                 foreach (DataRow dr in dt.Rows)
                 {
                     if (Transformation.ToInt(dr["数量"]) > 1)
                     {
-                        sql123 += " update 购物车信息 set 数量='" + SqlText(dr["数量"]) + "' where fid=" + SqlNumber(dr["FID"]) + ";";
+                        quantitySql += " update 购物车信息 set 数量='" + SqlText(dr["数量"]) + "' where fid=" + SqlNumber(dr["FID"]) + ";";
                     }
                 }
 
@@ -737,7 +737,7 @@ VALUES (getdate(),'{session.UserId}','{convert.Rows[0]["本位币别id"]}','{ses
                 string updatecar = sqlsrt1 + "update 购物车信息 set 订单表外键='" + batchInserOrUpdateSql1 + "' where fid in('" + cons.ids.Replace("'", "''").Replace(",", "','") + "');";
 
                 //修改购物车数量
-                int count = SqlHelper.ExecuteSQL(updatecar + sql123, null);
+                int count = SqlHelper.ExecuteSQL(updatecar + quantitySql, null);
                 //获取订单id
                 DataTable order = SqlHelper.SimpleSearch("订单表", $" and FGUID='{batchInserOrUpdateSql1}'",
                     "*", " FID desc", "", "");
@@ -827,7 +827,7 @@ VALUES (getdate(),'{session.UserId}','{convert.Rows[0]["本位币别id"]}','{ses
                 if (customerShoppingCartModel.page > 0 && customerShoppingCartModel.limit > 0)
                 {
                     responseModel.count = customerShoppingCarts.Count;
-                    customerShoppingCarts = customerShoppingCarts.Skip((customerShoppingCartModel.page - 1) * customerShoppingCartModel.limit).Take((int)customerShoppingCartModel.limit).ToList();
+                    customerShoppingCarts = customerShoppingCarts.Skip((customerShoppingCartModel.page - 1) * customerShoppingCartModel.limit).Take(customerShoppingCartModel.limit).ToList();
 
                 }
 
@@ -906,7 +906,7 @@ VALUES (getdate(),'{session.UserId}','{convert.Rows[0]["本位币别id"]}','{ses
                 if (goodsInfoModel.page > 0 && goodsInfoModel.limit > 0)
                 {
                     responseModel.count = goodsInfos.Count;
-                    goodsInfos = goodsInfos.Skip((goodsInfoModel.page - 1) * goodsInfoModel.limit).Take((int)goodsInfoModel.limit).ToList();
+                    goodsInfos = goodsInfos.Skip((goodsInfoModel.page - 1) * goodsInfoModel.limit).Take(goodsInfoModel.limit).ToList();
 
                 }
 

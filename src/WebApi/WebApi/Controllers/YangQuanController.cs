@@ -242,8 +242,8 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 List<string> outPathTrackNos = new List<string>();
                 foreach (string item in v)
                 {
-                    string sss = XZHDALHelper.PrintLabel(item);
-                    outPathTrackNos.Add(sss);
+                    string labelPath = XZHDALHelper.PrintLabel(item);
+                    outPathTrackNos.Add(labelPath);
                 }
                 response.data = outPathTrackNos;
                 response.code = HttpResponseCode.Success; 
