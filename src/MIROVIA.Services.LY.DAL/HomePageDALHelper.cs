@@ -18,7 +18,7 @@ namespace MIROVIA.Services.LY.DAL
         {
             long customerId = model.Id > 0 ? model.Id.Value : userSession.UserId;
             return Convert.ToInt32(SqlHelper.Query("select count(1) from T_BD_CUSTOMER_COUPON where FCUSTOMERID=@CustomerId and FWAYBILLID is null",
-                new SqlParameter("@CustomerId", (object)customerId)).Tables[0].Rows[0][0]);
+                new SqlParameter("@CustomerId", customerId)).Tables[0].Rows[0][0]);
         }
 
         /// <summary>
@@ -29,7 +29,7 @@ namespace MIROVIA.Services.LY.DAL
             string sql = @"select (select count(1) from T_SAL_DELIVERYEXPRESS where FCUSTOMERID=@CustomerId and FSTATUS='待入库') ToBeStoredCount,
                 (select count(1) from T_SAL_DELIVERYEXPRESS where FCUSTOMERID=@CustomerId and FSTATUS='已入库') StoredCount,
                 (select count(1) from T_SAL_WAYBILL w join T_SAL_WAYBILL_FEE f on f.FWAYBILLID=w.FID where w.FCUSTOMERID=@CustomerId and f.FPAYMENTSTATUS='未付款') UnPaidCount";
-            return SqlHelper.Query(sql, new SqlParameter("@CustomerId", (object)(model.Id ?? 0))).Tables[0];
+            return SqlHelper.Query(sql, new SqlParameter("@CustomerId", model.Id ?? 0)).Tables[0];
         }
 
         /// <summary>
@@ -38,7 +38,7 @@ namespace MIROVIA.Services.LY.DAL
         public static int QueryHomepageToBePackCount(CustomerModel model)
         {
             return Convert.ToInt32(SqlHelper.Query("select count(1) from T_SAL_WAYBILL where FCUSTOMERID=@CustomerId and FSTATUS='待打包'",
-                new SqlParameter("@CustomerId", (object)(model.Id ?? 0))).Tables[0].Rows[0][0]);
+                new SqlParameter("@CustomerId", model.Id ?? 0)).Tables[0].Rows[0][0]);
         }
 
         /// <summary>
@@ -47,18 +47,18 @@ namespace MIROVIA.Services.LY.DAL
         public static int QueryHomepageGroupCount(CustomerModel model)
         {
             return Convert.ToInt32(SqlHelper.Query(@"select count(1) from T_SAL_GROUPCUSTOMER c join T_SAL_GROUPBUYING g on c.FGROUPID=g.FID
-                where c.FCUSTOMERID=@CustomerId and g.FCUTOFFTIME>now()", new SqlParameter("@CustomerId", (object)(model.Id ?? 0))).Tables[0].Rows[0][0]);
+                where c.FCUSTOMERID=@CustomerId and g.FCUTOFFTIME>now()", new SqlParameter("@CustomerId", model.Id ?? 0)).Tables[0].Rows[0][0]);
         }
 
         /// <summary>
-        /// 今日统计：入库快递、新建运单、发货运单；销售员（customerid&gt;0）只统计自己客户的
+        /// 今日统计：入库快递、新建运单、发货运单；销售员（salerId&gt;0）只统计自己客户的
         /// </summary>
-        public static DataTable QueryStatisticsToday(UserSession userSession, long customerid)
+        public static DataTable QueryStatisticsToday(UserSession userSession, long salerId)
         {
             string sql = @"select (select count(1) from T_SAL_DELIVERYEXPRESS e left join T_BD_CUSTOMER c on e.FCUSTOMERID=c.FID where e.FSTORAGEDATE>=current_date and e.FSTORAGEDATE<current_date+1 and (@SalerId=0 or c.FSALERID=@SalerId)) ExpressCount,
                 (select count(1) from T_SAL_WAYBILL where FCREATEDATE>=current_date and FCREATEDATE<current_date+1 and (@SalerId=0 or FSALERID=@SalerId)) WayBillCount,
                 (select count(1) from T_SAL_WAYBILL where FDELIVERYDATE>=current_date and FDELIVERYDATE<current_date+1 and (@SalerId=0 or FSALERID=@SalerId)) DeliveryCount";
-            return SqlHelper.Query(sql, new SqlParameter("@SalerId", (object)customerid)).Tables[0];
+            return SqlHelper.Query(sql, new SqlParameter("@SalerId", salerId)).Tables[0];
         }
 
         /// <summary>

@@ -41,13 +41,13 @@ namespace MIROVIA.Services.LY.DAL
             {
                 id = Convert.ToInt64(SqlHelper.Query(@"insert into T_BD_CUSTOMER(FNUMBER,FNAME,FTEL,FCOMPANY,FSALERID,FCOUNTRY,FAVATARURL,FLOGINTYPE)
                     values(coalesce(@Number,'WX'||nextval('t_bd_customer_fid_seq')),coalesce(@Name,'微信用户'),@Tel,@Company,@SaleerId,@Country,@Avatar,'微信') returning FID",
-                    BaseDataDALHelper.P("@Number", Blank(model.CustomerNumber)), BaseDataDALHelper.P("@Name", Blank(model.nickName)), BaseDataDALHelper.P("@Tel", Blank(model.Tel)),
+                    BaseDataDALHelper.P("@Number", NullIfBlank(model.CustomerNumber)), BaseDataDALHelper.P("@Name", NullIfBlank(model.nickName)), BaseDataDALHelper.P("@Tel", NullIfBlank(model.Tel)),
                     BaseDataDALHelper.P("@Company", StringHelper.ToLong(model.Company) > 0 ? (object)StringHelper.ToLong(model.Company) : null),
                     BaseDataDALHelper.P("@SaleerId", StringHelper.ToLong(model.SaleerId) > 0 ? (object)(int)StringHelper.ToLong(model.SaleerId) : null),
-                    BaseDataDALHelper.P("@Country", model.CountryId > 0 ? (object)model.CountryId : null), BaseDataDALHelper.P("@Avatar", Blank(model.avatarUrl))).Tables[0].Rows[0][0]);
+                    BaseDataDALHelper.P("@Country", model.CountryId > 0 ? (object)model.CountryId : null), BaseDataDALHelper.P("@Avatar", NullIfBlank(model.avatarUrl))).Tables[0].Rows[0][0]);
             }
             SqlHelper.ExecuteSQL(string.Format("update T_BD_CUSTOMER set {0}=@OpenId,FUNIONID=coalesce(@UnionId,FUNIONID) where FID=@Id", column),
-                BaseDataDALHelper.P("@OpenId", openId), BaseDataDALHelper.P("@UnionId", Blank(model.unionid)), BaseDataDALHelper.P("@Id", (int)id));
+                BaseDataDALHelper.P("@OpenId", openId), BaseDataDALHelper.P("@UnionId", NullIfBlank(model.unionid)), BaseDataDALHelper.P("@Id", (int)id));
             return Login(Find("c.FID=@Value", (int)id), applet ? "小程序" : "公众号");
         }
 
@@ -113,7 +113,7 @@ namespace MIROVIA.Services.LY.DAL
             return Transformation.DataTableToList<CustomerModel>(SqlHelper.Query(sql, more.Concat(new[] { BaseDataDALHelper.P("@Value", value) }).ToArray()).Tables[0]).FirstOrDefault();
         }
 
-        private static string Blank(string value)
+        private static string NullIfBlank(string value)
         {
             return string.IsNullOrWhiteSpace(value) ? null : value;
         }
