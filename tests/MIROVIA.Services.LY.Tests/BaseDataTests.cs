@@ -10,7 +10,7 @@ namespace MIROVIA.Services.LY.Tests
 {
     public class BaseDataTests
     {
-        private static string U() => Guid.NewGuid().ToString("N").Substring(0, 10);
+        private static string Unique() => Guid.NewGuid().ToString("N").Substring(0, 10);
 
         private static JArray Data(JObject answer)
         {
@@ -21,7 +21,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void StocksAreAddedModifiedForbiddenAndQueried()
         {
-            string name = "STOCK" + U();
+            string name = "STOCK" + Unique();
             Assert.Equal(0, (int)Post("/api/BaseData/AddStock", new { Token = Token(), Name = name, Address = "Jalan 1", CompanyId = 7 })["code"]);
             JToken stock = Data(Post("/api/BaseData/QueryStock", new { Token = Token(), Name = name })).Single();
             Assert.Equal(7, (int)stock["CompanyId"]);
@@ -37,7 +37,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void ChannelSuppliersAndChannelNumbers()
         {
-            string name = "CS" + U();
+            string name = "CS" + Unique();
             Assert.Equal(0, (int)Post("/api/BaseData/AddChannelSupplier", new { Token = Token(), Number = name, Name = name, SupplierName = "DHL" })["code"]);
             long id = (long)Data(Post("/api/BaseData/QueryChannelSupplier", new { Token = Token(), Name = name })).Single()["Id"];
             Post("/api/BaseData/ModifyChannelSupplier", new { Token = Token(), Id = id, Number = name, Name = name, SupplierName = "UPS" });
@@ -45,7 +45,7 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Equal("UPS", Sql("select FSUPPLIERNAME from T_BD_CHANNEL_SUPPLIER where FID=@p0", id).Rows[0][0]);
             Assert.Contains(Data(Post("/api/BaseData/QueryChannelSupplierNew", new { Token = Token() })), r => (long)r["Id"] == id);
 
-            string no = "NO" + U();
+            string no = "NO" + Unique();
             Assert.Equal(0, (int)Post("/api/BaseData/AddChannelNo", new { Token = Token(), ChannelSupplierId = id, Number = no })["code"]);
             Assert.Equal(1, (int)Post("/api/BaseData/AddChannelNo", new { Token = Token(), ChannelSupplierId = id, Number = no })["code"]);
             Assert.Equal(0, (int)Post("/api/BaseData/ImportChannelNo", new { Token = Token(), ChannelSupplierId = id, Numbers = no + "\n" + no + "A," + no + "B" })["code"]);
@@ -62,7 +62,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void MenusAreGivenToPostsAndReachUsersOfThatPost()
         {
-            string name = "MENU" + U(), post = "POST" + U();
+            string name = "MENU" + Unique(), post = "POST" + Unique();
             Post("/api/BaseData/AddMenu", new { Token = Token(), Name = name, Url = "/a" });
             Post("/api/BaseData/AddMenu", new { Token = Token(), Name = name + "B", Url = "/b" });
             JArray menus = Data(Post("/api/BaseData/QueryMenu", new { Token = Token(), Name = name }));
@@ -88,7 +88,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void ShelvesAreAddedInBatchesAndLocationsStayUnique()
         {
-            string area = "Z" + U();
+            string area = "Z" + Unique();
             Assert.Equal(0, (int)Post("/api/BaseData/BatchAddShelf", new { Token = Token(), AreaCode = area, StartNo = 1, EndNo = 3 })["code"]);
             JObject dup = Post("/api/BaseData/AddShelf", new { Token = Token(), AreaCode = area, Location = area + "-002" });
             Assert.Equal("添加货架号失败，位置号重复，请检查！", (string)dup["msg"]);
@@ -108,7 +108,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void CompaniesTheirProfilesAndTheLoginUsersCompaniesAndCountries()
         {
-            string name = "CO" + U();
+            string name = "CO" + Unique();
             Assert.Equal(0, (int)Post("/api/BaseData/AddCompany", new { Token = Token(), Name = name, ShortName = "S" + name, CompanyType = "分公司" })["code"]);
             Assert.Equal(1, (int)Post("/api/BaseData/AddCompany", new { Token = Token(), Name = name })["code"]);
             long id = (long)Data(Post("/api/BaseData/QueryCompany", new { Token = Token(), FormNO = "All", Name = name })).Single()["Id"];
@@ -124,7 +124,7 @@ namespace MIROVIA.Services.LY.Tests
             Post("/api/BaseData/ForbiddenCompany", new { Token = Token(), Ids = id.ToString(), ForbidStatus = 1 });
             Assert.Empty(Data(Post("/api/BaseData/QueryCompanyByLoginUser", new { Token = Token(company: id) })));
 
-            string country = "CT" + U();
+            string country = "CT" + Unique();
             Sql("insert into T_BD_SUPPORTINFO(FNAME,FNUMBER,FSUPPORTINFOTYPEID) select @p0,@p0,FID from T_BD_SUPPORTINFOTYPE where FNUMBER='ZCGJ'", country);
             Assert.Contains(Data(Post("/api/BaseData/QueryCountryByLoginUser", new { Token = Token() })), c => (string)c["Name"] == country);
             JToken row = Data(Post("/api/BaseData/GetCountry?type=" + Uri.EscapeDataString("国家"), new { })).Single(c => (string)c["Name"] == country);
@@ -134,7 +134,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void CapacityFollowsTheMarksInAnAreaAndRecommendsTheCustomersAreaFirst()
         {
-            string area = "CAP" + U(), other = "CAP" + U(), customer = U();
+            string area = "CAP" + Unique(), other = "CAP" + Unique(), customer = Unique();
             Post("/api/MarkArea/BatchAddMarkArea", new { Token = Token(), ShippingMark = "M1" + area + ",M2" + area, AreaCode = area });
             Assert.Equal(0, (int)Post("/api/BaseData/AddWarehouseCapacity", new { Token = Token(), AreaCode = area, CustomerId = customer, Capacity = 3 })["code"]);
             Post("/api/BaseData/AddWarehouseCapacity", new { Token = Token(), AreaCode = other, Capacity = 100 });

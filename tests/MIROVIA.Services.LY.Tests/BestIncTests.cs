@@ -12,15 +12,15 @@ namespace MIROVIA.Services.LY.Tests
 {
     public class BestIncTests
     {
-        private static string U(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 10).ToUpper();
+        private static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 10).ToUpper();
 
         private static long Id(string insert, params object[] args) => Convert.ToInt64(Sql(insert, args).Rows[0][0]);
 
         [Fact]
         public void OpenGroupsAreListedWithTheirMembers()
         {
-            string open = U("PT"), closed = U("PT");
-            long customer = Id("insert into T_BD_CUSTOMER(FNUMBER,FNAME) values(@p0,'Wei') returning 1*FID", U("C"));
+            string open = Unique("PT"), closed = Unique("PT");
+            long customer = Id("insert into T_BD_CUSTOMER(FNUMBER,FNAME) values(@p0,'Wei') returning 1*FID", Unique("C"));
             long g1 = Id("insert into T_SAL_GROUPBUYING(FGROUPNUMBER,FCUTOFFTIME) values(@p0,now()+interval '1 day') returning 1*FID", open);
             long g2 = Id("insert into T_SAL_GROUPBUYING(FGROUPNUMBER,FSTATUS) values(@p0,1) returning 1*FID", closed);
             Sql("insert into T_SAL_GROUPCUSTOMER(FGROUPID,FCUSTOMERID) values(@p0,@p2),(@p0,@p2+100000),(@p1,@p2)", (int)g1, (int)g2, (int)customer);
@@ -32,7 +32,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void TeachersInUseAreListed()
         {
-            string a = U("T"), b = U("T");
+            string a = Unique("T"), b = Unique("T");
             Sql("insert into T_BD_TEACH(Name,ForbidStatus) values(@p0,0),(@p1,1)", a, b);
             JArray rows = (JArray)Post("/api/WelmeVia/QueryTeach", new { Token = Token() })["data"];
             Assert.True(rows.Any(r => (string)r["Name"] == a) && !rows.Any(r => (string)r["Name"] == b));
@@ -42,7 +42,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void ACustomersWeChatQrCodeNamesTheCustomer()
         {
-            long customer = Id("insert into T_BD_CUSTOMER(FNUMBER,FNAME) values(@p0,'Q') returning 1*FID", U("C"));
+            long customer = Id("insert into T_BD_CUSTOMER(FNUMBER,FNAME) values(@p0,'Q') returning 1*FID", Unique("C"));
             JObject code = Post("/api/WelmeVia/GetWxQRCode", new { Token = Token(), CustomerId = customer.ToString() });
             Assert.Equal(customer.ToString(), (string)code["data"]["CustomerId"]);
             Assert.StartsWith("http://weixin.qq.com/q/", (string)code["data"]["Url"]);
@@ -73,7 +73,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void BestIncListsItsChannelsWaybillsForTheSalesman()
         {
-            string a = U("BI"), b = U("BI");
+            string a = Unique("BI"), b = Unique("BI");
             Sql("insert into T_SAL_WAYBILL(FNUMBER,FCHANNELSUPPLIERID,FSALERID) values(@p0,@p2,900021),(@p1,@p2,900022),(@p0||'X',null,900021)", a, b, Supplier());
             JObject list = Post("/api/BestInc/QueryWayBillFromBestInc", new { Token = Token(postName: "销售", userId: 900021), Number = a, page = 1, limit = 5 });
             Assert.Equal(a + "|1", list["data"].Single()["Number"] + "|" + list["count"]);
@@ -83,7 +83,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void OrdersArePlacedWithBestIncOnceAndTheirLabelsPrinted()
         {
-            string a = U("BI"), b = U("BI");
+            string a = Unique("BI"), b = Unique("BI");
             long ok = Id("insert into T_SAL_WAYBILL(FNUMBER,FCHANNELSUPPLIERID,FConsignees,FTEL,FAddress) values(@p0,@p1,'Ali','601','Jalan 3') returning 1*FID", a, Supplier());
             long noAddress = Id("insert into T_SAL_WAYBILL(FNUMBER,FCHANNELSUPPLIERID) values(@p0,@p1) returning 1*FID", b, Supplier());
             JObject push = Post("/api/BestInc/BatchCreateOrder", new { Token = Token(), BestIncWayBills = new[] { new { Id = ok }, new { Id = noAddress } } });
@@ -104,7 +104,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void AreasAndPickupPointsAreImportedFromExcel()
         {
-            string port = U("P"), sheng = U("S"), shi = U("C"), qu = U("D"), channel = U("CH");
+            string port = Unique("P"), sheng = Unique("S"), shi = Unique("C"), qu = Unique("D"), channel = Unique("CH");
             Sql("insert into T_BD_SUPPORTINFO(FNAME,FSUPPORTINFOTYPEID) values(@p0,3)", port);
             Sql("insert into T_BD_SHIPPINGCHANNELENTRY(FNAME) values(@p0)", channel);
             string[] head = { "目的地", "邮编", "省", "市", "区" };

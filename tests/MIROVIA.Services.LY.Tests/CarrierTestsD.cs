@@ -10,12 +10,12 @@ namespace MIROVIA.Services.LY.Tests
 {
     public class CarrierTestsD
     {
-        private static string U(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 10).ToUpper();
+        private static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 10).ToUpper();
 
         /// <summary>A waybill on a channel of the carrier, with one box; its id and number.</summary>
         private static Tuple<long, string> WayBill(string carrier, string address = "Jalan 7", int saler = 0, string account = null)
         {
-            string number = U("WB");
+            string number = Unique("WB");
             long supplier = Convert.ToInt64(Sql("insert into T_BD_CHANNEL_SUPPLIER(FNAME,FSUPPLIERNAME,FACCOUNT) values(@p0,@p1,@p2) returning FID", carrier + "渠道", carrier, account).Rows[0][0]);
             long id = Convert.ToInt64(Sql(@"insert into T_SAL_WAYBILL(FNUMBER,FCHANNELSUPPLIERID,FConsignees,FTEL,FAddress,FQTY,FWEIGHT,FGOODSNAME,FACTUALDECLAREDVALUE,FSALERID,FPRINTCOUNT)
                 values(@p0,@p1,'Ana','0123',@p2,2,5.5,'Books',40,@p3,0) returning FID", number, supplier, address, saler).Rows[0][0]);

@@ -8,7 +8,7 @@ namespace MIROVIA.Services.LY.Tests
 {
     public class CommonTests
     {
-        private static string U() { return Guid.NewGuid().ToString("N").Substring(0, 12); }
+        private static string Unique() { return Guid.NewGuid().ToString("N").Substring(0, 12); }
 
         private static JArray Data(string action, object body)
         {
@@ -38,7 +38,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void SupportInfoTypesAndEntries()
         {
-            string no = U();
+            string no = Unique();
             Ok("AddSupportInfoType", new { Token = Token(), Number = no, Name = "类型" + no });
             long typeId = (long)Data("QuerySupportInfoType", new { Token = Token(), Number = no }).Single()["Id"];
             Ok("ModifySupportInfoType", new { Token = Token(), Id = typeId, Number = no, Name = "改" + no });
@@ -69,7 +69,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void SalesUsersQuotationSchemesAreTheirOwn()
         {
-            string no = U();
+            string no = Unique();
             Sql("insert into T_BD_STAFF(FID,FNAME) values(910002,'李四') on conflict do nothing;insert into T_BD_STAFF_POST(FSTAFFID,FPOSTNAME) values(910002,'客服'),(910002,'销售')");
             Ok("AddSupportInfo", new { Token = Token(910002, "销售"), Number = no, Name = no });
             Ok("AddSupportInfo", new { Token = Token(), Number = no, Name = no });
@@ -80,7 +80,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void CurrenciesAndRates()
         {
-            string no = U();
+            string no = Unique();
             Ok("AddCurrency", new { Token = Token(), Number = no, Name = "币" + no });
             Ok("AddCurrency", new { Token = Token(), Number = "N" + no, Name = "无汇率" + no });
             long id = (long)Data("QueryCurrency", new { Token = Token(), Number = no }).Single()["Id"];
@@ -109,7 +109,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void ShippingChannels()
         {
-            string no = U();
+            string no = Unique();
             Ok("AddShippingChannel", new
             {
                 Token = Token(), Number = no, Name = "渠道" + no, TransportType = "海运", CompanyId = 1, Seq = 1,
@@ -137,7 +137,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void SalePriceLists()
         {
-            string no = U();
+            string no = Unique();
             long scheme = NewScheme(no), channel = NewChannel(no);
             JObject added = Post("/api/Common/AddMarinePriceList", new { Token = Token(), SchemeId = scheme, ChannelId = channel, GoodsType = "普货", Price = 100m });
             long id = (long)added["data"];
@@ -166,7 +166,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void PriceListImportIsAllOrNothingAndSalesSeeTheirOwn()
         {
-            string no = U();
+            string no = Unique();
             long scheme = NewScheme(no);
             NewChannel(no);
             JObject result = Post("/api/Common/ImportMarinePriceList", new { Token = Token(), SchemeId = scheme, Data = new[] { new { ChannelName = no, Price = 1m }, new { ChannelName = "无此渠道" + no, Price = 2m } } });
@@ -184,7 +184,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void CostPriceLists()
         {
-            string no = U();
+            string no = Unique();
             long channel = NewChannel(no);
             Ok("AddMarineShippingPriceList", new { Token = Token(), ChannelId = channel, SupplierName = no, Price = 80m, CompanyId = 1 });
             Ok("AddMarineShippingPriceList", new { Token = Token(), ChannelId = channel, SupplierName = no, Price = 90m, CompanyId = 2 });
@@ -208,7 +208,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void QuotationSchemes()
         {
-            string no = U();
+            string no = Unique();
             long scheme = NewScheme(no), channel = NewChannel(no);
             Post("/api/Common/AddAirPriceList", new { Token = Token(), SchemeId = scheme, ChannelId = channel, Price = 30m, EndDate = DateTime.Today.AddDays(10).ToString("yyyy-MM-dd") });
             Post("/api/Common/AddMarinePriceList", new { Token = Token(), SchemeId = scheme, ChannelId = channel, Price = 100m, EndDate = DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd") });
@@ -241,7 +241,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void PeersInfo()
         {
-            string no = U();
+            string no = Unique();
             Ok("AddPeersInfo", new { Token = Token(), Name = no, Contacts = "赵", Phone = "123", Address = "吉隆坡" });
             long id = (long)Data("QueryPeersInfo", new { Token = Token(), Name = no }).Single()["Id"];
             Ok("ModifyPeersInfo", new { Token = Token(), Id = id, Name = no, Address = "新山" });

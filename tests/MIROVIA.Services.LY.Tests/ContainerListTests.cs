@@ -12,7 +12,7 @@ namespace MIROVIA.Services.LY.Tests
 {
     public class ContainerListTests
     {
-        private static string U(string prefix)
+        private static string Unique(string prefix)
         {
             return prefix + Guid.NewGuid().ToString("N").Substring(0, 10);
         }
@@ -27,10 +27,10 @@ namespace MIROVIA.Services.LY.Tests
         /// </summary>
         private static string Container(out long containerId, out string[] numbers, string status = "已完成")
         {
-            string insideNO = U("CN");
+            string insideNO = Unique("CN");
             containerId = Id("insert into T_SAL_CONTAINER(FINSIDENO,FLADINGNO,FLOADINGDATE,FSTATUS) values(@p0,@p1,'2026-12-01',@p2) returning FID", insideNO, "BL" + insideNO, status);
-            long customer = Id("insert into T_BD_CUSTOMER(FNUMBER,FNAME) values(@p0,@p0) returning FID", U("C"));
-            numbers = new[] { U("W1"), U("W2") };
+            long customer = Id("insert into T_BD_CUSTOMER(FNUMBER,FNAME) values(@p0,@p0) returning FID", Unique("C"));
+            numbers = new[] { Unique("W1"), Unique("W2") };
             for (int i = 0; i < 2; i++)
             {
                 long w = Id("insert into T_SAL_WAYBILL(FNUMBER,FCUSTOMERID,FGOODSNAME,FQTY,FWEIGHT,FVOLUME,FMARKS) values(@p0,@p1,'衣服',@p2,10,1.5,'M1') returning FID", numbers[i], customer, i + 2);
@@ -55,7 +55,7 @@ namespace MIROVIA.Services.LY.Tests
             }
         }
 
-        private static string File_(JObject r)
+        private static string AnsweredFile(JObject r)
         {
             Assert.Equal(0, (int)r["code"]);
             return (string)r["msg"];
@@ -74,20 +74,20 @@ namespace MIROVIA.Services.LY.Tests
             string[] n;
             string no = Container(out cid, out n);
             object body = new { Token = Token(), InsideNOCollection = new[] { no } };
-            List<string> rows = Rows(File_(Post("/api/Container/PrintCountingCabinetList", body)));
+            List<string> rows = Rows(AnsweredFile(Post("/api/Container/PrintCountingCabinetList", body)));
             Assert.Equal("装箱单", rows[0]);
             Assert.Equal("柜号|运单号|客户|品名|件数|重量(KG)|体积(CBM)", rows[1]);
             Assert.StartsWith(no + "|" + n[0] + "|", rows[2]);
             Assert.Equal("合计|5|20|3", rows[4]);
-            Assert.Equal(no + "|" + n[0] + "|鞋|SHOE|6403|1|7|7", Rows(File_(Post("/api/Container/PrintCustomsDeclarationList", body)))[3]);
-            Assert.Contains("|M1", Rows(File_(Post("/api/Container/PrintPackingList", body)))[2]);
-            Assert.Equal("交货人：", Rows(File_(Post("/api/Container/PrintHandoverList", body)))[6]);
-            Assert.Equal("交货人：", Rows(File_(Post("/api/Container/PrintJinbianHandoverList", body)))[6]);
-            Assert.Contains("|货架|备注", Rows(File_(Post("/api/Container/PrintUnloadingList", body)))[1]);
-            List<string> invoice = Rows(File_(Post("/api/Container/PrintCommercialInvoiceList", new { Token = Token(), InsideNO = no })));
+            Assert.Equal(no + "|" + n[0] + "|鞋|SHOE|6403|1|7|7", Rows(AnsweredFile(Post("/api/Container/PrintCustomsDeclarationList", body)))[3]);
+            Assert.Contains("|M1", Rows(AnsweredFile(Post("/api/Container/PrintPackingList", body)))[2]);
+            Assert.Equal("交货人：", Rows(AnsweredFile(Post("/api/Container/PrintHandoverList", body)))[6]);
+            Assert.Equal("交货人：", Rows(AnsweredFile(Post("/api/Container/PrintJinbianHandoverList", body)))[6]);
+            Assert.Contains("|货架|备注", Rows(AnsweredFile(Post("/api/Container/PrintUnloadingList", body)))[1]);
+            List<string> invoice = Rows(AnsweredFile(Post("/api/Container/PrintCommercialInvoiceList", new { Token = Token(), InsideNO = no })));
             Assert.Equal(new[] { n[0], n[0], "合计" }, invoice.Skip(2).Take(3).Select(x => x.Split('|')[0]));
             long w2 = Id("select FID from T_SAL_WAYBILL where FNUMBER=@p0", n[1]);
-            List<string> unloading = Rows(File_(Post("/api/Container/PrintUnloadingList_LuTeSt", new { Token = Token(), WaybillIds = new[] { w2.ToString() } })));
+            List<string> unloading = Rows(AnsweredFile(Post("/api/Container/PrintUnloadingList_LuTeSt", new { Token = Token(), WaybillIds = new[] { w2.ToString() } })));
             Assert.StartsWith(no + "|" + n[1] + "|M1|", unloading[2]);
             Assert.Equal(4, unloading.Count(x => x != ""));
         }
@@ -99,25 +99,25 @@ namespace MIROVIA.Services.LY.Tests
             string[] n;
             string no = Container(out cid, out n);
             object body = new { Token = Token(), InsideNOCollection = new[] { no } };
-            Assert.Equal("柜号|客户|票数|件数|重量(KG)|体积(CBM)", Rows(File_(Post("/api/Container/PrintCountingCabinetList", body, "exteam.tenant.test")))[1]);
-            Assert.StartsWith("提单号|", Rows(File_(Post("/api/Container/PrintPackingList", body, "exteam.tenant.test")))[1]);
-            Assert.Equal(no + "|M1|2|5|20|3", Rows(File_(Post("/api/Container/PrintUnloadingList", body, "zhitong.tenant.test")))[2]);
-            Assert.EndsWith("|2|10|衣服|SHIRT|6109|4|2.5|10", Rows(File_(Post("/api/Container/PrintCustomsDeclarationList", body, "daguanjia.tenant.test")))[2]);
-            Assert.Equal("SHIRT|6109|4|2.5|10", Rows(File_(Post("/api/Container/PrintCommercialInvoiceList", new { Token = Token(), InsideNO = no }, "partner-b.example")))[2]);
-            Assert.Equal("柜号|运单号|件数|客户体积|体积(CBM)|确认体积", Rows(File_(Post("/api/Container/PrintCountingCabinetList", new { Token = Token(), InsideNOCollection = new[] { no }, type = "集运PC客户端" }, "qisheng.tenant.test")))[1]);
-            Pdf(File_(Post("/api/Container/PrintCountingCabinetList", body, "dongma.tenant.test")));
-            Pdf(File_(Post("/api/Container/PrintCommercialInvoiceList", new { Token = Token(), InsideNO = no }, "dongma.tenant.test")));
-            Assert.Contains("|收件人|电话|地址", Rows(File_(Post("/api/Container/PrintPackingList", body, "dongma.tenant.test")))[1]);
+            Assert.Equal("柜号|客户|票数|件数|重量(KG)|体积(CBM)", Rows(AnsweredFile(Post("/api/Container/PrintCountingCabinetList", body, "exteam.tenant.test")))[1]);
+            Assert.StartsWith("提单号|", Rows(AnsweredFile(Post("/api/Container/PrintPackingList", body, "exteam.tenant.test")))[1]);
+            Assert.Equal(no + "|M1|2|5|20|3", Rows(AnsweredFile(Post("/api/Container/PrintUnloadingList", body, "zhitong.tenant.test")))[2]);
+            Assert.EndsWith("|2|10|衣服|SHIRT|6109|4|2.5|10", Rows(AnsweredFile(Post("/api/Container/PrintCustomsDeclarationList", body, "daguanjia.tenant.test")))[2]);
+            Assert.Equal("SHIRT|6109|4|2.5|10", Rows(AnsweredFile(Post("/api/Container/PrintCommercialInvoiceList", new { Token = Token(), InsideNO = no }, "partner-b.example")))[2]);
+            Assert.Equal("柜号|运单号|件数|客户体积|体积(CBM)|确认体积", Rows(AnsweredFile(Post("/api/Container/PrintCountingCabinetList", new { Token = Token(), InsideNOCollection = new[] { no }, type = "集运PC客户端" }, "qisheng.tenant.test")))[1]);
+            Pdf(AnsweredFile(Post("/api/Container/PrintCountingCabinetList", body, "dongma.tenant.test")));
+            Pdf(AnsweredFile(Post("/api/Container/PrintCommercialInvoiceList", new { Token = Token(), InsideNO = no }, "dongma.tenant.test")));
+            Assert.Contains("|收件人|电话|地址", Rows(AnsweredFile(Post("/api/Container/PrintPackingList", body, "dongma.tenant.test")))[1]);
             long shipping = Id("insert into T_SAL_SHIPPING(FAVIATIONMAINNO) values(@p0) returning FID", "AWB" + no);
             Sql("insert into T_SAL_SHIPPING_W(FSHIPPINGID,FWAYBILLID) select @p0,FID from T_SAL_WAYBILL where FNUMBER=@p1", shipping, n[1]);
-            Assert.StartsWith("AWB" + no + "|" + n[1] + "|", Rows(File_(Post("/api/Container/PrintCountingShippingList", new { Token = Token(), Ids = shipping.ToString() }, "dongma.tenant.test")))[2]);
+            Assert.StartsWith("AWB" + no + "|" + n[1] + "|", Rows(AnsweredFile(Post("/api/Container/PrintCountingShippingList", new { Token = Token(), Ids = shipping.ToString() }, "dongma.tenant.test")))[2]);
             Assert.Equal(1, (int)Post("/api/Container/PrintCountingShippingList", new { Token = Token(), Ids = shipping.ToString() })["code"]);
         }
 
         [Fact]
         public void ListsOfAnEmptyOrMissingContainerAreRefused()
         {
-            string empty = U("CN");
+            string empty = Unique("CN");
             Sql("insert into T_SAL_CONTAINER(FINSIDENO) values(@p0)", empty);
             JObject r = Post("/api/Container/PrintHandoverList", new { Token = Token(), InsideNOCollection = new[] { empty } });
             Assert.Equal("没有可打印的运单！", (string)r["msg"]);
@@ -132,7 +132,7 @@ namespace MIROVIA.Services.LY.Tests
             string[] n;
             string no = Container(out cid, out n);
             object body = new { Token = Token(), InsideNOCollection = new[] { no } };
-            Pdf(File_(Post("/api/Container/BillOfLading", body, "qisheng.tenant.test")));
+            Pdf(AnsweredFile(Post("/api/Container/BillOfLading", body, "qisheng.tenant.test")));
             Assert.Equal(0, (int)Post("/api/Container/BillOfLading", body, "jiajia.tenant.test")["code"]);
             Assert.Equal(1, (int)Post("/api/Container/BillOfLading", body)["code"]);
         }
@@ -152,7 +152,7 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Equal("取消完成装柜失败！", (string)Post("/api/Container/CancelLoading", new { Token = Token(), Id = open.ToString() })["msg"]);
 
             Container(out cid, out n, "待出柜");
-            int staff = (int)Sql("insert into T_BD_STAFF(FNAME) values(@p0) returning FID", U("S")).Rows[0][0];
+            int staff = (int)Sql("insert into T_BD_STAFF(FNAME) values(@p0) returning FID", Unique("S")).Rows[0][0];
             Sql("insert into T_BD_STAFF_POST(FSTAFFID,FPOSTNUMBER,FPOSTNAME) values(@p0,'XS','销售员')", staff);
             r = Post("/api/Container/CancelLoading", new { Token = Token(staff, "销售员"), Id = cid.ToString() });
             Assert.Equal("取消完成装柜：销售员不可以取消完成装柜！！", (string)r["msg"]);
@@ -188,7 +188,7 @@ namespace MIROVIA.Services.LY.Tests
                     IRow row = sheet.CreateRow(i);
                     for (int j = 0; j < lines[i].Length; j++) row.CreateCell(j).SetCellValue(lines[i][j]);
                 }
-                string name = U("imp") + ".xlsx";
+                string name = Unique("imp") + ".xlsx";
                 Directory.CreateDirectory(Path.Combine(AppRoot, "Files"));
                 using (FileStream stream = File.Create(Path.Combine(AppRoot, "Files", name))) book.Write(stream);
                 return "\\" + name;

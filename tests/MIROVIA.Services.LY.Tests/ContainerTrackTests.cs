@@ -13,18 +13,18 @@ namespace MIROVIA.Services.LY.Tests
     {
         private static JObject Call(string action, object body, string host = null) => Post("/api/Container/" + action, body, host);
 
-        private static string U() => Guid.NewGuid().ToString("N").Substring(0, 8);
+        private static string Unique() => Guid.NewGuid().ToString("N").Substring(0, 8);
 
         private static long Id(string sql, params object[] args) => Convert.ToInt64(Sql(sql + " returning FID", args).Rows[0][0]);
 
-        private static long Customer() => Id("insert into T_BD_CUSTOMER(FNUMBER,FNAME) values(@p0,@p0)", "CT" + U());
+        private static long Customer() => Id("insert into T_BD_CUSTOMER(FNUMBER,FNAME) values(@p0,@p0)", "CT" + Unique());
 
         private static long Container(string no, object loadingDate = null) => Id("insert into T_SAL_CONTAINER(FINSIDENO,FLOADINGDATE) values(@p0,@p1)", no, loadingDate);
 
         /// <summary>A stored waybill of the customer (freight 30), loaded into the container when one is given.</summary>
         private static long WayBill(long customerId, long? containerId = null, object storageDate = null)
         {
-            long w = Id("insert into T_SAL_WAYBILL(FNUMBER,FCUSTOMERID,FSTATUS,FQTY,FSTORAGEDATE,FTOTALDECLAREDVALUE,FACTUALDECLAREDVALUE) values(@p0,@p1,'已入库',4,@p2,100,50)", "CW" + U(), customerId, storageDate);
+            long w = Id("insert into T_SAL_WAYBILL(FNUMBER,FCUSTOMERID,FSTATUS,FQTY,FSTORAGEDATE,FTOTALDECLAREDVALUE,FACTUALDECLAREDVALUE) values(@p0,@p1,'已入库',4,@p2,100,50)", "CW" + Unique(), customerId, storageDate);
             Sql("insert into T_SAL_WAYBILL_FEE(FWAYBILLID,FCUSTOMERID,FFREIGHT,FTOTALAMOUNT) values(@p0,@p1,30,30)", w, customerId);
             if (containerId != null)
             {
@@ -49,8 +49,8 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void ContainersAreAddedModifiedQueriedAndForbidden()
         {
-            string no = "NO" + U();
-            long type = Id("insert into T_BD_SUPPORTINFO(FNUMBER,FNAME) values(@p0,'40HQ')", "CAB" + U());
+            string no = "NO" + Unique();
+            long type = Id("insert into T_BD_SUPPORTINFO(FNUMBER,FNAME) values(@p0,'40HQ')", "CAB" + Unique());
             Assert.Equal(0, (int)Call("AddNewContainer", new { Token = Token(), InsideNO = no, LadingNO = "L1" })["code"]);
             Assert.Contains("已存在", (string)Call("AddNewContainer", new { Token = Token(), InsideNO = no })["msg"]);
             JObject list = Call("QueryContainer", new { Token = Token(), InsideNO = no, page = 1, limit = 10 });
@@ -73,8 +73,8 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void StoredWayBillsAreLoadedIntoOneContainerOnly()
         {
-            long c = Customer(), ct = Container("NO" + U()), other = Container("NO" + U()), w = WayBill(c);
-            Sql("insert into T_SAL_WAYBILL(FNUMBER,FCUSTOMERID,FSTATUS) values(@p0,@p1,'已签收')", "CW" + U(), c);
+            long c = Customer(), ct = Container("NO" + Unique()), other = Container("NO" + Unique()), w = WayBill(c);
+            Sql("insert into T_SAL_WAYBILL(FNUMBER,FCUSTOMERID,FSTATUS) values(@p0,@p1,'已签收')", "CW" + Unique(), c);
             Assert.Equal(new[] { Number(w) }, Call("QueryWaitShipWayBill", new { Token = Token(), CustomerId = c.ToString() })["data"].Select(x => (string)x["Number"]));
             Assert.Equal(Number(w), (string)Call("QueryWaitLoadingWayBill", new { Token = Token(), Id = w.ToString() })["data"].Single()["Number"]);
             Assert.Equal(0, (int)Call("EstimatedContainer", new { Token = Token(), Id = ct, WayBillCollection = new[] { new { Id = w } } })["code"]);
@@ -87,7 +87,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void ContainersAreConfirmedUnlessForbiddenAndSetBack()
         {
-            long a = Container("NO" + U()), b = Container("NO" + U());
+            long a = Container("NO" + Unique()), b = Container("NO" + Unique());
             Sql("update T_SAL_CONTAINER set FFORBIDSTATUS=1 where FID=@p0", b);
             Assert.Equal(0, (int)Call("BatchConfirmContainer", new { Token = Token(), Ids = a + "," + b })["code"]);
             Assert.Equal("1,0", string.Join(",", Sql("select FISCONFIRM from T_SAL_CONTAINER where FID in (@p0,@p1) order by FID", a, b).Rows.Cast<System.Data.DataRow>().Select(r => r[0])));
@@ -99,12 +99,12 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void TracksAreAddedToAndRemovedFromTheWayBillsOfContainers()
         {
-            string no = "NO" + U();
-            long w = WayBill(Customer(), Container(no)), track = Id("insert into T_BD_SUPPORTINFO(FNUMBER,FNAME,FENAME) values(@p0,'已到港','ARRIVED')", "TR" + U());
+            string no = "NO" + Unique();
+            long w = WayBill(Customer(), Container(no)), track = Id("insert into T_BD_SUPPORTINFO(FNUMBER,FNAME,FENAME) values(@p0,'已到港','ARRIVED')", "TR" + Unique());
             object body = new { Token = Token(), InsideNOCollection = new[] { no }, TrackId = track, Remarks = "港口" };
             Assert.Equal(0, (int)Call("BatchAddContainerTrackByInsideNO", body)["code"]);
             Assert.Equal("已到港 港口", (string)Sql("select FTRACKNAME||' '||FREMARKS from T_SAL_WAYBILL_T where FWAYBILLID=@p0 and FTRACKID=@p1", w, track).Rows[0][0]);
-            Assert.NotEqual(0, (int)Call("BatchAddContainerTrackByInsideNO", new { Token = Token(), InsideNOCollection = new[] { "NONE" + U() }, TrackId = track })["code"]);
+            Assert.NotEqual(0, (int)Call("BatchAddContainerTrackByInsideNO", new { Token = Token(), InsideNOCollection = new[] { "NONE" + Unique() }, TrackId = track })["code"]);
             Assert.Equal(0, (int)Call("BatchDelContainerTrackByInsideNO", body)["code"]);
             Assert.Equal(0, Sql("select 1 from T_SAL_WAYBILL_T where FWAYBILLID=@p0", w).Rows.Count);
         }
@@ -112,7 +112,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void ContainerReceivablesAndFreightAreQueriedAndSaved()
         {
-            long c = Customer(), ct = Container("NO" + U()), w = WayBill(c, ct);
+            long c = Customer(), ct = Container("NO" + Unique()), w = WayBill(c, ct);
             Sql("insert into T_AR_RECEIVABLE(FWAYBILLID,FCUSTOMERID,FAMOUNT,FAUDITSTATUS) values(@p0,@p1,50,1)", w, c);
             Sql("insert into T_AR_RECEIVABLE(FCONTAINERID,FCUSTOMERID,FAMOUNT) values(@p0,@p1,20)", ct, c);
             Assert.Equal(70m, Call("QueryContainerReceivableById", new { Token = Token(), Id = ct })["data"].Sum(x => (decimal)x["Amount"]));
@@ -126,7 +126,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void DwellTimeIsCountedAgainstTheCustomersLimit()
         {
-            string no = "NO" + U();
+            string no = "NO" + Unique();
             long c = Customer();
             WayBill(c, Container(no, new DateTime(2026, 1, 10)), new DateTime(2026, 1, 1));
             Assert.NotEqual(0, (int)Call("ModifyTimeStatistics", new { Token = Token(), CustomerId = c })["code"]);
@@ -140,17 +140,17 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void DeliveryNoteListsTheWayBillsOfTheContainer()
         {
-            string no = "NO" + U();
+            string no = "NO" + Unique();
             long w = WayBill(Customer(), Container(no));
             ISheet sheet = Sheet(Call("ExportDeliveryNote", new { Token = Token(), InsideNO = no }));
             Assert.Equal(Number(w) + ":4", Cell(sheet, 2, 0) + ":" + Cell(sheet, 2, 6));
-            Assert.NotEqual(0, (int)Call("ExportDeliveryNote", new { Token = Token(), InsideNO = "NONE" + U() })["code"]);
+            Assert.NotEqual(0, (int)Call("ExportDeliveryNote", new { Token = Token(), InsideNO = "NONE" + Unique() })["code"]);
         }
 
         [Fact]
         public void InvoicesAndFreightStatementsAreExported()
         {
-            long ct = Container("NO" + U()), w = WayBill(Customer(), ct);
+            long ct = Container("NO" + Unique()), w = WayBill(Customer(), ct);
             Sql("insert into T_SAL_WAYBILLDECLARE(WayBillId,GoodsName,Qty,UnitPrice,Amount) values(@p0,'灯',2,10,20)", w);
             var selected = new[] { new { Token = Token(), Id = w } };
             Assert.Equal("20", Cell(Sheet(Call("ExportInvoice_Quasadex", selected)), 2, 6));

@@ -14,7 +14,7 @@ namespace MIROVIA.Services.LY.Tests
     {
         private static readonly Random random = new Random();
 
-        private static string U(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 10).ToUpper();
+        private static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 10).ToUpper();
 
         private static long Notice(string number, int status = 0, long? company = null) =>
             Convert.ToInt64(Sql("insert into T_SAL_DELIVERYNOTICE(Number,Qty,Weight,Status,DeliveryCompanyId) values(@p0,2,3.5,@p1,@p2::bigint) returning Id", number, status, company).Rows[0][0]);
@@ -22,12 +22,12 @@ namespace MIROVIA.Services.LY.Tests
         private static int Status(long id) => Convert.ToInt32(Sql("select Status from T_SAL_DELIVERYNOTICE where Id=@p0", (int)id).Rows[0][0]);
 
         private static long Waybill(long delivery, decimal fee) =>
-            Convert.ToInt64(Sql("insert into T_SAL_WAYBILL(FNUMBER,FDELIVERYCOMPANYID,FDELIVERYCOMPANYFEE) values(@p0,@p1,@p2) returning 1*FID", U("DW"), delivery, fee).Rows[0][0]);
+            Convert.ToInt64(Sql("insert into T_SAL_WAYBILL(FNUMBER,FDELIVERYCOMPANYID,FDELIVERYCOMPANYFEE) values(@p0,@p1,@p2) returning 1*FID", Unique("DW"), delivery, fee).Rows[0][0]);
 
         [Fact]
         public void NoticesAreQueriedModifiedCountedAndDeleted()
         {
-            string number = U("DN");
+            string number = Unique("DN");
             long id = Notice(number);
             Notice(number + "X", 2);
             JObject page = Post("/api/DeliveryNotice/QueryDeliveryNotice", new { Token = Token(), Keywords = number, page = 1, limit = 1 });
@@ -49,7 +49,7 @@ namespace MIROVIA.Services.LY.Tests
         {
             int driver = random.Next(1000000, 2000000);
             string token = Token(driver);
-            string a = U("DA"), b = U("DB"), c = U("DC");
+            string a = Unique("DA"), b = Unique("DB"), c = Unique("DC");
             long ia = Notice(a), ib = Notice(b), ic = Notice(c);
 
             JObject checkIn = Post("/api/DeliveryNotice/CheckIn", new { Token = token, Number = a });
@@ -85,7 +85,7 @@ namespace MIROVIA.Services.LY.Tests
                     row.CreateCell(c).SetCellValue(rows[r][c]);
                 }
             }
-            string name = U("DNI") + ".xlsx";
+            string name = Unique("DNI") + ".xlsx";
             Directory.CreateDirectory(Path.Combine(AppRoot, "Files"));
             using (FileStream fs = File.Create(Path.Combine(AppRoot, "Files", name)))
             {
@@ -97,7 +97,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void NoticesAreImportedFromBothLayouts()
         {
-            string a = U("IA"), b = U("IB");
+            string a = Unique("IA"), b = Unique("IB");
             JArray rows = (JArray)Post("/api/DeliveryNotice/ImportDeliveryNotice", new { Token = Token(), FilePath = ImportFile(
                 new[] { "单号", "收件人", "电话", "地址", "件数", "重量" }, new[] { a, "Ali", "0123", "Jalan 1", "3", "4.5" }, new[] { a, "Bo", "", "", "1", "1" }, new[] { "", "Cy", "", "", "", "" }) })["data"];
             Assert.Equal(new[] { "导入成功", "单号已存在", "单号不能为空" }, rows.Select(r => (string)r["Result"]));
@@ -122,7 +122,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void DeliveryCompanyDriverActionsWorkTheSameNotices()
         {
-            string number = U("DK");
+            string number = Unique("DK");
             long id = Notice(number);
             Assert.Equal(1, (int)Post("/api/DeliveryCompany/CheckIn", new { Token = Token(), Number = number })["data"]["Status"]);
             Assert.Equal(2, (int)Post("/api/DeliveryCompany/CheckOut", new { Token = Token(), Number = number })["data"]["Status"]);
@@ -141,7 +141,7 @@ namespace MIROVIA.Services.LY.Tests
         public void NoticesAreDistributedToDeliveryCompanies()
         {
             long from = random.Next(1000000, 2000000), to = from + 1;
-            long a = Notice(U("DD"), 0, from), b = Notice(U("DD"), 1, from);
+            long a = Notice(Unique("DD"), 0, from), b = Notice(Unique("DD"), 1, from);
             JToken group = Post("/api/DeliveryCompany/QueryDistributionDeliveryNotice", new { Token = Token(), DeliveryCompanyId = from })["data"].Single();
             Assert.Equal(2, (int)group["Count"]);
             Assert.Equal(7m, (decimal)group["Weight"]);

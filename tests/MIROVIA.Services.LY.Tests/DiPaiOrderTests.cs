@@ -9,7 +9,7 @@ namespace MIROVIA.Services.LY.Tests
 {
     public class DiPaiOrderTests
     {
-        private static string U(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 10).ToUpper();
+        private static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 10).ToUpper();
 
         private static long Id(string insert, params object[] args) => Convert.ToInt64(Sql(insert, args).Rows[0][0]);
 
@@ -23,7 +23,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void ContainersAreSynchronizedIntoOrdersAndUnsynchronized()
         {
-            string inside = U("CN"), number = U("WB");
+            string inside = Unique("CN"), number = Unique("WB");
             long container = Id("insert into T_SAL_CONTAINER(FINSIDENO) values(@p0) returning FID", inside);
             long waybill = Id("insert into T_SAL_WAYBILL(FNUMBER,FConsignees,FQTY) values(@p0,'Ali',4) returning 1*FID", number);
             Sql("insert into T_SAL_CONTAINER_W(FCONTAINERID,FWAYBILLID) values(@p0,@p1)", container, waybill);
@@ -40,14 +40,14 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void OrdersAreAddedModifiedImportedAndDeleted()
         {
-            string number = U("DP");
+            string number = Unique("DP");
             Assert.Equal(0, (int)Batch("AddDiPaiOrder", new { Token = Token(), Number = number, Consignees = "Bo", Qty = 2 })["code"]);
             Assert.Contains("已存在", (string)Batch("AddDiPaiOrder", new { Token = Token(), Number = number })["msg"]);
             long id = (long)Batch("QueryDiPaiOrder", new { Token = Token(), Number = number })["data"].Single()["Id"];
             Assert.Equal(0, (int)Batch("ModifyDiPaiOrder", new { Token = Token(), Id = id, Consignees = "Cy", Qty = 3, DeliveryMethod = "自提" })["code"]);
             Assert.Equal("Cy|3|自提", string.Join("|", Sql("select Consignees,Qty,DeliveryMethod from T_SAL_DIPAIORDER where Id=@p0", (int)id).Rows[0].ItemArray));
 
-            string known = U("WB"), fresh = U("DI");
+            string known = Unique("WB"), fresh = Unique("DI");
             Sql("insert into T_SAL_WAYBILL(FNUMBER,FAddress) values(@p0,'Jalan 8')", known);
             Assert.Equal(0, (int)Batch("ImportDiPaiOrder", new { Token = Token(), Numbers = known + "\n" + fresh + "," + number })["code"]);
             Assert.Equal("Jalan 8", Sql("select Address from T_SAL_DIPAIORDER where Number=@p0", known).Rows[0][0]);
@@ -61,7 +61,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void OrdersMoveThroughTheirStatusesWithTracks()
         {
-            string inside = U("CS"), a = U("SA"), b = U("SB");
+            string inside = Unique("CS"), a = Unique("SA"), b = Unique("SB");
             long ia = Order(a, inside), ib = Order(b, inside);
             string[] both = { ia.ToString(), ib.ToString() };
             Assert.Equal("入库成功", (string)Batch("DiPaiOrderWarehouse", new { Token = Token(), IdCollection = both, OperationType = "入库" })["msg"]);
@@ -94,7 +94,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void VolumesAddUpOnTheOrderAndShowInItsDetail()
         {
-            long id = Order(U("DV"));
+            long id = Order(Unique("DV"));
             Assert.Equal(0, (int)Batch("DiPaiOrderAddVolume", new { Token = Token(), DiPaiOrderId = id, Length = 100, Width = 50, Height = 20, Qty = 2 })["code"]);
             Batch("DiPaiOrderAddVolume", new { Token = Token(), DiPaiOrderId = id, Length = 10, Width = 10, Height = 10 });
             Assert.Contains("长宽高必须大于0", (string)Batch("DiPaiOrderAddVolume", new { Token = Token(), DiPaiOrderId = id, Length = 10 })["msg"]);
@@ -111,14 +111,14 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void TracksArePushedToYiJingTongAndContainerTracksAdded()
         {
-            long id = Order(U("DT"));
+            long id = Order(Unique("DT"));
             Batch("DiPaiOrderWarehouse", new { Token = Token(), IdCollection = new[] { id.ToString() }, OperationType = "入库" });
             long bad = Id("insert into T_SAL_DIPAIORDER_T(DiPaiOrderId,TrackName) values(@p0,null) returning Id", id);
             Assert.True(Send(HttpMethod.Get, "/api/DiPaiOrder/TEST?Token=" + Uri.EscapeDataString(Token()), null).IsSuccessStatusCode);
             Assert.Equal("1|0", string.Join("|", Sql("select IsPush from T_SAL_DIPAIORDER_T where DiPaiOrderId=@p0 order by Id", id).Rows.Cast<System.Data.DataRow>().Select(r => r[0])));
             Assert.Equal(0, Convert.ToInt32(Sql("select IsPush from T_SAL_DIPAIORDER_T where Id=@p0", (int)bad).Rows[0][0]));
 
-            long container = Id("insert into T_SAL_CONTAINER(FINSIDENO) values(@p0) returning FID", U("CT"));
+            long container = Id("insert into T_SAL_CONTAINER(FINSIDENO) values(@p0) returning FID", Unique("CT"));
             long track = Id("insert into T_BD_SUPPORTINFO(FNAME,FENAME) values('到港','Arrived') returning FID");
             Assert.Equal(0, (int)Batch("AddContainerTrack", new { Token = Token(), ContainerIds = container.ToString(), TrackId = track, Remarks = "R" })["code"]);
             Assert.Equal("到港", Sql("select FTRACKNAME from T_SAL_CONTAINER_T where FCONTAINERID=@p0", container).Rows[0][0]);

@@ -12,15 +12,15 @@ namespace MIROVIA.Services.LY.Tests
 {
     public class DockingTests
     {
-        private static string U(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 10).ToUpper();
+        private static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 10).ToUpper();
 
         private static long Id(string insert, params object[] args) => Convert.ToInt64(Sql(insert + " returning 1*FID", args).Rows[0][0]);
 
-        private static long Supplier(string account = null) => Id("insert into T_BD_CHANNEL_SUPPLIER(FNAME,FACCOUNT) values(@p0,@p1)", U("CS"), account);
+        private static long Supplier(string account = null) => Id("insert into T_BD_CHANNEL_SUPPLIER(FNAME,FACCOUNT) values(@p0,@p1)", Unique("CS"), account);
 
         private static long Waybill(long supplier, string consignee, string address, string port = null) =>
             Id(@"insert into T_SAL_WAYBILL(FNUMBER,FCHANNELSUPPLIERID,FConsignees,FTEL,FAddress,FPostcode,FCITY,FQTY,FWEIGHT,FGOODSNAME,FACTUALDECLAREDVALUE,FPORTID)
-                 values(@p0,@p1,@p2,'0812345678',@p3,'10110','Bangkok',2,3.5,'Tea',50,(select FID from T_BD_SUPPORTINFO where FNUMBER=@p4 limit 1))", U("DW"), supplier, consignee, address, port);
+                 values(@p0,@p1,@p2,'0812345678',@p3,'10110','Bangkok',2,3.5,'Tea',50,(select FID from T_BD_SUPPORTINFO where FNUMBER=@p4 limit 1))", Unique("DW"), supplier, consignee, address, port);
 
         private static JToken Config(long supplier) => Post("/api/DockingConfiguration/QueryDockingConfiguration", new { Token = Token(), ChannelSupplierId = supplier })["data"];
 
@@ -73,12 +73,12 @@ namespace MIROVIA.Services.LY.Tests
                 string[][] rows = { new[] { "运单号", "收件人", "电话", "地址", "邮编", "城市", "州" }, new[] { number, "New", "0899", "9 Silom", "10500", "Bangkok", "BKK" }, new[] { other, "X", "1", "Y", "", "", "" } };
                 for (int r = 0; r < (other == null ? 2 : 3); r++)
                     for (int c = 0; c < 7; c++) (sheet.GetRow(r) ?? sheet.CreateRow(r)).CreateCell(c).SetCellValue(rows[r][c]);
-                string name = U("ADDR") + ".xlsx";
+                string name = Unique("ADDR") + ".xlsx";
                 Directory.CreateDirectory(Path.Combine(AppRoot, "Files"));
                 using (FileStream fs = File.Create(Path.Combine(AppRoot, "Files", name))) book.Write(fs);
                 return "/" + name;
             };
-            JObject missing = Post("/api/ImportTool/ImportWayBill_Address", new { Token = Token(), FilePath = file(U("NONE")) });
+            JObject missing = Post("/api/ImportTool/ImportWayBill_Address", new { Token = Token(), FilePath = file(Unique("NONE")) });
             Assert.Contains("不存在", (string)missing["msg"]);
             Assert.Equal("Old", (string)Sql("select FConsignees from T_SAL_WAYBILL where FNUMBER=@p0", number).Rows[0][0]);
 

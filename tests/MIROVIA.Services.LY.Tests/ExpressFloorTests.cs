@@ -21,12 +21,12 @@ namespace MIROVIA.Services.LY.Tests
     {
         private static readonly HttpClient http = new HttpClient();
 
-        internal static string U(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 10).ToUpper();
+        internal static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 10).ToUpper();
 
         internal static long Id(string sql, params object[] args) => Convert.ToInt64(Sql(sql, args).Rows[0][0]);
 
         internal static long Customer(string number = null, string token = null) =>
-            Id("insert into T_BD_CUSTOMER(FNUMBER,FNAME,FTOKEN) values(@p0,'EXPRESS CUSTOMER',@p1) returning FID", number ?? U("C"), token);
+            Id("insert into T_BD_CUSTOMER(FNUMBER,FNAME,FTOKEN) values(@p0,'EXPRESS CUSTOMER',@p1) returning FID", number ?? Unique("C"), token);
 
         internal static long Express(string no, long? customer = null, string status = "已入库", string shelf = null) =>
             Id("insert into T_SAL_DELIVERYEXPRESS(FEXPRESSNO,FCUSTOMERID,FSTATUS,FPCS,FWEIGHT,FSHELFNO,FSTORAGEDATE) values(@p0,@p1::int,@p2,3,6,@p3,now()) returning FID", no, customer, status, shelf);
@@ -53,7 +53,7 @@ namespace MIROVIA.Services.LY.Tests
         public void IntakeReceivesForecastsAndRefusesDuplicates()
         {
             long customer = Customer();
-            string no = U("EX");
+            string no = Unique("EX");
             JObject added = Post("/api/Express/AddExpress", new { Token = Token(), ExpressNO = no, CustomerId = customer, VolumeCollection = new[] { new { QTY = 2, Weight = 3.5, Volume = 0.12 }, new { QTY = 1, Weight = 1.5, Volume = 0.03 } } });
             Assert.Equal("新增到货快递成功！", (string)added["msg"]);
             DataRow row = Row(no);
@@ -61,21 +61,21 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Equal(2L, Sql("select count(1) from T_SAL_DELIVERYEXPRESS_V where FEXPRESSID=@p0", row["fid"]).Rows[0][0]);
             Assert.Equal("快单单号重复入库！", (string)Post("/api/Express/AddExpress", new { Token = Token(), ExpressNO = no })["msg"]);
 
-            string forecast = U("FC");
+            string forecast = Unique("FC");
             Express(forecast, customer, "待入库");
             Sql("insert into T_BD_SHELF(Location,AreaCode) values(@p0,'A')", "S" + forecast);
             Assert.Equal(0, (int)Post("/api/Express/AddExpressJYOnePage", new { Token = Token(), ExpressNO = " " + forecast.ToLower(), ShelfNO = "S" + forecast, VolumeCollection = new object[] { new { Length = 0 }, new { Length = 10, QTY = 4, Weight = 2.0 } } })["code"]);
             row = Row(forecast);
             Assert.Equal(new object[] { "已入库", 4, 2.0m, "S" + forecast, (int)customer }, new[] { row["fstatus"], row["fpcs"], row["fweight"], row["fshelfno"], row["fcustomerid"] });
-            Assert.Equal("新增到货快递失败：货架号NOSHELF不存在！", (string)Post("/api/Express/AddExpressJY", new { Token = Token(), ExpressNO = U("EX"), ShelfNO = "NOSHELF" })["msg"]);
+            Assert.Equal("新增到货快递失败：货架号NOSHELF不存在！", (string)Post("/api/Express/AddExpressJY", new { Token = Token(), ExpressNO = Unique("EX"), ShelfNO = "NOSHELF" })["msg"]);
 
-            string aio = U("AIO");
+            string aio = Unique("AIO");
             Assert.Equal(0, (int)Post("/api/Express/AddExpressByAIO", new { Token = Token(), ExpressNO = aio, Pcs = 1 })["code"]);
             Assert.Equal("小件货", Row(aio)["fexpresstype"]);
-            string traditional = (string)Post("/api/Express/AddTraditionalExpress", new { Token = Token(), ExpressNO = U("TR") })["data"];
+            string traditional = (string)Post("/api/Express/AddTraditionalExpress", new { Token = Token(), ExpressNO = Unique("TR") })["data"];
             Assert.Equal("传统快递", Sql("select FEXPRESSTYPE from T_SAL_DELIVERYEXPRESS where FID=@p0", long.Parse(traditional)).Rows[0][0]);
 
-            string large = U("LG");
+            string large = Unique("LG");
             Assert.Equal("大件快递收货成功！", (string)Post("/api/Express/AddLargeExpress", new { Token = Token(), ExpressNO = large, CustomerId = customer, Pcs = 2, Weight = 80 })["msg"]);
             JToken found = Post("/api/Express/QueryLargeExpress", new { Token = Token(), ExpressNO = large })["data"].Single();
             Assert.Equal(new object[] { 2, 80m, "EXPRESS CUSTOMER" }, new object[] { (int)found["Pcs"], (decimal)found["Weight"], (string)found["CustomerName"] });
@@ -84,20 +84,20 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void DevicePushesRecordVolumesAndImages()
         {
-            string number = U("C");
-            long customer = Customer(number, U("TK"));
+            string number = Unique("C");
+            long customer = Customer(number, Unique("TK"));
             string device = EncryDecryHelper.DESEncrypt(JsonConvert.SerializeObject(new InterfaceUserSession { UserId = 13, APIName = "AcceptData" }), LoginContextEncryKey.Key);
-            string no = U("AD");
+            string no = Unique("AD");
             JObject pushed = Post("/api/Express/AcceptData", new { Token = device, ExpressNO = no, CustomerNumber = number, VolumeCollection = new[] { new { Length = 50, Width = 40, Height = 30, Weight = 2.3456 } } });
             Assert.Equal("录入成功", (string)pushed["msg"]);
             DataRow row = Row(no);
             Assert.Equal(new object[] { (int)customer, "待入库", 1, 2.346m, 0.06m }, new[] { row["fcustomerid"], row["fstatus"], row["fpcs"], row["fweight"], row["fvolume"] });
-            Assert.Equal("高度不正确", (string)Post("/api/Express/AcceptData", new { Token = device, ExpressNO = U("AD"), VolumeCollection = new[] { new { Length = 5, Width = 4, Height = 0, Weight = 1 } } })["msg"]);
+            Assert.Equal("高度不正确", (string)Post("/api/Express/AcceptData", new { Token = device, ExpressNO = Unique("AD"), VolumeCollection = new[] { new { Length = 5, Width = 4, Height = 0, Weight = 1 } } })["msg"]);
             string other = EncryDecryHelper.DESEncrypt(JsonConvert.SerializeObject(new InterfaceUserSession { UserId = 13, APIName = "Other" }), LoginContextEncryKey.Key);
             Assert.Equal("该token不能访问该接口", (string)Post("/api/Express/AcceptData", new { Token = other, ExpressNO = no })["msg"]);
 
             // staff-token push: special characters leave the number, the volume is computed from the sides
-            string staffNo = U("IA");
+            string staffNo = Unique("IA");
             Assert.Equal(0, (int)Post("/api/Express/InterfaceAcceptData", new { Token = Token(), ExpressNO = staffNo + "#", CustomerNumber = number, VolumeCollection = new[] { new { Length = 99, Width = 50, Height = 20, Weight = 1.5 } } })["code"]);
             Assert.Equal(0.099m, Row(staffNo)["fvolume"]);
 
@@ -115,9 +115,9 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void OcrReadsTheGoodsNameFromThePhoto()
         {
-            string apiToken = U("TK");
+            string apiToken = Unique("TK");
             long customer = Customer(null, apiToken);
-            string no = U("OC");
+            string no = Unique("OC");
             long id = Express(no, customer);
             JObject pushed = Post("/api/Express/AcceptImageByOCR", new { Token = apiToken, ExpressNO = no, ExpressImage = Photo("SHOES 42") });
             Assert.Equal(0, (int)pushed["code"]);
@@ -136,18 +136,18 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void PhotosAndPdfAreStoredOnTheExpress()
         {
-            string no = U("PH");
+            string no = Unique("PH");
             long id = Express(no);
             Assert.Equal("验货拍照成功", (string)Post("/api/Express/ExpressInspectionOnePage", new { Token = Token(), ExpressId = id, Images = new[] { Photo("A"), Photo("B") } })["msg"]);
             // a customer's app asks with its API token sealed by the DES key
-            string apiToken = U("TK");
+            string apiToken = Unique("TK");
             Customer(null, apiToken);
             JArray photos = (JArray)Post("/api/Express/QueryExpressPhotoById", new { Token = EncryDecryHelper.DESEncrypt(apiToken, "<DES_KEY>"), Id = id })["data"];
             Assert.Equal(new[] { "验货", "验货" }, photos.Select(p => (string)p["ImgType"]));
             Assert.Equal(2, ((string)Post("/api/Express/QueryExpressPhotoByExpressNO", new { Token = Token(), ExpressNO = no })["data"]["ImageUri"]).Split(',').Length);
             Assert.Equal("拼团快递验货失败：快递不是拼团快递！", (string)Post("/api/Express/GroupExpressInspection", new { Token = Token(), ExpressId = id, Images = new[] { Photo("C") } })["msg"]);
 
-            string received = U("RC");
+            string received = Unique("RC");
             Assert.Equal("收货拍照成功", (string)Post("/api/Express/ExpressInspectionInStock", new { Token = Token(), ExpressNO = received, ExpressImage = Photo("D") })["msg"]);
             Assert.Equal(new object[] { "已入库", 1 }, new[] { Row(received)["fstatus"], Row(received)["fimagecount"] });
 
@@ -167,7 +167,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void VolumesAddUpOnTheExpressAndParcels()
         {
-            string no = U("VO");
+            string no = Unique("VO");
             long id = Express(no);
             Assert.Equal("快递添加体积成功", (string)Post("/api/Express/AddExpressVolumeOnePage", new { Token = Token(), ExpressId = id, QTY = 2, Length = 100, Width = 50, Height = 40, Weight = 10 })["msg"]);
             Assert.Equal(0, (int)Post("/api/Express/AddModifyExpressVolume", new { Token = Token(), ExpressId = id, QTY = 1, Weight = 4, Volume = 0.05 })["code"]);
@@ -180,7 +180,7 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Equal(new object[] { 1, 4.0m, 0.05m }, new[] { row["fpcs"], row["fweight"], row["fvolume"] });
             Assert.Equal("快递添加体积失败：快递不存在！", (string)Post("/api/Express/AddExpressVolume", new { Token = Token(), ExpressId = -1 })["msg"]);
 
-            string parcel = U("PC");
+            string parcel = Unique("PC");
             Assert.Equal(0, (int)Post("/api/Express/AddParcelVolume", new { Token = Token(), ExpressId = id, ParcelNO = parcel, Length = 20, Width = 20, Height = 20, Weight = 3 })["code"]);
             JToken found = Post("/api/Express/QueryParcelByParcelNO", new { Token = Token(), ParcelNO = parcel })["data"].Single();
             Assert.Equal(new object[] { no, 0.008m }, new object[] { (string)found["ExpressNO"], (decimal)found["Volume"] });
@@ -194,12 +194,12 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void ShelvingPutsExpressesOnAndOff()
         {
-            string marks = U("MK");
+            string marks = Unique("MK");
             long customer = Customer();
             Sql("insert into T_BD_SHIPPINGMARKS(FNUMBER,FCUSTOMERID) values(@p0,@p1::int)", marks, customer);
-            string shelf = U("SH"), a = U("A"), b = U("B");
+            string shelf = Unique("SH"), a = Unique("A"), b = Unique("B");
             Sql("insert into T_BD_SHELF(Location,AreaCode) values(@p0,'ZONE1')", shelf);
-            long ida = Express(a, customer), idb = Express(b, customer), other = Express(U("C"), customer);
+            long ida = Express(a, customer), idb = Express(b, customer), other = Express(Unique("C"), customer);
             Sql("update T_SAL_DELIVERYEXPRESS set FSTOCKID=(case when FID=@p0 then 2 else 1 end) where FID in (@p0,@p1,@p2)", (int)other, (int)ida, (int)idb);
             Assert.Equal("到货快递上架成功！", (string)Post("/api/Express/PutOnShelf", new { Token = Token(), ShelfNO = shelf, ExpressNOs = new[] { a, b, (string)Sql("select FEXPRESSNO from T_SAL_DELIVERYEXPRESS where FID=@p0", (int)other).Rows[0][0] } })["msg"]);
             Assert.Equal("到货快递上架失败：货架号NONE不存在！", (string)Post("/api/Express/PutOnShelf", new { Token = Token(), ShelfNO = "NONE", ExpressNOs = new[] { a } })["msg"]);

@@ -27,7 +27,7 @@ namespace MIROVIA.Services.LY.Tests
             for (int r = 0; r < rows.Length; r++)
                 for (int c = 0; c < rows[r].Length; c++)
                     (sheet.GetRow(r) ?? sheet.CreateRow(r)).CreateCell(c).SetCellValue(rows[r][c]);
-            string name = U("IMP") + ".xlsx";
+            string name = Unique("IMP") + ".xlsx";
             Directory.CreateDirectory(Path.Combine(AppRoot, "Files"));
             using (FileStream fs = File.Create(Path.Combine(AppRoot, "Files", name))) book.Write(fs);
             return "/" + name;
@@ -36,9 +36,9 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void ForecastsAndImportsWaitForIntake()
         {
-            string number = U("C");
+            string number = Unique("C");
             long customer = Customer(number);
-            string a = U("F"), b = U("F"), c = U("F"), d = U("F");
+            string a = Unique("F"), b = Unique("F"), c = Unique("F"), d = Unique("F");
             Assert.Equal("预报快递信息成功！", (string)Post("/api/Express/ExpressForcast", new { Token = Token(), CustomerId = customer, ExpressCollection = new[] { a, b } })["msg"]);
             Assert.Equal(new object[] { "待入库", 1, (int)customer }, new[] { Row(a)["fstatus"], Row(a)["fisforecast"], Row(a)["fcustomerid"] });
             Assert.Equal(string.Format("快递单号{0}已存在", a), (string)Post("/api/Express/ExpressForcast", new { Token = Token(), CustomerId = customer, ExpressCollection = new[] { a } })["msg"]);
@@ -53,9 +53,9 @@ namespace MIROVIA.Services.LY.Tests
             JToken forecast = Post("/api/Express/BatchForecastExpress", new { Token = Token(), ExpressList = new object[] { new { ExpressNO = a }, new { ExpressNO = d, CustomerNumber = number, Pcs = 2, Weight = 1.5 } } })["data"];
             Assert.Equal(new object[] { d, number, 2 }, new object[] { (string)forecast.Single()["ExpressNO"], (string)forecast[0]["CustomerNumber"], (int)forecast[0]["Pcs"] });
 
-            string e = U("F");
+            string e = Unique("F");
             string[] header = { "快递单号", "客户编号", "件数", "重量" };
-            string bad = ImportFile(header, new[] { e, number, "2", "3" }, new[] { a, number, "1", "1" }, new[] { U("F"), "NOBODY", "1", "1" });
+            string bad = ImportFile(header, new[] { e, number, "2", "3" }, new[] { a, number, "1", "1" }, new[] { Unique("F"), "NOBODY", "1", "1" });
             JToken check = Post("/api/Express/CheckForecastExpressData", new { Token = Token(), FilePath = bad })["data"];
             Assert.Equal(new[] { "", "快递单号已存在", "客户编号不存在" }, check.Select(t => (string)t["Msg"]));
             Assert.StartsWith("Import failed with error message：" + a + "快递单号已存在", (string)Post("/api/Express/InportExpressData", new { Token = Token(), FilePath = bad })["msg"]);
@@ -66,7 +66,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void EditsDeletesAndReturnsKeepShippedExpresses()
         {
-            string x = U("E"), shipped = U("E"), y = U("E"), z = U("E"), mine = U("E"), other = U("E"), tr = U("E");
+            string x = Unique("E"), shipped = Unique("E"), y = Unique("E"), z = Unique("E"), mine = Unique("E"), other = Unique("E"), tr = Unique("E");
             long idx = Express(x), ids = Express(shipped, null, "已出货"), idy = Express(y), idz = Express(z), idtr = Express(tr);
             Sql("update T_SAL_DELIVERYEXPRESS set FEXPRESSTYPE='传统快递' where FID=@p0", (int)idtr);
             Assert.Equal(0, (int)Post("/api/Express/EditExpress", new { Token = Token(), Id = idx, Remarks = "fragile", Weight = 9 })["code"]);
@@ -101,7 +101,7 @@ namespace MIROVIA.Services.LY.Tests
         public void CustomersGroupsAndSplits()
         {
             long customer = Customer(), other = Customer();
-            string marks = U("MK"), a = U("G"), b = U("G");
+            string marks = Unique("MK"), a = Unique("G"), b = Unique("G");
             Sql("insert into T_BD_SHIPPINGMARKS(FNUMBER,FCUSTOMERID) values(@p0,@p1::int)", marks, other);
             long ida = Express(a), idb = Express(b);
             Assert.Equal("快递关联客户成功", (string)Post("/api/Express/ExpresssRelateCustomer", new { Token = Token(), Id = ida, CustomerId = customer })["msg"]);
@@ -136,7 +136,7 @@ namespace MIROVIA.Services.LY.Tests
         public void QueriesFindTheRowsAsked()
         {
             long customer = Customer();
-            string a = U("Q"), b = U("Q"), c = U("Q");
+            string a = Unique("Q"), b = Unique("Q"), c = Unique("Q");
             long ida = Express(a, customer), idb = Express(b), idc = Express(c, customer, "已出货");
             Sql("insert into T_SAL_WAYBILL_E(FWAYBILLID,FEXPRESSID) values(1,@p0)", idc);
             Sql("update T_SAL_DELIVERYEXPRESS set FSTORAGEDATE=now()-interval '3 day' where FID=@p0", (int)ida);
@@ -164,7 +164,7 @@ namespace MIROVIA.Services.LY.Tests
         public void ExportsAndPrintsWriteFiles()
         {
             long customer = Customer();
-            string a = U("X"), b = U("X");
+            string a = Unique("X"), b = Unique("X");
             long ida = Express(a, customer, "已入库", "S1"), idb = Express(b, customer, "已入库", "S2");
             string excel = (string)Post("/api/Express/ExportExpress", Uri.EscapeDataString(JsonConvert.SerializeObject(new { Token = Token(), ids = ida + "," + idb })))["msg"];
             using (FileStream fs = File.OpenRead(Path.Combine(AppRoot, excel)))

@@ -17,9 +17,9 @@ namespace MIROVIA.Services.LY.Tests
     /// </summary>
     public class GenericTableTests
     {
-        private static string U(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 10);
+        private static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 10);
 
-        private static JObject Cur(string action, object body) => Post("/api/Currency/" + action, body);
+        private static JObject PostCurrency(string action, object body) => Post("/api/Currency/" + action, body);
 
         private static byte[] Excel(params string[][] rows)
         {
@@ -34,24 +34,24 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void RowsAreSavedPagedListedUpdatedAndDeletedByTableName()
         {
-            string route = U("GT");
+            string route = Unique("GT");
             var table = new { Token = Token(), bm表名 = "T_SAL_CABINETLINE" };
-            JObject saved = Cur("MakeData", new { table.Token, table.bm表名, tjdsz提交的数组 = new[] { new { FNUMBER = route, FAREA = "B" }, new { FNUMBER = route, FAREA = "A" } } });
+            JObject saved = PostCurrency("MakeData", new { table.Token, table.bm表名, tjdsz提交的数组 = new[] { new { FNUMBER = route, FAREA = "B" }, new { FNUMBER = route, FAREA = "A" } } });
             Assert.Equal("保存成功|2", saved["msg"] + "|" + saved["count"]);
-            Assert.Equal("该字段不能修改！", (string)Cur("MakeData", new { table.Token, table.bm表名, yxczdzd允许操作的字段 = new[] { "FNUMBER" }, tjdsz提交的数组 = new[] { new { FNUMBER = route, FAREA = "C" } } })["msg"]);
+            Assert.Equal("该字段不能修改！", (string)PostCurrency("MakeData", new { table.Token, table.bm表名, yxczdzd允许操作的字段 = new[] { "FNUMBER" }, tjdsz提交的数组 = new[] { new { FNUMBER = route, FAREA = "C" } } })["msg"]);
 
             string where = " and FNUMBER='" + route + "'";
-            JObject page = Cur("GetPageList", new { table.Token, table.bm表名, SelectField = "FID,FAREA", sidx = "FAREA", fhdtj返回的条件 = where, page = 2, limit = 1 });
+            JObject page = PostCurrency("GetPageList", new { table.Token, table.bm表名, SelectField = "FID,FAREA", sidx = "FAREA", fhdtj返回的条件 = where, page = 2, limit = 1 });
             Assert.Equal("2|B", page["count"] + "|" + page["data"][0]["FAREA"]);
             long b = (long)page["data"][0]["FID"];
-            Cur("MakeData", new { table.Token, table.bm表名, tjdsz提交的数组 = new[] { new { FID = b, FAREA = "Z" } } });
-            JObject list = Cur("GetDataList", new { table.Token, table.bm表名, SelectField = "FID,FAREA", sidx = "FAREA desc", fhdtj返回的条件 = where });
+            PostCurrency("MakeData", new { table.Token, table.bm表名, tjdsz提交的数组 = new[] { new { FID = b, FAREA = "Z" } } });
+            JObject list = PostCurrency("GetDataList", new { table.Token, table.bm表名, SelectField = "FID,FAREA", sidx = "FAREA desc", fhdtj返回的条件 = where });
             Assert.Equal(new[] { "Z", "A" }, list["data"].Select(r => (string)r["FAREA"]));
 
-            Assert.Equal("没有提交ids或ids为0", (string)Cur("Delete", new { table.Token, table.bm表名, ids = "0" })["msg"]);
-            Assert.Equal("删除成功", (string)Cur("Delete", new { table.Token, table.bm表名, ids = string.Join(",", list["data"].Select(r => (string)r["FID"])) })["msg"]);
+            Assert.Equal("没有提交ids或ids为0", (string)PostCurrency("Delete", new { table.Token, table.bm表名, ids = "0" })["msg"]);
+            Assert.Equal("删除成功", (string)PostCurrency("Delete", new { table.Token, table.bm表名, ids = string.Join(",", list["data"].Select(r => (string)r["FID"])) })["msg"]);
             Assert.Equal(0, Sql("select 1 from T_SAL_CABINETLINE where FNUMBER=@p0", route).Rows.Count);
-            Assert.Equal("保存失败", (string)Cur("MakeData", new { bm表名 = "T_SAL_CABINETLINE" })["msg"]);
+            Assert.Equal("保存失败", (string)PostCurrency("MakeData", new { bm表名 = "T_SAL_CABINETLINE" })["msg"]);
         }
 
         [Fact]
@@ -59,15 +59,15 @@ namespace MIROVIA.Services.LY.Tests
         {
             long handler = DateTime.Now.Ticks % 1000000000;
             var journal = new { Token = Token(), bm表名 = "T_BD_WAREHOUSEJOURNAL" };
-            Cur("MakeData", new { journal.Token, journal.bm表名, tjdsz提交的数组 = new object[] { new { FHANDLEDBY = handler, FINCOME = 100, FEXPENDITURE = 0 }, new { FHANDLEDBY = handler, FINCOME = 0, FEXPENDITURE = 35.5 } } });
+            PostCurrency("MakeData", new { journal.Token, journal.bm表名, tjdsz提交的数组 = new object[] { new { FHANDLEDBY = handler, FINCOME = 100, FEXPENDITURE = 0 }, new { FHANDLEDBY = handler, FINCOME = 0, FEXPENDITURE = 35.5 } } });
             Assert.Equal(35.5m, (decimal)Sql("select max(FEXPENDITURE) from T_BD_WAREHOUSEJOURNAL where FHANDLEDBY=@p0", handler).Rows[0][0]);
-            Assert.Equal(64.5m, (decimal)Cur("GetDataList", new { journal.Token, sbcs识别参数 = "获取仓库日记账余额", qttjz前台提交值 = new { FHANDLEDBY = handler.ToString() } })["data"][0]["Blance"]);
+            Assert.Equal(64.5m, (decimal)PostCurrency("GetDataList", new { journal.Token, sbcs识别参数 = "获取仓库日记账余额", qttjz前台提交值 = new { FHANDLEDBY = handler.ToString() } })["data"][0]["Blance"]);
         }
 
         [Fact]
         public void TheAskedRowsAreExportedToAnExcelFile()
         {
-            string route = U("EX");
+            string route = Unique("EX");
             Sql("insert into T_SAL_CABINETLINE(FNUMBER,FAREA) values(@p0,'N1'),(@p0,'N2')", route);
             string name = JsonConvert.DeserializeObject<string>(Send(HttpMethod.Post, "/api/Currency/Export", JsonConvert.SerializeObject(new { Token = Token(), bm表名 = "T_SAL_CABINETLINE", ExportSelectField = "FNUMBER,FAREA", sidx = "FAREA", fhdtj返回的条件 = " and FNUMBER='" + route + "'" })).Content.ReadAsStringAsync().Result);
             using (FileStream stream = File.OpenRead(Path.Combine(AppRoot, "Files", "Export", name)))
@@ -90,8 +90,8 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void WaybillExportsJoinBoxSizesAndExpressesPerTenant()
         {
-            long customer = Convert.ToInt64(Sql("insert into T_BD_CUSTOMER(FNUMBER,FNAME) values(@p0,'EXPORT CUSTOMER') returning FID", U("C")).Rows[0][0]);
-            string number = U("WB");
+            long customer = Convert.ToInt64(Sql("insert into T_BD_CUSTOMER(FNUMBER,FNAME) values(@p0,'EXPORT CUSTOMER') returning FID", Unique("C")).Rows[0][0]);
+            string number = Unique("WB");
             int w = Convert.ToInt32(Sql("insert into T_SAL_WAYBILL(FNUMBER,FCUSTOMERID,FMARKS,FWEIGHT) values(@p0,@p1,'MK',7) returning FID", number, (int)customer).Rows[0][0]);
             Sql("insert into T_SAL_WAYBILL_V(FWAYBILLID,FQTY,FLENGTH,FWIDTH,FHEIGHT) values(@p0,1,10,20,30),(@p0,2,1.5,2,3)", w);
             foreach (string e in new[] { "EA", "EB" })
@@ -118,7 +118,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void AnIncomingPackingListIsImportedWithStatesFromPostcodesAndRefusedWhenRepeated()
         {
-            string tag = U("IN"), state = U("ST");
+            string tag = Unique("IN"), state = Unique("ST");
             Sql("insert into T_BD_POSTCODE_STATE(FPOSTCODESTART,FPOSTCODEEND,FSTATENAME) values('90000','90999',@p0)", state);
             string[] header = { "Cust", "Container", "ETA", "ORDER", "Reference", "Marking", "Qty", "M3", "KGS", "Address", "State", "PC", "Remark", "Ignored" };
             string[] one = { "CU", "EXT", "2041-01-01", tag + "1", tag, "MK1", "3", "1.5", "20", "Jalan 1", "", "90100", "r", "x" };
@@ -133,29 +133,29 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Equal("系统数据已有：内部柜号为" + tag + "唛头为MK1地址为Jalan 1Order为" + tag + "1", (string)Import(parameter, Excel(header, one))["msg"]);
         }
 
-        private static JObject O(string action, object body) => Post("/api/Other/" + action, body);
+        private static JObject PostOther(string action, object body) => Post("/api/Other/" + action, body);
 
         [Fact]
         public void StaffColumnSettingsAreAddedReplacedAndDeleted()
         {
-            string table = U("TB");
-            Assert.Equal(0, (int)O("AddStaffColumnIndex", new { Token = Token(), TableNumber = table, ColumnIndex = "a,b" })["code"]);
-            Assert.Equal("a,b", (string)O("QueryStaffColumnIndex", new { Token = Token(), TableNumber = table })["data"]);
-            Assert.Equal("", (string)O("QueryStaffColumnIndex", new { Token = Token(900001), TableNumber = table })["data"]);
-            O("AddStaffColumnIndex", new { Token = Token(), TableNumber = table, ColumnIndex = "c" });
-            Assert.Equal("c", (string)O("QueryStaffColumnIndex", new { Token = Token(), TableNumber = table })["data"]);
-            Assert.True((bool)O("UpdateStaffColumnIndex", new { Token = Token(), TableNumber = table, ColumnIndex = "d" })["data"]);
-            Assert.Equal("d", (string)O("QueryStaffColumnIndex", new { Token = Token(), TableNumber = table })["data"]);
-            Assert.True((bool)O("DeleteStaffColumnIndex", new { Token = Token(), TableNumber = table })["data"]);
+            string table = Unique("TB");
+            Assert.Equal(0, (int)PostOther("AddStaffColumnIndex", new { Token = Token(), TableNumber = table, ColumnIndex = "a,b" })["code"]);
+            Assert.Equal("a,b", (string)PostOther("QueryStaffColumnIndex", new { Token = Token(), TableNumber = table })["data"]);
+            Assert.Equal("", (string)PostOther("QueryStaffColumnIndex", new { Token = Token(900001), TableNumber = table })["data"]);
+            PostOther("AddStaffColumnIndex", new { Token = Token(), TableNumber = table, ColumnIndex = "c" });
+            Assert.Equal("c", (string)PostOther("QueryStaffColumnIndex", new { Token = Token(), TableNumber = table })["data"]);
+            Assert.True((bool)PostOther("UpdateStaffColumnIndex", new { Token = Token(), TableNumber = table, ColumnIndex = "d" })["data"]);
+            Assert.Equal("d", (string)PostOther("QueryStaffColumnIndex", new { Token = Token(), TableNumber = table })["data"]);
+            Assert.True((bool)PostOther("DeleteStaffColumnIndex", new { Token = Token(), TableNumber = table })["data"]);
             Assert.Equal(0, Sql("select 1 from T_BD_STAFFCOLUMNINDEX where TableNumber=@p0", table).Rows.Count);
-            Assert.Equal("缺少token", (string)O("AddStaffColumnIndex", new { Token = Token() })["msg"]);
-            Assert.Equal("token验证失败", (string)O("QueryStaffColumnIndex", new { Token = "bad", TableNumber = table })["msg"]);
+            Assert.Equal("缺少token", (string)PostOther("AddStaffColumnIndex", new { Token = Token() })["msg"]);
+            Assert.Equal("token验证失败", (string)PostOther("QueryStaffColumnIndex", new { Token = "bad", TableNumber = table })["msg"]);
         }
 
         [Fact]
         public void AQRCodeImageIsDrawnForTheUrlAtTheAskedSize()
         {
-            Func<int, byte[]> png = size => Convert.FromBase64String((string)O("GenerateQRCode", new { Token = Token(), tjdsz提交的数组 = new[] { new { url = "https://example.com/o/" + size, Size = size } } })["data"]);
+            Func<int, byte[]> png = size => Convert.FromBase64String((string)PostOther("GenerateQRCode", new { Token = Token(), tjdsz提交的数组 = new[] { new { url = "https://example.com/o/" + size, Size = size } } })["data"]);
             byte[] small = png(100), large = png(200);
             Func<byte[], int> width = b => (b[16] << 24) | (b[17] << 16) | (b[18] << 8) | b[19];
             Assert.Equal("PNG", System.Text.Encoding.ASCII.GetString(small, 1, 3));
@@ -165,8 +165,8 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void ARecommendationIsStoredWithItsFiles()
         {
-            string company = U("RC");
-            Assert.Equal(0, (int)O("PostRecommendation", new { Token = Token(), tjdsz提交的数组 = new[] { new { FCOMPANYNAME = company, FCreateID = 900000 } }, tjdsz1提交的数组1 = new[] { new { fileUrl = "u/1.png" }, new { fileUrl = "u/2.png" } } })["code"]);
+            string company = Unique("RC");
+            Assert.Equal(0, (int)PostOther("PostRecommendation", new { Token = Token(), tjdsz提交的数组 = new[] { new { FCOMPANYNAME = company, FCreateID = 900000 } }, tjdsz1提交的数组1 = new[] { new { fileUrl = "u/1.png" }, new { fileUrl = "u/2.png" } } })["code"]);
             object id = Sql("select FID from T_BD_Recommendation where FCOMPANYNAME=@p0", company).Rows[0][0];
             Assert.Equal(new[] { "u/1.png", "u/2.png" }, Sql("select FILEURL from T_BD_FILE where TABLEDATAID=@p0 and FORTABLE='T_BD_Recommendation' order by FILEURL", Convert.ToInt64(id)).Rows.Cast<System.Data.DataRow>().Select(r => (string)r[0]));
         }
@@ -174,18 +174,18 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void ZonesAreImportedByNameAndTestServersDeclaredPerCompany()
         {
-            string zone = U("Z"), port = U("P"), file = U("ZONE") + ".xlsx";
+            string zone = Unique("Z"), port = Unique("P"), file = Unique("ZONE") + ".xlsx";
             Sql("insert into T_BD_SUPPORTINFO(FNAME,FSUPPORTINFOTYPEID) values(@p0,60),(@p1,3)", zone, port);
             Directory.CreateDirectory(Path.Combine(AppRoot, "Files"));
             File.WriteAllBytes(Path.Combine(AppRoot, "Files", file), Excel(new[] { "分区名", "目的地", "城市", "开始邮编", "截至邮编" }, new[] { zone, port, "Ipoh", "30000", "30999" }));
-            JObject imported = O("FenQuExport", new { Token = Token(), FilePath = "/" + file });
+            JObject imported = PostOther("FenQuExport", new { Token = Token(), FilePath = "/" + file });
             Assert.Equal("导入成功", (string)imported["msg"]);
             Assert.Equal("Ipoh|30000|30999", string.Join("|", Sql("select z.FCITY,z.FSTARTPOSTCODE,z.FENDPOSTCODE from T_BD_ZONEINFO z join T_BD_SUPPORTINFO s on s.FID=z.FZONEID join T_BD_SUPPORTINFO p on p.FID=z.FPORTID where s.FNAME=@p0 and p.FNAME=@p1", zone, port).Rows[0].ItemArray));
-            Assert.Equal("导入收入失败:找不到上传文件!", (string)O("FenQuExport", new { Token = Token(), FilePath = "/none.xlsx" })["msg"]);
+            Assert.Equal("导入收入失败:找不到上传文件!", (string)PostOther("FenQuExport", new { Token = Token(), FilePath = "/none.xlsx" })["msg"]);
 
-            string company = U("CO");
-            O("DeclareTestEnvCompanyServer", new { Company = company, ServerUrl = "http://a" });
-            JArray servers = (JArray)O("DeclareTestEnvCompanyServer", new { Company = company, ServerUrl = "http://b" })["data"];
+            string company = Unique("CO");
+            PostOther("DeclareTestEnvCompanyServer", new { Company = company, ServerUrl = "http://a" });
+            JArray servers = (JArray)PostOther("DeclareTestEnvCompanyServer", new { Company = company, ServerUrl = "http://b" })["data"];
             Assert.Equal(new[] { "http://b" }, servers.Where(s => (string)s["Company"] == company).Select(s => (string)s["ServerUrl"]));
         }
     }

@@ -11,7 +11,7 @@ namespace MIROVIA.Services.LY.Tests
 {
     public class ServersPaymentTests
     {
-        private static string U(string prefix)
+        private static string Unique(string prefix)
         {
             return prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
         }
@@ -41,21 +41,21 @@ namespace MIROVIA.Services.LY.Tests
 
         private static long Servers()
         {
-            string name = U("SV");
+            string name = Unique("SV");
             Ok("AddServers", new { Name = name, Tel = "123" });
             return Convert.ToInt64(Sql("select Id from T_AP_SERVERS where Name=@p0", name).Rows[0][0]);
         }
 
         private static long WayBill(long customer, decimal receivable, decimal volume = 1, object saler = null, string marks = null)
         {
-            long w = Id("insert into T_SAL_WAYBILL(FNUMBER,FCUSTOMERID,FSALERID,FWEIGHT,FVOLUME,FQTY,FMARKS) values(@p0,@p1,@p2,100,@p3,2,@p4)", U("PW"), customer, saler, volume, marks);
+            long w = Id("insert into T_SAL_WAYBILL(FNUMBER,FCUSTOMERID,FSALERID,FWEIGHT,FVOLUME,FQTY,FMARKS) values(@p0,@p1,@p2,100,@p3,2,@p4)", Unique("PW"), customer, saler, volume, marks);
             Sql("insert into T_SAL_WAYBILL_FEE(FWAYBILLID,FFREIGHT,FTOTALAMOUNT) values(@p0,@p1,@p1)", w, receivable);
             return w;
         }
 
         private static long Customer()
         {
-            return Id("insert into T_BD_CUSTOMER(FNUMBER,FNAME) values(@p0,@p0)", U("PC"));
+            return Id("insert into T_BD_CUSTOMER(FNUMBER,FNAME) values(@p0,@p0)", Unique("PC"));
         }
 
         /// <summary>Audited payable of the given amount on a new waybill; its id.</summary>
@@ -90,7 +90,7 @@ namespace MIROVIA.Services.LY.Tests
             JToken count = Call("QueryServersFreightCount", new { Id = s })["data"][0];
             Assert.Equal(new[] { 2, 1, 1 }, new[] { (int)count["WayBillCount"], (int)count["AuditedCount"], (int)count["UnAuditedCount"] });
             Assert.Equal(80m, (decimal)count["TotalAmount"]);
-            long c = Id("insert into T_SAL_CONTAINER(FINSIDENO) values(@p0)", U("CT"));
+            long c = Id("insert into T_SAL_CONTAINER(FINSIDENO) values(@p0)", Unique("CT"));
             Ok("AddContainerExpense", new { ContainerId = c, ServersId = s, Amount = 100, ExchangeRate = 7 });
             JToken cc = Call("QueryContainerServersFreightCount", new { Id = s })["data"][0];
             Assert.Equal(700m, (decimal)cc["TotalAmount"]);
@@ -140,7 +140,7 @@ namespace MIROVIA.Services.LY.Tests
         {
             long s = Servers(), w = WayBill(Customer(), 0, 0.9m);
             string number = (string)Sql("select FNUMBER from T_SAL_WAYBILL where FID=@p0", w).Rows[0][0], name = (string)Sql("select Name from T_AP_SERVERS where Id=@p0", s).Rows[0][0];
-            string file = U("PAY") + ".xlsx";
+            string file = Unique("PAY") + ".xlsx";
             IWorkbook book = new XSSFWorkbook();
             ISheet sheet = book.CreateSheet("s");
             string[][] rows = { new[] { "运单号", "服务商", "金额", "备注" }, new[] { number, name, "66.5", "导入" } };
@@ -163,7 +163,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void ContainerExpensesAreSharedOverItsWaybillsByVolume()
         {
-            long s = Servers(), customer = Customer(), c = Id("insert into T_SAL_CONTAINER(FINSIDENO) values(@p0)", U("CT"));
+            long s = Servers(), customer = Customer(), c = Id("insert into T_SAL_CONTAINER(FINSIDENO) values(@p0)", Unique("CT"));
             long w1 = WayBill(customer, 0, 1), w2 = WayBill(customer, 0, 3);
             Sql("insert into T_SAL_CONTAINER_W(FCONTAINERID,FWAYBILLID) values(@p0,@p1),(@p0,@p2)", c, w1, w2);
             Assert.Contains("没有付款费用", (string)Call("ContainerCostSharing", new { ContainerId = c })["msg"]);
@@ -257,7 +257,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void ContainersAreAddedModifiedQueriedAndTheirSendListExported()
         {
-            string no = U("CN");
+            string no = Unique("CN");
             JObject added = Call("AddContainer", new { InsideNO = no, LadingNO = "BL1", LoadingDate = "2026-03-01" });
             long c = (int)added["code"];
             Assert.Equal("新增柜子信息成功！", (string)added["msg"]);
@@ -288,10 +288,10 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void ProfitReportsFollowReceivablesPayablesAndSharesAndAreExported()
         {
-            long saler = Id("insert into T_BD_STAFF(FNAME) values(@p0)", U("SA")), customer = Customer(), s = Servers();
-            long w1 = WayBill(customer, 500, 1, saler, U("MK")), w2 = WayBill(customer, 300, 1, saler);
+            long saler = Id("insert into T_BD_STAFF(FNAME) values(@p0)", Unique("SA")), customer = Customer(), s = Servers();
+            long w1 = WayBill(customer, 500, 1, saler, Unique("MK")), w2 = WayBill(customer, 300, 1, saler);
             AuditedPayment(s, 200, w1);
-            long c = Id("insert into T_SAL_CONTAINER(FINSIDENO,FLOADINGDATE) values(@p0,'2026-02-01')", U("CP"));
+            long c = Id("insert into T_SAL_CONTAINER(FINSIDENO,FLOADINGDATE) values(@p0,'2026-02-01')", Unique("CP"));
             Sql("insert into T_SAL_CONTAINER_W(FCONTAINERID,FWAYBILLID) values(@p0,@p1),(@p0,@p2)", c, w1, w2);
             Ok("AddContainerExpense", new { ContainerId = c, ServersId = s, Amount = 100 });
             Ok("ContainerCostSharing", new { ContainerId = c });

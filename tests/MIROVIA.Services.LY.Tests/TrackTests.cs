@@ -20,7 +20,7 @@ namespace MIROVIA.Services.LY.Tests
     /// </summary>
     public class TrackTests
     {
-        private static string U(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 10).ToUpper();
+        private static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 10).ToUpper();
 
         private static long Id(string insert, params object[] args) => Convert.ToInt64(Sql(insert + " returning 1*FID", args).Rows[0][0]);
 
@@ -38,9 +38,9 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void WayBillTracksAreAddedQueriedAndDeleted()
         {
-            string a = U("TA"), b = U("TB");
+            string a = Unique("TA"), b = Unique("TB");
             long wa = Waybill(a), wb = Waybill(b);
-            long node = Id("insert into T_BD_SUPPORTINFO(FNUMBER,FNAME,FENAME) values(@p0,'已到港','ARRIVED')", U("N"));
+            long node = Id("insert into T_BD_SUPPORTINFO(FNUMBER,FNAME,FENAME) values(@p0,'已到港','ARRIVED')", Unique("N"));
             Assert.Equal(0, (int)Post("/api/Track/AddWayBillTrack", new { Token = Token(), WayBillId = wa, TrackId = node, CreateDate = "2026-03-01 08:00", Location = "Port Klang" })["code"]);
             Assert.Equal("运单添加轨迹成功！", (string)Post("/api/Track/AddWayBillTrack", new { Token = Token(), WayBillId = wa, TrackName = "清关中", CreateDate = "2026-03-02 09:00" })["msg"]);
             Assert.Equal(0, (int)Post("/api/Track/BatchAddWayBillTrack", new { Token = Token(), WayBillIds = wa + "," + wb, TrackName = "派送中", CreateDate = "2026-03-03 10:00" })["code"]);
@@ -70,7 +70,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void ContainerTracksAreAddedQueriedAndPushedFromOutside()
         {
-            string no = U("CT"), number = U("TW");
+            string no = Unique("CT"), number = Unique("TW");
             long container = Id("insert into T_SAL_CONTAINER(FINSIDENO,FLADINGNO) values(@p0,@p1)", no, no + "BL");
             long waybill = Waybill(number);
             Sql("insert into T_SAL_CONTAINER_W(FCONTAINERID,FWAYBILLID) values(@p0,@p1)", container, waybill);
@@ -104,10 +104,10 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void TracksAreImportedFromExcel()
         {
-            string a = U("TI"), b = U("TJ");
+            string a = Unique("TI"), b = Unique("TJ");
             long wa = Waybill(a), wb = Waybill(b);
-            string node = U("已签");
-            Id("insert into T_BD_SUPPORTINFO(FNUMBER,FNAME,FENAME) values(@p0,@p1,'SIGNED')", U("N"), node);
+            string node = Unique("已签");
+            Id("insert into T_BD_SUPPORTINFO(FNUMBER,FNAME,FENAME) values(@p0,@p1,'SIGNED')", Unique("N"), node);
             string file = ImportFile(new[] { "运单号", "轨迹", "轨迹时间", "备注" }, new[] { a, "到达仓库", "2026-05-01 10:00", "门口" }, new[] { b, node, "2026-05-02 11:00", "" });
             Assert.Equal("导入轨迹成功！", (string)Post("/api/Track/ImportTrack", new { Token = Token(), FilePath = file })["msg"]);
             var rows = Sql("select t.FWAYBILLID,isnull(s.FENAME,t.FTRACKNAME),t.FREMARKS,t.FCREATEDATE,t.FCREATERID from T_SAL_WAYBILL_T t left join T_BD_SUPPORTINFO s on s.FID=t.FTRACKID where t.FWAYBILLID in (@p0,@p1) order by t.FWAYBILLID", wa, wb);
@@ -131,7 +131,7 @@ namespace MIROVIA.Services.LY.Tests
                     (sheet.GetRow(r) ?? sheet.CreateRow(r)).CreateCell(c).SetCellValue(rows[r][c]);
                 }
             }
-            string name = U("TRK") + ".xlsx";
+            string name = Unique("TRK") + ".xlsx";
             Directory.CreateDirectory(Path.Combine(AppRoot, "Files"));
             using (FileStream fs = File.Create(Path.Combine(AppRoot, "Files", name)))
             {
@@ -143,7 +143,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void CustomersAndPartnersQueryTracksSorted()
         {
-            string apiToken = U("TK"), a = U("TQ"), trackNo = U("ZD");
+            string apiToken = Unique("TK"), a = Unique("TQ"), trackNo = Unique("ZD");
             long customer = Id("insert into T_BD_CUSTOMER(FNUMBER,FNAME,FTOKEN) values(@p0,'TRACK API',@p0)", apiToken);
             long wa = Waybill(a, customer, trackNo);
             Track(wa, "已揽收", "2026-06-01 08:00");
@@ -157,7 +157,7 @@ namespace MIROVIA.Services.LY.Tests
 
             Assert.Equal(new[] { "已发出", "已揽收" }, Names(Post("/api/Track/QueryWayBillTrackbyExternal", new { Token = External(customer), TrackKeywords = a })["data"]));
             Assert.Equal("运单号不可为空！", (string)Post("/api/Track/QueryWayBillTrackbyExternal", new { Token = External(customer) })["msg"]);
-            Assert.Equal(new[] { "已发出", "已揽收" }, Names(Post("/api/Track/QueryWayBillTrackbyBatch", new { Token = External(customer), TrackKeywords = a + "," + U("X") })["data"]));
+            Assert.Equal(new[] { "已发出", "已揽收" }, Names(Post("/api/Track/QueryWayBillTrackbyBatch", new { Token = External(customer), TrackKeywords = a + "," + Unique("X") })["data"]));
             // 飞鸟 finds a waybill by its transfer number too, newest first and without folding duplicates.
             Assert.Equal(new[] { "已发出", "已发出", "已揽收" }, Names(Post("/api/Track/QueryWayBillTrackbyExternal", new { Token = External(customer), TrackKeywords = trackNo }, "feiniao.tenant.test")["data"]));
             // A customer's own query only finds the customer's waybills.
@@ -172,7 +172,7 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Equal("MYCB12178", (string)cb["data"]["billCode"]);
             Assert.Equal("CB", (string)cb["data"]["expressCompany"]);
 
-            string number = U("TL"), express = U("LC");
+            string number = Unique("TL"), express = Unique("LC");
             long waybill = Waybill(number);
             Sql("update T_SAL_WAYBILL set FDELIVERYEXPRESSCOMPANY='Linclear',FDELIVERYEXPRESSNO=@p1 where FID=@p0", waybill, express);
             Assert.Equal(0, (int)Post("/api/Track/BacthLinclearTrackInfo", new { Token = Token() })["code"]);
@@ -186,7 +186,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void JTOrdersLabelsAndTracks()
         {
-            string number = U("JT");
+            string number = Unique("JT");
             long waybill = Waybill(number);
             Assert.Equal("运单【" + number + "】推单给极兔成功！", (string)Post("/api/Track/JTCreateOrder", new { Token = Token(), Number = number })["msg"]);
             string billCode = (string)Sql("select FDELIVERYEXPRESSNO from T_SAL_WAYBILL where FID=@p0 and FDELIVERYEXPRESSCOMPANY='极兔'", waybill).Rows[0][0];
@@ -206,7 +206,7 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Equal("派送至 Jalan 1", (string)trace[0]["details"][1]["desc"]);
 
             Assert.Equal("获取极兔面单失败：极兔：运单不存在：JT0！", (string)Post("/api/Track/JTGetLabel", new { Token = Token(), TrackNO = "JT0" })["msg"]);
-            string noAddress = U("JN");
+            string noAddress = Unique("JN");
             Id("insert into T_SAL_WAYBILL(FNUMBER) values(@p0)", noAddress);
             Assert.StartsWith("推单给极兔失败：极兔：收件人姓名、电话、地址不能为空", (string)Post("/api/Track/JTCreateOrder", new { Token = Token(), Number = noAddress })["msg"]);
         }
@@ -214,7 +214,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void RecipientsSignImagesAndPushMessages()
         {
-            string number = U("TR"), openId = U("OPEN");
+            string number = Unique("TR"), openId = Unique("OPEN");
             long customer = Id("insert into T_BD_CUSTOMER(FNUMBER,FNAME,FOPENID) values(@p0,'WX',@p0)", openId);
             long waybill = Waybill(number, customer);
             JToken recipient = Post("/api/Track/QueryRecipientInfo", new { Token = Token(), Number = number })["data"];
@@ -224,7 +224,7 @@ namespace MIROVIA.Services.LY.Tests
             Sql("insert into T_BD_FILE(TABLEDATAID,TYPE,FILENAME,FILEURL) values(@p0,'SignFor','pod.png','http://oss.test/pod.png'),(@p0,'Pack','box.png','http://oss.test/box.png')", waybill);
             JToken images = Post("/api/Track/GetWaybillSignImage", new { Token = Token(), Number = number })["data"];
             Assert.Equal("http://oss.test/pod.png", (string)images.Single()["FileUrl"]);
-            Assert.Equal(1, (int)Post("/api/Track/GetWaybillSignImage", new { Token = Token(), Number = U("NO") })["code"]);
+            Assert.Equal(1, (int)Post("/api/Track/GetWaybillSignImage", new { Token = Token(), Number = Unique("NO") })["code"]);
 
             Track(waybill, "已揽收", "2026-07-01 08:00");
             Track(waybill, "已到港", "2026-07-03 08:00");

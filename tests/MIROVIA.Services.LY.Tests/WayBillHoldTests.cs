@@ -13,7 +13,7 @@ namespace MIROVIA.Services.LY.Tests
 {
     public class WayBillHoldTests
     {
-        private static string U(string prefix)
+        private static string Unique(string prefix)
         {
             return prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
         }
@@ -30,13 +30,13 @@ namespace MIROVIA.Services.LY.Tests
 
         private static long Customer()
         {
-            return Id("insert into T_BD_CUSTOMER(FNUMBER,FNAME) values(@p0,@p0)", U("C"));
+            return Id("insert into T_BD_CUSTOMER(FNUMBER,FNAME) values(@p0,@p0)", Unique("C"));
         }
 
         private static long WayBill(long customerId, string status = "已入库", object channelId = null, decimal weight = 10, decimal volume = 0.12m)
         {
             return Id("insert into T_SAL_WAYBILL(FNUMBER,FCUSTOMERID,FSTATUS,FSHIPPINGCHANNELID,FWEIGHT,FVOLUME,FQTY,FConsignees,FTEL,FAddress) values(@p0,@p1,@p2,@p3,@p4,@p5,2,'Lin','0912345678','台北市1号')",
-                U("W"), customerId, status, channelId, weight, volume);
+                Unique("W"), customerId, status, channelId, weight, volume);
         }
 
         private static void Fee(long wayBillId, decimal total, string status = "未付款")
@@ -46,7 +46,7 @@ namespace MIROVIA.Services.LY.Tests
 
         private static long Channel(string transport, int online = 0)
         {
-            return Id("insert into T_BD_SHIPPINGCHANNELENTRY(FNAME,FTRANSPORTTYPE,FISONLINE,FSEQ) values(@p0,@p1,@p2,-1)", U("CH"), transport, online);
+            return Id("insert into T_BD_SHIPPINGCHANNELENTRY(FNAME,FTRANSPORTTYPE,FISONLINE,FSEQ) values(@p0,@p1,@p2,-1)", Unique("CH"), transport, online);
         }
 
         private static int Deduction(long id)
@@ -109,7 +109,7 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Equal(number, (string)scan["data"]);
             Assert.Equal("已出库", Value("select FSTATUS from T_SAL_WAYBILL where FID=@p0", w));
             Assert.Equal("运单已出库，不能出库！", (string)Post("/api/WayBill/ScanningPicking", new { Token = Token(), Number = number })["msg"]);
-            Assert.Equal("运单不存在！", (string)Post("/api/WayBill/ScanningPicking", new { Token = Token(), Number = U("NO") })["msg"]);
+            Assert.Equal("运单不存在！", (string)Post("/api/WayBill/ScanningPicking", new { Token = Token(), Number = Unique("NO") })["msg"]);
 
             Assert.Equal("撤销出货成功！", (string)Post("/api/WayBill/CancelShipmentWayBill", new { Token = Token(), Id = w })["msg"]);
             Assert.Equal("已入库", Value("select FSTATUS from T_SAL_WAYBILL where FID=@p0", w));
@@ -146,7 +146,7 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Equal(3, (int)mf["count"]);
             Assert.Single(mf["data"]);
 
-            long box = Id("insert into T_SAL_CONTAINER(FINSIDENO) values(@p0)", U("BOX"));
+            long box = Id("insert into T_SAL_CONTAINER(FINSIDENO) values(@p0)", Unique("BOX"));
             Sql("insert into T_SAL_CONTAINER_W(FCONTAINERID,FWAYBILLID) values(@p0,@p1),(@p0,@p2)", box, w, free);
             JToken row = Post("/api/WayBill/QueryWayBillProfitByContainer_MF", new { Token = Token(), CustomerId = c.ToString() })["data"].Single();
             Assert.Equal(2, (int)row["Qty"]);
@@ -156,7 +156,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void FreightIsTriedOnEachChannelAndTheAppletSeesOnlineOnes()
         {
-            string goods = U("G");
+            string goods = Unique("G");
             long air = Channel("空运", 1), sea = Channel("海运"), goodsId = Id("insert into T_BD_SUPPORTINFO(FNUMBER,FNAME) values(@p0,@p0)", goods);
             Sql("insert into T_BD_AIRPRICELIST(ChannelId,GoodsType,StartWeight,Price) values(@p0,@p1,0,20)", air, goods);
             Sql("insert into T_BD_MARINEPRICELIST(ChannelId,GoodsType,Price) values(@p0,@p1,1000)", sea, goods);
@@ -230,13 +230,13 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Equal("上架失败：请输入货架号！", (string)Post("/api/WayBill/WayBillPutShelf", new { Token = Token(), DeclareCollection = new[] { new { WayBillId = w } } })["msg"]);
 
             Assert.Equal("完成测量成功！", (string)Post("/api/WayBill/WayBillCompletedMeasure", new { Token = Token(), Id = w })["msg"]);
-            DataRowValues(w, 0.75m, 15m);
+            AssertMeasured(w, 0.75m, 15m);
             Assert.Equal("修改成功！", (string)Post("/api/WayBill/UpdateWaybillGoodsImage", new { Token = Token(), Id = v, WayBillId = w, ImageUrl = "http://img/1.jpg" })["msg"]);
             Assert.Equal("http://img/1.jpg", Value("select FIMAGEURL from T_SAL_WAYBILL_V where FID=@p0", v));
             Assert.Equal(1, (int)Post("/api/WayBill/UpdateWaybillGoodsImage", new { Token = Token(), Id = v, WayBillId = w + 1, ImageUrl = "x" })["code"]);
         }
 
-        private static void DataRowValues(long w, decimal volume, decimal weight)
+        private static void AssertMeasured(long w, decimal volume, decimal weight)
         {
             var row = Sql("select FCONFIRMVOLUME,FCONFIRMWEIGHT,FSTATUS from T_SAL_WAYBILL where FID=@p0", w).Rows[0];
             Assert.Equal(volume, (decimal)row[0]);
@@ -267,7 +267,7 @@ namespace MIROVIA.Services.LY.Tests
         public void StatementRowsAreAddedAsWaybillsQueriedAndExported()
         {
             long c = Customer();
-            string n1 = U("S"), n2 = U("S");
+            string n1 = Unique("S"), n2 = Unique("S");
             Assert.Equal("添加成功", (string)Post("/api/WayBill/BatchAddWayBill", new { Token = Token(), CustomerId = c, Data = new[] { new { Number = n1, GoodsName = "Tea" }, new { Number = n2, GoodsName = "Cup" } } })["msg"]);
             Assert.Equal("待入库", Value("select FSTATUS from T_SAL_WAYBILL where FNUMBER=@p0 and FCUSTOMERID=@p1", n2, (int)c));
             Assert.Contains("运单号已存在：" + n1, (string)Post("/api/WayBill/BatchAddWayBill", new { Token = Token(), CustomerId = c, Data = new[] { new { Number = n1 } } })["msg"]);
@@ -293,7 +293,7 @@ namespace MIROVIA.Services.LY.Tests
         public void GroupLabelsArePrintedForWaybillsInAGroup()
         {
             long c = Customer(), main = WayBill(c), member = WayBill(c), alone = WayBill(c);
-            string group = U("GB");
+            string group = Unique("GB");
             Sql("insert into T_SAL_GROUPBUYING(FGROUPNUMBER,FWAYBILLID) values(@p0,@p1)", group, main);
             Sql("update T_SAL_WAYBILL set FCOMBINENO=@p0 where FID=@p1", main.ToString(), member);
             string file = (string)Post("/api/WayBill/BatchGetGroupPrintDataCOMONE", new { Token = Token(), WaybillIds = new[] { member } })["data"];

@@ -18,7 +18,7 @@ namespace MIROVIA.Services.LY.Tests
 {
     public class WayBillImportTests
     {
-        private static string U(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 10).ToUpper();
+        private static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 10).ToUpper();
 
         private static long Id(string insert, params object[] args) => Convert.ToInt64(Sql(insert + " returning 1*FID", args).Rows[0][0]);
 
@@ -54,7 +54,7 @@ namespace MIROVIA.Services.LY.Tests
         /// </summary>
         private static string ImportFile(params string[][] rows)
         {
-            string name = U("IMP") + ".xlsx";
+            string name = Unique("IMP") + ".xlsx";
             Directory.CreateDirectory(Path.Combine(AppRoot, "Files"));
             File.WriteAllBytes(Path.Combine(AppRoot, "Files", name), Excel(false, rows));
             return "/" + name;
@@ -72,10 +72,10 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void InvoicesAreExportedOnlyForContainersWhoseWaybillsAllHaveThem()
         {
-            long customer = Id("insert into T_BD_CUSTOMER(FNUMBER,FNAME) values(@p0,'INVOICE CUSTOMER')", U("C"));
-            string declared = U("CT"), undeclared = U("CT"), n1 = U("INV"), n2 = U("INV");
+            long customer = Id("insert into T_BD_CUSTOMER(FNUMBER,FNAME) values(@p0,'INVOICE CUSTOMER')", Unique("C"));
+            string declared = Unique("CT"), undeclared = Unique("CT"), n1 = Unique("INV"), n2 = Unique("INV");
             long c1 = Id("insert into T_SAL_CONTAINER(FINSIDENO) values(@p0)", declared), c2 = Id("insert into T_SAL_CONTAINER(FINSIDENO) values(@p0)", undeclared);
-            long w1 = Waybill(n1, customer), w2 = Waybill(n2, customer), w3 = Waybill(U("INV"), customer);
+            long w1 = Waybill(n1, customer), w2 = Waybill(n2, customer), w3 = Waybill(Unique("INV"), customer);
             Sql("insert into T_SAL_CONTAINER_W(FCONTAINERID,FWAYBILLID) values(@p0,@p1),(@p0,@p2),(@p3,@p4)", c1, w1, w2, c2, w3);
             Sql("insert into T_SAL_WAYBILLDECLARE(WayBillId,GoodsName,Qty,Amount) values(@p0,'chair',2,120.5),(@p1,'desk',1,80)", w1, w2);
 
@@ -99,7 +99,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void RefreshTrackGivesWaybillsWithoutTracksTheirFirstThree()
         {
-            long shipped = Waybill(U("TRK"), null, "已发货"), cancelled = Waybill(U("TRK"), null, "已取消");
+            long shipped = Waybill(Unique("TRK"), null, "已发货"), cancelled = Waybill(Unique("TRK"), null, "已取消");
             Sql("update T_SAL_WAYBILL set FARRIVALTIME='2026-01-02 08:00' where FID=@p0", shipped);
             Assert.Equal(204, (int)Send(HttpMethod.Post, "/api/WayBill/RefreshTrack", "{}").StatusCode);
 
@@ -114,7 +114,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void ACustomersApiTokenFindsItsWaybillsExpressNumbers()
         {
-            string token = U("TK"), number = U("EXT"), express = U("SF");
+            string token = Unique("TK"), number = Unique("EXT"), express = Unique("SF");
             long customer = Id("insert into T_BD_CUSTOMER(FNUMBER,FNAME,FTOKEN) values(@p0,'API CUSTOMER',@p0)", token);
             long waybill = Waybill(number, customer), expressId = Id("insert into T_SAL_DELIVERYEXPRESS(FEXPRESSNO) values(@p0)", express);
             Sql("insert into T_SAL_WAYBILL_E(FWAYBILLID,FEXPRESSID) values(@p0,@p1)", waybill, expressId);
@@ -130,7 +130,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void QueryOrderInfoAnswersTheWaybillAndItsTracksToAnApiToken()
         {
-            string token = U("TK"), number = U("ORD");
+            string token = Unique("TK"), number = Unique("ORD");
             long customer = Id("insert into T_BD_CUSTOMER(FNUMBER,FNAME,FTOKEN) values(@p0,'API CUSTOMER',@p0)", token);
             long waybill = Waybill(number, customer, "已取消");
             Sql("insert into T_SAL_WAYBILL_T(FWAYBILLID,FTRACKID,FCREATEDATE) select @p0,FID,'2026-02-01' from T_BD_SUPPORTINFO where FNUMBER='YFH'", waybill);
@@ -147,7 +147,7 @@ namespace MIROVIA.Services.LY.Tests
         public void DaoruAddsAWaybillForEachRowOfAnUploadedWorkbook()
         {
             string[] header = { "唛头", "联系人", "电话", "城市", "邮编", "详细地址", "备注" };
-            string a = U("MK"), b = U("MK"), c = U("MK");
+            string a = Unique("MK"), b = Unique("MK"), c = Unique("MK");
             HttpResponseMessage xlsx = Upload("/api/WayBill/daoru", "w.xlsx", Excel(false, header, new[] { a, "Ali", "\"0123\"", "KL", "50000", "Jalan 1", "r1" }, new[] { b, "Abu", "0456", "Ipoh", "30000", "Jalan 2", "" }));
             Assert.Equal(0, (int)JObject.Parse(xlsx.Content.ReadAsStringAsync().Result)["code"]);
             Upload("/api/WayBill/daoru", "w.xls", Excel(true, header, new[] { c, "Chen", "0789", "JB", "80000", "Jalan 3", "" }));
@@ -167,7 +167,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void ExpressNumbersAreRefreshedFromAWorkbookOrAListAndPushedToDaiGouJia()
         {
-            string n1 = U("DGJ"), n2 = U("DGJ");
+            string n1 = Unique("DGJ"), n2 = Unique("DGJ");
             Waybill(n1);
             Waybill(n2);
             JObject excel = Post("/api/WayBill/RefreshExpress_DGJ", new { Token = Token(), FilePath = ImportFile(new[] { "运单号", "快递单号" }, new[] { n1, "SF1001" }, new[] { n2, "SF1002" }) });
@@ -187,11 +187,11 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void ExportWaybill_DGJChecksEachForecastRow()
         {
-            string customer = U("C"), known = U("SF"), fresh = U("SF");
+            string customer = Unique("C"), known = Unique("SF"), fresh = Unique("SF");
             Sql("insert into T_BD_CUSTOMER(FNUMBER,FNAME) values(@p0,'DGJ CUSTOMER')", customer);
             Sql("insert into T_SAL_DELIVERYEXPRESS(FEXPRESSNO) values(@p0)", known);
             string file = ImportFile(new[] { "快递单号", "客户编号", "件数", "重量" }, new[] { fresh, customer, "2", "3.5" }, new[] { known, customer, "1", "1" },
-                new[] { U("SF"), "NOBODY", "1", "1" }, new[] { fresh, customer, "1", "1" });
+                new[] { Unique("SF"), "NOBODY", "1", "1" }, new[] { fresh, customer, "1", "1" });
             JArray rows = (JArray)Post("/api/WayBill/ExportWaybill_DGJ", new { Token = Token(), FilePath = file })["data"];
             Assert.Equal(new[] { "", "快递单号已存在", "客户编号不存在", "快递单号已存在" }, rows.Select(r => (string)r["Msg"]));
             Assert.True((bool)rows[0]["IsPass"]);
@@ -202,7 +202,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void PushedTracksAreStoredOnceAndSignedOnesOnlyWithTheirSignature()
         {
-            long waybill = Waybill(U("LX"));
+            long waybill = Waybill(Unique("LX"));
             Sql("insert into T_SAL_WAYBILL_T(FWAYBILLID,FTRACKNAME) values(@p0,'下单')", waybill);
             var pushed = new[] { new { origin_no = "DGJ" + waybill, tracking_no = "LX1", order_status = "D", status_desc = "delivered", status_date = "2026-03-01", status_time = "10:00:00" } };
             Assert.Equal("SUCCESS", (string)Post("/api/WayBill/ReceivingTrajectory", pushed)["status"]);
@@ -232,7 +232,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void IsAddWaterBillTellsWhetherAWaybillsReceiptIsAudited()
         {
-            long audited = Waybill(U("W")), pending = Waybill(U("W")), none = Waybill(U("W")), cancelled = Waybill(U("W"));
+            long audited = Waybill(Unique("W")), pending = Waybill(Unique("W")), none = Waybill(Unique("W")), cancelled = Waybill(Unique("W"));
             long r1 = Id("insert into T_AR_RECEIPT(FAUDITSTATUS) values(1)"), r0 = Id("insert into T_AR_RECEIPT(FAUDITSTATUS) values(0)"), rc = Id("insert into T_AR_RECEIPT(FAUDITSTATUS,FCANCELSTATUS) values(0,1)");
             Sql("insert into T_SAL_WAYBILL_R(FWAYBILLID,FRECEIPTID) values(@p0,@p1),(@p2,@p3),(@p4,@p5)", audited, r1, pending, r0, cancelled, rc);
             Func<long, JObject> ask = id => Post("/api/WayBill/IsAddWaterBill", "{\"Token\":\"" + Token() + "\",\"tjdsz0提交的数组0\":[{\"Id\":" + id + "}]}");
@@ -247,7 +247,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void SetWaybillMoneyKeepsOneCostPerWaybill()
         {
-            long waybill = Waybill(U("COST"));
+            long waybill = Waybill(Unique("COST"));
             Assert.Equal(string.Format("运单Id:{0}设置成本成功！", waybill), (string)Post("/api/WayBill/SetWaybillMoney", new { Token = Token(), WayBillId = waybill, Money = 100 })["msg"]);
             Post("/api/WayBill/SetWaybillMoney", new { Token = Token(), WayBillId = waybill, Money = 150.5 });
             Assert.Equal(150.5m, Value("select sum(FTOTALAMOUNT) from T_SAL_WAYBILL_C where FWAYBILLID=@p0", waybill));
@@ -257,7 +257,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void FreightIsSetPerWaybillOrSharedByVolumeForAFullContainer()
         {
-            string n1 = U("FR"), n2 = U("FR");
+            string n1 = Unique("FR"), n2 = Unique("FR");
             long w1 = Waybill(n1, null, null, 1m), w2 = Waybill(n2, null, null, 3m);
             Sql("insert into T_SAL_WAYBILL_FEE(FWAYBILLID) values(@p0),(@p1)", w1, w2);
             Func<long, object> cost = w => Value("select FCOSTFREIGHT from T_SAL_WAYBILL_FEE where FWAYBILLID=@p0", w);
@@ -272,7 +272,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void ChargeVolumeIsTheConfirmedVolumeElseTheBoxes()
         {
-            long waybill = Waybill(U("CV"), null, null, 2m);
+            long waybill = Waybill(Unique("CV"), null, null, 2m);
             Func<JToken> charge = () => Post("/api/WayBill/GetChargeVolume", new { Token = Token(), Id = waybill })["data"];
             Assert.Equal(2m, (decimal)charge());
             Sql("insert into T_SAL_WAYBILL_V(FWAYBILLID,FVOLUME) values(@p0,1.5),(@p0,1)", waybill);
@@ -285,7 +285,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void APeerQueriesTheFreightOfItsOwnWaybills()
         {
-            string token = U("TK"), mine = U("FEE"), theirs = U("FEE");
+            string token = Unique("TK"), mine = Unique("FEE"), theirs = Unique("FEE");
             long customer = Id("insert into T_BD_CUSTOMER(FNUMBER,FNAME,FTOKEN) values(@p0,'PEER',@p0)", token);
             long w1 = Waybill(mine, customer), w2 = Waybill(theirs, customer + 1);
             Sql("insert into T_SAL_WAYBILL_FEE(FWAYBILLID,FFREIGHT,FTOTALAMOUNT,FCHARGEVOLUME) values(@p0,88,99,1.2),(@p1,1,1,1)", w1, w2);
@@ -299,7 +299,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void SplitMovesTheChosenBoxesToANewWaybill()
         {
-            string number = U("SP");
+            string number = Unique("SP");
             long waybill = Waybill(number);
             long[] boxes = new[] { 10, 20, 30 }.Select(w => Id("insert into T_SAL_WAYBILL_V(FWAYBILLID,FQTY,FWEIGHT,FVOLUME) values(@p0,1,@p1,@p2)", waybill, (decimal)w, w / 100m)).ToArray();
 
@@ -314,7 +314,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void ReceivableFreightIsImportedOrModifiedAndTheTotalFollows()
         {
-            string n1 = U("AR"), n2 = U("AR");
+            string n1 = Unique("AR"), n2 = Unique("AR");
             long w1 = Waybill(n1), w2 = Waybill(n2);
             Sql("insert into T_SAL_WAYBILL_FEE(FWAYBILLID,FFREIGHT,FTOTALAMOUNT) values(@p0,100,130),(@p1,10,10)", w1, w2);
             Func<long, object[]> fee = w => Sql("select FFREIGHT,FTOTALAMOUNT,FREMARKS from T_SAL_WAYBILL_FEE where FWAYBILLID=@p0", w).Rows[0].ItemArray;
@@ -334,7 +334,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void ModifyStatementAccountSetsTheStatementsBankAccount()
         {
-            string number = U("ST");
+            string number = Unique("ST");
             Sql("insert into T_AR_STATEMENT(FNUMBER) values(@p0)", number);
             Assert.Equal(0, (int)Post("/api/WayBill/ModifyStatementAccount", new { Token = Token(), StatementNumber = number, BankAccountId = 7 })["code"]);
             Assert.Equal(7L, Value("select FBANKACCOUNTID from T_AR_STATEMENT where FNUMBER=@p0", number));
@@ -344,7 +344,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void PushedWaybillsGetThePlatformsTrackingNumber()
         {
-            string n1 = U("PS"), n2 = U("PS"), bare = U("PS");
+            string n1 = Unique("PS"), n2 = Unique("PS"), bare = Unique("PS");
             long w1 = Waybill(n1), w2 = Waybill(n2), w3 = Waybill(bare);
             Sql("update T_SAL_WAYBILL set FAddress=null where FID=@p0", w3);
             Assert.Equal("批量同步推送数据成功！", (string)Post("/api/WayBill/BatchSynchronousPushData", new { Token = Token(), WayBillIds = new[] { w1, w2 } })["msg"]);

@@ -11,14 +11,14 @@ namespace MIROVIA.Services.LY.Tests
 {
     public class WayBillReportTests
     {
-        private static string U(string prefix)
+        private static string Unique(string prefix)
         {
             return prefix + Guid.NewGuid().ToString("N").Substring(0, 12);
         }
 
         private static long Customer()
         {
-            return Convert.ToInt64(Sql("insert into T_BD_CUSTOMER(FNUMBER,FNAME) values(@p0,@p0) returning FID", U("C")).Rows[0][0]);
+            return Convert.ToInt64(Sql("insert into T_BD_CUSTOMER(FNUMBER,FNAME) values(@p0,@p0) returning FID", Unique("C")).Rows[0][0]);
         }
 
         private static long WayBill(string number, long customer, object salerId = null, object trackNo = null, string createDate = null, decimal volume = 1)
@@ -35,7 +35,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void InvoiceLinesKeepTheDeclaredValue()
         {
-            string number = U("INV");
+            string number = Unique("INV");
             long id = WayBill(number, Customer());
             Assert.Equal(0, (int)Post("/api/WayBill/AddWayBillInvoice", new { Token = Token(), Number = number, GoodsName = "衣服", HsCode = "6109", Qty = 2, UnitPrice = 3.5 })["code"]);
             Assert.Equal(0, (int)Post("/api/WayBill/AddWayBillInvoice", new { Token = Token(), WayBillId = id, GoodsName = "鞋", HsCode = "6403", Qty = 1, UnitPrice = 10 })["code"]);
@@ -50,7 +50,7 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Single((JArray)Post("/api/WayBill/QueryWayBillInvoice", new { Token = Token(), Number = number })["data"]);
             Assert.Equal(1, Sql("select 1 from T_BD_OPERATIONLOG where TableName='T_SAL_WAYBILLDECLARE' and BillId=@p0", id).Rows.Count);
 
-            Assert.Equal("发票明细添加失败：运单不存在！", (string)Post("/api/WayBill/AddWayBillInvoice", new { Token = Token(), Number = U("NONE"), Qty = 1 })["msg"]);
+            Assert.Equal("发票明细添加失败：运单不存在！", (string)Post("/api/WayBill/AddWayBillInvoice", new { Token = Token(), Number = Unique("NONE"), Qty = 1 })["msg"]);
             Assert.Equal(1, (int)Post("/api/WayBill/DeleteWayBillInvoice", new { Token = Token(), Id = (long)lines[1]["Id"] })["code"]);
             Assert.Equal(1, (int)Post("/api/WayBill/ModifyWayBillInvoice", new { Token = "bad", Id = (long)lines[0]["Id"] })["code"]);
         }
@@ -59,8 +59,8 @@ namespace MIROVIA.Services.LY.Tests
         public void DeclarationReportPagesWaybillsWithInvoicesAndSalesSeeTheirOwn()
         {
             long customer = Customer();
-            long[] ids = { WayBill(U("RF"), customer, 910001), WayBill(U("RF"), customer, 910002), WayBill(U("RF"), customer, 910002) };
-            WayBill(U("RF"), customer, 910001);
+            long[] ids = { WayBill(Unique("RF"), customer, 910001), WayBill(Unique("RF"), customer, 910002), WayBill(Unique("RF"), customer, 910002) };
+            WayBill(Unique("RF"), customer, 910001);
             foreach (long id in ids)
             {
                 Sql("insert into T_SAL_WAYBILLDECLARE(WayBillId,HsCode,Qty,Amount) values(@p0,'6109',3,30),(@p0,'6403',1,5)", id);
@@ -82,7 +82,7 @@ namespace MIROVIA.Services.LY.Tests
         public void FeeReportsGiveProfitExcessAndWovenBagCharges()
         {
             long customer = Customer();
-            long charged = WayBill(U("FE"), customer), bagged = WayBill(U("FE"), customer);
+            long charged = WayBill(Unique("FE"), customer), bagged = WayBill(Unique("FE"), customer);
             Sql(@"insert into T_SAL_WAYBILL_FEE(FWAYBILLID,FFREIGHT,FPACKINGCHARGE,FTOTALAMOUNT,FEXTRALONGFEE,FSURCHARGE) values(@p0,100,0,150,20,5),(@p1,40,12,52,0,0);
                 insert into T_SAL_WAYBILL_C(FWAYBILLID,FTOTALAMOUNT) values(@p0,60),(@p0,30);update T_SAL_WAYBILL set FWOVENBAGS=3 where FID=@p1", charged, bagged);
 
@@ -102,8 +102,8 @@ namespace MIROVIA.Services.LY.Tests
             long customer = Customer();
             long s1 = Convert.ToInt64(Sql("insert into T_BD_CHANNEL_SUPPLIER(FNAME) values('供应商甲') returning FID").Rows[0][0]);
             long s2 = Convert.ToInt64(Sql("insert into T_BD_CHANNEL_SUPPLIER(FNAME) values('供应商乙') returning FID").Rows[0][0]);
-            string number = U("CS");
-            long a = WayBill(number, customer), b = WayBill(U("CS"), customer), tracked = WayBill(U("CS"), customer, null, "TRK1");
+            string number = Unique("CS");
+            long a = WayBill(number, customer), b = WayBill(Unique("CS"), customer), tracked = WayBill(Unique("CS"), customer, null, "TRK1");
 
             Assert.Equal(0, (int)Post("/api/WayBill/BatchModifyChannelSupplier", new { Token = Token(), wayBills = new[] { new { Id = a, ChannelSupplierId = s1 }, new { Id = b, ChannelSupplierId = s2 } } })["code"]);
             JArray list = (JArray)Post("/api/WayBill/QueryBatchWayBillsForSupplier", new { Token = Token(), wayBills = new[] { new { Id = a }, new { Id = b } } })["data"];
@@ -124,10 +124,10 @@ namespace MIROVIA.Services.LY.Tests
         public void CustomerVolumeStatisticsAreExportedToExcel()
         {
             long small = Customer(), large = Customer();
-            WayBill(U("VS"), small, null, null, "2037-03-05", 1.5m);
-            WayBill(U("VS"), large, null, null, "2037-03-06", 2m);
-            WayBill(U("VS"), large, null, null, "2037-03-31 23:00", 3m);
-            WayBill(U("VS"), large, null, null, "2037-04-01", 9m);
+            WayBill(Unique("VS"), small, null, null, "2037-03-05", 1.5m);
+            WayBill(Unique("VS"), large, null, null, "2037-03-06", 2m);
+            WayBill(Unique("VS"), large, null, null, "2037-03-31 23:00", 3m);
+            WayBill(Unique("VS"), large, null, null, "2037-04-01", 9m);
 
             JObject export = Post("/api/WayBill/ExportCustomerVolumeStatistics", new { Token = Token(), StartDate = "2037-03-01", EndDate = "2037-03-31" });
             Assert.Equal(0, (int)export["code"]);

@@ -11,7 +11,7 @@ namespace MIROVIA.Services.LY.Tests
 {
     public class WstTests
     {
-        private static string U(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 10).ToUpper();
+        private static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 10).ToUpper();
 
         private static long Id(string insert, params object[] args) => Convert.ToInt64(Sql(insert, args).Rows[0][0]);
 
@@ -23,7 +23,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void WaybillsArePushedToDongMaOnceAndListedWithTheirNumbers()
         {
-            string number = U("WS"), bad = U("WS");
+            string number = Unique("WS"), bad = Unique("WS");
             long id = Id("insert into T_SAL_WAYBILL(FNUMBER,FConsignees,FTEL,FAddress,FQTY,FSALERID) values(@p0,'Ali','601','Jalan 1',2,900007) returning 1*FID", number);
             long noAddress = Id("insert into T_SAL_WAYBILL(FNUMBER,FConsignees) values(@p0,'Bo') returning 1*FID", bad);
             JObject push = Post("/api/Wst/WstWayBillPush", new { Token = Token(), WayBillIds = new[] { id, noAddress } });
@@ -41,7 +41,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void CustomersArePushedByIdAndTheTimerWorkPushesTheRestOnce()
         {
-            string a = U("C"), b = U("C");
+            string a = Unique("C"), b = Unique("C");
             long idA = Id("insert into T_BD_CUSTOMER(FNUMBER,FNAME,FTEL) values(@p0,'A','1') returning 1*FID", a);
             Id("insert into T_BD_CUSTOMER(FNUMBER,FNAME,FTEL) values(@p0,'B','2') returning 1*FID", b);
             JObject push = Post("/api/Wst/WstCustomerPush", new { Token = Token(), CustomerIds = new[] { idA } });
@@ -66,7 +66,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void PushedWaybillsAreMailedToDongMaOnce()
         {
-            string number = U("WS");
+            string number = Unique("WS");
             long id = Id("insert into T_SAL_WAYBILL(FNUMBER,FWSTTRACKNO) values(@p0,'T'||@p0) returning 1*FID", number);
             // ZalreRo/TestPushEmail runs the DongMaSendEmail timer's work
             Post("/api/ZalreRo/TestPushEmail", new { Token = Token() });
@@ -79,7 +79,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void MailIsSentToTheAddressWithItsContent()
         {
-            string to = U("m").ToLower() + "@example.com";
+            string to = Unique("m").ToLower() + "@example.com";
             JObject sent = Post("/api/ZalreRo/SendEmailMessage", new { Token = Token(), Number = "WB1", Email = to, Title = "到货通知", Content = "您的包裹已到" });
             Assert.Equal("邮件发送成功！", (string)sent["msg"]);
             string text = (string)Mails(to).Single()["text"];
@@ -92,7 +92,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void ZalreRoListsItsChannelsWaybillsForTheSalesman()
         {
-            string a = U("ZR"), b = U("ZR");
+            string a = Unique("ZR"), b = Unique("ZR");
             Sql("insert into T_SAL_WAYBILL(FNUMBER,FCHANNELSUPPLIERID,FSALERID) values(@p0,@p2,900011),(@p1,@p2,900012),(@p0||'X',null,900011)", a, b, Supplier("ZalreRo"));
             JObject list = Post("/api/ZalreRo/QueryWayBillFromZalreRo", new { Token = Token(postName: "销售", userId: 900011), Number = a, page = 1, limit = 10 });
             Assert.Equal(a + "|1", list["data"].Single()["Number"] + "|" + list["count"]);
@@ -102,7 +102,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void TheYcTimerWorkPushesAfulogisticsWaybillsOnce()
         {
-            string a = U("AF"), b = U("AF");
+            string a = Unique("AF"), b = Unique("AF");
             long ok = Id("insert into T_SAL_WAYBILL(FNUMBER,FCHANNELSUPPLIERID,FConsignees,FAddress) values(@p0,@p1,'Ali','Jalan 2') returning 1*FID", a, Supplier("Afulogistics_YC"));
             long noAddress = Id("insert into T_SAL_WAYBILL(FNUMBER,FCHANNELSUPPLIERID) values(@p0,@p1) returning 1*FID", b, Supplier("Afulogistics_YC"));
             // ZalreRo/YCPush_Test runs the AfulogisticsWork_YC_New timer's work
@@ -124,7 +124,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void QueuedWeChatMessagesAreSentOnceAndARefusalDoesNotStopTheQueue()
         {
-            string order = U("WB");
+            string order = Unique("WB");
             Sql("insert into T_BD_APPLETMESSAGE(OpenId,OrderId,Status,TemplateId,OperationDate) values('x9',@p0,'已到港','tpl',now()),('o123',@p0,'已到港','tpl',now()),('o124',@p0,'已清关','tpl',now())", order);
             Assert.Equal(2, (int)Post("/api/ZalreRo/TestPush", new { OrderId = order })["data"]);
             Assert.Equal(0, (int)Post("/api/ZalreRo/TestPush2", new { OrderId = order })["data"]);

@@ -12,7 +12,7 @@ namespace MIROVIA.Services.LY.Tests
     /// </summary>
     public class WxPushRpaTests
     {
-        private static string U(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 10).ToUpper();
+        private static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 10).ToUpper();
 
         private static long Id(string insert, params object[] args) => Convert.ToInt64(Sql(insert + " returning 1*FID", args).Rows[0][0]);
 
@@ -21,7 +21,7 @@ namespace MIROVIA.Services.LY.Tests
         /// </summary>
         private static string ApiToken()
         {
-            string token = U("RPA");
+            string token = Unique("RPA");
             Id("insert into T_BD_CUSTOMER(FNUMBER,FNAME,FTOKEN) values(@p0,'RPA',@p0)", token);
             return token;
         }
@@ -42,12 +42,12 @@ namespace MIROVIA.Services.LY.Tests
             string worker = (string)task["workerId"];
             Assert.Contains(DateTime.Today.ToString("yyyy-MM-dd"), (string)task["payload"]);
 
-            string supplier = U("SUP");
+            string supplier = Unique("SUP");
             long supplierId = Id("insert into T_BD_CHANNEL_SUPPLIER(FNUMBER,FNAME) values(@p0,@p0)", supplier);
-            string number = U("RW");
+            string number = Unique("RW");
             long open = Id("insert into T_SAL_WAYBILL(FNUMBER,FTRACKNO,FCHANNELSUPPLIERID,FSTATUS) values(@p0,@p1,@p2,'已出货')", number, number + "T", supplierId);
-            Id("insert into T_SAL_WAYBILL(FNUMBER,FTRACKNO,FCHANNELSUPPLIERID,FSTATUS) values(@p0,@p0,@p1,'已签收')", U("RS"), supplierId);
-            Id("insert into T_SAL_WAYBILL(FNUMBER,FCHANNELSUPPLIERID) values(@p0,@p1)", U("RN"), supplierId);
+            Id("insert into T_SAL_WAYBILL(FNUMBER,FTRACKNO,FCHANNELSUPPLIERID,FSTATUS) values(@p0,@p0,@p1,'已签收')", Unique("RS"), supplierId);
+            Id("insert into T_SAL_WAYBILL(FNUMBER,FCHANNELSUPPLIERID) values(@p0,@p1)", Unique("RN"), supplierId);
 
             object ask = new { Token = token, taskId, workerId = worker, supplierCodes = new[] { supplier } };
             JToken waybills = Post("/api/WxPushRpa/GetTrackPullWaybills", ask)["data"]["waybills"];
@@ -76,7 +76,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void QueueHandsOutRenewsAndTakesBackTasks()
         {
-            string token = ApiToken(), type = U("TYPE");
+            string token = ApiToken(), type = Unique("TYPE");
             long first = Convert.ToInt64(Sql("insert into T_WX_RPATASK(TaskType,Payload,MaxAttempts) values(@p0,'a',2),(@p0,'b',2) returning Id", type).Rows[0][0]);
             JToken claimed = Post("/api/WxPushRpa/ClaimTaskBatch", new { Token = token, type, count = 1 })["data"].Single();
             Assert.Equal(first, (long)claimed["taskId"]);
@@ -107,7 +107,7 @@ namespace MIROVIA.Services.LY.Tests
         [Fact]
         public void TracksAreImportedForOneWaybillAndByDebugCallback()
         {
-            string token = ApiToken(), number = U("RD");
+            string token = ApiToken(), number = Unique("RD");
             long waybill = Id("insert into T_SAL_WAYBILL(FNUMBER,FTRACKNO) values(@p0,@p1)", number, number + "Q");
             JToken one = Post("/api/WxPushRpa/ImportWaybillTracks", new { Token = token, waybillId = waybill, supplierCode = " SF ", events = new[] { Event("D1", "2026-09-01 09:00", "已揽件") } })["data"];
             Assert.Equal(new[] { "1", number }, new[] { "inserted", "number" }.Select(k => (string)one[k]));
