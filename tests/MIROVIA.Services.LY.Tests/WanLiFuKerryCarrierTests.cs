@@ -8,7 +8,7 @@ using static MIROVIA.Services.LY.Tests.Program;
 
 namespace MIROVIA.Services.LY.Tests
 {
-    public class CarrierTestsC
+    public class WanLiFuKerryCarrierTests
     {
         private static int WayBill(string address = "1 Jalan Ampang, KL", int saler = 0)
         {

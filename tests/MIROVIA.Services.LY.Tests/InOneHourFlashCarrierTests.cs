@@ -10,7 +10,7 @@ using static MIROVIA.Services.LY.Tests.Program;
 
 namespace MIROVIA.Services.LY.Tests
 {
-    public class CarrierTestsA
+    public class InOneHourFlashCarrierTests
     {
         private static long WayBill(string number, string address = "9 Quay St", int saler = 0)
         {

@@ -10,7 +10,7 @@ using static MIROVIA.Services.LY.Tests.Program;
 
 namespace MIROVIA.Services.LY.Tests
 {
-    public class CarrierTestsB
+    public class JunChuanK5CarrierTests
     {
         private static string No() => "CB" + Guid.NewGuid().ToString("N").Substring(0, 10);
 

@@ -8,7 +8,7 @@ using static MIROVIA.Services.LY.Tests.Program;
 
 namespace MIROVIA.Services.LY.Tests
 {
-    public class CarrierTestsD
+    public class SuNiaoDhlCarrierTests
     {
         private static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 10).ToUpper();
 
