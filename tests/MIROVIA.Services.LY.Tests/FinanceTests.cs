@@ -210,6 +210,8 @@ namespace MIROVIA.Services.LY.Tests
         public void BankAccountsAndStatementsAreKeptAndReconciled()
         {
             string tag = Tag();
+            // AliPurchasing books its receipts to account 1 (CrmTests makes them): this account must not be that one
+            Sql("insert into T_BD_BANKACCOUNT(FBANKNAME) select 'LY' where not exists(select 1 from T_BD_BANKACCOUNT)");
             Assert.Equal("新增银行账户信息成功！", (string)Post("/api/FIN/AddBankAccount", new { Token = Token(), BankName = tag, AccountName = "LY", Account = "6222" })["msg"]);
             long acc = (long)Post("/api/FIN/QueryBankAccount", new { Token = Token() })["data"].First(b => (string)b["BankName"] == tag)["Id"];
             Assert.Equal("修改地址信息成功！", (string)Post("/api/FIN/ModifyBankAccount", new { Token = Token(), Id = acc, BankName = tag + "2", AccountName = "LY", Account = "6223" })["msg"]);
