@@ -403,8 +403,7 @@ namespace MIROVIA.Services.LY.DAL
         private static bool ImportActualAmount(ImportFilePath importFilePath, string field)
         {
             string filePath = fileoperate.LocalPath(string.Format("{0}{1}", ConfigHelper.GetConfigValue(ConfigKey.ImportFilePath), importFilePath.FilePath));
-            string importRoot = Path.GetFullPath(fileoperate.LocalPath(ConfigHelper.GetConfigValue(ConfigKey.ImportFilePath))).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
-            if (string.IsNullOrWhiteSpace(importFilePath.FilePath) || !Path.GetFullPath(filePath).StartsWith(importRoot, StringComparison.OrdinalIgnoreCase) || !File.Exists(filePath))
+            if (string.IsNullOrWhiteSpace(importFilePath.FilePath) || !fileoperate.InImportFolder(filePath) || !File.Exists(filePath))
             {
                 throw new Exception("上传文件没找到");
             }

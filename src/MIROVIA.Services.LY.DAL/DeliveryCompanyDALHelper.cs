@@ -235,8 +235,7 @@ namespace MIROVIA.Services.LY.DAL
         private static List<ImportDeliveryNoticeModel> Import(UserSession userSession, ImportDataModel importDataModel, string[] columns)
         {
             string filePath = ConfigHelper.GetConfigValue(ConfigKey.ImportFilePath) + importDataModel.FilePath;
-            string importRoot = System.IO.Path.GetFullPath(JYWMS.fileoperate.LocalPath(ConfigHelper.GetConfigValue(ConfigKey.ImportFilePath))).TrimEnd('\\', '/') + System.IO.Path.DirectorySeparatorChar;
-            if (!System.IO.Path.GetFullPath(JYWMS.fileoperate.LocalPath(filePath)).StartsWith(importRoot, StringComparison.OrdinalIgnoreCase))
+            if (!JYWMS.fileoperate.InImportFolder(filePath))
             {
                 throw new Exception("上传文件没找到");
             }

@@ -37,8 +37,7 @@ namespace MIROVIA.Services.LY.DAL
         public static List<BatchForecastExpressModel> CheckForecastExpressData_DGJ(UserSession session, ImportDataModel importDataModel)
         {
             string filepath = string.Format("{0}{1}", ConfigHelper.GetConfigValue(ConfigKey.ImportFilePath), importDataModel.FilePath);
-            string importRoot = Path.GetFullPath(fileoperate.LocalPath(ConfigHelper.GetConfigValue(ConfigKey.ImportFilePath))).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
-            if (string.IsNullOrWhiteSpace(importDataModel.FilePath) || !Path.GetFullPath(fileoperate.LocalPath(filepath)).StartsWith(importRoot, StringComparison.OrdinalIgnoreCase) || !File.Exists(fileoperate.LocalPath(filepath)))
+            if (string.IsNullOrWhiteSpace(importDataModel.FilePath) || !fileoperate.InImportFolder(filepath) || !File.Exists(fileoperate.LocalPath(filepath)))
             {
                 throw new Exception("上传文件没找到!");
             }

@@ -23,8 +23,7 @@ namespace MIROVIA.Services.LY.DAL
         public static bool ImportWayBill_Address(UserSession userSession, ImportWayBillModel model)
         {
             string filePath = string.Format("{0}{1}", ConfigHelper.GetConfigValue(ConfigKey.ImportFilePath), model.FilePath);
-            string importRoot = Path.GetFullPath(fileoperate.LocalPath(ConfigHelper.GetConfigValue(ConfigKey.ImportFilePath))).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
-            if (string.IsNullOrWhiteSpace(model.FilePath) || !Path.GetFullPath(fileoperate.LocalPath(filePath)).StartsWith(importRoot, StringComparison.OrdinalIgnoreCase) || !File.Exists(fileoperate.LocalPath(filePath)))
+            if (string.IsNullOrWhiteSpace(model.FilePath) || !fileoperate.InImportFolder(filePath) || !File.Exists(fileoperate.LocalPath(filePath)))
             {
                 throw new Exception("上传文件没找到");
             }

@@ -185,8 +185,7 @@ namespace MIROVIA.Services.LY.DAL
         public static bool ImportPaymentInfo(ImportWayBillModel importWayBill, UserSession userSession)
         {
             string filepath = string.Format("{0}{1}", ConfigHelper.GetConfigValue(ConfigKey.ImportFilePath), importWayBill.FilePath);
-            string importRoot = Path.GetFullPath(fileoperate.LocalPath(ConfigHelper.GetConfigValue(ConfigKey.ImportFilePath))).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
-            if (string.IsNullOrWhiteSpace(importWayBill.FilePath) || !Path.GetFullPath(fileoperate.LocalPath(filepath)).StartsWith(importRoot, StringComparison.OrdinalIgnoreCase) || !File.Exists(fileoperate.LocalPath(filepath)))
+            if (string.IsNullOrWhiteSpace(importWayBill.FilePath) || !fileoperate.InImportFolder(filepath) || !File.Exists(fileoperate.LocalPath(filepath)))
             {
                 throw new Exception("上传文件没找到");
             }

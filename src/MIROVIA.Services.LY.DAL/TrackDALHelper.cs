@@ -363,8 +363,7 @@ namespace MIROVIA.Services.LY.DAL
         public static bool BatchAddTrack(UserSession userSession, ImportWayBillModel model)
         {
             string filePath = fileoperate.LocalPath(string.Format("{0}{1}", ConfigHelper.GetConfigValue(ConfigKey.ImportFilePath), model.FilePath));
-            string importRoot = Path.GetFullPath(fileoperate.LocalPath(ConfigHelper.GetConfigValue(ConfigKey.ImportFilePath))).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
-            if (string.IsNullOrWhiteSpace(model.FilePath) || !Path.GetFullPath(filePath).StartsWith(importRoot, StringComparison.OrdinalIgnoreCase) || !File.Exists(filePath))
+            if (string.IsNullOrWhiteSpace(model.FilePath) || !fileoperate.InImportFolder(filePath) || !File.Exists(filePath))
             {
                 throw new Exception("上传文件没找到");
             }

@@ -242,8 +242,7 @@ namespace MIROVIA.Services.LY.DAL
         public static bool ImportReceivableInfo(ImportWayBillModel model, UserSession userSession)
         {
             string filepath = string.Format("{0}{1}", ConfigHelper.GetConfigValue(ConfigKey.ImportFilePath), model.FilePath);
-            string importRoot = Path.GetFullPath(fileoperate.LocalPath(ConfigHelper.GetConfigValue(ConfigKey.ImportFilePath))).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
-            if (string.IsNullOrWhiteSpace(model.FilePath) || !Path.GetFullPath(fileoperate.LocalPath(filepath)).StartsWith(importRoot, StringComparison.OrdinalIgnoreCase) || !File.Exists(fileoperate.LocalPath(filepath)))
+            if (string.IsNullOrWhiteSpace(model.FilePath) || !fileoperate.InImportFolder(filepath) || !File.Exists(fileoperate.LocalPath(filepath)))
             {
                 throw new Exception("上传文件没找到");
             }

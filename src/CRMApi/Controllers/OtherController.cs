@@ -49,8 +49,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 string remark = "";
                 //需要读取的文件路径
                 string filePath = string.Format("{0}{1}", ConfigHelper.GetConfigValue(ConfigKey.ImportFilePath), importWayBill.FilePath);
-                string importRoot = Path.GetFullPath(ConfigHelper.GetConfigValue(ConfigKey.ImportFilePath));
-                if (!Path.GetFullPath(filePath).StartsWith(importRoot, StringComparison.OrdinalIgnoreCase) || !File.Exists(filePath))
+                if (!MIROVIA.Services.LY.DAL.JYWMS.fileoperate.InImportFolder(filePath) || !File.Exists(filePath))
                 {
                     throw new Exception("找不到上传文件!");
                 }

@@ -1,5 +1,8 @@
+using System;
 using System.IO;
 using System.Web;
+using MIROVIA.Services.LY.Library;
+using MIROVIA.Services.LY.Model;
 
 namespace MIROVIA.Services.LY.DAL.JYWMS
 {
@@ -27,6 +30,15 @@ namespace MIROVIA.Services.LY.DAL.JYWMS
         {
             path = (path ?? "").Replace('\\', Path.DirectorySeparatorChar);
             return Path.IsPathRooted(path) || HttpRuntime.AppDomainAppPath == null ? path : Path.Combine(HttpRuntime.AppDomainAppPath, path);
+        }
+
+        /// <summary>
+        /// 文件是否在导入目录（ImportFilePath）之内
+        /// </summary>
+        public static bool InImportFolder(string path)
+        {
+            string root = Path.GetFullPath(LocalPath(ConfigHelper.GetConfigValue(ConfigKey.ImportFilePath))).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            return Path.GetFullPath(LocalPath(path)).StartsWith(root, StringComparison.OrdinalIgnoreCase);
         }
     }
 }

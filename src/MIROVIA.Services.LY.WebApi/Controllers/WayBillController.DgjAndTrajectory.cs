@@ -43,8 +43,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     throw new Exception("文件目录未找到!");
                 }
                 string filepath = string.Format("{0}{1}", ConfigHelper.GetConfigValue(ConfigKey.ImportFilePath), importDataModel.FilePath);
-                string importRoot = Path.GetFullPath(ConfigHelper.GetConfigValue(ConfigKey.ImportFilePath)).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
-                if (!Path.GetFullPath(filepath).StartsWith(importRoot, StringComparison.OrdinalIgnoreCase) || !File.Exists(filepath))
+                if (!MIROVIA.Services.LY.DAL.JYWMS.fileoperate.InImportFolder(filepath) || !File.Exists(filepath))
                 {
                     throw new Exception("上传文件没找到!");
                 }
