@@ -1329,8 +1329,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     result.msg = string.Format("身份识别错误，请重新登录！");
                     return Json(result);
                 }
-                UserSession staffUser = new UserSession();
-                if (CommonFunctionHelper.ValidSession(expressModel.Token, out staffUser))
+                if (CommonFunctionHelper.ValidSession(expressModel.Token, out _))
                 {
                     StaffModel staffModel = new StaffModel();
                     staffModel.Id = User.UserId;

@@ -498,11 +498,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
 
                 userInfo.LoginCompany = CommonCache.GetCompanyName(base.ControllerContext.Request.RequestUri.ToString().ToLower());
                 //计算总成本
-                try
-                {
-                    wayBillFeeMode = WayBillDALHelper.CalCostFreight(wayBillModel, userInfo);
-                }
-                catch { throw; }
+                wayBillFeeMode = WayBillDALHelper.CalCostFreight(wayBillModel, userInfo);
 
                 if (wayBillFeeMode != null)
                 {

@@ -72,8 +72,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     return Json(result);
                 }
                 //所有销售查看
-                UserSession userSession = new UserSession();
-                if (CommonFunctionHelper.ValidSession(v_WayBillModel.Token, out userSession))
+                if (CommonFunctionHelper.ValidSession(v_WayBillModel.Token, out _))
                 {
                     if (loginUser != null && !string.IsNullOrWhiteSpace(loginUser.PostName) && loginUser.PostName.Contains("销售"))
                     {
