@@ -23,8 +23,10 @@ namespace MIROVIA.Services.LY.Tests
 
         private static long Id(string sql, params object[] args) => Convert.ToInt64(Sql(sql, args).Rows[0][0]);
 
+        private static readonly long owner = Id("insert into T_BD_CUSTOMER(FNUMBER,FNAME) values(@p0,@p0) returning FID", No());
+
         private static long WayBill(string number) =>
-            Id("insert into T_SAL_WAYBILL(FNUMBER,FCUSTOMERID,FCOMPANYID,FSTATUS,FGOODSNAME,FQTY,FWEIGHT,FVOLUME) values(@p0,7,1,'已入库','goods',3,9,0.9) returning FID", number);
+            Id("insert into T_SAL_WAYBILL(FNUMBER,FCUSTOMERID,FCOMPANYID,FSTATUS,FGOODSNAME,FQTY,FWEIGHT,FVOLUME) values(@p0,@p1,1,'已入库','goods',3,9,0.9) returning FID", number, owner);
 
         private static JObject Call(string action, object body, string host = null) => Post("/api/WayBill/" + action, body, host);
 
@@ -55,7 +57,7 @@ namespace MIROVIA.Services.LY.Tests
             long childId = Convert.ToInt64(child["FID"]);
             Assert.Equal(3m, child["FWEIGHT"]);
             Assert.Equal("hats", child["FGOODSNAME"]);
-            Assert.Equal(7, child["FCUSTOMERID"]);
+            Assert.Equal((int)owner, child["FCUSTOMERID"]);
             Assert.Equal(100m, Sql("select FTOTALAMOUNT from T_SAL_WAYBILL_FEE where FWAYBILLID=@p0 and FCHARGEVOLUME=0", childId).Rows[0][0]);
             Assert.Equal(express, Id("select FEXPRESSID from T_SAL_WAYBILL_E where FWAYBILLID=@p0", childId));
             Assert.Equal("YDRK", Sql("select s.FNUMBER from T_SAL_WAYBILL_T t join T_BD_SUPPORTINFO s on s.FID=t.FTRACKID where t.FWAYBILLID=@p0", childId).Rows[0][0]);
