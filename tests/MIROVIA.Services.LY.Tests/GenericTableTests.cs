@@ -47,6 +47,14 @@ namespace MIROVIA.Services.LY.Tests
             PostCurrency("MakeData", new { table.Token, table.bm表名, tjdsz提交的数组 = new[] { new { FID = b, FAREA = "Z" } } });
             JObject list = PostCurrency("GetDataList", new { table.Token, table.bm表名, SelectField = "FID,FAREA", sidx = "FAREA desc", fhdtj返回的条件 = where });
             Assert.Equal(new[] { "Z", "A" }, list["data"].Select(r => (string)r["FAREA"]));
+            // a customer's token reaches tables only through the identifiers
+            string customer = MIROVIA.Services.LY.Library.EncryDecryHelper.DESEncrypt(JsonConvert.SerializeObject(new MIROVIA.Services.LY.Model.UserSession { UserId = 1 }), MIROVIA.Services.LY.Library.LoginContextEncryKey.ExternalKey);
+            Assert.Equal("查询进入异常", (string)PostCurrency("GetDataList", new { Token = customer, table.bm表名, SelectField = "FID,FAREA", fhdtj返回的条件 = where })["msg"]);
+            Assert.Equal("删除失败", (string)PostCurrency("Delete", new { Token = customer, table.bm表名, ids = b.ToString() })["msg"]);
+            // an unquoted placeholder takes the value as a string
+            string remark = Unique("RM");
+            Sql("insert into T_BD_ALLOCATION(FPARAMETERNAME,FREMARKS) values('GT',@p0)", remark);
+            Assert.Equal(1, (int)PostCurrency("GetDataList", new { table.Token, sbcs识别参数 = "配置单表", SelectField = "FID", qttjz前台提交值 = new { FREMARKS = remark } })["count"]);
 
             Assert.Equal("没有提交ids或ids为0", (string)PostCurrency("Delete", new { table.Token, table.bm表名, ids = "0" })["msg"]);
             Assert.Equal("删除成功", (string)PostCurrency("Delete", new { table.Token, table.bm表名, ids = string.Join(",", list["data"].Select(r => (string)r["FID"])) })["msg"]);

@@ -50,6 +50,12 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 conditions.IsServer = CommonFunctionHelper.ExternalValidSession(conditions.Token, out userSession);
             }
 
+            if (!conditions.IsClient)  //外部登录只能按识别参数访问：表名、字段、条件、分组和语句不取前台的，排序只取字段名
+            {
+                conditions.bm表名 = conditions.SelectField = conditions.ExportSelectField = conditions.fhdtj返回的条件 = conditions.GrouByField = conditions.withTable = conditions.qtyj其它语句 = conditions.ycxbm要查询的表名 = null;
+                conditions.yxczdzd允许操作的字段 = null;
+                conditions.sidx = Regex.IsMatch(conditions.sidx ?? "", @"^[\w., ]*$") ? conditions.sidx : null;
+            }
             conditions.userSession = userSession;
             conditions.userSession.LoginCompany = CommonCache.GetCompanyName(this.ControllerContext.Request.RequestUri.ToString().ToLower());
             string tableName = "";
@@ -1708,7 +1714,9 @@ group by FCOMBINENO ) t12 on t12.ZYD=cast(t0.FWAYBILLID as varchar) ";
                 {
                     if (fields[i].LastIndexOf(dc.ColumnName) > -1)
                     {
-                        where += string.Format(fields[i], value);
+                        //比较和 in 列表里没加引号的占位符也按字符串值带引号
+                        string field = Regex.Replace(fields[i], @"([=<>]\s*)\{0\}", "$1'{0}'").Replace("in({0})", "in('{0}')");
+                        where += string.Format(field, field.Contains("in('{0}')") ? value.Replace(",", "','") : value);
                     }
 
                 }
