@@ -45,7 +45,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 }
                 else
                 {
-                    V_WayBillModelDTO resultModel = WayBillDALHelper.QueryWayBillDetailByNumber_ByApi(v_WayBillModel.Keywords,null);
+                    V_WayBillModelDTO resultModel = WayBillDALHelper.QueryWayBillDetailByNumber_ByApi(v_WayBillModel.Keywords, new UserSession() { UserId = Convert.ToInt32(CompanyId) });
                     if (resultModel != null)
                     {
                         response.code = HttpResponseCode.Success;

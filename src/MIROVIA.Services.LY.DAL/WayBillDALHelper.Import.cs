@@ -72,12 +72,12 @@ namespace MIROVIA.Services.LY.DAL
         }
 
         /// <summary>
-        /// 接口按运单号查询运单及轨迹；没有该运单返回 null
+        /// 接口按运单号查询客户（userSession.UserId）的运单及轨迹；该客户没有该运单返回 null
         /// </summary>
         public static V_WayBillModelDTO QueryWayBillDetailByNumber_ByApi(string number, UserSession userSession)
         {
-            DataTable dt = SqlHelper.Query("select FID Id,FNUMBER Number,FSTATUS Status,FGOODSNAME GoodsName,FQTY Qty,FWEIGHT Weight,FVOLUME Volume,FCREATEDATE CreateDate from T_SAL_WAYBILL where FNUMBER=@Number order by FID limit 1",
-                new SqlParameter("@Number", number ?? "")).Tables[0];
+            DataTable dt = SqlHelper.Query("select FID Id,FNUMBER Number,FSTATUS Status,FGOODSNAME GoodsName,FQTY Qty,FWEIGHT Weight,FVOLUME Volume,FCREATEDATE CreateDate from T_SAL_WAYBILL where FNUMBER=@Number and FCUSTOMERID=@CustomerId order by FID limit 1",
+                new SqlParameter("@Number", number ?? ""), new SqlParameter("@CustomerId", userSession.UserId)).Tables[0];
             if (dt.Rows.Count == 0)
             {
                 return null;

@@ -42,7 +42,7 @@ namespace MIROVIA.Services.LY.Model
     /// <summary>
     /// 拦截运单图片查看
     /// </summary>
-    public class SeeImageModel
+    public class SeeImageModel : BaseModel
     {
         /// <summary>
         /// 拦截记录 Id

@@ -122,7 +122,9 @@ namespace MIROVIA.Services.LY.Tests
             Assert.True((bool)Post("/api/WayBill/CheckToken", new { Token = token, CustomerId = customer })["data"]);
             Assert.False((bool)Post("/api/WayBill/CheckToken", new { Token = token, CustomerId = customer + 1 })["data"]);
             Assert.False((bool)Post("/api/WayBill/CheckToken", new { Token = Token(), CustomerId = customer })["data"]);
-            JObject found = Post("/api/WayBill/SearchForWaybillNumber", new { Token = token, CustomerId = customer, Number = number + ",NONE" });
+            string other = Unique("EXT");
+            Waybill(other, customer + 1);
+            JObject found = Post("/api/WayBill/SearchForWaybillNumber", new { Token = token, CustomerId = customer, Number = number + ",NONE," + other });
             Assert.Equal(express, (string)found["data"].Single()["FEXPRESSNO"]);
             Assert.Equal("Token错误", (string)Post("/api/WayBill/SearchForWaybillNumber", new { Token = "x", CustomerId = customer, Number = number })["msg"]);
         }
@@ -140,6 +142,9 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Equal("已发货", (string)order["data"]["Tracks"].Single()["TrackName"]);
             Assert.Equal("暂无数据！", (string)Post("/api/WayBill/QueryOrderInfo", new { Token = token, CustomerId = "1", Keywords = "NONE" })["msg"]);
             Assert.Equal("客户id必填！", (string)Post("/api/WayBill/QueryOrderInfo", new { Token = token, Keywords = number })["msg"]);
+            string other = Unique("TK");
+            Id("insert into T_BD_CUSTOMER(FNUMBER,FNAME,FTOKEN) values(@p0,'OTHER API CUSTOMER',@p0)", other);
+            Assert.Equal("暂无数据！", (string)Post("/api/WayBill/QueryOrderInfo", new { Token = other, CustomerId = customer.ToString(), Keywords = number })["msg"]);
             Assert.Equal("身份识别错误，请重新登录！", (string)Post("/api/WayBill/QueryOrderInfo", new { Token = Token(), CustomerId = "1", Keywords = number })["msg"]);
         }
 

@@ -113,6 +113,13 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Equal(new object[] { "已取消", "", 0L, 0L }, Sql("select (select FSTATUS from T_SAL_WAYBILL where FID=@p0),(select FISORDER from T_SAL_DELIVERYEXPRESS where FID=@p1),"
                 + "(select count(1) from T_SAL_WAYBILL_E where FWAYBILLID=@p0),(select count(1) from T_SAL_WAYBILL_FEE where FWAYBILLID=@p0)", a, express).Rows[0].ItemArray);
             Assert.Equal("待入库", One("select FSTATUS from T_SAL_WAYBILL where FID=@p0", paid));
+
+            long own = WayBill(No(), 900101), others = WayBill(No(), 900102);
+            string customer = MIROVIA.Services.LY.Library.EncryDecryHelper.DESEncrypt(Newtonsoft.Json.JsonConvert.SerializeObject(new MIROVIA.Services.LY.Model.UserSession { UserId = 900101 }), MIROVIA.Services.LY.Library.LoginContextEncryKey.ExternalKey);
+            Assert.Equal("取消的运单中有其他客户的运单！", (string)Post("/api/WayBill/CacalWaybill", new { Token = customer, ids = own + "," + others })["msg"]);
+            Assert.Equal("待入库", One("select FSTATUS from T_SAL_WAYBILL where FID=@p0", others));
+            Assert.Equal(0, (int)Post("/api/WayBill/CacalWaybill", new { Token = customer, ids = own.ToString() })["code"]);
+            Assert.Equal("已取消", One("select FSTATUS from T_SAL_WAYBILL where FID=@p0", own));
         }
 
         [Fact]

@@ -106,8 +106,9 @@ namespace MIROVIA.Services.LY.Tests
             Assert.StartsWith("Files/DGJFaceSheet_", byNumber);
             Assert.Equal(2, Pages(byNumber));
             Assert.Equal(1, Pages((string)Post("/api/WayBill/DGJPrintWayBillFaceSheetByExpressNO", new { Token = "P" + u, WayBillNumbers = new[] { "EX" + u } })["data"]));
-            Assert.Equal(2, Pages((string)Post("/api/WayBill/PrintWayBillFaceSheet", new { WaybillIds = new[] { w1, w2 } })["msg"]));
-            Assert.Equal("收件地址不能为空：FC" + u + "！", (string)Post("/api/WayBill/PrintWayBillFaceSheet", new { WaybillIds = new[] { w1, bare } })["msg"]);
+            Assert.Equal(2, Pages((string)Post("/api/WayBill/PrintWayBillFaceSheet", new { Token = Token(), WaybillIds = new[] { w1, w2 } })["msg"]));
+            Assert.Equal("收件地址不能为空：FC" + u + "！", (string)Post("/api/WayBill/PrintWayBillFaceSheet", new { Token = Token(), WaybillIds = new[] { w1, bare } })["msg"]);
+            Assert.Equal("身份识别错误，请重新登录！", (string)Post("/api/WayBill/PrintWayBillFaceSheet", new { WaybillIds = new[] { w1 } })["msg"]);
             Assert.Equal("身份识别错误，请重新登录", (string)Post("/api/WayBill/DGJPrintWayBillFaceSheet", new { Token = "x", WayBillNumbers = new[] { "FA" + u } })["msg"]);
         }
 

@@ -150,6 +150,9 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Equal("PDF-2", http.GetStringAsync(second).Result);
             Assert.Equal(first + "?" + second, Sql("select FPDF from T_SAL_WAYBILL where FID=@p0", id).Rows[0][0]);
             Assert.Equal("上传失败", (string)upload("x", "PDF-3")["msg"]);
+            MultipartFormDataContent noFile = new MultipartFormDataContent();
+            noFile.Add(new StringContent(Token()), "Token");
+            Assert.Equal(1, (int)JObject.Parse(http.PostAsync(BaseUrl + "/api/WayBill/SaveWayBillPDF?ExpressId=" + id, noFile).Result.Content.ReadAsStringAsync().Result)["code"]);
         }
 
         [Fact]

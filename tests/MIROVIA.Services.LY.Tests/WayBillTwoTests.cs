@@ -29,7 +29,8 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Equal("地址错误|0", first["Reason"] + "|" + first["Status"]);
             long id = (long)first["Id"], id2 = (long)Intercepted(n2).Single()["Id"];
 
-            JObject image = Post("/api/WayBillTwo/SeeImage", new { Id = id });
+            Assert.Equal("身份识别错误，请重新登录！", (string)Post("/api/WayBillTwo/SeeImage", new { Id = id })["msg"]);
+            JObject image = Post("/api/WayBillTwo/SeeImage", new { Token = Token(), Id = id });
             Assert.Equal(n1 + ":http://oss/a.jpg,http://oss/b.jpg", image["data"]["WayBillNumber"] + ":" + string.Join(",", image["data"]["Images"]));
 
             Assert.Equal("成功", (string)Post("/api/WayBillTwo/ModifyInterceptWaybill", new { Token = Token(), Id = id, Status = 1 })["msg"]);
@@ -59,7 +60,7 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Equal(0, (int)Post("/api/WayBillTwo/InsertInterceptWaybill", new { Token = Token(), WayBillNumber = n1 })["code"]);
             Assert.Equal(2, Intercepted(n1).Count);
             Assert.Equal("身份识别错误，请重新登录！", (string)Post("/api/WayBillTwo/InsertInterceptWaybill", new { Token = "bad", WayBillNumber = n1 })["msg"]);
-            Assert.Equal(1, (int)Post("/api/WayBillTwo/SeeImage", new { Id = -1 })["code"]);
+            Assert.Equal(1, (int)Post("/api/WayBillTwo/SeeImage", new { Token = Token(), Id = -1 })["code"]);
         }
     }
 }

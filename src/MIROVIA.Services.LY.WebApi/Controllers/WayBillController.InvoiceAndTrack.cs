@@ -773,7 +773,7 @@ H709074036091901
 
             string sql = @"select c.FEXPRESSNO,a.FNUMBER from T_SAL_WAYBILL a" +
                 "   left join T_SAL_WAYBILL_E b on a.fid=b.FWAYBILLID left join T_SAL_DELIVERYEXPRESS c on c.Fid=b.FEXPRESSID " +
-                "where  a.FNUMBER in('" + baseModel.Number.Replace("'", "''").Replace(",", "','") + "')";
+                "where  a.FCUSTOMERID=" + (UserId ?? -1) + " and a.FNUMBER in('" + baseModel.Number.Replace("'", "''").Replace(",", "','") + "')";
             DataTable data = SqlHelper.Query(sql).Tables[0];
             
             if (UserId > 0 && baseModel.CustomerId == UserId)

@@ -90,7 +90,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     return Json(new { code = 1, msg = ex.Message });
                 }
             }
-            return Json(new { code = 0, msg = "上传图片失败" });
+            return Json(new { code = 1, msg = "上传图片失败" });
         }
 
 

@@ -102,6 +102,12 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             httpResponse.code = HttpResponseCode.Fail;
 
             UserSession session = new UserSession();
+            //验证Token 是否有效，并根据Token 返回登录信息
+            if (!CommonFunctionHelper.ValidSession(seeImageModel.Token, out session))
+            {
+                httpResponse.msg = string.Format("身份识别错误，请重新登录！");
+                return Json(httpResponse);
+            }
             session.LoginCompany = CommonCache.GetCompanyName(Request.RequestUri.ToString().ToLower());
             try
             {

@@ -111,6 +111,11 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             UserSession userSession = new UserSession();
             try
             {
+                if (!CommonFunctionHelper.ValidSession(batchWaybillModel.Token, ref userSession) && !CommonFunctionHelper.ExternalValidSession(batchWaybillModel.Token, ref userSession))
+                {
+                    model.msg = string.Format("身份识别错误，请重新登录！");
+                    return Json(model);
+                }
                 userSession.LoginCompany = CommonCache.GetCompanyName(this.ControllerContext.Request.RequestUri.ToString().ToLower());
                 var json = WayBillDALHelper.PrintWayBillFaceSheet(userSession, batchWaybillModel);
 

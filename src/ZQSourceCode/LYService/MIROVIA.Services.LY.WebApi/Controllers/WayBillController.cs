@@ -47,6 +47,13 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     return Json(hrm);
                 }
 
+                UserSession ts = new UserSession();
+                if (CommonFunctionHelper.ExternalValidSession(condition.Token, ref ts) && SqlHelper.Query("select 1 from T_SAL_WAYBILL where fid in(" + condition.ids + ") and isnull(FCUSTOMERID,0)<>" + ts.UserId).Tables[0].Rows.Count > 0)
+                {
+                    hrm.msg = string.Format("取消的运单中有其他客户的运单！");
+                    return Json(hrm);
+                }
+
                 //运单已经付款的数据不允许取消，必须先归还金额
                 string queryPayment = "select count(1)  countVal from T_AR_WRITEOFFRECORDS where FSRCID in("+ condition.ids + ") and FDISABLESTATUS=0 ;";
 
