@@ -35,11 +35,11 @@ namespace MIROVIA.Services.LY.DAL
         }
 
         /// <summary>
-        /// 商机信息详情：商机及其跟进记录
+        /// 商机信息详情：商机及其跟进记录（销售只看自己跟进的）
         /// </summary>
-        public static PotentialModel QueryPotentialInfodetails(long id)
+        public static PotentialModel QueryPotentialInfodetails(long id, long? callerId)
         {
-            PotentialModel potential = Transformation.DataTableToList<PotentialModel>(SqlHelper.Query("select " + PotentialFields + " from T_CRM_POTENTIAL where Id=@Id", BaseDataDALHelper.P("@Id", id)).Tables[0]).FirstOrDefault();
+            PotentialModel potential = Transformation.DataTableToList<PotentialModel>(SqlHelper.Query("select " + PotentialFields + " from T_CRM_POTENTIAL where Id=@Id" + (callerId > 0 ? " and CallerId=" + callerId : ""), BaseDataDALHelper.P("@Id", id)).Tables[0]).FirstOrDefault();
             if (potential != null)
             {
                 potential.Details = QueryDateStatus("商机", id);

@@ -69,6 +69,9 @@ namespace MIROVIA.Services.LY.Tests
             Post("/api/CRM/AddPotentialInfo", new { Token = Token(910002, "销售"), CustomerName = name + "B" });
             Assert.Equal(new[] { name + "A" }, Data("QueryPotentialInfo", new { Token = Token(910001, "销售"), CustomerName = name }).Select(p => (string)p["CustomerName"]));
             Assert.Equal(2, Data("QueryPotentialInfo", new { Token = Token(), CustomerName = name }).Count());
+            long other = (long)Data("QueryPotentialInfo", new { Token = Token(), CustomerName = name + "B" }).Single()["Id"];
+            Assert.Equal(JTokenType.Null, Data("QueryPotentialInfodetails", new { Token = Token(910001, "销售"), Id = other }).Type);
+            Assert.Equal(name + "B", (string)Data("QueryPotentialInfodetails", new { Token = Token(910002, "销售"), Id = other })["CustomerName"]);
 
             Assert.Equal(1, (int)Post("/api/CRM/AddPotentialDetails", new { Token = Token(), SrcId = -1, Status = "跟进" })["code"]);
             Assert.Equal(System.Net.HttpStatusCode.InternalServerError, Send(System.Net.Http.HttpMethod.Post, "/api/CRM/AddServiceDetails", "{\"Token\":\"" + Token() + "\",\"SrcId\":1}").StatusCode);

@@ -74,7 +74,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                         potentialModel.CallerId = tokenModel.UserId;
                     }
                 }
-                responseModel.data = CRMDALHelper.QueryPotentialInfodetails(Convert.ToInt64(potentialModel.Id));
+                responseModel.data = CRMDALHelper.QueryPotentialInfodetails(Convert.ToInt64(potentialModel.Id), potentialModel.CallerId);
                 responseModel.code = HttpResponseCode.Success;
             }
             catch (Exception)
