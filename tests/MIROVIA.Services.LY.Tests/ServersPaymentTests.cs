@@ -298,7 +298,8 @@ namespace MIROVIA.Services.LY.Tests
 
             JToken p = Call("QueryProfitAnalysis", new { SaleerId = saler })["data"].Single();
             Assert.Equal(new[] { 800m, 300m, 500m }, new[] { (decimal)p["ReceivableAmount"], (decimal)p["PaymentAmount"], (decimal)p["Profit"] });
-            Assert.Equal("设置成功", (string)Post("/api/ServersPayment/UpdateSalesManCommission", new[] { new { SalerId = saler, CommissionRate = 10 } })["msg"]);
+            Assert.Equal("身份识别错误，请重新登录！", (string)Post("/api/ServersPayment/UpdateSalesManCommission", new[] { new { SalerId = saler, CommissionRate = 10 } })["msg"]);
+            Assert.Equal("设置成功", (string)Post("/api/ServersPayment/UpdateSalesManCommission", new[] { new { Token = Token(), SalerId = saler, CommissionRate = 10 } })["msg"]);
             Assert.Equal(50m, (decimal)Call("QueryPerformanceTable", new { SaleerId = saler })["data"].Single()["Commission"]);
             Assert.Equal(2, (int)Call("CargoVolumeStatistics", new { CustomerId = customer })["data"].Single()["WayBillCount"]);
             Assert.Equal(2, Call("ProfitReportByMarks", new { CustomerId = customer })["count"].Value<int>());

@@ -106,11 +106,13 @@ namespace MIROVIA.Services.LY.Tests
             long ok = Id("insert into T_SAL_WAYBILL(FNUMBER,FCHANNELSUPPLIERID,FConsignees,FAddress) values(@p0,@p1,'Ali','Jalan 2') returning 1*FID", a, Supplier("Afulogistics_YC"));
             long noAddress = Id("insert into T_SAL_WAYBILL(FNUMBER,FCHANNELSUPPLIERID) values(@p0,@p1) returning 1*FID", b, Supplier("Afulogistics_YC"));
             // ZalreRo/YCPush_Test runs the AfulogisticsWork_YC_New timer's work
-            Post("/api/ZalreRo/YCPush_Test", new { });
+            Assert.Equal("身份识别错误，请重新登录！", (string)Post("/api/ZalreRo/YCPush_Test", new { })["msg"]);
+            Assert.Equal(DBNull.Value, Sql("select FTRACKNO from T_SAL_WAYBILL where FID=@p0", (int)ok).Rows[0][0]);
+            Post("/api/ZalreRo/YCPush_Test", new { Token = Token() });
             string track = Sql("select FTRACKNO from T_SAL_WAYBILL where FID=@p0", (int)ok).Rows[0][0].ToString();
             Assert.StartsWith("AFU", track);
             Assert.Equal(DBNull.Value, Sql("select FTRACKNO from T_SAL_WAYBILL where FID=@p0", (int)noAddress).Rows[0][0]);
-            Post("/api/ZalreRo/YCPush_Test", new { });
+            Post("/api/ZalreRo/YCPush_Test", new { Token = Token() });
             Assert.Equal(track, Sql("select FTRACKNO from T_SAL_WAYBILL where FID=@p0", (int)ok).Rows[0][0].ToString());
         }
 
@@ -126,8 +128,9 @@ namespace MIROVIA.Services.LY.Tests
         {
             string order = Unique("WB");
             Sql("insert into T_BD_APPLETMESSAGE(OpenId,OrderId,Status,TemplateId,OperationDate) values('x9',@p0,'已到港','tpl',now()),('o123',@p0,'已到港','tpl',now()),('o124',@p0,'已清关','tpl',now())", order);
-            Assert.Equal(2, (int)Post("/api/ZalreRo/TestPush", new { OrderId = order })["data"]);
-            Assert.Equal(0, (int)Post("/api/ZalreRo/TestPush2", new { OrderId = order })["data"]);
+            Assert.Equal("身份识别错误，请重新登录！", (string)Post("/api/ZalreRo/TestPush", new { OrderId = order })["msg"]);
+            Assert.Equal(2, (int)Post("/api/ZalreRo/TestPush", new { Token = Token(), OrderId = order })["data"]);
+            Assert.Equal(0, (int)Post("/api/ZalreRo/TestPush2", new { Token = Token(), OrderId = order })["data"]);
             Assert.Equal("x9:2,o123:1,o124:1", string.Join(",", Sql("select OpenId||':'||IsSend from T_BD_APPLETMESSAGE where OrderId=@p0 order by Id", order).Rows.Cast<System.Data.DataRow>().Select(r => r[0])));
             Assert.Contains("被微信拒收：微信接口错误：user refuse to accept the msg: x9", Log());
         }

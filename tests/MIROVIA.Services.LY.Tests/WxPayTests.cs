@@ -140,7 +140,8 @@ namespace MIROVIA.Services.LY.Tests
         {
             Tuple<int, int> bill = WayBill(40m);
             JToken order = Post("/api/WxPay/WxPayScan", new { Token = Token(), WayBillId = bill.Item2 })["data"];
-            Func<string, JToken> dto = status => Post("/api/WxPay/requestEncryptByAES", new { productCode = "WXPAYSCAN", orderNo = (string)order["orderNo"], serialNumber = (string)order["serialNumber"], orderStatus = status, orderAmount = 40, finishDate = "2026-12-01 10:00:00" })["data"];
+            Assert.Equal("身份识别错误，请重新登录！", (string)Post("/api/WxPay/requestEncryptByAES?token=" + CustomerToken(bill.Item1), new { productCode = "WXPAYSCAN" })["msg"]);
+            Func<string, JToken> dto = status => Post("/api/WxPay/requestEncryptByAES?token=" + Token(), new { productCode = "WXPAYSCAN", orderNo = (string)order["orderNo"], serialNumber = (string)order["serialNumber"], orderStatus = status, orderAmount = 40, finishDate = "2026-12-01 10:00:00" })["data"];
             Assert.Equal("Fail", Send(HttpMethod.Post, "/api/WxPay/WxPayCallback", dto("FAIL").ToString()).Content.ReadAsStringAsync().Result);
             Assert.Equal("待付款", (string)Sql("select FPAYMENTSTATUS from T_SAL_WAYBILL_FEE where FWAYBILLID=@p0", bill.Item2).Rows[0][0]);
             Assert.Contains("充值结果：失败", (string)Sql("select FREMARKS from T_AR_RECEIPT where FSERIALNUMBER=@p0", (string)order["serialNumber"]).Rows[0][0]);

@@ -1247,11 +1247,18 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             return false;
         }
         [HttpPost]
-        public IHttpActionResult requestEncryptByAES(HLBResponseContent hlbContent)
+        public IHttpActionResult requestEncryptByAES(HLBResponseContent hlbContent, string token = null)
         {
             string str = "";
 
             HttpResponseModel httpResponse = new HttpResponseModel();
+            UserSession user = new UserSession();
+            if (!CommonFunctionHelper.ValidSession(token, ref user))
+            {
+                httpResponse.code = HttpResponseCode.Fail;
+                httpResponse.msg = string.Format("身份识别错误，请重新登录！");
+                return Json(httpResponse);
+            }
             string aesKey = "";
             string signKey = "";
             if (hlbContent.productCode.Equals("ALIPAYSCAN"))

@@ -52,13 +52,18 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
         }
 
         [HttpPost]
-        public IHttpActionResult YCPush_Test()
+        public IHttpActionResult YCPush_Test(BaseModel baseModel)
         {
             HttpResponseModel httpResponse = new HttpResponseModel();
             httpResponse.code = HttpResponseCode.Fail;
             UserSession userSession = new UserSession();
             try
             {
+                if (!CommonFunctionHelper.ValidSession(baseModel.Token, ref userSession))
+                {
+                    httpResponse.msg = string.Format("身份识别错误，请重新登录！");
+                    return Json(httpResponse);
+                }
                 AfulogisticsDALHelper.AfulogisticsPush_YC_New();
             }
             catch (Exception e)
@@ -102,6 +107,11 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             UserSession userSession = new UserSession();
             try
             {
+                if (!CommonFunctionHelper.ValidSession(appletMessageModel.Token, ref userSession))
+                {
+                    httpResponse.msg = string.Format("身份识别错误，请重新登录！");
+                    return Json(httpResponse);
+                }
                 var result = AppletMessageDALHelper.PushWeChatSubscriptionMessage(appletMessageModel);
                 httpResponse.data = result;
                 return Json(httpResponse);
@@ -126,6 +136,11 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             UserSession userSession = new UserSession();
             try
             {
+                if (!CommonFunctionHelper.ValidSession(appletMessageModel.Token, ref userSession))
+                {
+                    httpResponse.msg = string.Format("身份识别错误，请重新登录！");
+                    return Json(httpResponse);
+                }
                 var result = AppletMessageDALHelper.NewPushWeChatSubscriptionMessage(appletMessageModel);
                 httpResponse.data = result;
                 return Json(httpResponse);

@@ -3090,6 +3090,12 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
 
             try
             {
+                if (!CommonFunctionHelper.ValidSession(lst?.FirstOrDefault()?.Token, out us))
+                {
+                    msg.msg = string.Format("身份识别错误，请重新登录！");
+                    return Json(msg);
+                }
+
                 bool isSuccess = ServersPaymentDALHelper.UpdateSalesManCommission(lst);
                 if (isSuccess)
                 {
