@@ -69,11 +69,15 @@ namespace MIROVIA.Services.LY.Tests
 
             JToken mine = ((JArray)Post("/api/CouponInfo/QueryCouponbyCustomer", new { Token = CustomerToken(customer), CustomerId = customer, UnUsed = true })["data"]).Single();
             Assert.Equal(20m, (decimal)mine["Amount"]);
-            int waybill = 700000000 + customer;
-            Sql("insert into T_SAL_WAYBILL_FEE(FWAYBILLID,FTOTALAMOUNT) values(@p0,150)", waybill);
-            string body = JsonConvert.SerializeObject(new { Token = Token(), tjdsz提交的数组 = new[] { new { FCOUPON = 20, FWAYBILLID = waybill, CustomerCouponID = id, FCUSTOMERID = customer } } });
-            Assert.Equal(0, (int)Post("/api/CouponInfo/setWaybillCoupon", body)["code"]);
+            Func<int, int> ownWayBill = owner => Convert.ToInt32(Sql("insert into T_SAL_WAYBILL(FNUMBER,FCUSTOMERID) values(@p0,@p1) returning FID", "CW" + Guid.NewGuid().ToString("N").Substring(0, 8), owner).Rows[0][0]);
+            int waybill = ownWayBill(customer), second = ownWayBill(customer), others = ownWayBill(Customer());
+            Sql("insert into T_SAL_WAYBILL_FEE(FWAYBILLID,FTOTALAMOUNT) values(@p0,150),(@p1,150),(@p2,150)", waybill, second, others);
+            Func<int, string> bind = w => JsonConvert.SerializeObject(new { Token = Token(), tjdsz提交的数组 = new[] { new { FCOUPON = 20, FWAYBILLID = w, CustomerCouponID = id, FCUSTOMERID = customer } } });
+            Assert.Equal(1, (int)Post("/api/CouponInfo/setWaybillCoupon", bind(others))["code"]);
+            Assert.Equal(DBNull.Value, Sql("select FCOUPON from T_SAL_WAYBILL_FEE where FWAYBILLID=@p0", others).Rows[0][0]);
+            Assert.Equal(0, (int)Post("/api/CouponInfo/setWaybillCoupon", bind(waybill))["code"]);
             Assert.Equal(130m, (decimal)Sql("select FACTUALPAYMENT from T_SAL_WAYBILL_FEE where FWAYBILLID=@p0", waybill).Rows[0][0]);
+            Assert.Equal(1, (int)Post("/api/CouponInfo/setWaybillCoupon", bind(second))["code"]);
             Assert.Empty((JArray)Post("/api/CouponInfo/QueryCouponbyCustomer", new { Token = CustomerToken(customer), CustomerId = customer, UnUsed = true })["data"]);
             JToken received = ((JArray)Post("/api/CouponInfo/QueryReceivedCoupon", new { Token = Token(), CouponId = id })["data"]).Single();
             Assert.Equal(waybill, (int)received["WaybillId"]);

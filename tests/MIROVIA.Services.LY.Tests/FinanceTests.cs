@@ -183,9 +183,13 @@ namespace MIROVIA.Services.LY.Tests
             long r = Receipt(c, 60m, false, new[] { new { ReceivableId = ra, Amount = 60 } }, "/api/FIN/AddReceiptReceivable");
             Assert.Equal("收款单", (string)Post("/api/FIN/QueryReceiptReceivable", new { Token = Token(), CustomerId = c })["data"][0]["FormNO"]);
             Assert.Equal("修改收款单成功！", (string)Post("/api/FIN/ModifyReceiptReceivable", new { Token = Token(), Id = r, Remarks = "改" })["msg"]);
+            Assert.Contains("没有审核的权限", (string)Post("/api/FIN/AuditReceiptReceivable", new { Token = ClientToken(c), Id = r })["msg"]);
+            Assert.Equal(0m, done(ra));
             Assert.Equal("修改收款单成功！", (string)Post("/api/FIN/AuditReceiptReceivable", new { Token = Token(), Id = r })["msg"]);
             Assert.Equal(60m, done(ra));
             Assert.Equal("反审核收款记录成功！", (string)Post("/api/FIN/DeAuditReceiptReceivable", new { Token = Token(), Id = r, CustomerId = c })["msg"]);
+            Assert.Equal(0m, done(ra));
+            Assert.Contains("没有审核的权限", (string)Post("/api/FIN/BatchAuditReceiptReceivable", new { Token = Token(900001, "销售员"), IdCollection = new[] { r.ToString() }, AuditStatus = 1 })["msg"]);
             Assert.Equal(0m, done(ra));
             Assert.EndsWith("审核成功！", (string)Post("/api/FIN/BatchAuditReceiptReceivable", new { Token = Token(), IdCollection = new[] { r.ToString() }, AuditStatus = 1 })["msg"]);
             Assert.Equal(60m, done(ra));

@@ -2662,6 +2662,10 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     hrm.msg = string.Format("身份识别错误，请重新登录！");
                     return Json(hrm);
                 }
+                if (us.PostName != "管理员" && us.PostName != "财务" && us.PostName != "代理管理员" && us.PostName != "分公司")
+                {
+                    throw new Exception("您没有审核的权限！！！");
+                }
                 foreach (string id in auditReceiptModel.IdCollection)
                 {
                     ReceiptModel receiptModel = ReceiptDALHelper.QueryReceipt(us,new ReceiptModel { Id = long.Parse(id), FormNO = auditReceiptModel.FormNO }).FirstOrDefault();
@@ -2726,6 +2730,10 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 {
                     hrm.msg = string.Format("身份识别错误，请重新登录！");
                     return Json(hrm);
+                }
+                if (us.PostName != "管理员" && us.PostName != "财务" && us.PostName != "代理管理员" && us.PostName != "分公司")
+                {
+                    throw new Exception("您没有审核的权限！！！");
                 }
                 if (receiptModel?.CompanyId == null || receiptModel?.CompanyId <= 0)
                 {

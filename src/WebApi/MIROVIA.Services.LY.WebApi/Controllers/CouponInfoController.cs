@@ -45,7 +45,13 @@ namespace MIROVIA.Services.LY.WebApi
                 //获取提交的数据
                 var jObject1 = Transformation.ToTable(Transformation.ToJson1(json.tjdsz提交的数组));
                 var dr = jObject1.Rows[0];//有且只有一条数据
-                var sql = "update T_SAL_WAYBILL_FEE set FCOUPON=" + Convert.ToDecimal(dr["FCOUPON"]) + " where  FWAYBILLID=" + Convert.ToInt64(dr["FWAYBILLID"]) + ";";
+                //优惠券须是该运单的客户领取的、未使用、未作废、未过期的，抵扣金额取优惠券的面额
+                var coupon = SqlHelper.Query("select c.Amount from T_BD_CUSTOMER_COUPON r join T_BD_COUPONINFO c on r.FCOUPONID=c.Id join T_SAL_WAYBILL w on w.FCUSTOMERID=r.FCUSTOMERID where w.FID=" + Convert.ToInt64(dr["FWAYBILLID"]) + " and r.FCOUPONID=" + Convert.ToInt64(dr["CustomerCouponID"]) + " and r.FCUSTOMERID=" + Convert.ToInt64(dr["FCUSTOMERID"]) + " and coalesce(r.FWAYBILLID,0)=0 and r.FFORBIDSTATUS=0 and (c.EndDate is null or c.EndDate>=now())").Tables[0];
+                if (coupon.Rows.Count == 0)
+                {
+                    throw new Exception("该客户没有可用于此运单的这张优惠券");
+                }
+                var sql = "update T_SAL_WAYBILL_FEE set FCOUPON=" + Convert.ToDecimal(coupon.Rows[0]["Amount"]) + " where  FWAYBILLID=" + Convert.ToInt64(dr["FWAYBILLID"]) + ";";
                 sql += "update T_BD_CUSTOMER_COUPON set FWAYBILLID=" + Convert.ToInt64(dr["FWAYBILLID"]) + " where FCOUPONID=" + Convert.ToInt64(dr["CustomerCouponID"]) + " and  FCUSTOMERID=" + Convert.ToInt64(dr["FCUSTOMERID"]) + ";";//写入运单ID，表示已使用
                 sql += "update T_SAL_WAYBILL_FEE set " + " FACTUALPAYMENT=FTOTALAMOUNT-FCOUPON where   FWAYBILLID=" + Convert.ToInt64(dr["FWAYBILLID"]) + ";";
                 var i = SqlHelper.ExecuteSQL(sql);
