@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net.Http;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static MIROVIA.Services.LY.Tests.Program;
@@ -75,10 +77,16 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Equal(0, (int)Post("/api/DaiGou/UpdateExpress", new { Token = Token((int)c), ids = e.ToString() })["code"]);
             Assert.Equal(DBNull.Value, Value("select 订单表GUID from T_SAL_DELIVERYEXPRESS where FID=@p0", e));
 
+            string oss = Regex.Match(File.ReadAllText(Path.Combine(AppRoot, "Web.config")), "key=\"OSSSrvFileVisitUrl\" value=\"([^\"]+)\"").Groups[1].Value;
+            using (HttpClient http = new HttpClient())
+            {
+                http.PutAsync(oss + "tb" + u + ".txt", new StringContent("<a href=\"https://item.taobao.com/item.htm?id=6" + "42&spm=1\">")).Result.EnsureSuccessStatusCode();
+            }
+            Assert.Equal("642", (string)Post("/api/DaiGou/GetTaoBaoUrl", new { Token = Token((int)c), dgcszd单个参数字段 = oss + "tb" + u + ".txt" })["data"]);
             string page = Path.Combine(AppRoot, "Files", "tb" + u + ".txt");
             Directory.CreateDirectory(Path.GetDirectoryName(page));
             File.WriteAllText(page, "<a href=\"https://item.taobao.com/item.htm?id=6" + "42&spm=1\">");
-            Assert.Equal("642", (string)Post("/api/DaiGou/GetTaoBaoUrl", new { Token = Token((int)c), dgcszd单个参数字段 = BaseUrl + "/Files/tb" + u + ".txt" })["data"]);
+            Assert.Equal("网址不合法！", (string)Post("/api/DaiGou/GetTaoBaoUrl", new { Token = Token((int)c), dgcszd单个参数字段 = BaseUrl + "/Files/tb" + u + ".txt" })["msg"]);
             Assert.Equal("身份识别错误，请重新登录！", (string)Post("/api/DaiGou/QueryShoppingCart", new { Token = "x" })["msg"]);
 
             long other = Id("insert into 购物车信息(商品Id,商品规格Id,客户Id,数量) values(@p0,'S2',@p1,5)", "A" + u, c + 1);

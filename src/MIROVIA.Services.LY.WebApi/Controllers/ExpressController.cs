@@ -2082,7 +2082,7 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     return Json(result);
                 }
 
-                if (!expressModel.ImageUri.StartsWith(MIROVIA.Services.LY.Library.ConfigHelper.GetConfigValue(MIROVIA.Services.LY.Model.ConfigKey.OSSSrvFileVisitUrl)) && !IsPublicHttpUri(expressModel.ImageUri))
+                if (!MIROVIA.Services.LY.DAL.ToolHeple.HttpHelper.IsFetchableUri(expressModel.ImageUri))
                 {
                     result.msg = "图片地址不合法！";
                     return Json(result);
@@ -3372,27 +3372,6 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             JObject json = JObject.FromObject(model);
             json.Remove("Token");
             return json.ToString(Newtonsoft.Json.Formatting.None);
-        }
-
-        private static bool IsPublicHttpUri(string uriText)
-        {
-            Uri uri;
-            if (!Uri.TryCreate(uriText, UriKind.Absolute, out uri) || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps)) return false;
-            System.Net.IPAddress[] addresses;
-            try { addresses = System.Net.Dns.GetHostAddresses(uri.DnsSafeHost); } catch { return false; }
-            if (addresses == null || addresses.Length == 0) return false;
-            foreach (var ip in addresses)
-            {
-                var addr = ip.IsIPv4MappedToIPv6 ? ip.MapToIPv4() : ip;
-                if (System.Net.IPAddress.IsLoopback(addr) || addr.IsIPv6LinkLocal || addr.IsIPv6SiteLocal || addr.Equals(System.Net.IPAddress.Any) || addr.Equals(System.Net.IPAddress.IPv6Any)) return false;
-                byte[] b = addr.GetAddressBytes();
-                if (addr.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
-                {
-                    if (b[0] == 10 || b[0] == 127 || b[0] == 0 || (b[0] == 169 && b[1] == 254) || (b[0] == 172 && b[1] >= 16 && b[1] <= 31) || (b[0] == 192 && b[1] == 168) || (b[0] == 100 && b[1] >= 64 && b[1] <= 127)) return false;
-                }
-                else if ((b[0] & 0xFE) == 0xFC) return false;
-            }
-            return true;
         }
 
         private class OcrServiceResponse

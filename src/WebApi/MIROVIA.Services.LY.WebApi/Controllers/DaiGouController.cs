@@ -181,6 +181,11 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                     responseModel.msg = string.Format("身份识别错误，请重新登录！");
                     return this.Json(responseModel);
                 }
+                if (!HttpHelper.IsFetchableUri(cons.dgcszd单个参数字段))
+                {
+                    responseModel.msg = "网址不合法！";
+                    return this.Json(responseModel);
+                }
                 string taobaourl = HttpHelper.getwebcode1(cons.dgcszd单个参数字段, "UTF-8");
                 string taoBaoId = "";
                 if (taobaourl.LastIndexOf("a.m.taobao.com/i") > -1)
