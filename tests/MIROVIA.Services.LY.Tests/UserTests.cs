@@ -151,11 +151,14 @@ namespace MIROVIA.Services.LY.Tests
         public void CustomersResetTheirPasswordAndSeeTheirMembership()
         {
             string name = "cus" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            int customer = (int)Sql("insert into T_BD_CUSTOMER(FNAME,FTEL) values(@p0,'60123') returning FID", name).Rows[0][0];
+            string tel = "139" + DateTime.Now.Ticks % 100000000;
+            int customer = (int)Sql("insert into T_BD_CUSTOMER(FNAME,FTEL) values(@p0,@p1) returning FID", name, tel).Rows[0][0];
             int card = (int)Sql("insert into T_BD_MEMBERCARDINFO(FNUMBER,FNAME) values('GOLD','金卡') returning FID").Rows[0][0];
             Sql("insert into T_BD_CUSTOMER_CARD(FCUSTOMERID,FMEMBERCARDID,FBEGDATE,FENDDATE) values(@p0,@p1,now()-interval '1 day',now()+interval '30 day')", customer, card);
 
-            Assert.Equal(EncryDecryHelper.MD5ToString("1234"), (string)Post("/api/User/ForgotPassword", new { Name = name })["data"]);
+            string hash = (string)Post("/api/User/ForgotPassword", new { Name = name })["data"];
+            string sms = (string)JArray.Parse(new System.Net.Http.HttpClient().GetStringAsync(WstTests.Stubs + "/message/sent?to=" + tel).Result).Single()["content"];
+            Assert.Equal(hash, EncryDecryHelper.MD5ToString(sms.Substring(sms.Length - 4)));
             Assert.Equal(-1, (int)Post("/api/User/ForgotPassword", new { Name = name + "x" })["code"]);
             Assert.Equal("修改成功,即将跳转登录页。", (string)Post("/api/User/UpdatePWD", new { Name = name, Pwd = "p2" })["msg"]);
             Assert.Equal(-1, (int)Post("/api/User/UpdatePWD", new { Name = name + "x", Pwd = "p2" })["code"]);

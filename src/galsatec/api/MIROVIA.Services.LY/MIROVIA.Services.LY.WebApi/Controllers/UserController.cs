@@ -955,9 +955,18 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
                 }
                 else
                 {
+                    byte[] bytes = new byte[4];
+                    using (var rng = System.Security.Cryptography.RandomNumberGenerator.Create()) { rng.GetBytes(bytes); }
+                    string code = (BitConverter.ToUInt32(bytes, 0) % 10000).ToString("D4");
+                    HttpResponseModel sms = LYPushDALHelper.TelPush_LY(new MerchandiseCatModel { Title = "验证码", Content = string.Format("您的验证码为：{0}", code) }, str);
+                    if (sms.code != HttpResponseCode.Success)
+                    {
+                        response.msg = string.Format("获取验证码异常：{0}！", sms.msg);
+                        return Json(response);
+                    }
                     response.msg = "验证码已下发至手机";
                     response.code = HttpResponseCode.Success;
-                    response.data = EncryDecryHelper.MD5ToString("1234");
+                    response.data = EncryDecryHelper.MD5ToString(code);
 
                 }
 
