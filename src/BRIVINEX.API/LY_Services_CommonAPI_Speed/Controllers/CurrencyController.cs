@@ -53,7 +53,6 @@ namespace MIROVIA.Services.LY.WebApi.Controllers
             if (!conditions.IsClient)  //外部登录只能按识别参数访问：表名、字段、条件、分组和语句不取前台的，排序只取字段名
             {
                 conditions.bm表名 = conditions.SelectField = conditions.ExportSelectField = conditions.fhdtj返回的条件 = conditions.GrouByField = conditions.withTable = conditions.qtyj其它语句 = conditions.ycxbm要查询的表名 = null;
-                conditions.yxczdzd允许操作的字段 = null;
                 conditions.sidx = Regex.IsMatch(conditions.sidx ?? "", @"^[\w., ]*$") ? conditions.sidx : null;
             }
             conditions.userSession = userSession;
