@@ -59,10 +59,11 @@ namespace MIROVIA.Services.LY.Tests
             Assert.Equal("W" + tag + "_pod.jpg", (string)uploaded["filename"]);
             Assert.Equal(image, http.GetByteArrayAsync((string)uploaded["url"]).Result);
 
-            // The first commit answers code 1 for a deletion that worked and 0 for one that didn't.
-            Assert.Equal("删除成功", (string)Post("/api/SignFor/DeleteSignForImage", new { Token = Token(), fileName = (string)uploaded["filename"] })["msg"]);
+            JObject deleted = Post("/api/SignFor/DeleteSignForImage", new { Token = Token(), fileName = (string)uploaded["filename"] });
+            Assert.Equal("0 删除成功", deleted["code"] + " " + deleted["msg"]);
             Assert.Equal(HttpStatusCode.NotFound, http.GetAsync((string)uploaded["url"]).Result.StatusCode);
-            Assert.Equal("删除失败", (string)Post("/api/SignFor/DeleteSignForImage", new { Token = Token(), fileName = (string)uploaded["filename"] })["msg"]);
+            deleted = Post("/api/SignFor/DeleteSignForImage", new { Token = Token(), fileName = (string)uploaded["filename"] });
+            Assert.Equal("1 删除失败", deleted["code"] + " " + deleted["msg"]);
         }
 
         [Fact]

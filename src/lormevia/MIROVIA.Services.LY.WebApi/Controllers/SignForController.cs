@@ -271,15 +271,15 @@ namespace MIROVIA.Services.LY.WebApi
         {
             UserSession us = new UserSession();
             bool isOk = CommonFunctionHelper.ValidSession(_WayBillModel_SignFor.Token, out us);
-            if (!isOk) { return Json(new { code = 0, msg = "登录信息错误" }); }
+            if (!isOk) { return Json(new { code = 1, msg = "登录信息错误" }); }
             bool Result = OSSHelper.DeleteObject(_WayBillModel_SignFor.fileName);
             if (Result)
             {
-                return Json(new { code = 1, msg = "删除成功" });
+                return Json(new { code = 0, msg = "删除成功" });
             }
             else
             {
-                return Json(new { code = 0, msg = "删除失败" });
+                return Json(new { code = 1, msg = "删除失败" });
             }
         }
 
