@@ -116,6 +116,11 @@ namespace MIROVIA.Services.LY.Tests
             JObject withId = Order("LowerOrderWithOrderId", c, 20, Cart(c));
             var second = Sql("select 跨境订单Id,运费,总费用 from 订单表 where 订单号=@p0", (string)withId["msg"]).Rows[0];
             Assert.Equal("CB" + u + ":5.00:25.00", second[0] + ":" + second[1] + ":" + second[2]);
+            // 订单改写失败时，订单与购物车都不留下
+            long unpaid = Cart(c);
+            Assert.Equal(1, (int)Post("/api/DaiGou/LowerOrderWithOrderId", new { Token = Token((int)c), ids = unpaid.ToString(), tjdsz1提交的数组1 = new[] { new { FID = unpaid, 数量 = 1 } }, tjdsz0提交的数组0 = new[] { new { 提交的金额 = 5 } },
+                tjdsz提交的数组 = new[] { new { 总费用 = 5 } }, qttjz前台提交值 = new[] { new { orderId = "CB" + u, 运费 = 1, 实际总价 = "" } } })["code"]);
+            Assert.Equal(DBNull.Value, Value("select 订单表外键 from 购物车信息 where FID=@p0", unpaid));
             Assert.Equal("下单成功！", (string)Order("AliLowerOrder", c, 15, Cart(c))["msg"]);
 
             // 补差价：余额 5

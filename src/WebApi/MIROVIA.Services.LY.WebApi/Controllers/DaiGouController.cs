@@ -7,6 +7,7 @@ using System.Data;
 using System.Globalization;
 using System.Linq;
 using System.Net.Http;
+using System.Transactions;
 using System.Web;
 using System.Web.Http;
 using MIROVIA.Services.LY.DAL;
@@ -507,19 +508,23 @@ VALUES ('{SqlText(dt.Rows[0]["ExpressNo"])}',getdate(),getdate(),'待入库',1,(
                 batchInserOrUpdateSql1 = batchInserOrUpdateSql1.Split(',')[0];
                 string updatecar = sqlsrt1 + "update 购物车信息 set 订单表外键='" + batchInserOrUpdateSql1 + "' where fid in('" + cons.ids.Replace("'", "''").Replace(",", "','") + "');";
 
-                //修改购物车数量
-                int count = SqlHelper.ExecuteSQL(updatecar + quantitySql, null);
-                //获取订单id
-                DataTable order = SqlHelper.SimpleSearch("订单表", $" and FGUID='{batchInserOrUpdateSql1}'",
-                    "*", " FID desc", "", "");
-                string writeoff = $@"INSERT INTO T_AR_WRITEOFFRECORDS (FCREATEDATE,FCREATERID,FCURRENCYID,FCUSTOMERID,FSRCID,FSRCTYPE,FWRITEOFFAMOUNT,FWRITEOFFTYPE) 
+                //下单与余额支付同一事务：任一步失败都不留下订单
+                int count = 0;
+                using (TransactionScope scope = new TransactionScope())
+                {
+                    //修改购物车数量
+                    count = SqlHelper.ExecuteSQL(updatecar + quantitySql, null);
+                    //获取订单id
+                    DataTable order = SqlHelper.SimpleSearch("订单表", $" and FGUID='{batchInserOrUpdateSql1}'",
+                        "*", " FID desc", "", "");
+                    string writeoff = $@"INSERT INTO T_AR_WRITEOFFRECORDS (FCREATEDATE,FCREATERID,FCURRENCYID,FCUSTOMERID,FSRCID,FSRCTYPE,FWRITEOFFAMOUNT,FWRITEOFFTYPE) 
 VALUES (getdate(),'{session.UserId}','{convert.Rows[0]["本位币别id"]}','{session.UserId}','{order.Rows[0]["FID"]}','代购订单','{convert.Rows[0]["人民币转其它后总金额"]}','余额');";
-                //修改订单编号
-                string writeoff1 = @$"update 订单表 set 订单号='DG{order.Rows[0]["FID"].ToString().PadLeft(6, '0')}' where fguid='{batchInserOrUpdateSql1}';";
-                string writeoff2 = @"BEGIN TRANSACTION; ";
-                string writeoff4 = "  COMMIT;";
-                //余额支付事务处理
-                count = SqlHelper.ExecuteSQL(writeoff2 + writeoff + writeoff1 + writeoff4, null);
+                    //修改订单编号
+                    string writeoff1 = @$"update 订单表 set 订单号='DG{order.Rows[0]["FID"].ToString().PadLeft(6, '0')}' where fguid='{batchInserOrUpdateSql1}';";
+                    //余额支付事务处理
+                    count = SqlHelper.ExecuteSQL(writeoff + writeoff1, null);
+                    scope.Complete();
+                }
                 if (count > 0)
                 {
                     responseModel.code = HttpResponseCode.Success;
@@ -589,17 +594,23 @@ VALUES (getdate(),'{session.UserId}','{convert.Rows[0]["本位币别id"]}','{ses
                 batchInserOrUpdateSql1 = batchInserOrUpdateSql1.Split(',')[0];
                 string updatecar = sqlsrt1 + "update 购物车信息 set 订单表外键='" + batchInserOrUpdateSql1 + "' where fid in('" + cons.ids.Replace("'", "''").Replace(",", "','") + "');";
 
-                //修改购物车数量
-                int count = SqlHelper.ExecuteSQL(updatecar + quantitySql, null);
-                //获取订单id
-                DataTable order = SqlHelper.SimpleSearch("订单表", $" and FGUID='{batchInserOrUpdateSql1}'",
-                    "*", " FID desc", "", "");
-                string writeoff = $@"INSERT INTO T_AR_WRITEOFFRECORDS (FCREATEDATE,FCREATERID,FCURRENCYID,FCUSTOMERID,FSRCID,FSRCTYPE,FWRITEOFFAMOUNT,FWRITEOFFTYPE) 
+                //下单与余额支付同一事务：任一步失败都不留下订单
+                int count = 0;
+                using (TransactionScope scope = new TransactionScope())
+                {
+                    //修改购物车数量
+                    count = SqlHelper.ExecuteSQL(updatecar + quantitySql, null);
+                    //获取订单id
+                    DataTable order = SqlHelper.SimpleSearch("订单表", $" and FGUID='{batchInserOrUpdateSql1}'",
+                        "*", " FID desc", "", "");
+                    string writeoff = $@"INSERT INTO T_AR_WRITEOFFRECORDS (FCREATEDATE,FCREATERID,FCURRENCYID,FCUSTOMERID,FSRCID,FSRCTYPE,FWRITEOFFAMOUNT,FWRITEOFFTYPE) 
 VALUES (getdate(),'{session.UserId}','{convert.Rows[0]["本位币别id"]}','{session.UserId}','{order.Rows[0]["FID"]}','代购订单','{convert.Rows[0]["人民币转其它后总金额"]}','余额');";
-                //修改订单编号
-                string writeoff1 = @$"update 订单表 set 订单号='DG{order.Rows[0]["FID"].ToString().PadLeft(6, '0')}' where fguid='{batchInserOrUpdateSql1}';";
-                //余额支付事务处理
-                count = SqlHelper.ExecuteSQL(writeoff + writeoff1, null);
+                    //修改订单编号
+                    string writeoff1 = @$"update 订单表 set 订单号='DG{order.Rows[0]["FID"].ToString().PadLeft(6, '0')}' where fguid='{batchInserOrUpdateSql1}';";
+                    //余额支付事务处理
+                    count = SqlHelper.ExecuteSQL(writeoff + writeoff1, null);
+                    scope.Complete();
+                }
                 if (count > 0)
                 {
                     responseModel.code = HttpResponseCode.Success;
@@ -741,22 +752,29 @@ VALUES (getdate(),'{session.UserId}','{convert.Rows[0]["本位币别id"]}','{ses
                 batchInserOrUpdateSql1 = batchInserOrUpdateSql1.Split(',')[0];
                 string updatecar = sqlsrt1 + "update 购物车信息 set 订单表外键='" + batchInserOrUpdateSql1 + "' where fid in('" + cons.ids.Replace("'", "''").Replace(",", "','") + "');";
 
-                //修改购物车数量
-                int count = SqlHelper.ExecuteSQL(updatecar + quantitySql, null);
-                //获取订单id
-                DataTable order = SqlHelper.SimpleSearch("订单表", $" and FGUID='{batchInserOrUpdateSql1}'",
-                    "*", " FID desc", "", "");
-                string writeoff = $@"INSERT INTO T_AR_WRITEOFFRECORDS (FCREATEDATE,FCREATERID,FCURRENCYID,FCUSTOMERID,FSRCID,FSRCTYPE,FWRITEOFFAMOUNT,FWRITEOFFTYPE) 
+                //下单与余额支付同一事务：任一步失败都不留下订单
+                int count = 0;
+                DataTable order = null;
+                using (TransactionScope scope = new TransactionScope())
+                {
+                    //修改购物车数量
+                    count = SqlHelper.ExecuteSQL(updatecar + quantitySql, null);
+                    //获取订单id
+                    order = SqlHelper.SimpleSearch("订单表", $" and FGUID='{batchInserOrUpdateSql1}'",
+                        "*", " FID desc", "", "");
+                    string writeoff = $@"INSERT INTO T_AR_WRITEOFFRECORDS (FCREATEDATE,FCREATERID,FCURRENCYID,FCUSTOMERID,FSRCID,FSRCTYPE,FWRITEOFFAMOUNT,FWRITEOFFTYPE) 
 VALUES (getdate(),'{session.UserId}','{convert.Rows[0]["本位币别id"]}','{session.UserId}','{order.Rows[0]["FID"]}','代购订单','{convert.Rows[0]["人民币转其它后总金额"]}','余额');";
-                //修改订单编号于跨境订单id
-                var ddformat = Transformation.ToTable(cons.qttjz前台提交值.ToJson1());
-                string dgid = ddformat.Rows.Count > 0 ? ddformat.Rows[0]["orderId"].ToString() : "";
-                string yf = ddformat.Rows.Count > 0 ? ddformat.Rows[0]["运费"].ToString() : "0";
-                string sjzj = ddformat.Rows.Count > 0 ? ddformat.Rows[0]["实际总价"].ToString() : "";
-                string writeoff1 = string.Format("update 订单表 set 跨境订单Id='{0}', 订单号='{1}',运费='{2}',实际总价='{3}',总费用=总费用+{4}  where fguid='{5}'", SqlText(dgid), "DG" + order.Rows[0]["FID"].ToString().PadLeft(6, '0'), SqlText(yf), SqlText(sjzj), SqlNumber(yf), batchInserOrUpdateSql1);
+                    //修改订单编号于跨境订单id
+                    var ddformat = Transformation.ToTable(cons.qttjz前台提交值.ToJson1());
+                    string dgid = ddformat.Rows.Count > 0 ? ddformat.Rows[0]["orderId"].ToString() : "";
+                    string yf = ddformat.Rows.Count > 0 ? ddformat.Rows[0]["运费"].ToString() : "0";
+                    string sjzj = ddformat.Rows.Count > 0 ? ddformat.Rows[0]["实际总价"].ToString() : "";
+                    string writeoff1 = string.Format("update 订单表 set 跨境订单Id='{0}', 订单号='{1}',运费='{2}',实际总价='{3}',总费用=总费用+{4}  where fguid='{5}'", SqlText(dgid), "DG" + order.Rows[0]["FID"].ToString().PadLeft(6, '0'), SqlText(yf), SqlText(sjzj), SqlNumber(yf), batchInserOrUpdateSql1);
 
-                //余额支付并修改订单
-                count = SqlHelper.ExecuteSQL(writeoff + writeoff1, null);
+                    //余额支付并修改订单
+                    count = SqlHelper.ExecuteSQL(writeoff + writeoff1, null);
+                    scope.Complete();
+                }
                 if (count > 0)
                 {
                     responseModel.code = HttpResponseCode.Success;
