@@ -83,6 +83,16 @@ namespace MIROVIA.Services.LY.Tests
                 ISheet sheet = new XSSFWorkbook(stream).GetSheetAt(0);
                 Assert.Equal(new[] { "FNUMBER|FAREA", route + "|N1", route + "|N2" }, Enumerable.Range(0, 3).Select(r => sheet.GetRow(r).GetCell(0) + "|" + sheet.GetRow(r).GetCell(1)));
             }
+
+            // 柜子费用汇总：每柜一行，费用按汇率合计
+            long container = Convert.ToInt64(Sql("insert into T_SAL_CONTAINER(FINSIDENO,FCOMPANYID,FENDPORTID) values(@p0,1,-1) returning FID", route).Rows[0][0]);
+            Sql("insert into T_SAL_CONTAINER_FEE(FCONTAINERID,FAMOUNT,FEXCHANGERATE) values(@p0,10,1),(@p0,5,2)", container);
+            name = JsonConvert.DeserializeObject<string>(Send(HttpMethod.Post, "/api/Currency/Export", JsonConvert.SerializeObject(new { Token = Token(), sbcs识别参数 = "柜子费用查询_ZT", qttjz前台提交值 = new { FINSIDENO = route } })).Content.ReadAsStringAsync().Result);
+            using (FileStream stream = File.OpenRead(Path.Combine(AppRoot, "Files", "Export", name)))
+            {
+                IRow row = new XSSFWorkbook(stream).GetSheetAt(0).GetRow(1);
+                Assert.Equal(route + "|20", row.GetCell(1) + "|" + row.GetCell(3));
+            }
         }
 
         private static string[] Exported(string case_, long customer, string host = null, string token = null)

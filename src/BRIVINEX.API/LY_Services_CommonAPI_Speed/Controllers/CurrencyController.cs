@@ -992,7 +992,7 @@ group by FCOMBINENO ) t12 on t12.ZYD=cast(t0.FWAYBILLID as varchar) ";
                     conditions.SelectField = @" 
                     a.FID,to_char(a.FLOADINGDATE,'YYYY-MM-DD') FLOADINGDATE,a.FINSIDENO,a.FEXTERNALNO,a.FCOMPANYID
                     ,(select  sum(ROUND(b.FAMOUNT*b.FEXCHANGERATE,2)) from T_SAL_CONTAINER_FEE b where a.FID=b.FCONTAINERID ) ToTal	";
-                    conditions.ExportSelectField = @"to_char(a.FLOADINGDATE,'YYYY-MM-DD') 装柜日期,a.FINSIDENO 内部柜号,a.FEXTERNALNO 外部柜号,c.FNAME 收付费用,b.FAMOUNT 金额,d.FNAME 币别,b.FEXCHANGERATE 汇率,ROUND(b.FAMOUNT/b.FEXCHANGERATE,2) 人民币金额,e.FNAME 服务商,case when b.FSUPPLIERID>0 then '已付款' when b.FID>0 and b.FSUPPLIERID=0 then '未付款' else '' end    付款状态 ";
+                    conditions.ExportSelectField = @"to_char(a.FLOADINGDATE,'YYYY-MM-DD') 装柜日期,a.FINSIDENO 内部柜号,a.FEXTERNALNO 外部柜号,(select sum(ROUND(b.FAMOUNT*b.FEXCHANGERATE,2)) from T_SAL_CONTAINER_FEE b where a.FID=b.FCONTAINERID) 合计 ";
                     conditions.fhdtj返回的条件 = turnWhere(new string[] {
                                                     " and (a.FINSIDENO like '%{0}%' or a.FEXTERNALNO like '%{0}%' ) ",
                                                     " and a.FLOADINGDATE>='{0}' ",
